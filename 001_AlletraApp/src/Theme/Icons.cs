@@ -1,0 +1,115 @@
+using System.Collections.Generic;
+
+namespace Alletra.App.Theme;
+
+// SF Symbol → Segoe Fluent glyph. Anything unmapped falls back to a generic glyph
+// rather than failing.
+internal static class Icons
+{
+    private static readonly Dictionary<string, string> map = new()
+    {
+        ["sidebar.left"] = "\uE700",
+        ["square.grid.2x2"] = "\uF0E2",
+        ["arrow.uturn.backward"] = "\uE7A7",
+        ["arrow.uturn.forward"] = "\uE7A6",
+        ["plus"] = "\uE710",
+        ["minus"] = "\uE738",
+        ["command"] = "\uE765",
+        ["xmark"] = "\uE711",
+        ["xmark.circle.fill"] = "\uE894",
+        ["checkmark"] = "\uE73E",
+        ["checkmark.circle.fill"] = "\uEC61",
+        ["exclamationmark.circle"] = "\uE783",
+        ["exclamationmark.triangle.fill"] = "\uE7BA",
+        ["chevron.down"] = "\uE70D",
+        ["chevron.up"] = "\uE70E",
+        ["chevron.left"] = "\uE76B",
+        ["chevron.right"] = "\uE76C",
+        ["arrow.counterclockwise"] = "\uE7A7",
+        ["arrow.up.left.and.arrow.down.right"] = "\uE740",
+        ["arrow.down.right.and.arrow.up.left"] = "\uE73F",
+        ["paintpalette"] = "\uE790",
+        ["cursorarrow.rays"] = "\uE8B0",
+        ["cursorarrow"] = "\uE8B0",
+        ["cursorarrow.click"] = "\uE8B0",
+        ["cursorarrow.motionlines"] = "\uE8B0",
+        ["cursorarrow.slash"] = "\uE8D8",
+        ["person.crop.square"] = "\uE77B",
+        ["point.topleft.down.to.point.bottomright.curvepath"] = "\uE945",
+        ["captions.bubble"] = "\uE7F0",
+        ["speaker.wave.2"] = "\uE767",
+        ["speaker.wave.2.fill"] = "\uE767",
+        ["speaker.slash"] = "\uE74F",
+        ["puzzlepiece.extension"] = "\uEA86",
+        ["gearshape"] = "\uE713",
+        ["questionmark.circle"] = "\uE897",
+        ["sparkles"] = "\uE945",
+        ["square.stack"] = "\uE8F1",
+        ["film"] = "\uE8B2",
+        ["plus.magnifyingglass"] = "\uE8A3",
+        ["minus.magnifyingglass"] = "\uE71F",
+        ["magnifyingglass"] = "\uE721",
+        ["rectangle.dashed"] = "\uE7A8",
+        ["waveform"] = "\uE9D9",
+        ["square.3.layers.3d"] = "\uE81E",
+        ["scissors"] = "\uE8C6",
+        ["square.split.2x1"] = "\uE8C6",
+        ["backward.end.fill"] = "\uE892",
+        ["forward.end.fill"] = "\uE893",
+        ["play.fill"] = "\uF5B0",
+        ["pause.fill"] = "\uF8AE",
+        ["eye"] = "\uE7B3",
+        ["eye.slash"] = "\uED1A",
+        ["trash"] = "\uE74D",
+        ["light.max"] = "\uE706",
+        ["scope"] = "\uE81D",
+        ["wind"] = "\uE9CA",
+        ["hare"] = "\uE945",
+        ["hare.fill"] = "\uE945",
+        ["snowflake"] = "\uE9C8",
+        ["scribble"] = "\uEE56",
+        ["diamond.fill"] = "\uE91F",
+        ["bookmark.fill"] = "\uE8A4",
+        ["flag.fill"] = "\uE7C1",
+        ["flag"] = "\uE7C1",
+        ["aspectratio"] = "\uE799",
+        ["wand.and.stars"] = "\uE945",
+        ["crop"] = "\uE7A8",
+        ["dice"] = "\uE8B1",
+        ["photo"] = "\uEB9F",
+        ["record.circle"] = "\uE7C8",
+        ["folder"] = "\uE8B7",
+        ["menubar.dock.rectangle"] = "\uE7F4",
+        ["macwindow"] = "\uE737",
+        ["iphone"] = "\uE8EA",
+        ["video"] = "\uE714",
+        ["video.slash"] = "\uE8AA",
+        ["mic.fill"] = "\uE720",
+        ["mic.slash"] = "\uF781",
+        ["stop.circle"] = "\uE71A",
+        ["pause.circle"] = "\uE769",
+        ["play.circle"] = "\uE768",
+        ["lock.shield"] = "\uE72E",
+        ["clock"] = "\uE823",
+        ["internaldrive"] = "\uEDA2",
+        ["doc.on.clipboard"] = "\uE8C8",
+        ["info.circle"] = "\uE946",
+        ["square.and.arrow.up"] = "\uE72D",
+        ["slider.horizontal.3"] = "\uE9E9",
+        ["arrow.left.to.line"] = "\uE72B",
+        ["arrow.right.to.line"] = "\uE72A",
+        ["square.stack.3d.up"] = "\uE81E",
+        ["photo.on.rectangle"] = "\uEB9F",
+        ["keyboard"] = "\uE765",
+    };
+
+    /// <summary>
+    /// Lookup is case-sensitive and exact; a null name throws from the dictionary rather than
+    /// falling back.
+    /// </summary>
+    public static string Glyph(string sfSymbol) => map.TryGetValue(sfSymbol, out var glyph) ? glyph : "\uE915";
+    /// <summary>
+    /// Returns the live key collection; it lists only mapped names, not the fallback.
+    /// </summary>
+    public static IEnumerable<string> Names() => map.Keys;
+}

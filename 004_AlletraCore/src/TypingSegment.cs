@@ -1,0 +1,3 @@
+namespace Alletra.Core;
+
+public sealed record TypingSegment(double Start, double End);
