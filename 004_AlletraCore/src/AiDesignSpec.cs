@@ -344,7 +344,7 @@ public sealed class AiDesignSpec
             (kind == AiComponentKind.Auto && bleed ? TemplateCategory.Slides : kind.Category()),
             design,
             duration: Math.Min(Math.Max(Duration ?? 4, 1.5), 20),
-            center: center, size: size,
+            position: center, size: size,
             enter: Enum(Enter, OverlayAnimation.Rise), exit: Enum(Exit, OverlayAnimation.Fade),
             transitionIn: Enum(TransitionIn, SceneTransition.ZoomThrough),
             transitionOut: Enum(TransitionOut, SceneTransition.BlurDissolve));

@@ -997,7 +997,7 @@ public sealed class Billing
         {
             // No amount is known here.
             case 402: Upgrade = new UpgradeReason.Credits(null); break;
-            case 403: Upgrade = new UpgradeReason.ForFeature(voice ? Feature.CloudVoice : Feature.AiDesigner); break;
+            case 403: Upgrade = new UpgradeReason.ForFeature(voice ? Feature.Voice : Feature.DesignLayers); break;
             case 507: Upgrade = new UpgradeReason.StorageFull(null); break;
             case 401: Upgrade = new UpgradeReason.SignIn(null); break;
         }

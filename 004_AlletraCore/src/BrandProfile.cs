@@ -58,7 +58,7 @@ public sealed class BrandProfile
     {
         BrandId = Id, Accent = Colors.Accent, Surface = Colors.Background, Text = Colors.Text,
         // A separate heading face only when it differs from the body face.
-        Font = Body.Fallback,
+        Font = Body.Fallback ?? FontChoice.Sans,
         BodyFamily = Body.Files.Count == 0 ? null : Body.NativeFamily ?? Body.Family,
         DisplayFamily = Display.Files.Count == 0 ? null : Display.NativeFamily ?? Display.Family,
         HeadingFont = Display.Fallback != Body.Fallback ? Display.Fallback : null,

@@ -14,7 +14,7 @@ public sealed class CameraTrack
 		double fitness = keepZoomedIn ? Math.Max(1 / bounds.Width, 1 / bounds.Height) : 1;
 		Rect stageBounds = keepZoomedIn ? bounds : Rect.Unit;
 		var sScale = new Spring(fitness);
-		var sx = new Spring(.5), sy = new Spring(.5);
+		Spring sx = new(.5), sy = new(.5);
 		Point? follow = null;
 		var clusters = new List<(double Time, Point Position)>();
 		Guid? cachedZoom = null;

@@ -43,6 +43,35 @@ public static class ClaudeExtensions
         // appended to history as-is.
         return (reply.Content, reply.StopReason);
     }
+
+    /// <summary>
+    /// A tool turn that never throws on a bad turn: a failure, or no answer within
+    /// <paramref name="timeoutSec"/>, comes back as a <see cref="ClaudeCall"/> with no content
+    /// (see <see cref="ClaudeError.Reason"/>). The model is not forced to <paramref name="toolChoice"/>:
+    /// a loop's other tools stay open to it.
+    /// </summary>
+    public static async Task<ClaudeCall> CallAsync(this IClaude claude, string purpose, string model,
+        string system, JsonArray messages, JsonArray tools, object? toolChoice, int maxTokens,
+        bool cacheSystem = false, int timeoutSec = 600, CancellationToken cancel = default)
+    {
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+        limit.CancelAfter(TimeSpan.FromSeconds(timeoutSec));
+        try
+        {
+            var reply = await claude.CompleteAsync(new ClaudeRequest
+            {
+                Model = model, System = system, Messages = messages, Tools = tools,
+                MaxTokens = maxTokens, Purpose = purpose, CacheSystem = cacheSystem,
+            }, limit.Token).ConfigureAwait(false);
+            return new ClaudeCall(0, reply.Content, reply.StopReason, null);
+        }
+        catch (ClaudeFailure e) { return new ClaudeCall(e.Status, [], "", e.Message); }
+        catch (FallbackFailure e) { return new ClaudeCall(0, [], "", e.LastError ?? "Claude couldn't be reached."); }
+        catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
+        {
+            return new ClaudeCall(0, [], "", $"Claude didn't answer in {timeoutSec} s.");
+        }
+    }
 }
 
 /// <summary>For a caller that holds no session. Returning null is the honest

@@ -62,7 +62,7 @@ public sealed class ClaudeClient
     /// <summary>Where a route sends the conversation, for placing it in the transcript.</summary>
     public static string RouteLabel(ClaudeRoute route) => route switch
     {
-        ClaudeRoute.ClaudeAccount => "Claude account",
+        ClaudeRoute.Subscription => "Claude account",
         ClaudeRoute.Alletra => "Alletra service",
         _ => "Your API key",
     };
@@ -98,14 +98,14 @@ public sealed class ClaudeClient
 
                 // Remember what was sent from the account so the one documented
                 // retry — on that exact credential being rejected — resends it.
-                if (route == ClaudeRoute.ClaudeAccount) accountToken = message.Headers.Authorization?.Parameter;
+                if (route == ClaudeRoute.Subscription) accountToken = message.Headers.Authorization?.Parameter;
 
                 using var response = await SendAsync(message, total.Token).ConfigureAwait(false);
 
                 // A revoked or rotated subscription credential is the account
                 // analogue of a stale device token: re-read it once rather than failing.
                 if (response.StatusCode == HttpStatusCode.Unauthorized
-                    && route == ClaudeRoute.ClaudeAccount && accountToken != null)
+                    && route == ClaudeRoute.Subscription && accountToken != null)
                 {
                     // Reaching here means the renewed token was also rejected.
                     if (renewed) throw new ClaudeFailure("Your Claude account session was rejected. Sign in with Claude again.", ClaudeErrorKind.Auth, 401);
@@ -156,7 +156,7 @@ public sealed class ClaudeClient
     {
         switch (route)
         {
-            case ClaudeRoute.ClaudeAccount:
+            case ClaudeRoute.Subscription:
                 // Only the first attempt fetches the stored account token; a retry arrives with
                 // the renewed one.
                 if (token == null) token = await credentials.AccountTokenAsync(cancel).ConfigureAwait(false);

@@ -179,7 +179,7 @@ public sealed class ClaudeOAuth
 
     /// <summary>Finishes the pending handshake with the pasted code. A sign-out or newer login that
     /// lands while the exchange is in flight discards this result.</summary>
-    public async Task<string> CompleteLoginAsync(string rawCode, CancellationToken cancel)
+    public async Task<string> CompleteLoginAsync(string rawCode, CancellationToken cancel = default)
     {
         Login login;
         int version;
@@ -223,7 +223,7 @@ public sealed class ClaudeOAuth
         return credentials.Email ?? "Claude account";
     }
 
-    public async Task<string?> AccountIdentityAsync(CancellationToken cancel)
+    public async Task<string?> AccountIdentityAsync(CancellationToken cancel = default)
     {
         var saved = Load();
         if (saved is null) return null;
@@ -418,7 +418,7 @@ public sealed class ClaudeOAuth
         }
         catch (HttpRequestException e)
         {
-            throw new ClaudeFailure("Couldn't reach Claude to sign in: " + e.Message, ClaudeErrorKind.Offline, 0, null, e);
+            throw new ClaudeFailure("Couldn't reach Claude to sign in: " + e.Message, ClaudeErrorKind.Network, 0, null, e);
         }
         using (response)
         {

@@ -430,7 +430,7 @@ public sealed class Cloud
         // Order of preference: the current selection, then the remembered one, each kept only if
         // it is still in the list. Then the first shared team, then the first team of all, then
         // null when there are no teams.
-        Guid? chosen = new[] { teamId, remembered }.FirstOrDefault(id => id is not null && Teams.Any(t => t.Id == id))?.Value
+        Guid? chosen = new[] { teamId, remembered }.FirstOrDefault(id => id is not null && Teams.Any(t => t.Id == id))
             ?? (Teams.FirstOrDefault(t => !t.Personal)?.Id ?? Teams.FirstOrDefault()?.Id);
         // Setting TeamId raises and starts the content load itself. When the choice is unchanged,
         // the setter would return early, so both are done here instead.

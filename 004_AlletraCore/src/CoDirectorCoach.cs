@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Alletra.Core.Model;
-using Alletra.Render;
 
 namespace Alletra.Core;
 

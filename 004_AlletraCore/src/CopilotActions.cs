@@ -180,7 +180,7 @@ public static class CopilotActions
                 var m = new MaskRange
                 {
                     Start = s0, End = e0,
-                    Kind = type == "outline" ? MaskKind.Outline : type == "spotlight" ? MaskKind.Spotlight : MaskKind.Blur,
+                    Kind = type == "outline" ? MaskKind.Outline : type == "spotlight" ? MaskKind.Highlight : MaskKind.Blur,
                     Rect = rect
                 };
                 if (type == "spotlight") m.Opacity = Math.Min(0.9, Math.Max(0.2, Num(a, "dim") ?? 0.55));

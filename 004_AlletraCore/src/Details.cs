@@ -69,14 +69,14 @@ public static class MaskKindInfo
     /// </summary>
     public static string Title(this MaskKind k) => k switch
     {
-        MaskKind.Sensitive => "Sensitive data",
+        MaskKind.Blur => "Sensitive data",
         MaskKind.Highlight => "Highlight",
         _ => "Outline",
     };
 
     public static string Symbol(this MaskKind k) => k switch
     {
-        MaskKind.Sensitive => "eye.slash",
+        MaskKind.Blur => "eye.slash",
         MaskKind.Highlight => "light.max",
         _ => "rectangle.dashed",
     };

@@ -11,34 +11,34 @@ public sealed class FramePlan
     public double SourceTime { get; init; }
     public double OutputTime { get; init; }
 
-    public CutPlan? Cut { get; init; }
+    public CutPlan? Cut { get; set; }
     public double OutputDuration { get; init; }
-    public bool Screenless { get; init; }
-    public string? BlankFill { get; init; }
+    public bool Screenless { get; set; }
+    public string? BlankFill { get; set; }
     /// <summary>
     /// Defaults to the whole source.
     /// </summary>
-    public Rect SourceCrop { get; init; } = Rect.Unit;
-    public Rect Frame { get; init; }
-    public Rect Content { get; init; }
+    public Rect SourceCrop { get; set; } = Rect.Unit;
+    public Rect Frame { get; set; }
+    public Rect Content { get; set; }
     /// <summary>
     /// 1 means no zoom. Scale multiplies screen distances in ToCanvas.
     /// </summary>
-    public double Scale { get; init; } = 1;
-    public double Radius { get; init; }
-    public double ContentRadius { get; init; }
-    public double InsetPx { get; init; }
-    public Point Focus { get; init; }
-    public CursorPlan? Cursor { get; init; }
-    public WebcamPlan? Webcam { get; init; }
-    public IReadOnlyList<RipplePlan> Ripples { get; init; } = Array.Empty<RipplePlan>();
-    public IReadOnlyList<MaskPlan> Masks { get; init; } = Array.Empty<MaskPlan>();
-    public IReadOnlyList<OverlayPlan> Overlays { get; init; } = Array.Empty<OverlayPlan>();
-    public double PanBlur { get; init; }
-    public double PanBlurAngle { get; init; }
-    public double ZoomBlur { get; init; }
-    public ShortcutPlan? Shortcut { get; init; }
-    public CaptionPlan? Caption { get; init; }
+    public double Scale { get; set; } = 1;
+    public double Radius { get; set; }
+    public double ContentRadius { get; set; }
+    public double InsetPx { get; set; }
+    public Point Focus { get; set; }
+    public CursorPlan? Cursor { get; set; }
+    public WebcamPlan? Webcam { get; set; }
+    public IReadOnlyList<RipplePlan> Ripples { get; set; } = Array.Empty<RipplePlan>();
+    public IReadOnlyList<MaskPlan> Masks { get; set; } = Array.Empty<MaskPlan>();
+    public IReadOnlyList<OverlayPlan> Overlays { get; set; } = Array.Empty<OverlayPlan>();
+    public double PanBlur { get; set; }
+    public double PanBlurAngle { get; set; }
+    public double ZoomBlur { get; set; }
+    public ShortcutPlan? Shortcut { get; set; }
+    public CaptionPlan? Caption { get; set; }
 
     /// <summary>Screen to canvas space, at the frame's time.</summary>
     public Point ToCanvas(Point screenPoint) =>

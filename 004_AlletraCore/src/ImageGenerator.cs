@@ -171,7 +171,7 @@ public sealed class ImageGenerator
                 if (response.StatusCode != HttpStatusCode.OK)
                     throw key is null ? AlletraAi.Error((int)response.StatusCode, false)
                         : new ClaudeFailure($"{provider.Title()} couldn't generate the image ({(int)response.StatusCode}).",
-                            ClaudeErrors.Classify((int)response.StatusCode), (int)response.StatusCode);
+                            ClaudeErrors.Classify((int)response.StatusCode, null, null), (int)response.StatusCode);
                 json = await response.Content.ReadAsStringAsync(limit.Token).ConfigureAwait(false);
             }
         }
@@ -181,7 +181,7 @@ public sealed class ImageGenerator
         }
         catch (HttpRequestException error)
         {
-            throw new ClaudeFailure("Couldn't reach " + provider.Title() + ": " + error.Message, ClaudeErrorKind.Transport, 0, null, error);
+            throw new ClaudeFailure("Couldn't reach " + provider.Title() + ": " + error.Message, ClaudeErrorKind.Network, 0, null, error);
         }
         return Decode(json, provider);
     }

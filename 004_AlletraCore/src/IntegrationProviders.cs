@@ -10,7 +10,7 @@ public static class IntegrationProviders
     public static string Id(this IntegrationProvider p) => p switch
     {
         IntegrationProvider.Gemini => "gemini",
-        IntegrationProvider.Anthropic => "anthropic",
+        IntegrationProvider.Claude => "anthropic",
         IntegrationProvider.ElevenLabs => "elevenlabs",
         _ => "openai",
     };
@@ -18,7 +18,7 @@ public static class IntegrationProviders
     public static string Title(this IntegrationProvider p) => p switch
     {
         IntegrationProvider.Gemini => "Nano Banana",
-        IntegrationProvider.Anthropic => "Claude",
+        IntegrationProvider.Claude => "Claude",
         IntegrationProvider.ElevenLabs => "ElevenLabs",
         _ => "OpenAI Images",
     };
@@ -28,7 +28,7 @@ public static class IntegrationProviders
     public static string Detail(this IntegrationProvider p) => p switch
     {
         IntegrationProvider.Gemini => "Image generation with Google Gemini",
-        IntegrationProvider.Anthropic => "Scripts, storyboards, and creative direction",
+        IntegrationProvider.Claude => "Scripts, storyboards, and creative direction",
         IntegrationProvider.ElevenLabs => "AI narration and voice previews",
         _ => "Image generation with GPT Image",
     };
@@ -37,7 +37,7 @@ public static class IntegrationProviders
     public static string Maker(this IntegrationProvider p) => p switch
     {
         IntegrationProvider.Gemini => "Google",
-        IntegrationProvider.Anthropic => "Anthropic",
+        IntegrationProvider.Claude => "Anthropic",
         IntegrationProvider.ElevenLabs => "ElevenLabs",
         _ => "OpenAI",
     };
@@ -46,7 +46,7 @@ public static class IntegrationProviders
     public static string KeyName(this IntegrationProvider p) => p switch
     {
         IntegrationProvider.Gemini => "gemini",
-        IntegrationProvider.Anthropic => "personal-anthropic",
+        IntegrationProvider.Claude => "personal-anthropic",
         IntegrationProvider.ElevenLabs => "personal-elevenlabs",
         _ => "openai",
     };

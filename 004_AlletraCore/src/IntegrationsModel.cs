@@ -65,9 +65,9 @@ public sealed class IntegrationsModel(ISecretStore secrets, IPreferenceStore pre
             if (ClaudeRoutes.Parse(preferences.Get("claudePreferred")) is { } raw) return ClaudeRoutes.Migrated(raw);
             return ClaudeRoutes.Parse(preferences.Get("claudeAccess")) switch
             {
-                ClaudeRoute.ApiKey => ClaudeRoute.ApiKey,
+                ClaudeRoute.Api => ClaudeRoute.Api,
                 ClaudeRoute.Alletra => ClaudeRoute.Alletra,
-                _ => ClaudeRoute.ClaudeAccount,
+                _ => ClaudeRoute.Subscription,
             };
         }
         set { preferences.Set("claudePreferred", ClaudeRoutes.Raw(value)); Touch(); }

@@ -19,7 +19,7 @@ public enum LaunchTemplate
     /// </summary>
     KineticStatement, HeroWord, TypedPrompt, UiFlyover, CardStack, CursorDemo,
     AiStream, FeatureGrid, StatCounter, WordSlot, LogoReveal, CtaEndCard,
-    UiDecompose, UiAssemble,
+    UiDecompose, UiAssemble, UiTour,
 }
 
 public static class LaunchTemplateInfo
@@ -93,9 +93,9 @@ public static class LaunchTemplateInfo
     {
         LaunchTemplate.KineticStatement => new LaunchScene(t, new[] { "Support that runs", "[itself]." }),
         LaunchTemplate.HeroWord =>
-            new LaunchScene(t, new[] { "[Faster.]" }, eyebrow: "Every reply, every time"),
+            new LaunchScene(t, new[] { "[Faster.]" }, subtitle: "Every reply, every time"),
         LaunchTemplate.TypedPrompt =>
-            new LaunchScene(t, new[] { "Summarize this week's tickets" }, eyebrow: "Ask anything"),
+            new LaunchScene(t, new[] { "Summarize this week's tickets" }, subtitle: "Ask anything"),
         LaunchTemplate.UiFlyover => new LaunchScene(t, new[] { "Your whole inbox,", "[finally calm]." },
             items: new[] { "Refund for order #2841", "Can't log in on mobile", "Invoice for March",
                 "Feature request: dark mode", "Shipping to Canada?" }),
@@ -103,7 +103,7 @@ public static class LaunchTemplateInfo
             items: new[] { "Email: 128 open", "Chat: 42 live", "Slack: 17 threads", "Phone: 9 callbacks" }),
         LaunchTemplate.CursorDemo => new LaunchScene(t, new[] { "Set it up in [seconds]" },
             items: new[] { "Workflow name: Refund requests", "Assign to: Billing team", "Priority: High" },
-            ctaLabel: "Save workflow"),
+            cta: "Save workflow"),
         LaunchTemplate.AiStream => new LaunchScene(t,
             new[] { "How do I reset my password?" },
             items: new[]
@@ -123,9 +123,9 @@ public static class LaunchTemplateInfo
         LaunchTemplate.WordSlot => new LaunchScene(t, new[] { "Built for" }, "", null, "", "",
             new[] { "startups", "agencies", "enterprise", "everyone" }),
         LaunchTemplate.LogoReveal => new LaunchScene(t, new[] { "Acme" },
-            eyebrow: "The self-running support desk"),
+            subtitle: "The self-running support desk"),
         LaunchTemplate.CtaEndCard => new LaunchScene(t, new[] { "Try it [free] today" },
-            ctaLabel: "Start free trial", brandUrl: "acme.com"),
+            cta: "Start free trial", url: "acme.com"),
         LaunchTemplate.UiDecompose => new LaunchScene(t, new[] { "Every detail, [in focus]" }),
         LaunchTemplate.UiAssemble => new LaunchScene(t, new[] { "Built from [the ground up]" }),
         _ => new LaunchScene(t),

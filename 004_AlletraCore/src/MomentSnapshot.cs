@@ -13,9 +13,9 @@ public sealed record MomentSnapshot(
     /// otherwise the first styled frame's; none when there are no styled frames.
     public byte[]? BeforeFrame(double time) =>
         Frames.Styled.Count > 0 && Frames.Styled
-            .FirstOrDefault(f => Math.Abs(f.time - time) < 0.01) is var match && match.png is not null
-            ? match.png
-            : Frames.Styled.Count > 0 ? Frames.Styled[0].png : null;
+            .FirstOrDefault(f => Math.Abs(f.Item1 - time) < 0.01) is var match && match.Item2 is not null
+            ? match.Item2
+            : Frames.Styled.Count > 0 ? Frames.Styled[0].Item2 : null;
 }
 
 /// A generation's one holding: where the change landed, the run's end, and why a change wasn't made.

@@ -14,8 +14,21 @@ public static class MEaseMath
 			MEase.BackOut => 1 + 2.4 * Math.Pow(x - 1, 3) + 1.4 * Math.Pow(x - 1, 2),
 			MEase.Spring => 1 - Math.Exp(-7 * x) * Math.Cos(10.5 * x),
 			MEase.Gentle => 1 - Math.Exp(-8 * x) * (1 + 8 * x),
+			MEase.In => x * x * x, MEase.Out => Math.Sin(x * Math.PI / 2),
+			MEase.Smooth => x * x * (3 - 2 * x),
+			MEase.OutBounce => Bounce(x),
 			_ => x < 1 ? 0 : 1,
 		};
+	}
+
+	/// <summary>The standard bounce-out: three falling hops that land at 1.</summary>
+	static double Bounce(double x)
+	{
+		const double n = 7.5625, d = 2.75;
+		if (x < 1 / d) return n * x * x;
+		if (x < 2 / d) return n * (x -= 1.5 / d) * x + 0.75;
+		if (x < 2.5 / d) return n * (x -= 2.25 / d) * x + 0.9375;
+		return n * (x -= 2.625 / d) * x + 0.984375;
 	}
 }
 

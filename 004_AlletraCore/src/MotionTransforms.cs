@@ -1,7 +1,7 @@
 namespace Alletra.Core;
 
 /// <summary>A layer's animation transform: opacity, a position offset, a scale, a blur sigma and a wipe progress.</summary>
-public readonly record struct AnimTransform(double Alpha, double Dx, double Dy, double Scale, double BlurSigma, double Wipe)
+public record struct AnimTransform(double Alpha, double Dx, double Dy, double Scale, double BlurSigma, double Wipe)
 {
     /// <summary>
     /// Wipe 1 and Alpha 1 mean fully shown, so the identity leaves a layer unchanged.

@@ -78,6 +78,8 @@ public sealed partial class OverlayClip
     [JsonIgnore] public MediaSource? Media => Content.Media;
     [JsonIgnore] public Design? Design => Content.Design;
     [JsonIgnore] public bool IsMedia => Content.Media is not null;
+    /// <summary>Content is a launch scene (raw scene JSON, no media or design).</summary>
+    [JsonIgnore] public bool IsLaunchScene => Content is { Media: null, Design: null, Scene: not null };
 
     /// <summary>A full-bleed design, fullscreen media or a launch scene: a backing rather than
     /// an in-frame card.</summary>

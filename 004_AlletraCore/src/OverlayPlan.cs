@@ -245,6 +245,22 @@ public static partial class Png
         return output.ToArray();
     }
 
+    /// <summary>Length, type, data, then the CRC-32 of type and data, all big-endian.</summary>
+    static void WriteChunk(Stream output, string type, ReadOnlySpan<byte> data)
+    {
+        Span<byte> word = stackalloc byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(word, data.Length);
+        output.Write(word);
+        var name = Encoding.ASCII.GetBytes(type);
+        output.Write(name);
+        output.Write(data);
+        var crc = 0xFFFFFFFFu;
+        foreach (var b in name) crc = CrcTable[(crc ^ b) & 0xFF] ^ crc >> 8;
+        foreach (var b in data) crc = CrcTable[(crc ^ b) & 0xFF] ^ crc >> 8;
+        BinaryPrimitives.WriteUInt32BigEndian(word, crc ^ 0xFFFFFFFFu);
+        output.Write(word);
+    }
+
     public static (byte[] Rgba, int W, int H)? Decode(byte[] png)
     {
         if (png.Length < 33 || !png.AsSpan(0, 8).SequenceEqual(Signature)) return null;

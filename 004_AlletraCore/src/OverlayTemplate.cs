@@ -19,13 +19,13 @@ public sealed class OverlayTemplate
     public SceneTransition TransitionIn { get; }
     public SceneTransition TransitionOut { get; }
 
-    public OverlayTemplate(string id, string name, TemplateCategory category, Design design, double duration = 4, Point? center = null, Size? size = null,
+    public OverlayTemplate(string id, string name, TemplateCategory category, Design design, double duration = 4, Point? position = null, Size? size = null,
                            OverlayAnimation enter = OverlayAnimation.Rise, OverlayAnimation exit = OverlayAnimation.Fade, string keywords = "",
                            SceneTransition transitionIn = SceneTransition.ZoomThrough, SceneTransition transitionOut = SceneTransition.BlurDissolve)
     {
         Id = id; Name = name; Category = category; Design = design; Duration = duration;
         // Defaults place the overlay centred at 1.2 by 0.4 of the frame.
-        Center = center ?? new Point(0.5, 0.5); Size = size ?? new Size(1.2, 0.4);
+        Center = position ?? new Point(0.5, 0.5); Size = size ?? new Size(1.2, 0.4);
         Enter = enter; Exit = exit; Keywords = keywords;
         TransitionIn = transitionIn; TransitionOut = transitionOut;
     }

@@ -1133,7 +1133,7 @@ public sealed class ProjectEditor
 
     // MASK RANGES
 
-    public MaskRange AddMask(double outputTime, MaskKind kind = MaskKind.Sensitive)
+    public MaskRange AddMask(double outputTime, MaskKind kind = MaskKind.Blur)
     {
         var source = Map.ToSource(outputTime);
         var length = Math.Min(3.0, SourceDuration);
@@ -1636,7 +1636,7 @@ public sealed class ProjectEditor
     /// </summary>
     public bool AddFormat(OutputAspect aspect)
     {
-        if (aspect is OutputAspect.Match) return false;
+        if (aspect is OutputAspect.Source) return false;
         if (aspect == Document.Style.Aspect || Formats.Any(f => f.Aspect == aspect)) return false;
         Edit(d =>
         {

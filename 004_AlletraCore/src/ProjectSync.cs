@@ -1347,7 +1347,7 @@ public sealed class ProjectSync : IDisposable {
                 (stage, p) => {
                     lock (gate) {
                         Review = stage switch {
-                            ShareService.Stage.Rendering => new ReviewProgress.Rendering(1),
+                            ShareService.Stage.Making => new ReviewProgress.Rendering(1),
                             _ => new ReviewProgress.Uploading(p),
                         };
                     }

@@ -15,7 +15,7 @@ public sealed class Q
     /// <summary>
     /// Spaces are stripped so a column list like "id, name" is sent as "id,name".
     /// </summary>
-    public Q Select(string columns) { parts.Add(("select", columns.Replace(" ", ""))); return this; }
+    public Q Select(string columns = "*") { parts.Add(("select", columns.Replace(" ", ""))); return this; }
     public Q Eq(string column, object value) { parts.Add((column, "eq." + Format(value))); return this; }
     public Q IsNull(string column) { parts.Add((column, "is.null")); return this; }
     public Q NotNull(string column) { parts.Add((column, "not.is.null")); return this; }

@@ -198,7 +198,7 @@ public static class DeskLoop
                             outputs.Add(p is null
                                 ? Result_(id, [Text("DENIED: path leaves the desk")])
                                 : File.Exists(p)
-                                    ? Result_(id, [ClaudeContent.Image(o.Image!(p))])
+                                    ? Result_(id, [o.Image!(p)])
                                     : Result_(id, [Text("(missing) " + input["path"]?.GetValue<string>())]));
                             break;
                         }

@@ -68,6 +68,6 @@ return bytes;
 }
 catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
 { throw new ClaudeFailure(own ? "ElevenLabs didn't answer in time." : "Alletra's voice service didn't answer in time.", ClaudeErrorKind.Timeout, 0); }
-catch (System.Net.Http.HttpRequestException e) { throw new ClaudeFailure("Couldn't reach the voice service: " + e.Message, ClaudeErrorKind.Transport, 0, null, e); }
+catch (System.Net.Http.HttpRequestException e) { throw new ClaudeFailure("Couldn't reach the voice service: " + e.Message, ClaudeErrorKind.Network, 0, null, e); }
 }
 }

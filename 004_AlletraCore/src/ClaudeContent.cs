@@ -1,0 +1,34 @@
+using System.Text.Json.Nodes;
+
+namespace Alletra.Core;
+
+/// <summary>Content blocks as the Messages API takes them, and the code block read back out of a reply.</summary>
+public static class ClaudeContent
+{
+    public static JsonObject Text(string text) => new() { ["type"] = "text", ["text"] = text };
+
+    /// <summary>An inline image; without a media type, PNG bytes are sent as PNG and anything else as JPEG.</summary>
+    public static JsonObject Image(byte[] data, string? mediaType = null) => new()
+    {
+        ["type"] = "image",
+        ["source"] = new JsonObject
+        {
+            ["type"] = "base64",
+            ["media_type"] = mediaType ?? (data is [0x89, 0x50, 0x4E, 0x47, ..] ? "image/png" : "image/jpeg"),
+            ["data"] = Convert.ToBase64String(data),
+        },
+    };
+
+    /// <summary>The inside of the reply's first ```language block (else its first ``` block);
+    /// a reply without a fence comes back whole, trimmed, and an unclosed fence runs to the end.</summary>
+    public static string CodeBlock(string reply, string language)
+    {
+        var start = reply.IndexOf("```" + language, StringComparison.OrdinalIgnoreCase);
+        if (start < 0) start = reply.IndexOf("```", StringComparison.Ordinal);
+        if (start < 0) return reply.Trim();
+        var body = reply.IndexOf('\n', start);
+        if (body < 0) return "";
+        var end = reply.IndexOf("```", body + 1, StringComparison.Ordinal);
+        return (end < 0 ? reply[(body + 1)..] : reply[(body + 1)..end]).Trim();
+    }
+}
