@@ -10,7 +10,7 @@ static int Run(string[] args)
 {
     if (args.Length != 3)
     {
-        Console.Error.WriteLine("usage: BririRia <model> <in> <out>");
+        Console.Error.WriteLine("usage: AlletraDenoise <model> <in> <out>");
         return 2;
     }
 

@@ -6,7 +6,7 @@ namespace Alletra.Core;
 /// The welcome permission step's vocabulary, portable so it is testable in CI without the
 /// macOS app.
 /// </summary>
-public enum PermissionState { Granted, Denied, NotDetermined }
+public enum PermissionState { Granted, Denied, NotDetermined, Unsupported }
 
 public enum ConsentDecision { Allow, DontAllow }
 

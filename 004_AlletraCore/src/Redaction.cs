@@ -13,7 +13,7 @@ public static partial class CrashScrub
     [GeneratedRegex(@"(?i)\bBearer\s+[A-Za-z0-9._~+/=-]{8,}")] private static partial Regex Bearer();
     [GeneratedRegex(@"\b(?:sk|pk|rk)[-_][A-Za-z0-9_-]{12,}")] private static partial Regex ApiKey();
     [GeneratedRegex(@"(?i)\b(?:api[_-]?key|token|secret|password|apikey|access_token|refresh_token)\s*[=:]\s*[^\s&""',;]+")] private static partial Regex Assignment();
-    [GeneratedRegex(@"(?i)\bmazic://[^\s""'<>]*")] private static partial Regex Link();
+    [GeneratedRegex(@"(?i)\balletra://[^\s""'<>]*")] private static partial Regex Link();
     // Any URL has its query string and fragment cut off — presigned links otherwise carry
     // a live token. The scheme, host and path stay.
     [GeneratedRegex(@"(?i)(https?://[^\s""'<>?#]+)[?#][^\s""'<>]*")] private static partial Regex Query();

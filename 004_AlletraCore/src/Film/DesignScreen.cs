@@ -63,4 +63,5 @@ public sealed class BespokeScreen
 [JsonPropertyName("gate")] public bool Gate { get; set; }
 [JsonPropertyName("rounds")] public int Rounds { get; set; }
 [JsonPropertyName("key")] public string Key { get; set; } = "";
+[JsonPropertyName("version")] public int Version { get; set; }
 }

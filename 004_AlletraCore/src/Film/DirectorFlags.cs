@@ -53,6 +53,8 @@ public static class DirectorFlags
     public static bool PosterAndCaption => Value("director.posterAndCaption", true);
     public static bool PrivacyScrub => Value("director.privacyScrub", true);
     public static bool Tones => Value("director.tones", false);
+    /// <summary>Revisions may play a different screen in a corner window.</summary>
+    public static bool PictureInPicture => Value("director.pictureInPicture", false);
     public static bool Showcase => Value("director.showcase", true);
     public static bool ShowcaseKit => Value("showcase.kit", Showcase);
     public static bool ShowcaseOptics => Value("showcase.optics", Showcase);

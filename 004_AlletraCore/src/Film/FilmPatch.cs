@@ -13,6 +13,9 @@ public static class FilmPatch
 {
     public readonly record struct SceneCall(string Id, int Start, int End);
 
+    /// <summary>The largest change, in percent of the file, the revise prompt asks to send as a patch.</summary>
+    public const int MaxEightieths = 20;
+
     /// <summary>the co-studio asks for changed scenes in code blocks that parse as JS.</summary>
     public const string Instruction =
         "Return ONLY the scenes you change, each one complete — the whole `M.scene({ id: … }, (s) => { … });` call — in " +

@@ -18,6 +18,8 @@ public static class ShowcaseDesignerCore
 {
     public const int MaxRounds = 3;
     public const int Parallel = 3;
+    /// <summary>Designs stamped with an older version are designed again.</summary>
+    public const int Version = 1;
 
     public const string CriticSystem =
         "You are a demanding design director for product launch films (Linear, Apple, Stripe). Score honestly; 3 is rare.";
@@ -136,6 +138,7 @@ public static class ShowcaseDesignerCore
                     .Where(t => t.Length > 0).ToList()
                 : [],
             Slots = slots?.ToJsonString() ?? "{}",
+            Version = ShowcaseDesignerCore.Version,
         };
     }
 

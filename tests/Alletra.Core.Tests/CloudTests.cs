@@ -1,0 +1,335 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
+
+namespace Alletra.Core.Tests;
+
+/// <summary>Cloud client, sync and share, billing, updates and crash reports, without a server.</summary>
+public class CloudTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory("alletra-cloud").FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    /// <summary>Answers every request through <see cref="answer"/> and keeps what was asked.</summary>
+    sealed class Fake(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        public readonly List<(HttpRequestMessage Request, string? Body)> Seen = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            Seen.Add((request, request.Content is null ? null : await request.Content.ReadAsStringAsync(cancel)));
+            return answer(request);
+        }
+    }
+
+    sealed class Prefs : IPreferenceStore
+    {
+        public readonly Dictionary<string, string?> Values = [];
+        public string? Get(string key) => Values.GetValueOrDefault(key);
+        public void Set(string key, string? value) => Values[key] = value;
+    }
+
+    static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
+        new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+
+    static readonly Guid Me = Guid.Parse("11111111-2222-3333-4444-555555555555");
+
+    static string SessionJson(string access) =>
+        $$$"""{"access_token":"{{{access}}}","refresh_token":"r-{{{access}}}","expires_in":3600,"user":{"id":"{{{Me}}}","email":"a@b.co"}}""";
+
+    static CloudClient Client(Fake fake, ISessionStore? store = null) =>
+        new(new HttpClient(fake), () => new Uri("http://cloud.test/"), () => "anon", store ?? new MemorySessionStore());
+
+    // ───── job 6: cloud client ─────
+
+    [Fact]
+    public async Task Signs_in_then_reads_rows_with_the_session_token()
+    {
+        var fake = new Fake(r => r.RequestUri!.AbsolutePath.StartsWith("/auth/")
+            ? Json(SessionJson("tok"))
+            : Json("""[{"id":"11111111-2222-3333-4444-555555555555","name":"Acme","personal":false}]"""));
+        var store = new MemorySessionStore();
+        using var client = Client(fake, store);
+
+        await client.SignInAsync(" a@b.co ", "pw");
+        var teams = await client.GetAsync<Team>(new Q("teams").Select("id, name").Eq("personal", true));
+
+        Assert.Equal("grant_type=password", fake.Seen[0].Request.RequestUri!.Query.TrimStart('?'));
+        Assert.Contains("\"email\":\"a@b.co\"", fake.Seen[0].Body);
+        var read = fake.Seen[1].Request;
+        Assert.Equal("/rest/v1/teams?select=id,name&personal=eq.true", read.RequestUri!.PathAndQuery);
+        Assert.Equal("Bearer tok", read.Headers.Authorization!.ToString());
+        Assert.Equal("anon", read.Headers.GetValues("apikey").Single());
+        Assert.Equal("Acme", Assert.Single(teams).DisplayName);
+        Assert.Equal("tok", AuthSession.FromJson(store.Load()!)!.AccessToken);
+    }
+
+    [Fact]
+    public async Task A_rejected_token_is_refreshed_once_and_the_request_retried()
+    {
+        int reads = 0;
+        var fake = new Fake(r => r.RequestUri!.AbsolutePath == "/auth/v1/token"
+            ? Json(SessionJson(r.RequestUri.Query.Contains("refresh") ? "new" : "old"))
+            : ++reads == 1 ? Json("{}", HttpStatusCode.Unauthorized) : Json("[]"));
+        using var client = Client(fake);
+        await client.SignInAsync("a@b.co", "pw");
+
+        await client.GetAsync<Team>(new Q("teams"));
+
+        Assert.Equal(2, reads);
+        Assert.Equal("Bearer new", fake.Seen[^1].Request.Headers.Authorization!.ToString());
+    }
+
+    [Fact]
+    public async Task A_server_fault_never_shows_the_servers_own_text()
+    {
+        using var client = Client(new Fake(_ => Json("""{"message":"stack trace at db.c:12"}""", HttpStatusCode.InternalServerError)));
+
+        var e = await Assert.ThrowsAsync<CloudException>(() => client.RpcAsync<Team>("create_team", new { name = "x" }));
+
+        Assert.Equal(500, e.Status);
+        Assert.DoesNotContain("stack", e.Message);
+    }
+
+    [Fact]
+    public async Task An_rpc_answer_of_one_row_is_unwrapped_and_no_arguments_send_an_empty_object()
+    {
+        var fake = new Fake(_ => Json("""[{"code":"ABCD2345","role":"viewer","expires_at":"2030-01-01T00:00:00Z"}]"""));
+        using var client = Client(fake);
+
+        var invite = await client.RpcAsync<Invite>("create_invite");
+
+        Assert.Equal(("ABCD2345", TeamRole.Viewer), (invite.Code, invite.Role));
+        Assert.Equal("{}", fake.Seen[0].Body);
+    }
+
+    [Fact]
+    public void Deep_links_are_found_in_a_command_line_and_classified()
+    {
+        var link = DeepLink.Find("Alletra.exe --flag \"alletra://join/ab%2Dcd\"")!;
+
+        Assert.Equal(DeepLink.Kind.Join, DeepLink.Classify(link));
+        Assert.Equal("AB-CD", DeepLink.JoinCode(link));
+        Assert.Equal(DeepLink.Kind.Unknown, DeepLink.Classify(new Uri("alletra://elsewhere")));
+        Assert.Null(DeepLink.Find("Alletra.exe --selftest"));
+    }
+
+    [Fact]
+    public void Pkce_challenge_is_unpadded_base64url_and_invite_codes_drop_their_marks()
+    {
+        // SHA-256 of "verifier-0" in base64 is EqA+Truq2E3T7ZHntu/RcI4c0mwlJC+se84e1IKK+ZU=
+        Assert.Equal("EqA-Truq2E3T7ZHntu_RcI4c0mwlJC-se84e1IKK-ZU", Pkce.Challenge("verifier-0"));
+        Assert.Equal(64, Pkce.NewVerifier(64).Length);
+        Assert.Equal("ABCD2345", Cloud.PlainInviteCode("abcd-23 45"));
+        Assert.False(Cloud.InviteCodeLooksComplete("ab-cd"));
+    }
+
+    // ───── job 7: sync, share links, link text ─────
+
+    [Fact]
+    public void Link_words_and_addresses_follow_the_links_kind()
+    {
+        Assert.Equal("my-clip-", LinkText.Slug("  My Clip!"));
+        Assert.False(LinkText.SlugIsValid("my-clip-"));
+        var now = DateTimeOffset.UtcNow;
+        Assert.Equal("in 3 days", LinkText.Relative(now.AddDays(3), now));
+        Assert.Equal("yesterday", LinkText.Relative(now.AddHours(-30), now));
+        Assert.Equal(now.AddDays(7), LinkExpiry.Week.Date(now));
+
+        var published = CloudJson.Read<ShareLink>("""{"token":"t1","visibility":"PUBLIC","slug":"launch"}""")!;
+        var unknown = CloudJson.Read<ShareLink>("""{"token":"t1","visibility":"secret-new-kind"}""")!;
+        Assert.EndsWith("/v/launch", published.Url.ToString());
+        Assert.Equal(LinkKind.Review, unknown.Kind);
+        Assert.EndsWith("/s/t1", unknown.Url.ToString());
+        Assert.Equal("Turned off", new ShareLink { RevokedAt = now, ExpiresAt = now.AddDays(-1) }.Life(now));
+    }
+
+    [Fact]
+    public void A_servers_manifest_path_never_leaves_the_bundle()
+    {
+        Assert.Equal("media/clip.mp4", ProjectSync.SafePath("media/clip.mp4"));
+        foreach (var bad in new[] { "../x", "/etc/x", "a//b", "C:x", "a\\b", "a/./b", "" })
+            Assert.Null(ProjectSync.SafePath(bad));
+    }
+
+    [Fact]
+    public void A_downloaded_project_gets_a_free_safe_folder_name()
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "Intro.alletra"));
+
+        Assert.Equal(Path.Combine(dir, "Intro 2.alletra"), TeamProjects.UniqueFolder(dir, " .Intro. "));
+        Assert.Equal(Path.Combine(dir, "Team Project.alletra"), TeamProjects.UniqueFolder(dir, "..."));
+    }
+
+    // ───── job 11: billing and entitlements ─────
+
+    static readonly Ed25519PrivateKeyParameters TestKey = new(new SecureRandom());
+
+    static SignedEntitlement Sign(string payload, Ed25519PrivateKeyParameters key)
+    {
+        var signer = new Ed25519Signer();
+        signer.Init(true, key);
+        var bytes = Encoding.UTF8.GetBytes(payload);
+        signer.BlockUpdate(bytes, 0, bytes.Length);
+        return new SignedEntitlement { Payload = payload, Signature = Convert.ToBase64String(signer.GenerateSignature()) };
+    }
+
+    static string ProPayload => $$"""{"user":"{{Me}}","plan":"pro","until":"2999-01-01T00:00:00Z"}""";
+
+    static async Task<(Cloud, Billing, Prefs)> Offline(Prefs? prefs = null)
+    {
+        var none = new Fake(_ => throw new HttpRequestException("no server"));
+        var cloud = new Cloud(Client(none));
+        await cloud.StartAsync();
+        prefs ??= new Prefs();
+        var billing = new Billing(cloud, new HttpClient(none), prefs, environment: _ => null, isLocal: () => false);
+        return (cloud, billing, prefs);
+    }
+
+    [Fact]
+    public async Task With_no_billing_server_the_app_is_on_the_free_plan()
+    {
+        var (_, billing, _) = await Offline();
+
+        await billing.RefreshAsync();
+
+        Assert.Equal(Plan.Free, billing.Plan);
+        Assert.False(billing.Allows(Feature.Export4K));
+        Assert.Equal(new UpgradeReason.ForFeature(Feature.Export4K), billing.Upgrade);
+        Assert.False(billing.AllowsExport(2160));
+        Assert.False(billing.Allows(Feature.LaunchFilm));
+        Assert.IsType<UpgradeReason.SignIn>(billing.Upgrade);
+        await Assert.ThrowsAsync<BillingFailure>(() => billing.CheckoutAsync(Plan.Pro, yearly: false));
+    }
+
+    [Fact]
+    public async Task An_entitlement_not_signed_by_the_pinned_key_grants_nothing()
+    {
+        var forged = Sign(ProPayload, TestKey);
+        var testKey = TestKey.GeneratePublicKey().GetEncoded();
+
+        Assert.Equal(Plan.Pro, Entitlements.Verify(forged.Payload, forged.Signature, testKey)!.Plan);
+        Assert.Null(Entitlements.Verify(forged.Payload, forged.Signature));
+        Assert.Null(Entitlements.Verify(forged.Payload.Replace("pro", "team"), forged.Signature, testKey));
+        Assert.Null(Entitlements.Verify(ProPayload, ""));
+        Assert.Null(Entitlements.Current(forged.ToJson(), Guid.NewGuid(), DateTimeOffset.UtcNow, testKey));
+
+        var prefs = new Prefs();
+        prefs.Set("billingEntitlement", forged.ToJson());
+        var (_, billing, _) = await Offline(prefs);
+        Assert.Equal(Plan.Free, billing.Plan);
+        Assert.Equal(Plan.Free, Billing.Current);
+    }
+
+    [Fact]
+    public void Plans_rank_cheapest_first_and_a_bad_catalog_is_ignored()
+    {
+        Assert.Equal(Plan.Pro, FeatureInfo.Unlocks(Feature.Export4K));
+        Assert.Equal(Plan.Creator, FeatureInfo.Unlocks(Feature.Export2K));
+        Assert.Equal(Feature.StorageSpace, FeatureInfo.FromRaw("storage"));
+        Assert.Null(FeatureInfo.FromRaw("nothing"));
+
+        PlanCatalog.Load(null);
+        PlanCatalog.Update("""{"pro":{"credits":1}}""");
+        Assert.Equal(150, PlanCatalog.Numbers(Plan.Pro).Credits);
+        PlanCatalog.Reset();
+    }
+
+    [Fact]
+    public async Task A_signed_out_visitor_records_three_films_then_is_asked_to_sign_in()
+    {
+        var (cloud, billing, prefs) = await Offline();
+        var quota = new RecordingQuota(prefs, () => 2);
+
+        Assert.True(quota.MayRecord(cloud, billing));
+        quota.Recorded();
+
+        Assert.False(quota.MayRecord(cloud, billing));
+        Assert.IsType<UpgradeReason.SignInToRecord>(billing.Upgrade);
+    }
+
+    // ───── job 12: updates ─────
+
+    const string Feed = """
+        <rss xmlns:sparkle="http://www.andymatuschak.org/xml-namespaces/sparkle"><channel>
+        <item><sparkle:version>10</sparkle:version><sparkle:shortVersionString>1.0</sparkle:shortVersionString>
+          <enclosure url="https://u/10.zip" length="1"/></item>
+        <item><title>beta</title><sparkle:version>beta</sparkle:version></item>
+        <item><description><![CDATA[<h3>New</h3><li data-try="library">LIB-1: shared library</li><h3>Fixed</h3><li>a crash on export</li>]]></description>
+          <enclosure url="https://u/12.zip" length="5" sparkle:version="12" sparkle:shortVersionString="1.2" sha256="HASH"/></item>
+        </channel></rss>
+        """;
+
+    [Fact]
+    public void The_appcast_offers_the_newest_build_and_a_download_must_match_its_hash()
+    {
+        var file = Path.Combine(dir, "a.zip");
+        File.WriteAllText(file, "hello");
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("hello")));
+        var items = Appcast.Parse(Feed.Replace("HASH", hash));
+
+        Assert.Equal(new[] { 12, 10 }, items.Select(i => i.Build));
+        var newest = Appcast.Newest(items, 10)!;
+        Assert.Equal(new ReleaseNote(ReleaseNoteKind.New, "LIB-1", "Shared library", null, "library"), newest.Notes[0]);
+        Assert.Equal(1, WhatsNewContent.Between(items, 10, 12)!.Count(ReleaseNoteKind.Fixed));
+        Assert.Null(Appcast.Newest(items, 12));
+        Assert.Empty(Appcast.Parse("<rss><item>"));
+
+        Assert.True(Appcast.Verify(file, newest));
+        Assert.False(Appcast.Verify(file, newest with { Sha256 = new string('0', 64) }));
+        Assert.False(Appcast.Verify(file, newest with { Length = 6 }));
+        Assert.False(Appcast.Verify(file, items[1]));
+    }
+
+    [Fact]
+    public void The_policy_forces_old_builds_and_a_late_answer_keeps_a_finished_download()
+    {
+        var policy = UpdatePolicy.Parse("""{"minimumBuild":11,"latestVersion":"1.2"}""")!;
+        Assert.Equal("1.2", policy.RequiredFor(10));
+        Assert.Null(policy.RequiredFor(11));
+        Assert.Null(UpdatePolicy.Parse("""{"minimumBuild":"x"}"""));
+
+        var tracker = new UpdateTracker();
+        tracker.Downloaded("1.2");
+        tracker.Found("1.2");
+        tracker.NotFound();
+        Assert.Equal(UpdateStage.Ready, tracker.Stage);
+        tracker.Failed("1.2");
+        Assert.Equal(UpdateStage.Available, tracker.Stage);
+    }
+
+    // ───── job 13: crash reports ─────
+
+    [Fact]
+    public void Crash_reports_are_kept_newest_first_rotated_and_marked_reviewed()
+    {
+        var store = new CrashStore(Path.Combine(dir, "crashes"), keep: 2);
+        var t = DateTimeOffset.Now;
+        foreach (var i in new[] { 1, 2, 3 })
+            store.Save(new CrashReport { Id = $"r{i}", Time = t.AddSeconds(i) });
+        File.WriteAllText(Path.Combine(store.Directory, "crash-00000000-000000000-bad.json"), "{not json");
+
+        Assert.Equal(new[] { "r3", "r2" }, store.All().Select(r => r.Id));
+        store.MarkReviewed("r3");
+        Assert.Equal("r2", Assert.Single(store.Pending()).Id);
+        store.Delete("r2");
+        Assert.Equal("r3", Assert.Single(store.All()).Id);
+    }
+
+    [Fact]
+    public void A_crash_report_keeps_the_inner_failure_and_no_secrets()
+    {
+        var inner = new InvalidOperationException("Bearer abcdefghijklmnop failed for ada@example.com at /home/ada/x");
+        var report = CrashReport.FromException("export", new AggregateException(inner), "", "1.2", "linux", "x64", []);
+
+        Assert.Equal(typeof(InvalidOperationException).FullName, report.Type);
+        Assert.DoesNotContain("abcdefghijklmnop", report.Message);
+        Assert.DoesNotContain("ada@example.com", report.Message);
+        Assert.Contains("Bearer <token>", report.Message);
+        Assert.Contains("<email>", report.Text());
+    }
+}
