@@ -168,7 +168,7 @@ internal static class CrashLog {
         }
     }
 
-    public static void Write(string where, Exception exception, string message) {
+    public static void Write(string where, Exception exception, string message = null) {
         try {
             Core.Breadcrumbs.Add("error: " + where);
             lock (gate) {

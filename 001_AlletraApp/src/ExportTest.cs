@@ -34,7 +34,7 @@ static class ExportTest
                     Quality = v switch { "studio" => Alletra.Core.ExportOptions.QualityKind.Studio,
                                          "web" => Alletra.Core.ExportOptions.QualityKind.Web,
                                          "weblow" => Alletra.Core.ExportOptions.QualityKind.WebLow,
-                                         _ => Alletra.Core.ExportOptions.QualityKind.Standard },
+                                         _ => Alletra.Core.ExportOptions.QualityKind.Social },
                 },
                 "codec" => opts with { Codec = v == "hevc" ? Alletra.Core.ExportOptions.CodecKind.Hevc : Alletra.Core.ExportOptions.CodecKind.H264 },
                 "gif" => opts with { Format = Alletra.Core.ExportOptions.FormatKind.Gif },

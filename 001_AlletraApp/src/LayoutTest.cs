@@ -6,6 +6,8 @@ using Windows.Graphics;
 
 namespace Alletra.App;
 
+using Control = Microsoft.UI.Xaml.Controls.Control;
+
 /// <summary>
 /// Checks that the editor and library fit at a given size. Walks the
 /// window's live element tree and reports every element that extends

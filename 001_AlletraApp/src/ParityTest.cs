@@ -89,7 +89,7 @@ internal static class ParityTest
                 return Task.Delay(300).ContinueWith(_ => say($"showcase {rest} → {Flags()}"));
             case "mediapage":
                 // The Media page, by API — for the page that the library sample window employs.
-                InspectorView.LibraryPage = LibraryPage.Media;
+                InspectorView.LibraryPage = Array.IndexOf(InspectorLibrary.Pages, "Media");
                 say("library page = Media");
                 return Task.CompletedTask;
             case "flags":
@@ -132,7 +132,7 @@ internal static class ParityTest
                 if (media == null) { say("wsmedia: no section"); return Task.CompletedTask; }
                 if (rest.StartsWith("add", StringComparison.Ordinal))
                 {
-                    media.TestAdd(new Box<string>(rest.Length > 4 ? rest[4..] : "__none__"));
+                    media.TestAdd([rest.Length > 4 ? rest[4..] : "__none__"]);
                     say("wsmedia add asked");
                     // The returned delay keeps the caller waiting 1.5 s so the dialog is up before
                     // the next command.

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using Alletra.App.Editor;
 using Alletra.App.Render;
+using Alletra.Control;
 using Alletra.Core;
 using Vortice.Direct3D11;
 using Microsoft.UI.Dispatching;
@@ -729,7 +730,7 @@ static class PerfTest
             "settings" => ((Action)(() => Alletra.App.UI.SettingsWindow.Show()), "Settings"),
             "brands" => ((Action)(() => UI.BrandViews.BrandsWindow.Show()), "Brands"),
             "signin" => ((Action)(() => Alletra.App.Accounts.SignInWindow.Show(null, Alletra.App.Accounts.SignInView.Start.SignIn)), "Sign in to Alletra"),
-            "upgrade" => ((Action)(() => Alletra.Core.Billing.Shared.Upgrade = new Alletra.Core.UpgradeReason.ForFeature(Alletra.Core.Feature.PngExport)), "Alletra"),
+            "upgrade" => ((Action)(() => Alletra.Core.Billing.Shared.Upgrade = new Alletra.Core.UpgradeReason.ForFeature(Alletra.Core.Feature.Export4K)), "Alletra"),
             "creator" => ((Action)(() => Alletra.App.UI.Launch.LaunchCreatorWindow.Show()), "New Launch Film"),
             "ready" => ((Action)(() => Alletra.App.UI.Recorder.ReadyWindow.Show(folder)), "Your recording is ready"),
             "moments" => ((Action)(() => Alletra.App.UI.Recorder.RecordingLaunchWindow.Show(folder)), "Make a Launch Film"),

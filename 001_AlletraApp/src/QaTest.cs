@@ -13,8 +13,12 @@ using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 using Windows.UI;
 using static Alletra.App.UiTest;
+using Point = Windows.Foundation.Point;
+using Rect = Windows.Foundation.Rect;
 
 namespace Alletra.App;
+
+using Control = Microsoft.UI.Xaml.Controls.Control;
 
 /// <summary>A stranger's first minute, scripted: which windows exist, how big, what their
 /// controls are called, and an independent walk over whether anything is clipped, overlapping
@@ -171,7 +175,7 @@ static class QaTest
             return true;
         }
         if (e is ToggleSwitch ts) { ts.IsOn = !ts.IsOn; return true; }
-        return UI.TryPress(e);
+        return Theme.UI.TryPress(e);
     }
 
     static void Audit(Window w, Action<string> say)
@@ -261,7 +265,7 @@ static class QaTest
         for (var d = t; d is not null; d = VisualTreeHelper.GetParent(d))
         {
             if (d is Control { IsEnabled: false }) return false;
-            if (UI.IsArtwork(d)) return false;
+            if (Theme.UI.IsArtwork(d)) return false;
             // Elements that cannot be hit and are at half opacity or less are treated as inactive
             // and exempt from contrast.
             if (d is UIElement { IsHitTestVisible: false, Opacity: <= 0.5 }) return false;
@@ -511,7 +515,7 @@ static class QaTest
                 // opened by this button.
                 ClosePopups();
                 // Buttons with no press action are skipped without being pressed.
-                if (!UI.HasPressAction(b)) continue;
+                if (!Theme.UI.HasPressAction(b)) continue;
                 try { Press(b); } catch (Exception ex) { say($"  {Name(b)}: THREW {ex.GetType().Name}: {ex.Message}"); continue; }
                 // The delay gives a flyout time to open before the open popups are read.
                 await Task.Delay(350);

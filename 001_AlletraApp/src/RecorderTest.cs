@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
-using Alletra.App.Interop.Native;
+using static Alletra.App.Interop.Native;
 using Alletra.App.Recording;
 using Alletra.App.UI.Recorder;
 using Microsoft.UI.Xaml;
@@ -422,7 +422,7 @@ static class RecorderTest
             var rtb = new RenderTargetBitmap();
             await rtb.RenderAsync(host, w, h);
             var pixels = await rtb.GetPixelsAsync();
-            string dir = Path.Combine(Dirs.Documents, "shots");
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "shots");
             Directory.CreateDirectory(dir);
             // A relative path keeps only its file name and lands in documents/shots, so "a/b.png"
             // becomes shots/b.png; a rooted path is written exactly where given.

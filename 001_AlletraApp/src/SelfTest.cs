@@ -131,7 +131,7 @@ static class SelfTest
         await StepAsync("Record 5 s of the main display", async () =>
         {
             var display = Alletra.App.Recording.Sources.Displays()[0];
-            var options = new RecordingOptions(null, MicrophoneOn: true, SystemAudioOn: true, CameraOn: false);
+            var options = new RecordingOptions(null, MicrophoneOn: true, SystemAudioOn: true);
             var session = new RecordingSession(new CaptureTarget(SourceKind.Display, display, null, null), options);
             long memoryBefore = Process.GetCurrentProcess().WorkingSet64;
 
@@ -280,12 +280,12 @@ static class SelfTest
             try
             {
                 bundle.Input.Clicks = [
-                    new ClickEvent(1.0, 10, 10), new ClickEvent(2.0, 10, 10), new ClickEvent(3.0, 10, 10)];
+                    new ClickEvent(1.0, 10, 10, 0), new ClickEvent(2.0, 10, 10, 0), new ClickEvent(3.0, 10, 10, 0)];
                 // Full volume makes the click clear the 0.1 margin over the unmuted export.
                 bundle.Document.Style.ClickVolume = 1.0;
 
                 var quiet = await RenderClips(ClickSound.None);
-                var played = await RenderClips(ClickSound.Type);
+                var played = await RenderClips(ClickSound.Soft);
 
                 foreach (double at in new[] { 1.0, 2.0, 3.0 })
                 {
@@ -805,7 +805,7 @@ static class SelfTest
                         Line($"layout {kind}: camera {r.Width:0}×{r.Height:0} at {r.X:0},{r.Y:0} · {pct}% of it differs · frame in {firstMs} ms");
                         bool layoutOk = kind switch
                         {
-                            Alletra.Core.LayoutKind.None => pct <= 2,
+                            Alletra.Core.LayoutKind.Hide => pct <= 2,
                             Alletra.Core.LayoutKind.Split => p.Webcam.Split > 0.99 && pct >= 50,
                             Alletra.Core.LayoutKind.Cutout => pct >= 2 && pct <= 95,
                             _ => pct >= 50,
@@ -824,7 +824,7 @@ static class SelfTest
         // runs and check the copy plays, then check the finished file.
         await StepAsync("Crash-safe recording (fragmented MP4)", async () =>
         {
-            var options = new RecordingOptions(null, MicrophoneOn: true, SystemAudioOn: true, CameraOn: false);
+            var options = new RecordingOptions(null, MicrophoneOn: true, SystemAudioOn: true);
             var session = new RecordingSession(new CaptureTarget(SourceKind.Display, Alletra.App.Recording.Sources.Displays()[0], null, null), options);
             await session.StartAsync();
             await Task.Delay(3000);

@@ -46,7 +46,7 @@ internal static class Settings
         }
     }
 
-    public static T Get<T>(string key, T fallback)
+    public static T Get<T>(string key, T fallback = default)
     {
         lock (gate)
         {

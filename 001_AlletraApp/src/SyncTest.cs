@@ -250,14 +250,14 @@ internal static class SyncTest
             {
                 // kind|password-or-slug
                 var p = tail.Split('|');
-                // An unknown kind throws; the second field is the password only for Viewlog and
-                // the slug only for View, and empty otherwise.
+                // An unknown kind throws; the second field is the password only for Private and
+                // the slug only for Public, and empty otherwise.
                 var kind = Enum.Parse<LinkKind>(p[0], ignoreCase: true);
                 var options = new LinkOptions
                 {
                     Kind = kind,
-                    Password = kind == LinkKind.Viewlog && p.Length > 1 ? p[1] : "",
-                    Slug = kind == LinkKind.View && p.Length > 1 ? p[1] : "",
+                    Password = kind == LinkKind.Private && p.Length > 1 ? p[1] : "",
+                    Slug = kind == LinkKind.Public && p.Length > 1 ? p[1] : "",
                 };
                 // The link goes to the project's own team, then to the cloud's current team, then
                 // to the first team.

@@ -135,7 +135,7 @@ internal static class TakeTest
                     {
                         av = $" · {video.Width}x{video.Height} {video.Duration:0.00}s";
                         // The recorded audio's length and peak level.
-                        var audio = Alletra.App.Render.AudioReader.Open(media);
+                        var audio = Alletra.App.Render.AudioReader.Open(media, 0);
                         try
                         {
                             if (audio != null)

@@ -3,6 +3,7 @@ using Alletra.App.UI.Library;
 using Alletra.App.UI.Recorder;
 using Alletra.Core;
 using Microsoft.UI.Dispatching;
+using LayoutKind = System.Runtime.InteropServices.LayoutKind;
 
 namespace Alletra.App;
 
@@ -195,7 +196,7 @@ static class TrayIcon
                 state = new State(RecorderController.Shared.IsRecording,
                                   RecorderController.Shared.IsPaused, recent,
                                   Updates.Shared.Version,
-                                  Updates.Shared.Stage == UpdateStage.Staged || Updates.Shared.Required != null);
+                                  Updates.Shared.Stage == UpdateStage.Ready || Updates.Shared.Required != null);
             }
             finally
             {
@@ -254,6 +255,8 @@ static class TrayIcon
         PostMessage(hwnd, WM_NULL, 0, 0);
         DestroyMenu(menu);
         if (chosen == 0) return;
+        // A UI test that takes a tray item ends its script there.
+        if (UiTest.Active) UiTest.MenuChoice = chosen.ToString();
         // Commands run on the UI thread; state is captured here, so a recent-project index refers
         // to the list shown in the menu, not a reloaded one.
         ui?.TryEnqueue(() =>

@@ -493,7 +493,7 @@ static partial class UiTest
                         delay = 300;
                         break;
                     case "exportx":
-                        wait = ExportTest.Run(arg, Report);
+                        wait = Alletra.App.ExportTest.Run(arg, Report);
                         delay = 200;
                         break;
                     case "palette":
@@ -674,7 +674,7 @@ static partial class UiTest
                         switch (a[0])
                         {
                             case "plans": b.Upgrade = new UpgradeReason.Plans(); break;
-                            case "tries": b.Upgrade = new UpgradeReason.TriesUsed(int.Parse(a[1])); break;
+                            case "tries": b.Upgrade = new UpgradeReason.TriesUsed(ParseFeature(a[1])); break;
                             case "films": b.Upgrade = new UpgradeReason.Films(); break;
                             // With no team the empty Guid is used.
                             case "seats": b.Upgrade = new UpgradeReason.Seats(Cloud.Shared.TeamId ?? Guid.Empty); break;
@@ -872,14 +872,12 @@ static partial class UiTest
                             "signup" => () => c.SignUpAsync(a[0], a[1], a[2]),
                             "signout" => () => c.SignOutAsync(),
                             "createteam" => () => c.CreateTeamAsync(a[0]),
-                            "createinvite" => () => c.CreateInviteAsync(a[0], int.Parse(a[1])),
+                            "createinvite" => () => c.CreateInviteAsync(Guid.Parse(a[0]), Enum.Parse<TeamRole>(a[1], true)),
                             "acceptinvite" => () => c.AcceptInviteAsync(a[0]),
-                            "setrole" => () => c.SetRoleAsync(Guid.Parse(a[0]), Enum.Parse<TeamRole>(a[1], true)),
-                            "rename" => () => c.UpdateTeamAsync(a[0]),
-                            "resend" => () => c.ResendInviteAsync(Guid.Parse(a[0])),
-                            "refresh" => () => c.RefreshAsync(),
-                            "reset" => () => c.ResetPasswordAsync(a[0], a[1], a[2]),
-                            "setpassword" => () => c.SetPasswordAsync(a[0], a[1], a[2]),
+                            "setrole" => () => c.SetRoleAsync(Enum.Parse<TeamRole>(a[1], true), Guid.Parse(a[0]), c.TeamId!.Value),
+                            "rename" => () => c.RenameTeamAsync(c.TeamId!.Value, a[0]),
+                            "reset" => () => c.SendPasswordResetAsync(a[0]),
+                            "setpassword" => () => c.SetPasswordAsync(a[0]),
                             _ => throw new InvalidOperationException("unknown cloudcall " + sp[0])
                         };
                         // Run off the UI thread: a blocked UI thread can't pump the dispatcher.
@@ -904,13 +902,13 @@ static partial class UiTest
                         // Open the sign-in window, from an optional failure notice.
                         var startAt = arg.Trim() switch
                         {
-                            "create" => Accounts.SignInView.Start.CreateAccount,
-                            "newpassword" => Accounts.SignInView.Start.SetNewPassword,
-                            _ => Accounts.SignInView.Start.Welcome
+                            "create" => Accounts.SignInView.Start.Create,
+                            "newpassword" => Accounts.SignInView.Start.NewPassword,
+                            _ => Accounts.SignInView.Start.SignIn
                         };
                         // Non-empty text that is not a screen name is shown as the failure notice
                         // on the Welcome screen.
-                        Accounts.SignInWindow.Show(arg.Length > 0 && startAt == Accounts.SignInView.Start.Welcome ? arg : null, startAt);
+                        Accounts.SignInWindow.Show(arg.Length > 0 && startAt == Accounts.SignInView.Start.SignIn ? arg : null, startAt);
                         delay = 4500;
                         break;
                     }
@@ -1287,7 +1285,7 @@ static partial class UiTest
                         // Fetch one catalogued model, by tag, off the UI thread.
                         var model = arg.Trim() == Render.NoiseRemoval.Model.Id
                             ? Render.NoiseRemoval.Model
-                            : Transcription.SpeechModel.Catalog.First(m => m.Tag == arg.Trim());
+                            : Transcription.SpeechModel.Catalog.First(m => m.Id == arg.Trim());
                         var watch = System.Diagnostics.Stopwatch.StartNew();
                         wait = Task.Run(() =>
                         {
@@ -1306,7 +1304,7 @@ static partial class UiTest
                         // library.
                         var g = arg.Split('|');
                         // The tag must match a catalog entry exactly, or First throws.
-                        var model = Transcription.SpeechModel.Catalog.First(m => m.Tag == g[1]);
+                        var model = Transcription.SpeechModel.Catalog.First(m => m.Id == g[1]);
                         var watch = System.Diagnostics.Stopwatch.StartNew();
                         // Blocks the UI thread until transcription ends.
                         var words = Task.Run(async () => await Transcription.Transcriber.TranscribeAsync(g[0], model)).GetAwaiter().GetResult();
@@ -1318,7 +1316,7 @@ static partial class UiTest
                     {
                         // "<model-tag>|<path>": run the same transcription the live path uses.
                         var g = arg.Split('|');
-                        var liveModel = Transcription.SpeechModel.Catalog.First(m => m.Tag == g[0]);
+                        var liveModel = Transcription.SpeechModel.Catalog.First(m => m.Id == g[0]);
                         var liveWatch = System.Diagnostics.Stopwatch.StartNew();
                         // Argument order here is model then path, the reverse of "transcribe".
                         var liveWords = Task.Run(async () => await Transcription.Transcriber.TranscribeAsync(g[1], liveModel)).GetAwaiter().GetResult();
@@ -1813,7 +1811,7 @@ static partial class UiTest
                         var args = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                         var seen = args.Length > 0 ? int.Parse(args[0]) : 0;
                         var only = args.Length > 1 ? args[1] : "";
-                        wait = Task.Run(async () => Report($"notices: {await WhatsNew.NoticesAsync(seen, only)}"));
+                        wait = WhatsNewTest(seen, only, ui, Report);
                         break;
                     }
                     case "whatsnewgo":

@@ -76,9 +76,9 @@ internal static partial class UiTest {
     }
 
     public static async Task StoredKeyCheck() {
-        string? key = AiServices.Integrations.PersonalKey(IntegrationProvider.Anthropic);
+        string? key = AiServices.Integrations.PersonalKey(IntegrationProvider.Claude);
         if (key == null) { Log("key check: no stored key"); return; }
-        var (result, message) = await ApiKeyCheck.ValidateAsync(AiServices.Http, key);
+        var (result, message) = await ApiKeyCheck.ValidateAsync(AiServices.Http, key, default);
         Log($"stored key check: {result} - {message}");
     }
 
@@ -188,7 +188,7 @@ internal static partial class UiTest {
     public static void KeyCheck(string arg) {
         _ = Run();
         async Task Run() {
-            var (result, message) = await ApiKeyCheck.ValidateAsync(AiServices.Http, arg.Trim());
+            var (result, message) = await ApiKeyCheck.ValidateAsync(AiServices.Http, arg.Trim(), default);
             Log($"key check: {result} - {message}");
         }
     }

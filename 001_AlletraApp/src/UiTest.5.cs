@@ -135,7 +135,7 @@ internal static partial class UiTest
     {
         // First throws for an unknown id, and that happens before the timer or the try block, so
         // the exception is not caught here.
-        var model = SpeechModels.Available.First(m => m.Id == idArg);
+        var model = Transcription.SpeechModel.Catalog.First(m => m.Id == idArg);
         var watch = System.Diagnostics.Stopwatch.StartNew();
         try
         {
@@ -158,7 +158,7 @@ internal static partial class UiTest
         var watch = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            var model = SpeechModels.Available.First(m => m.Id == g[1]);
+            var model = Transcription.SpeechModel.Catalog.First(m => m.Id == g[1]);
             await SpeechModels.DownloadAsync(model);
             say($"model ready after {watch.Elapsed.TotalSeconds:0.0}s");
             // Progress callbacks are ignored, and the language is fixed to English.
@@ -175,7 +175,7 @@ internal static partial class UiTest
         var watch = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            var model = SpeechModels.Available.First(m => m.Id == g[1]);
+            var model = Transcription.SpeechModel.Catalog.First(m => m.Id == g[1]);
             await SpeechModels.DownloadAsync(model);
             say($"model ready after {watch.Elapsed.TotalSeconds:0.0}s");
             using var engine = new LocalTranscriber.LiveEngine(model, "en");
@@ -250,7 +250,7 @@ internal static partial class UiTest
             case "unshare":
                 // The same pattern as share applies. Any other verb, or no verb at all, does
                 // nothing and reports nothing.
-                _ = detail.Unshare().ContinueWith(
+                _ = detail.TestUnshare().ContinueWith(
                     t => say("brandteam unshare done: " + detail.TeamState),
                     TaskScheduler.FromCurrentSynchronizationContext());
                 break;

@@ -99,50 +99,59 @@ internal static partial class UiTest
 		var report = Path.ChangeExtension(path, ".log");
 		// The report is emptied at the start, so each run's log holds only that run.
 		File.WriteAllText(report, "");
-		var index = 0;
-		bool halted = false;
 		// Hiding starts before the first instruction, so windows opened by the first steps are
 		// parked as well.
 		HideFromTaskbar(ui);
-		var timer = UiTimers.CreateWeakTimer(ui);
-		// A one-shot timer restarted after each step, so a slow step delays the next one instead
-		// of letting ticks overlap.
-		timer.IsRepeating = false;
-		timer.Tick += (_, _0) =>
-		{
-			// Once a tray menu choice has been taken the run is over; the actions
-			// still waiting are not performed.
-			if (MenuChoice != null) { halted = true; return; }
-			// Once halted, later ticks do nothing, even if something restarts the timer.
-			if (halted) return;
-			if (index < lines.Count)
-			{
-				var line = lines[index++];
-				// The first word is the instruction and the rest of the line, spaces included, is
-				// its argument; a line without a space gets an empty argument.
-				var space = line.IndexOf(' ');
-				var word = space < 0 ? line : line[..space];
-				var arg = space < 0 ? "" : line[(space + 1)..];
-				// A failing instruction is written to the report and the run goes on with the next
-				// line.
-				try { Perform(word, arg, ui, Say); }
-				catch (Exception e) { Say($"{word} FAILED: {e.GetType().Name} {e.Message}"); }
-				// Steps that hand work to a background task return at once, so this 300 ms pause
-				// does not wait for that task to finish.
-				Next(300);
-			}
-			return;
-			void Say(string s) => File.AppendAllText(report, s + "\n");
-		};
+		var script = new Script(lines, ui, s => File.AppendAllText(report, s + "\n"));
 		// The first instruction runs 500 ms after start, giving the windows time to appear.
-		Next(500);
+		script.Next(500);
 		return true;
+	}
 
-		void Next(int ms)
+	/// <summary>The running script's log, for helpers that report outside a step.</summary>
+	static Action<string>? log;
+
+	public static void Log(string line) => log?.Invoke(line);
+
+	/// <summary>Set when a tray menu item is taken during a run; the run ends there.</summary>
+	public static string? MenuChoice;
+
+	/// <summary>
+	/// Runs the script one line per tick of a one-shot timer, restarted after each step with the
+	/// pause that step asks for, so a slow step delays the next one instead of letting ticks overlap.
+	/// </summary>
+	sealed partial class Script
+	{
+		readonly List<string> lines;
+		readonly DispatcherQueue ui;
+		readonly UiTimer timer;
+		readonly Action<string> say;
+		readonly object gate = new();
+		int index;
+		bool halted;
+
+		public Script(List<string> lines, DispatcherQueue ui, Action<string> say)
 		{
+			this.lines = lines;
+			this.ui = ui;
+			this.say = say;
+			log = Report;
+			timer = UiTimers.CreateWeakTimer(ui);
+			timer.IsRepeating = false;
+			timer.Tick += Tick;
+		}
+
+		/// <summary>Steps report from background tasks too, so lines are written one at a time.</summary>
+		void Report(string line) { lock (gate) say(line); }
+
+		/// <summary>Schedules the next line; a tray menu choice ends the run instead.</summary>
+		public void Next(int ms) => ui.TryEnqueue(() =>
+		{
+			if (MenuChoice != null) halted = true;
+			if (halted) return;
 			timer.Interval = TimeSpan.FromMilliseconds(ms);
 			timer.Start();
-		}
+		});
 	}
 
 	// One sample design over the middle of the timeline - a backdrop, text, shapes
@@ -155,14 +164,14 @@ internal static partial class UiTest
 			Template = "test", Name = "Sample", Symbol = "textformat",
 			Layers =
 			[
-				DesignLayer.MakeShape(ShapeKind.Rectangle, R(0, 0, 1, 1), "surface", null, null, 0, 0.03, 0.6, false),
+				DesignLayer.MakeShape(ShapeKind.Rect, R(0, 0, 1, 1), "surface", null, null, 0, 0.03, 0.6, false),
 				DesignLayer.MakeShape(ShapeKind.RoundedRect, R(0.04, 0.1, 0.3, 0.1), "accent", "#FF7A45", null, 0, 0, 0, false),
 				DesignLayer.MakeText("Hello Alletra", R(0.04, 0.22, 0.92, 0.3), 0.1, null, FontWeightChoice.Heavy),
 				DesignLayer.MakeText("Windows overlays, drawn on the GPU", R(0.04, 0.55, 0.92, 0.12), 0.034, null, FontWeightChoice.Medium, null, "muted"),
 				DesignLayer.MakeShape(ShapeKind.Star, R(0.78, 0.04, 0.16, 0.2), "#FFE14D"),
 				DesignLayer.MakeShape(ShapeKind.Arrow, R(0.04, 0.78, 0.30, 0.12), "accent"),
-				DesignLayer.MakeShape(ShapeKind.Blob, R(0.40, 0.74, 0.20, 0.20), "#19C59A"),
-				DesignLayer.MakeShape(ShapeKind.Ellipse, R(0.66, 0.74, 0.14, 0.20), null, null, "text", 0.01),
+				DesignLayer.MakeShape(ShapeKind.Bubble, R(0.40, 0.74, 0.20, 0.20), "#19C59A"),
+				DesignLayer.MakeShape(ShapeKind.Circle, R(0.66, 0.74, 0.14, 0.20), null, null, "text", 0.01),
 				DesignLayer.MakeSticker("🎉", R(0.84, 0.74, 0.12, 0.20)),
 				DesignLayer.MakeSticker("checkmark.circle.fill", R(0.84, 0.30, 0.12, 0.20), "accent"),
 			],

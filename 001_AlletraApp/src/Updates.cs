@@ -252,6 +252,28 @@ internal sealed partial class Updates
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException) { return null; }
     }
 
+    /// <summary>
+    /// Reads policy.json beside the feed: a build below its minimum has to update first. A failed
+    /// read keeps what was known.
+    /// </summary>
+    private async Task RefreshPolicyAsync()
+    {
+        if (FeedUrl is not { } feed) return;
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(feed, "policy.json"));
+            request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
+            using var response = await http.SendAsync(request);
+            response.EnsureSuccessStatusCode();
+            if (UpdatePolicy.Parse(await response.Content.ReadAsStringAsync()) is not { } policy) return;
+            var required = policy.RequiredFor(Build);
+            if (required == tracker.Required) return;
+            tracker.SetRequired(required);
+            Raise();
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException) { }
+    }
+
     public async Task CheckAsync(bool userAsked)
     {
         // Checking is set before the first await, so a second call from the UI thread returns here
@@ -498,7 +520,7 @@ internal sealed partial class Updates
         }
         // Nothing downloaded yet and nothing required: there is nothing to install.
         if (Installing || !Enabled) return;
-        if (Stage == Alletra.Core.UpdateStage.Idle && Required is null) return;        // no package and not required
+        if (Stage == Alletra.Core.UpdateStage.None && Required is null) return;        // no package and not required
         Installing = true;
         Problem = null;
         Raise();
@@ -627,7 +649,7 @@ internal sealed partial class Updates
             }
 
             // With nothing ready in this run, ready.json is stale and is removed.
-            if (Stage == Alletra.Core.UpdateStage.Idle && File.Exists(Path.Combine(Folder, "ready.json")))
+            if (Stage == Alletra.Core.UpdateStage.None && File.Exists(Path.Combine(Folder, "ready.json")))
                 File.Delete(Path.Combine(Folder, "ready.json"));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }

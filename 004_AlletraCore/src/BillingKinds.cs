@@ -8,4 +8,5 @@ public enum Feature
 {
     LaunchFilm, MotionGraphic, FilmRevision, Voice, Images, DesignLayers, Master4K, Export2K, Export4K,
     OwnKeys, Recording, Branding, Brands, Seats, StorageSpace,
+    Downloads,
 }

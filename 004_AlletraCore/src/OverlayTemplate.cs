@@ -31,7 +31,7 @@ public sealed class OverlayTemplate
     }
 
     /// <summary>Instantiate at a time: a deep copy of the prototype with fresh layer ids, so one template chosen twice is two independent clips.</summary>
-    public OverlayClip Clip(double at, int track)
+    public OverlayClip Clip(double at = 0, int track = 0)
     {
         // The prototype is copied so edits to the clip never reach the library entry.
         var design = Design.Copy();

@@ -342,6 +342,7 @@ public static class FeatureInfo
         Feature.Branding => "branding",
         Feature.Brands => "brands",
         Feature.Seats => "seats",
+        Feature.Downloads => "downloads",
         _ => "storage",
     };
 
@@ -392,6 +393,7 @@ public static class FeatureInfo
         Feature.Branding => "Export without Alletra branding",
         Feature.Brands => "More brand kits",
         Feature.Seats => "Work together",
+        Feature.Downloads => "Downloads from your links",
         _ => "More cloud storage",
     };
 
@@ -412,6 +414,7 @@ public static class FeatureInfo
         Feature.Branding => "Paid plans export with no opening, no badge and no ending. Just your video.",
         Feature.Brands => "Keep a brand kit for every product, client and campaign.",
         Feature.Seats => "Shared projects, review links, comments and one brand for everyone.",
+        Feature.Downloads => "Let the people you share a link with download the video.",
         _ => "Shared projects, the media library and review videos live in the cloud. Recordings stay on your PC.",
     };
 
@@ -431,6 +434,7 @@ public static class FeatureInfo
         Feature.Branding => "seal",
         Feature.Brands => "paintpalette",
         Feature.Seats => "person.2",
+        Feature.Downloads => "arrow.down.circle",
         _ => "externaldrive.badge.icloud",
     };
 

@@ -103,6 +103,17 @@ public sealed class UserTemplateStore
         Persist();
     }
 
+    /// <summary>Drops one saved template, and a motion template's copied folder with it.</summary>
+    public void Remove(string id)
+    {
+        UserTemplateItem? gone;
+        lock (gate) { gone = items.FirstOrDefault(i => i.Id == id); if (gone != null) items.Remove(gone); }
+        if (gone == null) return;
+        try { if (gone.Folder != null && Directory.Exists(gone.Folder)) Directory.Delete(gone.Folder, true); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        Persist();
+    }
+
     void Persist()
     {
         try

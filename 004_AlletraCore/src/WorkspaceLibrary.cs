@@ -9,7 +9,7 @@ public sealed class ProbedFile
     public int? Width { get; init; }
     public int? Height { get; init; }
     /// <summary>JPEG poster frame, for videos.</summary>
-    public byte[]? Thumbnail { get; init; }
+    public byte[]? Thumbnail { get; set; }
 }
 
 /// <summary>

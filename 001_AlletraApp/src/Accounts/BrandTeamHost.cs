@@ -97,9 +97,9 @@ static class BrandTeamHost
         {
             // Editor.Brands.Save runs on the UI thread. Off it, the save is queued there and this
             // thread blocks until it finishes.
-            if (ui.HasThreadAccess) { Editor.Brands.Save(brand, markLocal: false); return; }
+            if (ui.HasThreadAccess) { Editor.Brands.Save(brand, touch: false); return; }
             using var done = new ManualResetEventSlim();
-            ui.TryEnqueue(() => { try { Editor.Brands.Save(brand, markLocal: false); } finally { done.Set(); } });
+            ui.TryEnqueue(() => { try { Editor.Brands.Save(brand, touch: false); } finally { done.Set(); } });
             // The wait is capped at 10 seconds, so a busy or closed UI thread can't hang an
             // install; the save may then land later or never.
             done.Wait(TimeSpan.FromSeconds(10));

@@ -86,16 +86,16 @@ static class DeepLinks
             // through silently.
             switch (DeepLink.Classify(link))
             {
-            case DeepLink.Kind.Auth:
+            case DeepLink.Kind.AuthCallback:
                 // Unlike the other kinds, this one awaits the core; its exceptions surface through
                 // LinkFailed rather than SignedInByLink.
                 var signedIn = await Cloud.Shared.HandleAuthLinkAsync(link);
                 SignedInByLink?.Invoke(signedIn);
                 break;
-            case DeepLink.Kind.Invite when DeepLink.JoinCode(link) is { } code:
+            case DeepLink.Kind.Join when DeepLink.JoinCode(link) is { } code:
                 InviteReceived?.Invoke(code);
                 break;
-            case DeepLink.Kind.BillingReturn:
+            case DeepLink.Kind.Billing:
                 BillingReturned?.Invoke(link); break;
             case DeepLink.Kind.Upgrade:
                 UpgradeRequested?.Invoke(); break;

@@ -80,11 +80,11 @@ sealed class SavedMotionTile : StackPanel
         // Height follows width to keep the well at 16:9 at any column width.
         well.SizeChanged += (_, e) => well.Height = e.NewSize.Width * 9 / 16;
         var dims = item.Folder is { } folder ? MotionClips.Describe(folder) : null;
-        if (dims is { Frames: > 0 } && item.Folder is { } motionFolder)
+        if (dims is { count: > 0 } && item.Folder is { } motionFolder)
         {
             // The poster frame is taken 45% into the clip and clamped to the last frame; with 10
             // frames that is index 4, with 1 frame index 0.
-            var index = Math.Min(dims.Value.Frames - 1, (int)(dims.Value.Frames * 0.45));
+            var index = Math.Min(dims.Value.count - 1, (int)(dims.Value.count * 0.45));
             var path = MotionClips.FramePath(motionFolder, index);
             // When the frame file is missing the well stays empty, without the fallback icon.
             if (File.Exists(path))

@@ -41,7 +41,7 @@ internal sealed class AiCreateModel
             else if (clip.Design is { } d)
             {
                 Mode = AiCreateMode.Design;
-                Kind = d.FullBleed ? AiComponentKind.Background : AiComponentKind.LowerThird;
+                Kind = d.FullBleed ? AiComponentKind.Slide : AiComponentKind.LowerThird;
             }
         }
     }
@@ -127,17 +127,17 @@ internal sealed class AiCreateModel
     /// all.
     /// </summary>
     public bool HasKey => TestImages is not null
-        || Mode != AiCreateMode.Images
+        || Mode != AiCreateMode.Image
         || Alletra.App.Claude.AiServices.Images.Plan(Alletra.App.Claude.AiServices.Integrations.PreferredImage).Count > 0;
     bool HasKeyOld =>
-        Mode != AiCreateMode.Images || Alletra.App.Claude.AiServices.Images.Plan(Alletra.App.Claude.AiServices.Integrations.PreferredImage).Count > 0;
+        Mode != AiCreateMode.Image || Alletra.App.Claude.AiServices.Images.Plan(Alletra.App.Claude.AiServices.Integrations.PreferredImage).Count > 0;
     /// <summary>
     /// A reference picture alone is enough to generate from, with an empty prompt.
     /// </summary>
     public bool CanGenerate => !Working && (Prompt.Trim().Length > 0 || Reference is not null);
 
     /// <summary>A picture brought in to make from, or what came from the Pencil.</summary>
-    public void SetReference(byte[]? bytes, bool sketch)
+    public void SetReference(byte[]? bytes, bool sketch = false)
     {
         Reference = bytes;
         ReferenceIsSketch = sketch;
@@ -168,7 +168,7 @@ internal sealed class AiCreateModel
 
     public void Generate(Alletra.App.Editor.EditorModel editor)
     {
-        var feature = Mode == AiCreateMode.Images ? Feature.AiDesignLayers : Mode == AiCreateMode.Design ? Feature.AiDesignPieces : Feature.AiMotionGraphic;
+        var feature = Mode == AiCreateMode.Image ? Feature.Images : Mode == AiCreateMode.Design ? Feature.DesignLayers : Feature.MotionGraphic;
         // Nothing is cleared or started when billing refuses, so the previous results stay on
         // screen.
         if (!CanGenerate || !Billing.Shared.Allows(feature)) return;
@@ -184,7 +184,7 @@ internal sealed class AiCreateModel
         // Motion and Images both expect two.
         Expected = mode == AiCreateMode.Design ? 3
             : mode == AiCreateMode.Motion ? 2 : 2;
-        SetStatus(mode == AiCreateMode.Design ? "Designing…" : mode == AiCreateMode.Images ? "Generating images…" : "Writing the animation…");
+        SetStatus(mode == AiCreateMode.Design ? "Designing…" : mode == AiCreateMode.Image ? "Generating images…" : "Writing the animation…");
 
         // Each run keeps its own source; a later run replaces the field, so Cancel only reaches
         // the newest one.
@@ -196,21 +196,21 @@ internal sealed class AiCreateModel
             try
             {
                 var token = source.Token;
-                await AiFeature.WithValueAsync<int>(mode == AiCreateMode.Images ? "images" : mode == AiCreateMode.Design ? "design_layers" : "motion_graphic", async () =>
+                await AiFeature.WithValueAsync<int>(mode == AiCreateMode.Image ? "images" : mode == AiCreateMode.Design ? "design_layers" : "motion_graphic", async () =>
                 {
-                    if (mode == AiCreateMode.Images) await MakeImages(prompt, token);
+                    if (mode == AiCreateMode.Image) await MakeImages(prompt, token);
                     else if (mode == AiCreateMode.Design)
                     {
                         var writer = new AiDesigner(Alletra.App.Claude.AiServices.Claude, editor.DesignPreviewer);
-                        await writer.MakeAsync(prompt, kind, reference, sketch, brand, 3, onStatus: SetStatusFromWork,
-                            onIdeaReady: r => Arrive(new AiOption.Design(r)), token: token);
+                        await writer.MakeAsync(prompt, kind, reference, sketch, brand, 3, progress: SetStatusFromWork,
+                            each: r => Arrive(new AiOption.Design(r)), cancel: token);
                     }
                     else await AiMotionMaker.Current.MakeAsync(
                         new MotionRequest(prompt, kind, reference, sketch, brand,
-                            DurationSeconds: length, ProjectFolder: editor.Bundle.Folder),
+                            Duration: length, ProjectFolder: editor.Bundle.Folder),
                         SetStatusFromWork,
-                        onComponentReady: (i, c) => Arrive(new AiOption.Motion(c, AiMotionMaker.Current.DirectionName(prompt, i))),
-                        token: token);
+                        each: (i, c) => Arrive(new AiOption.Motion(c, AiMotionMaker.Current.DirectionName(prompt, i))),
+                        cancel: token);
                     return 0;
                 });
                 // Arrive normally selects already; this covers a selection cleared while the run
@@ -239,7 +239,7 @@ internal sealed class AiCreateModel
         {
             var bytes = TestImages is not null
                 ? await TestImages(prompt)
-                : await Alletra.App.Claude.AiServices.Images.GenerateAsync(prompt, provider, showToast: false, cancel: token);
+                : await Alletra.App.Claude.AiServices.Images.GenerateAsync(prompt, provider, cancel: token);
             // The first two PNG signature bytes decide the extension; anything else is saved as
             // jpg.
             var png = bytes.Length > 1 && bytes[0] == 0x89 && bytes[1] == 0x50;
@@ -312,12 +312,12 @@ internal sealed class AiCreateModel
                     result = new AiOption.Design(await writer.RefineAsync(d.Result.Spec, instruction, kind, reference, brand, token));
                 else if (current is AiOption.Motion m)
                     result = new AiOption.Motion(await AiMotionMaker.Current.RefineAsync(m.Component, instruction, kind, brand,
-                        onStatus: SetStatusFromWork, token: token), "Edited");
+                        progress: SetStatusFromWork, cancel: token), "Edited");
                 else if (current is AiOption.Image)
                 {
                     // A new picture from the first notes with the instruction added.
                     var bytes = TestImages is not null ? await TestImages(prompt)
-                        : await Alletra.App.Claude.AiServices.Images.GenerateAsync(prompt + ". " + instruction, Alletra.App.Claude.AiServices.Integrations.PreferredImage, showToast: false, cancel: token);
+                        : await Alletra.App.Claude.AiServices.Images.GenerateAsync(prompt + ". " + instruction, Alletra.App.Claude.AiServices.Integrations.PreferredImage, cancel: token);
                     var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alletra-ai-images");
                     System.IO.Directory.CreateDirectory(folder);
                     var path = System.IO.Path.Combine(folder, $"ai-image-{Guid.NewGuid():N}"[..15] + ".png");
@@ -332,7 +332,7 @@ internal sealed class AiCreateModel
                         result = new AiOption.Design(await writer.RefineAsync(AiDesignSpec.From(clip, cd), instruction, kind, reference, brand, token));
                     else if (clip?.Media?.AiFolder is not null)
                         result = new AiOption.Motion(await AiMotionMaker.Current.RefineFromClipAsync(editor.Bundle.Folder, clip, instruction, kind, brand,
-                            onStatus: SetStatusFromWork, token: token), "Edited");
+                            progress: SetStatusFromWork, cancel: token), "Edited");
                 }
                 if (result is not null)
                 {
@@ -359,7 +359,7 @@ internal sealed class AiCreateModel
             // isn't one.
             case AiOption.Design d: if (Editing is { } a) editor.ReplaceDesign(a, d.Result.Template); else editor.AddDesign(d.Result.Template); break;
             case AiOption.Motion m: editor.AddAiMotion(m.Component, Kind, Editing); break;
-            case AiOption.Image i: editor.ImportMedia(new AnyMedia<string>(i.Path)); break;
+            case AiOption.Image i: _ = editor.ImportMedia([i.Path]); break;
         }
     }
 

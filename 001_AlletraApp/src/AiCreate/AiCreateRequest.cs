@@ -7,5 +7,5 @@ namespace Alletra.App.AiCreate;
 /// the kind of component.</summary>
 internal sealed record AiCreateRequest(
     Guid? Editing = null,
-    AiCreateMode Mode = AiCreateMode.New,
+    AiCreateMode Mode = AiCreateMode.Design,
     AiComponentKind Kind = AiComponentKind.Title);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using Alletra.App.Claude;
-using Alletra.App.Domain;
 using Alletra.App.Render;
 using Alletra.App.Render.Motion;
 using Alletra.App.Theme;
@@ -26,6 +25,7 @@ using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.System;
 using Windows.UI;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace Alletra.App.AiCreate;
 
@@ -537,22 +537,22 @@ internal sealed class AiCreateWindow
             return pill;
         }
 
-        var what = Pill(model.Kind == AiComponentKind.Custom ? "Anything" : model.Kind.Title(), menu =>
+        var what = Pill(model.Kind == AiComponentKind.Auto ? "Anything" : model.Kind.Title(), menu =>
         {
             foreach (var kind in Enum.GetValues<AiComponentKind>())
             {
                 var picked = kind;
                 // Marking the choice as picked stops Understand from overriding it as the user
                 // keeps typing.
-                menu.Items.Add(Item(kind == AiComponentKind.Custom ? "Let Alletra decide" : kind.Title(), () => { model.PickedKind = true; model.Kind = picked; }));
+                menu.Items.Add(Item(kind == AiComponentKind.Auto ? "Let Alletra decide" : kind.Title(), () => { model.PickedKind = true; model.Kind = picked; }));
             }
         });
         var how = Pill(ModeTitle(model.Mode), menu =>
         {
             menu.Items.Add(Item("Animated: moves, like After Effects", () => { model.PickedMode = true; model.Mode = AiCreateMode.Motion; }));
             // The tag only labels these modes for the Free tier. Nothing here blocks picking them.
-            var tag = Billing.Current == BillingTier.Free ? " · Creator" : "";
-            menu.Items.Add(Item("Editable: every word yours to change" + tag, () => { model.PickedMode = true; model.Mode = AiCreateMode.Editable; }));
+            var tag = Billing.Current == Plan.Free ? " · Creator" : "";
+            menu.Items.Add(Item("Editable: every word yours to change" + tag, () => { model.PickedMode = true; model.Mode = AiCreateMode.Design; }));
             menu.Items.Add(Item("Picture: a generated image" + tag, () => { model.PickedMode = true; model.Mode = AiCreateMode.Image; }));
         });
         var line = UI.HStack(6, UI.Icon("sparkle", 10, new SolidColorBrush(AiColors.Blue)), what, UI.Text("·", 12, null, Tokens.TertiaryText), how);
@@ -567,7 +567,7 @@ internal sealed class AiCreateWindow
         return item;
     }
 
-    public static string ModeTitle(AiCreateMode m) => m switch { AiCreateMode.Editable => "Editable", AiCreateMode.Motion => "Animated", _ => "Picture" };
+    public static string ModeTitle(AiCreateMode m) => m switch { AiCreateMode.Design => "Editable", AiCreateMode.Motion => "Animated", _ => "Picture" };
 
     /// <summary>Which model renders AI pictures, and where to plug one in.</summary>
     private UIElement ImageProviderBox()
@@ -644,11 +644,11 @@ internal sealed class AiCreateWindow
         var offers = new[]
         {
             ("wand.and.rays", "Animated graphic", "Our logo drawing itself, then a glint", AiComponentKind.Graphic, AiCreateMode.Motion),
-            ("textformat.size", "Title", "A title that says “Meet Alletra”", AiComponentKind.Heading, AiCreateMode.Editable),
-            ("person.text.rectangle", "Lower third", "Lower third: Sam Rivera, Head of Product", AiComponentKind.LowerThird, AiCreateMode.Editable),
-            ("bubble.left.and.text.bubble.right", "Stat callout", "3× faster onboarding, as a big stat", AiComponentKind.Callout, AiCreateMode.Editable),
-            ("hand.tap", "Call to action", "A “Try it free” button with our link", AiComponentKind.Cta, AiCreateMode.Editable),
-            ("rectangle.inset.filled", "Slide", "An intro slide for the launch", AiComponentKind.Slide, AiCreateMode.Editable),
+            ("textformat.size", "Title", "A title that says “Meet Alletra”", AiComponentKind.Title, AiCreateMode.Design),
+            ("person.text.rectangle", "Lower third", "Lower third: Sam Rivera, Head of Product", AiComponentKind.LowerThird, AiCreateMode.Design),
+            ("bubble.left.and.text.bubble.right", "Stat callout", "3× faster onboarding, as a big stat", AiComponentKind.Callout, AiCreateMode.Design),
+            ("hand.tap", "Call to action", "A “Try it free” button with our link", AiComponentKind.Cta, AiCreateMode.Design),
+            ("rectangle.inset.filled", "Slide", "An intro slide for the launch", AiComponentKind.Slide, AiCreateMode.Design),
         };
         page.Children.Add(UI.Columns(2, 12, offers.Select<(string symbol, string title, string example, AiComponentKind kind, AiCreateMode mode), UIElement>(c =>
         {

@@ -17,6 +17,7 @@ using Windows.Storage.Streams;
 using Alletra.App.Theme;
 
 namespace Alletra.App.AiCreate;
+using UI = Alletra.App.Theme.UI;
 
 /// <summary>
 /// A small window for drawing a wireframe: boxes for cards or images, scribbles for text,

@@ -91,7 +91,7 @@ internal static class AiServices
         {
             var billing = Billing.Shared;
             balance = billing.Balance;
-            personal = (billing.Pool?.Plan ?? billing.Plan) == Plan.Personal;
+            personal = (billing.Pool?.Plan ?? billing.Plan) == Plan.Creator;
         }
         catch (InvalidOperationException) { } // no cloud yet
 
@@ -101,7 +101,7 @@ internal static class AiServices
         var yours = personal;
         var router = Router;
         // Any route other than the app's own AI means the person has their own Claude connected.
-        var own = router is not null && router.Routes().Any(r => r != ClaudeRoute.Ai);
+        var own = router is not null && router.Routes().Any(r => r != ClaudeRoute.Alletra);
         return new CreditDetails(team, yours, own, balance, false);
     }
 

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Runtime.InteropServices;
+using LayoutKind = System.Runtime.InteropServices.LayoutKind;
 using Alletra.Core;
 
 namespace Alletra.App.Claude;

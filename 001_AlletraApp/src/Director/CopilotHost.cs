@@ -34,14 +34,14 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
     // A launch film with a composition on disk — the kind of cut the film service can revise.
     public bool IsFilm => Model.Document.Launch != null && Film.MotionDirector.HasComposition(Folder);
     // Whether the plan allows a film revision right now.
-    public bool AllowsFilmRevision => Billing.Shared.Allows(Feature.ReviseFilm);
+    public bool AllowsFilmRevision => Billing.Shared.Allows(Feature.FilmRevision);
 
     public bool IsExporting => Model.IsExporting;
     public bool CopilotWorking => Model.Copilot.Working;
     public int OpenIdeas => Model.Ideas.Open.Count;
     public bool CanDream =>
         Environment.GetEnvironmentVariable("ALLETRA_NO_AI_IDEAS") is not { Length: > 0 }
-        && (Cloud.Shared.IsSignedIn || Billing.Shared.Plan != PlanTier.Free);
+        && (Cloud.Shared.IsSignedIn || Billing.Shared.Plan != Plan.Free);
 
     /// <summary>
     /// Pausing only toggles when the model is playing, so calling this twice never resumes
@@ -92,7 +92,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
         foreach (string path in attachmentPaths)
             if (await Film.ScreenImage.JpegAsync(path, 1280) is { } shot)
                 attachments.Add((Path.GetFileName(path), shot));
-        return new MomentSnapshot(new PlanFrames(styled, rawJpeg, TimeAt: t0, Attachments: attachments), text);
+        return new MomentSnapshot(new PlanFrames(styled, rawJpeg, RawTime: t0, Attachments: attachments), text);
     }
 
     // The edited preview, as it'll play. PNG → JPEG; null on a failure.
@@ -223,7 +223,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
     }
 
     public async Task ReviseFilmAsync(string request, (double, double) range, double moment, Action<string> progress, CancellationToken cancel)
-        => await Film.MotionDirector.Revise(Folder, request, range, moment, sheet: null, progress, cancel);
+        => await Film.MotionDirector.Revise(Folder, request, range, moment, screens: null, progress, cancel);
     public void UndoFilmChange() => Film.MotionDirector.UndoLastChange(Folder);
     // The video changed on disk: make the editor re-read it.
     public Task ReloadVideoAsync()
@@ -299,7 +299,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
 
         double seconds;  // the recorded line's own length
         // A file the reader can't open gives a length of 0, which is then treated as silent.
-        using (var probe = Alletra.App.Render.AudioReader.Open(file)) seconds = probe?.Duration ?? 0;
+        using (var probe = Alletra.App.Render.AudioReader.Open(file, 0)) seconds = probe?.Duration ?? 0;
         if (seconds <= 0.05)
         {
             // The empty file is removed on a best-effort basis; a locked file is left behind
@@ -316,7 +316,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
         while (clips.Any(c => c.Track == track && c.Start < at + duration && at < c.Start + c.Duration)) track++;
         clips.Add(new AudioClip
         {
-            Kind = AudioKind.Narration, Name = "Voice line", File = Relative(file),
+            Kind = AudioKind.Voice, Name = "Voice line", File = Relative(file),
             Start = at, Duration = duration, SourceDuration = seconds, Volume = 1, Track = track,
         });
         // This joins the previous history step, so a whole plan lands as one undo. ApplyActions
@@ -398,7 +398,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             + string.Join("\n", beats) + "\nHold the final state to the end.";
         // Only the first attachment is used; any others are ignored here.
         byte[]? attachment = attachmentPaths.Count > 0 ? await Film.ScreenImage.JpegAsync(attachmentPaths[0], 1280) : null;
-        var request = new MotionRequest(ask, AiComponentKind.Animation, attachment, AttachmentIsReference: attachment is not null,
+        var request = new MotionRequest(ask, AiComponentKind.Graphic, attachment, IsSketch: attachment is not null,
             Model.Brand, Duration: duration, ProjectFolder: Folder);
         // The first finished candidate is enough: keep it and stop the rest.
         MotionComponent? made = null;
@@ -425,7 +425,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             CopilotSettings.Matches(o.Id, key));
         if (instruction is null || clip?.Media?.AiFolder is null) return GenerateOutcome.Failed("there's no AI animation with that id to revise");
         progress("Revising the animation…");
-        var revised = await AiMotionMaker.Current.RefineFromClipAsync(Folder, clip, instruction, AiComponentKind.Animation, Model.Brand,
+        var revised = await AiMotionMaker.Current.RefineFromClipAsync(Folder, clip, instruction, AiComponentKind.Graphic, Model.Brand,
             step => progress(CopilotBrain.AnimationStep(step)), cancel);
         // Bring the result into the project's ai folder unless it's already there.
         string dest = Path.Combine(AiFolder, Path.GetFileName(revised.Folder.TrimEnd('\\', '/')));
@@ -480,7 +480,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             // The background is copied to the project folder root under its own name, and the
             // style refers to it by that bare name.
             File.Copy(path, Path.Combine(Folder, backdrop), overwrite: true);
-            doc.Style.Background = BackgroundKind.Plan;
+            doc.Style.Background = BackgroundKind.Image;
             doc.Style.BackgroundImage = backdrop;
             Model.Editor.ReplaceDocument(doc, joinPrevious: true);
             // A background spans the whole cut.
@@ -493,7 +493,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
         double duration = Math.Min(30, Math.Max(1, Num(a, "duration") ?? 4));
 
         bool fullscreen = placement == "fullscreen";
-        media.Placement = fullscreen ? MediaPlacement.Fill : MediaPlacement.Image;
+        media.Placement = fullscreen ? MediaPlacement.Fullscreen : MediaPlacement.Custom;
         var all = doc.Overlays ??= [];
         var clip = new OverlayClip
         {
@@ -528,7 +528,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             string.Equals(CopilotSettings.Raw(v), kindRaw, StringComparison.OrdinalIgnoreCase));
         byte[]? grounding = attachmentPaths.Count > 0 ? await Film.ScreenImage.JpegAsync(attachmentPaths[0], 1280) : null;
         var results = await new AiDesigner(Alletra.App.Claude.AiServices.Claude, Model.DesignPreviewer)
-            .MakeAsync(prompt, kind, grounding, grounding is not null, Model.Brand, count: 1, ct: cancel);
+            .MakeAsync(prompt, kind, grounding, grounding is not null, Model.Brand, count: 1, cancel: cancel);
         if (results.Count == 0) return GenerateOutcome.Failed("the design came back empty");
         var doc = CopilotActions.Clone(Model.Document);
         var all = doc.Overlays ??= [];
@@ -554,7 +554,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
         // Keep the brief and the kind on the media so the animation can be revised later.
         var media = clip.Media!.Copy();
         media.AiPrompt = prompt;
-        media.AiKind = AiComponentKinds.Raw(AiComponentKind.Animation);
+        media.AiKind = AiComponentKinds.Raw(AiComponentKind.Graphic);
         clip.Content = OverlayContent.Of(media);
         string placement = a["placement"] is JsonValue pv && pv.TryGetValue<string>(out var pl) ? pl : "over";
         return Place(clip, placement, CopilotActions.Numbers(a, "box", 4), start, duration);
@@ -577,7 +577,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             // Any layout that overlaps the zoomed run is dropped, so only the new zoom governs it.
             // A layout that merely touches its edges is kept.
             doc.Layouts = (doc.Layouts ?? [])
-                .Where(l => l.End <= ss || l.Start >= se).Append(new LayoutRange { Start = ss, End = se, Kind = LayoutKind.Zoom }).ToList();
+                .Where(l => l.End <= ss || l.Start >= se).Append(new LayoutRange { Start = ss, End = se, Kind = LayoutKind.Hide }).ToList();
         }
         if (placement == "freeze")
         {
@@ -585,7 +585,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             // built from the new slices. Reversing the order would retime against slices that
             // don't yet contain the hold.
             CopilotActions.InsertHold(doc, start, duration, map, SourceDuration);
-            CopilotActions.Retime(doc, map, new TimeMap(doc.Slices ?? []), rebaseAt: start, holdFor: duration);
+            CopilotActions.Retime(doc, map, new TimeMap(doc.Slices ?? []), holdAt: start, holdLength: duration);
         }
         double canvasAspect = Model.Editor.CanvasAspect;
         var media = clip.Media!.Copy();
@@ -606,7 +606,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             // example, hw = 1.333 × 0.8 / 1.778 / 2 = 0.3 and hh = 0.4, so the centre x is held to
             // [0.32, 0.68] and the centre y to [0.42, 0.58].
             double hw = aspect * h / canvasAspect / 2, hh = h / 2;
-            media.Placement = MediaPlacement.Image;
+            media.Placement = MediaPlacement.Custom;
             clip.Center = new Point(Math.Min(Math.Max(box[0], hw + 0.02), 0.98 - hw), Math.Min(Math.Max(box[1], hh + 0.02), 0.98 - hh));
             // Size is measured in screen heights, so a full-width clip is canvasAspect wide,
             // matching the fill branch below.
@@ -614,7 +614,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
         }
         else
         {
-            media.Placement = MediaPlacement.Fill;                               // the whole screen, full size
+            media.Placement = MediaPlacement.Fullscreen;                               // the whole screen, full size
             clip.Center = new Point(0.5, 0.5); clip.Size = new Size(canvasAspect, 1);
         }
         clip.Content = OverlayContent.Of(media);

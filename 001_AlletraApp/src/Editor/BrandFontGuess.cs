@@ -24,10 +24,10 @@ internal static class BrandFontGuess
         if (Any("serif", "georgia", "times", "garamond", "merriweather", "lora", "cormorant",
                 "instrument serif", "tiempos", "freight")) return FontChoice.Serif;
         if (Any("rounded", "nunito", "quicksand", "varela", "comfortaa")) return FontChoice.Rounded;
-        if (Any("futura", "avenir", "gotham", "montserrat", "poppins")) return FontChoice.Geometric;
+        if (Any("futura", "avenir", "gotham", "montserrat", "poppins")) return FontChoice.Futura;
         // Broad words such as "neue" and "space" sit late so the more specific rules above take
         // the name first.
-        if (Any("grotesk", "grotesque", "helvetica", "neue", "archivo", "space")) return FontChoice.Grotesque;
+        if (Any("grotesk", "grotesque", "helvetica", "neue", "archivo", "space")) return FontChoice.Grotesk;
         if (Any("display", "anton", "impact", "black")) return FontChoice.Display;
         return FontChoice.Sans;
     }

@@ -406,7 +406,7 @@ internal sealed class EditorModel : IDisposable
     }
 
     public void SelectAudio(Guid? id) =>
-        Select(id is { } i ? new Selection(SelectionKind.Sound, i) : Selection.None);
+        Select(id is { } i ? new Selection(SelectionKind.Audio, i) : Selection.None);
 
     private void OnChanged(bool timeline)
     {
@@ -575,7 +575,7 @@ internal sealed class EditorModel : IDisposable
         if (s.Kind != SelectionKind.None) Multi.Clear();
         Editor.Selection = s;
         // A layout has no lane of its own — its tab holds its settings — so selecting one opens the tab.
-        if (s.Kind == SelectionKind.Camera) Tab = InspectorTab.Camera;
+        if (s.Kind == SelectionKind.Layout) Tab = InspectorTab.Camera;
         // A mask selection plans the whole recording without zoom, so the boxes can be made anywhere.
         if ((s.Kind == SelectionKind.Mask) != planNoZoom) ScheduleRebuild();
         SelectionChanged?.Invoke();
@@ -585,7 +585,7 @@ internal sealed class EditorModel : IDisposable
     public ZoomRange? SelectedZoom => Selection.Kind == SelectionKind.Zoom
             ? Document.Zooms.FirstOrDefault(z => z.Id == Selection.Id)
             : null;
-    public LayoutRange? SelectedLayout => Selection.Kind == SelectionKind.Camera
+    public LayoutRange? SelectedLayout => Selection.Kind == SelectionKind.Layout
             ? Document.Layouts?.FirstOrDefault(l => l.Id == Selection.Id) : null;
     public MaskRange? SelectedMask => Selection.Kind == SelectionKind.Mask
             ? Document.Masks?.FirstOrDefault(m => m.Id == Selection.Id) : null;
@@ -618,7 +618,7 @@ internal sealed class EditorModel : IDisposable
     }
 
     /// A layout from the playhead; it owns its own range.
-    public void AddLayoutAtPlayhead(LayoutKind kind = LayoutKind.BackgroundOnly)
+    public void AddLayoutAtPlayhead(LayoutKind kind = LayoutKind.Fullscreen)
     {
         Editor.AddLayout(Playhead, kind);
         SelectionChanged?.Invoke();
@@ -726,7 +726,7 @@ internal sealed class EditorModel : IDisposable
                 NaturalSize = new Size(1920, 1080),
                 SourceDuration = c.Duration,
                 Volume = 0,
-                Placement = MediaPlacement.Margin,
+                Placement = MediaPlacement.Custom,
                 Corner = 0,
                 Shadow = 0,
                 KenBurns = false,
@@ -755,7 +755,7 @@ internal sealed class EditorModel : IDisposable
                 }
                 // A margin-placed clip is resized to the canvas aspect. Other placements keep
                 // their box.
-                var keepsFrame = media != null && media.Placement != MediaPlacement.Margin;
+                var keepsFrame = media != null && media.Placement != MediaPlacement.Custom;
                 Editor.UpdateOverlay(id, clip =>
                 {
                     clip.Content = OverlayContent.Of(source);
@@ -874,21 +874,21 @@ internal sealed class EditorModel : IDisposable
             };
             if (media.IsVideo)
             {
-                // The video track's rest position: the same transition on entry and exit.
-                clip.TransitionIn = SceneTransition.Cut;
-                clip.TransitionOut = SceneTransition.Cut;
+                // The video track's rest position: a plain cut on entry and exit (no transition).
+                clip.TransitionIn = null;
+                clip.TransitionOut = null;
                 clip.TransitionDuration = 0.5;
             }
             else
             {
                 // A still gets its own slow motion and an animated entry.
                 var still = media.Copy();
-                still.Placement = MediaPlacement.Margin;
+                still.Placement = MediaPlacement.Custom;
                 still.KenBurns = true;
                 clip.Content = OverlayContent.Of(still);
                 // Fit within 0.9 of the frame's height, keeping the picture's aspect.
                 clip.Size = new Size(0.9, 0.9 * media.NaturalSize.Height / Math.Max(media.NaturalSize.Width, 1));
-                clip.Enter = OverlayAnimation.ZoomBlur;
+                clip.Enter = OverlayAnimation.Zoom;
             }
             InsertOverlay(clip);
             cursor = clip.End;
@@ -898,7 +898,7 @@ internal sealed class EditorModel : IDisposable
 
     /// Plays a little way into an overlay's entry, or a little before its exit, then stops. A
     /// double-click preview should show the chosen animation.
-    public void PreviewOverlay(Guid id, bool ending)
+    public void PreviewOverlay(Guid id, bool ending = false)
     {
         var clip = Editor.Layers.FirstOrDefault(o => o.Id == id);
         if (clip is null) return;
@@ -1091,10 +1091,10 @@ internal sealed class EditorModel : IDisposable
         {
             case SelectionKind.Zoom: Editor.RemoveZoom(Selection.Id); break;
             case SelectionKind.Clip: Editor.RemoveClip(Selection.Id); break;
-            case SelectionKind.Camera: Editor.RemoveLayout(Selection.Id); break;
+            case SelectionKind.Layout: Editor.RemoveLayout(Selection.Id); break;
             case SelectionKind.Mask: Editor.RemoveMask(Selection.Id); break;
             case SelectionKind.Overlay: Editor.RemoveOverlay(Selection.Id); break;
-            case SelectionKind.Sound: Editor.RemoveAudio(Selection.Id); break;
+            case SelectionKind.Audio: Editor.RemoveAudio(Selection.Id); break;
         }
         SelectionChanged?.Invoke();
     }
@@ -1429,7 +1429,7 @@ internal sealed class EditorModel : IDisposable
 
     private Guid? SingleItem => Selection.Kind switch
     {
-        SelectionKind.Overlay or SelectionKind.Sound => Selection.Id,
+        SelectionKind.Overlay or SelectionKind.Audio => Selection.Id,
         _ => null,
     };
 
@@ -1552,7 +1552,7 @@ internal sealed class EditorModel : IDisposable
         // It will not start without a composition, while one is already running, or when the plan
         // does not allow it.
         if (!CanRenderMaster || MasterProgress is not null
-            || !Billing.Shared.Allows(Feature.MasterDownload)) return;
+            || !Billing.Shared.Allows(Feature.Master4K)) return;
         MasterProgress = 0;
         Binder.Refresh();
         // Kept so CancelMaster can stop the render. A cancel shows no toast.
@@ -2149,7 +2149,7 @@ internal sealed class EditorModel : IDisposable
             {
                 Format = ExportOptions.FormatKind.Mp4,
                 Codec = ExportOptions.CodecKind.H264,
-                Quality = ExportOptions.QualityKind.Balanced,
+                Quality = ExportOptions.QualityKind.Social,
                 Height = 1080,
                 Fps = 30,
                 Subtitles = null,

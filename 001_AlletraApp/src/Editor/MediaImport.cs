@@ -144,6 +144,22 @@ internal sealed class Preset
         }
     }
 
+    /// Every saved look, in name order; a file that can't be read is left out.
+    public static List<Preset> All()
+    {
+        var looks = new List<Preset>();
+        foreach (var file in Directory.EnumerateFiles(Folder, "*.mazicpreset"))
+        {
+            try
+            {
+                if (System.Text.Json.JsonSerializer.Deserialize<Preset>(File.ReadAllText(file), AlletraJson.Compact) is { } look)
+                    looks.Add(look);
+            }
+            catch (Exception e) when (e is IOException or System.Text.Json.JsonException) { }
+        }
+        return looks.OrderBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+    }
+
     /// Save under the look's own name.
     public void Save()
     {

@@ -12,6 +12,7 @@ using Windows.Media.MediaProperties;
 using Windows.Media.Transcoding;
 using Windows.Storage;
 using Windows.Storage.Streams;
+using Buffer = System.Buffer;
 
 namespace Alletra.App.Film;
 

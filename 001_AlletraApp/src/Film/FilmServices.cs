@@ -43,9 +43,9 @@ public sealed record VoiceLine(string Text, double Start, double? At, double? Du
 sealed class UnavailableClaude : IClaude
 {
     public Task<ClaudeReply> CompleteAsync(ClaudeRequest request, CancellationToken cancel = default)
-        => throw new ClaudeFailure("Claude isn't connected: add your Claude account or API key in Settings → Integrations.", ClaudeErrorKind.Authentication);
+        => throw new ClaudeFailure("Claude isn't connected: add your Claude account or API key in Settings → Integrations.", ClaudeErrorKind.Auth);
     public IAsyncEnumerable<ClaudeStreamItem> StreamAsync(ClaudeRequest request, CancellationToken cancel = default)
-        => throw new ClaudeFailure("Claude isn't connected: add your Claude account or API key in Settings → Integrations.", ClaudeErrorKind.Authentication);
+        => throw new ClaudeFailure("Claude isn't connected: add your Claude account or API key in Settings → Integrations.", ClaudeErrorKind.Auth);
 }
 
 /// Timestamped progress lines, at most once per change.

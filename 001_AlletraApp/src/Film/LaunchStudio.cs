@@ -261,14 +261,14 @@ internal static class LaunchStudio
             var ui = 0;   // deal captures in turn, one to each UI moment, cycling
             foreach (var s in scenes)
             {
-                if (s.Template == LaunchTemplate.MockBrand && logoFile is not null)
+                if (s.Template == LaunchTemplate.LogoReveal && logoFile is not null)
                     s.Images = [logoFile];
-                if (s.Template == LaunchTemplate.Still && shots.Count > 0)
+                if (s.Template == LaunchTemplate.UiFlyover && shots.Count > 0)
                     s.Images = [shots[^1]];
                 // The `or` patterns group together before `&&`, so this reads as "one of the three
                 // UI templates, and at least one analysed shot". With no shots these scenes keep
                 // whatever images they already had.
-                if (s.Template is LaunchTemplate.Parts or LaunchTemplate.Flip or LaunchTemplate.Zooms && analyzed.Count > 0)
+                if (s.Template is LaunchTemplate.UiDecompose or LaunchTemplate.UiAssemble or LaunchTemplate.UiTour && analyzed.Count > 0)
                 {
                     // Captures are dealt in turn and wrap around. With three UI scenes and two
                     // analysed screenshots, the scenes get shots 0, 1, 0, so every scene gets an
@@ -288,7 +288,7 @@ internal static class LaunchStudio
                 AreaWidth = 1920,
                 AreaHeight = 1080,
                 // One cursor sample held centre-frame at the end.
-                Moves = [new MouseSample(total, 960, 540)],
+                Moves = [new MouseSample(total, 960, 540, 0)],
             };
             var document = new ProjectDocument { Name = name + " Launch", CreatedAt = DateTime.UtcNow };
             document.Style.ShowCursor = false; // nothing was recorded — there's no cursor to show
@@ -299,7 +299,7 @@ internal static class LaunchStudio
             document.Style.Inset = 0;
             document.Style.MotionBlurAmount = 0;
             document.Style.Background = BackgroundKind.Solid;
-            document.Style.Aspect = OutputAspect.Reels;
+            document.Style.Aspect = OutputAspect.Vertical;
             document.Zooms = [];
             document.Brand = kit;
             document.Overlays = clips;
@@ -317,7 +317,7 @@ internal static class LaunchStudio
             foreach (var clip in clips.Skip(1))
                 document.Audio.Add(new AudioClip
                 {
-                    Track = 1, Kind = AudioKind.Sfx, Name = "Whoosh", File = "library:whoosh",
+                    Track = 1, Kind = AudioKind.Effect, Name = "Whoosh", File = "library:whoosh",
                     Start = Math.Max(0, clip.Start - 0.2), Duration = 0.7, SourceDuration = 0.7,
                     Volume = 0.35, Duck = false,
                 });

@@ -38,7 +38,7 @@ public static partial class MotionDirector
         if (resuming)
         {
             runLog.Note("RESUMING an interrupted run — finished steps: "
-                + string.Join(", ", FilmResume.Order.Where(resume.Done)));
+                + string.Join(", ", FilmResume.Order.Where(resume.Current.Steps.ContainsKey)));
             report("Picking up where the film left off…");
         }
         FilmPage.InstallRuntime(folder, resuming);
@@ -58,7 +58,7 @@ public static partial class MotionDirector
         LockCoverage? lockCoverage = null;
         if (lockFound is not null)
         {
-            lockCoverage = await Task.Run(() => LockCoverage.Of(lockFound, b), cancel);
+            lockCoverage = await Task.Run(() => BrandLockRuntime.Coverage(b, lockFound), cancel);
             LockCoverage.Save(lockCoverage, folder);
             runLog.Note($"brand lock coverage: {string.Join("\n  ", lockCoverage.Report)}");
         }
@@ -129,6 +129,9 @@ public static partial class MotionDirector
             }
         }
         var models = new Dictionary<int, (List<JsonObject> Screens, JsonObject? Logical)>();
+        async Task<(int, (List<JsonObject>, JsonObject?))> DesignProductScreens(int i) =>
+            (i, await FilmServices.Studio.ScreenModels(b.Assets[i], maps.GetValueOrDefault(i) ?? new(), b.Product, run.Catalog.Item1,
+                b.AssetNotes.GetValueOrDefault(b.Assets[i]), mode.Designer));
         if (mode.Showcase && b.Assets.Count > 0 && !lean)
         {
             report("Designing your product screens…");
@@ -224,7 +227,7 @@ public static partial class MotionDirector
             {
                 var beatFacts = $"{Inv(music.Grid.Bpm, "0")} BPM, beat {Inv(music.Grid.BeatLength, "0.000")}s, film {Inv(music.Length, "0.0")}s; " +
                     $"drops at {string.Join(", ", music.Drops.Select(d => Inv(d, "0.0") + "s"))}; " +
-                    $"sections {string.Join(" | ", music.Sections.Select(s => $"{s.Name} {Inv(s.Start, "0.0")}–{Inv(s.End, "0.0")}s"))}";
+                    $"sections {string.Join(" | ", music.Sections.Select(s => $"{s.name} {Inv(s.start, "0.0")}–{Inv(s.end, "0.0")}s"))}";
                 var pass = await designPass.Run(new DesignPassInput(b, folder, sysNode, beatFacts, "", true, "", true, 0, "", lockCoverage),
                     report, cancel);
                 if (pass is not null && pass.Boards > 0)
@@ -327,10 +330,10 @@ public static partial class MotionDirector
         string Context() =>
             $"{(string.IsNullOrWhiteSpace(b.Script) ? "" : b.Script + "\n")}" +
             $"{(string.IsNullOrWhiteSpace(b.Product) ? "" : "Product: " + b.Product + "\n")}" +
-            $"{(b.AppUrl is null ? "" : "App: " + b.AppUrl + "\n")}" +
-            $"{(string.IsNullOrWhiteSpace(b.Features) ? "" : "Features: " + b.Features + "\n")}" +
-            $"{(b.Colors.Count == 0 ? "" : "Brand colors (use them): " + string.Join(", ", b.Colors) + "\n")}" +
-            $"{(b.MakeCaption ? "There is a separate writing pass for the final poster after you — just tell and show; do not put the slogan, the product line or the video url on screen." : "")}";
+            $"{(string.IsNullOrWhiteSpace(b.Url) ? "" : "App: " + b.Url + "\n")}" +
+            $"{(b.Features.Count == 0 ? "" : "Features: " + string.Join(", ", b.Features) + "\n")}" +
+            $"{"Brand colors (use them): " + b.Accent + ", " + b.Accent2 + "\n"}" +
+            $"{(DirectorFlags.PosterAndCaption ? "There is a separate writing pass for the final poster after you — just tell and show; do not put the slogan, the product line or the video url on screen." : "")}";
         if (!agentMade && mode.FilmAgent && run.BoardList.Length > 0)
         {
             try
@@ -338,7 +341,7 @@ public static partial class MotionDirector
                 FilmPage.Write(b, music, "// The film agent writes the film here.\n", folder, mode, energy);
                 code = await FilmAgent.Run(new FilmAgentInput(
                     b, folder, music.Length, Context() + AssetText(assetList), voiceText, run.System(folder),
-                    review is null ? null : u => Recheck(null, u, review),
+                    review is null ? null : u => review(u),
                     ""), report, cancel);
                 agentMade = true;
                 runLog.Note("film agent: done");
@@ -409,7 +412,7 @@ public static partial class MotionDirector
         if (resume.Valid("render") is null || resume.Valid("mix") is null)
         {
             await RenderFilm(folder, video, quality, music, voiceover, voWords, posterT,
-                t => Handoff.Waiting(t, report), cancel);
+                t => report($"Rendering… {(int)(t * 100)}%"), cancel);
             resume.Finish("render", new[] { "film.mp4", "film.js", "index.html" });
             report("Mixing sound…");
             resume.Finish("mix", new[] { "film.mp4" });
@@ -417,5 +420,13 @@ public static partial class MotionDirector
         resume.Complete();
         runLog.Step("Done");
         return new Film(folder, video);
+    }
+
+    /// <summary>Writes the brand logo into the assets as logo.png; its pixel size, or null when it can't be read.</summary>
+    static async Task<(int, int)?> WriteLogo(string logo, string assetDir)
+    {
+        if (await ScreenImage.LoadAsync(logo) is not { } image) return null;
+        await File.WriteAllBytesAsync(Path.Combine(assetDir, "logo.png"), Png.Encode(image.Rgba, image.Width, image.Height));
+        return (image.Width, image.Height);
     }
 }

@@ -43,7 +43,13 @@ public static partial class MotionDirector
         var notes = new Dictionary<string, string>(); // original path → file note
         var total = 0;
         async Task<string> Art(string path, string stem)
-            => await ScreenHiding.CleanAsync(path, dir, stem, cancel, n => { notes[path] = n; if (n.Length > 0) total += n.Split(", ").Length; });
+        {
+            // The blurred copy keeps the image's name under dir/stem; the note says how many spots were hidden.
+            var output = Path.Combine(dir, stem, Path.GetFileName(path));
+            var n = await PrivacyScrub.ScrubAsync(path, output, cancel);
+            if (n > 0) { notes[path] = $"{n} private details are blurred; never show or mention them"; total += n; }
+            return output;
+        }
         var assets = new List<string>();
         foreach (var x in b.Assets) assets.Add(await Art(x, "assets"));
         var screens = new List<string>();
@@ -196,6 +202,21 @@ public static partial class MotionDirector
         return code;
     }
 
+    /// <summary>
+    /// Polishes the cut from its stills and the critic's notes. A polish that drops content, or that
+    /// the runtime can't play, is put back to the working cut.
+    /// </summary>
+    static async Task Polish(Run run, FilmBrief b, MusicPlan music, string folder, IReadOnlyList<double> energy,
+        FilmChecks.StillSet stills, string critic, Action<string> set, Func<string> get, CancellationToken cancel)
+    {
+        var code = get();
+        var polished = await Critique(run, code, stills, b, music, critic, cancel);
+        if (polished == code || !KeepsContent(polished, code, b)) return;
+        FilmPage.Write(b, music, polished, folder, run.Mode, energy);
+        if (await FilmChecks.Check(folder, cancel) is not null) { FilmPage.Write(b, music, code, folder, run.Mode, energy); return; }
+        set(polished);
+    }
+
     static string AssetText(IReadOnlyList<AssetInfo> assets)
         => FilmPrompts.Assets(assets.Select(a => (a.Id, a.Width, a.Height, a.Notes)).ToList());
 
@@ -228,7 +249,7 @@ public static partial class MotionDirector
         Music: {(int)m.Grid.Bpm} BPM, beat = {m.Grid.BeatLength.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)}s, bar = {bar.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)}s.
         Film length must be exactly {m.Length.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}s = {(int)Math.Round(m.Length / bar)} bars (sum of scene durations).
         Drops / energy landings (biggest moments) at: {string.Join(", ", m.Drops.Select(d => d.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "s"))}.
-        Song sections (film time): {string.Join(" | ", m.Sections.Select(s => $"{s.label} {s.start.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}–{s.end.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}s"))}.
+        Song sections (film time): {string.Join(" | ", m.Sections.Select(s => $"{s.name} {s.start.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}–{s.end.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}s"))}.
         Downbeats (bar lines, film time): {string.Join(", ", m.Grid.Downbeats.Take(64).Select(d => d.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)))}.
         M.music holds all of this at runtime.
 

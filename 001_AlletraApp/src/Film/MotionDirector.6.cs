@@ -209,7 +209,7 @@ public static partial class MotionDirector
             var stills = await FilmChecks.Stills(folder, cancel);
             // Frames caught mid-motion are excluded, so the frame index the model returns counts
             // only the settled frames.
-            var settled = stills.Frames.Where(f => !stills.Mid.Contains(f.At)).ToList();
+            var settled = stills.Frames.Where(f => !stills.Mid.Contains(f.Time)).ToList();
             // With no settled frame there is nothing to pick from, so no caption file is written
             // either.
             if (settled.Count == 0) return null;
@@ -218,8 +218,8 @@ public static partial class MotionDirector
             {
                 // Each image is preceded by its index and time so the model's "frame" number can
                 // be mapped back to settled[i].
-                content.Add(ClaudeContent.Text($"Frame {i} ({Inv(settled[i].At, "0.00")}s):"));
-                var block = await FilmImages.BlockAsync(settled[i].Jpeg, settled[i].W, settled[i].H, 640);
+                content.Add(ClaudeContent.Text($"Frame {i} ({Inv(settled[i].Time, "0.00")}s):"));
+                var block = await FilmImages.BlockAsync(settled[i].Px, settled[i].W, settled[i].H, 640);
                 // A frame whose image block could not be built is skipped, but its index label
                 // stays, keeping indices aligned with settled.
                 if (block != null) content.Add(block);
@@ -243,7 +243,7 @@ public static partial class MotionDirector
             // An index outside 0..settled.Count-1, or a non-integer value, gives null instead of
             // throwing.
             return j["frame"] is JsonValue v && v.TryGetValue<int>(out var fi) && fi >= 0 && fi < settled.Count
-                ? settled[fi].At : null;
+                ? settled[fi].Time : null;
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception) { return null; } // best effort — never gates the approved film
@@ -390,7 +390,7 @@ public static partial class MotionDirector
         try
         {
             for (var i = 0; i < b.Screenshots.Count; i++)
-                all.AddRange(await FilmServices.Studio.RebuildUi(b.Screenshots[i], i, b));
+                all.AddRange(await FilmServices.Studio.RebuildUi(b.Screenshots[i], i, b, null));
             for (var i = 0; i < b.Assets.Count; i++) // the brief's assets the same way, each named by its asset id
                 all.AddRange(await FilmServices.Studio.RebuildUi(b.Assets[i], 100 + i, b, AssetId(b.Assets[i])));
         }

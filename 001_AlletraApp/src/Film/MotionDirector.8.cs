@@ -18,6 +18,10 @@ public static partial class MotionDirector
 {
 	private sealed partial class Cues
 	{
+		/// <summary>The one cue library; its Open is kept in Opener once the first mix asks for it.</summary>
+		internal static readonly Cues Instance = new();
+		internal static Func<string, (IAudioSource, double, System.IDisposable)?>? Opener;
+
 		internal (IAudioSource, double, System.IDisposable)? Open(string id)
 		{
 			var file = SoundLibrary.EnsureFile(SoundFiles.Folder, id);

@@ -23,55 +23,14 @@ public static partial class MotionDirector
         Action<double> progress, CancellationToken cancel)
     {
         var readers = new List<AudioReader>();
+        var mix = new MixBuilder { readers = readers, music = music, voiceover = voiceover, words = words };
         try
         {
-            await FilmRenderer.ExportAsync(folder, video, quality, FilmMix, posterTime, progress, cancel);
+            await FilmRenderer.ExportAsync(folder, video, quality, mix.Mix, posterTime, progress, cancel);
         }
         finally
         {
             foreach (var r in readers) r.Dispose();
-        }
-
-        FilmMix FilmMix(double duration, IReadOnlyList<SfxEvent> sfx)
-        {
-            var events = new List<MusicEvent>();
-            if (music != null)
-                events.AddRange(MusicPlanner.Plan(music, duration,
-                    voice: voiceover == null ? [] : VoiceoverPlanner.Vocal(voiceover, words),
-                    cuts: sfx.Select(e => e.At).ToList()));
-            if (voiceover != null)
-                events.AddRange(VoiceoverPlanner.Plan(voiceover, words, 0, duration));
-
-            var bed = events.Count > 0
-                ? TrackRenderer.FromEvents(events, rate: quality.Fps, channels: quality.Channels, duration: duration,
-                    reverb: true, loudnessTarget: -14,
-                    assets: new AssetResolver([Path.Combine(folder, "assets"), Path.Combine(folder, "..", "sfx")]))
-                : null;
-            if (bed == null && music?.Track != null)
-            {
-                var m = AudioReader.Open(music.Track, quality.Channels, music.TrimStart, music.TrimEnd);
-                if (m != null) { readers.Add(m); bed = VideoMix.Track(m, 0); }
-            }
-
-            AudioReader v = null;
-            TrackMix narrators = null;
-            if (voiceover != null)
-            {
-                v = AudioReader.Open(voiceover, quality.Channels);
-                if (v != null) readers.Add(v);
-                if (v == null)
-                {
-                    var am = AI.AiMedia.MediaFor(voiceover); // an ai: narration
-                    if (am != null) narrators = TrackRenderer.FromEvents(
-                        VoiceoverPlanner.Plan(voiceover, words, 0, duration), rate: quality.Fps, channels: quality.Channels);
-                }
-            }
-
-            if (bed == null && v == null && narrators == null) return null;
-
-            var ai = v != null ? Speech.Segments(words) : [];
-            return new FilmMix([.. new[] { bed, v != null ? VideoMix.Track(v, 0) : narrators }.OfType<IAudioSource>()],
-                duration, v?.Duration ?? 0, [0, 0.3, 0.5, 0.7], ai.Count > 0 ? ai : null);
         }
     }
 

@@ -36,12 +36,12 @@ internal static class ScreenshotAnalyzer
 
         // OCR boxes come back in pixels of the loaded image, hence the division by its width and
         // height below.
-        var lines = await ScreenImage.OcrAsync(image.Value.bgra, image.Value.w, image.Value.h);
+        var lines = await ScreenImage.OcrAsync(image.Value.Rgba, image.Value.Width, image.Value.Height);
         // Express OCR boxes in the same fraction space Claude uses.
         var frac = lines
             .Select(l => new Rect(
-                l.Box.X / image.Value.w, l.Box.Y / image.Value.h,
-                l.Box.Width / image.Value.w, l.Box.Height / image.Value.h));
+                l.Box.X / image.Value.Width, l.Box.Y / image.Value.Height,
+                l.Box.Width / image.Value.Width, l.Box.Height / image.Value.Height));
         return ScreenParts.FromTextLines(frac);
     }
 
@@ -69,7 +69,7 @@ internal static class ScreenshotAnalyzer
                         "Reply with JSON only: {\"parts\":[{\"name\":\"Inbox list\",\"role\":\"list\",\"box\":[x,y,width,height]}]} " +
                         "where box values are fractions 0–1 of the image width/height, origin top-left. " +
                         "Roles: sidebar, list, card, chart, input, button, panel, header, modal, toolbar.")],
-                    model: "claude-sonnet-5-5", maxTokens: 1500, logTag: "screenshotAnalyzer", ct: cancel));
+                    model: "claude-sonnet-5-5", maxTokens: 1500, purpose: "screenshotAnalyzer", cancel: cancel));
             return ScreenParts.Parse(json);
         }
         catch (OperationCanceledException) { throw; }

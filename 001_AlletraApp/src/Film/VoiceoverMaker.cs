@@ -109,7 +109,7 @@ internal static class VoiceoverMaker
     // The narration's audio as mono float at 48 kHz.
     public static float[] Decode(string path, CancellationToken cancel = default)
     {
-        using var r = AudioReader.Open(path) ?? throw new ClaudeFailure("The narration couldn't be read.");
+        using var r = AudioReader.Open(path, 0) ?? throw new ClaudeFailure("The narration couldn't be read.");
         var chunks = new List<float[]>();
         // 96,000 floats hold 48,000 stereo frames, one second at 48 kHz.
         var buffer = new float[96000];

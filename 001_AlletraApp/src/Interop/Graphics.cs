@@ -120,7 +120,7 @@ internal sealed class Graphics
     public static ID3D11Texture2D TextureFrom(IDirect3DSurface surface)
     {
         // The returned pointer already holds a reference, which the wrapper takes over.
-        var access = surface.As<IDirect3DDxgiInterfaceAccess>();
+        var access = CastExtensions.As<IDirect3DDxgiInterfaceAccess>(surface);
         Guid iid = typeof(ID3D11Texture2D).GUID;
         return new ID3D11Texture2D(access.GetInterface(ref iid));
     }

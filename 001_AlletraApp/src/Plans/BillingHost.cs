@@ -44,16 +44,18 @@ internal static class BillingHost
             return new Billing(
                 cloud: Cloud.Shared,
                 http: AiServices.Http,
-                store: new SettingsPreferences(),
-                open: Open,
-                dispatch: a =>
+                prefs: new SettingsPreferences(),
+                openUrl: Open,
+                post: a =>
                 {
                     // Work already on the UI thread runs at once; anything else is queued to the
                     // dispatcher.
                     if (dispatcher.HasThreadAccess) a();
                     else dispatcher.TryEnqueue(() => a());
                 },
-                developerHooks: () => CloudConfig.IsLocal && DeveloperHooks);
+                // The local cloud's conveniences (a paywall preview, a key from the environment) are
+                // for UI tests only.
+                isLocal: () => CloudConfig.IsLocal && DeveloperHooks);
         };
 
         var billing = Billing.Shared;
@@ -129,7 +131,7 @@ internal static class BillingHost
     {
         try
         {
-            await Billing.Shared.ReturnedFromCheckoutAsync(url, poll: null, 15);
+            await Billing.Shared.ReturnedFromCheckoutAsync(url, pause: null, 15);
         }
         catch (Exception e) { CrashLog.Write("returning from checkout", e); }
     }

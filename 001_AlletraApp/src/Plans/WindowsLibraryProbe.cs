@@ -43,7 +43,7 @@ internal sealed class WindowsLibraryProbe : ILibraryProbe
                         bitmap = await CanvasBitmap.LoadAsync(Graphics.Shared.Canvas, path);
                         break;
                     default:
-                        using (var audio = AudioReader.Open(path))
+                        using (var audio = AudioReader.Open(path, 0))
                             return new ProbedFile { Duration = audio is { Duration: > 0 } ? audio.Duration : null };
                 }
 

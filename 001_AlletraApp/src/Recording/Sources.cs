@@ -135,7 +135,7 @@ internal static class Sources
                 return true; // an owned window (dialog / flyout); the owner appears on its own
             }
 
-            _ = GetWindowThreadProcessId(h, out var pid);
+            GetWindowThreadProcessId(h, out var pid);
             if (pid == own)
             {
                 return true;

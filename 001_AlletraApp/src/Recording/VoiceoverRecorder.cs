@@ -204,7 +204,7 @@ internal sealed class VoiceoverRecorder
 
         var clip = new AudioClip
         {
-            Kind = AudioKind.Voiceover,
+            Kind = AudioKind.Voice,
             Name = "Voiceover",
             File = $"audio/{Path.GetFileName(placedPath)}",
             Start = startTime,

@@ -158,7 +158,7 @@ internal sealed class Compositor : IDisposable
         // Pinned blur masks, overlays that need the frame behind them, and bubble captions all
         // sample the mask-free frame. Composed is therefore only filled on frames that need it.
         if (plan.Masks.Any(m => m.Pinned && m.Kind == MaskKind.Blur) || OverlayPainter.NeedsFrameBehind(plan)
-            || plan.Caption?.Style == CaptionStyle.Bubble)
+            || plan.Caption?.Style == CaptionStyle.Glass)
         {
             // Lower thirds float over the zoomed-away screen, so their pill needs the backdrop.
             composed ??= new CanvasRenderTarget(device, W, H, 96);
@@ -568,7 +568,7 @@ internal sealed class Compositor : IDisposable
                     // outline.
                     continue;
                 }
-                case MaskKind.Opaque:
+                case MaskKind.Highlight:
                 {
                     // A spotlight: everything around the mask is dimmed.
                     var area = pinned ? new Rect(0, 0, plan.Width, plan.Height) : ToRect(plan.Content);
@@ -682,7 +682,7 @@ internal sealed class Compositor : IDisposable
         if (plan.InsetPx > 0.5)
         {
             var inset = Rgba.Parse(style.InsetColor);
-            inset.A = style.InsetOpacity;
+            inset = inset with { A = style.InsetOpacity };
             // The inset colour takes its alpha from the style's opacity, replacing the parsed
             // alpha.
             ds.FillRoundedRectangle(fr, (float)plan.Radius, (float)plan.Radius, ToColor(inset));
@@ -720,7 +720,7 @@ internal sealed class Compositor : IDisposable
         // built-in art for that enum value.
         ICanvasImage? art = c.MacKind != null
             ? MacArt(c.MacKind)
-            : c.Art == CursorArt.Custom && cursorImages.TryGetValue(c.ImageId, out var custom) ? custom : Art(c.Art);
+            : c.Art == CursorArt.Recorded && cursorImages.TryGetValue(c.ImageId, out var custom) ? custom : Art(c.Art);
         if (art == null) return;
         var bounds = art.GetBounds(ds);
         // The art at its on-screen size, about the hotspot, then squish, rotation, position and the camera.
@@ -733,7 +733,7 @@ internal sealed class Compositor : IDisposable
         // The map already contains the camera, so the session transform must be identity here.
         ds.Transform = Matrix3x2.Identity;
 
-        if (c.Art == CursorArt.Arrow && c.MacKind == null)
+        if (c.Art == CursorArt.Highlight && c.MacKind == null)
         {
             // A soft yellow halo under the cursor, drawn in canvas space so it zooms with the camera.
             var center = Vector2.Transform(new Vector2((float)c.Position.X, (float)c.Position.Y), cam);
@@ -895,14 +895,14 @@ internal sealed class Compositor : IDisposable
     {
         if (arts.TryGetValue(art, out var cached)) return cached;
         CanvasRenderTarget bitmap;
-        if (art is CursorArt.Click or CursorArt.Hold)
+        if (art is CursorArt.Touch or CursorArt.Pointer)
         {
             // Click art is 128px and hold art 256px, each a centred circle with a margin for its
             // stroke.
-            bitmap = new CanvasRenderTarget(device, art == CursorArt.Click ? 128 : 256, art == CursorArt.Click ? 128 : 256, 96);
+            bitmap = new CanvasRenderTarget(device, art == CursorArt.Touch ? 128 : 256, art == CursorArt.Touch ? 128 : 256, 96);
             using var ds = bitmap.CreateDrawingSession();
             ds.Clear(Colors.Transparent);
-            if (art == CursorArt.Click)
+            if (art == CursorArt.Touch)
             {
                 ds.FillCircle(64, 64, 58, Color.FromArgb(140, 255, 255, 255));
                 ds.DrawCircle(64, 64, 58, Color.FromArgb(64, 0, 0, 0), 4);
@@ -921,7 +921,7 @@ internal sealed class Compositor : IDisposable
             using var ds = bitmap.CreateDrawingSession();
             ds.Clear(Colors.Transparent);
             ds.Transform = Matrix3x2.CreateScale(8);
-            var (fill, edge) = art == CursorArt.Light
+            var (fill, edge) = art == CursorArt.White
                 ? (Colors.White, Color.FromArgb(230, 0, 0, 0))
                 : (Colors.Black, Colors.White);
             using var path = new CanvasPathBuilder(ds);
@@ -945,7 +945,7 @@ internal sealed class Compositor : IDisposable
         var whole = new Rect(0, 0, W, H);
         switch (cut.Kind)
         {
-            case CutTransition.Fade: // fade through black, or through white for the flash.
+            case CutTransition.Dip: // fade through black, or through white for the flash.
             case CutTransition.Flash:
                 ds.DrawImage(frame);
                 var flash = cut.Kind == CutTransition.Flash;
@@ -956,7 +956,7 @@ internal sealed class Compositor : IDisposable
             case CutTransition.Blur:
                 ds.DrawImage(new GaussianBlurEffect { Source = frame, BlurAmount = (float)(x * 38 * H / 1080), BorderMode = EffectBorderMode.Hard });
                 break;
-            case CutTransition.Push: // a zoom into the centre with a zoom blur.
+            case CutTransition.Zoom: // a zoom into the centre with a zoom blur.
                 // The zoom pushes further on the side before the cut, 1.35 against 1.2 at full
                 // amount.
                 var scale = (float)(1 + (cut.Before ? 0.35 : 0.2) * x);
@@ -965,7 +965,7 @@ internal sealed class Compositor : IDisposable
                 ds.DrawImage(pushed);
                 ZoomBlur(ds, pushed, x * 18, W, H);
                 break;
-            case CutTransition.Slide: // a horizontal shift carried by motion blur.
+            case CutTransition.Whip: // a horizontal shift carried by motion blur.
                 // The slide direction flips across the cut. For example, x=1 at W=1920 moves the
                 // frame by 307 px.
                 var dx = (float)((cut.Before ? -1 : 1) * W * 0.16 * x);

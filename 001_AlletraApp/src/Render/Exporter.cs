@@ -135,7 +135,7 @@ internal sealed class Exporter
 			var doc = bundle.Document;
 			SoundFiles.Ensure(doc.Audio ?? new());
 			// The envelope walks the whole recording - only pay for it when some clip ducks under speech.
-			var env = doc.Audio?.Any(a => a.Kind == AudioKind.Narration && a.Duck && a.IsEnabled) == true
+			var env = doc.Audio?.Any(a => a.Kind == AudioKind.Voice && a.Duck && a.IsEnabled) == true
 					  ? VoiceEnvelope.Compute(bundle.VideoPath) : null;
 			var speech = env != null ? AudioPlan.SpeechSegments(env, 50, map) : new List<(double, double)>();
 			var bus = sounds.Open(AudioPlan.Build(doc, map.Duration, bundle.Folder, clip => SoundFiles.PathOf(clip, bundle.Folder), speech));
@@ -334,14 +334,14 @@ internal sealed class Exporter
 	{
 		// A machine without HEVC (plenty of Windows N boxes) refuses the encoding profile outright -
 		// fall back to H.264 rather than failing Export.
-		foreach (var codec in options.Codec == ExportOptions.CodecKind.HevcH264
-					   ? new[] { ExportOptions.CodecKind.HevcH264, ExportOptions.CodecKind.H264 }
+		foreach (var codec in options.Codec == ExportOptions.CodecKind.Hevc
+					   ? new[] { ExportOptions.CodecKind.Hevc, ExportOptions.CodecKind.H264 }
 					   : new[] { ExportOptions.CodecKind.H264 })
 		{
 			var profile = new MediaEncodingProfile
 			{
 				Container = new ContainerEncodingProperties { Subtype = MediaEncodingSubtypes.Mpeg4 },
-				Video = codec == ExportOptions.CodecKind.HevcH264 ? VideoEncodingProperties.CreateHevc()
+				Video = codec == ExportOptions.CodecKind.Hevc ? VideoEncodingProperties.CreateHevc()
 																  : VideoEncodingProperties.CreateH264(),
 				Audio = audio ? AudioEncodingProperties.CreateAac(48000, 2, 192000) : null
 			};

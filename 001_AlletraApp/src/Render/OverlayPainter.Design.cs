@@ -78,16 +78,16 @@ internal sealed partial class OverlayPainter
 
         switch (shape)
         {
-            case Alletra.Core.ShapeKind.Rectangle:
+            case Alletra.Core.ShapeKind.Rect:
             case Alletra.Core.ShapeKind.Spotlight:
                 return CanvasGeometry.CreateRectangle(creator, r);
             case Alletra.Core.ShapeKind.RoundedRect:
-            case Alletra.Core.ShapeKind.Frame:
+            case Alletra.Core.ShapeKind.Box:
                 // The corner radius is corner×unit, at least 12% of the short side for
                 // RoundedRect, and at most half the short side.
                 var rounding = Math.Min(Math.Max(corner * unit, shape == Alletra.Core.ShapeKind.RoundedRect ? Math.Min(r.Width, r.Height) * 0.12 : 0), Math.Min(r.Width, r.Height) / 2);
                 return CanvasGeometry.CreateRoundedRectangle(creator, r, (float)rounding, (float)rounding);
-            case Alletra.Core.ShapeKind.Pill:
+            case Alletra.Core.ShapeKind.Capsule:
                 var half = (float)(Math.Min(r.Width, r.Height) / 2);
                 return CanvasGeometry.CreateRoundedRectangle(creator, r, half, half);
             case Alletra.Core.ShapeKind.Circle:
@@ -106,12 +106,12 @@ internal sealed partial class OverlayPainter
                 path.AddLine(X(1), Y(0.5));
                 closed = false;
                 break;
-            case Alletra.Core.ShapeKind.Squiggle:
+            case Alletra.Core.ShapeKind.Underline:
                 path.BeginFigure(X(0), Y(0.6));
                 path.AddCubicBezier(new Vector2(X(0.35), Y(0)), new Vector2(X(0.7), Y(1)), new Vector2(X(1), Y(0.7)));
                 closed = false;
                 break;
-            case Alletra.Core.ShapeKind.Highlight:
+            case Alletra.Core.ShapeKind.Highlighter:
                 var slant = r.Height * 0.12;
                 // A parallelogram: the bottom-left and top-right corners are pulled in by 12% of
                 // the height.
@@ -189,11 +189,11 @@ internal sealed partial class OverlayPainter
         void Draw(CanvasDrawingSession d)
         {
             using var geometry = ShapePath(d, layer.Shape, r, unit, layer.Corner);
-            var outlineOnly = layer.Shape is Alletra.Core.ShapeKind.Ring or Alletra.Core.ShapeKind.Frame or Alletra.Core.ShapeKind.Line
-                or Alletra.Core.ShapeKind.CurvedArrow or Alletra.Core.ShapeKind.Squiggle;
+            var outlineOnly = layer.Shape is Alletra.Core.ShapeKind.Ring or Alletra.Core.ShapeKind.Box or Alletra.Core.ShapeKind.Line
+                or Alletra.Core.ShapeKind.CurvedArrow or Alletra.Core.ShapeKind.Underline;
             // Outline-only shapes get no fill, except a Frame that has no stroke and would
             // otherwise draw nothing.
-            if (brand.Resolve(layer.Fill).HasValue && (!outlineOnly || layer.Shape == Alletra.Core.ShapeKind.Frame && layer.Stroke is null))
+            if (brand.Resolve(layer.Fill).HasValue && (!outlineOnly || layer.Shape == Alletra.Core.ShapeKind.Box && layer.Stroke is null))
             {
                 if (brand.Resolve(layer.Fill2).HasValue)
                 {

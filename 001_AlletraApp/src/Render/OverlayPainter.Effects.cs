@@ -183,7 +183,7 @@ internal sealed partial class OverlayPainter
                 });
                 break;
 
-            case Alletra.Core.EffectKind.Stars:
+            case Alletra.Core.EffectKind.Dust:
                 Bounded(0.003 * H, d =>
                 {
                     for (var i = 0; i < (int)(70 * layer.Intensity); i++)
@@ -243,7 +243,7 @@ internal sealed partial class OverlayPainter
                 });
                 break;
 
-            case Alletra.Core.EffectKind.Emoji:
+            case Alletra.Core.EffectKind.EmojiRain:
                 {
                     var emoji = layer.Symbol.Length == 0 ? "🎉" : layer.Symbol;
                     Bounded(0, d =>
@@ -325,7 +325,7 @@ internal sealed partial class OverlayPainter
                 Vhs(ds, W, H, local, k, amount);
                 break;
 
-            case Alletra.Core.EffectKind.Shimmer:
+            case Alletra.Core.EffectKind.GlowFrame:
                 {
                     var inset = 0.018 * H;
                     var second = FromBrand(layer.Fill2, C(1, 0.37, 0.64, 1));

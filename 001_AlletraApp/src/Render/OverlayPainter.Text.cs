@@ -68,7 +68,7 @@ internal sealed partial class OverlayPainter
     {
         Alletra.Core.FontWeightChoice.Light => Microsoft.UI.Text.FontWeights.Light,
         Alletra.Core.FontWeightChoice.Regular => Microsoft.UI.Text.FontWeights.Normal,
-        Alletra.Core.FontWeightChoice.SemiBold => Microsoft.UI.Text.FontWeights.SemiBold,
+        Alletra.Core.FontWeightChoice.Semibold => Microsoft.UI.Text.FontWeights.SemiBold,
         Alletra.Core.FontWeightChoice.Bold => Microsoft.UI.Text.FontWeights.Bold,
         _ => Microsoft.UI.Text.FontWeights.Black,
     };

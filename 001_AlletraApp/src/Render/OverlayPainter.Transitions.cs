@@ -126,7 +126,7 @@ internal sealed partial class OverlayPainter
                 Paint(ds, a, full);
                 Paint(ds, b, full, e);
                 break;
-            case Alletra.Core.SceneTransition.Dissolve:
+            case Alletra.Core.SceneTransition.BlurDissolve:
                 var sigma = peak * 0.035 * H;
                 var blurredA = Blurred(a, sigma);
                 var blurredB = Blurred(b, sigma);
@@ -136,10 +136,10 @@ internal sealed partial class OverlayPainter
                 if (blurredA != a) (blurredA as IDisposable)?.Dispose();
                 if (blurredB != b) (blurredB as IDisposable)?.Dispose();
                 break;
-            case Alletra.Core.SceneTransition.Slide:
+            case Alletra.Core.SceneTransition.Push:
                 Push(ds, a, b, e, W, H);
                 break;
-            case Alletra.Core.SceneTransition.Swing:
+            case Alletra.Core.SceneTransition.Swipe:
                 var swing = peak * 0.09 * W;
                 // Near the ends the blur would be below 1 px, so a plain push is drawn.
                 if (swing < 1) { Push(ds, a, b, e, W, H); break; }
@@ -150,7 +150,7 @@ internal sealed partial class OverlayPainter
                     ds.DrawImage(blur);
                 }
                 break;
-            case Alletra.Core.SceneTransition.Zoom:
+            case Alletra.Core.SceneTransition.SlideOver:
                 var outScale = 1 - 0.06 * e;
                 ds.FillRectangle(full, Microsoft.UI.Colors.Black);
                 Paint(ds, a, full, 1, Around(outScale, 0, W, H));
@@ -168,7 +168,7 @@ internal sealed partial class OverlayPainter
                 using (ds.CreateLayer(1, clip))
                     ds.DrawImage(b, 0, (float)zoomTop);
                 break;
-            case Alletra.Core.SceneTransition.Rise:
+            case Alletra.Core.SceneTransition.ZoomThrough:
                 ds.FillRectangle(full, Microsoft.UI.Colors.Black);
                 Paint(ds, a, full, 1 - e, Around(1 + 0.6 * e, 0, W, H));
                 Paint(ds, b, full, e, Around(0.86 + 0.14 * e, 0, W, H));
@@ -211,7 +211,7 @@ internal sealed partial class OverlayPainter
                     ds.FillRectangle(full, border);
                 }
                 break;
-            case Alletra.Core.SceneTransition.Wipe:
+            case Alletra.Core.SceneTransition.SoftWipe:
                 Paint(ds, a, full);
                 var span = W + H;
                 // The diagonal wipe front runs from −0.2 to 1.2 of W+H, so it fully clears both
@@ -280,7 +280,7 @@ internal sealed partial class OverlayPainter
                     Paint(ds, b, full, (e - 0.5) * 2);
                 }
                 break;
-            case Alletra.Core.SceneTransition.Curtain:
+            case Alletra.Core.SceneTransition.PageCurl:
                 Paint(ds, b, full);
                 var edge = -0.1 * (W + H) + 1.2 * (W + H) * e;
                 using (var diag = Diagonal(ds, W, H, edge))
@@ -291,7 +291,7 @@ internal sealed partial class OverlayPainter
                     ds.DrawLine((float)edge, (float)H, (float)(edge + crest), (float)(H - crest), Black(0.3 * Math.Max(peak, 0.3)), (float)(0.008 * H));
                 }
                 break;
-            case Alletra.Core.SceneTransition.Reveal:
+            case Alletra.Core.SceneTransition.Ripple:
                 Paint(ds, a, full);
                 Paint(ds, b, full, e);
                 var haloRadius = Math.Sqrt(W * W + H * H) / 2 * e;

@@ -2,6 +2,7 @@ using System.IO;
 using Microsoft.Graphics.Canvas;
 using Microsoft.ML.OnnxRuntime;
 using Windows.Foundation;
+using Rect = Windows.Foundation.Rect;
 using Windows.Graphics.DirectX;
 using Alletra.Core;
 

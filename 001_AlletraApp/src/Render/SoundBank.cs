@@ -23,7 +23,7 @@ internal sealed class SoundBank : IDisposable
             // Duplicate specs with the same key share one reader and both appear in the result.
             if (!readers.TryGetValue(key, out var reader))
             {
-                var opened = AudioReader.Open(sound.Path);
+                var opened = AudioReader.Open(sound.Path, 0);
                 if (opened is null) continue;              // missing file is skipped
                 reader = readers[key] = opened;
             }

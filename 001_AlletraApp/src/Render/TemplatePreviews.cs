@@ -137,7 +137,7 @@ internal sealed class TemplatePreviews : IDisposable
         // Samples the middle of the template, but no later than 2.4 s for characters and 1.6 s for
         // others, e.g. a 2 s overlay is sampled at 1.0 s.
         FrameInto(bitmap, template, brand, Math.Min(template.Duration * 0.5,
-            template.Category == OverlayCategory.Character ? 2.4 : 1.6), plain || full);
+            template.Category == TemplateCategory.Stickers ? 2.4 : 1.6), plain || full);
         // Crude bound: the whole cache is dropped once it holds more than 160 entries, not just
         // the oldest one.
         if (stills.Count > 160) stills.Clear();
@@ -363,7 +363,7 @@ internal static class VoiceEnvelope
         // The lock only guards the dictionary; decoding runs outside it, so two callers can decode
         // the same file at once and the last result wins.
         lock (cache) if (cache.TryGetValue(videoPath, out var hit)) return hit;
-        using var reader = AudioReader.Open(videoPath);
+        using var reader = AudioReader.Open(videoPath, 0);
         if (reader is null) return null;      // decode refusal, never cached
         // 960 frames per value; the buffer holds 50 such hops of stereo samples, and the loop
         // treats it as interleaved L/R.

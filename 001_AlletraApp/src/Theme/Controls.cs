@@ -1,5 +1,3 @@
-using Alletra.App.Theme.Effects;
-using Alletra.Core.Settings;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -122,7 +120,7 @@ internal sealed class MiniSwitch : Grid
 
     public event Action? Toggled;
 
-    public void SetOn(bool value, bool animate)
+    public void SetOn(bool value, bool animate = true)
     {
         on = value;
         Background = on ? Tokens.AccentBrush : Tokens.PrimaryAt(0.16);

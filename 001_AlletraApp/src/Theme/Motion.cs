@@ -78,7 +78,7 @@ internal static class Motion
     }
 
     // ── Scale / Fade / Move / ScaleTo / GrowX
-    public static void Scale(UIElement e, double to, double response = .3, double damping = .8)
+    public static void Scale(UIElement e, double to = 1, double response = .3, double damping = .8)
     {
         // Scale pivots on CenterPoint. This sets it to the current layout size, so an element that
         // has not been measured yet, with ActualWidth 0, scales from its top-left corner.

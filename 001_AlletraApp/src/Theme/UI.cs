@@ -38,18 +38,33 @@ internal static class UI
 
     public static bool IsArtwork(DependencyObject element) => artwork.TryGetValue(element, out _);
 
-    public static TextBlock Text(string text, double size = 12, FontWeight? weight = null, Brush? brush = null, bool tabular = false)
+    /// <summary>
+    /// Themed text. Callers name the brush <paramref name="foreground"/> or <paramref name="color"/> and
+    /// even-width digits <paramref name="tabular"/> or <paramref name="mono"/>; <paramref name="export"/>
+    /// makes the value selectable so it can be copied out.
+    /// </summary>
+    public static TextBlock Text(string text, double size = 12, FontWeight? weight = null, Brush? foreground = null, bool tabular = false,
+        Brush? color = null, bool mono = false, bool center = false, bool export = false)
     {
         var t = new TextBlock
         {
             Text = text, FontSize = size, FontFamily = Tokens.Font,
-            FontWeight = weight ?? Microsoft.UI.Text.FontWeights.Normal, Foreground = brush ?? Tokens.Primary,
+            FontWeight = weight ?? Microsoft.UI.Text.FontWeights.Normal, Foreground = foreground ?? color ?? Tokens.Primary,
             TextTrimming = TextTrimming.CharacterEllipsis,
             TextLineBounds = TextLineBounds.Full,
             VerticalAlignment = VerticalAlignment.Center
         };
-        if (tabular) Microsoft.UI.Xaml.Documents.Typography.SetNumeralAlignment(t, Microsoft.UI.Xaml.FontNumeralAlignment.Tabular);
+        if (tabular || mono) Microsoft.UI.Xaml.Documents.Typography.SetNumeralAlignment(t, Microsoft.UI.Xaml.FontNumeralAlignment.Tabular);
+        if (center) t.TextAlignment = TextAlignment.Center;
+        if (export) t.IsTextSelectionEnabled = true;
         return t;
+    }
+
+    /// <summary>Sets something on an element inline and hands the element back.</summary>
+    public static T With<T>(this T element, Action<T> set)
+    {
+        set(element);
+        return element;
     }
 
     public static VectorIcon Icon(string sfSymbol, double size = 12, Brush? brush = null)
@@ -62,7 +77,7 @@ internal static class UI
         return s;
     }
 
-    public static StackPanel VStack(double spacing, params UIElement[] children)
+    public static StackPanel VStack(double spacing = 0, params UIElement[] children)
     {
         var s = new StackPanel { Orientation = Orientation.Vertical, Spacing = spacing };
         foreach (var c in children) s.Children.Add(c);
@@ -77,7 +92,7 @@ internal static class UI
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         g.Children.Add(leading);
-        if (trailing != null) { Grid.SetColumn(trailing, 1); g.Children.Add(trailing); }
+        if (trailing != null) { Grid.SetColumn((FrameworkElement)trailing, 1); g.Children.Add(trailing); }
         return g;
     }
 
@@ -159,14 +174,14 @@ internal static class UI
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(labelWidth) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         g.Children.Add(Text(label, 12, null, Tokens.SecondaryText));
-        Grid.SetColumn(control, 1); g.Children.Add(control);
+        Grid.SetColumn((FrameworkElement)control, 1); g.Children.Add(control);
         return g;
     }
 
     /// <summary>The repeated row: label · slider · reset icon · value readout. Double-tapping the
     /// readout or tapping the reset icon restores the default; the icon fades in when the value differs.</summary>
     public static StackPanel SliderRow(Binder binder, string label, Func<double> get, Action<double> set,
-        double min, double max, double @default, Func<double, string>? format = null, string? subtitle = null, bool commitOnRelease = false)
+        double min, double max, double @default = 0, Func<double, string>? format = null, string? subtitle = null, bool commitOnRelease = false)
     {
         format ??= v => $"{Math.Round(v * 100)}%";
         var slider = new MiniSlider(min, max);
@@ -403,8 +418,8 @@ internal static class UI
             // A new auto row is added each time a row starts, so a partly filled last row still
             // gets a row. columns must be positive, or the modulo throws.
             if (i % columns == 0) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Grid.SetRow(item, i / columns);
-            Grid.SetColumn(item, i % columns);
+            Grid.SetRow((FrameworkElement)item, i / columns);
+            Grid.SetColumn((FrameworkElement)item, i % columns);
             grid.Children.Add(item);
             i++;
         }
@@ -448,7 +463,7 @@ internal static class UI
             var c = Motion.Compositor;
             double radius = b is Border bd ? bd.CornerRadius.TopLeft
                 : b is Grid gd ? gd.CornerRadius.TopLeft
-                : b is Control ctl ? ctl.CornerRadius.TopLeft
+                : b is Microsoft.UI.Xaml.Controls.Control ctl ? ctl.CornerRadius.TopLeft
                 : 6;
             // The ring visual is 6px larger than the element and is offset by -3, so it sits 3px
             // outside the element on every side. Its corner radius grows by the same 3 to stay
@@ -501,9 +516,12 @@ internal static class UI
     /// <summary>Button(content, () => ..., rest, hover) — plain color setters, hover swaps the fill,
     /// press scales down. `tooltip` adds a hover hint and becomes the accessible name; otherwise
     /// the visible text is used.</summary>
-    public static Border Button(UIElement content, System.Action onTap, Brush rest, Brush hover,
+    public static Border Button(UIElement content, System.Action onTap, Brush? rest = null, Brush? hover = null,
         double radius = 8, double height = double.NaN, Thickness? padding = null, double pressedScale = 0.96, string? tooltip = null)
     {
+        // Without colours the button is a plain one: clear at rest, a faint fill on hover.
+        rest ??= Tokens.Clear;
+        hover ??= Tokens.PrimaryAt(0.06);
         var card = new Border
         {
             Background = rest, CornerRadius = new CornerRadius(radius), Height = height,

@@ -12,6 +12,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
 using Windows.UI;
 using Windows.UI.Text;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Alletra.App.Theme;
 

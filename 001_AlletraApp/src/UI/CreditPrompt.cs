@@ -310,9 +310,9 @@ internal static class CreditPrompt
         choices.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         choices.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // The filled primary button is the one that connects the user's own account, and it maps
-        // to the Subscription choice.
+        // to the Connect choice.
         choices.Children.Add(Choice(d.ConnectTitle, true,
-            () => choose(ClaudeCreditChoice.Subscription)));
+            () => choose(ClaudeCreditChoice.Connect)));
         // The credits button is the unfilled one, so spending credits is never the default-looking
         // answer.
         var useCredits = Choice("Use Alletra credits", false,

@@ -24,7 +24,7 @@ internal static class Dialogs
         if (!destructive) return AccentButton(title, tap);
         var red = new SolidColorBrush(Theme.Tokens.Hex(0xD7373F));
         var deepen = new SolidColorBrush(Theme.Tokens.Hex(0xE5535A));
-        return Theme.UI.Button(Text(title, 12.5, Semibold, Theme.Tokens.White), tap, red, deepen, 8, 32, pad: new Thickness(14, 0, 14, 0));
+        return Theme.UI.Button(Text(title, 12.5, Semibold, Theme.Tokens.White), tap, red, deepen, 8, 32, padding: new Thickness(14, 0, 14, 0));
     }
 
     private static StackPanel Buttons(Border cancel, Border go)
@@ -114,7 +114,7 @@ internal static class Dialogs
 
     public static void Join(SheetLayer layer, Cloud cloud, string initialCode = "")
     {
-        var (field, box) = TextField("ABCD-EFGH-JKMN", initialCode, valueSize: 16, mono: true);
+        var (field, box) = TextField("ABCD-EFGH-JKMN", initialCode, size: 16, mono: true);
         var error = ErrorLine("");
         error.Visibility = Visibility.Collapsed;
         Border go = null!;

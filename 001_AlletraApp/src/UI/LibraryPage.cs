@@ -313,7 +313,7 @@ internal sealed class LibraryTile : StackPanel
                     // Blank or whitespace-only names are ignored; the stored name is the trimmed
                     // text.
                     if (name.Trim().Length > 0) await MediaHost.Library.RenameAsync(item, name.Trim());
-                }, primary: "Rename")));
+                }, button: "Rename")));
         }
         menu.Items.Add(WorkspaceKit.Item("Show in Explorer", () => WorkspaceKit.Run(ctx, async () =>
             SettingsChrome.Open(Path.GetDirectoryName(await MediaHost.Library.LocalFileAsync(item))))));

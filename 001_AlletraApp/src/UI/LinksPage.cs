@@ -84,7 +84,7 @@ internal static class LinksPage
                     cloud.Links.Count == 0
                         ? "Open a project and use Share to create a review, public or private link."
                         : "Try another filter.");
-            else list.Child = SettingsChrome.Card(rows: shown.Select((l, i) => Row(ctx, l, i < shown.Count - 1)).ToArray());
+            else list.Child = SettingsChrome.Card(null, null, shown.Select((l, i) => Row(ctx, l, i < shown.Count - 1)).ToArray());
         }
 
         Chips();
@@ -158,7 +158,7 @@ internal static class LinksPage
         if (link.IsLive)
         {
             var actions = Theme.UI.HStack(2, WorkspaceKit.CopyButton(() => link.Url.ToString(), "Copy link", "doc.on.doc"));
-            if (link.Kind == LinkKind.Shared)
+            if (link.Kind == LinkKind.Public)
                 actions.Children.Add(WorkspaceKit.CopyButton(() => link.EmbedCode, "Copy embed code", "chevron.left.forwardslash.chevron.right"));
 
             // The ⋯ menu appears for the link's creator, or for anyone whose role can manage.
@@ -210,7 +210,7 @@ internal static class LinksPage
 
         var flyout = new MenuFlyout();
         flyout.Items.Add(WorkspaceKit.Item("Copy Link", () => WorkspaceKit.Copy(link.Url.ToString())));
-        if (link.Kind == LinkKind.Shared)
+        if (link.Kind == LinkKind.Public)
             flyout.Items.Add(WorkspaceKit.Item("Copy Embed Code", () => WorkspaceKit.Copy(link.EmbedCode)));
         flyout.Items.Add(WorkspaceKit.Item("Open in Browser", () => SettingsChrome.Open(link.Url.ToString())));
 
@@ -223,9 +223,9 @@ internal static class LinksPage
         foreach (var k in Enum.GetValues<LinkKind>().Where(k => k != link.Kind))
             kind.Items.Add(WorkspaceKit.Item(LinkKindInfo.Title(k), () =>
             {
-                // Switching to Protected needs a password first, so it goes through a prompt
+                // Switching to Private needs a password first, so it goes through a prompt
                 // instead of updating at once.
-                if (k != LinkKind.Protected)
+                if (k != LinkKind.Private)
                     Do(() => cloud.UpdateLinkAsync(link, kind: k));
                 else
                     Dialogs.Prompt(ctx.Sheets, "Choose a password", "People need it to watch. At least 4 characters.", "",
@@ -233,12 +233,12 @@ internal static class LinksPage
             }));
         flyout.Items.Add(kind);
 
-        if (link.Kind == LinkKind.Protected)
+        if (link.Kind == LinkKind.Private)
             flyout.Items.Add(WorkspaceKit.Item("Change Password…", () =>
                 Dialogs.Prompt(ctx.Sheets, "New password", "Anyone using the old password will need the new one.", "",
                     async p => { if (p.Length >= 4) { await cloud.UpdateLinkAsync(link, password: p); changed?.Invoke(); } }, "Change")));
 
-        if (link.Kind == LinkKind.Shared)
+        if (link.Kind == LinkKind.Public)
             flyout.Items.Add(WorkspaceKit.Item("Change Link Name…", () =>
                 Dialogs.Prompt(ctx.Sheets, "Link name", "Lowercase letters, numbers and dashes.", link.Slug ?? "",
                     async name =>
@@ -250,7 +250,7 @@ internal static class LinksPage
                     }, "Change")));
 
         // Each kind has its own little settings.
-        if (link.Kind == LinkKind.Shared)
+        if (link.Kind == LinkKind.Public)
             flyout.Items.Add(WorkspaceKit.Toggle("Show in Search Engines", link.Indexable,
                 on => Do(() => cloud.UpdateLinkAsync(link, indexable: on))));
         else
@@ -259,7 +259,7 @@ internal static class LinksPage
 
         var free = Billing.Shared.Plan == Plan.Free;
         flyout.Items.Add(WorkspaceKit.Toggle(free && !link.AllowDownload ? "Allow Downloads (Paid Plans)" : "Allow Downloads", link.AllowDownload,
-            on => { if (on && Billing.Shared.Plan == Plan.Free) Billing.Shared.Upgrade = new UpgradeReason.ForFeature(Feature.Download); else Do(() => cloud.UpdateLinkAsync(link, allowDownload: on)); }));
+            on => { if (on && Billing.Shared.Plan == Plan.Free) Billing.Shared.Upgrade = new UpgradeReason.ForFeature(Feature.Downloads); else Do(() => cloud.UpdateLinkAsync(link, allowDownload: on)); }));
 
         var expires = new MenuFlyoutSubItem { Text = "Expires" };
         foreach (var e in Enum.GetValues<LinkExpiry>())

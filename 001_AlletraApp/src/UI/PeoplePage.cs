@@ -98,8 +98,8 @@ internal static class PeoplePage {
                 var menu = new MenuFlyout();
                 // Without a signed-in user id, confirming does nothing rather than calling
                 // RemoveAsync with no one.
-                if (canLeave) menu.Items.Add(Item("Leave Workspace…", () => Dialogs.Confirm(ctx.Sheets, $"Leave {team.Name}?", "Your local copies stay on this PC, but stop syncing.", "Leave", async () => { if (cloud.UserId is { } id) await cloud.RemoveAsync(id, team.Id); }, danger: true)));
-                if (myRole == TeamRole.Owner) menu.Items.Add(Item("Delete Workspace…", () => Dialogs.Confirm(ctx.Sheets, $"Delete {team.Name}?", "Shared projects, links, the library and comments are deleted for everyone. Local copies stay on each PC.", "Delete Workspace", () => cloud.DeleteTeamAsync(team.Id), danger: true)));
+                if (canLeave) menu.Items.Add(Item("Leave Workspace…", () => Dialogs.Confirm(ctx.Sheets, $"Leave {team.Name}?", "Your local copies stay on this PC, but stop syncing.", "Leave", async () => { if (cloud.UserId is { } id) await cloud.RemoveAsync(id, team.Id); }, destructive: true)));
+                if (myRole == TeamRole.Owner) menu.Items.Add(Item("Delete Workspace…", () => Dialogs.Confirm(ctx.Sheets, $"Delete {team.Name}?", "Shared projects, links, the library and comments are deleted for everyone. Local copies stay on each PC.", "Delete Workspace", () => cloud.DeleteTeamAsync(team.Id), destructive: true)));
                 if (menu.Items.Count > 0) menu.ShowAt(anchor);
             };
             var more = SettingsChrome.IconButton("ellipsis.circle", "Leave or delete this workspace", openMenu);
@@ -288,7 +288,7 @@ internal static class PeoplePage {
                         menu.Items.Add(row);
                     }
                     menu.Items.Add(new MenuFlyoutSeparator());
-                    menu.Items.Add(Item("Remove from Workspace…", () => Dialogs.Confirm(ctx.Sheets, $"Remove {m.Profile?.Name ?? "this person"} from {team.Name}?", "They lose access to the workspace's projects, links and library. You can invite them again later.", "Remove", () => cloud.RemoveAsync(m.UserId, team.Id), danger: true)));
+                    menu.Items.Add(Item("Remove from Workspace…", () => Dialogs.Confirm(ctx.Sheets, $"Remove {m.Profile?.Name ?? "this person"} from {team.Name}?", "They lose access to the workspace's projects, links and library. You can invite them again later.", "Remove", () => cloud.RemoveAsync(m.UserId, team.Id), destructive: true)));
                     menu.ShowAt(holder);
                 };
                 holder.Tapped += (_, _) => openRoles();

@@ -502,9 +502,9 @@ internal static class PlanUsagePage
 
     private static UIElement TriesCard(Billing billing)
     {
-        var total = FeatureInfo.FreeTries(Feature.MotionGraphics) ?? 0;
+        var total = FeatureInfo.FreeTries(Feature.MotionGraphic) ?? 0;
         // Before the personal status arrives, all tries are shown as left.
-        var left = billing.Personal?.TriesLeft(Feature.MotionGraphics) ?? total;
+        var left = billing.Personal?.TriesLeft(Feature.MotionGraphic) ?? total;
         var dots = G.HStack(4);
         for (var i = 0; i < total; i++)
             dots.Children.Add(new Border
@@ -515,9 +515,9 @@ internal static class PlanUsagePage
             });
 
         return SettingsChrome.Card("Free tries",
-            $"Paid plans make them with monthly AI credits (about {FeatureInfo.TypicalCredits(Feature.MotionGraphics) ?? 15} credits each).",
+            $"Paid plans make them with monthly AI credits (about {FeatureInfo.TypicalCredits(Feature.MotionGraphic) ?? 15} credits each).",
             SettingsChrome.Row("Motion graphics", dots,
-                $"{left} of {total} left", FeatureInfo.Symbol(Feature.MotionGraphics), false));
+                $"{left} of {total} left", FeatureInfo.Symbol(Feature.MotionGraphic), false));
     }
 
     private static UIElement SeatsCard(Billing billing, BillingStatus s)

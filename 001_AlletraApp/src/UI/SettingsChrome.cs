@@ -15,6 +15,7 @@ using Microsoft.UI.Xaml.Shapes;
 namespace Alletra.App.UI;
 
 using UI = Alletra.App.Theme.UI;
+using Point = Windows.Foundation.Point;
 
 /// <summary>
 /// Chrome shared by every Settings section (and the teams/members manager):
@@ -230,7 +231,7 @@ internal static class SettingsChrome
         var toggle = new MiniSwitch();
         // The initial state is set without animation so the switch doesn't visibly flip when the
         // page opens.
-        toggle.SetOn(get(), animated: false);
+        toggle.SetOn(get(), animate: false);
         void Flip()
         {
             // The next state comes from get(), not from the switch, so an outside change to the

@@ -477,7 +477,7 @@ internal sealed class SettingsWindow
         if (!selected)
             Motion.Hover(row, () => row.Background = Tokens.PrimaryAt(0.05), () => row.Background = Tokens.Clear);
 
-        Motion.Pressable(row, scale: 0.98);
+        Motion.Pressable(row, pressed: 0.98);
         row.Tapped += (_, _) => Go(s);
         UI.Accessible(row, label.Text, () => Go(s));
         return row;
@@ -493,7 +493,7 @@ internal sealed class SettingsWindow
             // progress, then checking, then the stage.
             if (updates.Required is { } required)
                 return "Alletra " + required + " is required. Update to keep using Alletra.";
-            if (updates.Problem is { } problem && updates.Stage == UpdateStage.Idle)
+            if (updates.Problem is { } problem && updates.Stage == UpdateStage.None)
                 return problem;
             if (updates.Downloading)
                 return $"Downloading Alletra {updates.Version}… {(int)(updates.DownloadProgress * 100)}%";
@@ -502,7 +502,7 @@ internal sealed class SettingsWindow
             return updates.Stage switch
             {
                 UpdateStage.Available => updates.Problem ?? "Alletra " + updates.Version + " is out.",
-                UpdateStage.Downloaded => "Alletra " + updates.Version + " is downloaded. Restart to start using it.",
+                UpdateStage.Ready => "Alletra " + updates.Version + " is downloaded. Restart to start using it.",
                 _ => updates.Enabled ? "You're on the latest version." : "A local build. Updates come with the downloaded app.",
             };
         }
@@ -615,7 +615,7 @@ internal sealed class SettingsWindow
                 UI.SecondaryButton("Review…", () => SettingsChrome.Open("ms-settings:privacy-microphone")),
                 "Needed for voice-over and the microphone track.", "mic", true),
             SettingsChrome.Row("Everything Alletra can use",
-                UI.SecondaryButton("Review…", () => OnboardingWindow.Show(OnboardingStep.Permissions, advance: false)),
+                UI.SecondaryButton("Review…", () => OnboardingWindow.Show(OnboardingStep.Permissions, withIdent: false)),
                 "See what is allowed, and change it.", "lock.shield", false));
 
         var prefs = new global::Alletra.App.Claude.SettingsPreferences();
@@ -650,7 +650,7 @@ internal sealed class SettingsWindow
         });
         var intros = SettingsChrome.Card("Intro", "The Alletra intro plays once, the first time you open Alletra and the first time you join a workspace.",
             SettingsChrome.Row("Welcome tour", UI.SecondaryButton("Play Again",
-                () => OnboardingWindow.Show(OnboardingStep.Welcome, advance: false)),
+                () => OnboardingWindow.Show(OnboardingStep.Welcome, withIdent: false)),
                 "The first-run setup: what you make, your brand, a quick try-out.", "sparkles", true),
             SettingsChrome.Row("Alletra intro", replay, null, "sparkles", false));
 

@@ -59,10 +59,10 @@ internal sealed class SheetLayer : Grid
         Visibility = Visibility.Visible;
 
         scrim.Opacity = 0;
-        Theme.Motion.Fade(scrim, to: 1, secs: 0.18);
+        Theme.Motion.Fade(scrim, to: 1, duration: 0.18);
         card.Opacity = 0;
-        Theme.Motion.Fade(card, to: 1, secs: 0.16);
-        Theme.Motion.Enter(card, from: new Vector3(0, 14, 0), secs: 0.4, stiffness: 0.85, delaySecs: 0, fromScale: 0.97);
+        Theme.Motion.Fade(card, to: 1, duration: 0.16);
+        Theme.Motion.Enter(card, from: new Vector3(0, 14, 0), response: 0.4, damping: 0.85, delay: 0, fromScale: 0.97);
 
         // Focus waits for Loaded because the content has no visual children to search until it is
         // in the tree.
@@ -94,8 +94,8 @@ internal sealed class SheetLayer : Grid
     {
         if (!open) return;
         open = false;
-        Theme.Motion.Fade(card, to: 0, secs: 0.12);
-        Theme.Motion.Fade(scrim, to: 0, secs: 0.14);
+        Theme.Motion.Fade(card, to: 0, duration: 0.12);
+        Theme.Motion.Fade(scrim, to: 0, duration: 0.14);
         // Teardown waits 160 ms, just past the 140 ms veil fade, so the fade is seen before the
         // layer collapses.
         Onboarding.Kit.After(DispatcherQueue, 160, () =>

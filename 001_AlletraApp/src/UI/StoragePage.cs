@@ -7,6 +7,8 @@ using Microsoft.UI.Xaml.Media;
 
 namespace Alletra.App.UI;
 
+using UI = Alletra.App.Theme.UI;
+
 // Settings → Storage & trash: what the cloud holds, and anything deleted in the last 30 days.
 internal static class StoragePage
 {

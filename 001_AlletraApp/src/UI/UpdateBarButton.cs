@@ -45,7 +45,7 @@ internal sealed class UpdateBarButton : Grid
         {
             // While installing, a click opens nothing, so Install cannot be started twice from the
             // menu.
-            if (!updates.Installing) Menu().ShowAt(this, new() { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight });
+            if (!updates.Installing) Menu().ShowAt(this, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight });
         });
         Accessible(this, "Update", () => { });
         // Subscribing on Loaded and unsubscribing on Unloaded keeps the shared Updates from

@@ -13,6 +13,8 @@ using System.Linq;
 
 namespace Alletra.App.UI;
 
+using UI = Alletra.App.Theme.UI;
+
 /// <summary>
 /// Post-update notice: a small glass panel in the bottom-right corner that
 /// summarises the release and dismisses itself after a few seconds.

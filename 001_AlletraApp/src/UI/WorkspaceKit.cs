@@ -13,12 +13,12 @@ namespace Alletra.App.UI;
 internal static class WorkspaceKit
 {
     /// <summary>
-    /// Any kind other than Local and Hf falls through to the amber tint.
+    /// Any kind other than Review and Public falls through to the amber tint.
     /// </summary>
     public static Color Tint(this LinkKind k) => k switch
     {
-        LinkKind.Local => Tokens.Accent,
-        LinkKind.Hf => Tokens.Hex(0x33BD78),
+        LinkKind.Review => Tokens.Accent,
+        LinkKind.Public => Tokens.Hex(0x33BD78),
         _ => Tokens.Hex(0xF7B82B),
     };
 

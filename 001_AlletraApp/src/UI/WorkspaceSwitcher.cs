@@ -2,6 +2,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Alletra.App.Theme;
+using Alletra.Core;
 
 namespace Alletra.App.UI;
 

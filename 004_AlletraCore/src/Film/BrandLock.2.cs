@@ -296,9 +296,9 @@ public static class BrandLock
     /// <summary>Render manifests of the approved film: every `r file.html "Title" "still.png"` line of its shell scripts —
     /// inside one-line `for` loops too — mapped from the still's name to the block file and the title. A later line
     /// for the same still wins.</summary>
-    public static Dictionary<string, (string Block, string Title)> RenderManifest(string source)
+    public static Dictionary<string, (string Path, string State)> RenderManifest(string source)
     {
-        var byStill = new Dictionary<string, (string Block, string Title)>();
+        var byStill = new Dictionary<string, (string Path, string State)>();
         if (!Directory.Exists(source)) return byStill;
         foreach (var script in Directory.GetFiles(source, "*.sh"))
         {

@@ -47,7 +47,7 @@ internal sealed class FilmFakeClaude : IClaude
         // do with that is what the balance tests watch.
         if (dmk == "credits"
             && request.Purpose is "writeFilm" or "filmAgent")
-            throw new ClaudeFailure("You're out of Alletra credits.", ClaudeErrorKind.InsufficientCredits,
+            throw new ClaudeFailure("You're out of Alletra credits.", ClaudeErrorKind.CreditExhausted,
                 402);
         // The 30-second delay honours the token, so a cancelled slow call ends with a cancellation
         // instead of a reply.

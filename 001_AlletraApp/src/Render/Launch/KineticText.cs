@@ -11,6 +11,8 @@ using Microsoft.Graphics.Canvas.Brushes;
 using Microsoft.Graphics.Canvas.Effects;
 using Microsoft.Graphics.Canvas.Geometry;
 using Microsoft.Graphics.Canvas.Text;
+using Rect = Windows.Foundation.Rect;
+using Point = Windows.Foundation.Point;
 
 namespace Alletra.App.Render.Launch;
 
@@ -58,8 +60,8 @@ sealed class KineticText
 
     static FontWeight WeightOf(FontWeightChoice w) => w switch
     {
-        FontWeightChoice.Light => Microsoft.UI.Text.FontWeights.Light, FontWeightChoice.Normal => Microsoft.UI.Text.FontWeights.Normal,
-        FontWeightChoice.SemiBold => Microsoft.UI.Text.FontWeights.SemiBold, FontWeightChoice.Bold => Microsoft.UI.Text.FontWeights.Bold,
+        FontWeightChoice.Light => Microsoft.UI.Text.FontWeights.Light, FontWeightChoice.Regular => Microsoft.UI.Text.FontWeights.Normal,
+        FontWeightChoice.Semibold => Microsoft.UI.Text.FontWeights.SemiBold, FontWeightChoice.Bold => Microsoft.UI.Text.FontWeights.Bold,
         _ => Microsoft.UI.Text.FontWeights.Black
     };
 
@@ -163,7 +165,7 @@ sealed class KineticText
                 case TextMotion.BlurRise:
                 case TextMotion.Reading:
                 case TextMotion.Fade:
-                    double eased = MEaseMath.At(MEase.OutExpo, p);
+                    double eased = MEaseMath.At(MEase.ExpoOut, p);
                     alpha = eased;
                     if (Motion != TextMotion.Fade) { dy = -(1 - eased) * px * 0.32; blur = (1 - eased) * px * 0.16; }
                     break;
@@ -174,7 +176,7 @@ sealed class KineticText
                         // 5.5× down to 1 over 0.32 s while reaching full opacity in the first
                         // quarter.
                         p = Math.Min(1, Math.Max(0, (t - Start) / 0.32));
-                        double hit = MEaseMath.At(MEase.OutExpo, p);
+                        double hit = MEaseMath.At(MEase.ExpoOut, p);
                         scale = 1 + (1 - hit) * 4.5;
                         alpha = Math.Min(1, p * 4);
                         blur = (1 - hit) * px * 0.35;
@@ -183,7 +185,7 @@ sealed class KineticText
                     {
                         // Non-accent words wait 0.28 s so the slam lands first.
                         double late = Start + 0.28 + word.Index * Stagger;
-                        double rise = MEaseMath.At(MEase.OutExpo, Math.Min(1, Math.Max(0, (t - late) / Duration)));
+                        double rise = MEaseMath.At(MEase.ExpoOut, Math.Min(1, Math.Max(0, (t - late) / Duration)));
                         alpha = rise;
                         dy = -(1 - rise) * px * 0.30;
                         blur = (1 - rise) * px * 0.14;
@@ -315,7 +317,7 @@ sealed class KineticText
         {
             // OutBack overshoots, so the gap briefly goes negative and the brackets push past
             // their rest spot before settling.
-            double t2 = MEaseMath.At(MEase.OutBack, Math.Min(1, Math.Max(0, (t - accentAt) / 0.45)));
+            double t2 = MEaseMath.At(MEase.BackOut, Math.Min(1, Math.Max(0, (t - accentAt) / 0.45)));
             if (t2 > 0)
             {
                 double gap = (1 - t2) * px * 1.2;
@@ -339,7 +341,7 @@ sealed class KineticText
                 double x0 = ax0 - px * .20, baseline = baseY + px * .05;
                 // The reveal runs 30% past the stroke length so the curve is fully shown before
                 // the ease ends; the clip caps it.
-                double reveal = stroke * 1.3 * MEaseMath.At(MEase.OutCubic, t2);
+                double reveal = stroke * 1.3 * MEaseMath.At(MEase.CubicOut, t2);
                 using var line = new CanvasPathBuilder(ds);
                 line.BeginFigure((float)(x0 + px * .10), (float)(baseline + strokeW * .45));
                 line.AddCubicBezier(new Vector2((float)(x0 + stroke * .35), (float)(baseline + strokeW * .85)), new Vector2((float)(x0 + stroke * .70), (float)(baseline + strokeW * .05)),
@@ -414,7 +416,7 @@ sealed class KineticText
         int lastItem = SlotItems.Count - 1;
         // Each item gets 0.34 s; the roll to the next item finishes in the first 45% of that slot,
         // so a reel pauses on each item for about 0.19 s. The final item never rolls on.
-        double roll = current == lastItem ? 1 : MEaseMath.At(MEase.OutCubic, Math.Min(1, (since - current * 0.34) / (0.34 * 0.45)));
+        double roll = current == lastItem ? 1 : MEaseMath.At(MEase.CubicOut, Math.Min(1, (since - current * 0.34) / (0.34 * 0.45)));
         double rowH = px * 1.25;
         var window = new Rect(word.X - px * 0.2, baseline - px * 0.83, word.Width + px * 0.6, rowH);
         double fade = Math.Min(1, Math.Max(0, (t - Start) / 0.2));

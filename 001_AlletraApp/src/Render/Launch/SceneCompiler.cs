@@ -12,6 +12,7 @@ using Microsoft.Graphics.Canvas.Text;
 using Microsoft.UI.Text;
 using Alletra.Core;
 using Rect = Windows.Foundation.Rect;
+using Point = Windows.Foundation.Point;
 
 namespace Alletra.App.Render.Launch;
 
@@ -52,19 +53,19 @@ internal static class SceneCompiler
         };
         return scene.Template switch
         {
-            LaunchTemplate.Kinetic => Kinetic(c),
+            LaunchTemplate.KineticStatement => Kinetic(c),
             LaunchTemplate.HeroWord => HeroWord(c),
             LaunchTemplate.TypedPrompt => TypedPrompt(c),
-            LaunchTemplate.Flyover => Flyover(c),
+            LaunchTemplate.UiFlyover => Flyover(c),
             LaunchTemplate.CardStack => CardStack(c),
             LaunchTemplate.CursorDemo => CursorDemo(c),
             LaunchTemplate.AiStream => AiStream(c),
             LaunchTemplate.FeatureGrid => FeatureGrid(c),
-            LaunchTemplate.Stats => Stats(c),
+            LaunchTemplate.StatCounter => Stats(c),
             LaunchTemplate.WordSlot => WordSlot(c),
             LaunchTemplate.LogoReveal => LogoReveal(c),
-            LaunchTemplate.EndCard => EndCard(c),
-            LaunchTemplate.UiParts => UiParts(c, false),
+            LaunchTemplate.CtaEndCard => EndCard(c),
+            LaunchTemplate.UiDecompose => UiParts(c, false),
             LaunchTemplate.UiAssemble => UiParts(c, true),
             _ => UiTour(c),
         };
@@ -105,7 +106,7 @@ internal static class SceneCompiler
     static MNode Art(string key, double w, double h, Action<ArtContext, double, double> draw)
         => MNode.Art(key, w, h, (ctx, pw, ph, _) => draw(ctx, pw, ph));
 
-    static void Enter(MNode n, double at, double from = 0.08, MEase ease = MEase.Back, double d = 0.7)
+    static void Enter(MNode n, double at, double from = 0.08, MEase ease = MEase.BackOut, double d = 0.7)
     {
         double y = n.Y.Value(0);
         n.Y = MTrack.Move(y + from, y, at, d, ease);
@@ -376,8 +377,8 @@ internal static class SceneCompiler
         var h = Text(c, lines, c.Portrait ? 0.100 : 0.115);
         // Only headline lines with bracketed emphasis count; brackets are shown only when exactly
         // one line has a multi-part emphasis, and underline when the first emphasis has one part.
-        var brackets = lines.Where(l => LaunchScene.Parse(l).Emphasis.Count > 0).ToList();
-        int len = brackets.Count > 0 ? LaunchScene.Parse(brackets[0]).Emphasis.Count : 0;
+        var brackets = lines.Where(l => LaunchScene.Parse(l).Accents.Count > 0).ToList();
+        int len = brackets.Count > 0 ? LaunchScene.Parse(brackets[0]).Accents.Count : 0;
         h.Brackets = len > 1 && brackets.Count == 1;
         h.Underline = len == 1;
         // The headline moves up slightly only when a subtitle has to fit beneath it.
@@ -500,10 +501,10 @@ internal static class SceneCompiler
             double fanOx = baseY + (i - (list.Count - 1) / 2.0) * 0.075;
             // Each card arrives 0.16 seconds after the previous one.
             double t0 = 0.35 + i * 0.16;
-            card.X = new MTrack([K(0, ox + 0.5), K(t0, ox + 0.5, MEase.Hold), K(t0 + 0.8, ox, MEase.Back)]);
-            card.Y = new MTrack([K(0, fanOx + 0.25), K(t0, fanOx + 0.25, MEase.Hold), K(t0 + 0.8, fanOx, MEase.Back)]);
+            card.X = new MTrack([K(0, ox + 0.5), K(t0, ox + 0.5, MEase.Hold), K(t0 + 0.8, ox, MEase.BackOut)]);
+            card.Y = new MTrack([K(0, fanOx + 0.25), K(t0, fanOx + 0.25, MEase.Hold), K(t0 + 0.8, fanOx, MEase.BackOut)]);
             // Cards tip from a fanned angle to a small tilt that grows with index, e.g. -4, -2, 0.
-            card.RotZ = new MTrack([K(0, ang), K(t0, ang, MEase.Hold), K(t0 + 0.8, -4 + i * 2, MEase.Back)]);
+            card.RotZ = new MTrack([K(0, ang), K(t0, ang, MEase.Hold), K(t0 + 0.8, -4 + i * 2, MEase.BackOut)]);
             card.RotY = new MTrack(c.Portrait ? 0 : -16);
             // Later cards sit slightly nearer in depth so they overlap the earlier ones.
             card.Z = new MTrack(-i * 0.05);
@@ -536,7 +537,7 @@ internal static class SceneCompiler
                 Cx.Gray(0, c.P.Dark ? 0.55 : 0.14));
         });
         nodes.Add(form);
-        var title = Text(c, [c.Scene.Lines.Count > 0 ? LaunchScene.Parse(c.Scene.Lines[0]).Clean : "New workflow"], 0.04,
+        var title = Text(c, [c.Scene.Lines.Count > 0 ? LaunchScene.Parse(c.Scene.Lines[0]).Plain : "New workflow"], 0.04,
             TextMotion.BlurRise, 0, FontWeightChoice.Bold, align: Core.TextAlign.Left);
         title.Motion = TextMotion.Fade;
         nodes.Add(TextNode(title, w - 0.08, lines: 1).At(0, -cardH / 2 + 0.066));
@@ -597,7 +598,7 @@ internal static class SceneCompiler
         var btn = MNode.Live(t => $"btn-{t >= pressAt && t < pressAt + 0.15}-{c.Look}-{title2}",
             0.34, 0.10, (ctx, pw, ph, _, t) => UIArt.Button(ctx, pw, ph, c.P, title2, t >= pressAt && t < pressAt + 0.15 ? 1 : 0));
         btn.At(w / 2 - 0.21, cardH / 2 - 0.05 - 0.05);
-        btn.Scale = new MTrack([K(pressAt, 1), K(pressAt + 0.08, 0.95, MEase.In), K(pressAt + 0.35, 1, MEase.Back)]);
+        btn.Scale = new MTrack([K(pressAt, 1), K(pressAt + 0.08, 0.95, MEase.In), K(pressAt + 0.35, 1, MEase.BackOut)]);
         nodes.Add(btn);
         // Same point as the button's position, so the cursor lands on the button.
         double cty = cardH / 2 - 0.05 - 0.05;
@@ -618,7 +619,7 @@ internal static class SceneCompiler
         // the ring and the live fields can never drift apart.
         var page = MNode.Group(nodes, w + 0.1, cardH + 0.1);
         // The whole form slides up and in as one piece at 0.1 seconds.
-        Enter(page, 0.1, 0.10, MEase.Back, 0.7);
+        Enter(page, 0.1, 0.10, MEase.BackOut, 0.7);
         var camNodes = new List<MNode> { page };
         // Ripples stay outside the page group and are placed in its coordinates; they assume the
         // page rests at the origin after Enter.
@@ -638,7 +639,7 @@ internal static class SceneCompiler
         cursor.Opacity = MTrack.Move(0, 1, 0.45, 0.2, MEase.In);
         // A brief squeeze at every click; keys come from the same times as the ripples so the two
         // stay in step.
-        cursor.Scale = new MTrack(rings.SelectMany(z => new[] { K(z.t - 0.06, 1, MEase.Hold), K(z.t, 0.86, MEase.In), K(z.t + 0.15, 1, MEase.Back) }));
+        cursor.Scale = new MTrack(rings.SelectMany(z => new[] { K(z.t - 0.06, 1, MEase.Hold), K(z.t, 0.86, MEase.In), K(z.t + 0.15, 1, MEase.BackOut) }));
         camNodes.Add(cursor);
         var cam = new MCamera { X = new MTrack(camX), Y = new MTrack(camY), Zoom = new MTrack(camZ) };
         return Graph(c, camNodes, cam);
@@ -656,7 +657,7 @@ internal static class SceneCompiler
 
     static MGraph AiStream(Context c)
     {
-        string q = LaunchScene.Parse(c.Scene.Lines.Count > 0 ? c.Scene.Lines[0] : "Ask a question").Clean;
+        string q = LaunchScene.Parse(c.Scene.Lines.Count > 0 ? c.Scene.Lines[0] : "Ask a question").Plain;
         string answer = c.Scene.Items.Count > 0 ? c.Scene.Items[0] : "Here's what I found.";
         double cardW = c.Portrait ? c.W * 0.86 : 1.15;
 
@@ -721,7 +722,7 @@ internal static class SceneCompiler
             tile.At(x, y);
             // Scale in from the center, staggered by distance.
             double rad = Math.Sqrt(x * x + y * y), t0 = 0.4 + rad * 0.9;
-            tile.Scale = new MTrack([K(0, 0.3), K(t0, 0.3, MEase.Hold), K(t0 + 0.6, 1, MEase.Back)]);
+            tile.Scale = new MTrack([K(0, 0.3), K(t0, 0.3, MEase.Hold), K(t0 + 0.6, 1, MEase.BackOut)]);
             tile.Opacity = new MTrack([K(t0, 0), K(t0 + 0.2, 1, MEase.In)]);
             nodes.Add(tile);
         }
@@ -756,14 +757,14 @@ internal static class SceneCompiler
                 // to the range 0 to 1.
                 double e = MEaseMath.At(MEase.InOut, Math.Min(1, Math.Max(0, (t - t0 - 0.1) / 1.4)));
                 // Invariant culture keeps the decimal mark the same on every machine.
-                return parsed.Value.Prefix + (parsed.Value.To * e).ToString($"F{parsed.Value.Decimals}", System.Globalization.CultureInfo.InvariantCulture) + parsed.Value.Suffix;
+                return parsed.Value.Prefix + (parsed.Value.Value * e).ToString($"F{parsed.Value.Decimals}", System.Globalization.CultureInfo.InvariantCulture) + parsed.Value.Suffix;
             }
             // The shown figure is part of the art key, so the card redraws only when the count changes.
             var card = MNode.Live(t => $"stat-{Shown(t)}-{item.Value}-{c.Look}", cw, ch,
                 (ctx, pw, ph, _, t) => UIArt.StatCard(ctx, pw, ph, c.P, Shown(t), item.Value, null));
             if (c.Portrait) card.At(0, -0.12 + i * (ch + 0.04));
             else card.At((i - (n - 1) / 2.0) * (cw + 0.05), 0.12);
-            Enter(card, t0, 0.10, MEase.Back, 0.7);
+            Enter(card, t0, 0.10, MEase.BackOut, 0.7);
             cards.Add(card);
         }
         cards.Insert(0, TextNode(Text(c, Headline(c), 0.08), c.W * 0.86).At(0, c.Portrait ? -0.5 : -0.3));
@@ -774,7 +775,7 @@ internal static class SceneCompiler
     {
         // Non-breaking spaces keep multi-word alternates on one line in the slot.
         var words = (c.Scene.Alternates.Count > 0 ? c.Scene.Alternates : ["you"]).Select(w => w.Replace(' ', '\u00A0')).ToList();
-        string head = LaunchScene.Parse(c.Scene.Lines.Count > 0 ? c.Scene.Lines[0] : "Built for").Clean;
+        string head = LaunchScene.Parse(c.Scene.Lines.Count > 0 ? c.Scene.Lines[0] : "Built for").Plain;
         // The last alternate is the word the headline ends on.
         var h = Text(c, [head + " " + words[^1]], c.Portrait ? 0.10 : 0.13, TextMotion.Slot);
         h.SlotItems = words;
@@ -783,7 +784,7 @@ internal static class SceneCompiler
 
     static MGraph LogoReveal(Context c)
     {
-        string name = LaunchScene.Parse(c.Scene.Lines.Count > 0 ? c.Scene.Lines[0] : "Acme").Clean;
+        string name = LaunchScene.Parse(c.Scene.Lines.Count > 0 ? c.Scene.Lines[0] : "Acme").Plain;
         MNode mark;
         if (c.Scene.Images.Count > 0 && c.Image(c.Scene.Images[0]) is { } bmp)
             mark = MNode.Image(c.Scene.Images[0], bmp, bmp.Bounds, 0, 0.22, 0.22);
@@ -806,9 +807,9 @@ internal static class SceneCompiler
         // The mark moves left so that it and the name together are centred.
         double groupW = 0.27 + nameW, gx = -groupW / 2 + 0.11;
         mark.X = new MTrack([K(0, 0), K(0.75, 0, MEase.Hold), K(1.25, gx, MEase.Out)]);
-        mark.Scale = new MTrack([K(0, 0.2), K(0.15, 0.2, MEase.Hold), K(0.8, 1, MEase.Back)]);
+        mark.Scale = new MTrack([K(0, 0.2), K(0.15, 0.2, MEase.Hold), K(0.8, 1, MEase.BackOut)]);
         mark.Opacity = MTrack.Move(0, 1, 0.15, 0.2, MEase.In);
-        mark.RotZ = new MTrack([K(0.15, -25), K(0.8, 0, MEase.Back)]);
+        mark.RotZ = new MTrack([K(0.15, -25), K(0.8, 0, MEase.BackOut)]);
         // The name sits just right of the mark, with 0.05 padding on each side.
         var nameNode = TextNode(nameText, nameW + 0.1, lines: 1).At(gx + 0.11 + 0.05 + nameW / 2 + 0.05, 0);
         // Glow pulse behind
@@ -832,7 +833,7 @@ internal static class SceneCompiler
     /// </summary>
     static (CanvasBitmap Image, List<UIPart> Parts) SampleScreen(Context c)
     {
-        var rows = LaunchTemplateInfo.Sample(LaunchTemplate.Flyover).Items;
+        var rows = LaunchTemplateInfo.Sample(LaunchTemplate.UiFlyover).Items;
         // Drawn once per look at a fixed 1600x992 and reused; its part boxes below are fractions
         // of that image.
         var bmp = c.Engine.Cached($"sample-screen-{c.Look}", 1600, 992, ds =>
@@ -919,7 +920,7 @@ internal static class SceneCompiler
                 // Cards start far out to alternating sides and fly in one after another.
                 card.X = new MTrack([K(0, fx), K(0.3 + delay, fx, MEase.Hold), K(1.2 + delay, layoutX, MEase.Smooth)]);
                 card.Y = new MTrack([K(0, fy), K(0.3 + delay, fy, MEase.Hold), K(1.2 + delay, layoutY, MEase.Smooth)]);
-                card.RotZ = new MTrack([K(0.3 + delay, i % 2 == 0 ? -18 : 14), K(1.3 + delay, 0, MEase.Back)]);
+                card.RotZ = new MTrack([K(0.3 + delay, i % 2 == 0 ? -18 : 14), K(1.3 + delay, 0, MEase.BackOut)]);
                 card.Z = new MTrack([K(0.3 + delay, -0.5), K(1.3 + delay, 0, MEase.Smooth)]);
                 // Cards fade out from 2.3 to 2.6 seconds as the full screen fades in beneath them.
                 card.Opacity = new MTrack([K(0.3 + delay, 0), K(0.55 + delay, 1, MEase.In), K(2.3, 1, MEase.Hold), K(2.6, 0, MEase.In)]);
@@ -1050,7 +1051,7 @@ internal static class SceneCompiler
                 });
             ring.At(layoutX, layoutY);
             ring.Opacity = new MTrack([K(t + 0.5, 0), K(t + 0.7, 1, MEase.In), K(t + typeTotal - 0.1, 1, MEase.Hold), K(t + typeTotal + 0.2, 0, MEase.In)]);
-            ring.Scale = new MTrack([K(t + 0.5, 1.06), K(t + 0.9, 1, MEase.Back)]);
+            ring.Scale = new MTrack([K(t + 0.5, 1.06), K(t + 0.9, 1, MEase.BackOut)]);
             ring.MotionBlur = false;
             nodes.Add(ring);
         }
@@ -1073,7 +1074,7 @@ internal static class SceneCompiler
         cursor.X = new MTrack(cursorX.Select(k => K(k.T, k.V + 0.015, k.Ease)));
         cursor.Y = new MTrack(cursorY.Select(k => K(k.T, k.V + 0.022, k.Ease)));
         cursor.Opacity = new MTrack([K(0.7, 0), K(0.9, 1, MEase.In), K(c.Duration - 0.6, 1, MEase.Hold), K(c.Duration - 0.3, 0)]);
-        cursor.Scale = new MTrack(pings.SelectMany(t => new[] { K(t - 0.06, 1, MEase.Hold), K(t, 0.85, MEase.In), K(t + 0.15, 1, MEase.Back) }));
+        cursor.Scale = new MTrack(pings.SelectMany(t => new[] { K(t - 0.06, 1, MEase.Hold), K(t, 0.85, MEase.In), K(t + 0.15, 1, MEase.BackOut) }));
         nodes.Add(cursor);
 
         if (c.Scene.Lines.Count > 0)
@@ -1097,7 +1098,7 @@ internal static class SceneCompiler
         var btn = Art($"cta-{title}-{c.Look}", cw, 0.11, (ctx, pw, ph) => UIArt.Button(ctx, pw, ph, c.P, title));
         btn.At(0, 0.10);
         // The button stays small and hidden until the headline settles, then pops in.
-        btn.Scale = new MTrack([K(0, 0.6), K(h.Settled, 0.6, MEase.Hold), K(h.Settled + 0.6, 1, MEase.Back)]);
+        btn.Scale = new MTrack([K(0, 0.6), K(h.Settled, 0.6, MEase.Hold), K(h.Settled + 0.6, 1, MEase.BackOut)]);
         btn.Opacity = MTrack.Move(0, 1, h.Settled, 0.2, MEase.In);
         nodes.Add(btn);
         if (c.Scene.Url.Length > 0)

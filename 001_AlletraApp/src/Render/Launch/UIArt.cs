@@ -4,6 +4,8 @@ using Alletra.Core;
 using Microsoft.UI.Text;
 using Windows.Foundation;
 using Windows.UI;
+using Point = Windows.Foundation.Point;
+using Rect = Windows.Foundation.Rect;
 
 namespace Alletra.App.Render.Launch;
 
@@ -172,7 +174,7 @@ internal static class UIArt
     }
 
     /// <summary>A settings text field with its label above.</summary>
-    public static void Field(ArtContext c, double width, double height, LaunchPalette p, string label, double focus)
+    public static void Field(ArtContext c, double width, double height, LaunchPalette p, string label, double focus = 0)
     {
         double u = height / 10;
         c.Text(label, new Point(u * 0.4, height - 2.6 * u), 2.2 * u, p.Muted, FontWeights.Medium);
@@ -183,7 +185,7 @@ internal static class UIArt
     }
 
     /// <summary>A settings button pill in the accent color with a white title.</summary>
-    public static void Button(ArtContext c, double width, double height, LaunchPalette p, string title, double pressed)
+    public static void Button(ArtContext c, double width, double height, LaunchPalette p, string title, double pressed = 0)
     {
         var r = ArtContext.Inset(Rect(0, 0, width, height), height * 0.08, height * 0.10);
         // The shadow shrinks as pressed goes from 0 to 1, so a fully pressed button sits flat.

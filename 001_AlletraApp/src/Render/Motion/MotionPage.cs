@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Alletra.App.Editor.Brands;
+using static Alletra.App.Editor.Brands;
 using Alletra.Core;
 
 namespace Alletra.App.Render.Motion;
@@ -97,16 +97,16 @@ internal static class MotionPage
 
     private static string CssFont(FontChoice f) => f switch
     {
-        FontChoice.Modern => "'Segoe UI Variable Display', 'Segoe UI', system-ui, sans-serif",
+        FontChoice.Sans => "'Segoe UI Variable Display', 'Segoe UI', system-ui, sans-serif",
         FontChoice.Rounded => "'Segoe UI Variable Display', 'Nunito', 'Segoe UI', system-ui, sans-serif",
         FontChoice.Serif => "'Cambria', Georgia, serif",
         FontChoice.Mono => "'Cascadia Mono', Consolas, monospace",
-        FontChoice.Compact => "'Bahnschrift', 'Segoe UI', sans-serif",
-        FontChoice.Arial => "'Arial', 'Helvetica Neue', sans-serif",
-        FontChoice.ArialNarrow => "'Bahnschrift Condensed', 'Arial Narrow', sans-serif",
+        FontChoice.Display => "'Bahnschrift', 'Segoe UI', sans-serif",
+        FontChoice.Grotesk => "'Arial', 'Helvetica Neue', sans-serif",
+        FontChoice.Condensed => "'Bahnschrift Condensed', 'Arial Narrow', sans-serif",
         FontChoice.Didone => "'Bodoni MT', 'Didot', serif",
         FontChoice.Slab => "'Rockwell', 'Sitka Text', serif",
-        FontChoice.Casual => "'Ink Free', 'Segoe Print', cursive",
+        FontChoice.Marker => "'Ink Free', 'Segoe Print', cursive",
         FontChoice.Script => "'Segoe Script', 'Lucida Handwriting', cursive",
         _ => "'Century Gothic', 'Segoe UI', sans-serif",
     };

@@ -9,6 +9,8 @@ using Windows.UI.Text;
 
 namespace Alletra.App.UI.BrandViews;
 
+using UI = Alletra.App.Theme.UI;
+
 sealed class BrandBuildingView : Grid
 {
     readonly BrandBuilder builder;
@@ -22,7 +24,7 @@ sealed class BrandBuildingView : Grid
     {
         builder = new BrandBuilder(site);
         cover = new BrandCover(builder.Brand, BrandCover.Look.Hero, false, true);
-        seeButton = UI.AccentButton("See the brand", () => done(builder.Brand.Id), icon: "play.fill");
+        seeButton = UI.AccentButton("See the brand", () => done(builder.Brand.Id), symbol: "play.fill");
         seeButton.Visibility = Visibility.Collapsed;    // until every step has landed
         seeButton.HorizontalAlignment = HorizontalAlignment.Left;
 

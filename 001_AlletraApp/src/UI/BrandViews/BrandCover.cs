@@ -15,7 +15,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Alletra.App.Editor.Brands;
+using static Alletra.App.Editor.Brands;
 using Alletra.App.Render;
 using Alletra.App.UI.Editor;
 using Alletra.Core;

@@ -95,7 +95,7 @@ internal sealed class BrandDetail : Grid
         saveTimer.Stop(); saveTimer.Start();
     }
 
-    void OnSave(UiTimer t, object? e) => Editor.Brands.Save(brand, normalize: true);
+    void OnSave(UiTimer t, object? e) => Editor.Brands.Save(brand);
 
     void FlushSave()
     {
@@ -104,7 +104,7 @@ internal sealed class BrandDetail : Grid
         if (saveTimer is { IsRunning: true })
         {
             saveTimer.Stop();
-            Editor.Brands.Save(brand, normalize: true);
+            Editor.Brands.Save(brand);
         }
     }
 
@@ -139,7 +139,7 @@ internal sealed class BrandDetail : Grid
         Motion.Hover(more,
             () => more.Background = Tokens.PrimaryAt(0.08),
             () => more.Background = Tokens.Clear);
-        Motion.Pressable(more, press: 0.96);
+        Motion.Pressable(more, pressed: 0.96);
         UI.Press(more, () => Menu(deleted).ShowAt(more, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight }));
         UI.Accessible(more, "More", () => { });
         actions.Children.Add(more);
@@ -451,7 +451,7 @@ internal sealed class BrandDetail : Grid
         {
             var ground = GroundHex();
             box.Background = new SolidColorBrush(Tokens.Parse(ground));
-            var src = BrandEditors.ImageOf(brand, LogoFile(), decode: 300);
+            var src = BrandEditors.ImageOf(brand, LogoFile(), decodeWidth: 300);
             image.Source = src;
             hint.Visibility = src == null ? Visibility.Visible : Visibility.Collapsed;
 
@@ -600,9 +600,9 @@ internal sealed class BrandDetail : Grid
             var copy = heading ? brand.Name : (brand.Tagline.Length == 0 ? "The quick brown fox jumps over the lazy dog." : brand.Tagline);
             specimen.Child = UI.VStack(12,
                 BrandEditors.Specimen("Aa", family, 54, weight, heading ? font.Tracking : 0,
-                    Tokens.Parse(Tokens.IsDark ? "#FFFFFF" : "#111111"), width: 240),
+                    Tokens.Parse(Tokens.IsDark ? "#FFFFFF" : "#111111"), maxWidth: 240),
                 BrandEditors.Specimen(copy, family, heading ? 22 : 14, weight, heading ? font.Tracking : 0,
-                    Tokens.Parse(Tokens.IsDark ? "#FFFFFF" : "#111111"), width: 300));
+                    Tokens.Parse(Tokens.IsDark ? "#FFFFFF" : "#111111"), maxWidth: 300));
             var native = font.Files.Count > 0;
             // Files only count as readable if at least one resolves to a path whose family Windows
             // can read. Otherwise the status turns amber and the specimen uses the closest match.
@@ -773,7 +773,7 @@ internal sealed class BrandDetail : Grid
         var image = new Microsoft.UI.Xaml.Controls.Image
         {
             Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill,
-            Source = BrandEditors.ImageOf(brand, screen.File, decode: 360),
+            Source = BrandEditors.ImageOf(brand, screen.File, decodeWidth: 360),
         };
 
         var frame = new Border
@@ -940,7 +940,7 @@ internal sealed class BrandDetail : Grid
             var rng = new global::System.Random(seed * 7919 + 17);
             var fingerprints = Editor.Brands.Store.History(brand);
             var picks = BrandVariety.Plan(brand,
-                new[] { BrandVariety.Axis.Layout, BrandVariety.Axis.Motion, BrandVariety.Axis.Photo, BrandVariety.Axis.Era },
+                new[] { BrandVariety.Axis.Composition, BrandVariety.Axis.Entrance, BrandVariety.Axis.Surface, BrandVariety.Axis.Energy },
                 fingerprints.Where(f => f.Kind == "graphic").ToList(), rng.NextDouble);
             plan.Children.Clear();
             foreach (var axis in global::System.Enum.GetValues<BrandVariety.Axis>())

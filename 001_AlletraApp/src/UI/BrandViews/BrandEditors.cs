@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices.WindowsRuntime;
-using Alletra.App.Editor.Brands;
+using static Alletra.App.Editor.Brands;
 using Alletra.App.UI.Editor;
 using Alletra.App.Theme;
 using Alletra.Core;

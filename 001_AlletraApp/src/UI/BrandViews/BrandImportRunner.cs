@@ -87,7 +87,7 @@ internal sealed class BrandImportRunner
             var brand = Brands.Get(brandId) ?? new BrandProfile { Name = "New brand" };
             var taken = BrandImport.Apply(found, brand);
             // This saves even when nothing was taken, and done still gets the id.
-            Brands.Save(brand, persist: true);
+            Brands.Save(brand);
             // Nothing found is a real answer. Say so rather than claiming progress that isn't there.
             Show(taken.Count == 0 ? "Nothing new found in it." : "Imported " + string.Join(", ", taken) + ".", working: false);
             done(brand.Id);

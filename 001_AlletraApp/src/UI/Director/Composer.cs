@@ -13,6 +13,7 @@ using Alletra.Core;
 
 
 namespace Alletra.App.UI.Director;
+using Ui = Alletra.App.Theme.UI;
 
 /// <summary>
 /// The message box of the inspector. The pin on the left holds where your note will land
@@ -52,7 +53,7 @@ internal sealed class Composer
     {
         this.model = model;
 
-        box = LibraryParts.PlainTextBox(size: 13);
+        box = LibraryParts.PlainTextBox("", size: 13);
         box.AcceptsReturn = true;
         box.TextWrapping = TextWrapping.Wrap;
         box.MaxHeight = 150;
@@ -77,7 +78,7 @@ internal sealed class Composer
 
         working = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5,
             HorizontalAlignment = HorizontalAlignment.Right, Visibility = Visibility.Collapsed };
-        working.Children.Add(new DirectorMark(CoachMood.Working, size: 16, spin: true));
+        working.Children.Add(new DirectorMark(CoachMood.Working, live: true, size: 16));
         var workingText = Ui.Text("Working — you can keep editing", 10.5,
             foreground: Tokens.SecondaryText);
         workingText.VerticalAlignment = VerticalAlignment.Center;
@@ -242,7 +243,7 @@ internal sealed class Composer
     Border IconButton(string symbol, string tip, Action run)
     {
         var hit = new Border { Padding = new Thickness(2), Background = Tokens.Clear };
-        hit.Child = Ui.Icon(symbol, 13, foreground:
+        hit.Child = Ui.Icon(symbol, 13, brush:
             symbol == "bolt.fill" ? DirectorLook.BlueBrush : Tokens.SecondaryText);
         ToolTipService.SetToolTip(hit, tip);
         Motion.Pressable(hit);
@@ -467,7 +468,7 @@ internal sealed class Composer
             var time = Moment;
             // The images are copied into a new array here because the list is cleared right after
             // sending.
-            var id = copilot.Add(time, text: text, images: [.. attachments]);
+            var id = copilot.Add(time, text: text, attachments: [.. attachments]);
             // Queuing (now false) only adds the note; sending also applies it at once. Nothing is
             // applied when Add returns no id.
             if (now && id is { } noteId) copilot.Apply(noteId);

@@ -23,6 +23,14 @@ internal static class DirectorLook
     /// </summary>
     public static readonly Windows.UI.Color[] Colors = [Sky, Blue, Deep, Navy, Sky];
 
+    /// <summary>Aligns the element within its parent and hands it back.</summary>
+    public static T At<T>(this T e, HorizontalAlignment? h = null, VerticalAlignment? v = null) where T : FrameworkElement
+    {
+        if (h is { } x) e.HorizontalAlignment = x;
+        if (v is { } y) e.VerticalAlignment = y;
+        return e;
+    }
+
     public static Brush LinearBrush()
     {
         // The gradient runs left to right across the vertical middle of the element.

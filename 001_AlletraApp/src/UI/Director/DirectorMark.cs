@@ -7,7 +7,7 @@ using Microsoft.Graphics.Canvas.Brushes;
 using Microsoft.Graphics.Canvas.Effects;
 using Microsoft.Graphics.Canvas.Geometry;
 using Microsoft.Graphics.Canvas.UI.Xaml;
-using Alletra.App.UI.Theme;
+using Alletra.App.Theme;
 using Alletra.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

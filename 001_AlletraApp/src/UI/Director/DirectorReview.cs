@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
 namespace Alletra.App.UI.Director;
+using UI = Alletra.App.Theme.UI;
 
 /// <summary>
 /// The director's read of the whole edit: a score and the top few fixes,

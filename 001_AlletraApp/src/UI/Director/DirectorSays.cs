@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
 namespace Alletra.App.UI.Director;
+using UI = Alletra.App.Theme.UI;
 
 /// <summary>Director's voice in a bubble. Text is typed onto the screen when shown, the mark talks while it lands,
 /// and the actions fade in after.</summary>
@@ -26,7 +27,7 @@ internal sealed class DirectorSays : Grid
         ColumnSpacing = 8;
 
         // Vertically centred beside the bubble.
-        mark = new DirectorMark(mood, thinking: true, size: size) { VerticalAlignment = VerticalAlignment.Center, Talking = true };
+        mark = new DirectorMark(mood, live: true, size: size) { VerticalAlignment = VerticalAlignment.Center, Talking = true };
         Children.Add(mark);
 
         // An invisible copy of the full text reserves its size; the words are typed into a second block over it.

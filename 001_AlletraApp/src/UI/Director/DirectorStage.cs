@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
 namespace Alletra.App.UI.Director;
+using UI = Alletra.App.Theme.UI;
 
 /// <summary>What the Director is doing, shown over the stage: a living border while it works, a sweep of light when
 /// analysis lands, and a pill naming the current phase.</summary>
@@ -37,7 +38,7 @@ internal sealed class DirectorStage : Grid
         // The stage is decoration only; it must never take clicks meant for the editor underneath.
         IsHitTestVisible = false;
 
-        Grid stamp = UI.Row(new DirectorMark(CoachMood.Counting, thinking: true, size: 20), phase, 8);
+        Grid stamp = UI.Row(new DirectorMark(CoachMood.Counting, live: true, size: 20), phase, 8);
         this.pill = new()
         {
             Padding = new Thickness(14, 6, 14, 6), CornerRadius = new CornerRadius(18),

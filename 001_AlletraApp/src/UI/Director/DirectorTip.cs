@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 
 namespace Alletra.App.UI.Director;
+using UI = Alletra.App.Theme.UI;
 
 /// Sits in the preview's side gutter rather than covering the picture.
 internal sealed class DirectorTip : Grid

@@ -172,7 +172,7 @@ internal sealed class IdeasCard : StackPanel
         title.MaxLines = 2;
         copy.Children.Add(title);
         // Only AI-suggested ideas get the small AI tag next to the title.
-        if (idea.Kind == IdeaKind.SuggestedByAI)
+        if (idea.Kind == IdeaKind.Ai)
         {
             copy.Children.Add(new Border
             {

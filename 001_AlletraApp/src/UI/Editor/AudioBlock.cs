@@ -12,6 +12,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using Windows.System;
 
 namespace Alletra.App.UI.Editor;
@@ -111,7 +112,7 @@ internal sealed class AudioBlock
     public static (Windows.UI.Color Hex, Windows.UI.Color Deep) Tone(AudioKind kind) => kind switch
     {
         AudioKind.Music => (Theme.Tokens.Hex(0x4DE6A8), Theme.Tokens.Hex(0x1AB285)),
-        AudioKind.Sfx => (Theme.Tokens.Hex(0xFFAD5C), Theme.Tokens.Hex(0xF57A38)),
+        AudioKind.Effect => (Theme.Tokens.Hex(0xFFAD5C), Theme.Tokens.Hex(0xF57A38)),
         _ => (Theme.Tokens.Hex(0xEB94FF), Theme.Tokens.Hex(0xBD61FA)),
     };
 

@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media;
-using Alletra.App.Sharing;
+using Alletra.App.UI.Share;
 using Alletra.App.Theme;
 using Alletra.App.UI.PlanViews;
 using Alletra.Core;
@@ -33,7 +33,7 @@ internal static class BrandingRow
         var title = UI.Text("Made with Alletra", 12.5, UI.Semibold);
         detail.TextWrapping = TextWrapping.Wrap;
         var link = PlanKit.Link("Export without branding on any paid plan",
-            () => Billing.Shared.Upgrade = new Core.UpgradeReason.ForFeature(Core.Feature.NoBranding), 11);
+            () => Billing.Shared.Upgrade = new Core.UpgradeReason.ForFeature(Core.Feature.Branding), 11);
         link.HorizontalAlignment = HorizontalAlignment.Left;
         var copy = UI.VStack(2, title, detail, link);
         copy.VerticalAlignment = VerticalAlignment.Center;

@@ -516,7 +516,7 @@ internal sealed class CanvasCard : Grid
         {
             var b = UI.Button(UI.HStack(6, UI.Icon(symbol, 12), UI.Text(title, 12, UI.Medium)),
                 () => { }, Tokens.Clear, Tokens.PrimaryAt(0.1), radius: 8, height: 30,
-                padding: new Microsoft.UI.Xaml.Thickness(12, 0, 12, 0), pressed: 0.96);
+                padding: new Microsoft.UI.Xaml.Thickness(12, 0, 12, 0), pressedScale: 0.96);
             UI.Press(b, run);
             return b;
         }
@@ -536,7 +536,7 @@ internal sealed class CanvasCard : Grid
         }
         var animate = UI.Button(UI.HStack(6, UI.Icon("sparkles", 12), UI.Text(clip.IsScene ? "Transition" : "Animate", 12, UI.Medium)),
             () => { }, Tokens.Clear, Tokens.PrimaryAt(0.1), radius: 8, height: 30,
-            padding: new Microsoft.UI.Xaml.Thickness(12, 0, 12, 0), pressed: 0.96);
+            padding: new Microsoft.UI.Xaml.Thickness(12, 0, 12, 0), pressedScale: 0.96);
         UI.Press(animate, () =>
         {
             var flyout = new MenuFlyout();
@@ -593,7 +593,7 @@ internal sealed class CanvasCard : Grid
 
     private static Border QuickItem(UIElement content, string tooltip) => UI.Button(content, () => { },
         Tokens.Clear, Tokens.PrimaryAt(0.1), radius: 8, height: 30,
-        padding: new Microsoft.UI.Xaml.Thickness(12, 0, 12, 0), pressed: 0.96, tooltip: tooltip);
+        padding: new Microsoft.UI.Xaml.Thickness(12, 0, 12, 0), pressedScale: 0.96, tooltip: tooltip);
 
     /// Presentation: the card's chrome leaves (the quick bar, header and
     /// glow go; black edges around the canvas).

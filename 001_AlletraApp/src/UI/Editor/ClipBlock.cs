@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
+using Point = Windows.Foundation.Point;
 using Alletra.App.Theme;
 using Alletra.App.Editor;
 using Alletra.Core;

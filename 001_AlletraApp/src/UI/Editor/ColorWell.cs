@@ -9,6 +9,7 @@ using Shp = Microsoft.UI.Xaml.Shapes;
 namespace Alletra.App.UI.Editor;
 
 using UI = Alletra.App.Theme.UI;
+using Control = Microsoft.UI.Xaml.Controls.Control;
 
 /// <summary>
 /// A compact colour swatch that, on tap, opens a small popover with preset swatches, a hex field and

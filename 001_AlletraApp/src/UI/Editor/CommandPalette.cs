@@ -150,7 +150,7 @@ internal static class CommandPalette
         };
         // The list is filled before Present, so the sheet opens already showing every command.
         Rebuild();
-        sheet = host.Present(root, width: 520, margin: 110, scrim: false);
+        sheet = host.Present(root, width: 520, top: 110, scrim: 0);
         // Focus after the sheet is in the tree.
         search.Loaded += (_, _) => search.Focus(FocusState.Programmatic);
     }
@@ -207,6 +207,6 @@ internal static class ShortcutsSheet
         var root = VStack(18, Text("Keyboard Shortcuts", 18, Bold),
             new ScrollViewer { Content = grid, MaxHeight = 520 }, done);
         root.Padding = new Thickness(24);
-        sheet = host.Present(root, width: 600, margin: null, scrim: false);
+        sheet = host.Present(root, width: 600, top: null, scrim: 0);
     }
 }

@@ -216,10 +216,10 @@ internal static class CropSheet
 
         var header = Theme.UI.Row(Theme.UI.Text("Crop", 18, Theme.UI.Bold), ratios);
         var fields = Theme.UI.HStack(14,
-            FieldRow("W", NumField(() => crop.Width * srcW, v => crop.Width = v / srcW)),
-            FieldRow("H", NumField(() => crop.Height * srcH, v => crop.Height = v / srcH)),
-            FieldRow("X", NumField(() => crop.X * srcW, v => crop.X = v / srcW)),
-            FieldRow("Y", NumField(() => crop.Y * srcH, v => crop.Y = v / srcH)),
+            FieldRow("W", NumField(() => crop.Width * srcW, v => crop = crop with { Width = v / srcW })),
+            FieldRow("H", NumField(() => crop.Height * srcH, v => crop = crop with { Height = v / srcH })),
+            FieldRow("X", NumField(() => crop.X * srcW, v => crop = crop with { X = v / srcW })),
+            FieldRow("Y", NumField(() => crop.Y * srcH, v => crop = crop with { Y = v / srcH })),
             Theme.UI.SecondaryButton("Reset", () =>
             {
                 crop = Rect.Unit; ratio = Ratio.Any; Layout(); binder.Refresh();

@@ -13,6 +13,8 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
+using Rect = Windows.Foundation.Rect;
+using Point = Windows.Foundation.Point;
 using Windows.Graphics;
 using Windows.System;
 using VirtualKey = Windows.System.VirtualKey;
@@ -323,7 +325,7 @@ internal sealed class EditorWindow
             "layout" => new Selection(SelectionKind.Layout, model.Document.Layouts[index].Id),
             "mask" => new Selection(SelectionKind.Mask, model.Document.Masks[index].Id),
             "audio" => new Selection(SelectionKind.Audio, model.Editor.Sounds[index].Id),
-            "layer" => new Selection(SelectionKind.Layer, model.Editor.Layers[index].Id),
+            "layer" => new Selection(SelectionKind.Overlay, model.Editor.Layers[index].Id),
             "clip" => new Selection(SelectionKind.Clip, model.Editor.Slices[index].Id),
             _ => Selection.None,
         });
@@ -600,7 +602,7 @@ internal sealed class EditorWindow
         if (doc.Launch == null) return;
         // A running change reopens its sheet instead of starting a new session.
         if (filmChange is { Current: Launch.FilmChangeSession.Stage.Working } working && changeSheet == null) { ShowChangeSheet(working); return; }
-        if (!Billing.Shared.Allows(Feature.FilmEditing)) return;
+        if (!Billing.Shared.Allows(Feature.FilmRevision)) return;
         double playheadSource = model.Map.ToSource(model.Playhead);
         // The playhead is the focus only when there's no range or it lies inside the range;
         // outside it there is no focus.
@@ -821,7 +823,7 @@ internal sealed class EditorWindow
             case VirtualKey.Number1: OpenTab(InspectorTab.Copilot); return true;
             case VirtualKey.J: OpenTab(InspectorTab.Copilot); return true;
             case VirtualKey.Number2: OpenTab(InspectorTab.Library); return true;
-            case VirtualKey.D when model.Selection.Kind == SelectionKind.Layer: model.DuplicateOverlay(model.Selection.Id); return true;
+            case VirtualKey.D when model.Selection.Kind == SelectionKind.Overlay: model.DuplicateOverlay(model.Selection.Id); return true;
             case VirtualKey.Number3: OpenTab(InspectorTab.Brand); return true;
             case VirtualKey.Number4: OpenTab(InspectorTab.Style); return true;
             case VirtualKey.Number5: OpenTab(InspectorTab.Cursor); return true;
@@ -884,8 +886,8 @@ internal sealed class EditorWindow
                 case VirtualKey.Number2: model.ToggleTrack("layouts"); return true;
                 case VirtualKey.Number3: model.ToggleTrack("shortcuts"); return true;
                 case VirtualKey.Number4: model.ToggleTrack("masks"); return true;
-                case VirtualKey.Q: model.Editor.TrimToPlayhead(model.Playhead, ripple: true); return true;
-                case VirtualKey.W: model.Editor.TrimToPlayhead(model.Playhead, ripple: false); return true;
+                case VirtualKey.Q: model.Editor.TrimToPlayhead(model.Playhead, start: true); return true;
+                case VirtualKey.W: model.Editor.TrimToPlayhead(model.Playhead, start: false); return true;
                 case VirtualKey.J: Shuttle(-1); return true;
                 case VirtualKey.K: Shuttle(0); return true;
                 case VirtualKey.L: Shuttle(1); return true;

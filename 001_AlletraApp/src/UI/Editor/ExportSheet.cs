@@ -341,7 +341,7 @@ internal static class ExportSheet
             {
                 if (get().Format != ExportOptions.FormatKind.Mp4 || model.Words.Count == 0) return null;
                 // Index 0 is None, matching the null default for subtitles.
-                var formats = new SubtitleFormat?[] { null, SubtitleFormat.Srt, SubtitleFormat.WebVtt, SubtitleFormat.Ass };
+                var formats = new SubtitleFormat?[] { null, SubtitleFormat.Srt, SubtitleFormat.Vtt, SubtitleFormat.Txt };
                 TextBlock detail = null!;
                 detail = UI.Wrap(UI.Text("", 11.5, foreground: Tokens.TertiaryText));
                 // With no subtitle file the text depends on whether captions are already burned

@@ -1,3 +1,4 @@
+using Alletra.App.Editor;
 using Alletra.App.Render;
 using Alletra.App.Theme;
 using Alletra.Core;
@@ -16,6 +17,7 @@ using System.Threading.Tasks;
 using static Alletra.App.Interop.Graphics;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using ImageBrush = Microsoft.UI.Xaml.Media.ImageBrush;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Alletra.App.UI.Editor;
 

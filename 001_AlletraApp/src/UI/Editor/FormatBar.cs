@@ -71,7 +71,7 @@ internal sealed class FormatBar : StackPanel
         // Auto, the main shape and shapes already added are left out, so the same shape can never
         // be added twice; when nothing is left the plus button is not drawn at all.
         var available = Enum.GetValues<OutputAspect>()
-            .Where(a => a != OutputAspect.Auto && a != main && model.Formats.All(f => f.Aspect != a))
+            .Where(a => a != OutputAspect.Source && a != main && model.Formats.All(f => f.Aspect != a))
             .ToList();
         if (available.Count > 0)
         {

@@ -38,7 +38,7 @@ internal static class FrameGrab
         {
             using var video = new VideoReader(bundle.VideoPath);
             var planner = new Alletra.Core.FramePlanner(doc, bundle.Input, map, sourceDuration,
-                editActive: false,
+                noZoom: false,
                 voice: Alletra.App.Render.VoiceEnvelope.Blocking(bundle, doc.Style, sourceDuration));
             using var compositor = new Compositor(planner, bundle.Folder);
 

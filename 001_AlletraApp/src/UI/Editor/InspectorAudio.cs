@@ -111,7 +111,7 @@ static class InspectorAudio
 		glyph.FontWeight = Bold;
 		glyph.HorizontalAlignment = HorizontalAlignment.Center;
 		glyph.VerticalAlignment = VerticalAlignment.Center;
-		var count = Text("", 14, Bold, null, sel: true);
+		var count = Text("", 14, Bold, null, tabular: true);
 		count.HorizontalAlignment = HorizontalAlignment.Center;
 		count.VerticalAlignment = VerticalAlignment.Center;
 		var mark = new Grid { Width = 30, Height = 30, Children = { disc, glyph, count } };
@@ -148,7 +148,7 @@ static class InspectorAudio
 			subtitle.Visibility = active ? Visibility.Collapsed : Visibility.Visible;
 			// Reread on every change so the label tracks the playhead the recording would start
 			// from.
-			subtitle.Text = $"Starts at the playhead · {Time(model.Playhead, ms: true)}";
+			subtitle.Text = $"Starts at the playhead · {Time(model.Playhead, fraction: true)}";
 			levelTrack.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
 			// The meter spans the row minus about 70 px taken by the mark, padding and spacing;
 			// Level scales that, e.g. a 300 px row at level 0.5 gives 115 px. The floor of 3 keeps
@@ -329,8 +329,8 @@ static class InspectorAudio
 		// text or a refresh that writes the same value does not issue a redundant update.
 		name.TextChanged += (_, _) => { if (name.Text != F().Name) Patch(a => a.Name = name.Text); };
 
-		var time = Theme.UI.Text("", 11, null, Tokens.SecondaryText, sel: true);
-		b.Add(() => time.Text = $"{Theme.UI.Time(F().Start, ms: true)} – {Theme.UI.Time(F().End, ms: true)}");
+		var time = Theme.UI.Text("", 11, null, Tokens.SecondaryText, tabular: true);
+		b.Add(() => time.Text = $"{Theme.UI.Time(F().Start, fraction: true)} – {Theme.UI.Time(F().End, fraction: true)}");
 
 		var delete = new Border
 		{
@@ -362,7 +362,7 @@ static class InspectorAudio
 				k => AudioKindInfo.Short(k),
 				() => F().Kind,
 				k => Patch(a => a.Kind = k)), 70),
-			Theme.UI.SliderRow(b, "Volume", () => F().Volume, v => Patch(a => a.Volume = v), 0, 2, selected.Kind == AudioKind.Music ? 0.45 : 1, editable: true),
+			Theme.UI.SliderRow(b, "Volume", () => F().Volume, v => Patch(a => a.Volume = v), 0, 2, selected.Kind == AudioKind.Music ? 0.45 : 1),
 			Theme.UI.SliderRow(b, "Fade in", () => F().FadeIn, v => Patch(a => a.FadeIn = v), 0, 5, format: v => $"{v:0.0}s"),
 			Theme.UI.SliderRow(b, "Fade out", () => F().FadeOut, v => Patch(a => a.FadeOut = v), 0, 5, format: v => $"{v:0.0}s")));
 

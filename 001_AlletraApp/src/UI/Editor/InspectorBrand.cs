@@ -9,6 +9,8 @@ using Microsoft.UI.Xaml;
 
 namespace Alletra.App.UI.Editor;
 
+using UI = Alletra.App.Theme.UI;
+
 /// <summary>The video's overall look — sitting where an element and its colours would be.
 /// Picking a look here is what later commands follow: a caption or title shown with no
 /// style of its own takes it, and the graphics Alletra designs keep to it too.</summary>
@@ -154,7 +156,7 @@ static class InspectorBrand
             // starter's profile directly.
             var taught = Brands.All.FirstOrDefault(x => x.Starter == s.Id);
             return (FrameworkElement)Tile(s.Name, taught is not null && model.Brand.BrandId == taught.Id,
-                new BrandCover(s.Profile, BrandCover.Look.Card, sample: true), () => Apply(model, BrandStarting.Own(s)), s.Blurb);
+                new BrandCover(s.Profile, BrandCover.Look.Card, specimen: true), () => Apply(model, BrandStarting.Own(s)), s.Blurb);
         }).ToList();
         if (Brands.All.Count == 0) looks.Add(NewTile());
         root.Children.Add(UI.Columns(3, 10, looks));

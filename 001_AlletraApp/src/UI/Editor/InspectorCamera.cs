@@ -124,7 +124,7 @@ internal static class InspectorCamera
         sections.Children.Add(UI.Section("Layouts over time",
             UI.VStack(8,
                 UI.WideButton("Add layout at playhead",
-                    () => model.AddLayoutAtPlayhead(LayoutKind.ScreenOnly), "plus")),
+                    () => model.AddLayoutAtPlayhead(LayoutKind.Hide), "plus")),
             "Go fullscreen, split screen or hide the camera for parts of the video."));
 
         return sections;
@@ -156,7 +156,7 @@ internal static class InspectorCamera
 
         // The camera's place and size only mean anything in a layout where the
         // person is on screen at all.
-        bool Placed() => Range()?.Kind is LayoutKind.Overlay or LayoutKind.Split;
+        bool Placed() => Range()?.Kind is LayoutKind.Standard or LayoutKind.Split;
         // The region is keyed on Placed(), so it is rebuilt only when the range's kind crosses
         // between placed and unplaced. Its builder returns null when the person isn't on screen.
         var position = InspectorParts.Region(b, () => Placed(), inner => !Placed() ? null : UI.Section("Position", UI.VStack(12,
@@ -302,7 +302,7 @@ internal static class InspectorCamera
             var position = (CameraPosition)p;
             // With includesCenter false the Middle cell gets no tap handler and a clear dot, so it
             // can't be picked. It is still painted selected if get() already returns Middle.
-            var active = includesCenter || position != CameraPosition.Middle;
+            var active = includesCenter || position != CameraPosition.Center;
             var dot = new Border
             {
                 CornerRadius = new CornerRadius(3),

@@ -60,7 +60,7 @@ internal static class InspectorCaptions
     {
         var stack = UI.VStack(12);
         stack.Children.Add(UI.ToggleRow(b, "Show captions", () => model.Style.ShowCaptions, v => model.EditStyle(s => s.ShowCaptions = v),
-            detail: "Word-by-word, timed to your voice."));
+            subtitle: "Word-by-word, timed to your voice."));
         // This key includes Follows, so toggling the brand adds or removes the Highlight row,
         // which is built only once.
         stack.Children.Add(InspectorParts.Region(b, () =>
@@ -69,7 +69,7 @@ internal static class InspectorCaptions
 
         var styled = UI.VStack(0, UI.Section("Captions", stack));
 
-        var edit = UI.WideButton("Edit by transcript", () => model.ShowCaptionsPage(1), "text.quote", primary: true);
+        var edit = UI.WideButton("Edit by transcript", () => model.ShowCaptionsPage(1), "text.quote", prominent: true);
         Microsoft.UI.Xaml.Controls.Border export = null;
         // The lambda reads export when it is clicked, after the assignment, so the menu is
         // anchored to this button.
@@ -257,7 +257,7 @@ internal static class InspectorCaptions
         SpeechModel Active() => SpeechModel.For(model.PreciseSpeech);
 
         // The button's label, with a spinner placed before it.
-        var generate = UI.WideButton("Generate Transcript", () => model.GenerateCaptions(model.TranscriptLanguage), primary: true);
+        var generate = UI.WideButton("Generate Transcript", () => model.GenerateCaptions(model.TranscriptLanguage), prominent: true);
         // This relies on WideButton's child being a StackPanel whose last child is the label text.
         // The spinner is inserted at index 0 so that it sits before the label.
         var labelPanel = (StackPanel)generate.Child;
@@ -455,7 +455,7 @@ internal static class InspectorCaptions
                     selection.Clear();
                     UpdateCutButton();
                     model.CutWords(ids);
-                }, "scissors", primary: true);
+                }, "scissors", prominent: true);
         }
         stack.Children.Add(cutHost);
 
@@ -576,7 +576,7 @@ internal static class InspectorCaptions
                 $"Follow {brand.Name}",
                 () => model.Style.CaptionFollowsBrand,
                 v => model.EditStyle(s => s.CaptionFollowsBrand = v),
-                detail: "Its heading font, with its accent on the spoken word."));
+                subtitle: "Its heading font, with its accent on the spoken word."));
         }
 
         // While the captions follow a brand, its accent decides the highlight, so the swatches are

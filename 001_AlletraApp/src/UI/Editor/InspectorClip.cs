@@ -32,7 +32,7 @@ internal static class InspectorClip
 
         var clip = VStack(12,
             PropertyRow("Speed", ChipPicker(b, new[] { 0.5, 1.0, 1.5, 2.0, 4.0 }, v => $"{v:0.#}×",
-                () => Get().Speed, v => Change(s => s.Speed = v)), width: 70),
+                () => Get().Speed, v => Change(s => s.Speed = v)), labelWidth: 70),
             SliderRow(b, "Volume", () => Get().Volume, v => Change(s => s.Volume = v), 0, 2, 1));
         // The System slider appears only when the recording has a "system" audio channel. A null
         // channel list counts as none.
@@ -43,19 +43,19 @@ internal static class InspectorClip
         stack.Children.Add(Section("Cursor in this clip", VStack(12,
             ToggleRow(b, "Hide cursor", () => Get().HideCursor, v => Change(s => s.HideCursor = v)),
             ToggleRow(b, "Raw movement", () => Get().RawCursor, v => Change(s => s.RawCursor = v),
-                "Follow the exact recorded path — good for menus.")), grow: true));
+                "Follow the exact recorded path — good for menus."))));
 
         // Reset and delete clear the selection, since the selected id may no longer match any
         // slice afterwards.
         var edit = VStack(8,
             InspectorParts.EqualRow(6,
                 WideButton("Split", () => model.SplitAtPlayhead(), "square.split.2x1"),
-                InspectorParts.WideButton(b, "Join ←", () => model.Editor.MergeClip(id, into: false), "arrow.left.to.line", () => Index() > 0),
-                InspectorParts.WideButton(b, "Join →", () => model.Editor.MergeClip(id, into: true), "arrow.right.to.line",
+                InspectorParts.WideButton(b, "Join ←", () => model.Editor.MergeClip(id, withNext: false), "arrow.left.to.line", () => Index() > 0),
+                InspectorParts.WideButton(b, "Join →", () => model.Editor.MergeClip(id, withNext: true), "arrow.right.to.line",
                     () => Index() >= 0 && Index() < model.Editor.Slices.Count - 1)),
             WideButton("Reset all cuts", () => { model.Editor.ResetCuts(); model.Select(Selection.None); }, "arrow.uturn.backward"),
             WideButton("Delete clip", () => { model.Editor.RemoveClip(id); model.Select(Selection.None); }, "trash"));
-        stack.Children.Add(Section("Edit", edit, grow: true));
+        stack.Children.Add(Section("Edit", edit));
 
         return stack;
     }

@@ -62,13 +62,13 @@ internal static class InspectorCursor
                 e => e.ToString(), () => model.Style.ClickSound, e => model.EditStyle(s => s.ClickSound = e)), 70),
             InspectorParts.Region(b, () => model.Style.ClickSound != ClickSound.None, inner =>
                 model.Style.ClickSound == ClickSound.None ? null : UI.NestedCard(UI.VStack(12,
-                    UI.SliderRow(inner, "Volume", () => model.Style.ClickVolume, v => model.EditStyle(s => s.ClickVolume = v), 0, 1, d.ClickVolume, percent: true),
-                    UI.WideButton("Preview sound", () => ClickSoundPlayer.Play(model.Style.ClickSound, model.Style.ClickVolume), icon: "speaker.wave.2.fill")))));
+                    UI.SliderRow(inner, "Volume", () => model.Style.ClickVolume, v => model.EditStyle(s => s.ClickVolume = v), 0, 1, d.ClickVolume),
+                    UI.WideButton("Preview sound", () => ClickSoundPlayer.Play(model.Style.ClickSound, model.Style.ClickVolume), symbol: "speaker.wave.2.fill")))));
         content.Children.Add(UI.Section("Clicks", clicksContent));
 
         StackPanel advanced = UI.VStack(12,
             UI.SliderRow(b, "Stop early", () => model.Style.StopCursorAtEnd, v => model.EditStyle(s => s.StopCursorAtEnd = v), 0, 3, d.StopCursorAtEnd,
-                v => v < 0.05 ? "Off" : $"{v:0.0}s", hint: "Freeze the cursor before the end so the click on Stop isn't shown."),
+                v => v < 0.05 ? "Off" : $"{v:0.0}s", subtitle: "Freeze the cursor before the end so the click on Stop isn't shown."),
             UI.ToggleRow(b, "Remove shakes", () => model.Style.RemoveShakes, v => model.EditStyle(s => s.RemoveShakes = v),
                 "Ignore tiny jitters, e.g. from accessibility tools."),
             UI.ToggleRow(b, "Steady cursor shapes", () => model.Style.OptimizeCursorTypes, v => model.EditStyle(s => s.OptimizeCursorTypes = v),
@@ -107,11 +107,11 @@ internal static class InspectorCursor
     {
         switch (type)
         {
-            case CursorType.Small:
+            case CursorType.Classic:
                 VectorIcon small = UI.Icon("cursorarrow", 20);
                 small.FontWeight = UI.Bold;
                 return small;
-            case CursorType.Default:
+            case CursorType.MacOS:
                 Grid shadow = new Grid();
                 VectorIcon shade = UI.Icon("cursorarrow", 20, Tokens.BlackAt(0.5));
                 // A half-transparent black copy shifted half a pixel right and one pixel down
@@ -120,16 +120,16 @@ internal static class InspectorCursor
                 shadow.Children.Add(shade);
                 shadow.Children.Add(UI.Icon("cursorarrow", 20, Tokens.White));
                 return shadow;
-            case CursorType.Halo:
+            case CursorType.Highlight:
                 Grid halo = new Grid();
                 // The ellipse is drawn first so it sits behind the arrow, and is shifted up and
                 // left toward the tip.
                 halo.Children.Add(new Ellipse { Width = 18, Height = 18, Fill = Tokens.Fixed(Tokens.Hex(0xFFD60Au), 0.5), Translation = new Vector3(-5, -5, 0) });
                 halo.Children.Add(UI.Icon("cursorarrow", 20));
                 return halo;
-            case CursorType.Dot:
+            case CursorType.Touch:
                 return new Ellipse { Width = 20, Height = 20, Fill = Tokens.PrimaryAt(0.6) };
-            case CursorType.Ring:
+            case CursorType.Pointer:
                 return new Ellipse { Width = 20, Height = 20, Stroke = Tokens.Primary, StrokeThickness = 2.5 };
             default:
                 return UI.Icon("cursorarrow", 20);

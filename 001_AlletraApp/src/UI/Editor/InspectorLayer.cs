@@ -17,9 +17,9 @@ internal static class InspectorLayer
     /// <summary>The motions offered for a layer's way in and out, in the order they are shown.</summary>
     private static readonly OverlayAnimation[] Choices =
     [
-        OverlayAnimation.Fade, OverlayAnimation.Slide, OverlayAnimation.Zoom, OverlayAnimation.Rise,
-        OverlayAnimation.Pop, OverlayAnimation.Spin, OverlayAnimation.Blur, OverlayAnimation.Flip,
-        OverlayAnimation.Reveal, OverlayAnimation.Sweep, OverlayAnimation.TypeOn, OverlayAnimation.Draw,
+        OverlayAnimation.Fade, OverlayAnimation.SlideLeft, OverlayAnimation.Zoom, OverlayAnimation.Rise,
+        OverlayAnimation.Pop, OverlayAnimation.SlideRight, OverlayAnimation.Blur, OverlayAnimation.Drop,
+        OverlayAnimation.Bounce, OverlayAnimation.Wipe, OverlayAnimation.Typewriter,
     ];
 
     public static UIElement Build(EditorModel model, Binder b)
@@ -48,7 +48,7 @@ internal static class InspectorLayer
             var clip = Current()!;
             page.Children.Add(Theme.UI.WideButton(
                 ProjectEditor.IsScreen(clip) ? "Remix with AI" : "Edit with AI",
-                () => AiCreateWindow.Show(model, new AiCreateRequest(id, AiCreateMode.Remix, AiComponentKind.Auto)),
+                () => AiCreateWindow.Show(model, new AiCreateRequest(id, AiCreateMode.Design, AiComponentKind.Auto)),
                 "sparkles").With(m => m.Margin = new Thickness(0, 0, 0, 14)));
         }
 
@@ -75,7 +75,7 @@ internal static class InspectorLayer
         else if (!designIsScene) page.Children.Add(AnimationSection(model, b, Current, Update));
 
         // Position is offered for designs and for footage placed freely, never for scenes.
-        if (!Current()!.IsScene && (Current()!.Design is not null || Current()!.Media?.Placement == MediaPlacement.Free))
+        if (!Current()!.IsScene && (Current()!.Design is not null || Current()!.Media?.Placement == MediaPlacement.Custom))
             page.Children.Add(PositionSection(b, Current, Update));
         page.Children.Add(TimingSection(model, b, Current));
         return page;
@@ -254,7 +254,7 @@ internal static class InspectorLayer
                 0.1, 2, 1, v => $"{Math.Round(v * 100)}%"));
             // Decided once at build time from the effect kind; the emoji row is not rebuilt if the
             // kind changes.
-            if (effects.Effect == EffectKind.Reactions)
+            if (effects.Effect == EffectKind.EmojiRain)
             {
                 var picker = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
                 foreach (var emoji in new[] { "🎉", "🔥", "❤\uFE0F", "🚀", "💯", "✨", "😂", "👏" })
@@ -431,10 +431,10 @@ internal static class InspectorLayer
                 var m = o.Media!.Copy(); m.Placement = p; o.Content = OverlayContent.Of(m);
                 // Going full screen for the first time gives the clip a way in and out;
                 // a transition already chosen is left alone.
-                if (p == MediaPlacement.FullScreen && o.TransitionIn is null)
+                if (p == MediaPlacement.Fullscreen && o.TransitionIn is null)
                 {
-                    o.TransitionIn = SceneTransition.Fade;
-                    o.TransitionOut = SceneTransition.Fade;
+                    o.TransitionIn = SceneTransition.Crossfade;
+                    o.TransitionOut = SceneTransition.Crossfade;
                 }
             }))));
         page.Children.Add(Theme.UI.Section("Layout", placement));
@@ -458,8 +458,8 @@ internal static class InspectorLayer
             Theme.UI.SliderRow(b, "Shadow", () => Media().Shadow, v => Change(m => m.Shadow = v), 0, 1, 0.5));
 
         // The framed sliders are dropped entirely while the clip is full screen.
-        body.Children.Add(InspectorParts.Region(b, () => Media().Placement != MediaPlacement.FullScreen,
-            c => Media().Placement == MediaPlacement.FullScreen ? null : framed));
+        body.Children.Add(InspectorParts.Region(b, () => Media().Placement != MediaPlacement.Fullscreen,
+            c => Media().Placement == MediaPlacement.Fullscreen ? null : framed));
 
         page.Children.Add(Theme.UI.Section(media.IsVideo ? "Video" : "Image", body));
     }
@@ -579,9 +579,9 @@ internal static class InspectorLayer
                     o.Center = new Point(0.5 + (col - 1) * 0.30, 0.5 + (row - 1) * 0.34);
                     // The grid is about where the thing sits on the *screen*, so footage in any
                     // other layout steps into a free placement rather than silently doing nothing.
-                    if (o.Media is { Placement: not MediaPlacement.Free } m)
+                    if (o.Media is { Placement: not MediaPlacement.Custom } m)
                     {
-                        m = m.Copy(); m.Placement = MediaPlacement.Free; o.Content = OverlayContent.Of(m);
+                        m = m.Copy(); m.Placement = MediaPlacement.Custom; o.Content = OverlayContent.Of(m);
                     }
                 }), true),
 

@@ -1,7 +1,7 @@
 using System.Linq;
 using Alletra.App.AiCreate;
 using Alletra.App.Editor;
-using Alletra.App.Overlays;
+using Alletra.App.Render;
 using Alletra.App.Theme;
 using Alletra.App.UI.BrandViews;
 using Alletra.Core;
@@ -87,10 +87,10 @@ internal static class InspectorLibrary
     {
         // Titles get their own gallery below, so they're left out of the template list.
         var found = TemplateLibrary.Search(query)
-            .Where(t => TemplateCategoryInfo.IsTemplate(t.Category) && t.Category != TemplateCategory.Title
+            .Where(t => TemplateCategoryInfo.IsTemplate(t.Category) && t.Category != TemplateCategory.Titles
                 && (category == null || t.Category == category)).ToList();
         // Title looks show only with no filter or the Title filter chosen.
-        var titles = category is null or TemplateCategory.Title ? TitleStyle.Search(query) : Array.Empty<TitleStyle>();
+        var titles = category is null or TemplateCategory.Titles ? TitleStyle.Search(query) : Array.Empty<TitleStyle>();
         // The scene gallery leads only when nothing is searched or filtered.
         var stack = UI.VStack(14);
         // With an active search or filter the scene gallery is left out entirely, even if it would
@@ -108,7 +108,7 @@ internal static class InspectorLibrary
         {
             // Title has no tile section of its own; its slot in the category order holds the title
             // gallery, so title looks appear at that point in the list.
-            if (c == TemplateCategory.Title)
+            if (c == TemplateCategory.Titles)
             {
                 if (titles.Count > 0) stack.Children.Add(TitleGallery.Build(model, titles));
                 continue;
@@ -179,7 +179,7 @@ internal static class InspectorLibrary
         var results = InspectorParts.Region(b, () => query, _ => ElementResults(model, query));
         // Describe a prop and a static preview drops on the canvas.
         stack.Children.Add(AiEntryCard.Build("Make an element with AI", "A badge, a callout, an arrow… just describe it",
-            () => AiCreateWindow.Show(model, new AiCreateRequest(Kind: AiComponentKind.Element))));
+            () => AiCreateWindow.Show(model, new AiCreateRequest(Kind: AiComponentKind.Graphic))));
         stack.Children.Add(LibraryParts.SearchField("Search text, shapes, stickers, effects…", q => { query = q; b.Refresh(); }, ""));
         // The animated text looks sit above the catalog list and show only while nothing is searched.
         stack.Children.Add(InspectorParts.Region(b, () => query.Length == 0, _ =>
@@ -199,7 +199,7 @@ internal static class InspectorLibrary
             stack.Children.Add(UI.VStack(10, SectionHeader(TemplateCategoryInfo.Title(c)), content(items)));
         }
         // The first three text starters show as compact rows; the rest of the lineup follows as tiles.
-        Section(TemplateCategory.TextStarter, items =>
+        Section(TemplateCategory.Text, items =>
         {
             var rows = UI.VStack(6);
             foreach (var t in items.Take(3))
@@ -209,10 +209,10 @@ internal static class InspectorLibrary
                 rows.Children.Add(UI.Columns(2, 8, items.Skip(3).Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 16.0 / 9, true, true, false))));
             return rows;
         });
-        Section(TemplateCategory.Element, items => UI.Columns(2, 8, items.Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 16.0 / 9, true, false, false))));
-        Section(TemplateCategory.Shape, items => UI.Columns(3, 8, items.Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 1, false, true, true))));
-        Section(TemplateCategory.Animation, items => UI.Columns(4, 8, items.Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 1, false, true, true))));
-        Section(TemplateCategory.Icon, items => UI.Columns(2, 8, items.Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 16.0 / 9, true, false, false))));
+        Section(TemplateCategory.Extras, items => UI.Columns(2, 8, items.Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 16.0 / 9, true, false, false))));
+        Section(TemplateCategory.Shapes, items => UI.Columns(3, 8, items.Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 1, false, true, true))));
+        Section(TemplateCategory.Effects, items => UI.Columns(4, 8, items.Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 1, false, true, true))));
+        Section(TemplateCategory.Stickers, items => UI.Columns(2, 8, items.Select<OverlayTemplate, UIElement>(t => new TemplateTile(model, t, 16.0 / 9, true, false, false))));
         // The hint shows only when no section added anything, which is decided after all five
         // sections have run.
         if (stack.Children.Count == 0)
@@ -238,7 +238,7 @@ internal static class InspectorLibrary
         demo.FontWeight = layer?.Weight switch
         {
             FontWeightChoice.Light => FontWeights.Light,
-            FontWeightChoice.Normal => FontWeights.Normal,
+            FontWeightChoice.Regular => FontWeights.Normal,
             FontWeightChoice.Semibold => FontWeights.SemiBold,
             FontWeightChoice.Heavy => FontWeights.Black,
             _ => FontWeights.Bold,

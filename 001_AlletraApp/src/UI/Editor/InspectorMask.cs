@@ -47,9 +47,9 @@ internal static class InspectorMask
     // PinnedToFrame.
     Grid Behaviour = UI.PropertyRow("During zoom", UI.ChipPicker(b, new[] { false, true },
       v => v ? "Stay put" : "Follow content", () => current().IsPinned,
-      v => Edit(m => m.PinnedToFrame = v ? true : null)), width: 90);
+      v => Edit(m => m.PinnedToFrame = v ? true : null)), labelWidth: 90);
 
-    var explanation = UI.Wrap(UI.Text("", fontSize: 10.5, color: Tokens.SecondaryText));
+    var explanation = UI.Wrap(UI.Text("", size: 10.5, color: Tokens.SecondaryText));
     void Refresh() => explanation.Text = current().IsPinned
       ? "Stays at the same spot in the video, even while the screen zooms."
       : "Sticks to what it covers, so zooms never reveal it.";
@@ -57,7 +57,7 @@ internal static class InspectorMask
     // the text stays empty.
     b.Add(Refresh);
 
-    Button JumpStart = UI.WideButton("Jump to start", () =>
+    Border JumpStart = UI.WideButton("Jump to start", () =>
     {
       // ToOutput can yield no time for the mask's start, and then nothing is sought.
       if (model.Map.ToOutput(current().Start) is double t) model.Seek(t);
@@ -67,7 +67,7 @@ internal static class InspectorMask
     // pointing at a deleted id.
     return UI.VStack(0,
       UI.Section("Mask", UI.VStack(12, Kind, Dim, Behaviour, explanation, JumpStart),
-                 description: "Drag the frame on the preview to move and resize it."),
+                 subtitle: "Drag the frame on the preview to move and resize it."),
       InspectorParts.ItemActions(b, () => current().IsEnabled,
                                  () => model.Editor.ToggleMask(id),
                                  () => { model.Editor.RemoveMask(id); model.Select(Selection.None); }));
@@ -77,6 +77,6 @@ internal static class InspectorMask
   {
     var tint = Tokens.Fixed(Windows.UI.Color.FromArgb(255, 255, 159, 10), 1);
     return UI.HStack(6, UI.Icon("exclamationmark.triangle.fill", 11, tint),
-                     UI.Wrap(UI.Text(text, fontSize: 10.5, color: tint)));
+                     UI.Wrap(UI.Text(text, size: 10.5, color: tint)));
   }
 }

@@ -25,7 +25,7 @@ internal static partial class InspectorMotion
     {
         var stack = UI.VStack();
         var camera = UI.Columns(2, 6, Enum.GetValues<ScreenAnimation>().Select(a =>
-            UI.OptionCard(b, UI.Icon(a == ScreenAnimation.None ? "scope" : "point.topleft.down.to.point.bottomright.curvepath", 16),
+            UI.OptionCard(b, UI.Icon(a == ScreenAnimation.Default ? "scope" : "point.topleft.down.to.point.bottomright.curvepath", 16),
                 a.ToString(), () => model.Style.ScreenAnimation == a,
                 () => model.EditStyle(s => s.ScreenAnimation = a))));
         // The region rebuilds on each camera-style change and reuses the same card grid, so the
@@ -57,9 +57,9 @@ internal static partial class InspectorMotion
     /// </summary>
     internal static string CursorGlyph(CursorAnimation a) => a switch
     {
-        CursorAnimation.Still => "wind",
+        CursorAnimation.None => "wind",
         CursorAnimation.Smooth => "cursorarrow.motionlines",
-        CursorAnimation.Agile => "hare",
+        CursorAnimation.Rapid => "hare",
         _ => "cursorarrow",
     };
 

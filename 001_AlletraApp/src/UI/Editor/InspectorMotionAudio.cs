@@ -31,13 +31,13 @@ internal static partial class InspectorMotion
                 InspectorParts.Region(b,
                     () => model.Style.MuteMicrophone,
                     inner => model.Style.MuteMicrophone ? null :
-                        UI.SliderRow(inner, "Volume", () => model.Style.Volume, v => model.EditStyle(s => s.Volume = v), 0, 2, d.Volume, grid: true)))));
+                        UI.SliderRow(inner, "Volume", () => model.Style.Volume, v => model.EditStyle(s => s.Volume = v), 0, 2, d.Volume)))));
 
             // Shown only when the recording has a separate system-audio channel.
             if (mics?.Contains("system") == true)
                 stack.Children.Add(UI.Section("System audio", UI.SliderRow(
                     b, "Volume", () => model.Style.SystemVolume,
-                    v => model.EditStyle(s => s.SystemVolume = v), 0, 2, d.SystemVolume, grid: true)));
+                    v => model.EditStyle(s => s.SystemVolume = v), 0, 2, d.SystemVolume)));
         }
 
         // Noise removal is offered only when there is a microphone channel to clean.
@@ -65,7 +65,7 @@ internal static partial class InspectorMotion
             () => (
                 on: model.Style.RemoveNoise,
                 stage: model.NoiseStatus?.Stage,
-                percent: (int)((model.NoiseStatus?.Fraction ?? 0) * 100)),
+                percent: (int)((model.NoiseStatus?.Progress ?? 0) * 100)),
             inner =>
             {
                 if (!model.Style.RemoveNoise) return null;
@@ -82,7 +82,7 @@ internal static partial class InspectorMotion
                 }
                 // Resets to the default strength from a fresh style config.
                 return UI.SliderRow(inner, "Strength", () => model.Style.NoiseStrength,
-                    v => model.EditStyle(s => s.NoiseStrength = v), 0, 1, new StyleConfig().NoiseStrength, grid: true);
+                    v => model.EditStyle(s => s.NoiseStrength = v), 0, 1, new StyleConfig().NoiseStrength);
             });
 
         return UI.Section("Noise removal", UI.VStack(12,

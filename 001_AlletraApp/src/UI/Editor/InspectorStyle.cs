@@ -11,6 +11,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using WinRT;
 using WinRT.Interop;
 using Windows.Foundation;
+using Point = Windows.Foundation.Point;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
@@ -57,6 +58,48 @@ internal static class InspectorStyle
 
     /// <summary>Let a test set the wallpaper category grid without showing the inspector.</summary>
     public static void TestCategory(string name) => category = name;
+
+    /// <summary>The Style tab: what is behind the recording, then the frame around it.</summary>
+    public static UIElement Build(EditorModel model, Binder b)
+    {
+        BackgroundKind[] kinds = { BackgroundKind.Wallpaper, BackgroundKind.Gradient, BackgroundKind.Solid, BackgroundKind.Image, BackgroundKind.Brand };
+        var picker = Left(UI.ChipPicker(b, kinds, k => k switch
+            {
+                BackgroundKind.Wallpaper => "Wallpaper", BackgroundKind.Gradient => "Gradient", BackgroundKind.Solid => "Color",
+                BackgroundKind.Image => "Image", _ => "Brand",
+            },
+            () => model.Style.Background, k => model.EditStyle(s => s.Background = k)));
+        // Only the chooser below the picker follows the kind; the sliders stay put.
+        var chooser = InspectorParts.Region(b, () => model.Style.Background, inner => model.Style.Background switch
+        {
+            BackgroundKind.Wallpaper => WallpaperGrid(model, inner),
+            BackgroundKind.Solid => ColorGrid(model, inner),
+            BackgroundKind.Image => ImagePicker(model, inner),
+            BackgroundKind.Brand => BrandBackground(model),
+            _ => GradientGrid(model, inner),
+        });
+        var blur = InspectorParts.Region(b, () => model.Style.Background, inner =>
+            model.Style.Background is BackgroundKind.Wallpaper or BackgroundKind.Image
+                ? UI.SliderRow(inner, "Blur", () => model.Style.BackgroundBlur, v => model.EditStyle(s => s.BackgroundBlur = v), 0, 1, d.BackgroundBlur)
+                : null);
+
+        var frame = UI.VStack(12,
+            UI.SliderRow(b, "Padding", () => model.Style.PaddingRatio, v => model.EditStyle(s => s.PaddingRatio = v), 0, 0.3, d.PaddingRatio),
+            UI.SliderRow(b, "Rounded corners", () => model.Style.CornerRadius, v => model.EditStyle(s => s.CornerRadius = v), 0, 48, d.CornerRadius, v => $"{v:0}"),
+            UI.SliderRow(b, "Shadow", () => model.Style.Shadow, v => model.EditStyle(s => s.Shadow = v), 0, 1, d.Shadow),
+            UI.ToggleRow(b, "Light from above", () => model.Style.ShadowDirectional, v => model.EditStyle(s => s.ShadowDirectional = v),
+                "The shadow falls below the frame instead of all around it."),
+            UI.SliderRow(b, "Inset", () => model.Style.Inset, v => model.EditStyle(s => s.Inset = v), 0, 0.2, d.Inset),
+            InspectorParts.Region(b, () => model.Style.Inset > 0, inner => model.Style.Inset > 0
+                ? UI.VStack(12,
+                    UI.Row(UI.Text("Inset color", 13), new ColorWell(inner, () => model.Style.InsetColor, hex => model.EditStyle(s => s.InsetColor = hex))),
+                    UI.SliderRow(inner, "Inset opacity", () => model.Style.InsetOpacity, v => model.EditStyle(s => s.InsetOpacity = v), 0, 1, d.InsetOpacity))
+                : null));
+
+        return UI.VStack(0,
+            UI.Section("Background", UI.VStack(12, picker, chooser, blur)),
+            UI.Section("Frame", frame));
+    }
 
     /// <summary>
     /// Pins an element to the left of its row instead of stretching it.

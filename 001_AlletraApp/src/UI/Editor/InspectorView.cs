@@ -42,11 +42,11 @@ internal static class InspectorView
     {
         var binder = InspectorParts.ScopedBinder(model, out Grid root);
         bool ctx = model.Selection.Kind is SelectionKind.Zoom or SelectionKind.Clip
-            or SelectionKind.Mask or SelectionKind.Layer or SelectionKind.Sound;
+            or SelectionKind.Mask or SelectionKind.Overlay or SelectionKind.Audio;
         var title = ctx ? model.Selection.Kind switch
         {
-            SelectionKind.Zoom => "Zoom", SelectionKind.Mask => "Mask", SelectionKind.Layer => "Layer",
-            SelectionKind.Sound => "Sound", _ => "Clip",
+            SelectionKind.Zoom => "Zoom", SelectionKind.Mask => "Mask", SelectionKind.Overlay => "Layer",
+            SelectionKind.Audio => "Sound", _ => "Clip",
         } : model.Tab switch
         {
             InspectorTab.Copilot => "Director", InspectorTab.Library => "Library", InspectorTab.Brand => "Brand",
@@ -262,8 +262,8 @@ internal static class InspectorView
         {
             SelectionKind.Zoom => InspectorZoom.Build(model, b),
             SelectionKind.Mask => InspectorMask.Build(model, b),
-            SelectionKind.Layer => InspectorLayer.Build(model, b),
-            SelectionKind.Sound => InspectorAudio.Sound(model, b),
+            SelectionKind.Overlay => InspectorLayer.Build(model, b),
+            SelectionKind.Audio => InspectorAudio.Sound(model, b),
             _ => InspectorClip.Build(model, b),
         };
         // Audio is the fallback tab for both the title and the content, so a new tab value without

@@ -6,6 +6,7 @@ using Alletra.App.Editor;
 using Alletra.App.Theme;
 using Alletra.Core;
 using Windows.UI.Text;
+using ZoomMode = Alletra.Core.ZoomMode;
 
 // ────────────────────────────────────────────────────────────────────────────────
 // Zoom inspector
@@ -48,12 +49,12 @@ namespace Alletra.App.UI.Editor
             // The focus frame exists only in Manual mode; the factory returns null for the other
             // modes.
             var region = InspectorParts.Region(b,
-                () => Editing().Mode == ZoomMode.Manual,
-                inner => Editing().Mode == ZoomMode.Manual
+                () => Editing().Mode == ZoomMode.Fixed,
+                inner => Editing().Mode == ZoomMode.Fixed
                     ? new FocusPicker(model, inner, Editing, p => Edit(z => z.Point = p))
                     : null);
 
-            stack.Children.Add(UI.Section("Focus", UI.VStack(12, subtitle, modes, region), topRule: true));
+            stack.Children.Add(UI.Section("Focus", UI.VStack(12, subtitle, modes, region)));
 
             // After a zoom is removed the selection is cleared, since this inspector's zoom no
             // longer exists.
@@ -71,15 +72,15 @@ namespace Alletra.App.UI.Editor
         /// <summary>Explains the selected focus in one line, so the row beneath it stays clean.</summary>
         internal static string ModeBlurb(ZoomMode m) => m switch
         {
-            ZoomMode.CursorTracking => "Zooms to where you click during this zoom.",
-            ZoomMode.CursorPanning => "Keeps your cursor in view, re-centring only when needed.",
+            ZoomMode.FollowClicks => "Zooms to where you click during this zoom.",
+            ZoomMode.FollowMouse => "Keeps your cursor in view, re-centring only when needed.",
             _ => "Stays on the point you choose. Drag the frame below.",
         };
 
         internal static string ModeIcon(ZoomMode m) => m switch
         {
-            ZoomMode.CursorTracking => "cursorarrow.click",
-            ZoomMode.CursorPanning => "cursorarrow.motionlines",
+            ZoomMode.FollowClicks => "cursorarrow.click",
+            ZoomMode.FollowMouse => "cursorarrow.motionlines",
             _ => "scope",
         };
     }

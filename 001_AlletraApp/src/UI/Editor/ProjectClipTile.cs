@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Alletra.App;
-using Alletra.App.Dialogs;
+using static Alletra.App.UI.Dialogs;
 using Alletra.App.Editor;
 using Alletra.App.Theme;
 using Alletra.App.UI.Library;
@@ -96,7 +96,7 @@ internal sealed class ProjectClipTile : StackPanel
             // Takes the first file named "recording.*" that counts as video; if there is none the
             // tap does nothing beyond the dim and restore.
             string? video = Directory.EnumerateFiles(project.Folder, "recording.*").FirstOrDefault(MediaImport.IsVideo);
-            if (video != null) await model.ImportMedia(video);
+            if (video != null) await model.ImportMedia([video]);
             Opacity = 1;
             adding = false;
         };

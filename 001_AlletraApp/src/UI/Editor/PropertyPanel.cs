@@ -17,7 +17,7 @@ using Windows.Foundation;
 using Windows.System;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Graphics;
-using Microsoft.Graphics.Canvas.DirectX.Direct3D11;
+using Windows.Graphics.DirectX.Direct3D11;
 using Windows.Graphics.DirectX;
 using Alletra.App.Theme;
 using static Alletra.App.Theme.Tokens;
@@ -113,7 +113,7 @@ sealed class Toast : Grid
     public void Show(string message)
     {
         text.Text = message;
-        Motion.Spring(pill, "Translation", new(0, 0, 24), 0.35, 0.8);
+        Motion.Spring(pill, "Translation", new System.Numerics.Vector3(0, 0, 24), 0.35, 0.8);
         Motion.Fade(pill, 1, 0.15);
         // The timer is created lazily and then restarted on each Show. A new message therefore
         // extends the visible time to a full 1.6 s instead of hiding on the earlier schedule.
@@ -130,7 +130,7 @@ sealed class Toast : Grid
 
     void OnHide(UiTimer t, object o)
     {
-        Motion.Spring(pill, "Translation", new(0, -12, 24), 0.35, 0.9);
+        Motion.Spring(pill, "Translation", new System.Numerics.Vector3(0, -12, 24), 0.35, 0.9);
         Motion.Fade(pill, 0, 0.2);
     }
 }

@@ -22,7 +22,7 @@ internal static class SceneSections
         // Falls back to a Hero sample when the layer is gone or isn't a launch scene, so every
         // reader below always gets a scene and never has to check for null.
         LaunchScene scene() => (model.Editor.Layers.FirstOrDefault(o => o.Id == id) is { } layer ? LaunchClips.Launch(layer) : null)
-            ?? LaunchTemplateInfo.Sample(LaunchTemplate.Hero);
+            ?? LaunchTemplateInfo.Sample(LaunchTemplate.HeroWord);
         void change(Action<LaunchScene> edit) => model.EditScene(id, edit);
         void switchTemplate(LaunchTemplate t) => Switch(model, id, t);
 
@@ -68,12 +68,12 @@ internal static class SceneSections
             return items;
         });
         var copyPanel = UI.VStack(12, copy);
-        // Only these templates have a secondary text. Story labels it a tagline, and the rest call
+        // Only these templates have a secondary text. The logo reveal labels it a tagline, and the rest call
         // it a subtitle.
-        var hasSecondary = template is LaunchTemplate.Hero or LaunchTemplate.Ad or LaunchTemplate.Device or LaunchTemplate.Story;
+        var hasSecondary = template is LaunchTemplate.HeroWord or LaunchTemplate.TypedPrompt or LaunchTemplate.LogoReveal;
         if (hasSecondary)
             copyPanel.Children.Add(Labeled(
-                template == LaunchTemplate.Story ? "Tagline" : "Subtitle",
+                template == LaunchTemplate.LogoReveal ? "Tagline" : "Subtitle",
                 LibraryParts.InputField(b, () => scene().Subtitle, v => change(s => s.Subtitle = v))));
 
         page.Children.Add(UI.Section("Words", copyPanel,
@@ -90,7 +90,7 @@ internal static class SceneSections
                 () => { change(s => s.Items.Add(copyLabel.newItem)); b.Refresh(); },
                 "Add"), copyLabel.caption));
 
-        if (template == LaunchTemplate.Typewriter)
+        if (template == LaunchTemplate.WordSlot)
             page.Children.Add(UI.Section("Rolling words",
                 List(b, scene().Alternates.Count,
                     () => scene().Alternates.Count,
@@ -101,25 +101,25 @@ internal static class SceneSections
                     "Add word"),
                 "The last one is where it lands."));
 
-        if (template is LaunchTemplate.Form or LaunchTemplate.Cta)
+        if (template is LaunchTemplate.CursorDemo or LaunchTemplate.CtaEndCard)
         {
             var calls = UI.VStack(12,
                 Labeled("Button", LibraryParts.InputField(b, () => scene().Cta, v => change(s => s.Cta = v))));
-            if (template == LaunchTemplate.Cta)
+            if (template == LaunchTemplate.CtaEndCard)
                 calls.Children.Add(Labeled("Link", LibraryParts.InputField(b, () => scene().Url, v => change(s => s.Url = v))));
-            page.Children.Add(UI.Section(template == LaunchTemplate.Cta ? "Call to action" : "Button", calls));
+            page.Children.Add(UI.Section(template == LaunchTemplate.CtaEndCard ? "Call to action" : "Button", calls));
         }
 
-        if (template is LaunchTemplate.PhoneFeature or LaunchTemplate.DeviceTilt or LaunchTemplate.DeviceFloat)
+        if (template is LaunchTemplate.UiDecompose or LaunchTemplate.UiAssemble or LaunchTemplate.UiTour)
             page.Children.Add(UI.Section("Product screenshot",
                 ScreenshotBox(model, b, id, scene),
                 "Alletra finds the cards, lists, inputs and buttons in it and animates each one."));
 
-        if (template is LaunchTemplate.Chat or LaunchTemplate.Story)
+        if (template is LaunchTemplate.UiFlyover or LaunchTemplate.LogoReveal)
             page.Children.Add(UI.Section(
-                template == LaunchTemplate.Story ? "Logo" : "Screenshot",
+                template == LaunchTemplate.LogoReveal ? "Logo" : "Screenshot",
                 ImageBox(model, b, id, scene, "Choose image…", "Replace…"),
-                template == LaunchTemplate.Story
+                template == LaunchTemplate.LogoReveal
                     ? "Use your logo file, or keep the generated mark."
                     : "Use a screenshot of your product, or keep the generated app window."));
     }
@@ -161,12 +161,12 @@ internal static class SceneSections
     /// as — or nothing for templates whose layout has no such list (the headline does the work).</summary>
     private static (string section, string caption, string newItem)? ItemsLabel(LaunchTemplate t) => t switch
     {
-        LaunchTemplate.Chat => ("Inbox rows", "Shown in the generated app window.", "New conversation"),
-        LaunchTemplate.Bento => ("Cards", "Write “Title: value”.", "Tasks: 12 open"),
-        LaunchTemplate.Form => ("Form fields", "Write “Label: what gets typed”.", "Email: team@acme.com"),
-        LaunchTemplate.Answer => ("Answer", "The reply that streams in.", "Here's how…"),
-        LaunchTemplate.Apps => ("Icons", "Symbol names, e.g. bolt.fill.", "star.fill"),
-        LaunchTemplate.Stats => ("Stats", "Write “62%: what it means”. Numbers count up.", "10×: faster"),
+        LaunchTemplate.UiFlyover => ("Inbox rows", "Shown in the generated app window.", "New conversation"),
+        LaunchTemplate.CardStack => ("Cards", "Write “Title: value”.", "Tasks: 12 open"),
+        LaunchTemplate.CursorDemo => ("Form fields", "Write “Label: what gets typed”.", "Email: team@acme.com"),
+        LaunchTemplate.AiStream => ("Answer", "The reply that streams in.", "Here's how…"),
+        LaunchTemplate.FeatureGrid => ("Icons", "Symbol names, e.g. bolt.fill.", "star.fill"),
+        LaunchTemplate.StatCounter => ("Stats", "Write “62%: what it means”. Numbers count up.", "10×: faster"),
         _ => null,
     };
 

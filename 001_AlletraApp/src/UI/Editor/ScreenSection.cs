@@ -15,6 +15,8 @@ using Windows.UI;
 using Windows.Foundation;
 namespace Alletra.App.UI.Editor;
 
+using UI = Alletra.App.Theme.UI;
+
 internal sealed class ScreenSection
 {
     private readonly EditorModel model;
@@ -148,7 +150,7 @@ internal sealed class ScreenSection
         // Progress is a 0–1 fraction, hence Maximum 1. The label truncates, so 0.437 reads
         // "Rendering 43%".
         ProgressBar bar = new() { Minimum = 0, Maximum = 1, Value = job.Progress, Height = 4, Foreground = Tokens.AccentText };
-        TextBlock label = UI.Text($"Rendering {(int)(job.Progress * 100)}%", 11, color: Tokens.SecondaryText, wrap: true);
+        TextBlock label = UI.Wrap(UI.Text($"Rendering {(int)(job.Progress * 100)}%", 11, color: Tokens.SecondaryText));
         UiTimer timer = UiTimers.CreateWeakTimer(DispatcherQueue.GetForCurrentThread());
         timer.Interval = TimeSpan.FromMilliseconds(120);
         // The job object is polled every 120 ms. The bar is not bound to it.

@@ -49,7 +49,7 @@ static class SoundPreview
                  // A null path means the file could not be produced; the audition then ends
                  // without sound.
                  if (Playing != id || t.Result is null) return;    // superseded meanwhile
-                 player = new MediaPlayer { Source = MediaSource.CreateFromUri(new Uri(t.Result)) };
+                 player = new MediaPlayer { Source = Windows.Media.Core.MediaSource.CreateFromUri(new Uri(t.Result)) };
                  player.Play();
                  stopper = UiTimers.CreateWeakTimer(ui);           // never play past its length
                  // The timer length is the clip's length capped at twelve seconds: a 30-second

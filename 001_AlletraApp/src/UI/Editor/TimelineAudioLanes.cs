@@ -11,6 +11,8 @@ using Alletra.Core;
 
 namespace Alletra.App.UI.Editor;
 
+using UI = Alletra.App.Theme.UI;
+
 /// <summary>Draggable clips in audio rows above the video track.</summary>
 internal sealed class TimelineAudioLanes : Canvas
 {
@@ -136,7 +138,7 @@ internal sealed class TimelineAudioLanes : Canvas
             // A drop with no audio files imports nothing.
             if (paths.Count == 0) return;
             await model.ImportAudio(paths, seconds,
-                model.Editor.FreeAudioTrack(seconds, seconds + 2, targetTrack: track));
+                model.Editor.FreeAudioTrack(seconds, seconds + 2, minimum: track));
         };
     }
 

@@ -57,7 +57,7 @@ internal sealed class TimelineCameraLane : Canvas
             var x = view.T(e.GetPosition(this).X);
             // A tap on occupied time adds nothing and is left unhandled.
             if (!IsFree(x)) return;
-            view.Model.Editor.AddLayout(x, LayoutKind.A);
+            view.Model.Editor.AddLayout(x, LayoutKind.Standard);
             // Selection is read after AddLayout, so it picks up whatever the editor selected for
             // the new layout.
             view.Model.Select(view.Model.Editor.Selection);

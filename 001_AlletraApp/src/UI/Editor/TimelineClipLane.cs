@@ -47,7 +47,7 @@ internal sealed class TimelineClipLane : Canvas {
 
     public void UpdateSelection() {
         var selection = view.Model.Selection;
-        foreach (var block in blocks) block.Chrome.Selected = selection.Kind == Core.SelectionKind.Segment && selection.Id == block.Segment.Slice.Id;
+        foreach (var block in blocks) block.Chrome.Selected = selection.Kind == Core.SelectionKind.Clip && selection.Id == block.Segment.Slice.Id;
     }
 
     public void UpdateVisible() {

@@ -62,7 +62,7 @@ internal sealed class TimelineKeysLane : Canvas
             var label = UI.Text(
                 string.Join("+", key.Label),
                 10,
-                fontWeight: UI.Semibold,
+                weight: UI.Semibold,
                 foreground: isHidden ? Tokens.PrimaryAt(0.3) : Tokens.Primary);
             if (isHidden) label.TextDecorations = Windows.UI.Text.TextDecorations.Strikethrough;
             var pill = new Border

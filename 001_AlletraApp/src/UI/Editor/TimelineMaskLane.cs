@@ -162,7 +162,7 @@ internal sealed class MaskBlock
         var label = Alletra.App.Theme.UI.HStack(4, new UIElement[]
         {
             icon,
-            Alletra.App.Theme.UI.Text(mask.Kind == Alletra.Core.MaskKind.MosaicBlur ? "Blur" : Alletra.Core.MaskKindInfo.Title(mask.Kind), 11, Alletra.App.Theme.UI.Semibold, Tokens.White),
+            Alletra.App.Theme.UI.Text(mask.Kind == Alletra.Core.MaskKind.Blur ? "Blur" : Alletra.Core.MaskKindInfo.Title(mask.Kind), 11, Alletra.App.Theme.UI.Semibold, Tokens.White),
         });
         label.Margin = new(10, 0, 0, 0);
         label.VerticalAlignment = VerticalAlignment.Center;

@@ -1,6 +1,7 @@
 using Alletra.App.Theme;
 using Alletra.Core;
 using Windows.Foundation;
+using Point = Windows.Foundation.Point;
 using Alletra.App.UI;
 using Alletra.App.Editor;
 using Windows.System;
@@ -175,6 +176,92 @@ internal sealed class TimelineView : Grid
     double typingSpeed;
     public double ViewportWidth => viewportWidth;
 
+    /// <summary>The lanes beside their headers: a resizable header column, then the scrolling
+    /// stage with the ruler, the layer, video and audio tracks and the auxiliary lanes.</summary>
+    public TimelineView(EditorModel model)
+    {
+        Model = model;
+        headerColumn = new ColumnDefinition { Width = new GridLength(Settings.TimelineHeaderWidth) };
+        ColumnDefinitions.Add(headerColumn);
+        ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(9) });
+        ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+        headerStack = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
+        headerBand = new Border { Height = RulerHeight, VerticalAlignment = VerticalAlignment.Top, Background = Tokens.Panel };
+        Children.Add(new Grid { Children = { BuildHeaders(), headerBand } });
+        var divider = BuildDivider();
+        Grid.SetColumn(divider, 1);
+        Children.Add(divider);
+
+        stageShift = new TranslateTransform();
+        stage = new Canvas { RenderTransform = stageShift };
+        ruler = new Canvas { Height = RulerHeight };
+        markers = new Canvas();
+        rulerBand = new Shapes.Rectangle { Height = RulerHeight, Width = 100000, Fill = Tokens.Panel };
+        rangeLayer = new Canvas { IsHitTestVisible = false };
+        overlay = new Canvas { IsHitTestVisible = false };
+        clips = new TimelineClipLane(this);
+        zooms = new TimelineZoomLane(this);
+        cameras = new TimelineCameraLane(this);
+        masks = new TimelineMaskLane(this);
+        keys = new TimelineKeysLane(this);
+        layers = new TimelineLayerLanes(this);
+        audioLanes = new TimelineAudioLanes(this);
+        laneViews[LaneKind.Zoom] = zooms;
+        laneViews[LaneKind.Camera] = cameras;
+        laneViews[LaneKind.Mask] = masks;
+        laneViews[LaneKind.Keys] = keys;
+        Canvas.SetTop(layers, LayersTop);
+        bookendBefore = BookendButton(true);
+        bookendAfter = BookendButton(false);
+        SetBookends(false);
+
+        skimmer = new Canvas { IsHitTestVisible = false, Opacity = 0 };
+        skimLine = new Shapes.Line();
+        skimText = UI.Text("", 10, UI.Semibold, Tokens.Black, true);
+        skimScissors = UI.Icon("scissors", 9, Tokens.White);
+        skimBadge = new Border { CornerRadius = new(5), Padding = new(5, 1, 5, 1) };
+        snapGuide = new Canvas { IsHitTestVisible = false, Opacity = 0 };
+        playhead = new Canvas();
+        playheadLine = BuildPlayhead();
+        BuildSkimmer();
+        BuildSnapGuide();
+
+        foreach (UIElement part in (UIElement[])[typingLane, layers, clips, audioLanes, zooms, cameras, masks, keys,
+            clips.BubbleLayer, bookendBefore, bookendAfter, overlay, snapGuide, skimmer, rulerBand, rangeLayer, ruler, markers, playhead])
+            stage.Children.Add(part);
+
+        scrollbar = new Border
+        {
+            Height = 5, CornerRadius = new(2.5), Background = Tokens.PrimaryAt(0.35), Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new(0, 0, 0, 3),
+        };
+        viewport = new Grid { Background = Tokens.Clear, Children = { stage, scrollbar } };
+        Grid.SetColumn(viewport, 2);
+        Children.Add(viewport);
+
+        WireRuler();
+        WireSkimmer();
+        WireScrollbar();
+        WireMainDrop();
+        viewport.SizeChanged += OnSizeChanged;
+        viewport.PointerWheelChanged += OnWheel;
+        viewport.PointerEntered += (_, _) => SetBookends(true);
+        viewport.PointerExited += (_, _) => SetBookends(false);
+        Model.Changed += OnToggle;
+        Model.SelectionChanged += OnSelectionChanged;
+        Model.PlayStateChanged += OnPlayingChanged;
+        Model.DirectorChanged += DrawMarkers;
+        Model.SyncChanged += DrawCloudMarks;
+        Model.Binder.Add(OnEditorChanged);
+        Model.Binder.Add(OnPlayheadChanged);
+        Model.Binder.Add(DrawRange);
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+        Unloaded += ReleaseOnUnload;
+        ApplyHeight();
+    }
+
     FrameworkElement BuildHeaders()
     {
         var stack = headerStack;
@@ -185,7 +272,7 @@ internal sealed class TimelineView : Grid
             Model.AddZoomAtPlayhead();
             Model.Select(Model.Editor.Selection);
         });
-        var camera = Header("person.crop.square", "Camera", LaneHeight, () => Model.AddLayoutAtPlayhead(LayoutKind.SideBySide));
+        var camera = Header("person.crop.square", "Camera", LaneHeight, () => Model.AddLayoutAtPlayhead(LayoutKind.Split));
         var keyHeader = Header("keyboard", "Keys", LaneHeight, null);
         var mask = Header("rectangle.dashed", "Mask", LaneHeight, () => Model.AddMaskAtPlayhead(MaskKind.Blur));
         laneHeaders[LaneKind.Zoom] = zoom;
@@ -369,7 +456,7 @@ internal sealed class TimelineView : Grid
         return hit;
     }
 
-    public void SetCursor(InputSystemCursorShape? shape) =>
+    public void SetCursor(InputSystemCursorShape? shape = null) =>
         ProtectedCursor = shape is { } s ? InputSystemCursor.Create(s) : null;
 
     void Relayout(bool force)
@@ -975,7 +1062,7 @@ internal sealed class TimelineView : Grid
         foreach (var note in copilot.Notes.Where(n => n.Status != NoteStatus.Dismissed))
         {
             bool working = note.Status == NoteStatus.Working;
-            bool done = note.Status == NoteStatus.Done;
+            bool done = note.Status == NoteStatus.Accepted;
             var tone = done ? Tokens.Hex(0x30D158)
                 : note.Status == NoteStatus.Failed ? (note.Stopped == true ? Tokens.Hex(0x8E8E93) : Tokens.Hex(0xFF9F0A))
                 : DirectorLook.Blue;
@@ -1156,7 +1243,7 @@ internal sealed class TimelineView : Grid
                     if (template is not null)
                     {
                         var clip = Model.AddOverlay(template.Clip(0), name: template.Name);
-                        Model.Editor.InsertIntoMain(clip.Id, at, ripple: true);
+                        Model.Editor.InsertIntoMain(clip.Id, at, snap: true);
                         Model.Select(Model.Editor.Selection);
                         return;
                     }
@@ -1462,7 +1549,7 @@ internal sealed class TimelineView : Grid
         skimLine.Stroke = cutting ? Tokens.Fixed(TimelineTones.Blade) : Tokens.WhiteAt(0.45);
         skimLine.StrokeThickness = cutting ? 2 : 1;
         skimLine.StrokeDashArray = cutting ? null : [4, 3];
-        skimText.Text = UI.Time(t, centiseconds: true);
+        skimText.Text = UI.Time(t, fraction: true);
         skimText.Foreground = cutting ? Tokens.White : Tokens.Black;
         skimScissors.Visibility = cutting ? Visibility.Visible : Visibility.Collapsed;
         skimBadge.Background = cutting ? Tokens.Fixed(TimelineTones.Blade) : Tokens.WhiteAt(0.92);
@@ -1591,7 +1678,7 @@ internal sealed class TimelineView : Grid
         return targets;
     }
 
-    public (int edge, double target)? Snap(IReadOnlyList<double> candidates, List<double> targets)
+    public (int Edge, double Time)? Snap(IReadOnlyList<double> candidates, List<double> targets)
     {
         // The snap reach is 6 px turned into seconds. At Pps 60 that is 0.1 s. Ties go to the
         // later candidate and target, because the comparison is <=.

@@ -16,6 +16,7 @@ namespace Alletra.App.UI.Editor;
 
 using UI = Alletra.App.Theme.UI;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
+using ZoomMode = Alletra.Core.ZoomMode;
 
 /// <summary>Zoom-range lane.</summary>
 internal sealed class TimelineZoomLane : Canvas
@@ -223,8 +224,8 @@ internal sealed class ZoomBlock
 
     static string ModeShort(ZoomMode m) => m switch
     {
-        ZoomMode.Auto => "Auto",
-        ZoomMode.Mouse => "Mouse",
+        ZoomMode.FollowClicks => "Auto",
+        ZoomMode.FollowMouse => "Mouse",
         _ => "Manual",
     };
 

@@ -131,7 +131,7 @@ internal sealed class TransportBar : Grid
         // The pill's own tap action is empty; Press attaches the flyout, which needs the pill as
         // its anchor and so can't be passed in before it exists.
         var rate = Pill(rateLabel, () => { }, "Playback speed (preview only)");
-        Press(rate, () => RateMenu().ShowAt(rate, new() { Placement = FlyoutPlacementMode.Top }));
+        Press(rate, () => RateMenu().ShowAt(rate, new FlyoutShowOptions { Placement = FlyoutPlacementMode.Top }));
 
         zoomSlider = new MiniSlider(1, model.MaxTimelineZoom) { Width = 84 };
         AutomationProperties.SetName(zoomSlider, "Timeline zoom");
@@ -195,7 +195,7 @@ internal sealed class TransportBar : Grid
 
     private static Border Pill(UIElement content, Action tap, string tip) => Theme.UI.Button(content, tap,
         Tokens.Field, Tokens.PrimaryAt(0.10), radius: 8, height: 28,
-        padding: new(10, 0, 10, 0), scale: 0.96, tooltip: tip);
+        padding: new(10, 0, 10, 0), pressedScale: 0.96, tooltip: tip);
 
     /// <summary>The flanking skip buttons: secondary glyphs at 30 pt, grayscale — the play chip in
     /// the middle is the only color, so it reads as primary at a glance.</summary>
@@ -358,7 +358,7 @@ internal sealed class TransportBar : Grid
         editing = true;
         var box = new TextBox
         {
-            Text = Theme.UI.Time(model.Playhead, includeMs: true), Height = 24, MinHeight = 24,
+            Text = Theme.UI.Time(model.Playhead, fraction: true), Height = 24, MinHeight = 24,
             FontSize = 13, FontWeight = Semibold, FontFamily = Tokens.Font,
             MinWidth = 84, TextAlignment = TextAlignment.Right,
             Padding = new(6, 2, 6, 2),

@@ -13,6 +13,8 @@ using Windows.System;
 
 namespace Alletra.App.UI.Integrations;
 
+using UI = Alletra.App.Theme.UI;
+
 /// <summary>The Integrations pane: each provider is a row that opens its own setup, and every feature offers its fallback in place.</summary>
 internal static class IntegrationsPage
 {
@@ -151,12 +153,12 @@ internal static class IntegrationsPage
         var billing = Billing.Shared;
         var locked = UI.Icon("key.horizontal", 16, Tokens.AccentBrush);
         locked.VerticalAlignment = VerticalAlignment.Center;
-        var lockedTag = PlanKit.ProTag(FeatureInfo.Unlocks(Feature.OwnApiKeys));
+        var lockedTag = PlanKit.ProTag(FeatureInfo.Unlocks(Feature.OwnKeys));
         var lockedText = UI.VStack(2,
             UI.HStack(6, UI.Text("Your own connections need Pro", 12.5, UI.Semibold), lockedTag),
             Wrapped("On " + PlanInfo.Title(billing.Plan) + ", Alletra's AI answers with your credits and Launch Films. With Pro or Team, use your connected Claude plan or your own API keys: unlimited Launch Films and AI on them, no credits used.", 11.5, Tokens.SecondaryText));
         lockedText.VerticalAlignment = VerticalAlignment.Center;
-        var upgrade = UI.AccentButton("Upgrade", () => billing.Upgrade = new UpgradeReason.ForFeature(Feature.OwnApiKeys), 30);
+        var upgrade = UI.AccentButton("Upgrade", () => billing.Upgrade = new UpgradeReason.ForFeature(Feature.OwnKeys), 30);
         var locked2 = new Grid { ColumnSpacing = 12 };
         locked2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         locked2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -460,10 +462,10 @@ internal static class IntegrationsPage
             return option;
         }
 
-        var options = UI.Columns(3, 10,
+        var options = UI.Columns(3, 10, new UIElement[] {
             Option(ClaudeRoute.Subscription, "My Claude plan", "person.crop.circle", account.Connected == null ? "Connect account" : "Connected", account.Connected != null),
             Option(ClaudeRoute.Api, "My API key", "key.fill", hasKey ? "Key saved" : "Add a key", hasKey),
-            Option(ClaudeRoute.Alletra, "Alletra AI", null, "Included", true));
+            Option(ClaudeRoute.Alletra, "Alletra AI", null, "Included", true) });
 
         // The detail follows the stored preference, not the route answering now; the chain below
         // shows the real order.
@@ -589,9 +591,9 @@ internal static class IntegrationsPage
         var integrations = AiServices.Integrations;
         var names = new (ClaudeCreditChoice Value, string Name)[]
         {
-            (ClaudeCreditChoice.Ask, "Ask me each time"),
-            (ClaudeCreditChoice.UseAlletra, "Use Alletra credits"),
-            (ClaudeCreditChoice.UseOwn, "Connect my own first"),
+            (ClaudeCreditChoice.NotAnswered, "Ask me each time"),
+            (ClaudeCreditChoice.Credits, "Use Alletra credits"),
+            (ClaudeCreditChoice.Connect, "Connect my own first"),
         };
         // First throws if CreditChoice holds a value missing from the names table, so each choice
         // needs an entry there.
@@ -642,7 +644,7 @@ internal static class IntegrationsPage
     private static FrameworkElement ImageSetup(IntegrationProvider provider)
     {
         var integrations = AiServices.Integrations;
-        var image = provider == IntegrationProvider.Gemini ? ImageProvider.Gemini : ImageProvider.OpenAI;
+        var image = provider == IntegrationProvider.Gemini ? ImageProvider.Gemini : ImageProvider.OpenAi;
         var preferred = integrations.PreferredImage == image;
 
         var star = UI.Icon(preferred ? "star.fill" : "star", 14, preferred ? Tokens.AccentBrush : Tokens.SecondaryText);
@@ -801,7 +803,7 @@ internal static class IntegrationsPage
         // request is in flight.
         checks[provider] = ("Checking the key with Anthropic…", false, true);
         Redraw();
-        var (result, reason) = await ApiKeyCheck.ValidateAsync(AiServices.Http, key).ConfigureAwait(false);
+        var (result, reason) = await ApiKeyCheck.ValidateAsync(AiServices.Http, key, CancellationToken.None).ConfigureAwait(false);
         // They may have replaced or removed it while this ran.
         if (AiServices.Integrations.PersonalKey(provider) != key) return;
         checks[provider] = (reason, result == ApiKeyCheck.Result.Valid, false);

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Alletra.App.Claude;
-using Alletra.App.Sharing;
 using Alletra.App.Theme;
 using Alletra.Core;
 using WinUI = Microsoft.UI.Xaml;
@@ -35,8 +34,8 @@ internal static class WorkspaceKeys
     /// <summary>The icon shown beside a provider's row.</summary>
     private static string Icon(IntegrationProvider p) => p switch
     {
-        IntegrationProvider.Whisper => "text.bubble",
-        IntegrationProvider.Elevenlabs => "waveform",
+        IntegrationProvider.Claude => "text.bubble",
+        IntegrationProvider.ElevenLabs => "waveform",
         _ => "photo.on.rectangle",
     };
 

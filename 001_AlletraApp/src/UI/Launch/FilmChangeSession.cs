@@ -94,18 +94,18 @@ internal sealed class FilmChangeSession
     public void Start()
     {
         if (!CanStart || Current == Stage.Working) return;
-        if (!Billing.Shared.Allows(Feature.FilmChange)) return;
+        if (!Billing.Shared.Allows(Feature.FilmRevision)) return;
         string ask = Request.Trim();
         // A request left blank is only allowed when screens are replaced or added, so a default
         // ask stands in.
         if (ask.Length == 0) ask = ChangeSteps.DefaultAsk(Additions.Count > 0);
-        var updates = Replacements.Select(r => new ScreenUpdate(r.Key, r.Value))
-            .Concat(Additions.Select(a => new ScreenUpdate("", a)))
+        var updates = Replacements.Select(r => new MotionDirector.ScreenUpdate(r.Key, r.Value))
+            .Concat(Additions.Select(a => new MotionDirector.ScreenUpdate("", a)))
             .ToList();
 
         Current = Stage.Working;
-        // With no screen updates the first reported step is Reading; with any, Drafting.
-        Step = updates.Count == 0 ? ChangeStep.Reading : ChangeStep.Drafting;
+        // With no screen updates the first reported step is Looking; with any, reading the new Screens.
+        Step = updates.Count == 0 ? ChangeStep.Looking : ChangeStep.Screens;
         RenderFraction = null;
         Failure = null;
         ClaudeLedger.Shared.Begin();

@@ -22,6 +22,7 @@ using Thickness = Microsoft.UI.Xaml.Thickness;
 namespace Alletra.App.UI.Launch;
 
 using UI = Alletra.App.Theme.UI;
+using MediaSource = Windows.Media.Core.MediaSource;
 
 /// <summary>The film-change flow: the existing film keeps playing while the sheet asks, applies,
 /// and shows before-and-after.</summary>
@@ -65,7 +66,7 @@ internal sealed class FilmChangeSheet : Grid
     private UIElement Header()
     {
         var icon = new Border { Width = 32, Height = 32, CornerRadius = new(9), Background = Tokens.AccentBrush, Child = UI.Icon("sparkles", 15, Tokens.White) };
-        icon.Child.HorizontalAlignment = HorizontalAlignment.Center; icon.Child.VerticalAlignment = VerticalAlignment.Center;
+        ((FrameworkElement)icon.Child).HorizontalAlignment = HorizontalAlignment.Center; ((FrameworkElement)icon.Child).VerticalAlignment = VerticalAlignment.Center;
         var texts = UI.VStack(2, title, UI.Text("Changing " + session.RangeText + " of your film", 11.5, null, Tokens.SecondaryText));
         texts.VerticalAlignment = VerticalAlignment.Center;
         return UI.HStack(12, icon, texts);
@@ -340,8 +341,8 @@ internal sealed class FilmChangeSheet : Grid
                 Child = UI.Icon("xmark", 8, Tokens.White),
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new(3)
             };
-            undo.Child.HorizontalAlignment = HorizontalAlignment.Center;
-            undo.Child.VerticalAlignment = VerticalAlignment.Center;
+            ((FrameworkElement)undo.Child).HorizontalAlignment = HorizontalAlignment.Center;
+            ((FrameworkElement)undo.Child).VerticalAlignment = VerticalAlignment.Center;
             ToolTipService.SetToolTip(undo, added ? "Remove" : "Keep the original");
             Kit.Tappable(undo, clear);
             grid.Children.Add(undo);
@@ -358,7 +359,7 @@ internal sealed class FilmChangeSheet : Grid
         int current = session.Step is { } active ? (int)active : -1;
         // The product update step is listed only when there are screen updates. Rank still
         // compares enum values, so the skipped step leaves no gap in the marks.
-        foreach (var step in Enum.GetValues<ChangeStep>().Where(x => x != ChangeStep.UpdatingProduct || session.HasScreenUpdates))
+        foreach (var step in Enum.GetValues<ChangeStep>().Where(x => x != ChangeStep.Screens || session.HasScreenUpdates))
         {
             // Rank 0 means done, rank 1 means active and rank 2 means pending. This relies on the
             // ChangeStep values being in the order the steps run.
@@ -374,10 +375,10 @@ internal sealed class FilmChangeSheet : Grid
                 UI.Text(ChangeSteps.Title(step), 13, rank == 1 ? UI.Semibold : Microsoft.UI.Text.FontWeights.Normal, rank == 2 ? Tokens.SecondaryText : Tokens.Primary));
             // The percentage is shown only for the active rendering step, and only once the
             // session reports a fraction from 0 to 1.
-            if (rank == 1 && step == ChangeStep.RenderingFilm && session.RenderFraction is { } fraction)
+            if (rank == 1 && step == ChangeStep.Rendering && session.RenderFraction is { } fraction)
             {
                 line.Children.Add(new ProgressBar { Minimum = 0, Maximum = 1, Value = fraction, Width = 140, Foreground = Tokens.AccentText, VerticalAlignment = VerticalAlignment.Center });
-                line.Children.Add(UI.Text($"{(int)(fraction * 100)}%", 11.5, UI.Medium, Tokens.SecondaryText, numbers: true));
+                line.Children.Add(UI.Text($"{(int)(fraction * 100)}%", 11.5, UI.Medium, Tokens.SecondaryText, tabular: true));
             }
             foreach (var child in line.Children.OfType<FrameworkElement>()) child.VerticalAlignment = VerticalAlignment.Center;
             line.Height = 30;

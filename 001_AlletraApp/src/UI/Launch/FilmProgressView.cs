@@ -10,6 +10,7 @@ using Alletra.App.Theme;
 using Alletra.Core;
 
 namespace Alletra.App.UI.Launch;
+using UI = Alletra.App.Theme.UI;
 
 sealed class FilmProgressView : Grid
 {
@@ -202,7 +203,7 @@ sealed class FilmProgressView : Grid
         // The stage is rebuilt only when this key changes, so the once-a-second tick does not
         // recreate images and the live preview. Any value the stage reads must be part of the key,
         // or the stage will show stale content.
-        var key = $"{model.Preview?.url}|{tracker.Phase}|{model.ShotList?.Length}|{tracker.StateOf(FilmPhase.Shots)}|{tracker.Detail}|{model.Brief.Screenshots.Count}";
+        var key = $"{model.Preview?.Page}|{tracker.Phase}|{model.ShotList?.Length}|{tracker.StateOf(FilmPhase.Product)}|{tracker.Detail}|{model.Brief.Screenshots.Count}";
         if (key != stageKey)
         {
             stageKey = key;
@@ -234,7 +235,7 @@ sealed class FilmProgressView : Grid
             ((FrameworkElement)mark).VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(mark);
             var title = UI.Text(FilmPhases.Title(phase), 13, state == FilmPhaseState.Active ? UI.Semibold : Microsoft.UI.Text.FontWeights.Normal,
-                state == FilmPhaseState.Waiting ? Tokens.SecondaryText : Tokens.Primary);
+                state == FilmPhaseState.Pending ? Tokens.SecondaryText : Tokens.Primary);
             title.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(title, 1);
             row.Children.Add(title);
@@ -267,9 +268,9 @@ sealed class FilmProgressView : Grid
         {
             // If the preview page is unchanged, the existing live preview is kept so playback is
             // not restarted on each rebuild.
-            if (live?.Page == preview.url) return;
+            if (live?.Page == preview.Page) return;
             live?.Dispose();
-            live = new LivePreview(preview.url, preview.script, preview.zoom);
+            live = new LivePreview(preview.Page, preview.Music, preview.Offset);
             var footnote = UI.HStack(6,
                 UI.Icon("play.circle", 12, Tokens.SecondaryText),
                 UI.Text("Playing live — the final render adds motion blur and opens in the editor.", 12, null, Tokens.SecondaryText));
@@ -289,11 +290,11 @@ sealed class FilmProgressView : Grid
         if (!model.Brief.IsTextOnly && model.Brief.Screenshots.Count > 0)
             artifacts.Children.Add(ScreensArtifact());
         // A parsed storyboard takes the place of the script preview. Script lines appear only when
-        // there are no beats and the current phase ranks at or after Script.
+        // there are no beats and the current phase ranks at or after Story.
         var beats = StoryBeat.Parse(model.ShotList ?? "");
         if (beats.Count > 0)
             artifacts.Children.Add(StoryboardArtifact(beats));
-        else if (ScriptLines.Of(model.Brief) is { Count: > 0 } lines && tracker.Phase is { } phase && FilmPhases.Rank(phase) >= FilmPhases.Rank(FilmPhase.Script))
+        else if (ScriptLines.Of(model.Brief) is { Count: > 0 } lines && tracker.Phase is { } phase && FilmPhases.Rank(phase) >= FilmPhases.Rank(FilmPhase.Story))
             artifacts.Children.Add(ScriptArtifact(lines));
         artifacts.Padding = new(28);
         stage.Child = new ScrollViewer { Content = artifacts, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -344,15 +345,15 @@ sealed class FilmProgressView : Grid
     {
         var shots = model.Brief.Screenshots;
         var tracker = model.Tracker;
-        var shotState = tracker.StateOf(FilmPhase.Shots);
-        // The number of screenshots shown as captured is all when the Shots phase is done and none
+        var shotState = tracker.StateOf(FilmPhase.Product);
+        // The number of screenshots shown as captured is all when the Product phase is done and none
         // while it waits. While the phase runs, it is the leading number in Detail, such as "3 of
         // 8", capped at the screenshot count. It falls back to 1 when Detail has no leading
         // number.
         var caught = shotState switch
         {
             FilmPhaseState.Done => shots.Count,
-            FilmPhaseState.Waiting => 0,
+            FilmPhaseState.Pending => 0,
             _ => Math.Min(shots.Count, int.TryParse(tracker.Detail?.Split(' ')[0], out var n) ? n : 1)
         };
         var grid = new WrapPanel(10, 10);

@@ -56,6 +56,9 @@ internal static class Kit
 
     public static TextBlock Wrap(TextBlock t) { t.TextWrapping = TextWrapping.Wrap; return t; }
 
+    /// <summary>Places the element in a grid column and hands it back.</summary>
+    public static T Col<T>(this T e, int column) where T : FrameworkElement { Grid.SetColumn(e, column); return e; }
+
     public static Border Card(UIElement child, double radius = 12, Thickness? padding = null)
         => new() { CornerRadius = new CornerRadius(radius), Background = Tokens.Field, Padding = padding ?? new Thickness(14), Child = child };
 

@@ -8,6 +8,7 @@ using Microsoft.UI.Dispatching;
 using Windows.Media.Core;
 using Windows.Media.Playback;
 using Windows.UI.ViewManagement;
+using MediaSource = Windows.Media.Core.MediaSource;
 
 namespace Alletra.App.UI.Launch;
 
@@ -448,7 +449,7 @@ internal sealed class LaunchCreatorModel
     public bool Fetching { get; private set; }
     public string? Progress { get; private set; }
     public string? ScriptReview { get; set; }     // the AI's draft script, until it's approved
-    public (string ImagePath, string AudioPath, double SfxOffset)? Preview { get; private set; }
+    public (string Page, string Music, double Offset)? Preview { get; private set; }
     public string? Error { get; set; }
     public string? ShotList { get; private set; }
     public bool Drafting { get; private set; }
@@ -472,7 +473,7 @@ internal sealed class LaunchCreatorModel
     {
         // No router or no routes counts as the user's own keys. Only a first route of Quiver
         // counts as ours.
-        get { var r = AiServices.Router?.Routes(); return r is not { Count: > 0 } || r[0] != ClaudeRoute.Quiver; }
+        get { var r = AiServices.Router?.Routes(); return r is not { Count: > 0 } || r[0] != ClaudeRoute.Alletra; }
     }
 
     /// <summary>Start a make: without a written script (or without AI) it goes straight to the film;
@@ -481,7 +482,7 @@ internal sealed class LaunchCreatorModel
     {
         // Nothing starts unless billing allows the Launch feature and a film is available for the
         // current key mode.
-        if (!Billing.Shared.Allows(Feature.Launch) || !Billing.Shared.HasFilm(OnOwnKeys)) return;
+        if (!Billing.Shared.Allows(Feature.LaunchFilm) || !Billing.Shared.HasFilm(OnOwnKeys)) return;
         ClaudeLedger.Shared.Begin();
         // The fallback goes straight to Generate, which checks Allows again and begins the ledger
         // a second time.
@@ -522,7 +523,7 @@ internal sealed class LaunchCreatorModel
 
     public void Generate()
     {
-        if (!Billing.Shared.Allows(Feature.Launch)) return;
+        if (!Billing.Shared.Allows(Feature.LaunchFilm)) return;
         Error = null;
         // The accent shown in the frame is copied into the brief here, so the film uses it.
         Brief.Accent = Accent;
@@ -537,11 +538,11 @@ internal sealed class LaunchCreatorModel
         bool motionPlan = LaunchStudio.AiReady && DirectorFlags.ShowcaseKit && DirectorFlags.ShowcaseDesignPass;
         var filmOnlySteps = new HashSet<FilmPhase>();
         // This set goes to Tracker.Begin. A text-only film, or one with no screenshots, gets
-        // Render added; the React path adds Render, React and Remix; Motion joins when no motion
-        // plan runs.
+        // Render added; the film agent's path adds Render, Story and Polish (it plans and reviews its own
+        // cut); Design joins when no motion plan runs.
         if (brief.IsTextOnly || brief.Screenshots.Count == 0) filmOnlySteps.Add(FilmPhase.Render);
-        if (react) { filmOnlySteps.Add(FilmPhase.Render); filmOnlySteps.Add(FilmPhase.React); filmOnlySteps.Add(FilmPhase.Remix); }
-        if (!motionPlan) filmOnlySteps.Add(FilmPhase.Motion);
+        if (react) { filmOnlySteps.Add(FilmPhase.Render); filmOnlySteps.Add(FilmPhase.Story); filmOnlySteps.Add(FilmPhase.Polish); }
+        if (!motionPlan) filmOnlySteps.Add(FilmPhase.Design);
         Tracker.FilmAgent = react;
         Tracker.Begin(filmOnlySteps);
 
@@ -573,7 +574,7 @@ internal sealed class LaunchCreatorModel
                     {
                         Billing.FilmStart.SignIn => "Sign in to Alletra to make a Launch Film.",
                         Billing.FilmStart.Failed f => f.Message,
-                        _ => Billing.Shared.Plan == AlletraPlanTier.Free
+                        _ => Billing.Shared.Plan == Plan.Free
                             ? "Your free Launch Film is used. Upgrade to make one every month."
                             : "No Launch Films left this month. Buy one, or they refresh with your plan.",
                     });
@@ -695,7 +696,7 @@ internal sealed class LaunchCreatorModel
     public void DemoProgress()
     {
         Brief.Product = "Antigravity";
-        Tracker.Begin([FilmPhase.Render, FilmPhase.Motion]);
+        Tracker.Begin([FilmPhase.Render, FilmPhase.Design]);
         Tracker.Finish(false);
         foreach (var step in new[]
         {

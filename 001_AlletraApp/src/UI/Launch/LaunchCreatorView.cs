@@ -16,6 +16,7 @@ using Windows.UI.Text;
 namespace Alletra.App.UI.Launch;
 
 using UI = Alletra.App.Theme.UI;
+using Path = System.IO.Path;
 
 /// <summary>The step-by-step launch film creator: brand, story, product and style, with a live preview.</summary>
 internal sealed class LaunchCreatorView : Grid

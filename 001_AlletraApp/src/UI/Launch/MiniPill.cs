@@ -11,6 +11,9 @@ using Windows.UI.Text;
 using Alletra.App.Theme;
 using Alletra.Core;
 using Microsoft.UI.Windowing;
+using Point = Windows.Foundation.Point;
+using Size = Windows.Foundation.Size;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Alletra.App.UI.Launch;
 
@@ -40,7 +43,7 @@ internal static class MiniPill
         wand.HorizontalAlignment = HorizontalAlignment.Center;
         wand.VerticalAlignment = VerticalAlignment.Center;
         var glyph = new Grid { Width = 36, Height = 36, Children = { track, ring, wand } };
-        var title = Theme.UI.Text("Making your launch video", 12.5, fontWeight: Theme.UI.Semibold, foreground: Tokens.White);
+        var title = Theme.UI.Text("Making your launch video", 12.5, weight: Theme.UI.Semibold, foreground: Tokens.White);
         var detail = Theme.UI.Text("", 11, foreground: new SolidColorBrush(Windows.UI.Color.FromArgb(166, 255, 255, 255)));
         detail.TextTrimming = TextTrimming.CharacterEllipsis;
         var restore = Theme.UI.Icon("arrow.up.left.and.arrow.down.right", 11, Tokens.WhiteAt(0.5));

@@ -166,7 +166,7 @@ static class BatchExportSheet
 
         if ( leftOut > 0 )
             stack.Children.Add( Wrap( Text( $"{leftOut} empty project{( leftOut == 1 ? " has" : "s have" )} " +
-                $"nothing to export and {( leftOut == 1 ? "was" : "were" )} left out.", 11.5, brush: SecondaryText ) ) );
+                $"nothing to export and {( leftOut == 1 ? "was" : "were" )} left out.", 11.5, color: SecondaryText ) ) );
 
         // Format
         stack.Children.Add( Row( "Export as", ChipPicker( binder,
@@ -199,7 +199,7 @@ static class BatchExportSheet
         {
             // Quality applies only to MP4. For GIF the region returns null and shows nothing.
             if ( options.Format != ExportOptions.FormatKind.Mp4 ) return null;
-            var detail = Wrap( Text( "", 11, brush: SecondaryText ) );
+            var detail = Wrap( Text( "", 11, color: SecondaryText ) );
             // The detail text is bound to the inner binder so it follows the chosen quality each
             // time the sheet refreshes.
             inner.Add( () => detail.Text = ExportOptions.Detail( options.Quality ) );
@@ -252,7 +252,7 @@ static class BatchExportSheet
         grid.ColumnDefinitions.Add( new() { Width = new( 84 ) } );
         grid.ColumnDefinitions.Add( new() { Width = new( 1, GridUnitType.Star ) } );
 
-        var label = Text( title, 13, brush: SecondaryText );
+        var label = Text( title, 13, color: SecondaryText );
         label.VerticalAlignment = VerticalAlignment.Top;
         label.Margin = new( 0, 4, 0, 0 );
         grid.Children.Add( label );
@@ -266,5 +266,5 @@ static class BatchExportSheet
     static FrameworkElement Estimate( string symbol, string title, TextBlock value ) =>
         HStack( 8,
             Icon( symbol, 13, SecondaryText ),
-            VStack( 1, Text( title, 10, brush: SecondaryText ), value ) );
+            VStack( 1, Text( title, 10, color: SecondaryText ), value ) );
 }

@@ -28,7 +28,7 @@ internal sealed class BrandsButton : Grid {
     public void Refresh() {
         var brand = Alletra.App.Editor.Brands.Default;
         if (brand is not null) {
-            var swatch = new BrandCover(brand, BrandCover.Look.Thumb, animate: false, trial: true) { Width = 30, Height = 20 };
+            var swatch = new BrandCover(brand, BrandCover.Look.Thumb) { Width = 30, Height = 20 };
             var name = Theme.UI.Text(brand.Name, 12.5, Theme.UI.Semibold);
             name.VerticalAlignment = VerticalAlignment.Center;
             Children.Clear();

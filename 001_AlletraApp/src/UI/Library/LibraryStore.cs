@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using LayoutKind = System.Runtime.InteropServices.LayoutKind;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Alletra.App.Interop;

@@ -9,6 +9,8 @@ using System.Numerics;
 
 namespace Alletra.App.UI.Library;
 
+using UI = Alletra.App.Theme.UI;
+
 internal static class LibraryUI
 {
     /// <summary>
@@ -98,7 +100,7 @@ internal static class LibraryUI
         stack.HorizontalAlignment = HorizontalAlignment.Center;
         // The entrance animation runs on each Loaded, so it plays again whenever the element is
         // re-added to the tree.
-        stack.Loaded += (_, __) => Motion.Enter(stack, new Vector3(0, 8, 0), from: 0.5, to: 0.9, delay: 0, duration: 1);
+        stack.Loaded += (_, __) => Motion.Enter(stack, new Vector3(0, 8, 0), response: 0.5, damping: 0.9, delay: 0);
         return stack;
     }
 
@@ -119,7 +121,7 @@ internal static class LibraryUI
         closer.Tapped += (_, e) => { e.Handled = true; clear(); };
         Motion.Pressable(closer, 0.96);
 
-        var label = UI.Text($"{count} selected", 13, UI.Semibold, wrap: true);
+        var label = UI.Wrap(UI.Text($"{count} selected", 13, UI.Semibold));
         // When everything is already selected the label reads "All Selected" in secondary text,
         // but the button still invokes selectAll.
         var selectBtn = UI.Button(UI.Text(all ? "All Selected" : "Select All", 12, UI.Medium,
@@ -141,7 +143,7 @@ internal static class LibraryUI
         trashBtn.PointerEntered += (_, __) => { trashIcon.Foreground = red; trashText.Foreground = red; };
         trashBtn.PointerExited += (_, __) => { trashIcon.Foreground = Tokens.Primary; trashText.Foreground = Tokens.Primary; };
 
-        var row = UI.HStack(10, closer, label, UI.Divider(vertical: true, height: 18), selectBtn, exportBtn, trashBtn);
+        var row = UI.HStack(10, closer, label, UI.Divider(vertical: true, length: 18), selectBtn, exportBtn, trashBtn);
         foreach (FrameworkElement child in row.Children)
             child.VerticalAlignment = VerticalAlignment.Center;
 

@@ -29,11 +29,14 @@ using Windows.Storage.Pickers;
 using Windows.UI.Text;
 using WinRT.Interop;
 using Alletra.App.Theme;
-using Alletra.App.Updates;
+using static Alletra.App.Updates;
 
 namespace Alletra.App.UI.Library;
 
 using UI = Alletra.App.Theme.UI;
+using Point = Windows.Foundation.Point;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 internal sealed class LibraryWindow
 {
@@ -175,7 +178,7 @@ internal sealed class LibraryWindow
 		// leads by default is left unmarked.
 		var makeCards = order.Select((intent, i) => MakeCard.Build(intent, saved != null && i == 0, intent switch
 		{
-			MakeIntent.Movie => () => StepAside(() => LaunchCreatorWindow.Show()),
+			MakeIntent.Launch => () => StepAside(() => LaunchCreatorWindow.Show()),
 			MakeIntent.Record => () => Record(),
 			_ => () => OpenEditor()
 		}, makeMotion)).ToArray();
@@ -958,7 +961,7 @@ internal sealed class LibraryWindow
 		var dismiss = new Border { Child = UI.Icon("xmark", 9, Tokens.SecondaryText), Padding = new Thickness(6), Visibility = batch.Running ? Visibility.Collapsed : Visibility.Visible };
 		dismiss.Tapped += (_, e) => { e.Handled = true; batch.Dismiss(); };
 
-		var row = UI.HStack(10, icon, UI.Text(text, 12.5, UI.Medium, wrap: true), progress, dismiss);
+		var row = UI.HStack(10, icon, UI.Wrap(UI.Text(text, 12.5, UI.Medium)), progress, dismiss);
 		foreach (var child in row.Children) ((FrameworkElement)child).VerticalAlignment = VerticalAlignment.Center;
 
 		var pill = new Border

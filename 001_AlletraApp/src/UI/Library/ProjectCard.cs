@@ -2,6 +2,7 @@ namespace Alletra.App.UI.Library
 {
     using Microsoft.UI.Xaml;
     using Microsoft.UI.Xaml.Controls;
+    using Microsoft.UI.Xaml.Controls.Primitives;
     using Microsoft.UI.Xaml.Media;
     using Microsoft.UI.Xaml.Media.Imaging;
     using Alletra.App.Theme;
@@ -41,7 +42,7 @@ namespace Alletra.App.UI.Library
                 Child = UI.Icon("film", 22, Tokens.TertiaryText),
             };
 
-            badgeText = UI.Text("", 10, UI.Semibold, Tokens.White, noWrap: true);
+            badgeText = UI.Text("", 10, UI.Semibold, Tokens.White);
             badge = new Border
             {
                 Background = Tokens.BlackAt(0.6), CornerRadius = new CornerRadius(8),

@@ -12,6 +12,8 @@ using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace Alletra.App.UI.Library;
 
+using UI = Alletra.App.Theme.UI;
+
 /// <summary>
 /// "Team Projects" — the projects the selected team shares. Listing needs only the metadata; the bytes
 /// go down on demand.
@@ -78,7 +80,7 @@ sealed class TeamLibrary : Grid
             return;
         }
 
-        var stack = UI.VStack();
+        var stack = UI.VStack(0);
         stack.Children.Add(Header());
 
         if (Accounts.TeamProjectsHost.Error is { } error)

@@ -98,7 +98,7 @@ internal static partial class Kit
     }
 
     public static void Stroke(CanvasDrawingSession ds, Rect r, double radius,
-        Color color, double width) =>
+        Color color, double width = 1) =>
         ds.DrawRoundedRectangle(r, (float)radius, (float)radius, color, (float)width);
 
     /// <summary>

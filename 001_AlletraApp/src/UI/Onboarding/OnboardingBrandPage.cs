@@ -151,7 +151,7 @@ internal sealed class BrandLearning : Grid {
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(320) });
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
 
-        cover = new BrandCover(builder.Brand, BrandCover.Look.Hero, showName: false) { Height = 200, Width = 320 };
+        cover = new BrandCover(builder.Brand, BrandCover.Look.Hero, footer: false) { Height = 200, Width = 320 };
         Children.Add(cover);
 
         var list = UI.VStack(10, steps, footer);

@@ -22,6 +22,8 @@ using Windows.Storage;
 
 namespace Alletra.App.UI.Onboarding;
 
+using Rect = Windows.Foundation.Rect;
+
 // The door, as its steps on one stage: `Backdrop` is the luminance
 // behind everything, `StepDots` carry the thin thread of progress, and
 // `pageHost` holds whichever world is in view - so moving forward and
@@ -179,9 +181,9 @@ internal sealed class OnboardingView : Grid
 
     private void DoSkip()
     {
-        // Skipping Intent with nothing picked falls back to Caption, so later steps always have a
+        // Skipping Intent with nothing picked falls back to Edit, so later steps always have a
         // choice to work with.
-        if (step == OnboardingStep.Intent && intent is null) Pick(MakeIntent.Caption);
+        if (step == OnboardingStep.Intent && intent is null) Pick(MakeIntent.Edit);
         Go(1);
     }
 
@@ -213,16 +215,16 @@ internal sealed class OnboardingView : Grid
             case OnboardingFlow.Advance.Begin:
                 Begin(Choice);
                 break;
-            case OnboardingFlow.Advance.StartBuild:
+            case OnboardingFlow.Advance.BuildThenNext:
                 StartBuild();
                 // The build rides to Playground, where the pill carries it.
                 Go(1);
                 break;
-            case OnboardingFlow.Advance.RequestPermissions:
+            case OnboardingFlow.Advance.AskPermission:
                 permissions.RequestRequired();
                 Refresh();
                 break;
-            case OnboardingFlow.Advance.Wait:
+            case OnboardingFlow.Advance.Stay:
                 break;
             default:
                 Go(1);
@@ -302,7 +304,7 @@ internal sealed class OnboardingView : Grid
         OnboardingStep.Welcome => new WelcomePage(),
         OnboardingStep.Intent => new IntentPage(intent, Pick, () => Go(1)),
         OnboardingStep.Brand => new BrandPage(this, Adopt),
-        OnboardingStep.Playground => new PlaygroundPage(Choice),
+        OnboardingStep.Tour => new PlaygroundPage(Choice),
         OnboardingStep.Permissions => new PermissionsPage(permissions),
         _ => new StartPage(Choice, Begin),
     };

@@ -1,5 +1,4 @@
 using Alletra.App.Interop;
-using Alletra.App.Startup;
 using Alletra.App.Theme;
 using Alletra.App.UI.Library;
 using Alletra.Core;
@@ -254,7 +253,7 @@ internal static class OnboardingWindow
                 Shell.LibrarySteppedAside = true;
                 Shell.StartRecorder();
                 break;
-            case MakeIntent.System:
+            case MakeIntent.Launch:
                 LibraryWindow.NoteLaunchFilm();
                 break;
             default:

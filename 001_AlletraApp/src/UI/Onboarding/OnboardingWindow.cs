@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Alletra.App.Editor;
-using Alletra.App.Punch;
 using Alletra.Core;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -16,20 +15,20 @@ internal sealed class Permissions {
     /// Screen is always reported as allowed, so RequiredOk is always true and never holds up the
     /// flow.
     /// </summary>
-    public PermissionState Screen => PermissionState.Allowed;
+    public PermissionState Screen => PermissionState.Granted;
     public PermissionState Microphone => PermissionProbe.Read(PermissionProbe.Kind.Microphone);
     public PermissionState Camera => PermissionProbe.Read(PermissionProbe.Kind.Camera);
     /// <summary>
     /// Keys follows the app's own setting and not a system grant, so it can only change through the
     /// app.
     /// </summary>
-    public PermissionState Keys => Settings.CaptureKeys ? PermissionState.Allowed : PermissionState.Declined;
+    public PermissionState Keys => Settings.CaptureKeys ? PermissionState.Granted : PermissionState.NotDetermined;
 
-    public bool RequiredOk => Screen == PermissionState.Allowed;
+    public bool RequiredOk => Screen == PermissionState.Granted;
     /// <summary>
     /// Allowed counts over four entries, which is why the state report prints it out of 4.
     /// </summary>
-    public int Allowed => new[] { Screen, Microphone, Camera, Keys }.Count(s => s == PermissionState.Allowed);
+    public int Allowed => new[] { Screen, Microphone, Camera, Keys }.Count(s => s == PermissionState.Granted);
 
     public event Action? Changed;
     private UiTimer? timer;
@@ -100,7 +99,7 @@ internal static class OnboardingTest {
             // the arguments turns on the identity path.
             OnboardingWindow.Show(parts.Length > 0 && Enum.TryParse<OnboardingStep>(parts[0], true, out var opened)
                                       ? opened : OnboardingStep.Intent,
-                                  identity: parts.Contains("ident"));
+                                  withIdent: parts.Contains("ident"));
             // delay tells the caller how long to wait before the next command, long enough here
             // for the window to open and animate.
             delay = 1600;
@@ -127,7 +126,7 @@ internal static class OnboardingTest {
             var kind = Enum.Parse<PermissionProbe.Kind>(parts[0], true);
             // Any word other than "allow" or "deny" passes null, which clears the override for
             // that device.
-            PermissionProbe.Override(kind, parts[1] switch { "allow" => PermissionState.Allowed,
+            PermissionProbe.Override(kind, parts[1] switch { "allow" => PermissionState.Granted,
                                                              "deny" => PermissionState.Denied,
                                                              _ => null });
             // Poll runs at once so the change shows without waiting up to a second for the timer.
@@ -165,7 +164,7 @@ internal static class OnboardingTest {
         }
         case "play": {
             if (view?.CurrentPage is not PlaygroundPage page) { say("not on the tour"); break; }
-            page.Show(Enum.Parse<Play>(parts[0], true), fromBack: false);
+            page.Show(Enum.Parse<Play>(parts[0], true), animated: true);
             delay = 500;
             break;
         }

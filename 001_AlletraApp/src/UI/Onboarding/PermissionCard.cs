@@ -62,7 +62,7 @@ sealed class PermissionCard : ChildGrid
         // every change without redrawing or re-animating them.
         if (previous == next) return;
         state = next;
-        var allowed = next == PermissionState.Allowed;
+        var allowed = next == PermissionState.Granted;
         tileFill.Color = allowed ? Microsoft.UI.Colors.White : Mono.TileColor;
         // The tile icon is rebuilt rather than restyled, because its glyph, size and colour all
         // depend on the state; each new icon needs its alignment set again.
@@ -94,9 +94,9 @@ sealed class PermissionCard : ChildGrid
     {
         FrameworkElement view = s switch
         {
-            PermissionState.Allowed => Kit.T("Allowed", 12.5, UI.Semibold, Tokens.WhiteAt(0.7)),
-            PermissionState.CanGrant => Kit.CardButton("Allow", primary: true, grant),
-            _ => Kit.CardButton("Open Settings", primary: true, openSettings),
+            PermissionState.Granted => Kit.T("Allowed", 12.5, UI.Semibold, Tokens.WhiteAt(0.7)),
+            PermissionState.NotDetermined => Kit.CardButton("Allow", prominent: true, grant),
+            _ => Kit.CardButton("Open Settings", prominent: true, openSettings),
         };
         // Every new action control fades in over 0.2 seconds, so a swap from button to label does
         // not pop.

@@ -45,7 +45,7 @@ internal static class PermissionProbe
             }
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or System.IO.IOException) { }
-        return PermissionState.Allowed;   // no deny anywhere ⇒ not denied
+        return PermissionState.Granted;   // no deny anywhere ⇒ not denied
     }
 
     /// Opens the right Settings page. Under test this only records the URI,
@@ -82,7 +82,7 @@ internal static class PermissionProbe
         {
             var pair = part.Split('=', 2);
             if (pair.Length == 2 && Enum.TryParse(pair[0], true, out Kind kind))
-                result[kind] = pair[1].Equals("deny", StringComparison.OrdinalIgnoreCase) ? PermissionState.Denied : PermissionState.Allowed;
+                result[kind] = pair[1].Equals("deny", StringComparison.OrdinalIgnoreCase) ? PermissionState.Denied : PermissionState.Granted;
         }
         return result;
     }

@@ -164,7 +164,7 @@ internal sealed class MakePreview : Grid
     static double Hero(Core.MakeIntent i) => i switch
     {
         Core.MakeIntent.Record => 0.9,
-        Core.MakeIntent.Create => LaunchHero,
+        Core.MakeIntent.Launch => LaunchHero,
         _ => 0.9,
     };
 
@@ -183,7 +183,7 @@ internal sealed class MakePreview : Grid
                 DrawRecord(ds, w, h, t);
                 break;
             }
-            case Core.MakeIntent.Create:
+            case Core.MakeIntent.Launch:
             {
                 using var black = Kit.Gradient(ds, 0, 0, 0, h, Kit.Gray(0.06), Kit.Gray(0.02));
                 ds.FillRectangle(rect, black);

@@ -20,6 +20,8 @@ using Windows.UI;
 namespace Alletra.App.UI.Onboarding;
 
 using UI = Alletra.App.Theme.UI;
+using Point = Windows.Foundation.Point;
+using Rect = Windows.Foundation.Rect;
 
 // The playground shows ONE live demo at a time and advances automatically: the next panel appears
 // because the previous interaction completed. The caption names the move under every panel.
@@ -64,7 +66,7 @@ internal sealed class PlaygroundPage : Grid
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         header.Children.Add(UI.VStack(spacing: 4,
             Kit.T("Try it", 28, weight: UI.Bold),
-            Kit.T("Everything here is live. Go ahead.", 13, color: Mono.Secondary)));
+            Kit.T("Everything here is live. Go ahead.", 13, brush: Mono.Secondary)));
 
         Grid.SetColumn(tabs, 1);
         header.Children.Add(tabs);
@@ -112,7 +114,7 @@ internal sealed class PlaygroundPage : Grid
         var check = UI.Icon("checkmark", 9, Tokens.Black);      // the accent chip carries its own mark
         check.FontWeight = FontWeights.ExtraBold;
         check.Visibility = Visibility.Collapsed;
-        var label = Kit.T(Plays.Title(play), 12, weight: UI.Medium, color: Tokens.WhiteAt(0.75));
+        var label = Kit.T(Plays.Title(play), 12, weight: UI.Medium, brush: Tokens.WhiteAt(0.75));
         label.VerticalAlignment = VerticalAlignment.Center;
         check.VerticalAlignment = VerticalAlignment.Center;
 
@@ -299,7 +301,7 @@ internal abstract class Demo : CursorGrid
         Background = Tokens.Clear;   // the mockup is a transparent frame: the page shows through
 
         // Nominal 30fps: a mockup does not need more.
-        Stage = new StageView((ds, w, h, _) => Frame(ds, w, h), preferredFps: 30)
+        Stage = new StageView((ds, w, h, _) => Frame(ds, w, h), fps: 30)
         {
             Tick = dt => { if (!retired) Step(dt); },
         };
@@ -452,7 +454,7 @@ internal sealed class ZoomDemo : Demo
         var bounds = new Rect(0, 0, w, h);
         using (var backdrop = Kit.DemoBackdrop(ds, bounds)) ds.FillRectangle(bounds, backdrop);
         var screen = new Rect(54, 34, w - 108, h - 68);
-        Kit.Shadow(ds, screen, 8, 16, 8);  // subject: soft drop shadow
+        Kit.Shadow(ds, screen, 8, 16, 8, 0.3);  // subject: soft drop shadow
         DemoDrawing.Screen(ds, screen, 8);
         if (ripplePos is { } ripple)
         {

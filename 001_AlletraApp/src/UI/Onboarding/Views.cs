@@ -15,9 +15,9 @@ namespace Alletra.App.UI.Onboarding;
 internal sealed class StartPage : Grid {
 
     public StartPage(MakeIntent suggested, Action<MakeIntent> begin) {
-        var heading = Kit.T("You're ready", 32, FontWeight: Theme.UI.Bold);
+        var heading = Kit.T("You're ready", 32, weight: Theme.UI.Bold);
         var sub = Kit.T("Pick where to begin. Everything else is a click away, any time.",
-                        14, Foreground: Mono.Secondary);
+                        14, brush: Mono.Secondary);
         sub.Margin = new Thickness(0, 8, 0, 0);
         heading.HorizontalAlignment = HorizontalAlignment.Center;
         sub.HorizontalAlignment = HorizontalAlignment.Center;
@@ -34,7 +34,7 @@ internal sealed class StartPage : Grid {
             // Every card starts unselected and is actionable, so a press begins straight away
             // instead of marking a choice; only the suggested one carries the mark.
             var card = new IntentCard(choice, selected: false,
-                                      suggested: choice == suggested, shouldReset: true, actionable: true,
+                                      suggested: choice == suggested, asAction: true, compact: true,
                                       () => begin(choice));
             // The spoken name joins the action and its detail, so a screen reader hears what the
             // card does and not only its title.
@@ -47,7 +47,7 @@ internal sealed class StartPage : Grid {
 
         // Naming the shortcut here, by its actual chord, is what lets the user find it
         // without discovering it by accident.
-        var reminder = Theme.UI.HStack(8, Kit.T("Record from anywhere", 12, Foreground: Mono.Secondary));
+        var reminder = Theme.UI.HStack(8, Kit.T("Record from anywhere", 12, brush: Mono.Secondary));
         // Splitting on '+' gives one chip per key of the chord, for example "Ctrl+Shift+R" gives
         // three; RemoveEmptyEntries keeps a stray or doubled '+' from making an empty chip.
         foreach (var part in HotKeys.RecordLabel.Split('+', StringSplitOptions.RemoveEmptyEntries))

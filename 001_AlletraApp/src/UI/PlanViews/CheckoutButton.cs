@@ -1,6 +1,6 @@
 using Alletra.App.Theme;
 using Alletra.Core;
-using Alletra.Core.Billing;
+using static Alletra.Core.Billing;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -10,6 +10,8 @@ using System.Threading.Tasks;
 using Windows.UI;
 
 namespace Alletra.App.UI.PlanViews;
+
+using UI = Alletra.App.Theme.UI;
 
 /// <summary>
 /// Checkout button with an inline status area below it; State moves Idle to Opening, then to
@@ -21,6 +23,8 @@ internal sealed class CheckoutButton : StackPanel
 
     public Stage State { get; private set; } = Stage.Idle;
     public string? Message { get; private set; }
+    /// <summary>The button's title, for test reports.</summary>
+    public string Description => title;
 
     private readonly Func<Task<CheckoutResult>> go;
     private readonly string title;
@@ -60,9 +64,9 @@ internal sealed class CheckoutButton : StackPanel
         {
             switch (await go())
             {
-                case CheckoutResult.Success: Set(Stage.Waiting, null); break;
-                case CheckoutResult.Upgraded: Set(Stage.Changed, null); break;
-                // Any result other than Success or Upgraded returns to Idle with no message.
+                case CheckoutResult.OpenedStripe: Set(Stage.Waiting, null); break;
+                case CheckoutResult.Changed: Set(Stage.Changed, null); break;
+                // Any result other than OpenedStripe or Changed returns to Idle with no message.
                 default: Set(Stage.Idle, null); break;
             }
         }

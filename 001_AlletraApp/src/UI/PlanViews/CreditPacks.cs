@@ -46,7 +46,7 @@ internal sealed class CreditPacks : StackPanel
         // The button is rebuilt with each selection, so Checkout always refers to the pack now
         // shown; callers holding the old one must read it again.
         Checkout = new CheckoutButton($"Buy {pack} credits",
-            () => Billing.Shared.BuyCreditsAsync(pack));
+            async () => { await Billing.Shared.BuyCreditsAsync(pack); return Billing.CheckoutResult.OpenedStripe; });
         checkoutHost.Child = Checkout;
     }
 }

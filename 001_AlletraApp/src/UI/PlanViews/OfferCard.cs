@@ -71,8 +71,8 @@ internal sealed class OfferCard : Grid
         // The big price, per month.
         var price = Theme.UI.HStack(4, new UIElement[]
         {
-            Theme.UI.Text($"${(yearly ? PlanInfo.YearlyPerMonth(plan) : PlanInfo.Monthly(plan))}",
-                34, Theme.UI.Bold, wrap: true),
+            Theme.UI.Wrap(Theme.UI.Text($"${(yearly ? PlanInfo.YearlyPerMonth(plan) : PlanInfo.Monthly(plan))}",
+                34, Theme.UI.Bold)),
             Theme.UI.Text(PlanInfo.Seats(plan) > 1 ? $"/ month for {PlanInfo.Seats(plan)} seats" : "/ month",
                 13, color: Tokens.SecondaryText)
         });
@@ -94,7 +94,7 @@ internal sealed class OfferCard : Grid
                     billing.Upgrade = null;
                     Accounts.SignInWindow.Show($"Sign in to get {PlanInfo.Title(plan)}. Your projects stay on your PC.",
                         Accounts.SignInView.Start.SignIn);
-                    return Billing.CheckoutResult.Pending;
+                    return Billing.CheckoutResult.Cancelled;
                 }
                 // Read at click time, not build time, so a team switch or a role change after the
                 // card was drawn still picks the right target.
@@ -104,7 +104,7 @@ internal sealed class OfferCard : Grid
                 if (plan == Plan.Team && shared is null)
                 {
                     billing.Upgrade = new UpgradeReason.Plans();
-                    return Billing.CheckoutResult.Pending;
+                    return Billing.CheckoutResult.Cancelled;
                 }
                 return await billing.CheckoutAsync(plan, PlanKit.Yearly, shared);
             });
@@ -203,7 +203,7 @@ internal sealed class FilmPacks : StackPanel
         // A new button replaces the old one on every rebuild, so callers must read Checkout again
         // after a tile is picked.
         Checkout = new CheckoutButton($"Buy {(count == 1 ? "a Launch Film" : $"{count} Launch Films")} · ${count * Price}",
-            () => Billing.Shared.BuyFilmsAsync(count));
+            async () => { await Billing.Shared.BuyFilmsAsync(count); return Billing.CheckoutResult.OpenedStripe; });
         checkoutHost.Child = Checkout;
     }
 }

@@ -21,7 +21,7 @@ internal sealed class PlanColumn : Grid
     private readonly bool yearly;
     private readonly Billing billing = Billing.Shared;
     private readonly Cloud cloud = Cloud.Shared;
-    private int seats = PlanInfo.Seats(Plan.Teams);
+    private int seats = PlanInfo.Seats(Plan.Team);
     private Guid? target;
     private string newName = "";
     private readonly StackPanel body = new() { Spacing = 13 };
@@ -39,10 +39,10 @@ internal sealed class PlanColumn : Grid
         // Teams falls back to the first manageable shared team, or null when there is none, which
         // means a new workspace. Pro with null means the personal space; Free and Plus never
         // target a workspace.
-        target = plan switch { Plan.Teams => managedTeam ?? Teams.FirstOrDefault()?.Id, Plan.Pro => managedTeam, _ => null };
+        target = plan switch { Plan.Team => managedTeam ?? Teams.FirstOrDefault()?.Id, Plan.Pro => managedTeam, _ => null };
         // The seat count never starts below the Teams minimum, even when the target's billing
         // reports fewer seats, and starts at that minimum when there is no status.
-        seats = Math.Max(PlanInfo.Seats(Plan.Teams), TargetStatus?.Seats ?? PlanInfo.Seats(Plan.Teams));
+        seats = Math.Max(PlanInfo.Seats(Plan.Team), TargetStatus?.Seats ?? PlanInfo.Seats(Plan.Team));
         // Pro is the highlighted card: a stronger background, a thicker border
         // and the tag gradient as its ring.
         Padding = new(17);
@@ -61,7 +61,7 @@ internal sealed class PlanColumn : Grid
     private string BilledLine => plan switch
     {
         Plan.Free => "No card needed",
-        Plan.Plus => yearly ? $"${PlanInfo.Yearly(plan):N0} billed yearly" : "Billed monthly",
+        Plan.Creator => yearly ? $"${PlanInfo.Yearly(plan):N0} billed yearly" : "Billed monthly",
         _ => (yearly ? $"${PlanInfo.Yearly(plan):N0} billed yearly" : "Billed monthly") + $" · {PlanInfo.Seats(plan)} seats",
     };
 
@@ -103,7 +103,7 @@ internal sealed class PlanColumn : Grid
         body.Children.Add(tagline);
 
         var priceStack = Alletra.App.Theme.UI.HStack(3,
-            Alletra.App.Theme.UI.Text($"${(yearly ? PlanInfo.YearlyPerMonth(plan) : PlanInfo.Monthly(plan))}", 30, Alletra.App.Theme.UI.Bold, alignBaseline: true),
+            Alletra.App.Theme.UI.Text($"${(yearly ? PlanInfo.YearlyPerMonth(plan) : PlanInfo.Monthly(plan))}", 30, Alletra.App.Theme.UI.Bold),
             Alletra.App.Theme.UI.Text(plan == Plan.Free ? "forever" : "/ month", 12, foreground: Tokens.SecondaryText));
         foreach (var child in priceStack.Children.OfType<FrameworkElement>()) child.VerticalAlignment = VerticalAlignment.Bottom;
         body.Children.Add(priceStack);
@@ -187,8 +187,8 @@ internal sealed class PlanColumn : Grid
 
         // The workspace picker needs a signed-in account because it lists the user's teams; Plus
         // never targets a workspace.
-        if (plan != Plan.Plus && cloud.IsSignedIn) group.Children.Add(WorkspacePicker());
-        if (plan == Plan.Teams && target is null && cloud.IsSignedIn)
+        if (plan != Plan.Creator && cloud.IsSignedIn) group.Children.Add(WorkspacePicker());
+        if (plan == Plan.Team && target is null && cloud.IsSignedIn)
         {
             var (field, box) = SettingsChrome.TextField("New workspace name", newName, 12);
             box.TextChanged += (_, _) => newName = box.Text;
@@ -198,7 +198,7 @@ internal sealed class PlanColumn : Grid
         // Seats can be set only when buying Teams for a new workspace or for one not already on
         // Teams. For example, with a minimum of 5 and 8 chosen, the label adds 3 times the
         // per-seat price.
-        if (plan == Plan.Teams && (target is null || TargetPlan != Plan.Teams))
+        if (plan == Plan.Team && (target is null || TargetPlan != Plan.Team))
             group.Children.Add(PlanKit.Stepper(() => seats, v => seats = v, PlanInfo.Seats(plan), 200, n =>
                 $"{n} seats" + (n > PlanInfo.Seats(plan) ? $" (+${(n - PlanInfo.Seats(plan)) * (yearly ? PlanInfo.SeatYearly(plan) : PlanInfo.SeatMonthly(plan))})" : ""), Build));
 
@@ -234,7 +234,7 @@ internal sealed class PlanColumn : Grid
     /// </summary>
     private BillingStatus? TargetStatus => target is { } team
         ? billing.Workspace is { } status && status.Team == team ? status : null
-        : plan != Plan.Teams ? billing.Personal : null;
+        : plan != Plan.Team ? billing.Personal : null;
 
     /// <summary>
     /// Free compares against the account's overall plan; paid cards compare against the target's
@@ -264,7 +264,7 @@ internal sealed class PlanColumn : Grid
         if (plan == Plan.Pro) options.Add(("Just me (my own space)", () => { target = null; Build(); }));
         // The id is copied into a local so each option's lambda keeps its own team.
         foreach (var team in Teams) { var teamID = team.Id; options.Add((team.Name, () => { target = teamID; Build(); })); }
-        if (plan == Plan.Teams) options.Add(("New workspace…", () => { target = null; Build(); }));
+        if (plan == Plan.Team) options.Add(("New workspace…", () => { target = null; Build(); }));
         // An id that no longer matches a manageable team shows the default label for the plan.
         return PlanKit.Dropdown(() => target is { } id && Teams.FirstOrDefault(t => t.Id == id) is { } team ? team.Name : plan == Plan.Pro ? "Just me (my own space)" : "New workspace…", options);
     }
@@ -295,7 +295,7 @@ internal sealed class PlanColumn : Grid
         // later.
         var target = this.target;
         // Teams without a chosen workspace gets a new one first, then is charged per seat.
-        if (plan == Plan.Teams && target is null)
+        if (plan == Plan.Team && target is null)
         {
             var name = newName.Trim();
             // A blank name falls back to the first word of the profile name, or "My" when there is
@@ -306,6 +306,6 @@ internal sealed class PlanColumn : Grid
             // workspace instead of creating another.
             target = this.target = created.Id;
         }
-        return await billing.CheckoutAsync(plan, yearly, target, plan == Plan.Teams ? seats : null);
+        return await billing.CheckoutAsync(plan, yearly, target, plan == Plan.Team ? seats : null);
     }
 }

@@ -13,6 +13,7 @@ using Windows.UI.Text;
 namespace Alletra.App.UI.PlanViews;
 
 using UI = Alletra.App.Theme.UI;
+using Point = Windows.Foundation.Point;
 
 /// <summary>
 /// The shared language of every billing surface: one blue family, the same type scale,
@@ -204,7 +205,7 @@ internal static class PlanKit
     }
 
     /// <summary>The shared reassurance strip that closes every payment surface.</summary>
-    public static FrameworkElement Footer(Action? compare)
+    public static FrameworkElement Footer(Action? compare = null)
     {
         var items = new UIElement[]
         {

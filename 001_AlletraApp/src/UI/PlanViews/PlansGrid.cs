@@ -9,6 +9,8 @@ using System.Linq;
 
 namespace Alletra.App.UI.PlanViews;
 
+using UI = Alletra.App.Theme.UI;
+
 /// <summary>
 /// Plan chooser: a title row, a monthly or yearly switch, one column per plan, an add-on price row
 /// and a footer.

@@ -26,11 +26,11 @@ sealed class ReasonView : StackPanel
         UpgradeReason.ForFeature f => f.Feature,
         UpgradeReason.TriesUsed t => t.Feature,
         UpgradeReason.SignIn s => s.Feature,
-        UpgradeReason.RecordingLimit => Core.Feature.RecordingLength,
+        UpgradeReason.RecordingLimit => Core.Feature.Recording,
         UpgradeReason.Seats => Core.Feature.Seats,
         UpgradeReason.Films => Core.Feature.LaunchFilm,
         UpgradeReason.StorageFull => Core.Feature.StorageSpace,
-        UpgradeReason.Export e => e.Height >= 2160 ? Core.Feature.Export4K : Core.Feature.Export1080p,
+        UpgradeReason.Export e => e.Height >= 2160 ? Core.Feature.Export4K : Core.Feature.Export2K,
         _ => null,
     };
 
@@ -57,7 +57,7 @@ sealed class ReasonView : StackPanel
         UpgradeReason.Plans => "Choose your plan",
         UpgradeReason.ForFeature f => FeatureInfo.Title(f.Feature),
         UpgradeReason.TriesUsed t => t.Feature == Core.Feature.LaunchFilm ? "You've made your free Launch Film"
-            : "You've used your free " + (t.Feature == Core.Feature.CinemaBuilder ? "motion graphics" : FeatureInfo.Title(t.Feature).ToLowerInvariant()),
+            : "You've used your free " + (t.Feature == Core.Feature.MotionGraphic ? "motion graphics" : FeatureInfo.Title(t.Feature).ToLowerInvariant()),
         UpgradeReason.Credits => billing.IsPaid ? "You need more credits" : "You've used your free credits",
         UpgradeReason.SignIn => "Sign in to use Alletra's AI",
         UpgradeReason.SignInToRecord => "Sign in to keep recording",
@@ -82,8 +82,8 @@ sealed class ReasonView : StackPanel
         UpgradeReason.Credits c =>
             (billing.Balance is { } left ? $"You have {left} credit{(left == 1 ? "" : "s")}" : "Your credits are spent")
             + (c.Needed is { } needed ? $", and this needs about {needed}" : "") + "." + Resets(billing.Pool?.Credits.ResetsAt),
-        UpgradeReason.SignIn => $"It's free: new accounts get a Launch Film to try and {PlanCatalog.Numbers(Plan.Starter).WelcomeCredits} AI credits. Your projects stay on your PC.",
-        UpgradeReason.SignInToRecord => $"You've made {3} recordings. Sign in to keep going: it's free, unlimited videos on every plan, and your projects stay on your PC. You also get a Launch Film to try and {PlanCatalog.Numbers(Plan.Starter).WelcomeCredits} AI credits.",
+        UpgradeReason.SignIn => $"It's free: new accounts get a Launch Film to try and {PlanCatalog.Numbers(Plan.Free).WelcomeCredits} AI credits. Your projects stay on your PC.",
+        UpgradeReason.SignInToRecord => $"You've made {3} recordings. Sign in to keep going: it's free, unlimited videos on every plan, and your projects stay on your PC. You also get a Launch Film to try and {PlanCatalog.Numbers(Plan.Free).WelcomeCredits} AI credits.",
         UpgradeReason.Films => $"Your {PlanInfo.Title(billing.Pool?.Plan ?? billing.Plan)} plan's films are used." + Resets(billing.Pool?.Credits.ResetsAt) + " Buy one now, or move up for more every month.",
         UpgradeReason.StorageFull s => (((s.Team is { } id ? new[] { billing.Workspace, billing.Personal }.FirstOrDefault(x => x?.Team == id) : null)
                     ?? billing.Workspace ?? billing.Personal)?.Storage is { } storage
@@ -108,14 +108,14 @@ sealed class ReasonView : StackPanel
                     ? "Sign in to keep recording. It's free, and your projects stay on your PC."
                     : null;
                 billing.Upgrade = null;
-                App.Accounts.SignInWindow.Show(note, App.Accounts.SignInView.Start.Create);
+                Accounts.SignInWindow.Show(note, Accounts.SignInView.Start.Create);
             }, 320),
             // An existing account is one tap to get back in, and burying that behind "Create" made
             // people create duplicates instead.
             PlanKit.Link("I have an account: Sign In", () =>
             {
                 billing.Upgrade = null;
-                App.Accounts.SignInWindow.Show(start: App.Accounts.SignInView.Start.SignIn);
+                Accounts.SignInWindow.Show(start: Accounts.SignInView.Start.SignIn);
             }, 12.5)),
         // A signed-in user already has a plan, so a pack of a month is far cheaper than jumping a plan
         // (and, unlike a plan change, it never forfeits what's left of the current month). A free user
@@ -123,12 +123,12 @@ sealed class ReasonView : StackPanel
         UpgradeReason.Credits when billing.IsPaid => new CreditPacks(),
         // The same rule for films: a free user's fix is a subscription, and a paid one who is out can
         // have more tomorrow by adding one.
-        UpgradeReason.Films when (billing.Pool?.Plan ?? billing.Plan) != Plan.Starter =>
+        UpgradeReason.Films when (billing.Pool?.Plan ?? billing.Plan) != Plan.Free =>
             new FilmPacks(Enum.GetValues<Plan>().Cast<Plan?>()
                 .FirstOrDefault(p => p > (billing.Pool?.Plan ?? billing.Plan))),
         // A team that's out of room can be one step away in one place: another block of storage,
         // right where they ran out. From Billing it say the same unfixable thing.
-        UpgradeReason.StorageFull s when (billing.Managed?.Plan ?? Plan.Starter) != Plan.Starter =>
+        UpgradeReason.StorageFull s when (billing.Managed?.Plan ?? Plan.Free) != Plan.Free =>
             new StorageAdder(s.Team),
         UpgradeReason.Seats s => new SeatAdder(s.Team),
         _ => new OfferCard(

@@ -47,6 +47,7 @@ internal sealed class SeatAdder : StackPanel {
 					// Clearing the upgrade reason after the seat change makes the plan window
 					// close itself.
 					Billing.Shared.Upgrade = null;
+					return Billing.CheckoutResult.Changed;
 				}) { MaxWidth = 320, IsHitTestVisible = extra > 0, Opacity = extra > 0 ? 1 : 0.5 });
 				break;
 			}

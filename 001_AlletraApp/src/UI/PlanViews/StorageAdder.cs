@@ -58,7 +58,7 @@ internal sealed class StorageAdder : StackPanel
             Refresh();
             // Between 1 and 20 blocks of 250 GB, so up to 5,000 GB at once.
             var stepper = PlanKit.Stepper(() => units, v => units = v, min: 1, max: 20,
-                label: n => "+" + PlanInfo.Gb(n * 250), onChange: () => { Refresh(); Build(); });
+                format: n => "+" + PlanInfo.Gb(n * 250), changed: () => { Refresh(); Build(); });
             inner.Children.Add(Theme.UI.HStack(14, new UIElement[] { stepper, price }));
             var buy = new CheckoutButton("Add " + PlanInfo.Gb(units * 250) + " of storage", async () =>
             {
@@ -66,6 +66,7 @@ internal sealed class StorageAdder : StackPanel
                 await billing.SetStorageAsync(have + units,
                     status.Personal ? null : status.Team);
                 billing.Upgrade = null;
+                return Billing.CheckoutResult.Changed;
             }) { MaxWidth = 320 };
             inner.Children.Add(buy);
             inner.Children.Add(PlanKit.Link("Free up space instead", () =>

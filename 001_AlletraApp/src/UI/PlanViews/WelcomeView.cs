@@ -25,7 +25,7 @@ sealed class WelcomeView : StackPanel
         // "The same everything Pro has" tells nobody anything, because they don't know what Pro has.
         // The first few of the actual limits already survive, so use those: real numbers, and no second
         // copy of them to fall out of date.
-        var limits = PlanInfo.Facts(plan).Skip(1).Select(f => $"{f.value} {f.label.ToLowerInvariant()}");
+        var limits = PlanInfo.Facts(plan).Skip(1).Select(f => $"{f.Value} {f.Label.ToLowerInvariant()}");
         // Limits come first and highlights only fill what's left, with six rows at most. For
         // example, four limits and five highlights give the four limits plus the first two
         // highlights.

@@ -99,7 +99,7 @@ internal sealed class CameraBubble
         // A selfie is mirrored, which is the whole point of it: pushing your own face away. The
         // recording keeps the real image, so this is the preview's mirror and nothing else's.
         var source = MemoryMarshal.Cast<byte, uint>(pixels);
-        var dest = MemoryMarshal.Cast<byte, uint>(staging);
+        var dest = MemoryMarshal.Cast<byte, uint>(staging.AsSpan());
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
                 dest[y * w + x] = source[y * w + (w - 1 - x)];
@@ -155,7 +155,7 @@ internal sealed class CameraBubble
     public void Show(AppWindow toolbar)
     {
         PlaceNear(toolbar);
-        HudChrome.Show(Window);
+        HudChrome.Show(Window, false);
         var top = Microsoft.UI.Win32Interop.GetWindowFromWindowId(toolbar.Id);
         // Places the bubble directly behind the toolbar in the z-order.
         Interop.Native.SetWindowPos(Theme.Windowing.Handle(Window), top, 0, 0, 0, 0,

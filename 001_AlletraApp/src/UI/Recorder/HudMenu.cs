@@ -11,6 +11,8 @@ using Windows.UI;
 
 namespace Alletra.App.UI.Recorder;
 
+using Control = Microsoft.UI.Xaml.Controls.Control;
+
 // The HUD's menu, in one style: a width between 248 and 360, 4px of room top
 // and bottom, a near-black dark panel with its 1px hairline, 10px corners,
 // dark theme. The flyout stops growing -- an item too long for it is cut

@@ -11,6 +11,8 @@ using Alletra.Core;
 
 namespace Alletra.App.UI.Recorder;
 
+using UI = Alletra.App.Theme.UI;
+
 /// A captured moment rendered like a gallery photo pair: Before → After stills,
 /// the generated title under it, a select affordance, and the "what I said" quote.
 /// Hover lifts the card (Translation) and fades in a View button.

@@ -175,8 +175,8 @@ internal sealed class MomentViewer : Grid
     }
 
     private static Border Arrow(string symbol, Action tap, string tip) =>
-        Theme.UI.Button(Icon(symbol, 12), tap, fill: Tokens.PrimaryAt(0.08), hover: Tokens.PrimaryAt(0.13),
-            radius: 10, height: 34, padding: new Thickness(12, 0, 12, 0), pressScale: 0.95, tooltip: tip);
+        Theme.UI.Button(Icon(symbol, 12), tap, rest: Tokens.PrimaryAt(0.08), hover: Tokens.PrimaryAt(0.13),
+            radius: 10, height: 34, padding: new Thickness(12, 0, 12, 0), pressedScale: 0.95, tooltip: tip);
 
     private void Load()
     {

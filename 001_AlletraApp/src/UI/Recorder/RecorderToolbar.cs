@@ -68,7 +68,7 @@ internal sealed class RecorderToolbar
         Window = Windowing.Hud(Width, 64, bottomEdge: true, toolWindow: true);
         Window.Title = "Alletra recorder";
 
-        layoutRoot = new Grid { RequestedTheme = ElementTheme.Dark, Background = Tokens.Clear };
+        layoutRoot = new Grid { RequestedTheme = Microsoft.UI.Xaml.ElementTheme.Dark, Background = Tokens.Clear };
 
         bar = new StackPanel { Orientation = Orientation.Horizontal, Height = 62 };
         var layout = new Canvas();
@@ -94,7 +94,7 @@ internal sealed class RecorderToolbar
         {
             // No capture on this machine: say so in place of the recording controls.
             var unsupported = UI.HStack(10, UI.Icon("lock.shield", 16, Fixed(Tokens.AccentRecorder)),
-                HudChrome.Text("Screen capture isn't available on this version of Windows", 13, fontWeight: UI.Medium));
+                HudChrome.Text("Screen capture isn't available on this version of Windows", 13, weight: UI.Medium));
             unsupported.VerticalAlignment = VerticalAlignment.Center;
             unsupported.Margin = new Thickness(4, 0, 4, 0);
             bar.Children.Add(unsupported);
@@ -110,14 +110,14 @@ internal sealed class RecorderToolbar
             })
             {
                 var icon = HudChrome.Icon(symbol, 21, 0.92);
-                var label = HudChrome.Text(name, 11, fontWeight: UI.Medium, secondary: 0.70);
+                var label = HudChrome.Text(name, 11, weight: UI.Medium, alpha: 0.70);
                 label.HorizontalAlignment = HorizontalAlignment.Center;
                 var content = UI.VStack(6, icon, label);
                 content.VerticalAlignment = VerticalAlignment.Center;
                 // Each button's closures hold their own copy of the kind.
                 var kindLocal = kind;
                 var button = HudChrome.Button(content, () => controller.Choose(kindLocal), 60, 52, detail,
-                    isActive: () => controller.PickingMode == kindLocal);
+                    selected: () => controller.PickingMode == kindLocal);
                 button.VerticalAlignment = VerticalAlignment.Center;
                 sources.Add((kind, button));
                 bar.Children.Add(button);
@@ -271,7 +271,7 @@ internal sealed class RecorderToolbar
     {
         icon = HudChrome.Icon(symbol, 16, 0.92);
         var glyph = new Border { Width = 20, Child = icon };
-        text = HudChrome.Text(title, 13, fontWeight: UI.Medium);
+        text = HudChrome.Text(title, 13, weight: UI.Medium);
         // The title gets the button's width minus 64 for the glyph, the chevron and the padding.
         // For the 220-wide microphone button that leaves 156.
         text.MaxWidth = width - 64; // room for the glyph, the chevron and the padding

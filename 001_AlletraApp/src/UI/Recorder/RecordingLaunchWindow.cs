@@ -13,6 +13,8 @@ using Windows.UI.Text;
 
 namespace Alletra.App.UI.Recorder;
 
+using UI = Alletra.App.Theme.UI;
+
 /// <summary>"Make a Launch Film" — the moments a recording captured, laid out
 /// as a list you can open and flip through, with a short write-up that begins
 /// a launch project from the chosen moments. Its own window, so it can be
@@ -35,7 +37,7 @@ internal sealed class RecordingLaunchWindow
     }
 
     readonly Microsoft.UI.Xaml.Window window;
-    public nint Handle => window.Handle();
+    public nint Handle => Windowing.Handle(window);
     public RecordingLaunchModel Model => model;
 
     readonly RecordingLaunchModel model;

@@ -348,7 +348,7 @@ internal sealed class CommentsPanel : Grid
     /// <summary>
     /// Initials reuse the Collaborator logic with an empty id, as only the name feeds the initials.
     /// </summary>
-    private static string Initials(string name) => new Collaborator(Guid.Empty, name).Initials;
+    private static string Initials(string name) => new Collaborator(Guid.Empty, name, "", null).Initials;
 
     private void BuildComposer()
     {
@@ -461,7 +461,7 @@ internal sealed class CommentsPanel : Grid
         // edits cannot change what is sent.
         _ = Task.Run(async () =>
         {
-            try { await sync.PostCommentAsync(text, time, parent); }
+            try { await sync.AddCommentAsync(text, time, parent); }
             catch (Exception e)
             {
                 // On failure the captured text is restored as the draft and the error is shown;

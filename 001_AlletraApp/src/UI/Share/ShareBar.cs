@@ -14,6 +14,9 @@ using Windows.Foundation;
 namespace Alletra.App.UI.Share;
 
 using UI = Alletra.App.Theme.UI;
+using Control = Microsoft.UI.Xaml.Controls.Control;
+using Point = Windows.Foundation.Point;
+using Size = Windows.Foundation.Size;
 
 // The collaborator avatars, the comments toggle and the "Share" button of the
 // document top bar. The share button shows the sync state and opens the panel.

@@ -496,12 +496,12 @@ sealed class SharePanel : Grid, IDisposable
 
         switch (options.Kind)
         {
-            case LinkKind.Published:
+            case LinkKind.Public:
                 stack.Children.Add(SlugField());
                 stack.Children.Add(UI.ToggleRow(binder, "Show in search engines",
                     () => options.Indexable, v => options.Indexable = v));
                 break;
-            case LinkKind.Protected:
+            case LinkKind.Private:
                 stack.Children.Add(PasswordField());
                 stack.Children.Add(UI.ToggleRow(binder, "Comments", () => options.AllowComments,
                     v => options.AllowComments = v));
@@ -671,8 +671,8 @@ sealed class SharePanel : Grid, IDisposable
     /// </summary>
     bool CanCreate => (model.Sync?.Link.TeamId ?? linkTeam) is not null && options.Kind switch
     {
-        LinkKind.Published => LinkText.SlugIsValid(options.Slug),
-        LinkKind.Protected => options.Password.Length >= 4,
+        LinkKind.Public => LinkText.SlugIsValid(options.Slug),
+        LinkKind.Private => options.Password.Length >= 4,
         _ => true,
     };
 
@@ -680,7 +680,7 @@ sealed class SharePanel : Grid, IDisposable
     {
         var tint = WorkspaceKit.Tint(options.Kind);
         var content = UI.HStack(6,
-            UI.Icon(options.Kind == LinkKind.Published ? "globe" : "link.badge.plus", 12, Tokens.White),
+            UI.Icon(options.Kind == LinkKind.Public ? "globe" : "link.badge.plus", 12, Tokens.White),
             UI.Text(LinkText.CreateTitle(options.Kind), 13, weight: UI.Semibold, color: Tokens.White));
         content.HorizontalAlignment = HorizontalAlignment.Center;
         content.VerticalAlignment = VerticalAlignment.Center;
@@ -744,7 +744,7 @@ sealed class SharePanel : Grid, IDisposable
         var made = sync.Shares.FirstOrDefault(s => s.Url == url);
         var check = UI.Icon("checkmark.circle.fill", 22,
             new Microsoft.UI.Xaml.Media.SolidColorBrush(Tokens.Hex(0x30D158)));
-        var title = UI.Text(made?.Kind == LinkKind.Published ? "Published · link copied" : "Link copied",
+        var title = UI.Text(made?.Kind == LinkKind.Public ? "Published · link copied" : "Link copied",
             13, weight: UI.Semibold);
         var address = UI.Text(url.ToString(), 11, color: Tokens.SecondaryText);
         address.FontFamily = Tokens.Mono;
@@ -766,7 +766,7 @@ sealed class SharePanel : Grid, IDisposable
 
         var actions = UI.HStack(6,
             UI.SecondaryButton("Copy Link", () => WorkspaceKit.Copy(url.ToString()), "doc.on.doc"));
-        if (made?.Kind == LinkKind.Published)
+        if (made?.Kind == LinkKind.Public)
         {
             actions.Children.Add(UI.SecondaryButton("Embed", () => WorkspaceKit.Copy(made.EmbedCode),
                 "chevron.left.forwardslash.chevron.right"));
@@ -792,14 +792,14 @@ sealed class SharePanel : Grid, IDisposable
         var sync = model.Sync!;
         // Comments are counted per share by matching the share id.
         var comments = sync.Comments.Count(c => c.ShareId == share.Id);
-        var name = UI.Text(share.Kind == LinkKind.Published
+        var name = UI.Text(share.Kind == LinkKind.Public
                 ? (share.Slug is { Length: > 0 } s ? "/v/" + s : "Public link")
                 : LinkKindInfo.Title(share.Kind) + " link", 11.5, weight: UI.Medium);
         name.TextTrimming = TextTrimming.CharacterEllipsis;
         var details = UI.Text(string.Join(" · ", new[]
             {
                 LinkText.Stats(share),
-                share.Kind == LinkKind.Published ? null : $"{comments} comments",
+                share.Kind == LinkKind.Public ? null : $"{comments} comments",
                 LinkText.Life(share),
             }.Where(x => !string.IsNullOrEmpty(x))), 10.5, color: Tokens.SecondaryText);
         details.TextTrimming = TextTrimming.CharacterEllipsis;

@@ -56,15 +56,15 @@ internal static class VersionHistory
         {
             try
             {
-                var versions = await cloud.LoadVersionsAsync(sync.Link.TeamId, sync.Link.ProjectId);
-                model.Dispatch(() =>
+                var versions = await sync.VersionsAsync();
+                model.DispatcherQueueRun(() =>
                 {
                     Reload(cloud, sync, model, sheet, error, sheets, list, versions);
                     loading.Visibility = Visibility.Collapsed;
                     scroll.Visibility = Visibility.Visible;
                 });
             }
-            catch (Exception e) { model.Dispatch(() => { loading.Visibility = Visibility.Collapsed; error.Text = CloudMessages.Describe(e); error.Visibility = Visibility.Visible; }); }
+            catch (Exception e) { model.DispatcherQueueRun(() => { loading.Visibility = Visibility.Collapsed; error.Text = CloudMessages.Describe(e); error.Visibility = Visibility.Visible; }); }
         });
     }
 
@@ -125,12 +125,12 @@ internal static class VersionHistory
             try
             {
                 // The server creates the new version; this view never edits the list locally.
-                await cloud.RestoreVersionAsync(sync.Link.TeamId, sync.Link.ProjectId, version);
+                await sync.RestoreAsync(version);
                 // The sheet closes on success rather than reloading; a failure keeps it open with
                 // the message shown.
-                model.Dispatch(() => sheet?.Close());
+                model.DispatcherQueueRun(() => sheet?.Close());
             }
-            catch (Exception e) { model.Dispatch(() => { error.Text = CloudMessages.Describe(e); error.Visibility = Visibility.Visible; }); }
+            catch (Exception e) { model.DispatcherQueueRun(() => { error.Text = CloudMessages.Describe(e); error.Visibility = Visibility.Visible; }); }
         });
     }
 }

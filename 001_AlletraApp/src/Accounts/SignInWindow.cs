@@ -1,0 +1,75 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Alletra.App.Theme;
+using Alletra.Core;
+
+namespace Alletra.App.Accounts;
+
+/// <summary>
+/// The one sign-in window, holding a <see cref="SignInView"/>. It closes once the person is signed
+/// in or has saved a new password; a reset link that arrives with no window open opens it on the
+/// new-password step.
+/// </summary>
+internal static class SignInWindow
+{
+    private static Window? window;
+    private static SignInView? view;
+    private static bool closed = true;
+
+    public static SignInView? TestView => closed ? null : view;
+    public static nint TestHandle => window is not null && !closed ? Windowing.Handle(window) : 0;
+
+    /// <summary>Wired once at start-up: what a link does when no sign-in view is on screen.</summary>
+    public static void WireLinks()
+    {
+        DeepLinks.SignedInByLink += reset => { if (reset && (closed || view is null)) Show(null, SignInView.Start.NewPassword); };
+        DeepLinks.InviteReceived += code => UI.SettingsWindow.ShowJoin(code);
+        // A reset link signs in first and then asks for the new-password step, which reopens the window.
+        Cloud.Shared.SignInChanged += now => { if (now) Close(); };
+    }
+
+    /// <summary>Opens the window, or replaces what it shows, at the given start; reason replaces the
+    /// form's opening line.</summary>
+    public static void Show(string? reason = null, SignInView.Start start = SignInView.Start.SignIn)
+    {
+        if (window is null || closed)
+        {
+            var w = window = Windowing.Create("Sign in to Alletra", 940, 620, 800, 560);
+            closed = false;
+            w.Hooks().Closed += (_, _) =>
+            {
+                if (!ReferenceEquals(window, w)) return;
+                closed = true;
+                window = null;
+                view = null;
+            };
+        }
+        view = new SignInView(Cloud.Shared, reason, start);
+        var root = new Grid();
+        // The saved-password line shows for a moment before the window goes.
+        view.Finished += () => UI.Onboarding.Kit.After(root.DispatcherQueue, 1500, Close);
+        root.Children.Add(view);
+        var drag = new Border { Height = 40, Background = Tokens.Clear, VerticalAlignment = VerticalAlignment.Top };
+        root.Children.Add(drag);
+        window.SetTitleBar(drag);
+        window.Content = root;
+        if (UiTest.Active)
+        {
+            // Tests get an off-screen window that doesn't take focus.
+            window.AppWindow.MoveAndResize(new(-4000, 40, 940, 620));
+            window.AppWindow.Show(false);
+            return;
+        }
+        Windowing.BringToFront(window);
+        window.Activate();
+    }
+
+    public static void Close()
+    {
+        if (window is null || closed) return;
+        closed = true;
+        try { window.Close(); } catch (Exception) { }
+        window = null;
+        view = null;
+    }
+}
