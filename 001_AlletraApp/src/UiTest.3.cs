@@ -417,7 +417,7 @@ static partial class UiTest
                     }
                     case "analyzeshot":
                         wait = Film.ScreenshotAnalyzer.AnalyzeAsync(arg.Trim(), default)
-                            .ContinueWith(t => Report(t.Exception == null ? "analyzed " + string.Join(", ", t.Result.Select(p => p.Label))
+                            .ContinueWith(t => Report(t.Exception == null ? "analyzed " + string.Join(", ", t.Result.Select(p => p.Name))
                                 : "analyze FAILED: " + (t.Exception.GetBaseException().Message ?? "?")));
                         break;
                     case "modelsshot":
@@ -1017,9 +1017,9 @@ static partial class UiTest
                     {
                         // Open the Style tab navigated to a category.
                         UI.Editor.InspectorStyle.TestCategory(arg);
-                        // Rebuilds the background with only its category kept, so the category
-                        // page shows without a picked wallpaper.
-                        EditorWindow.Last.Model.EditStyle(s => s.Background = new BackgroundFill { Category = s.Background.Category });
+                        // Wallpaper mode with no wallpaper picked, so the category page shows
+                        // without a picked wallpaper.
+                        EditorWindow.Last.Model.EditStyle(s => { s.Background = BackgroundKind.Wallpaper; s.Wallpaper = null; });
                         EditorWindow.Last.TestTab(Editor.InspectorTab.Style);
                         delay = 1200;
                         break;
@@ -1117,9 +1117,9 @@ static partial class UiTest
                         var kind = Enum.Parse<Core.SceneTransition>(g[1], true);
                         var t = double.Parse(g[2], System.Globalization.CultureInfo.InvariantCulture);
                         var clip = model.SelectedOverlay;
-                        // "out" makes the transition run in reverse; any other first word is
+                        // "out" sets the clip's out transition; any other first word is
                         // treated as "in".
-                        model.Editor.UpdateOverlay(clip.Id, c => { c.Transition = kind; c.TransitionReverses = g[0] == "out"; });
+                        model.Editor.UpdateOverlay(clip.Id, c => { if (g[0] == "out") c.TransitionOut = kind; else c.TransitionIn = kind; });
                         // The transition window is capped at half the clip. For example a 1 s
                         // transition on a 1.2 s clip gives 0.6 s.
                         var window = Math.Min(clip.TransitionDuration, clip.Duration / 2);
@@ -1169,7 +1169,7 @@ static partial class UiTest
                             new CoreCommon.ExportOptions { Height = 540, Fps = 30, Branding = branding }, null);
                         // Blocks the UI thread until the export finishes; the encode runs on the
                         // pool so this does not deadlock on the UI context.
-                        Task.Run(() => exporter.RunAsync(g[0])).GetAwaiter().GetResult();
+                        Task.Run(() => Export(exporter, g[0])).GetAwaiter().GetResult();
                         // Size in whole kilobytes, rounded down.
                         Report($"exported {g[0]}: {new FileInfo(g[0]).Length / 1024} KB branding=" +
                             (branding == null ? "none" : branding.Opening ? "opening" : "no opening"));
@@ -1184,7 +1184,7 @@ static partial class UiTest
                             CoreCommon.ProjectBundle.EncodeDocument(model.Document));
                         var bundle = new CoreCommon.ProjectBundle(model.Bundle.Folder, document, model.Bundle.Input);
                         var exporter = new Render.Exporter(bundle, new CoreCommon.ExportOptions { Height = 540, Fps = 30 }, null);
-                        Task.Run(() => exporter.RunAsync(arg)).GetAwaiter().GetResult();
+                        Task.Run(() => Export(exporter, arg)).GetAwaiter().GetResult();
                         Report($"exported {arg}: {new FileInfo(arg).Length / 1024} KB");
                         break;
                     }
@@ -1270,11 +1270,11 @@ static partial class UiTest
                     }
                     case "speak":
                     {
-                        // "<out.wav>|<text>|<voice>|<gpt-tts-1>": write what the model renders.
+                        // "<out>|<text>|<voice>": write what the narration service renders.
                         var g = arg.Split('|');
-                        // The fourth field must be exactly "gpt-tts-1" to choose that model.
-                        var wav = Task.Run(() => Core.SpeechServices.Speak(g[1],
-                            g[2], g.Length > 3 && g[3] == "gpt-tts-1"))
+                        Claude.AiServices.Ensure();
+                        var wav = Task.Run(() => Claude.AiServices.Narration!.SpeakAsync(g[1],
+                            "confident", g[2]))
                             .GetAwaiter().GetResult();
                         File.WriteAllBytes(g[0], wav);
                         Report($"spoke {g[1].Length} characters into {g[0]} ({wav.Length / 1024} KB)");
@@ -1282,53 +1282,44 @@ static partial class UiTest
                     }
                     case "modeldownload":
                     {
-                        // Fetch one catalogued model, by tag, off the UI thread.
+                        // Fetch one catalogued model, by id, off the UI thread.
                         var model = arg.Trim() == Render.NoiseRemoval.Model.Id
                             ? Render.NoiseRemoval.Model
                             : Transcription.SpeechModel.Catalog.First(m => m.Id == arg.Trim());
                         var watch = System.Diagnostics.Stopwatch.StartNew();
-                        wait = Task.Run(() =>
+                        wait = Task.Run(async () =>
                         {
-                            var result = Transcription.ModelStore.Ensure(model, (done, total) =>
-                            {
-                                // Progress in whole megabytes, from pool threads.
-                                Report($"progress {done / 1048576}/{total / 1048576} MB @ {watch.Elapsed.TotalSeconds:0.0}s");
-                            });
-                            Report($"downloaded {model.Tag}@{model.Revision}: {result.Downloaded} bytes in {watch.Elapsed.TotalSeconds:0.0}s, kept={result.Kept}");
+                            await Transcription.SpeechModels.DownloadAsync(model);
+                            Report($"downloaded {model.Id}: {new FileInfo(model.FilePath).Length} bytes in {watch.Elapsed.TotalSeconds:0.0}s");
                         });
                         break;
                     }
                     case "transcribe":
                     {
-                        // Words with times + confidence from a file's audio — through the
+                        // "<path>|<model-id>": words with times from a file's audio — through the
                         // library.
                         var g = arg.Split('|');
-                        // The tag must match a catalog entry exactly, or First throws.
                         var model = Transcription.SpeechModel.Catalog.First(m => m.Id == g[1]);
                         var watch = System.Diagnostics.Stopwatch.StartNew();
                         // Blocks the UI thread until transcription ends.
-                        var words = Task.Run(async () => await Transcription.Transcriber.TranscribeAsync(g[0], model)).GetAwaiter().GetResult();
+                        var words = Task.Run(async () => await Transcription.LocalTranscriber.TranscribeAsync(g[0], model, "en", _ => { }, CancellationToken.None)).GetAwaiter().GetResult();
                         Report($"{words.Count} words in {watch.Elapsed.TotalSeconds:0.0}s: " +
-                            string.Join(" ", words.Select(w => $"{w.Text}@{w.Start:0.00}{(w.Confidence is { } c ? $"({c:0.00})" : "")}")));
+                            string.Join(" ", words.Select(w => $"{w.Text}@{w.T:0.00}")));
                         break;
                     }
                     case "livetranscribe":
                     {
-                        // "<model-tag>|<path>": run the same transcription the live path uses.
+                        // "<model-id>|<path>": run the same transcription the live path uses.
                         var g = arg.Split('|');
-                        var liveModel = Transcription.SpeechModel.Catalog.First(m => m.Id == g[0]);
-                        var liveWatch = System.Diagnostics.Stopwatch.StartNew();
                         // Argument order here is model then path, the reverse of "transcribe".
-                        var liveWords = Task.Run(async () => await Transcription.Transcriber.TranscribeAsync(g[1], liveModel)).GetAwaiter().GetResult();
-                        Report($"{liveWords.Count} words in {liveWatch.Elapsed.TotalSeconds:0.0}s: " +
-                            string.Join(" ", liveWords.Select(w => $"{w.Text}@{w.Start:0.00}{(w.Confidence is { } c ? $"({c:0.00})" : "")}")));
+                        wait = Task.Run(() => LiveTranscribe([g[1], g[0]], Report));
                         break;
                     }
                     case "captiontimes":
                     {
                         // "text:start:end ..." — replace the captions with known times.
                         var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(':')).Select(p =>
-                            new CoreCommon.CaptionWord(p[0], double.Parse(p[1]), double.Parse(p[2]))).ToList();
+                            new CoreCommon.CaptionWord { Text = p[0], T = double.Parse(p[1]), D = double.Parse(p[2]) - double.Parse(p[1]) }).ToList();
                         EditorWindow.Last.Model.Editor.SetCaptions(words);
                         delay = 800;
                         break;
@@ -1336,23 +1327,20 @@ static partial class UiTest
                     case "captionwords":
                     {
                         var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select((t, i) =>
-                            new CoreCommon.CaptionWord(t, i * 0.3, i * 0.3 + 0.25)).ToList();
+                            new CoreCommon.CaptionWord { Text = t, T = i * 0.3, D = 0.25 }).ToList();
                         EditorWindow.Last.Model.Editor.SetCaptions(words);
                         delay = 800;
                         break;
                     }
                     case "captionstyle":
                     {
-                        var key = new CoreCommon.Color(0.55, 0.35, 0.13);  // olive
+                        var key = "#8C5921";  // olive
                         var g = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                         EditorWindow.Last.Model.EditStyle(s =>
                         {
-                            s.CaptionStyle = CoreCommon.CaptionStyle.Highlight;
-                            // Options may be combined; "wash" also sets the highlight colour, so
-                            // "ink" is implied.
-                            if (g.Contains("scale")) s.CaptionHighlightScale = 1.4;
-                            if (g.Contains("ink")) s.CaptionHighlight = key;
-                            if (g.Contains("wash")) { s.CaptionHighlight = key; s.CaptionWash = 0.3; }
+                            s.CaptionStyle = CoreCommon.CaptionStyle.HighlightBox.RawValue();
+                            // "ink" and "wash" both set the highlight colour.
+                            if (g.Contains("ink") || g.Contains("wash")) s.CaptionHighlight = key;
                         });
                         delay = 800;
                         break;
@@ -1419,14 +1407,12 @@ static partial class UiTest
                             + $"{Billing.Shared.Plan} upgrade={Billing.Shared.Upgrade}");
                         // A refused job has nothing to wait on, so a short pause is used instead.
                         if (job == null) delay = 600;
-                        else wait = Task.Run(() => job.WaitAsync());
+                        else wait = Task.Run(() => AwaitExports(two, Report));
                         break;
                     }
                     case "exportchips":
                         Report("chips: " + string.Join(" | ", CoreCommon.ExportOptions.Heights.Select(h =>
-                            h + "=" + (CoreCommon.PlanCatalog.Numbers(Plan.Expert).Exports
-                                ? CoreCommon.ExportOptions.Filename(h, CoreCommon.ExportOptions.FormatKind.Mp4)
-                                : "Expert"))));
+                            h + "=" + CoreCommon.ExportOptions.SizeLabel(h, Billing.ExportHeightLimit))));
                         break;
                     case "exportgif":
                         UI.Editor.ExportJob.Start(EditorWindow.Last.Model,
@@ -1554,17 +1540,17 @@ static partial class UiTest
                         var model = EditorWindow.Last.Model;
                         var inv = System.Globalization.CultureInfo.InvariantCulture;
                         var keys = g[2] == "none" ? null
-                            : g[2].Split(',').Select(x => x.Split('/')).Select(p => new CoreCommon.Keyframe { T = double.Parse(p[1], inv), Value = double.Parse(p[0], inv) }).ToList();
+                            : g[2].Split(',').Select(x => x.Split('/')).Select(p => new CoreCommon.Keyframe(double.Parse(p[1], inv), double.Parse(p[0], inv))).ToList();
                         if (g[0] == "layer")
                         {
                             var id = model.Editor.Layers[int.Parse(g[1])].Id;
-                            model.Editor.UpdateOverlay(id, c => c.Keys = keys);
+                            model.Editor.UpdateOverlay(id, c => c.OpacityKeys = keys);
                             model.SelectOverlay(id);
                         }
                         else
                         {
                             var id = model.Editor.Sounds[int.Parse(g[1])].Id;
-                            model.Editor.UpdateAudio(id, c => c.Keys = keys);
+                            model.Editor.UpdateAudio(id, c => c.VolumeKeys = keys);
                             model.SelectAudio(id);
                         }
                         delay = 900;
@@ -1592,10 +1578,10 @@ static partial class UiTest
                         // "<Page>|<json>|<time>|<png>".
                         var g = arg.Split('|');
                         var inv = System.Globalization.CultureInfo.InvariantCulture;
-                        var info = CoreCommon.ScreenLibrary.Find(g[0]);
+                        // Screens carry no size of their own, so the frame is 1280x720.
                         wait = Render.Motion.MotionRenderer.RenderAsync(g[0],
                             System.Text.Json.Nodes.JsonNode.Parse(g[1])!.AsObject(), double.Parse(g[2], inv),
-                            info?.Width ?? 1280, info?.Height ?? 720, g[3]);
+                            1280, 720, g[3]);
                         break;
                     }
                     case "addscreen":
@@ -1625,17 +1611,16 @@ static partial class UiTest
                     }
                     case "noise":
                     {
-                        // "<on|off> <level> <window>": removal settings through EditStyle.
+                        // "<on|off> <level>": removal settings through EditStyle.
                         var g = arg.Split(' ');
                         var inv = System.Globalization.CultureInfo.InvariantCulture;
                         var m = EditorWindow.Last.Model;
                         m.EditStyle(s =>
                         {
-                            s.NoiseRemovalOn = g[0] == "on";
-                            s.NoiseRemoval = double.Parse(g[1], inv);
-                            s.NoiseWindowS = double.Parse(g[2], inv);
+                            s.RemoveNoise = g[0] == "on";
+                            s.NoiseStrength = double.Parse(g[1], inv);
                         });
-                        wait = Task.Run(() => NoiseCheckAsync(m, arg));
+                        wait = Task.Run(() => Clean(m, Report));
                         break;
                     }
                     case "addscene":
@@ -1656,19 +1641,7 @@ static partial class UiTest
                         // the selected overlay.
                         var m = EditorWindow.Last.Model;
                         var g = arg.Split('|', 2);
-                        m.EditScene(m.SelectedOverlay.Id, s =>
-                        {
-                            switch (g[0])
-                            {
-                                case "logo": s.Logo = g[1]; break;
-                                case "badge": s.Badge = g[1]; break;
-                                case "series": s.Series = g[1]; break;
-                                case "scene": s.Scene = g[1]; break;
-                                // An empty background clears it to null.
-                                case "background": s.Background = g[1].Length == 0 ? null : g[1]; break;
-                                default: throw new InvalidOperationException("unknown set field " + g[0]);
-                            }
-                        });
+                        SetScene(m, g);
                         delay = 400;
                         break;
                     }
@@ -1677,7 +1650,7 @@ static partial class UiTest
                         // Skip inactivity: list the gaps, or speed up the first one.
                         var model = EditorWindow.Last.Model;
                         var gaps = model.Editor.TypingSegments;
-                        Report("typing " + string.Join(", ", gaps.Select(g => $"{g.Start:0.0}-{g.End:0.0} {g.Label}")));
+                        Report("typing " + string.Join(", ", gaps.Select(g => $"{g.Start:0.0}-{g.End:0.0}")));
                         // Gaps are always listed; only a non-empty argument speeds up the first
                         // one.
                         if (arg.Length > 0 && gaps.Count > 0)
@@ -1827,7 +1800,7 @@ static partial class UiTest
                         break;
                     case "badges":
                         // The rail badges the UI shows.
-                        Report("badges: " + string.Join(" ", Enum.GetNames<Editor.InspectorTab>().Select(t => t + "=" + EditorWindow.Last.Model.Status(t))));
+                        Report("badges: " + string.Join(" ", Enum.GetNames<Editor.InspectorTab>().Select(t => t + "=" + NewBadges.All.Contains(t.ToLowerInvariant()))));
                         break;
                     case "recorderbar":
                         // The standalone recorder's record bar, for pixel capture.
@@ -1870,7 +1843,7 @@ static partial class UiTest
                     case "claudeprefer":
                         Claude.AiServices.Ensure();
                         Claude.AiServices.Integrations.Preferred = ClaudeRoutes.Parse(arg)
-                            ?? ClaudeRoute.PersonalKey;
+                            ?? ClaudeRoute.Api;
                         delay = 600;
                         break;
                     case "claudesignin":
@@ -2071,11 +2044,7 @@ static partial class UiTest
                     {
                         // Readable model state, reported as one line.
                         var model = EditorWindow.Last.Model;
-                        Report("copilot: " + string.Join(" | ", model.Copilot.Notes.Select(n =>
-                            $"{n.Status}/{n.Edit}/{n.ChangedMarkers.Count}m@{n.Seconds:0.0}:{n.Message} [" +
-                            string.Join(" ; ", n.Posts.Select(x => (x.AnchorSeconds == null ? "" : "^" + x.AnchorLabel + " ") +
-                                (x.RemovesChild ? "-" : "") + (x.Question is { } qu ? $"Q[{(qu.ResolvedStep == null ? "open" : qu.ResolvedStep == "approved" ? "approved" : "resolved")}]" : "") +
-                                $"{(x.Author == "user" ? "user" : x.Actions.Count + "a")}:{x.Detail}")) + "]")) +
+                        Report("copilot: " + string.Join(" | ", model.Copilot.Notes.Select(n => NoteLine(model, n))) +
                             $" · zooms {model.Document.Zooms.Count} masks {model.Document.Masks?.Count ?? 0} audio {model.Document.Audio?.Count ?? 0} " +
                             $"slices {model.Document.Slices?.Count ?? 0} · duration {model.Duration:0.00}s · undo {model.Editor.CanUndo}");
                         break;
@@ -2086,7 +2055,7 @@ static partial class UiTest
                         var model = EditorWindow.Last.Model;
                         model.Ideas.Refresh();
                         Report("ideas: " + string.Join(" | ", model.Ideas.Open.Select(i =>
-                            $"{i.Summary}/{(i.Future == true ? "future" : "current")}[{string.Join(",", i.Actions.Select(a => a.Kind + (a.Apply == true ? "" : "/ask")))}]")) +
+                            $"{i.Title}/{i.Kind}[{string.Join(",", (i.ActionList ?? []).Select(a => a["type"]))}]")) +
                             (model.Ideas.Dreaming ? " (dreaming)" : ""));
                         delay = 1500;
                         break;
@@ -2169,7 +2138,7 @@ static partial class UiTest
                         Film.BrandLockRuntime.Install();
                         var all = CoreCommon.Film.BrandLock.All();
                         Report("locks (" + CoreCommon.Film.BrandLock.Root + "): " + (all.Count == 0 ? "none"
-                            : string.Join(" | ", all.Select(x => x.Key + (string.IsNullOrEmpty(x.Brand) ? "" : "@" + x.Brand)))));
+                            : string.Join(" | ", all.Select(x => x.Key + (string.IsNullOrEmpty(x.Lock.Brand) ? "" : "@" + x.Lock.Brand)))));
                         break;
                     }
                     case "lockshow":
@@ -2370,10 +2339,10 @@ static partial class UiTest
                         var g = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                         var model = EditorWindow.Last.Model;
                         AiCreate.AiCreateWindow.Show(model, g.Length > 0 && g[0] == "edit"
-                            ? new AiCreate.AiCreateRequest(model.SelectedOverlay?.Id, Core.AiCreateMode.MakeClip,
-                                Core.AiComponentKind.Animation)
-                            : new AiCreate.AiCreateRequest(null, g.Length > 0 ? Enum.Parse<Core.AiCreateMode>(g[0], true) : Core.AiCreateMode.MakeClip,
-                                g.Length > 1 ? Enum.Parse<Core.AiComponentKind>(g[1], true) : Core.AiComponentKind.Animation));
+                            ? new AiCreate.AiCreateRequest(model.SelectedOverlay?.Id, Core.AiCreateMode.Motion,
+                                Core.AiComponentKind.Graphic)
+                            : new AiCreate.AiCreateRequest(null, g.Length > 0 ? Enum.Parse<Core.AiCreateMode>(g[0], true) : Core.AiCreateMode.Motion,
+                                g.Length > 1 ? Enum.Parse<Core.AiComponentKind>(g[1], true) : Core.AiComponentKind.Graphic));
                         delay = 1200;
                         break;
                     }
@@ -2389,9 +2358,11 @@ static partial class UiTest
                         // BLOCK (off the UI thread) until the window settles.
                         wait = Task.Run(async () =>
                         {
+                            // "gentle" waits only for the first option; otherwise until the work ends.
                             var gentle = arg == "gentle";
+                            var model = AiCreate.AiCreateWindow.Current!.Model;
                             for (var i = 0;
-                                 (gentle ? !AiCreate.AiCreateWindow.Current!.Gentle : !AiCreate.AiCreateWindow.Current!.Settled) && i < 60000 / 50; i++)
+                                 model.Working && (!gentle || model.Options.Count == 0) && i < 60000 / 50; i++)
                                 await Task.Delay(50);
                         });
                         break;
@@ -2425,11 +2396,9 @@ static partial class UiTest
                             Report("sketch png: " + (t.Exception?.GetBaseException().Message ?? t.Result.Length + " bytes"));
                             // A failed drawing is reported and not saved.
                             if (t.Exception != null) return false;
-                            window.Model.Drawing = t.Result;
-                            // Saved on the window's dispatcher because this continuation runs off
-                            // the UI thread.
-                            AiCreate.AiCreateWindow.Current!.Dispatcher.Dispatch(
-                                new System.Action(window.SaveSelected));
+                            // Set and saved on the UI thread because this continuation runs off
+                            // it.
+                            ui.TryEnqueue(() => { window.Model.SetReference(t.Result, sketch: true); window.SaveSelected(); });
                             return true;
                         });
                         break;

@@ -112,10 +112,10 @@ internal static partial class UiTest {
 
 
     public static void Asr(string arg) {
-        // An unknown or blank id falls back to the default speech model instead of failing.
-        var model = SpeechModels.All.FirstOrDefault(m => m.Id == arg.Trim()) ?? SpeechModels.Default;
-        SpeechModels.Selected = model;
-        Log($"asr: {model.Name} selected");
+        // An unknown or blank id falls back to the precise speech model instead of failing.
+        var model = SpeechModel.Catalog.FirstOrDefault(m => m.Id == arg.Trim()) ?? SpeechModel.For(true);
+        Settings.Set("preciseSpeech", model.Precise);
+        Log($"asr: {model.Title} selected");
     }
 
 
@@ -127,7 +127,7 @@ internal static partial class UiTest {
 
 
     public static void Preset(string name) {
-        var match = StyleConfig.BuiltIns.FirstOrDefault(x => x.Name == name);
+        var match = Editor.Preset.All().FirstOrDefault(x => x.Name == name);
         if (match is null) { Log($"preset: no match for '{name}'"); return; }
         MainWindow.ReplaceStyle(match.Style);
         Log($"preset: applied {match.Name}");
@@ -178,8 +178,8 @@ internal static partial class UiTest {
         _ = Run();
         async Task Run() {
             try {
-                var png = await AiServices.Images.GenerateAsync(arg,
-                    transparent: false, ct: default);
+                var png = await AiServices.Images!.GenerateAsync(arg,
+                    cancel: default);
                 Log($"image: {png.Length} bytes");
             } catch (Exception e) { Log($"image failed: {e.GetType().Name}: {e.Message}"); }
         }
@@ -209,7 +209,7 @@ internal static partial class UiTest {
         _ = Run();
         async Task Run() {
             var findings = await BrandLockRuntime.GoldMetrics(
-                arg, Path.Combine(arg, "previews", "gold"), timing: false, CancellationToken.None);
+                arg, Path.Combine(arg, "previews", "gold"), testCut: false, CancellationToken.None);
             Log("gold: " + (findings.Count == 0
                 ? "at least as good everywhere"
                 : string.Join(" || ", findings)));

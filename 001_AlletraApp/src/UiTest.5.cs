@@ -116,8 +116,8 @@ internal static partial class UiTest
             {
                 "script" => model.ScriptReview != null,
                 "error" => model.Error != null,
-                "story" => model.Phase is LaunchCreatorModel.DraftPhase.Draft
-                         or LaunchCreatorModel.DraftPhase.Shaping,
+                "story" => model.Phase is LaunchCreatorModel.DraftPhase.Filling
+                         or LaunchCreatorModel.DraftPhase.Done,
                 "fetched" => !model.Fetching && model.Site != null,
                 _ => model.Progress == null && !model.Drafting && !model.Working && !model.Fetching,
             })) break;
@@ -243,7 +243,7 @@ internal static partial class UiTest
                 // TeamState shows where the kit actually ended up. It runs on the caller's
                 // synchronization context, so this method must be called from a thread that has
                 // one.
-                _ = detail.Share().ContinueWith(
+                _ = detail.ShareAsync().ContinueWith(
                     t => say("brandteam share done: " + detail.TeamState),
                     TaskScheduler.FromCurrentSynchronizationContext());
                 break;
@@ -325,10 +325,10 @@ internal static partial class UiTest
 
     // --- launchscene -------------------------------------------------------------------------
 
-    /// <summary>Swaps one thing in the project's launch scene, exactly as its editor would.</summary>
+    /// <summary>Swaps one thing in the selected launch scene, exactly as its editor would.</summary>
     private static void SetScene(EditorModel m, string[] g)
     {
-        m.LaunchScene(sc =>
+        m.EditScene(m.SelectedOverlay!.Id, sc =>
         {
             switch (g[0])
             {
@@ -440,7 +440,7 @@ internal static partial class UiTest
             // The size is reported in whole kilobytes using integer division, so a file under 1024
             // bytes shows 0 KB.
             say($"voiceover {path} {new FileInfo(path).Length / 1024} KB, {lines.Count} lines: " +
-                string.Join(" ", lines.Select(l => l.ToString(CultureInfo.InvariantCulture))));
+                string.Join(" ", lines.Select(l => l.Start.ToString(CultureInfo.InvariantCulture))));
         }
         catch (Exception ex) { say("voiceover FAILED: " + ex.Message); }
     }

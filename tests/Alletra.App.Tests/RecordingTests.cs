@@ -138,10 +138,11 @@ public class RecordingTests
         var bundle = new ProjectBundle(Scratch(), new ProjectDocument { Name = "Acme Boards" }, new InputLog());
         var model = new RecordingLaunchModel(bundle, null!) { OwnWords = "  Plan together.  " };
         model.Moments.AddRange([
-            new RecordingMoment { Before = "b1", After = "a1", Label = "Opens a board", Selected = true },
+            new RecordingMoment { Before = "b1", After = "a1", Label = "Opens a board" },
             new RecordingMoment { Before = "b2", After = "a2", Label = "Adds a card" },
         ]);
 
+        model.Toggle(model.Moments[1]);            // left out
         var brief = model.Continue();
         Assert.Equal(RecordingLaunchModel.Stage.Writing, model.Phase);
         Assert.Equal("Acme Boards", brief.Product);

@@ -101,6 +101,23 @@ internal sealed class MotionRenderer : IDisposable
         return renderer;
     }
 
+    /// <summary>One frame of a motion screen: the screen is prepared with its data in a temporary folder and the frame at
+    /// <paramref name="time"/> is saved as a PNG at the given size (the harness's pixel test).</summary>
+    public static async Task RenderAsync(string screenId, System.Text.Json.Nodes.JsonObject data, double time, double width, double height, string png)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "alletra-motion-" + Guid.NewGuid().ToString("N")[..8]);
+        var duration = Alletra.Core.ScreenLibrary.Find(screenId)?.Duration ?? time + 1;
+        MotionPage.Prepare(screenId, data, Math.Max(duration, time), new Alletra.Core.BrandKit(), folder);
+        try
+        {
+            using var renderer = await OpenAsync(folder, (int)width, (int)height);
+            var bytes = await renderer.FramePngAsync(time);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(png))!);
+            await File.WriteAllBytesAsync(png, bytes);
+        }
+        finally { try { Directory.Delete(folder, true); } catch (IOException) { } }
+    }
+
     async Task LoadAsync(CancellationToken cancel)
     {
         await WithTimeout(view.EnsureCoreWebView2Async(await EnvironmentAsync()).AsTask(), 30, "The page engine didn't start.", cancel);

@@ -34,9 +34,15 @@ internal static class InspectorMedia
         };
         page.Children.Add(UI.Section("Media", import, "Goes in at the playhead, above the recording."));
 
-        var own = MediaImport.Library(model.Bundle.Folder);
-        if (own.Count > 0)
-            page.Children.Add(UI.Section("In this project", UI.Columns(3, 6, own.Take(24).Select(p => MediaTile(model, p)))));
+        // Rebuilt when an import lands, so what was just brought in shows here too.
+        page.Children.Add(InspectorParts.Region(b, () => MediaImport.Library(model.Bundle.Folder).Count, _ =>
+        {
+            var own = MediaImport.Library(model.Bundle.Folder);
+            return own.Count == 0 ? null
+                : UI.Section("In this project", UI.Columns(3, 6, own.Take(24).Select(p => MediaTile(model, p))));
+        }));
+        page.Loaded += (_, _) => model.MediaImported += b.Refresh;
+        page.Unloaded += (_, _) => model.MediaImported -= b.Refresh;
 
         var others = LibraryStore.Load().Where(p => !string.Equals(Path.GetFullPath(p.Folder),
             Path.GetFullPath(model.Bundle.Folder), StringComparison.OrdinalIgnoreCase)).Take(8).ToList();

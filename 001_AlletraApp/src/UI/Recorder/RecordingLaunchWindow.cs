@@ -123,14 +123,14 @@ internal sealed class RecordingLaunchWindow
 
         error = UI.Text("", 12, foreground: Tokens.Fixed(Windows.UI.Color.FromArgb(255, 255, 159, 10)));
         var cancel = UI.Button(UI.Text("Cancel", 13, UI.Medium), Close, Tokens.PrimaryAt(0.08), Tokens.PrimaryAt(0.13),
-            minHeight: 36, padding: new(18, 0, 18, 0), press: 0.97);
+            height: 36, padding: new(18, 0, 18, 0), pressedScale: 0.97);
         continueText = UI.Text("Continue", 13.5, UI.Semibold, Tokens.White);
         continueRing = new ProgressRing { Width = 14, Height = 14, IsActive = false, Visibility = Visibility.Collapsed,
             Foreground = Tokens.White };
         continueIcon = UI.Icon("wand.and.stars", 13, Tokens.White);
         continueButton = UI.Button(UI.HStack(8, new Grid { Children = { continueIcon, continueRing } }, continueText),
             Continue, Tokens.AccentBrush, new SolidColorBrush(UI.Blend(Tokens.Accent, Microsoft.UI.Colors.White, 0.10)),
-            minHeight: 36, padding: new(20, 0, 20, 0), press: 0.97);
+            height: 36, padding: new(20, 0, 20, 0), pressedScale: 0.97);
         var footer = new Grid { Padding = new(24, 0, 24, 0), ColumnSpacing = 10 };
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new(1, GridUnitType.Star) });
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
