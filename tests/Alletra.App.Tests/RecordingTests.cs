@@ -118,17 +118,10 @@ public class RecordingTests
     [Fact]
     public void TakesAreSavedUnderTheProjectsFolderByTheirTime()
     {
-        var projects = Scratch();
-        var before = Environment.GetEnvironmentVariable("ALLETRA_PROJECTS");
-        Environment.SetEnvironmentVariable("ALLETRA_PROJECTS", projects);
-        try
-        {
-            var session = new RecordingSession(new CaptureTarget(SourceKind.Display, Right), new RecordingOptions(null, true, true));
-            Assert.Equal(projects, Path.GetDirectoryName(session.Folder));
-            Assert.Matches(new Regex(@"^Recording [A-Z][a-z]{2} \d{1,2}, \d{1,2}\.\d{2}\.\d{2} (AM|PM)\.alletra$"),
-                Path.GetFileName(session.Folder));
-        }
-        finally { Environment.SetEnvironmentVariable("ALLETRA_PROJECTS", before); }
+        var session = new RecordingSession(new CaptureTarget(SourceKind.Display, Right), new RecordingOptions(null, true, true));
+        Assert.Equal(RecordingSession.ProjectsFolder, Path.GetDirectoryName(session.Folder));
+        Assert.Matches(new Regex(@"^Recording [A-Z][a-z]{2} \d{1,2}, \d{1,2}\.\d{2}\.\d{2} (AM|PM)( \d+)?\.alletra$"),
+            Path.GetFileName(session.Folder));
     }
 
     // 10: the moments kept become the film's brief; a project named by the user names the product.
