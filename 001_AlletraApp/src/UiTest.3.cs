@@ -876,6 +876,7 @@ static partial class UiTest
                             "acceptinvite" => () => c.AcceptInviteAsync(a[0]),
                             "setrole" => () => c.SetRoleAsync(Enum.Parse<TeamRole>(a[1], true), Guid.Parse(a[0]), c.TeamId!.Value),
                             "rename" => () => c.RenameTeamAsync(c.TeamId!.Value, a[0]),
+                            "refresh" => () => c.Client.RefreshAsync(),
                             "reset" => () => c.SendPasswordResetAsync(a[0]),
                             "setpassword" => () => c.SetPasswordAsync(a[0]),
                             _ => throw new InvalidOperationException("unknown cloudcall " + sp[0])

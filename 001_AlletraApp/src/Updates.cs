@@ -252,23 +252,14 @@ internal sealed partial class Updates
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException) { return null; }
     }
 
-    /// <summary>
-    /// Reads policy.json beside the feed: a build below its minimum has to update first. A failed
-    /// read keeps what was known.
-    /// </summary>
+    /// <summary>Reads the policy the update endpoint publishes beside the feed; a failed read keeps what was known.</summary>
     private async Task RefreshPolicyAsync()
     {
         if (FeedUrl is not { } feed) return;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(feed, "policy.json"));
-            request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
-            using var response = await http.SendAsync(request);
-            response.EnsureSuccessStatusCode();
-            if (UpdatePolicy.Parse(await response.Content.ReadAsStringAsync()) is not { } policy) return;
-            var required = policy.RequiredFor(Build);
-            if (required == tracker.Required) return;
-            tracker.SetRequired(required);
+            if (UpdatePolicy.Parse(await http.GetStringAsync(new Uri(feed, "policy.json"))) is not { } policy) return;
+            tracker.SetRequired(policy.RequiredFor(Build));
             Raise();
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException) { }

@@ -33,6 +33,9 @@ public sealed class CanvasDevice : ICanvasResourceCreator, IDisposable
 
 	public static CanvasDevice GetSharedDevice() => shared.Value;
 
+	/// <summary>Win2D wraps the given Direct3D device; the stand-in only hands back a device of its own.</summary>
+	public static CanvasDevice CreateFromDirect3D11Device(global::Windows.Graphics.DirectX.Direct3D11.IDirect3DDevice direct3DDevice) => new();
+
 	/// <summary>Win2D's device lock; nothing here is shared with another API, so it guards nothing.</summary>
 	public CanvasLock Lock() => new();
 

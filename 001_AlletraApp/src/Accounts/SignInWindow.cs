@@ -24,6 +24,8 @@ internal static class SignInWindow
     {
         DeepLinks.SignedInByLink += reset => { if (reset && (closed || view is null)) Show(null, SignInView.Start.NewPassword); };
         DeepLinks.InviteReceived += code => UI.SettingsWindow.ShowJoin(code);
+        // With no sign-in view on screen, a link that failed opens the window with the reason.
+        DeepLinks.LinkFailed += message => { if (closed || view is null) Show(message); };
         // A reset link signs in first and then asks for the new-password step, which reopens the window.
         Cloud.Shared.SignInChanged += now => { if (now) Close(); };
     }

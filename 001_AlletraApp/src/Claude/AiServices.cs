@@ -91,7 +91,7 @@ internal static class AiServices
         {
             var billing = Billing.Shared;
             balance = billing.Balance;
-            personal = (billing.Pool?.Plan ?? billing.Plan) == Plan.Creator;
+            personal = (billing.Pool?.Plan ?? billing.Plan) is Plan.Free or Plan.Creator;
         }
         catch (InvalidOperationException) { } // no cloud yet
 

@@ -168,7 +168,7 @@ public static partial class MotionDirector
             assetList.Add(new AssetInfo(id, assetW, assetH, note));
         }
         assetJs.Append("};\n");
-        if (b.Logo is not null && await WriteLogo(b.Logo, assetDir) is { } size)
+        if (b.Logo is not null && await WriteLogoPng(b.Logo, assetDir) is { } size)
         {
             assetJs.Append($"M.logo = \"assets/logo.png\"; M.logoSize = {{ width: {size.Item1}, height: {size.Item2} }};\n");
         }
@@ -420,13 +420,5 @@ public static partial class MotionDirector
         resume.Complete();
         runLog.Step("Done");
         return new Film(folder, video);
-    }
-
-    /// <summary>Writes the brand logo into the assets as logo.png; its pixel size, or null when it can't be read.</summary>
-    static async Task<(int, int)?> WriteLogo(string logo, string assetDir)
-    {
-        if (await ScreenImage.LoadAsync(logo) is not { } image) return null;
-        await File.WriteAllBytesAsync(Path.Combine(assetDir, "logo.png"), Png.Encode(image.Rgba, image.Width, image.Height));
-        return (image.Width, image.Height);
     }
 }

@@ -38,18 +38,10 @@ public static partial class MotionDirector
         // brief alone. If deserialising yields null, the original brief is used.
         var copy = JsonSerializer.Deserialize<FilmBrief>(
             JsonSerializer.Serialize(b, JsonOptions), JsonOptions) ?? b;
-        // Keyed by the original path, so a path listed twice keeps the note from its last
-        // cleaning.
-        var notes = new Dictionary<string, string>(); // original path → file note
-        var total = 0;
-        async Task<string> Art(string path, string stem)
-        {
-            // The blurred copy keeps the image's name under dir/stem; the note says how many spots were hidden.
-            var output = Path.Combine(dir, stem, Path.GetFileName(path));
-            var n = await PrivacyScrub.ScrubAsync(path, output, cancel);
-            if (n > 0) { notes[path] = $"{n} private details are blurred; never show or mention them"; total += n; }
-            return output;
-        }
+        // Keyed by the scrubbed copy's path, so each asset's note follows it to the copy.
+        var notes = new Dictionary<string, string>(); // scrubbed path → file note
+        var copier = new AssetCopy { dir = dir, cancel = cancel, b = b, notes = notes };
+        Task<string> Art(string path, string stem) => copier.Scrub(path, stem);
         var assets = new List<string>();
         foreach (var x in b.Assets) assets.Add(await Art(x, "assets"));
         var screens = new List<string>();
@@ -60,7 +52,7 @@ public static partial class MotionDirector
         // for the same path.
         copy.AssetNotes = b.AssetNotes.Concat(notes).GroupBy(p => p.Key).ToDictionary(g => g.Key, g => g.First().Value);
         // The image count includes images where nothing was blurred.
-        runLog.Note($"privacy: blurred {total} private spots in {b.Assets.Count + b.Screenshots.Count} images");
+        runLog.Note($"privacy: blurred {copier.total} private spots in {b.Assets.Count + b.Screenshots.Count} images");
         return copy;
     }
 
@@ -203,18 +195,15 @@ public static partial class MotionDirector
     }
 
     /// <summary>
-    /// Polishes the cut from its stills and the critic's notes. A polish that drops content, or that
-    /// the runtime can't play, is put back to the working cut.
+    /// Polishes the cut from its stills and the critic's notes (CritiqueState.Apply). A polish that drops
+    /// content, that the runtime can't play or that adds more than one audit finding is put back.
     /// </summary>
     static async Task Polish(Run run, FilmBrief b, MusicPlan music, string folder, IReadOnlyList<double> energy,
         FilmChecks.StillSet stills, string critic, Action<string> set, Func<string> get, CancellationToken cancel)
     {
-        var code = get();
-        var polished = await Critique(run, code, stills, b, music, critic, cancel);
-        if (polished == code || !KeepsContent(polished, code, b)) return;
-        FilmPage.Write(b, music, polished, folder, run.Mode, energy);
-        if (await FilmChecks.Check(folder, cancel) is not null) { FilmPage.Write(b, music, code, folder, run.Mode, energy); return; }
-        set(polished);
+        var state = new CritiqueState { run = run, code = get(), b = b, music = music, cancel = cancel, folder = folder, mode = run.Mode, energy = energy };
+        await state.Apply(stills, critic);
+        set(state.code);
     }
 
     static string AssetText(IReadOnlyList<AssetInfo> assets)

@@ -65,6 +65,22 @@ internal sealed class Graphics
         catch (Exception e) { return "unavailable (" + e.GetType().Name + ")"; }
     }
 
+    private Graphics()
+    {
+        // BGRA for Win2D and capture surfaces; video support for the Media Foundation encoder.
+        D3D11.D3D11CreateDevice(null, DriverType.Hardware,
+            DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
+            [FeatureLevel.Level_11_1, FeatureLevel.Level_11_0], out ID3D11Device device, out ID3D11DeviceContext context).CheckError();
+        Device = device;
+        Context = context;
+        using var dxgi = Device.QueryInterface<IDXGIDevice>();
+        // Same ownership rule as SurfaceFrom: FromAbi takes its own reference.
+        Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out nint raw));
+        WinRTDevice = MarshalInterface<IDirect3DDevice>.FromAbi(raw);
+        Marshal.Release(raw);
+        Canvas = CanvasDevice.CreateFromDirect3D11Device(WinRTDevice);
+    }
+
     public ID3D11Device Device { get; }
     public ID3D11DeviceContext Context { get; }
     public IDirect3DDevice WinRTDevice { get; }

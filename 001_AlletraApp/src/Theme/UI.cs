@@ -44,7 +44,7 @@ internal static class UI
     /// makes the value selectable so it can be copied out.
     /// </summary>
     public static TextBlock Text(string text, double size = 12, FontWeight? weight = null, Brush? foreground = null, bool tabular = false,
-        Brush? color = null, bool mono = false, bool center = false, bool export = false)
+        Brush? color = null, bool mono = false, bool center = false, bool export = false, bool alignBaseline = false)
     {
         var t = new TextBlock
         {
@@ -57,6 +57,8 @@ internal static class UI
         if (tabular || mono) Microsoft.UI.Xaml.Documents.Typography.SetNumeralAlignment(t, Microsoft.UI.Xaml.FontNumeralAlignment.Tabular);
         if (center) t.TextAlignment = TextAlignment.Center;
         if (export) t.IsTextSelectionEnabled = true;
+        // Bottom-aligned beside smaller text, the line box ends at the baseline.
+        if (alignBaseline) t.TextLineBounds = TextLineBounds.TrimToBaseline;
         return t;
     }
 

@@ -103,7 +103,7 @@ internal sealed class PlanColumn : Grid
         body.Children.Add(tagline);
 
         var priceStack = Alletra.App.Theme.UI.HStack(3,
-            Alletra.App.Theme.UI.Text($"${(yearly ? PlanInfo.YearlyPerMonth(plan) : PlanInfo.Monthly(plan))}", 30, Alletra.App.Theme.UI.Bold),
+            Alletra.App.Theme.UI.Text($"${(yearly ? PlanInfo.YearlyPerMonth(plan) : PlanInfo.Monthly(plan))}", 30, Alletra.App.Theme.UI.Bold, alignBaseline: true),
             Alletra.App.Theme.UI.Text(plan == Plan.Free ? "forever" : "/ month", 12, foreground: Tokens.SecondaryText));
         foreach (var child in priceStack.Children.OfType<FrameworkElement>()) child.VerticalAlignment = VerticalAlignment.Bottom;
         body.Children.Add(priceStack);
