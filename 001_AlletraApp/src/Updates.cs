@@ -551,7 +551,9 @@ internal sealed partial class Updates
             var runnerFolder = Path.Combine(Folder, "runner");
             Directory.CreateDirectory(runnerFolder);
             var runner = Path.Combine(runnerFolder, "ZalmeRel.exe");
-            File.Copy(shipped, runner, overwrite: true);
+            // ZalmeRel.exe starts the ZalmeRel.dll beside it, so its whole folder goes along.
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(shipped)!))
+                File.Copy(file, Path.Combine(runnerFolder, Path.GetFileName(file)), overwrite: true);
             var log = Path.Combine(Folder, "updater.log");
 
             var info = new ProcessStartInfo(runner)

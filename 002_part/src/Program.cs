@@ -75,7 +75,7 @@ static int Run(string[] args)
         }
         dst.Write(outBuf);
         start = core; GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced, true, true);
-        Console.WriteLine("progress " + Math.Min(1.0, (double)start / Math.Max(1, total)).ToString("0.000"));
+        Console.WriteLine("progress " + Math.Min(1.0, (double)start / Math.Max(1, total)).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture));
         }
         }
         // Only the loudest fifth of raw blocks count, at least one, so quiet noise-only stretches

@@ -56,6 +56,21 @@ public class AccountsTests
         Assert.Null(ExportHistory.Last(project));
     }
 
+    // 2 library: a take lists under its own name with its video and a launch film is marked; a folder
+    // with no project.json is not a project.
+    [Fact]
+    public void LibraryListsATakeByItsNameAndSkipsAFolderWithNoProject()
+    {
+        var folder = Path.GetDirectoryName(Scratch("x"))!;
+        var take = Directory.CreateDirectory(Path.Combine(folder, "Demo.alletra")).FullName;
+        File.WriteAllText(Path.Combine(take, "project.json"), "{\"name\":\"Launch day\",\"launch\":{}}");
+        File.WriteAllText(Path.Combine(take, "recording.mp4"), "");
+        var summary = LibraryStore.LoadOne(take);
+        Assert.Equal("Launch day", summary?.Name);
+        Assert.True(summary!.HasVideo && summary.IsFilm);
+        Assert.Null(LibraryStore.LoadOne(Directory.CreateDirectory(Path.Combine(folder, "Empty.alletra")).FullName));
+    }
+
     // 22 batch export: an empty project is estimated as one second, and estimates add up.
     [Fact]
     public void BatchEstimateAddsProjectsAndCountsAnEmptyOneAsOneSecond()
@@ -158,6 +173,20 @@ public class AccountsTests
         Assert.Equal(ClaudeCreditChoice.Credits, again.CreditChoice);
         again.SaveKey(IntegrationProvider.Gemini, " ");
         Assert.False(new IntegrationsModel(CredentialStore.Create(), new SettingsPreferences()).HasPersonalKey(IntegrationProvider.Gemini));
+    }
+
+    // 39 alletra:// links: a listener that fails turns into a message for the person, not an escape.
+    [Fact]
+    public async Task AJoinLinkWhoseListenerFailsIsReportedAsALinkFailure()
+    {
+        string? failed = null;
+        void Throw(string c) => throw new InvalidOperationException("no settings window");
+        void Fail(string m) => failed = m;
+        DeepLinks.InviteReceived += Throw;
+        DeepLinks.LinkFailed += Fail;
+        try { await DeepLinks.HandleAsync(new Uri("alletra://join/abcd")); }
+        finally { DeepLinks.InviteReceived -= Throw; DeepLinks.LinkFailed -= Fail; }
+        Assert.False(string.IsNullOrEmpty(failed));
     }
 
     // 39 alletra:// links: a join link hands its code, upper-cased, to whoever takes invitations.

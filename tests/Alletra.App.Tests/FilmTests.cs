@@ -57,6 +57,28 @@ public class FilmTests
         Assert.False(BoardCritic.Parse("no json here").Item3);
     }
 
+    // 26: the creator's light look makes a light film; the site's own second colour stays only beside its own accent.
+    [Fact]
+    public void FilmBriefTakesTheLookAndKeepsTheSiteSecondOnlyWithItsAccent()
+    {
+        var site = new SiteBrand { Accent = "#1D4ED8", Accent2 = "#F97316" };
+        var own = LaunchStudio.FilmBriefFor(new LaunchBrief { Accent = "#1D4ED8", Look = LaunchLook.Light }, site, "Acme");
+        Assert.True(own.Light);
+        Assert.Equal("#F97316", own.Accent2);
+        var picked = LaunchStudio.FilmBriefFor(new LaunchBrief { Accent = "#FF0000", Look = LaunchLook.Dark }, site, "Acme");
+        Assert.False(picked.Light);
+        Assert.NotEqual("#F97316", picked.Accent2);
+    }
+
+    // 27: the revision's render progress reads as the Rendering step with its fraction; other lines don't.
+    [Fact]
+    public void RevisionRenderProgressIsReadAsRendering()
+    {
+        Assert.Equal(ChangeStep.Rendering, ChangeSteps.Of("Rendering… 40%"));
+        Assert.Equal(0.4, ChangeSteps.RenderFraction("Rendering… 40%"));
+        Assert.Null(ChangeSteps.Of("Updating the voiceover… 40%"));
+    }
+
     // 27 Revise a finished film: the newest kept version is the highest numbered folder; none kept is 0.
     [Fact]
     public void VersionCountIsTheNewestNumberedFolder()

@@ -64,6 +64,18 @@ public class StartTests
         finally { Environment.SetEnvironmentVariable("ALLETRA_UPDATE_FEED", before); }
     }
 
+    // 37 updates: a failed install that ZalmeRel wrote to result.json is reported on the next start, once.
+    [Fact]
+    public void AFailedInstallFromTheUpdaterIsReportedOnceAtStart()
+    {
+        Environment.SetEnvironmentVariable("ALLETRA_UPDATES", crashes);
+        var result = Path.Combine(crashes, "result.json");
+        File.WriteAllText(result, """{"ok":false,"version":"2.0","message":"The update package is missing.","at":"2026-01-01T00:00:00Z"}""");
+        Updates.Shared.Start(null!);
+        Assert.Equal("The update package is missing.", Updates.Shared.Problem);
+        Assert.False(File.Exists(result));
+    }
+
     // 37 What's New: the first run only records the build, so a fresh install shows no changelog.
     [Fact]
     public async Task TheFirstRunRecordsTheBuildAndShowsNothing()

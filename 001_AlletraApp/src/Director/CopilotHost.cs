@@ -398,7 +398,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             + string.Join("\n", beats) + "\nHold the final state to the end.";
         // Only the first attachment is used; any others are ignored here.
         byte[]? attachment = attachmentPaths.Count > 0 ? await Film.ScreenImage.JpegAsync(attachmentPaths[0], 1280) : null;
-        var request = new MotionRequest(ask, AiComponentKind.Graphic, attachment, IsSketch: attachment is not null,
+        var request = new MotionRequest(ask, AiComponentKind.Graphic, attachment, IsSketch: false,
             Model.Brand, Duration: duration, ProjectFolder: Folder);
         // The first finished candidate is enough: keep it and stop the rest.
         MotionComponent? made = null;

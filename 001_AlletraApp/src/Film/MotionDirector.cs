@@ -164,6 +164,8 @@ public static partial class MotionDirector
         double? moment, List<ScreenUpdate> screens = null, Action<string> progress = null, CancellationToken cancel = default)
     {
         if (ReviseFake != null) { await ReviseFake(project, request, range, moment, screens ?? [], progress, cancel); return; }
+        // A change started from the editor maps new screens too, not only once the creator has wired the services.
+        FilmServices.Ui ??= new FilmUiServices();
         Native.KeepAwake(true);
         try { await UiThread.RunAsync(() => ReviseCore(project, request, range, moment, screens ?? [], progress ?? (_ => { }), cancel)); }
         finally { Native.KeepAwake(false); }
@@ -368,7 +370,7 @@ public static partial class MotionDirector
             try { File.Delete(next); } catch (IOException) { }
             var cleanVideo = Path.Combine(kept, Path.GetFileName(movie));
             // The revised film plays under the kept version's finished sound.
-            await RenderUnder(folder, next, quality, File.Exists(cleanVideo) ? cleanVideo : movie, f => progress($"Updating the voiceover… {(int)(f * 100)}%"), cancel);
+            await RenderUnder(folder, next, quality, File.Exists(cleanVideo) ? cleanVideo : movie, f => progress($"Rendering… {(int)(f * 100)}%"), cancel);
             progress("Mixing sound…");
             await ReplaceVideo(next, Path.Combine(project, "recording.mp4"));
             if (Path.GetExtension(movie) == ".mov" && File.Exists(movie)) File.Delete(movie);

@@ -53,8 +53,8 @@ internal static class BillingHost
                     if (dispatcher.HasThreadAccess) a();
                     else dispatcher.TryEnqueue(() => a());
                 },
-                // The local cloud's conveniences (a paywall preview, a key from the environment) are
-                // for UI tests only.
+                // Core's local-cloud allowances (the ALLETRA_PLAN paywall preview, a key from the
+                // environment, trusting the cloud's unsigned plan) hold only under UI tests.
                 isLocal: () => CloudConfig.IsLocal && DeveloperHooks);
         };
 

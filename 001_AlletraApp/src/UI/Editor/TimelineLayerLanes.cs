@@ -19,8 +19,47 @@ internal sealed class TimelineLayerLanes : Canvas
     private readonly TimelineView view;
     private int rows;
     private readonly List<LayerBlock> blocks = [];
+    private readonly List<FrameworkElement> jobMarks = [];
 
-    public TimelineLayerLanes(TimelineView view) => this.view = view;
+    public TimelineLayerLanes(TimelineView view)
+    {
+        this.view = view;
+        // Screens rendering behind the timeline report here as they go (EditorModel.ScreenJobs).
+        Loaded += (_, _) => view.Model.ScreenJobsChanged += OnJobs;
+        Unloaded += (_, _) => view.Model.ScreenJobsChanged -= OnJobs;
+    }
+
+    private void OnJobs() => DispatcherQueue?.TryEnqueue(DrawJobs);
+
+    /// <summary>
+    /// Each screen still rendering: a bar along its clip's foot as far as the frames have come, or,
+    /// for a clip still being made, a pill at the playhead in the add row.
+    /// </summary>
+    private void DrawJobs()
+    {
+        foreach (var mark in jobMarks) Children.Remove(mark);
+        jobMarks.Clear();
+        foreach (var job in view.Model.ScreenJobs)
+        {
+            FrameworkElement mark;
+            if (blocks.FirstOrDefault(b => b.Clip.Id == job.Clip) is { } block)
+            {
+                mark = new Border { Width = block.Root.Width * Math.Clamp(job.Progress, 0, 1), Height = 3, CornerRadius = new CornerRadius(1.5), Background = Tokens.AccentBrush };
+                SetLeft(mark, GetLeft(block.Root)); SetTop(mark, GetTop(block.Root) + LaneHeight - 3);
+            }
+            else if (job.Clip is null)
+            {
+                mark = new Border { CornerRadius = new CornerRadius(8), Height = LaneHeight, Padding = new Thickness(10, 0, 10, 0), Background = Tokens.AccentAt(0.16),
+                    Child = UI.Text($"Rendering {job.Name} {(int)(job.Progress * 100)}%", 10.5, UI.Semibold, Tokens.SecondaryText) };
+                ((TextBlock)((Border)mark).Child).VerticalAlignment = VerticalAlignment.Center;
+                SetLeft(mark, view.X(view.Model.Playhead)); SetTop(mark, RowTop(rows - 1));
+            }
+            else continue;
+            mark.IsHitTestVisible = false;
+            jobMarks.Add(mark);
+            Children.Add(mark);
+        }
+    }
 
     /// <summary>
     /// One extra row past the last track serves as an empty surface for adding a new track.
@@ -73,6 +112,8 @@ internal sealed class TimelineLayerLanes : Canvas
             blocks.Add(block);
             Children.Add(block.Root);
         }
+        jobMarks.Clear();
+        DrawJobs();
         UpdateSelection();
     }
 

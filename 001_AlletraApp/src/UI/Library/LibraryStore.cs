@@ -68,7 +68,7 @@ internal static class LibraryStore
             var hasVideo = VideoPath(folder) != null;
             return new ProjectSummary(folder,
                 string.IsNullOrWhiteSpace(document.Name) ? Path.GetFileName(folder) : document.Name,
-                document.CreatedAt.ToLocalTime(), length, document.Extra?.ContainsKey("launch") == true, hasVideo,
+                document.CreatedAt.ToLocalTime(), length, document.Launch is not null, hasVideo,
                 File.Exists(Path.Combine(folder, "cloud.json")) ? CloudLink.Load(folder).ProjectId : null);
         }
         catch (Exception) { return null; }

@@ -50,7 +50,7 @@ internal static class VersionHistory
             new Border { Padding = new Thickness(12, 4, 12, 12), Child = error });
         sheet = overlays.Present(body, width: 440);
 
-        // Versions load off the UI thread. Every control change goes back through model.Dispatch,
+        // Versions load off the UI thread. Every control change goes back through model.DispatcherQueueRun,
         // because these elements belong to the window thread.
         _ = Task.Run(async () =>
         {
