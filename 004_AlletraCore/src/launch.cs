@@ -158,6 +158,7 @@ public static class LaunchLookInfo
         LaunchLook.Aurora => nameof(LaunchLook.Aurora),
         LaunchLook.Spotlight => nameof(LaunchLook.Spotlight),
         LaunchLook.AiryLight => "Airy Light",
-        _ => nameof(LaunchLook.BoldMono).Replace("Bold", "Bold ", StringComparison.Ordinal),
+        LaunchLook.BoldMono => nameof(LaunchLook.BoldMono).Replace("Bold", "Bold ", StringComparison.Ordinal),
+        _ => look.ToString(),
     };
 }

@@ -179,7 +179,7 @@ internal static class InspectorLibrary
         var results = InspectorParts.Region(b, () => query, _ => ElementResults(model, query));
         // Describe a prop and a static preview drops on the canvas.
         stack.Children.Add(AiEntryCard.Build("Make an element with AI", "A badge, a callout, an arrow… just describe it",
-            () => AiCreateWindow.Show(model, new AiCreateRequest(Kind: AiComponentKind.Graphic))));
+            () => AiCreateWindow.Show(model, new AiCreateRequest(Kind: AiComponentKind.Overlay))));
         stack.Children.Add(LibraryParts.SearchField("Search text, shapes, stickers, effects…", q => { query = q; b.Refresh(); }, ""));
         // The animated text looks sit above the catalog list and show only while nothing is searched.
         stack.Children.Add(InspectorParts.Region(b, () => query.Length == 0, _ =>

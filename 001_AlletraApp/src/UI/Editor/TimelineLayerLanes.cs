@@ -49,9 +49,9 @@ internal sealed class TimelineLayerLanes : Canvas
             }
             else if (job.Clip is null)
             {
-                mark = new Border { CornerRadius = new CornerRadius(8), Height = LaneHeight, Padding = new Thickness(10, 0, 10, 0), Background = Tokens.AccentAt(0.16),
-                    Child = UI.Text($"Rendering {job.Name} {(int)(job.Progress * 100)}%", 10.5, UI.Semibold, Tokens.SecondaryText) };
-                ((TextBlock)((Border)mark).Child).VerticalAlignment = VerticalAlignment.Center;
+                var label = UI.Text($"Rendering {job.Name} {(int)(job.Progress * 100)}%", 10.5, UI.Semibold, Tokens.SecondaryText);
+                label.VerticalAlignment = VerticalAlignment.Center;
+                mark = new Border { CornerRadius = new CornerRadius(8), Height = LaneHeight, Padding = new Thickness(10, 0, 10, 0), Background = Tokens.AccentAt(0.16), Child = label };
                 SetLeft(mark, view.X(view.Model.Playhead)); SetTop(mark, RowTop(rows - 1));
             }
             else continue;
