@@ -9,4 +9,7 @@ internal static class NewBadges
 
     public static void Add(IEnumerable<string> targets) =>
         Settings.Set(Key, string.Join(",", All.Concat(targets.Select(t => t.Trim().ToLowerInvariant())).Where(t => t.Length > 0).Distinct()));
+
+    /// <summary>The target has been looked at: its badge goes.</summary>
+    public static void Seen(string target) => Settings.Set(Key, string.Join(",", All.Where(t => t != target)));
 }

@@ -14,6 +14,13 @@ public class EditorTests
     static string Scratch() => Directory.CreateDirectory(
         Path.Combine(Path.GetTempPath(), "alletra-editor-" + Guid.NewGuid().ToString("N"))).FullName;
 
+    static EditorTests()
+    {
+        // Settings are process-wide; point them at a scratch file before first use.
+        if (Environment.GetEnvironmentVariable("ALLETRA_SETTINGS") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("ALLETRA_SETTINGS", Path.Combine(Scratch(), "settings.json"));
+    }
+
     // 3 Open a project folder: only a folder with project.json reads as a project, under its own name.
     [Fact]
     public void AProjectFolderIsReadByItsProjectFile()
@@ -155,5 +162,27 @@ public class EditorTests
         Assert.Equal(Billing.ExportHeightLimit is { } max && max < 2160 ? max : 2160, fitted.Height);
         var gif = big with { Format = ExportOptions.FormatKind.Gif };
         Assert.Equal(2160, ExportSheet.FitPlan(gif).Height);
+    }
+
+    // The sheet opens with the last choices; a stored name it no longer knows reads as the default.
+    [Fact]
+    public void ExportChoicesCarryOverAndAnUnknownNameReadsAsTheDefault()
+    {
+        ExportSheet.SaveOptions(new ExportOptions
+        {
+            Format = ExportOptions.FormatKind.Gif, Quality = ExportOptions.QualityKind.Web, Height = 720, GifFps = 15,
+        });
+        var back = ExportSheet.LoadOptions();
+        Assert.Equal((ExportOptions.FormatKind.Gif, ExportOptions.QualityKind.Web, 720, 15), (back.Format, back.Quality, back.Height, back.GifFps));
+        Settings.Set("export.quality", "Balanced");
+        Assert.Equal(new ExportOptions().Quality, ExportSheet.LoadOptions().Quality);
+    }
+
+    // An export is named after the project, with characters a file name can't hold turned into dashes.
+    [Fact]
+    public void ExportFileNamesAreSafe()
+    {
+        Assert.Equal("Q3 - demo-take", ExportSheet.SafeName(" Q3 - demo/take "));
+        Assert.Equal("Alletra export", ExportSheet.SafeName("  "));
     }
 }

@@ -70,7 +70,7 @@ internal static class SceneSections
         var copyPanel = UI.VStack(12, copy);
         // Only these templates have a secondary text. The logo reveal labels it a tagline, and the rest call
         // it a subtitle.
-        var hasSecondary = template is LaunchTemplate.HeroWord or LaunchTemplate.TypedPrompt or LaunchTemplate.LogoReveal;
+        var hasSecondary = template is LaunchTemplate.KineticStatement or LaunchTemplate.HeroWord or LaunchTemplate.TypedPrompt or LaunchTemplate.LogoReveal;
         if (hasSecondary)
             copyPanel.Children.Add(Labeled(
                 template == LaunchTemplate.LogoReveal ? "Tagline" : "Subtitle",

@@ -42,8 +42,8 @@ internal sealed class Sidebar : Grid
         ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        rail = UI.VStack(4, Sections.Select(s => (UIElement)UI.BarButton(s.Symbol, s.Tip, () => Select(s.Tab),
-            () => model.InspectorVisible && model.Tab == s.Tab && model.Selection.Kind == SelectionKind.None, railBinder)).ToArray());
+        rail = UI.VStack(4, Sections.Select(s => (UIElement)Badged(s.Tab, UI.BarButton(s.Symbol, s.Tip, () => Select(s.Tab),
+            () => model.InspectorVisible && model.Tab == s.Tab && model.Selection.Kind == SelectionKind.None, railBinder))).ToArray());
         var tools = UI.VStack(4,
             UI.BarButton("questionmark.circle", "Help  F1", OpenHelpSite),
             UI.BarButton("keyboard", "Keyboard shortcuts  Ctrl+/", () => OpenShortcuts?.Invoke()));
@@ -80,9 +80,19 @@ internal sealed class Sidebar : Grid
         if (animate) Motion.Enter(content, new Vector3(0, 6, 0));
     }
 
+    /// <summary>A section's rail button with a dot while What's New points at it, until it is opened.</summary>
+    private Grid Badged(InspectorTab tab, Border button)
+    {
+        var dot = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 6, Height = 6, Fill = Tokens.AccentBrush, IsHitTestVisible = false,
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 3, 3, 0) };
+        railBinder.Add(() => dot.Visibility = NewBadges.All.Contains(tab.ToString().ToLowerInvariant()) ? Visibility.Visible : Visibility.Collapsed);
+        return new Grid { Children = { button, dot } };
+    }
+
     /// <summary>Shows a section, clearing any selection so its own panel shows.</summary>
     public void Select(InspectorTab tab)
     {
+        NewBadges.Seen(tab.ToString().ToLowerInvariant());
         model.Tab = tab;
         if (model.Selection.Kind != SelectionKind.None) model.Select(Selection.None);
         SetInspectorVisible(true);

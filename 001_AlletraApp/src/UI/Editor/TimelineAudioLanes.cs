@@ -32,6 +32,7 @@ internal sealed class TimelineAudioLanes : Canvas
         {
             foreach (var b in blocks) b.DrawWave();
         };
+        view.Model.LoadAllWaveforms();
     }
 
     /// <summary>

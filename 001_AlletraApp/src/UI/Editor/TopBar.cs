@@ -298,7 +298,7 @@ sealed class TopBar : Microsoft.UI.Xaml.Controls.Grid
 
     /// <summary>
     /// Launch Film: with no brief for this project the Creator opens
-    /// fresh; with one, a menu offers to remix it or start a new film.
+    /// fresh, prefilled from the recording (LaunchEntry); with one, a menu offers to remix it or start a new film.
     /// </summary>
     private void OpenLaunchFilm()
     {
@@ -307,7 +307,7 @@ sealed class TopBar : Microsoft.UI.Xaml.Controls.Grid
         var brief = LaunchBrief.Load(model.Bundle.Folder) ?? model.Document.Launch;
         if (brief == null)
         {
-            LaunchCreatorWindow.Show();
+            LaunchEntry.FromRecording(model.Bundle.Folder);
             return;
         }
         var flyout = new MenuFlyout { Items = { new MenuFlyoutItem { Text = "Remix This Film…" } } };
