@@ -415,7 +415,7 @@ internal sealed partial class Updates
             // ready.json is written after the move, so on the next launch it never points at a
             // missing package.
             File.WriteAllText(Path.Combine(Folder, "ready.json"), JsonSerializer.Serialize(
-                new { release.Version, release.Build, release.Length, release.Sha256 }));
+                new { version = release.Version, build = release.Build, length = release.Length, sha256 = release.Sha256 }));
 
             tracker.Downloaded(release.Version);
             DownloadProgress = 1;

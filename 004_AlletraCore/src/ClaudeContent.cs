@@ -19,16 +19,6 @@ public static class ClaudeContent
         },
     };
 
-    /// <summary>The inside of the reply's first ```language block (else its first ``` block);
-    /// a reply without a fence comes back whole, trimmed, and an unclosed fence runs to the end.</summary>
-    public static string CodeBlock(string reply, string language)
-    {
-        var start = reply.IndexOf("```" + language, StringComparison.OrdinalIgnoreCase);
-        if (start < 0) start = reply.IndexOf("```", StringComparison.Ordinal);
-        if (start < 0) return reply.Trim();
-        var body = reply.IndexOf('\n', start);
-        if (body < 0) return "";
-        var end = reply.IndexOf("```", body + 1, StringComparison.Ordinal);
-        return (end < 0 ? reply[(body + 1)..] : reply[(body + 1)..end]).Trim();
-    }
+    /// <summary>The fenced block of a reply, or the whole reply (<see cref="LaunchScript.CodeBlock"/>).</summary>
+    public static string CodeBlock(string reply, string language) => LaunchScript.CodeBlock(reply, language);
 }

@@ -5,9 +5,10 @@ namespace Alletra.Core;
 /// <summary>What happened to the session, as CloudClient tells its listeners.</summary>
 public enum AuthEvent { InitialSession, SignedIn, SignedOut, TokenRefreshed, UserUpdated }
 
-/// <summary>A member's role in a team, in the server's lower-case names.</summary>
+/// <summary>A member's role in a team, in the server's lower-case names; least access first, so an
+/// unknown role reads as Viewer (TeamRoleInfo).</summary>
 [JsonConverter(typeof(LowerEnumConverter<TeamRole>))]
-public enum TeamRole { Owner, Admin, Member, Viewer }
+public enum TeamRole { Viewer, Member, Admin, Owner }
 
 /// <summary>Who a share link is for; stored as its visibility.</summary>
 [JsonConverter(typeof(LowerEnumConverter<LinkKind>))]

@@ -254,10 +254,7 @@ public static partial class Png
         var name = Encoding.ASCII.GetBytes(type);
         output.Write(name);
         output.Write(data);
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in name) crc = CrcTable[(crc ^ b) & 0xFF] ^ crc >> 8;
-        foreach (var b in data) crc = CrcTable[(crc ^ b) & 0xFF] ^ crc >> 8;
-        BinaryPrimitives.WriteUInt32BigEndian(word, crc ^ 0xFFFFFFFFu);
+        BinaryPrimitives.WriteUInt32BigEndian(word, Crc32(name, data));
         output.Write(word);
     }
 

@@ -1215,7 +1215,7 @@ public sealed class ProjectSync : IDisposable {
             await cloud.Client.InsertAsync("comments", new {
                 team_id = Link.TeamId!.Value,
                 project_id = Link.ProjectId!.Value,
-                time,
+                time_sec = time,
                 body = text,
                 parent_id = replyingTo,
             }).ConfigureAwait(false);

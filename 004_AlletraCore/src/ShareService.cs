@@ -59,7 +59,7 @@ public sealed class ShareService
             await transfer.UploadAsync(video.File, "reviews", share.VideoPath ?? "", "video/mp4",
                 sent => progress?.Invoke(Stage.Uploading, (double)sent / Math.Max(1, bytes)), cancel).ConfigureAwait(false);
             // Recording the size is best effort; the link already works without it.
-            try { await cloud.Client.PatchAsync(new Q("share_links").Eq("id", share.Id), new { video_bytes = bytes }, cancel).ConfigureAwait(false); }
+            try { await cloud.Client.PatchAsync(new Q("share_links").Eq("id", share.Id), new { video_size = bytes }, cancel).ConfigureAwait(false); }
             catch (Exception ex) when (ex is not OperationCanceledException) { }
 
             await cloud.LoadLinksAsync().ConfigureAwait(false);

@@ -77,7 +77,7 @@ public sealed class TeamBrands(Cloud cloud, MediaTransfer transfer, IBrandLibrar
 				// Ignoring duplicates on (team_id, sha256) lets two members upload the same file
 				// at once without failing.
 				await cloud.Client.InsertIgnoringDuplicatesAsync("media_objects",
-					new { team_id = teamId, sha256 = sha, size_bytes = size, uploaded_by = me }, "team_id,sha256", cancel).ConfigureAwait(false);
+					new { team_id = teamId, sha256 = sha, size, uploaded_by = me }, "team_id,sha256", cancel).ConfigureAwait(false);
 			}
 
 			manifest[path] = new JsonObject { ["sha256"] = sha, ["size"] = size };

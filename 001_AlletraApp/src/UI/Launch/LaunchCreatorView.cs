@@ -1314,11 +1314,11 @@ internal sealed class LaunchCreatorView : Grid
         StackPanel stack = UI.VStack(14, head);
         if (showAdvanced)
         {
-            Grid director = UI.ToggleRow(b, "Smart director", () => Settings.Get("director.smart", false),
-                v => Settings.Set("director.smart", v),
+            Grid director = UI.ToggleRow(b, "Smart director", () => Settings.Get("flag.director.smart", false),
+                v => Settings.Set("flag.director.smart", v),
                 "Experimental: fewer tokens per film, a readability check and backgrounds that move with the music. Off = the classic director.");
-            Grid privacy = UI.ToggleRow(b, "Blur private details", () => Settings.Get("director.privacyScrub", true),
-                v => Settings.Set("director.privacyScrub", v),
+            Grid privacy = UI.ToggleRow(b, "Blur private details", () => Settings.Get("flag.director.privacyScrub", true),
+                v => Settings.Set("flag.director.privacyScrub", v),
                 "Names, home folders, emails and keys in your screenshots are blurred before the film is made.");
             // The smart director toggle is shown only when internal settings are enabled; privacy
             // is always offered.
