@@ -44,12 +44,7 @@ public static class ClaudeExtensions
         return (reply.Content, reply.StopReason);
     }
 
-    /// <summary>
-    /// A tool turn that never throws on a bad turn: a failure, or no answer within
-    /// <paramref name="timeoutSec"/>, comes back as a <see cref="ClaudeCall"/> with no content
-    /// (see <see cref="ClaudeError.Reason"/>). The model is not forced to <paramref name="toolChoice"/>:
-    /// a loop's other tools stay open to it.
-    /// </summary>
+    /// <summary>A tool turn that never throws: a failure or timeout comes back as a ClaudeCall with no content; toolChoice is not forced.</summary>
     public static async Task<ClaudeCall> CallAsync(this IClaude claude, string purpose, string model,
         string system, JsonArray messages, JsonArray tools, object? toolChoice, int maxTokens,
         bool cacheSystem = false, int timeoutSec = 600, CancellationToken cancel = default)

@@ -2,8 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace Alletra.Core;
 
-/// <summary>One turn of a loop that must not throw on a bad turn: the reply's content, or the
-/// failure's status and message with no content.</summary>
+/// <summary>One loop turn: the reply's content, or the failure's status and message with no content.</summary>
 public sealed record ClaudeCall(int Status, List<JsonObject> Content, string StopReason, string? Error);
 
 public static class ClaudeError

@@ -18,8 +18,7 @@ public sealed class ClaudeFailure : Exception
     public int Status { get; }
     /// <summary>Server-specified wait (429, or an overloaded 529).</summary>
     public TimeSpan? RetryAfter { get; }
-    /// <summary>The route itself is at fault (its key, sign-in, credit or allowance), so a
-    /// fallback rests it and moves on rather than retrying it.</summary>
+    /// <summary>The route itself is at fault (key, sign-in, credit, allowance): a fallback moves on rather than retrying it.</summary>
     public bool ProviderSpecific => Kind is ClaudeErrorKind.Auth or ClaudeErrorKind.CreditExhausted or ClaudeErrorKind.RateLimit;
 
     public ClaudeFailure(string message, ClaudeErrorKind kind = ClaudeErrorKind.Other, int status = 0,

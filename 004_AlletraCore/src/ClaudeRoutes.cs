@@ -3,10 +3,7 @@ namespace Alletra.Core;
 /// <summary>The order in which the ways to Claude are tried, and their names.</summary>
 public static class ClaudeRoutes
 {
-    /// <summary>
-    /// The person's own ways first (only where the plan allows own keys), then Alletra's AI;
-    /// the preferred way moves to the front. A Claude plan is personal, so team work goes by key.
-    /// </summary>
+    /// <summary>Own ways first where allowed, then Alletra's AI; the preferred leads; a team skips the personal plan.</summary>
     public static List<ClaudeRoute> For(bool ownKeysAllowed, ClaudeRoute preferred, bool subscriptionEnabled,
         bool hasAccount, bool hasPersonalKey, bool forTeam)
     {
@@ -38,12 +35,10 @@ public static class ClaudeRoutes
     };
 
     /// <summary>The stored form: "subscription", "api", "alletra", …</summary>
-    public static string Raw(ClaudeRoute route) => Camel(route.ToString());
+    public static string Raw(ClaudeRoute route) => TemplateLibrary.Camel(route.ToString());
 
     public static ClaudeRoute? Parse(string? raw) =>
         raw is not null && Enum.TryParse<ClaudeRoute>(raw, true, out var r) && Enum.IsDefined(r) ? r : null;
-
-    internal static string Camel(string name) => char.ToLowerInvariant(name[0]) + name[1..];
 }
 
 /// <summary>Where the credit answer is kept, and its stored form.</summary>
@@ -54,7 +49,7 @@ public static class ClaudeCreditChoices
         "claudeCreditChoice" + (personId is { Length: > 0 } ? "." + personId : "")
             + (workspaceId is { Length: > 0 } ? "." + workspaceId : "");
 
-    public static string Raw(ClaudeCreditChoice choice) => ClaudeRoutes.Camel(choice.ToString());
+    public static string Raw(ClaudeCreditChoice choice) => TemplateLibrary.Camel(choice.ToString());
 
     /// <summary>Anything unreadable counts as not answered, so the question is asked again.</summary>
     public static ClaudeCreditChoice Parse(string? raw) =>

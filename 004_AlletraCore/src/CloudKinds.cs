@@ -5,8 +5,7 @@ namespace Alletra.Core;
 /// <summary>What happened to the session, as CloudClient tells its listeners.</summary>
 public enum AuthEvent { InitialSession, SignedIn, SignedOut, TokenRefreshed, UserUpdated }
 
-/// <summary>A member's role in a team, in the server's lower-case names; least access first, so an
-/// unknown role reads as Viewer (TeamRoleInfo).</summary>
+/// <summary>A team role in the server's lower-case names; least access first, so an unknown role reads as Viewer.</summary>
 [JsonConverter(typeof(LowerEnumConverter<TeamRole>))]
 public enum TeamRole { Viewer, Member, Admin, Owner }
 

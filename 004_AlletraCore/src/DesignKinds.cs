@@ -37,9 +37,7 @@ public enum EffectKind
 
 public enum LayerKind { Text, Shape, Sticker, Backdrop, Progress, Effect, Video }
 
-/// <summary>
-/// Browse categories; TemplateCategoryInfo.IsTemplate relies on the first six being the templates.
-/// </summary>
+/// <summary>Browse categories; TemplateCategoryInfo.IsTemplate relies on the first six being the templates.</summary>
 public enum TemplateCategory { Slides, Titles, Intros, LowerThirds, Callouts, Social, Text, Effects, Shapes, Stickers, Extras }
 
 /// <summary>The easing of a motion key (MEaseMath.At); Hold steps at the end of the segment.</summary>

@@ -1,8 +1,6 @@
 namespace Alletra.Core;
 
-/// <summary>
-/// Decoded audio the mixers pull from: interleaved stereo float samples at 48 kHz.
-/// </summary>
+/// <summary>Decoded audio the mixers pull from: interleaved stereo float samples at 48 kHz.</summary>
 public interface IAudioSource
 {
     /// <summary>Moves the read position to a time in seconds.</summary>

@@ -4,7 +4,7 @@ namespace Alletra.Core;
 
 public sealed partial class RealtimeClient
 {
-	/// <summary>Reads one Phoenix frame off the socket: broadcasts and presence go to their events, with the topic named without its <c>realtime:</c> prefix.</summary>
+	/// <summary>Reads one Phoenix frame: broadcasts and presence go to their events, the topic without its <c>realtime:</c> prefix.</summary>
 	private void Handle(string raw)
 	{
 		try

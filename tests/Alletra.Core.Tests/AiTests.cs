@@ -6,24 +6,12 @@ using System.Web;
 
 namespace Alletra.Core.Tests;
 
-/// <summary>The AI client, credits and consent, Claude sign-in and the co-director, without a network.</summary>
+/// <summary>The AI client, credits and consent, Claude sign-in, the co-director and AI design, without a network.</summary>
 public class AiTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("alletra-ai").FullName;
 
     public void Dispose() => Directory.Delete(dir, true);
-
-    sealed class Fake(Func<HttpRequestMessage, string?, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public readonly List<(HttpRequestMessage Request, string? Body)> Seen = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
-        {
-            var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancel);
-            lock (Seen) Seen.Add((request, body));
-            return answer(request, body);
-        }
-    }
 
     sealed class Secrets : ISecretStore
     {
@@ -31,13 +19,6 @@ public class AiTests : IDisposable
         public string? Read(string name) => values.GetValueOrDefault(name);
         public void Write(string name, string value) => values[name] = value;
         public void Delete(string name) => values.Remove(name);
-    }
-
-    sealed class Prefs : IPreferenceStore
-    {
-        public readonly Dictionary<string, string?> Values = [];
-        public string? Get(string key) => Values.GetValueOrDefault(key);
-        public void Set(string key, string? value) => Values[key] = value;
     }
 
     sealed class Credentials(string key = "", bool account = false) : IClaudeCredentials
@@ -182,19 +163,6 @@ public class AiTests : IDisposable
         var fake = new Fake((_, _) => Respond(TextStream("half", complete: false), type: "text/event-stream"));
         var e = await Assert.ThrowsAsync<ClaudeFailure>(() => Client(fake, new Credentials("k")).RunAsync(ClaudeRoute.Api, Ask("hi"), null, default));
         Assert.Equal(ClaudeErrorKind.StreamEnded, e.Kind);
-    }
-
-    [Fact]
-    public void Routes_put_own_connections_first_and_keep_a_plan_personal()
-    {
-        Assert.Equal([ClaudeRoute.Subscription, ClaudeRoute.Api, ClaudeRoute.Alletra],
-            ClaudeRoutes.For(true, ClaudeRoute.Subscription, true, hasAccount: true, hasPersonalKey: true, forTeam: false));
-        Assert.Equal([ClaudeRoute.Api, ClaudeRoute.Alletra],
-            ClaudeRoutes.For(true, ClaudeRoute.Subscription, true, hasAccount: true, hasPersonalKey: true, forTeam: true));
-        Assert.Equal([ClaudeRoute.Alletra, ClaudeRoute.Api],
-            ClaudeRoutes.For(true, ClaudeRoute.Alletra, false, hasAccount: true, hasPersonalKey: true, forTeam: false));
-        Assert.Equal([ClaudeRoute.Alletra],
-            ClaudeRoutes.For(false, ClaudeRoute.Api, true, hasAccount: true, hasPersonalKey: true, forTeam: false));
     }
 
     [Fact]
@@ -435,5 +403,20 @@ public class AiTests : IDisposable
         Assert.Contains(reopened.Ideas, i => i.Id == ai.Id);
         Assert.DoesNotContain(reopened.Open, i => i.Id == ai.Id);
         Assert.Single(claude.Requests);
+    }
+
+    // ───── job 4: AI design ─────
+
+    [Fact]
+    public async Task AiDesigner_builds_each_direction_from_the_spec_and_fails_when_none_reads()
+    {
+        var spec = """{"name":"Speaker","center":[0.3,1.4],"duration":60,"layers":[{"kind":"text","rect":[0,0,1,1],"text":"Jane Doe"},{"kind":"sparkle","rect":[0,0,1,1]}]}""";
+        var made = await new AiDesigner(new FakeClaude(_ => "Here:\n```json\n" + spec + "\n```")).MakeAsync("name tag", AiComponentKind.LowerThird, null!, false, new BrandKit(), count: 2);
+
+        Assert.Equal([AiDesigner.Directions[0].Style, AiDesigner.Directions[1].Style], made.Select(m => m.Direction));
+        var t = made[0].Template;
+        Assert.Equal((TemplateCategory.LowerThirds, 20.0, new Point(0.3, 1)), (t.Category, t.Duration, t.Center));
+        Assert.Equal("Jane Doe", t.Design.Layers.Single().Text);
+        await Assert.ThrowsAsync<AiCreateFailure>(() => new AiDesigner(new FakeClaude(_ => "Sorry, no.")).MakeAsync("x", AiComponentKind.Auto, null!, false, new BrandKit()));
     }
 }

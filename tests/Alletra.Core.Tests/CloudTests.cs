@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -13,25 +15,6 @@ public class CloudTests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("alletra-cloud").FullName;
 
     public void Dispose() => Directory.Delete(dir, true);
-
-    /// <summary>Answers every request through <see cref="answer"/> and keeps what was asked.</summary>
-    sealed class Fake(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public readonly List<(HttpRequestMessage Request, string? Body)> Seen = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
-        {
-            Seen.Add((request, request.Content is null ? null : await request.Content.ReadAsStringAsync(cancel)));
-            return answer(request);
-        }
-    }
-
-    sealed class Prefs : IPreferenceStore
-    {
-        public readonly Dictionary<string, string?> Values = [];
-        public string? Get(string key) => Values.GetValueOrDefault(key);
-        public void Set(string key, string? value) => Values[key] = value;
-    }
 
     static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
@@ -49,7 +32,7 @@ public class CloudTests : IDisposable
     [Fact]
     public async Task Signs_in_then_reads_rows_with_the_session_token()
     {
-        var fake = new Fake(r => r.RequestUri!.AbsolutePath.StartsWith("/auth/")
+        var fake = new Fake((r, _) => r.RequestUri!.AbsolutePath.StartsWith("/auth/")
             ? Json(SessionJson("tok"))
             : Json("""[{"id":"11111111-2222-3333-4444-555555555555","name":"Acme","personal":false}]"""));
         var store = new MemorySessionStore();
@@ -72,7 +55,7 @@ public class CloudTests : IDisposable
     public async Task A_rejected_token_is_refreshed_once_and_the_request_retried()
     {
         int reads = 0;
-        var fake = new Fake(r => r.RequestUri!.AbsolutePath == "/auth/v1/token"
+        var fake = new Fake((r, _) => r.RequestUri!.AbsolutePath == "/auth/v1/token"
             ? Json(SessionJson(r.RequestUri.Query.Contains("refresh") ? "new" : "old"))
             : ++reads == 1 ? Json("{}", HttpStatusCode.Unauthorized) : Json("[]"));
         using var client = Client(fake);
@@ -87,7 +70,7 @@ public class CloudTests : IDisposable
     [Fact]
     public async Task A_server_fault_never_shows_the_servers_own_text()
     {
-        using var client = Client(new Fake(_ => Json("""{"message":"stack trace at db.c:12"}""", HttpStatusCode.InternalServerError)));
+        using var client = Client(new Fake((_, _) => Json("""{"message":"stack trace at db.c:12"}""", HttpStatusCode.InternalServerError)));
 
         var e = await Assert.ThrowsAsync<CloudException>(() => client.RpcAsync<Team>("create_team", new { name = "x" }));
 
@@ -98,7 +81,7 @@ public class CloudTests : IDisposable
     [Fact]
     public async Task An_rpc_answer_of_one_row_is_unwrapped_and_no_arguments_send_an_empty_object()
     {
-        var fake = new Fake(_ => Json("""[{"code":"ABCD2345","role":"viewer","expires_at":"2030-01-01T00:00:00Z"}]"""));
+        var fake = new Fake((_, _) => Json("""[{"code":"ABCD2345","role":"viewer","expires_at":"2030-01-01T00:00:00Z"}]"""));
         using var client = Client(fake);
 
         var invite = await client.RpcAsync<Invite>("create_invite");
@@ -126,6 +109,39 @@ public class CloudTests : IDisposable
         Assert.Equal(64, Pkce.NewVerifier(64).Length);
         Assert.Equal("ABCD2345", Cloud.PlainInviteCode("abcd-23 45"));
         Assert.False(Cloud.InviteCodeLooksComplete("ab-cd"));
+    }
+
+    [Fact]
+    public async Task Realtime_skips_an_unreadable_frame_and_hands_on_a_broadcast_without_the_prefix()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        using var realtime = new RealtimeClient(() => new Uri($"http://127.0.0.1:{port}/"), () => "anon", () => Task.FromResult("token"));
+        var got = new TaskCompletionSource<(string, string, string?)>();
+        realtime.Broadcast += (topic, name, payload) => got.TrySetResult((topic, name, payload.GetProperty("id").GetString()));
+
+        realtime.Join("team:1");
+        var context = await http.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("anon", context.Request.QueryString["apikey"]);
+        var ws = (await context.AcceptWebSocketAsync(null)).WebSocket;
+        foreach (var frame in new[] { "not json", """{"topic":"realtime:team:1","event":"broadcast","payload":{"type":"broadcast","event":"projects","payload":{"id":"p1"}},"ref":null}""" })
+            await ws.SendAsync(Encoding.UTF8.GetBytes(frame), WebSocketMessageType.Text, true, default);
+
+        Assert.Equal(("team:1", "projects", "p1"), await got.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public void A_role_the_app_does_not_know_reads_as_viewer()
+    {
+        var invite = CloudJson.Read<Invite>("""{"code":"A","role":"guest"}""")!;
+        Assert.Equal(TeamRole.Viewer, invite.Role);
+        Assert.False(invite.Role.CanEdit() || invite.Role.CanManage());
+        Assert.Equal("admin", CloudJson.Read<Invite>("""{"role":"Admin"}""")!.Role.Raw());
     }
 
     // ───── job 7: sync, share links, link text ─────
@@ -165,6 +181,21 @@ public class CloudTests : IDisposable
         Assert.Equal(Path.Combine(dir, "Team Project.alletra"), TeamProjects.UniqueFolder(dir, "..."));
     }
 
+    [Fact]
+    public async Task A_comment_at_a_moment_is_stored_in_the_column_the_comments_are_read_from()
+    {
+        new CloudLink { ProjectId = Guid.NewGuid(), TeamId = Guid.NewGuid() }.Save(dir);
+        var fake = new Fake((_, _) => Json("", HttpStatusCode.Created));
+        var http = new HttpClient(fake);
+        var cloud = new Cloud(Client(fake));
+        var transfer = new MediaTransfer(http, () => new Uri("http://media.test/"), _ => Task.FromResult(""), new PreferencePendingUploads(new Prefs()));
+        var sync = new ProjectSync(dir, cloud, transfer, new ShareService(cloud, transfer));
+
+        await sync.AddCommentAsync("Tighten this cut", 12.5);
+
+        Assert.Equal(12.5, CloudJson.Read<Comment>(Assert.Single(fake.Seen, s => s.Body is not null).Body!)!.TimeSec);
+    }
+
     // ───── job 11: billing and entitlements ─────
 
     static readonly Ed25519PrivateKeyParameters TestKey = new(new SecureRandom());
@@ -182,7 +213,7 @@ public class CloudTests : IDisposable
 
     static async Task<(Cloud, Billing, Prefs)> Offline(Prefs? prefs = null)
     {
-        var none = new Fake(_ => throw new HttpRequestException("no server"));
+        var none = new Fake((_, _) => throw new HttpRequestException("no server"));
         var cloud = new Cloud(Client(none));
         await cloud.StartAsync();
         prefs ??= new Prefs();
