@@ -1,9 +1,6 @@
 namespace Alletra.App;
 
-/// <summary>
-/// The UI test's "crash" command: writes a report the way a real failure does, and shows, reviews
-/// or counts what the crash store holds.
-/// </summary>
+/// <summary>The UI test's "crash" command: writes a report as a real failure does, or shows, reviews or counts the store.</summary>
 internal static class CrashTest
 {
     public static void Run(string arg, Action<string> say)

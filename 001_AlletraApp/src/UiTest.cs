@@ -116,10 +116,7 @@ internal static partial class UiTest
 	/// <summary>Set when a tray menu item is taken during a run; the run ends there.</summary>
 	public static string? MenuChoice;
 
-	/// <summary>
-	/// Runs the script one line per tick of a one-shot timer, restarted after each step with the
-	/// pause that step asks for, so a slow step delays the next one instead of letting ticks overlap.
-	/// </summary>
+	/// <summary>Runs the script one line per tick of a one-shot timer, restarted after each step, so ticks never overlap.</summary>
 	sealed partial class Script
 	{
 		readonly List<string> lines;

@@ -2,7 +2,6 @@ using Alletra.App.Editor;
 using Alletra.App.Render;
 using Alletra.App.Transcription;
 using Alletra.App.UI.Editor;
-using Alletra.App.UI.Library;
 using Alletra.Core;
 
 namespace Alletra.App.Tests;
@@ -19,16 +18,6 @@ public class EditorTests
         // Settings are process-wide; point them at a scratch file before first use.
         if (Environment.GetEnvironmentVariable("ALLETRA_SETTINGS") is not { Length: > 0 })
             Environment.SetEnvironmentVariable("ALLETRA_SETTINGS", Path.Combine(Scratch(), "settings.json"));
-    }
-
-    // 3 Open a project folder: only a folder with project.json reads as a project, under its own name.
-    [Fact]
-    public void AProjectFolderIsReadByItsProjectFile()
-    {
-        var folder = Scratch();
-        Assert.Null(LibraryStore.LoadOne(folder));
-        File.WriteAllText(Path.Combine(folder, "project.json"), ProjectBundle.EncodeDocument(new ProjectDocument { Name = "Demo take" }));
-        Assert.Equal("Demo take", LibraryStore.LoadOne(folder)?.Name);
     }
 
     // 4 Bring a video in: video files are told from images and sound by extension, in any case.
@@ -50,15 +39,6 @@ public class EditorTests
         Assert.Equal(10.0, TransportBar.Parse("-1:30", 100));
         Assert.Null(TransportBar.Parse("1.5:00", 0));
         Assert.Null(TransportBar.Parse("  ", 4));
-    }
-
-    // 12 Auto-zoom: each focus mode explains itself; a fixed zoom is the one the user places.
-    [Fact]
-    public void ZoomModesExplainHowTheyFollow()
-    {
-        Assert.Contains("click", InspectorZoom.ModeBlurb(ZoomMode.FollowClicks));
-        Assert.Contains("cursor", InspectorZoom.ModeBlurb(ZoomMode.FollowMouse));
-        Assert.Contains("point you choose", InspectorZoom.ModeBlurb(ZoomMode.Fixed));
     }
 
     // 13 Click sounds: the synthesized click becomes 16-bit little-endian PCM, clipped at full scale.

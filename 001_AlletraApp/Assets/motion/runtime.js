@@ -314,7 +314,6 @@
     const c = cameraAt(s, lt);
     s.world.style.transform = `translate3d(${c.x}px,${c.y}px,${c.z}px) rotateX(${c.rotateX}deg) rotateY(${c.rotateY}deg) rotate(${c.rotate}deg) scale(${c.scale})`;
   }
-  M.cameraAt = (s, lt) => cameraAt(s, lt);
 
   function transitionLength(s) {
     return s.transition in TRANSITION ? TRANSITION[s.transition] : 0.6;
@@ -833,8 +832,6 @@
   const beat = () => M.music.beat || 0.5;
   const rel = (el) => { if (getComputedStyle(el).position === "static") el.style.position = "relative"; return el; };
   const fx = M.fx;
-  // A window [a, b) within the scene, with eased in/out edges.
-  const win = (lt, a, b, edge) => clamp((lt - a) / (edge || 1e-6)) * (b == null ? 1 : 1 - clamp((lt - b) / (edge || 1e-6)));
   const panel = (s, css) => { const p = h("div", { class: "mz-panel", style: css || {} }); s.fg.append(p); return p; };
 
   // Text moves.

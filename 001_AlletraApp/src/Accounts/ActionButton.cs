@@ -6,10 +6,7 @@ using Alletra.App.UI.Onboarding;
 
 namespace Alletra.App.Accounts;
 
-/// <summary>
-/// The sign-in screen's full-width action: an accent button that shows a spinner while Busy and a
-/// check once Done. Invoked fires only when enabled, not busy and not done.
-/// </summary>
+/// <summary>The sign-in screen's accent button: a spinner while Busy, a check once Done; Invoked fires only when it can act.</summary>
 internal sealed class ActionButton : HandBorder
 {
     private readonly TextBlock label = Theme.UI.Text("", 13.5, Theme.UI.Semibold, Tokens.White);

@@ -8,10 +8,7 @@ namespace Alletra.App.Accounts;
 
 using Control = Microsoft.UI.Xaml.Controls.Control;
 
-/// <summary>
-/// A sign-in field: an icon, a text or password box, and a soft accent glow around it while it
-/// has focus (red while marked Invalid, until the next edit). Enter raises Submitted.
-/// </summary>
+/// <summary>A sign-in text or password field that glows while focused (red while Invalid); Enter raises Submitted.</summary>
 internal sealed class GlowField : Grid
 {
     private readonly TextBox? box;

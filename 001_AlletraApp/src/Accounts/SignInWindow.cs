@@ -5,27 +5,22 @@ using Alletra.Core;
 
 namespace Alletra.App.Accounts;
 
-/// <summary>
-/// The one sign-in window, holding a <see cref="SignInView"/>. It closes once the person is signed
-/// in or has saved a new password; a reset link that arrives with no window open opens it on the
-/// new-password step.
-/// </summary>
+/// <summary>The one sign-in window, holding a <see cref="SignInView"/>; it closes once signed in or a new password is saved.</summary>
 internal static class SignInWindow
 {
     private static Window? window;
     private static SignInView? view;
-    private static bool closed = true;
 
-    public static SignInView? TestView => closed ? null : view;
-    public static nint TestHandle => window is not null && !closed ? Windowing.Handle(window) : 0;
+    public static SignInView? TestView => view;
+    public static nint TestHandle => window is not null ? Windowing.Handle(window) : 0;
 
     /// <summary>Wired once at start-up: what a link does when no sign-in view is on screen.</summary>
     public static void WireLinks()
     {
-        DeepLinks.SignedInByLink += reset => { if (reset && (closed || view is null)) Show(null, SignInView.Start.NewPassword); };
+        DeepLinks.SignedInByLink += reset => { if (reset && view is null) Show(null, SignInView.Start.NewPassword); };
         DeepLinks.InviteReceived += code => UI.SettingsWindow.ShowJoin(code);
         // With no sign-in view on screen, a link that failed opens the window with the reason.
-        DeepLinks.LinkFailed += message => { if (closed || view is null) Show(message); };
+        DeepLinks.LinkFailed += message => { if (view is null) Show(message); };
         // A reset link signs in first and then asks for the new-password step, which reopens the window.
         Cloud.Shared.SignInChanged += now => { if (now) Close(); };
     }
@@ -34,14 +29,12 @@ internal static class SignInWindow
     /// form's opening line.</summary>
     public static void Show(string? reason = null, SignInView.Start start = SignInView.Start.SignIn)
     {
-        if (window is null || closed)
+        if (window is null)
         {
             var w = window = Windowing.Create("Sign in to Alletra", 940, 620, 800, 560);
-            closed = false;
             w.Hooks().Closed += (_, _) =>
             {
                 if (!ReferenceEquals(window, w)) return;
-                closed = true;
                 window = null;
                 view = null;
             };
@@ -55,23 +48,16 @@ internal static class SignInWindow
         root.Children.Add(drag);
         window.SetTitleBar(drag);
         window.Content = root;
-        if (UiTest.Active)
-        {
-            // Tests get an off-screen window that doesn't take focus.
-            window.AppWindow.MoveAndResize(new(-4000, 40, 940, 620));
-            window.AppWindow.Show(false);
-            return;
-        }
+        // Tests get an off-screen window, which BringToFront shows without focus.
+        if (UiTest.Active) window.AppWindow.MoveAndResize(new(-4000, 40, 940, 620));
         Windowing.BringToFront(window);
-        window.Activate();
     }
 
     public static void Close()
     {
-        if (window is null || closed) return;
-        closed = true;
-        try { window.Close(); } catch (Exception) { }
+        if (window is not { } w) return;
         window = null;
         view = null;
+        try { w.Close(); } catch (Exception) { }
     }
 }

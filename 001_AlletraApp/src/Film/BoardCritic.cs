@@ -4,14 +4,10 @@ using Alletra.Core.Film;
 
 namespace Alletra.App.Film;
 
-/// <summary>
-/// The design director's score of one shot's boards against the gold boards and the product's real screens, on the
-/// ten-item board rubric (see DesignPromptTexts.BoardRubric).
-/// </summary>
+/// <summary>Scores one shot's boards against the gold boards and real screens on the board rubric (DesignPromptTexts).</summary>
 internal static class BoardCritic
 {
-    /// <summary>Scores, their mean, whether the ship gate is met (every item ≥ 2, mean ≥ 2.6), the fixes and a one-line
-    /// verdict. A reply that can't be read scores nothing and fails the gate.</summary>
+    /// <summary>Scores, mean, ship gate (every item ≥ 2, mean ≥ 2.6), fixes and verdict; an unreadable reply fails.</summary>
     public static async Task<(Dictionary<string, int>, double, bool, List<string>, string)> RunAsync(DesignShot shot,
         List<byte[]> boards, List<string> screens, List<(string Name, string Path)> golds, List<string> issues, CancellationToken cancel)
     {
@@ -33,19 +29,14 @@ internal static class BoardCritic
         var scores = new Dictionary<string, int>();
         var fixes = new List<string>();
         string verdict = "";
-        int a = reply.IndexOf('{'), b = reply.LastIndexOf('}');
-        try
+        if (CopilotBrain.ReadObject(reply) is { } o)
         {
-            if (a >= 0 && b > a && JsonNode.Parse(reply[a..(b + 1)]) is JsonObject o)
-            {
-                foreach (var (k, v) in o["scores"] as JsonObject ?? [])
-                    if (v is JsonValue n && n.TryGetValue<double>(out var d)) scores[k] = (int)d;
-                foreach (var f in o["fixes"] as JsonArray ?? [])
-                    if (f is JsonValue s && s.TryGetValue<string>(out var t)) fixes.Add(t);
-                verdict = o["verdict"] is JsonValue vv && vv.TryGetValue<string>(out var vt) ? vt : "";
-            }
+            foreach (var (k, v) in o["scores"] as JsonObject ?? [])
+                if (v is JsonValue n && n.TryGetValue<double>(out var d)) scores[k] = (int)d;
+            foreach (var f in o["fixes"] as JsonArray ?? [])
+                if (f is JsonValue s && s.TryGetValue<string>(out var t)) fixes.Add(t);
+            verdict = o["verdict"] is JsonValue vv && vv.TryGetValue<string>(out var vt) ? vt : "";
         }
-        catch (System.Text.Json.JsonException) { }
         double mean = scores.Count == 0 ? 0 : scores.Values.Average();
         return (scores, mean, scores.Count > 0 && scores.Values.All(s => s >= 2) && mean >= 2.6, fixes, verdict);
     }

@@ -11,11 +11,7 @@ using Windows.Storage.Streams;
 
 namespace Alletra.App.Film;
 
-/// <summary>
-/// The animation desk (FilmPromptTexts.FilmAgentSystem): the model writes film.js in the film's own folder with the desk's
-/// file tools and "Bash" for ./check.sh (runtime, length, audit, frame QA, energy and the scene table) and ./frames.sh
-/// (contact sheets of rendered frames), and may only finish once the check is clean.
-/// </summary>
+/// <summary>The animation desk (FilmAgentSystem): the model writes film.js, runs ./check.sh and ./frames.sh, and finishes only when clean.</summary>
 internal static class FilmAgent
 {
     public static Task<List<SceneInfo>> Scenes(MotionRenderer r, CancellationToken cancel) => FilmChecks.Scenes(r, cancel);

@@ -194,10 +194,7 @@ public static partial class MotionDirector
         return code;
     }
 
-    /// <summary>
-    /// Polishes the cut from its stills and the critic's notes (CritiqueState.Apply). A polish that drops
-    /// content, that the runtime can't play or that adds more than one audit finding is put back.
-    /// </summary>
+    /// <summary>Polishes the cut from its stills and the critic's notes (CritiqueState.Apply).</summary>
     static async Task Polish(Run run, FilmBrief b, MusicPlan music, string folder, IReadOnlyList<double> energy,
         FilmChecks.StillSet stills, string critic, Action<string> set, Func<string> get, CancellationToken cancel)
     {

@@ -9,8 +9,7 @@ namespace Alletra.App.Film;
 /// <summary>Screens of the product's own website — its top and the screens below — for the designer's desk.</summary>
 internal static class SiteShots
 {
-    /// <summary>Captures up to <paramref name="count"/> 1920×1080 screens of the site into dir as site-N.png and returns
-    /// their file names; none when the site doesn't load.</summary>
+    /// <summary>Up to count 1920×1080 screens of the site saved in dir as site-N.png; their names, none if it doesn't load.</summary>
     public static async Task<List<string>> CaptureAsync(string url, string dir, int count, CancellationToken cancel)
     {
         var names = new List<string>();

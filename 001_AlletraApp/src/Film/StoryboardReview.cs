@@ -3,10 +3,7 @@ using Alletra.Core.Film;
 
 namespace Alletra.App.Film;
 
-/// <summary>
-/// The executive creative director's read of the storyboard on the desk (brief.md, direction.md, plan.json), measured
-/// against the studio's gold storyboards. Each round's verdict is kept beside the plan as storyboard-review-N.md.
-/// </summary>
+/// <summary>Reviews the desk's storyboard against the gold storyboards; each verdict is kept as storyboard-review-N.md.</summary>
 internal static class StoryboardReview
 {
     /// <summary>The verdict, or null when there is no plan or the review couldn't be had.</summary>

@@ -2,10 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Alletra.App.Recording;
 
-/// <summary>
-/// Hides the Desktop's icon view while recording (the wallpaper stays) and shows it again after.
-/// A setting remembers that the icons are hidden, so a crash mid-recording is undone at the next start.
-/// </summary>
+/// <summary>Hides the Desktop's icons while recording; a setting remembers it, so a crash is undone at the next start.</summary>
 internal static class DesktopIcons
 {
     const string HiddenKey = "desktopIconsHidden";
@@ -14,7 +11,7 @@ internal static class DesktopIcons
 
     public static void Hide()
     {
-        if (hidden || IconView() is not { } view || !IsWindowVisible(view)) return;
+        if (hidden || IconView() is not { } view || !Interop.Native.IsWindowVisible(view)) return;
         // Marked before hiding, so a crash right after still finds the mark.
         Settings.Set(HiddenKey, true);
         ShowWindow(view, SW_HIDE);
@@ -55,5 +52,4 @@ internal static class DesktopIcons
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern nint FindWindow(string? cls, string? title);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern nint FindWindowEx(nint parent, nint after, string? cls, string? title);
     [DllImport("user32.dll")] static extern bool ShowWindow(nint hwnd, int cmd);
-    [DllImport("user32.dll")] static extern bool IsWindowVisible(nint hwnd);
 }

@@ -9,9 +9,7 @@ namespace Alletra.App.Recording;
 /// is saved, so the editor opens with them and needs no second pass over the audio.</summary>
 internal static class LiveCaptions
 {
-    /// <summary>Waits off the UI thread for the last words, then gives them to the project: through
-    /// its editor when one is open, else into its file. Captions made meanwhile are kept. Takes
-    /// ownership of <paramref name="take"/> and <paramref name="engine"/>.</summary>
+    /// <summary>Gives the take's words to the project (its open editor, else its file); owns and disposes take and engine.</summary>
     public static void Finish(string folder, LiveTranscript take, LocalTranscriber.LiveEngine engine, double videoStart)
     {
         var ui = DispatcherQueue.GetForCurrentThread();

@@ -9,10 +9,7 @@ using Rect = Windows.Foundation.Rect;
 
 namespace Alletra.App.Render;
 
-/// <summary>The editor's live picture and sound. A render thread draws the frame at the playhead
-/// (or the skim position) through the same <see cref="Compositor"/> export uses, into the
-/// panel's swap chain; the mix plays through WASAPI from the same <see cref="AudioMixer"/>.
-/// Paused, it draws only when something asks it to.</summary>
+/// <summary>The editor's live picture and sound: export's Compositor into a swap chain, its AudioMixer through WASAPI.</summary>
 internal sealed class PreviewEngine : IDisposable
 {
     private readonly ProjectBundle bundle;
@@ -233,7 +230,7 @@ internal sealed class PreviewEngine : IDisposable
 
     private void BuildMixer(StyleConfig style)
     {
-        mixer = new AudioMixer(map, style, tracks.Select(t => (t.Source, t.Kind)).ToList(), bundle.Input.Clicks);
+        mixer = new AudioMixer(map, style, tracks, bundle.Input.Clicks);
         mixer.SetSounds(sounds.Open(soundSpecs));
         mixer.SetCleanMicrophone(cleanVoice);
     }

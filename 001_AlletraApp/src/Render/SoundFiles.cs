@@ -2,8 +2,7 @@ using Alletra.Core;
 
 namespace Alletra.App.Render;
 
-/// <summary>Where a clip's sound is on disk: a bundled file in the project, or a built-in
-/// "library:&lt;id&gt;" sound rendered once into a shared cache.</summary>
+/// <summary>Where a clip's sound is on disk: in the project, or a "library:" sound rendered into a shared cache.</summary>
 internal static class SoundFiles
 {
     /// <summary>The cache of rendered library sounds, shared by every project.</summary>

@@ -4,10 +4,7 @@ using Windows.Foundation;
 
 namespace Alletra.App.Theme;
 
-/// <summary>
-/// Cards in as many equal columns as fit at no less than the minimum width, each no wider than the
-/// maximum; each row is as tall as its tallest card.
-/// </summary>
+/// <summary>Cards in as many equal columns (min to max width) as fit; each row as tall as its tallest card.</summary>
 internal sealed class AdaptiveGrid(double minItemWidth, double maxItemWidth, double columnSpacing, double rowSpacing) : Panel
 {
     private int columns = 1;

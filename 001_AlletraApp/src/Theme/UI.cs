@@ -38,11 +38,7 @@ internal static class UI
 
     public static bool IsArtwork(DependencyObject element) => artwork.TryGetValue(element, out _);
 
-    /// <summary>
-    /// Themed text. Callers name the brush <paramref name="foreground"/> or <paramref name="color"/> and
-    /// even-width digits <paramref name="tabular"/> or <paramref name="mono"/>; <paramref name="export"/>
-    /// makes the value selectable so it can be copied out.
-    /// </summary>
+    /// <summary>Themed text; callers name the brush foreground or color, even digits tabular or mono; export makes it selectable.</summary>
     public static TextBlock Text(string text, double size = 12, FontWeight? weight = null, Brush? foreground = null, bool tabular = false,
         Brush? color = null, bool mono = false, bool center = false, bool export = false, bool alignBaseline = false)
     {

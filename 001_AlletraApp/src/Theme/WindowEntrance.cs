@@ -49,10 +49,7 @@ internal sealed class EntranceSet
     }
 }
 
-/// <summary>
-/// Windows made by <see cref="Windowing.Create"/> start cloaked and are revealed on the first
-/// frame after they are shown, fading in and playing the entrances registered for them.
-/// </summary>
+/// <summary>Windows from <see cref="Windowing.Create"/> start cloaked and fade in, with their entrances, once shown.</summary>
 internal static class WindowEntrance
 {
     public static bool Enabled { get; set; } = true;
@@ -98,11 +95,7 @@ internal static class WindowEntrance
         {
             s.Reveal?.Invoke();
             // The reveal counts as over once the fade and the entrances it started have run.
-            var done = UiTimers.CreateWeakTimer(w.DispatcherQueue);
-            done.Interval = TimeSpan.FromSeconds(Math.Max(fade, Motion.EnterDuration + Motion.EnterDelayMax));
-            done.IsRepeating = false;
-            done.Tick += (_, _) => Finish(s);
-            done.Start();
+            Alletra.App.UI.Onboarding.Kit.After(w.DispatcherQueue, 1000 * Math.Max(fade, Motion.EnterDuration + Motion.EnterDelayMax), () => Finish(s));
         }, fade);
     }
 
@@ -128,9 +121,7 @@ internal static class WindowEntrance
         s.AfterReveal.Add(done);
     }
 
-    /// <summary>
-    /// Keeps the window hidden until the returned action runs, or at most <paramref name="maxSeconds"/>.
-    /// </summary>
+    /// <summary>Keeps the window hidden until the returned action runs, or at most <paramref name="maxSeconds"/>.</summary>
     public static Action Hold(Window w, double maxSeconds)
     {
         var s = Of(w);
@@ -143,11 +134,7 @@ internal static class WindowEntrance
             s.Holds--;
             Reveal(w);
         }
-        var limit = UiTimers.CreateWeakTimer(w.DispatcherQueue);
-        limit.Interval = TimeSpan.FromSeconds(maxSeconds);
-        limit.IsRepeating = false;
-        limit.Tick += (_, _) => Release();
-        limit.Start();
+        Alletra.App.UI.Onboarding.Kit.After(w.DispatcherQueue, 1000 * maxSeconds, Release);
         return Release;
     }
 

@@ -7,10 +7,7 @@ namespace Alletra.App.UI;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>
-/// Shows the crash reports saved since they were last looked at. They stay on this computer: the
-/// text can be copied or the folder opened, and closing the window marks them reviewed.
-/// </summary>
+/// <summary>Shows the crash reports not yet looked at; closing the window marks them reviewed.</summary>
 internal static class CrashReportWindow
 {
     private static Window? open;

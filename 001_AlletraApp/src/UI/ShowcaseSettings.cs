@@ -16,7 +16,7 @@ internal static class ShowcaseSettings
     private const string Prefix = "flag.";
 
     /// <summary>Installed once at launch so building a Director never reaches into app code.</summary>
-    public static void Install() => DirectorFlags.Overrides = key => Settings.Has(Prefix + key) ? Settings.Get(Prefix + key, false) : null;
+    public static void Install() => DirectorFlags.Overrides = key => Settings.Has(Prefix + key) ? Settings.Get<bool>(Prefix + key) : null;
 
     private static void Set(string key, bool on) => Settings.Set(Prefix + key, on);
 

@@ -11,11 +11,7 @@ using Rect = Windows.Foundation.Rect;
 
 namespace Alletra.App.Render.Launch;
 
-/// <summary>
-/// Draws launch art into a session of the given pixel size. Its own methods take rects and points
-/// with y increasing upward (0 at the bottom edge) and text positioned by its baseline; <see cref="Ds"/>
-/// is the plain session.
-/// </summary>
+/// <summary>Launch art drawing: its methods take y upward from the bottom edge and text by baseline; Ds is the plain session.</summary>
 internal sealed class ArtContext(CanvasDrawingSession ds, double width, double height)
 {
     const string Family = "Segoe UI Variable Display";

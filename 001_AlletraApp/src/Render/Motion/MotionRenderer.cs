@@ -101,8 +101,7 @@ internal sealed class MotionRenderer : IDisposable
         return renderer;
     }
 
-    /// <summary>One frame of a motion screen: the screen is prepared with its data in a temporary folder and the frame at
-    /// <paramref name="time"/> is saved as a PNG at the given size (the harness's pixel test).</summary>
+    /// <summary>Saves one frame of a motion screen, prepared with its data, as a PNG (the harness's pixel test).</summary>
     public static async Task RenderAsync(string screenId, System.Text.Json.Nodes.JsonObject data, double time, double width, double height, string png)
     {
         var folder = Path.Combine(Path.GetTempPath(), "alletra-motion-" + Guid.NewGuid().ToString("N")[..8]);

@@ -10,10 +10,7 @@ namespace Alletra.App.UI.BrandViews;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>
-/// The Brands window, the way into every brand view: the library down the side, and beside it the
-/// chosen brand, a brand being built from a site, or the new-brand sheet.
-/// </summary>
+/// <summary>The Brands window: the library down the side, beside it the chosen brand, a build or the new-brand sheet.</summary>
 internal sealed class BrandsWindow
 {
     private static BrandsWindow? shared;
@@ -101,8 +98,6 @@ internal sealed class BrandsWindow
     {
         mark.VerticalAlignment = VerticalAlignment.Center;
         var label = UI.Text(title, 12.5, id == selected ? UI.Semibold : UI.Medium);
-        label.VerticalAlignment = VerticalAlignment.Center;
-        label.TextTrimming = TextTrimming.CharacterEllipsis;
         var row = new Border
         {
             Height = 38, CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 0, 8, 0),

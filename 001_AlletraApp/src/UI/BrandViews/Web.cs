@@ -3,10 +3,7 @@ using System.Text;
 
 namespace Alletra.App;
 
-/// <summary>
-/// Reads a public page or file off the web for brand and film research: a capped download that
-/// answers null for anything that is not a success, is too large, times out or fails.
-/// </summary>
+/// <summary>A capped download of a public page or file; null for a failure, an error status or too large a body.</summary>
 internal static class Web
 {
     private static readonly HttpClient http = Make();

@@ -10,10 +10,7 @@ using Windows.UI.Text;
 namespace Alletra.App.UI.Director;
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>
-/// The Director tab of the inspector: the review of the edit, the ideas, every note with the
-/// director's replies, and the composer at the foot.
-/// </summary>
+/// <summary>The inspector's Director tab: the review, the ideas, every note with its replies, and the composer.</summary>
 internal static class DirectorPanel
 {
     public static FrameworkElement Build(EditorModel model)

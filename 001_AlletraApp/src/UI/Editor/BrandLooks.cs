@@ -11,8 +11,7 @@ namespace Alletra.App.UI;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>Brand looks: an approved launch film kept as its brand's locked look, so the next film
-/// for the brand is made the same way (<see cref="BrandLock"/>). Offered on export, listed in Settings.</summary>
+/// <summary>An approved launch film kept as its brand's locked look (<see cref="BrandLock"/>), for the brand's next films.</summary>
 internal static class BrandLooks
 {
     /// <summary>Only a launch film (a project with a composition) has a look to keep.</summary>
@@ -60,8 +59,7 @@ internal static class BrandLooks
             rows.Length == 0 ? "Keep a film's look from its export sheet, and the brand's next films follow it." : null, rows);
     }
 
-    /// <summary>Reads the film's type, colour and moves, derives the lock and stores it with a copy
-    /// of the approved film; the composition is marked as using it.</summary>
+    /// <summary>Derives the lock from the film, stores it with a copy of the film and marks the composition as using it.</summary>
     public static async Task<ResolvedLock> KeepAsync(string project, CancellationToken cancel)
     {
         var dir = Path.Combine(project, "composition");

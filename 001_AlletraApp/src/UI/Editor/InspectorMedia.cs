@@ -14,8 +14,7 @@ namespace Alletra.App.UI.Editor;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>The Library's Media page: import a video or image, reuse what the project already
-/// holds or another recording, and the workspace's shared library.</summary>
+/// <summary>The Library's Media page: import, the project's own media, other recordings and the workspace library.</summary>
 internal static class InspectorMedia
 {
     public static UIElement Build(EditorModel model, Binder b)

@@ -11,8 +11,7 @@ namespace Alletra.App.UI.Editor;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>The editor's left column: a rail of inspector sections, and the inspector panel
-/// beside it, which can be hidden, widened or dragged to a width the settings remember.</summary>
+/// <summary>The editor's left column: the rail of inspector sections and the inspector panel, hidden, widened or dragged.</summary>
 internal sealed class Sidebar : Grid
 {
     private static readonly (InspectorTab Tab, string Symbol, string Tip)[] Sections =

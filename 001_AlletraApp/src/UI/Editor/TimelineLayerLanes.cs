@@ -31,10 +31,7 @@ internal sealed class TimelineLayerLanes : Canvas
 
     private void OnJobs() => DispatcherQueue?.TryEnqueue(DrawJobs);
 
-    /// <summary>
-    /// Each screen still rendering: a bar along its clip's foot as far as the frames have come, or,
-    /// for a clip still being made, a pill at the playhead in the add row.
-    /// </summary>
+    /// <summary>Each rendering screen: a progress bar along its clip's foot, or a pill at the playhead for a new clip.</summary>
     private void DrawJobs()
     {
         foreach (var mark in jobMarks) Children.Remove(mark);
@@ -112,7 +109,6 @@ internal sealed class TimelineLayerLanes : Canvas
             blocks.Add(block);
             Children.Add(block.Root);
         }
-        jobMarks.Clear();
         DrawJobs();
         UpdateSelection();
     }

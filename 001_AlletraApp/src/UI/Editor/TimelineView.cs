@@ -176,8 +176,7 @@ internal sealed class TimelineView : Grid
     double typingSpeed;
     public double ViewportWidth => viewportWidth;
 
-    /// <summary>The lanes beside their headers: a resizable header column, then the scrolling
-    /// stage with the ruler, the layer, video and audio tracks and the auxiliary lanes.</summary>
+    /// <summary>A resizable header column beside the scrolling stage of ruler, tracks and lanes.</summary>
     public TimelineView(EditorModel model)
     {
         Model = model;

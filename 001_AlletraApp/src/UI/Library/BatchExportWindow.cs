@@ -7,10 +7,7 @@ namespace Alletra.App.UI.Library;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>
-/// The batch export's own window: every queued project with its state and progress, the whole
-/// batch's progress and time left, and Skip, Stop, Retry and Show in Explorer.
-/// </summary>
+/// <summary>The batch export's window: each queued project's state, the batch's progress and time left, and its actions.</summary>
 internal sealed class BatchExportWindow
 {
     public static BatchExportWindow? Current { get; private set; }
@@ -95,9 +92,7 @@ internal sealed class BatchExportWindow
             _ => "Skipped",
         };
         var name = UI.Text(item.Name, 13, UI.Medium);
-        name.TextTrimming = TextTrimming.CharacterEllipsis;
         var detail = UI.Text(state, 11.5, color: item.State == BatchExport.Phase.Failed ? Tokens.AccentText : Tokens.SecondaryText);
-        detail.TextTrimming = TextTrimming.CharacterEllipsis;
         var trailing = UI.HStack(6);
         if (item.State is BatchExport.Phase.Failed or BatchExport.Phase.Skipped)
             trailing.Children.Add(UI.SecondaryButton("Retry", () => BatchExport.Shared.Retry(item)));
@@ -111,7 +106,7 @@ internal sealed class BatchExportWindow
     private static void Reveal(string path)
     {
         // Explorer selects a file, or opens a folder; if it can't start, nothing happens.
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", File.Exists(path) ? $"/select,\"{path}\"" : $"\"{path}\"") { UseShellExecute = true }); }
+        try { if (File.Exists(path)) LibraryStore.ShowInExplorer(path); else SettingsChrome.Open(path); }
         catch (Exception) { }
     }
 

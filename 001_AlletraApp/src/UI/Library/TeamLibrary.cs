@@ -80,7 +80,7 @@ sealed class TeamLibrary : Grid
             return;
         }
 
-        var stack = UI.VStack(0);
+        var stack = UI.VStack();
         stack.Children.Add(Header());
 
         if (Accounts.TeamProjectsHost.Error is { } error)

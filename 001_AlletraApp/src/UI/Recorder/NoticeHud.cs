@@ -8,22 +8,17 @@ namespace Alletra.App.UI.Recorder;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>A short message near the bottom of a display, for what the recorder can't show on
-/// its own bar: a camera that won't open, a recording that stopped early. Goes by itself after
-/// <c>seconds</c>, or when tapped.</summary>
+/// <summary>A short message near the bottom of a display; it goes after <c>seconds</c> or when tapped.</summary>
 internal sealed class NoticeHud
 {
     const double Width = 420;
     readonly Window window;
-    readonly UiTimer timer;
     bool closed;
 
     /// <summary>The HUD's content, for the smoke test's shots.</summary>
     public UIElement TestContent => window.Content;
 
-    /// <param name="margin">Distance from the bottom of the work area, in view units: above
-    /// where the recorder's bar sits.</param>
-    /// <param name="tapped">Runs when the notice is tapped, before it closes.</param>
+    /// <param name="margin">Distance from the bottom of the work area, in view units.</param>
     public NoticeHud(string text, Display display, double seconds = 8, double margin = 120, Action? tapped = null)
     {
         var message = HudChrome.Text(text, 13, UI.Medium, 0.92);
@@ -47,19 +42,13 @@ internal sealed class NoticeHud
         HudChrome.Place(window, work.Left + (work.Width - w) / 2, work.Bottom - h - (int)(margin * display.Scale), w, h);
         Native.ExcludeFromCapture(Windowing.Handle(window));
         HudChrome.Show(window, false, null, 0.15);
-
-        timer = UiTimers.CreateWeakTimer(window.DispatcherQueue);
-        timer.Interval = TimeSpan.FromSeconds(seconds);
-        timer.IsRepeating = false;
-        timer.Tick += (_, _) => Close();
-        timer.Start();
+        Onboarding.Kit.After(window.DispatcherQueue, 1000 * seconds, Close);
     }
 
     public void Close()
     {
         if (closed) return;
         closed = true;
-        timer.Stop();
         HudChrome.FadeOut(window, 0.2, window.Close);
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Alletra.App.Theme;
 using Alletra.Core;
 using Microsoft.UI.Xaml;
@@ -12,17 +11,11 @@ namespace Alletra.App.UI.Recorder;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>
-/// "Your recording is ready": the take plays, muted, with a row of controls on hover, and says
-/// where it was saved. From here it opens in the editor, becomes a launch film, or shows in its
-/// folder; the round button closes the card and keeps the recording.
-/// </summary>
+/// <summary>"Your recording is ready": the take plays muted; it opens in the editor, becomes a launch film or shows in its folder.</summary>
 internal sealed class ReadyWindow
 {
-    static ReadyWindow? shown;
-
     /// <summary>The card open now, if any.</summary>
-    public static ReadyWindow? Current => shown;
+    public static ReadyWindow? Current { get; private set; }
 
     /// <summary>What "Make a Launch Film" does with the recording's folder; App.OnLaunched points
     /// it at the launch window.</summary>
@@ -31,8 +24,8 @@ internal sealed class ReadyWindow
     /// <summary>Opens the card for <paramref name="folder"/>, replacing one already open.</summary>
     public static void Show(string folder)
     {
-        shown?.Close();
-        shown = new ReadyWindow(folder);
+        Current?.Close();
+        Current = new ReadyWindow(folder);
     }
 
     readonly Window window;
@@ -69,9 +62,7 @@ internal sealed class ReadyWindow
         stage.PointerExited += (_, _) => controls.Show(false);
 
         var name = UI.Text(Path.GetFileNameWithoutExtension(folder), 15, UI.Semibold);
-        name.TextTrimming = TextTrimming.CharacterEllipsis;
         var where = UI.Text("Saved in " + Path.GetDirectoryName(folder), 11.5, foreground: Tokens.SecondaryText);
-        where.TextTrimming = TextTrimming.CharacterEllipsis;
         controls.DurationKnown += d => DispatcherRun(() =>
         {
             duration = d;
@@ -151,7 +142,7 @@ internal sealed class ReadyWindow
 
     void ShowInFolder()
     {
-        try { Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{folder}\"") { UseShellExecute = true }); }
+        try { Library.LibraryStore.ShowInExplorer(folder); }
         catch (Exception ex) { CrashLog.Write("show in folder", ex, folder); }
     }
 
@@ -168,7 +159,7 @@ internal sealed class ReadyWindow
         closed = true;
         controls.Stop();
         player.Dispose();
-        if (ReferenceEquals(shown, this)) shown = null;
+        if (ReferenceEquals(Current, this)) Current = null;
     }
 
     // --- smoke-test hooks ------------------------------------------------------

@@ -630,7 +630,7 @@ internal sealed class RecorderController
         return await answer.Task;
     }
 
-    private static string Clock(double t)
+    internal static string Clock(double t)
     {
         // Negative times read as 0. For example, 75 s gives "1:15" and 3725 s gives "1:02:05".
         var s = (int)Math.Floor(Math.Max(0, t));

@@ -9,10 +9,7 @@ namespace Alletra.App.UI.Recorder;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>
-/// The small bar that stays up while a take runs: stop, the time, pause, restart and delete.
-/// It sits at the bottom of the recorded display, out of the capture, and can be dragged away.
-/// </summary>
+/// <summary>The bar kept up, out of the capture, while a take runs: stop, the time, pause, restart and delete.</summary>
 internal sealed class RecordingWidget
 {
     const double Width = 280, Height = 52;
@@ -26,10 +23,6 @@ internal sealed class RecordingWidget
     readonly StackPanel buttons;
     readonly Border stop;
 
-    /// <param name="finish">Stop and keep the take.</param>
-    /// <param name="pause">Pause or resume.</param>
-    /// <param name="restart">Throw the take away and record the same source again.</param>
-    /// <param name="delete">Throw the take away.</param>
     public RecordingWidget(Display display, Action finish, Action pause, Action restart, Action delete)
     {
         Window = Windowing.Hud(Width, Height, toolWindow: true);
@@ -90,7 +83,7 @@ internal sealed class RecordingWidget
     public void Update(double elapsed, bool paused, double? limit)
     {
         time.CountsDown = limit is not null;
-        time.Text = Clock(limit is { } cap ? Math.Max(0, cap - elapsed) : elapsed);
+        time.Text = RecorderController.Clock(limit is { } cap ? Math.Max(0, cap - elapsed) : elapsed);
         pauseIcon.Symbol = paused ? "play.circle" : "pause.circle";
         time.Foreground = HudChrome.White(paused ? 0.5 : 0.92);
     }
@@ -118,11 +111,4 @@ internal sealed class RecordingWidget
     }
 
     public void Close() => Window.Close();
-
-    /// <summary>"1:15" under an hour, "1:02:05" from then on.</summary>
-    static string Clock(double t)
-    {
-        var s = (int)Math.Floor(Math.Max(0, t));
-        return s < 3600 ? $"{s / 60}:{s % 60:00}" : $"{s / 3600}:{s / 60 % 60:00}:{s % 60:00}";
-    }
 }

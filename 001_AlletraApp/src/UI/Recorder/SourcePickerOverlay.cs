@@ -11,11 +11,7 @@ namespace Alletra.App.UI.Recorder;
 
 using UI = Alletra.App.Theme.UI;
 
-/// <summary>
-/// Choosing what to record. A faint veil over every display takes the pointer: for a display
-/// or a window, what is under the pointer is outlined and a click takes it; for an area, a drag
-/// draws it. A glass slab names the choice and carries a Record button. Esc cancels.
-/// </summary>
+/// <summary>Choosing what to record: a veil over every display outlines what a click takes, or a drag draws an area.</summary>
 internal sealed class SourcePickerOverlay
 {
     /// <summary>The picker open now or last, for the smoke test.</summary>
@@ -86,7 +82,11 @@ internal sealed class SourcePickerOverlay
     public UIElement? TestRoot(RECT? area, (string App, string Title)? window)
     {
         var display = displays[0];
-        if (area is { } a) Offer(new CaptureTarget(SourceKind.Area, display, null, a), Offset(a, display));
+        if (area is { } a)
+        {
+            var target = new CaptureTarget(SourceKind.Area, display, null, a);
+            Offer(target, target.ScreenRect);
+        }
         else if (window is { } w) Offer(new CaptureTarget(SourceKind.Window, display,
             new WindowInfo(0, w.Title, w.App, display.Bounds)), display.Bounds);
         else Offer(new CaptureTarget(SourceKind.Display, display), display.Bounds);
@@ -184,9 +184,7 @@ internal sealed class SourcePickerOverlay
         if (slab is null)
         {
             slabTitle = HudChrome.Text("", 13, UI.Semibold);
-            slabTitle.TextTrimming = TextTrimming.CharacterEllipsis;
             slabDetail = HudChrome.Text("", 11.5, null, 0.6);
-            slabDetail.TextTrimming = TextTrimming.CharacterEllipsis;
             var words = UI.VStack(2, slabTitle, slabDetail);
             words.VerticalAlignment = VerticalAlignment.Center;
             var record = UI.AccentButton("Record", Pick, 32, "record.circle");
@@ -232,10 +230,5 @@ internal sealed class SourcePickerOverlay
     static RECT Relative(RECT r, Display d) => new()
     {
         Left = r.Left - d.Bounds.Left, Top = r.Top - d.Bounds.Top, Right = r.Right - d.Bounds.Left, Bottom = r.Bottom - d.Bounds.Top,
-    };
-
-    static RECT Offset(RECT r, Display d) => new()
-    {
-        Left = r.Left + d.Bounds.Left, Top = r.Top + d.Bounds.Top, Right = r.Right + d.Bounds.Left, Bottom = r.Bottom + d.Bounds.Top,
     };
 }
