@@ -129,6 +129,7 @@
   // ---- scenes
   const TRANSITION = { cut: 0, whip: 0.3 };
   let stageEl = null, flashEl = null;
+  let clock = 0; const pending = []; // the script clock (film seconds) that M.glide/step/play/tune key to, and async builds M.ready waits for
   function stage() {
     if (!stageEl) {
       stageEl = document.getElementById("stage") || document.body.appendChild(h("div", { id: "stage" }));
@@ -233,6 +234,7 @@
       id, start: M.duration, duration: dur, transition: opts.transition || "cut", bg, stage: opts.stage || "",
       signature: opts.signature || "", showpiece: opts.showpiece || "", form: opts.form || "",
       root, world, fg, bgLayer, _tracks: new Map(), _frames: [], _cam: [],
+      get playhead() { return clock - s.start; },
       add(targets, props, at) { const els = list(targets); if (els.length && props) pushSegments(s, els, props, at, false); return s; },
       set(targets, props, at) { const els = list(targets); if (els.length && props) pushSegments(s, els, props, at, true); return s; },
       frame(fn) { s._frames.push(fn); return s; },
@@ -288,7 +290,9 @@
     M.scenes.push(s);
     M.duration = Math.round((M.duration + s.duration) * 1e6) / 1e6;
     if (typeof build === "function") {
-      try { build(s); } catch (e) { report(`scene "${s.id}": ${e && e.message ? e.message : e}`); }
+      const fail = (e) => report(`scene "${s.id}": ${e && e.message ? e.message : e}`);
+      clock = s.start;
+      try { const r = build(s); if (r && r.then) pending.push(r.catch(fail)); } catch (e) { fail(e); }
     }
     return s;
   };
@@ -398,7 +402,7 @@
     M._started = true;
     try { M.seek(0); } catch (e) { report(String(e && e.message || e)); }
     const fonts = document.fonts ? document.fonts.ready : Promise.resolve();
-    Promise.race([fonts, new Promise((r) => setTimeout(r, 4000))]).then(() => {
+    Promise.race([fonts, new Promise((r) => setTimeout(r, 4000))]).then(idle).then(() => {
       try { M.seek(M.time); } catch (e) { report(String(e && e.message || e)); }
       M.ready = true;
     });
@@ -819,6 +823,153 @@
     };
     M.screens.push(scr);
     return scr;
+  };
+
+  // ---- script API: timelines of beats, tuning, glides, frame steps and the FILM checks, all keyed to the scene clock.
+  window.addEventListener("unhandledrejection", (e) => report("script: " + (e.reason && e.reason.message ? e.reason.message : e.reason)));
+  const sceneAt = (t) => M.scenes.find((s) => t >= s.start && t < s.start + s.duration) || M.scenes[M.scenes.length - 1];
+  const sceneOf = (el) => M.scenes.find((s) => el instanceof Node && s.root.contains(el));
+  const cssOf = (v) => (Array.isArray(v) ? v.map((x) => (typeof x === "number" ? x + "px" : x)).join(" ") : v);
+  // Elements, selectors, and bare names taken as an id or else a class.
+  const find = (t) => (Array.isArray(t) ? t.flat(Infinity) : [t]).flatMap((x) => (typeof x !== "string" ? list(x)
+    : /^[\w-]+$/.test(x) ? (document.getElementById(x) ? [document.getElementById(x)] : list("." + x)) : list(x)));
+  // Tracks sorted by start again, with cached start values dropped, after segments are added to a scene already drawn.
+  function resort(s) {
+    for (const tr of s._tracks.values()) for (const segs of tr.values()) { segs.sort((a, b) => a.t0 - b.t0); for (const g of segs) delete g._from; }
+  }
+  // Resolves once the async builds and FILM.settle calls, and whatever they start, are done.
+  function idle() {
+    return new Promise((r) => setTimeout(r, 0)).then(() => (pending.length ? Promise.all(pending.splice(0)).then(idle) : null));
+  }
+
+  // Each beat is a scene: a build function, [opts, build], or { ...opts, build }; .scene(o) gives the options they share.
+  M.timeline = (beats) => ({
+    scene: (o) => (beats || []).map((b, i) => {
+      const [own, build] = typeof b === "function" ? [{}, b] : Array.isArray(b) ? b : [b, b.build];
+      const id = own.id || (o && o.id && beats.length > 1 ? o.id + "-" + (i + 1) : o && o.id);
+      return M.scene(Object.assign({}, o, own, { id }), build);
+    }),
+  });
+  // Scene options (duration, transition, bg…) change in place; any other key is a selector in the scene, set to its styles at the clock.
+  M.tune = function (s, o) {
+    let moved = false;
+    for (const [k, v] of Object.entries(o || {})) {
+      if (k === "duration") { s.duration = +v; moved = true; }
+      else if (k === "bg" && M.backgrounds[v]) M.backgrounds[v](s);
+      else if (v && typeof v === "object") s.add(s.root.querySelectorAll(k), Object.assign({}, v, { dur: 0 }), clock - s.start);
+      else if (k in s && typeof s[k] !== "function") s[k] = v;
+    }
+    if (moved) { let t = 0; for (const x of M.scenes) { x.start = t; t = Math.round((t + x.duration) * 1e6) / 1e6; } M.duration = t; }
+    resort(s);
+    return s;
+  };
+  // Keyframes [{...}, {...}] over o.duration seconds from the clock, in each target's own scene.
+  M.glide = function (targets, keys, o) {
+    o = o || {};
+    const frames = Array.isArray(keys) ? keys : [keys], props = {};
+    for (const k of new Set(frames.flatMap((f) => Object.keys(f)))) {
+      const vs = frames.filter((f) => k in f).map((f) => cssOf(f[k]));
+      props[k] = vs.length > 1 ? vs : vs[0];
+    }
+    for (const el of find(targets)) {
+      const s = sceneOf(el) || sceneAt(clock);
+      pushSegments(s, [el], Object.assign({}, props, { dur: o.duration == null ? 0.5 : +o.duration, ease: o.ease || "smooth" }), clock - s.start + (+o.delay || 0), false);
+      resort(s);
+    }
+    return M;
+  };
+  // Frame reels: an object's frames (obj.frames, or its element's children) show one at a time, stepped or played from the clock.
+  const reels = new Map();
+  function reel(obj, step) {
+    const el = obj instanceof Element ? obj : obj.el || obj;
+    let r = reels.get(el);
+    if (!r) {
+      r = { s: sceneOf(el) || sceneAt(clock), steps: [] };
+      reels.set(el, r);
+      r.s.frame((lt) => {
+        let k = 0;
+        for (const g of r.steps) if (lt >= g.at) k = Math.round(lerp(g.from, g.to, g.dur > 0 ? clamp((lt - g.at) / g.dur) : 1));
+        const fr = obj.frames || Array.from(el.children);
+        if (typeof fr[k] === "string") (el.tagName === "IMG" ? el : el.querySelector("img")).src = fr[k];
+        else fr.forEach((e, j) => { e.style.visibility = j === k ? "" : "hidden"; });
+      });
+    }
+    step.at = clock - r.s.start;
+    r.steps.push(step);
+    r.steps.sort((a, b) => a.at - b.at);
+    return obj;
+  }
+  M.step = (obj, i) => reel(obj, { from: +i || 0, to: +i || 0, dur: 0 });
+  const playback = M.play;
+  // M.play(from) plays the film; M.play(obj, [f0, f1], {fps | duration}) plays a reel's frames f0 → f1.
+  M.play = (a, range, o) => {
+    if (!a || typeof a !== "object") return playback(a);
+    o = o || {};
+    const [f0, f1] = range || [0, 0];
+    return reel(a, { from: +f0, to: +f1, dur: o.duration != null ? +o.duration : Math.abs(f1 - f0) / (o.fps || 30) });
+  };
+
+  // ---- FILM: expected styles bound to a held frame and checked whenever a frame in their span is drawn.
+  const expects = [];
+  function checkAt(t) {
+    for (const x of expects) {
+      if (x.t == null || x.bad || !x.el.parentNode || t < x.t - 1e-6 || t > x.t + x.dur + 1e-6) continue;
+      for (const [k0, v] of Object.entries(x.props)) {
+        const k = ALIAS[k0] || k0, el = x.el;
+        let got, want = cssOf(v);
+        if (TRANSFORMS.includes(k)) {
+          const segs = x.s._tracks.get(el) && x.s._tracks.get(el).get(k), base = el._mzBase && k in el._mzBase ? el._mzBase[k] : baseOf(el, k);
+          got = segs ? valueAt(segs, base, Math.max(0, t - x.s.start), segs.length) : base;
+        } else {
+          const p = el.cloneNode(false);
+          p.style[k] = unit(k, want);
+          el.parentNode.append(p); want = getComputedStyle(p)[k]; p.remove();
+          got = getComputedStyle(el)[k];
+        }
+        const a = String(got).match(NUM) || [], b = String(want).match(NUM) || [];
+        const same = a.length && a.length === b.length ? a.every((n, i) => Math.abs(n - b[i]) <= 0.01 * Math.max(1, Math.abs(b[i]))) : String(got) === String(want);
+        if (!same) { x.bad = true; report(`FILM.expect at ${x.t.toFixed(2)}s (${x.s.id}): ${x.name} ${k0} is ${got}, expected ${want}`); break; }
+      }
+    }
+  }
+  const draw = M.seek;
+  M.seek = function (t) { draw(t); checkAt(M.time); return M; };
+  window.FILM = {
+    // expect(f, [[el, {styles}, {duration, fill}], …]): el is an element or a selector looked up in scene f.
+    expect(f, ...lists) {
+      for (const rows of lists) for (const [el, props, o] of Array.isArray(rows && rows[0]) ? rows : [rows]) {
+        const els = typeof el === "string" ? list(f.root.querySelectorAll(el)) : list(el);
+        if (!els.length) report(`FILM.expect (${f.id}): nothing matches ${el}`);
+        for (const e of els) expects.push({ s: f, el: e, props: props || {}, dur: +(o && o.duration) || 0, t: null, name: typeof el === "string" ? el : e.tagName.toLowerCase() + (e.className ? "." + String(e.className).split(" ")[0] : "") });
+      }
+    },
+    // Resolves once fonts and images are in; an image that failed to load is reported.
+    settle() {
+      const imgs = Array.from(document.images).filter((i) => !i.complete).map((i) => i.decode().catch(() => {}));
+      const p = Promise.race([Promise.all([document.fonts ? document.fonts.ready : 0, ...imgs]), new Promise((r) => setTimeout(r, 4000))]).then(() => {
+        for (const i of document.images) if (i.getAttribute("src") && i.complete && !i.naturalWidth) report("FILM.settle: an asset didn't appear: " + i.getAttribute("src"));
+      });
+      pending.push(p);
+      return p;
+    },
+    // The script clock reaches t: what follows (M.glide, M.step, M.play, M.tune) is keyed to t.
+    when(t) { return Promise.resolve().then(() => { clock = +t || 0; return clock; }); },
+    // Draws the frame at t and holds it: the expected elements' tracks (or the whole scene's) keep their values at t until a later step.
+    freeze(t) {
+      t = +t || 0; clock = t; M.pause(); draw(t);
+      const s = sceneAt(t), mine = expects.filter((x) => x.t == null && x.s === s), lt = Math.max(0, t - s.start);
+      for (const x of mine) x.t = t;
+      for (const [el, tracks] of s._tracks) {
+        if (mine.length && !mine.some((x) => x.el === el)) continue;
+        for (const [k, segs] of tracks) {
+          if (!el._mzBase || !(k in el._mzBase)) continue;
+          const v = valueAt(segs, el._mzBase[k], lt, segs.length);
+          segs.push({ t0: lt, t1: lt, from: v, to: v, ease: E.linear });
+        }
+      }
+      resort(s);
+      return M.seek(t);
+    },
   };
 })();
 
