@@ -131,7 +131,7 @@ static class SelfTest
         await StepAsync("Record 5 s of the main display", async () =>
         {
             var display = Alletra.App.Recording.Sources.Displays()[0];
-            var options = new RecordingOptions(null, MicrophoneOn: true, SystemAudioOn: true);
+            var options = new RecordingOptions(null, RecordMicrophone: true, RecordSystemAudio: true);
             var session = new RecordingSession(new CaptureTarget(SourceKind.Display, display, null, null), options);
             long memoryBefore = Process.GetCurrentProcess().WorkingSet64;
 
@@ -824,7 +824,7 @@ static class SelfTest
         // runs and check the copy plays, then check the finished file.
         await StepAsync("Crash-safe recording (fragmented MP4)", async () =>
         {
-            var options = new RecordingOptions(null, MicrophoneOn: true, SystemAudioOn: true);
+            var options = new RecordingOptions(null, RecordMicrophone: true, RecordSystemAudio: true);
             var session = new RecordingSession(new CaptureTarget(SourceKind.Display, Alletra.App.Recording.Sources.Displays()[0], null, null), options);
             await session.StartAsync();
             await Task.Delay(3000);

@@ -51,6 +51,8 @@ public sealed class LiveTranscript : IDisposable
     private volatile bool stopped;
     private double? pendingStart;
     private double expectedEnd;
+    /// <summary>The last frames of a block short of a group of three, held for the next block.</summary>
+    private float[] rest = [];
 
     /// <summary>
     /// Transcription runs on its own background thread, below normal priority by default so it
@@ -108,6 +110,7 @@ public sealed class LiveTranscript : IDisposable
             {
                 pendingStart = start;
                 expectedEnd = start;
+                rest = [];
             }
 
             var gap = start - expectedEnd;
@@ -119,19 +122,22 @@ public sealed class LiveTranscript : IDisposable
             }
 
             // 48 kHz interleaved stereo in, 16 kHz mono out: decimate by 3, average the channels.
-            for (var i = 0; i + 2 < frames; i += 3)
+            float[] all = [.. rest, .. stereo48k];
+            for (var i = 0; i + 2 < all.Length / 2; i += 3)
             {
                 var sum = 0f;
                 for (var k = 0; k < 3; k++)
                 {
                     // Frame i's left and right channels sit at 2i and 2i+1. Three frames times two
                     // channels give six values, hence the division by 6. A last group of fewer
-                    // than three frames is dropped.
-                    sum += stereo48k[(i + k) * 2] + stereo48k[(i + k) * 2 + 1];
+                    // than three frames is carried into the next block.
+                    sum += all[(i + k) * 2] + all[(i + k) * 2 + 1];
                 }
 
                 pending.Add(sum / 6);
             }
+
+            rest = all[(all.Length / 6 * 6)..];
 
             // A block that starts before the previous end does not move the end back.
             expectedEnd = Math.Max(expectedEnd, start) + frames / 48_000.0;

@@ -83,6 +83,17 @@ public class RecordingTests
         Assert.Null(input.Stop(now + 1, 1, 1).Flags);
     }
 
+    [Fact]
+    public void AFlagWhilePausedLandsAtThePause()
+    {
+        var clock = new PauseClock();
+        var input = Recorder(new CaptureTarget(SourceKind.Display, Right), false, clock);
+        var paused = Now() - 5;
+        clock.Pause(paused);
+        input.AddFlag();
+        Assert.Equal(1, Assert.Single(input.Stop(paused - 1, 1, 1).Flags!), 6);
+    }
+
     // 8: live captions run on the quick model when both are installed, and stay off without one.
     [Fact]
     public void LiveCaptionsUseTheQuickModelWhenBothAreInstalled()

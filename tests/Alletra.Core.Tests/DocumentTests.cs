@@ -335,4 +335,14 @@ public class DocumentTests : IDisposable
         Assert.True(Transcript.IsFiller(W("Um,", 0)));
         Assert.False(Transcript.IsFiller(W("terms", 0)));
     }
+
+    [Fact]
+    public async Task LiveCaptionsKeepTheirTimeOverOddSizedBlocks()
+    {
+        // 521-frame blocks leave two frames past each group of three; the tone starts at 5 s.
+        using var live = new LiveTranscript(s => [W("beep", Array.FindIndex(s, x => x > 0) / LiveTranscript.Rate)]);
+        for (var n = 0; n < 480_000; n += 521)
+            live.Append(Enumerable.Range(2 * n, 1042).Select(v => v < 480_000 ? 0f : 1f).ToArray(), n / 48_000.0);
+        Assert.InRange(Assert.Single(await live.FinishAsync(0)).T, 5 - 1 / 48_000.0, 5 + 1 / 48_000.0);
+    }
 }

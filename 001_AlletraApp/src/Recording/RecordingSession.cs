@@ -80,7 +80,7 @@ internal sealed class RecordingSession
         // Audio sources first: microphone and system produce their own PCM
         // callbacks, which the video encoder consumes as stream tracks.
         var tracks = new List<AudioTrack>();
-        if (options.MicrophoneOn)
+        if (options.RecordMicrophone)
         {
             var track = new AudioTrack("microphone");
             var mic = AudioSource.Microphone(options.MicrophoneId, track, clock);
@@ -94,7 +94,7 @@ internal sealed class RecordingSession
             }
         }
 
-        if (options.SystemAudioOn)
+        if (options.RecordSystemAudio)
         {
             var track = new AudioTrack("system");
             var system = AudioSource.SystemAudio(track, clock);
