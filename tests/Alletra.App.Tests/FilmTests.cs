@@ -2,6 +2,7 @@ using Alletra.App.AiCreate;
 using Alletra.App.Film;
 using Alletra.App.Render.Launch;
 using Alletra.Core;
+using Alletra.Core.Film;
 
 namespace Alletra.App.Tests;
 
@@ -57,17 +58,26 @@ public class FilmTests
         Assert.False(BoardCritic.Parse("no json here").Item3);
     }
 
-    // 26: the creator's light look makes a light film; the site's own second colour stays only beside its own accent.
+    // 26: a look whose swatch is light (MacLight) makes a light film, one with a dark swatch a dark film; the site's own second colour stays only beside its own accent.
     [Fact]
     public void FilmBriefTakesTheLookAndKeepsTheSiteSecondOnlyWithItsAccent()
     {
         var site = new SiteBrand { Accent = "#1D4ED8", Accent2 = "#F97316" };
-        var own = LaunchStudio.FilmBriefFor(new LaunchBrief { Accent = "#1D4ED8", Look = LaunchLook.Light }, site, "Acme");
+        var own = LaunchStudio.FilmBriefFor(new LaunchBrief { Accent = "#1D4ED8", Look = LaunchLook.MacLight }, site, "Acme");
         Assert.True(own.Light);
         Assert.Equal("#F97316", own.Accent2);
-        var picked = LaunchStudio.FilmBriefFor(new LaunchBrief { Accent = "#FF0000", Look = LaunchLook.Dark }, site, "Acme");
+        var picked = LaunchStudio.FilmBriefFor(new LaunchBrief { Accent = "#FF0000", Look = LaunchLook.Light }, site, "Acme");
         Assert.False(picked.Light);
         Assert.NotEqual("#F97316", picked.Accent2);
+    }
+
+    // 26: the design pass leaves the board list that the film agent's brief and a revision read.
+    [Fact]
+    public void SavedDesignLeavesTheBoardList()
+    {
+        var folder = Scratch();
+        DesignStore.Save(new DesignOutcome { Boards = [new DesignBoard { Shot = new DesignShot { Id = "auto-zoom" } }] }, folder);
+        Assert.Contains("\"auto-zoom\"", File.ReadAllText(Path.Combine(folder, "boards", "list.txt")));
     }
 
     // 27: the revision's render progress reads as the Rendering step with its fraction; other lines don't.

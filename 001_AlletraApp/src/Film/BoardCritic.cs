@@ -7,7 +7,7 @@ namespace Alletra.App.Film;
 /// <summary>Scores one shot's boards against the gold boards and real screens on the board rubric (DesignPromptTexts).</summary>
 internal static class BoardCritic
 {
-    /// <summary>Scores, mean, ship gate (every item ≥ 2, mean ≥ 2.6), fixes and verdict; an unreadable reply fails.</summary>
+    /// <summary>Scores, mean, ship gate (every item ≥ 2, mean ≥ 2.6), fixes and verdict; an unreadable reply or a failed call fails.</summary>
     public static async Task<(Dictionary<string, int>, double, bool, List<string>, string)> RunAsync(DesignShot shot,
         List<byte[]> boards, List<string> screens, List<(string Name, string Path)> golds, List<string> issues, CancellationToken cancel)
     {
@@ -20,8 +20,8 @@ internal static class BoardCritic
         foreach (var s in screens) { content.Add(ClaudeContent.Text("REAL " + Path.GetFileName(s))); content.Add(await FilmImages.BlockAsync(s, 1024)); }
         foreach (var (name, path) in golds) { content.Add(ClaudeContent.Text("GOLD " + name)); content.Add(await FilmImages.BlockAsync(path, 1024)); }
         content.Add(ClaudeContent.Text(DesignPromptTexts.BoardCriticTask(shot.Claim ?? shot.Id, issues)));
-        var reply = await FilmServices.Claude.SendAsync(DesignPromptTexts.BoardCriticSystem, content, maxTokens: 4000, purpose: "boardCritic", cancel: cancel);
-        return Parse(reply);
+        try { return Parse(await FilmServices.Claude.SendAsync(DesignPromptTexts.BoardCriticSystem, content, maxTokens: 4000, purpose: "designBoardCritic", cancel: cancel)); }
+        catch (Exception e) when (e is ClaudeFailure or FallbackFailure or HttpRequestException) { return Parse(""); }
     }
 
     internal static (Dictionary<string, int>, double, bool, List<string>, string) Parse(string reply)

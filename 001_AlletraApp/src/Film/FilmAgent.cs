@@ -34,16 +34,21 @@ internal static class FilmAgent
         bool reviewed = false;
         var bash = DeskLoop.Tool("Bash", "Runs ./check.sh or ./frames.sh <spec> (scene:<id> · all · cuts · qa · times like 3.2,7.85).",
             DeskLoop.Props(("command", "string")), "command");
+        var check = DeskLoop.Tool("check", "What ./check.sh prints.", new JsonObject());
+        var frames = DeskLoop.Tool("frames", "What ./frames.sh <spec> prints, with the sheet image.", DeskLoop.Props(("spec", "string")), "spec");
         var tools = DeskLoop.FileTools();
-        tools.Insert(tools.Count - 1, bash);
+        foreach (var tool in new[] { bash, check, frames }) tools.Insert(tools.Count - 1, tool);
         report("Animating the film…");
-        var result = await DeskLoop.RunAsync(new DeskLoop.Options
+        var start = DateTime.UtcNow;
+        int turns = 0, reviews = 0;
+        var desk = new DeskLoop.Options
         {
             Claude = FilmServices.Claude, Dir = dir, Tools = tools, Purpose = "filmAgent", MaxTurns = 150, Seconds = 3600,
             System = input.System + "\n\n" + FilmPromptTexts.FilmAgentSystem + "\n" + FilmPrompts.FilmAgentSwitches(),
             Image = p => FilmImages.Block(p, 1568),
             Cancel = cancel,
-            Gate = _ => Task.FromResult<string?>(null),
+            // The desk's returns after the gate or a review share its 150 turns and its hour.
+            Gate = turn => Task.FromResult(turns + turn > 150 || DateTime.UtcNow > start.AddHours(1) ? "(the desk clock ran out)" : null),
             Custom = async (name, a) =>
             {
                 var path = a["path"]?.ToString() ?? "";
@@ -61,8 +66,8 @@ internal static class FilmAgent
                     var (clean, text) = await Check(dir, input.Length, looked, cancel);
                     return clean ? null : [ClaudeContent.Text("You can't finish yet — the gate isn't met:\n" + text)];
                 }
-                if (name != "Bash") return null;
-                var command = (a["command"]?.ToString() ?? "").Trim();
+                if (name is not ("Bash" or "check" or "frames")) return null;
+                var command = (name == "check" ? "./check.sh" : name == "frames" ? "./frames.sh " + a["spec"] : a["command"]?.ToString() ?? "").Trim();
                 if (command.StartsWith("./check.sh", StringComparison.Ordinal))
                 {
                     report("Checking the cut…");
@@ -75,7 +80,21 @@ internal static class FilmAgent
                 }
                 return [ClaudeContent.Text("DENIED: Bash runs only ./check.sh and ./frames.sh")];
             },
-        }, [ClaudeContent.Text("Your desk is ready: start with film-brief.md." + (input.Test.Length > 0 ? "\n\n" + input.Test : ""))]);
+        };
+        var ask = "Your desk is ready: start with film-brief.md." + (input.Test.Length > 0 ? "\n\n" + input.Test : "");
+        DeskLoop.Result result;
+        while (true)
+        {
+            result = await DeskLoop.RunAsync(desk, [ClaudeContent.Text(ask)]);
+            turns += result.Turns;
+            // THE GATE: a desk that ends itself, with finish or a DONE reply, runs the check and goes back with its problems.
+            if (result.Stopped && !result.Text.Contains("DONE", StringComparison.Ordinal)) break;
+            var (clean, problems) = await Check(dir, input.Length, looked, cancel);
+            if (!clean) ask = "Back at your desk, film.js as you left it. You can't finish yet — the gate isn't met:\n" + problems;
+            else if (DirectorFlags.ShowcaseFinishToBar && reviews < 2 && await Review(dir, cancel) is { } notes)
+                ask = $"Back at your desk, film.js as you left it. CREATIVE REVIEW {++reviews} of 2 — the cut doesn't hold up yet. Address these notes, most important first, then check again:\n" + notes;
+            else break;
+        }
         var code = Read("film.js");
         if (result.Stopped && !code.Contains("M.scene(", StringComparison.Ordinal))
             throw new InvalidOperationException(result.Text);
@@ -103,9 +122,23 @@ internal static class FilmAgent
         if (!looked.Contains("*"))
             foreach (var s in scenes.Where(s => !IsSkip(s.Id) && !looked.Contains(s.Id)))
                 issues.Add($"you never looked at scene “{s.Id}” — ./frames.sh scene:{s.Id}");
-        var table = string.Join("\n", scenes.Select(s => $"{s.Id}\t{Inv(s.Start)}\t{Inv(s.Dur)}\t{s.Transition}\t{s.Stage}{(s.Signature.Length > 0 ? "\tsignature " + s.Signature : "")}{(s.Showpiece.Length > 0 ? "\tshowpiece " + s.Showpiece : "")}"));
+        var table = string.Join("\n", scenes.Select(s => $"  {s.Id}  {Inv(s.Start)}  {Inv(s.Dur)}  {s.Transition}  {s.Stage}{(s.Signature.Length > 0 ? "  signature " + s.Signature : "")}{(s.Showpiece.Length > 0 ? "  showpiece " + s.Showpiece : "")}"));
         return (issues.Count == 0, (issues.Count == 0 ? "CLEAN" : "PROBLEMS:\n- " + string.Join("\n- ", issues)) +
             "\n\nscenes (id, start, duration, transition, stage):\n" + table);
+    }
+
+    /// <summary>The creative review: a frame of every scene beside the studio's gold, to a director with fresh eyes; their notes when the cut doesn't hold up, else null.</summary>
+    static async Task<string?> Review(string dir, CancellationToken cancel)
+    {
+        var content = await Frames(dir, "all", [], cancel);
+        foreach (var (name, path) in DesignBoards.GoldBoards(dir)) { content.Add(ClaudeContent.Text("GOLD " + name)); content.Add(await FilmImages.BlockAsync(path, 1024)); }
+        content.Add(ClaudeContent.Text("Does this cut hold up next to the studio's best film (GOLD) for a top brand's launch? Reply with JSON only: " +
+            "{\"holdsUp\": true or false, \"engagement\": 1-10, \"craft\": 1-10, \"notes\": [\"the changes it needs, most important first\"]}"));
+        string reply;
+        try { reply = await FilmServices.Claude.SendAsync("You are the creative director of a launch-film studio, watching a finished cut with fresh eyes.", content, maxTokens: 4000, purpose: "filmReview", cancel: cancel); }
+        catch (Exception e) when (e is ClaudeFailure or FallbackFailure or HttpRequestException) { return null; }
+        return CopilotBrain.ReadObject(reply) is { } o && o["holdsUp"] is JsonValue h && h.TryGetValue<bool>(out var holds) && !holds
+            ? "- " + string.Join("\n- ", (o["notes"] as JsonArray ?? []).Select(n => n?.ToString())) : null;
     }
 
     /// <summary>./frames.sh: renders the asked frames into one contact sheet under previews/ and shows it.</summary>

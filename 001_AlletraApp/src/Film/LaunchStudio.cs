@@ -367,7 +367,7 @@ internal static class LaunchStudio
             Url = Regex.Replace(b.Website, "^https?://(www\\.)?", ""),
             Accent = accent,
             Accent2 = accent2,
-            Light = b.Look is LaunchLook.Bright or LaunchLook.Light,
+            Light = !new Alletra.App.Render.Launch.LaunchPalette(b.Look, new BrandKit()).Dark,
             Screenshots = [],
             Music = b.Music == "bed-launch" ? "bed-drive" : b.Music,
             Length = b.Length,

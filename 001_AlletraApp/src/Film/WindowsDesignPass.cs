@@ -47,6 +47,7 @@ internal static class DesignStore
         File.WriteAllText(Path.Combine(directory, "plan.json"), DesignPassRules.PlanJson(result.Plan));
         File.WriteAllText(Path.Combine(directory, "understanding.md"), result.Understanding);
         File.WriteAllText(Path.Combine(directory, "direction.md"), result.Direction);
+        File.WriteAllText(Path.Combine(directory, "list.txt"), DesignPassRules.ListText(result));
         foreach (var board in result.Boards)
         {
             // A shot with no stills copies nothing.

@@ -119,11 +119,11 @@ public static class DeskLoop
             if (pause is not null) return new Result(pause, turns, Stopped: true);
             turns++;
 
-            // The tool-choice object names finish; the turn limit, deadline and cancellation are
-            // checked only between turns, not during this call.
+            // The tool-choice object names finish; the turn limit and deadline are checked only
+            // between turns, while cancellation also ends this call.
             var reply = await o.Claude.CallAsync(o.Purpose, o.Model, o.System,
                 Prepared(messages), o.Tools,
-                new { name = "finish" }, o.MaxTokens, cacheSystem: true, timeoutSec: 600);
+                new { name = "finish" }, o.MaxTokens, cacheSystem: true, timeoutSec: 600, cancel: o.Cancel);
             // A non-zero status or an empty content array ends the loop as stopped, with the
             // reason text from ClaudeError rather than an exception.
             if (reply.Status != 0 || reply.Content is not { Count: > 0 })

@@ -538,10 +538,10 @@ internal sealed class LaunchCreatorModel
         bool motionPlan = LaunchStudio.AiReady && DirectorFlags.ShowcaseKit && DirectorFlags.ShowcaseDesignPass;
         var filmOnlySteps = new HashSet<FilmPhase>();
         // This set goes to Tracker.Begin. A text-only film, or one with no screenshots, gets
-        // Render added; the film agent's path adds Render, Story and Polish (it plans and reviews its own
-        // cut); Design joins when no motion plan runs.
+        // Render added; the film agent's path adds Polish (it reviews its own cut at the desk); Design
+        // joins when no motion plan runs.
         if (brief.IsTextOnly || brief.Screenshots.Count == 0) filmOnlySteps.Add(FilmPhase.Render);
-        if (react) { filmOnlySteps.Add(FilmPhase.Render); filmOnlySteps.Add(FilmPhase.Story); filmOnlySteps.Add(FilmPhase.Polish); }
+        if (react) filmOnlySteps.Add(FilmPhase.Polish);
         if (!motionPlan) filmOnlySteps.Add(FilmPhase.Design);
         Tracker.FilmAgent = react;
         Tracker.Begin(filmOnlySteps);
