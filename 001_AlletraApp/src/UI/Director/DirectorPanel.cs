@@ -1,5 +1,6 @@
 using Alletra.App.Editor;
 using Alletra.App.Theme;
+using Alletra.App.UI.Editor;
 using Alletra.Core;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -29,15 +30,18 @@ internal static class DirectorPanel
         void Fill()
         {
             notes.Children.Clear();
+            if (model.ImportableComments.Count is > 0 and var comments)
+                notes.Children.Add(TextLink($"Bring in {comments} comment{(comments == 1 ? "" : "s")} from the share", () => model.ImportComments()));
             if (model.Copilot.Notes.Count == 0)
                 notes.Children.Add(new DirectorSays(CoachMood.Expectant, "Tell me what to change — I'll work on the moment under the playhead.", 24));
+            if (model.Copilot.Notes.Count(n => n.Status == NoteStatus.Review) > 1)
+                notes.Children.Add(TextLink("Keep all", model.Copilot.AcceptAll, DirectorLook.Blue));
             foreach (var note in model.Copilot.Notes) notes.Children.Add(Note(model, note));
         }
         Fill();
-        // The copilot can change from its worker, so the list is rebuilt on the panel's own thread.
-        Action changed = () => root.DispatcherQueue?.TryEnqueue(Fill);
-        root.Loaded += (_, _) => model.Copilot.Changed += changed;
-        root.Unloaded += (_, _) => model.Copilot.Changed -= changed;
+        // The model folds the copilot's changes into one DirectorChanged per pass, raised on the UI thread.
+        root.Loaded += (_, _) => model.DirectorChanged += Fill;
+        root.Unloaded += (_, _) => model.DirectorChanged -= Fill;
         return root;
     }
 
@@ -54,11 +58,17 @@ internal static class DirectorPanel
             NoteStatus.Dismissed => "Dismissed",
             _ => "Waiting",
         };
+        if (model.Copilot.WorkedFor(note.Id) is { } worked) state += $" · {worked.TotalSeconds:0}s";
         var head = UI.Row(TextLink(CoDirectorCoach.Clock(note.Time), () => model.Seek(note.Time)),
             UI.Text(state, 11, UI.Medium, Tokens.SecondaryText));
         var body = UI.VStack(6, head, Wrapped(note.Text, 12.5, null));
+        // A reply is also kept as the summary, so it is shown once.
+        if (note.Summary is { Length: > 0 } summary && note.Thread.All(r => r.Text != summary))
+            body.Children.Add(Wrapped(summary, 12, Tokens.SecondaryText));
         foreach (var reply in note.Thread.Where(r => !r.FromPerson))
             body.Children.Add(Wrapped(reply.Text, 12, Tokens.SecondaryText));
+        if (model.Copilot.FramesOf(note.Id) is { } frames)
+            body.Children.Add(UI.HStack(8, Frame("Before", frames.Before), Frame("After", frames.After)));
         var actions = UI.HStack(12);
         if (note.Status == NoteStatus.Review)
         {
@@ -66,12 +76,23 @@ internal static class DirectorPanel
             actions.Children.Add(TextLink("Undo", () => model.Copilot.Undo(note.Id)));
         }
         else if (note.Status != NoteStatus.Working) actions.Children.Add(TextLink("Remove", () => model.Copilot.Remove(note.Id)));
+        // The composer sends what is typed next as this note's reply (Copilot.Reply).
+        if (note.Status != NoteStatus.Working)
+            actions.Children.Add(TextLink("Reply", () => { model.Copilot.ReplyingTo = note.Id; model.DirectorPrefilled(); }));
         body.Children.Add(actions);
         return new Border
         {
             Child = body, Padding = new Thickness(12), CornerRadius = new CornerRadius(12),
             BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(48, 41, 133, 255)),
         };
+    }
+
+    /// <summary>One of a note's before and after frames (JPEG bytes), captioned.</summary>
+    private static UIElement Frame(string caption, byte[] jpeg)
+    {
+        var image = new Image { Width = 120, Stretch = Stretch.Uniform };
+        image.Loaded += async (_, _) => image.Source = await FrameGrab.ToImageAsync(jpeg);
+        return UI.VStack(4, UI.Text(caption, 10.5, UI.Medium, Tokens.SecondaryText), image);
     }
 
     /// <summary>A line of text that acts as a link: tapping runs <paramref name="onTap"/>.</summary>
