@@ -419,4 +419,12 @@ public class AiTests : IDisposable
         Assert.Equal("Jane Doe", t.Design.Layers.Single().Text);
         await Assert.ThrowsAsync<AiCreateFailure>(() => new AiDesigner(new FakeClaude(_ => "Sorry, no.")).MakeAsync("x", AiComponentKind.Auto, null!, false, new BrandKit()));
     }
+
+    [Fact]
+    public async Task AiDesigner_sends_a_webp_reference_as_webp()
+    {
+        var claude = new FakeClaude(_ => "Sorry, no.");
+        await Assert.ThrowsAsync<AiCreateFailure>(() => new AiDesigner(claude).MakeAsync("x", AiComponentKind.Auto, [.. "RIFF\0\0\0\0WEBPVP8 "u8], false, new BrandKit(), count: 1));
+        Assert.Equal("image/webp", (string?)claude.Requests[0].Messages[0]!["content"]![1]!["source"]!["media_type"]);
+    }
 }

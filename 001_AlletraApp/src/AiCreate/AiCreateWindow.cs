@@ -373,7 +373,7 @@ internal sealed class AiCreateWindow
         {
             var paths = await BrandEditors.Dropped(e.DataView, ".png", ".jpg", ".jpeg", ".webp", ".bmp");
             // Only the first dropped file with an accepted extension is used.
-            if (paths.Count > 0) model.SetReference(await File.ReadAllBytesAsync(paths[0]));
+            if (paths.Count > 0) model.SetReference(await Sendable(await File.ReadAllBytesAsync(paths[0])));
         };
 
         var boxes = UI.VStack(8, focusRing, Attachments(focusRing));
@@ -479,7 +479,7 @@ internal sealed class AiCreateWindow
             row.Children.Add(Attach("photo", "Show an image: a screenshot or a design you like", async () =>
             {
                 var paths = await BrandEditors.Pick(anchor, false, ".png", ".jpg", ".jpeg", ".webp", ".bmp");
-                if (paths.Count > 0) model.SetReference(await File.ReadAllBytesAsync(paths[0]));
+                if (paths.Count > 0) model.SetReference(await Sendable(await File.ReadAllBytesAsync(paths[0])));
             }));
             row.Children.Add(Attach("doc.on.clipboard", "Paste an image", async () =>
             {
@@ -490,7 +490,7 @@ internal sealed class AiCreateWindow
                 // the uint cast below.
                 var bytes = new byte[stream.Size];
                 await stream.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.None);
-                model.SetReference(bytes);
+                model.SetReference(await Sendable(bytes));
             }));
             row.Children.Add(Attach("scribble.variable", "Sketch it", () =>
             {
@@ -499,6 +499,19 @@ internal sealed class AiCreateWindow
             }));
         }
         return row;
+    }
+
+    /// <summary>
+    /// A picture as the API takes it: PNG, JPEG, GIF and WebP as they are, any other (a .bmp, a clipboard bitmap)
+    /// re-encoded as a JPEG; null when it can't be read.
+    /// </summary>
+    private static async Task<byte[]?> Sendable(byte[] bytes)
+    {
+        if (ClaudeContent.MediaType(bytes) is not null) return bytes;
+        var path = Path.Combine(Path.GetTempPath(), $"alletra-reference-{Guid.NewGuid():N}");
+        await File.WriteAllBytesAsync(path, bytes);
+        try { return await Film.ScreenImage.JpegAsync(path, 1568); }
+        finally { File.Delete(path); }
     }
 
     private static async Task SetImage(Image image, byte[] bytes)

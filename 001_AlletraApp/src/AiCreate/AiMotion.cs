@@ -132,7 +132,7 @@ internal sealed class AiMotion : IAiMotionMaker
             content.Add(ClaudeContent.Text(isSketch
                 ? "The person sketched this as a storyboard/wireframe. Boxes are cards/surfaces, handwriting is the text, arrows are motion or pointers."
                 : "Reference image: use its layout, style and content (read its text); restyle in the brand unless asked to copy it."));
-            content.Add(ClaudeContent.Image(reference, "image/jpeg"));
+            content.Add(ClaudeContent.Image(reference));
         }
         // Duration is formatted with the invariant culture so the model always sees a dot decimal,
         // e.g. 4.0s and not 4,0s.
