@@ -128,6 +128,7 @@
 
   // ---- scenes
   const TRANSITION = { cut: 0, whip: 0.3 };
+  const FX = window.MZ_FX || {}; // the showcase switches the host writes: continuity, stomp, wow3d
   let stageEl = null, flashEl = null;
   let clock = 0; const pending = []; // the script clock (film seconds) that M.glide/step/play/tune key to, and async builds M.ready waits for
   function stage() {
@@ -316,6 +317,7 @@
     if (!s._cam.length) return;
     s._cam.sort((a, b) => a.at - b.at);
     const c = cameraAt(s, lt);
+    if (FX.wow3d && s.showpiece) c.scale = Math.max(1, c.scale); // 3D wow: the camera never pulls out of the showpiece's hero
     s.world.style.transform = `translate3d(${c.x}px,${c.y}px,${c.z}px) rotateX(${c.rotateX}deg) rotateY(${c.rotateY}deg) rotate(${c.rotate}deg) scale(${c.scale})`;
   }
 
@@ -483,10 +485,12 @@
   };
 
   // ---- scene cuts and carried objects
-  M.cut.whip = (s) => { s.transition = "whip"; return s; };
-  M.cut.reveal = (s, from) => { s.transition = "reveal"; s._cutFrom = from; return s; };
-  M.cut.through = (s, from) => { s.transition = "through"; s._cutFrom = from; return s; };
+  // Objects carry across cuts only with the Continuity switch; without it the cut stays the scene's own.
+  M.cut.whip = (s) => { if (FX.continuity) s.transition = "whip"; return s; };
+  M.cut.reveal = (s, from) => { if (FX.continuity) { s.transition = "reveal"; s._cutFrom = from; } return s; };
+  M.cut.through = (s, from) => { if (FX.continuity) { s.transition = "through"; s._cutFrom = from; } return s; };
   M.carry = function (o) {
+    if (!FX.continuity) return;
     const find = (x) => (typeof x === "string" ? M.scenes.find((y) => y.id === x) : x);
     const dur = o.dur || 0.5, lead = o.lead == null ? 0.22 : o.lead;
     let ghost = null, a = null, b = null;
@@ -1076,6 +1080,11 @@
     ws.forEach((w, i) => s.add(w, { opacity: [0, 1], translateX: [o.dist || 60, 0], dur: o.dur || 0.4, ease: "outExpo" }, at + i * step));
     return ws;
   };
+  // With the Stomp switch each hit's intensity follows the music's strength there (M.music.strength, 30 values a second).
+  const strength = (t) => {
+    const a = (window.MZ_FX || {}).stomp && M.music.strength;
+    return a && a.length ? 0.5 + a[clamp(Math.round(t * 30), 0, a.length - 1)] : 1;
+  };
   const STOMP = ["slam", "giant", "card", "outline", "pop", "smear", "invert", "stack"];
   const stompLook = (style, it) => {
     const css = { fontFamily: "var(--font-display)", fontWeight: 800, letterSpacing: "-0.03em", textAlign: "center", lineHeight: 1, fontSize: (it.size || 170) + "px", color: it.textColor || "var(--text)" };
@@ -1107,8 +1116,8 @@
         const on = lt >= x.t && lt < x.end;
         x.p.style.display = on ? "flex" : "none";
         if (!on) continue;
-        const k = lt - x.t, punch = 1 + (x.drop ? 0.25 : 0.12) * (1 - E.outCubic(clamp(k / 0.18)));
-        const shake = o.shake === false ? 0 : (1 - clamp(k / 0.2)) * 10;
+        const k = lt - x.t, g = strength(s.start + x.t), punch = 1 + (x.drop ? 0.25 : 0.12) * g * (1 - E.outCubic(clamp(k / 0.18)));
+        const shake = o.shake === false ? 0 : (1 - clamp(k / 0.2)) * 10 * g;
         x.word.style.transform = `translate(${(M.rand(x.t, 1) - 0.5) * shake}px, ${(M.rand(x.t, 2) - 0.5) * shake}px) scale(${punch})`;
         x.p.style.boxShadow = o.flashEvery && hits.indexOf(x) % o.flashEvery === 0 && k < 0.08 ? "inset 0 0 0 2000px rgba(255,255,255,.5)" : "";
       }
