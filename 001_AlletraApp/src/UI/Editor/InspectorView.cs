@@ -26,8 +26,8 @@ internal static class InspectorView
     /// <summary>Wide, Screen Studio-style view of the current section.</summary>
     public static bool IsWide { get; set; }
 
-    public static event Action? WidthToggleRequested;
-    public static event Action? HideRequested;
+    public static event Action<EditorModel>? WidthToggleRequested;
+    public static event Action<EditorModel>? HideRequested;
 
     /// <summary>Remembered segment per section — switching away and back keeps the choice.</summary>
     public static int LibraryPage { get; set; }
@@ -165,7 +165,7 @@ internal static class InspectorView
         // Looks only appears on the Style tab and never while a contextual selection is shown.
         var looks = contextual || model.Tab != InspectorTab.Style ? null : LooksButton(model);
         var width = HeaderButton(IsWide ? "arrow.down.right.and.arrow.up.left" : "arrow.up.left.and.arrow.down.right",
-            "Expand or narrow the panel", () => WidthToggleRequested?.Invoke());
+            "Expand or narrow the panel", () => WidthToggleRequested?.Invoke(model));
         if (looks != null)
         {
             // Inserting at index 2 shifts the width and hide buttons to columns 3 and 4, which the
@@ -176,7 +176,7 @@ internal static class InspectorView
         }
         Grid.SetColumn(width, looks != null ? 3 : 2);
         g.Children.Add(width);
-        var close = HeaderButton("sidebar.left", "Hide panel  Ctrl+Alt+I", () => HideRequested?.Invoke());
+        var close = HeaderButton("sidebar.left", "Hide panel  Ctrl+Alt+I", () => HideRequested?.Invoke(model));
         Grid.SetColumn(close, looks != null ? 4 : 3);
         g.Children.Add(close);
         return g;

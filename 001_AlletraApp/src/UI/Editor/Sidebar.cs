@@ -58,8 +58,9 @@ internal sealed class Sidebar : Grid
         Children.Add(panelHost);
         Resizable();
 
-        void Wide() { InspectorView.IsWide = !InspectorView.IsWide; Fit(); Rebuild(false); }
-        void Hide() => SetInspectorVisible(false);
+        // The events are shared by every editor window; each acts only on its own model's requests.
+        void Wide(EditorModel from) { if (from != model) return; InspectorView.IsWide = !InspectorView.IsWide; Fit(); Rebuild(false); }
+        void Hide(EditorModel from) { if (from == model) SetInspectorVisible(false); }
         Loaded += (_, _) => { InspectorView.WidthToggleRequested += Wide; InspectorView.HideRequested += Hide; };
         Unloaded += (_, _) => { InspectorView.WidthToggleRequested -= Wide; InspectorView.HideRequested -= Hide; };
         PointerEntered += (_, _) => { hovering = true; Apply(); };
