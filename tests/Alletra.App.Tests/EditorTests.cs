@@ -133,6 +133,15 @@ public class EditorTests
         Assert.Null(NoiseRemoval.PathFor(Path.Combine(project, "missing.mp4"), 0, project));
     }
 
+    // 20 Music ducking: an enabled music clip that ducks has the speech envelope loaded; a ducking voice or muted music does not.
+    [Fact]
+    public void DuckingMusicLoadsTheSpeechEnvelope()
+    {
+        Assert.True(VoiceEnvelope.Ducks([new AudioClip { Kind = AudioKind.Music }]));
+        Assert.False(VoiceEnvelope.Ducks([new AudioClip { Kind = AudioKind.Voice }]));
+        Assert.False(VoiceEnvelope.Ducks([new AudioClip { Kind = AudioKind.Music, Disabled = true }]));
+    }
+
     // 21 Export: a remembered size above the plan's limit is brought down to it; a GIF keeps its own.
     [Fact]
     public void ExportSizeFitsThePlan()

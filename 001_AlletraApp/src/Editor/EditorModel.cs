@@ -311,7 +311,7 @@ internal sealed class EditorModel : IDisposable
 
         // Ducking under the voice needs the microphone's envelope; it is loaded once and shared,
         // and a project with no ducking clip never loads it at all.
-        var duck = clips.Any(c => c.Kind == AudioKind.Voice && c.Duck && c.IsEnabled);
+        var duck = VoiceEnvelope.Ducks(clips);
         if (duck) LoadMic();
         var speech = duck && micEnvelope is { } env
             ? AudioPlan.SpeechSegments(env, 50, Map)

@@ -135,7 +135,7 @@ internal sealed class Exporter
 			var doc = bundle.Document;
 			SoundFiles.Ensure(doc.Audio ?? new());
 			// The envelope walks the whole recording - only pay for it when some clip ducks under speech.
-			var env = doc.Audio?.Any(a => a.Kind == AudioKind.Voice && a.Duck && a.IsEnabled) == true
+			var env = VoiceEnvelope.Ducks(doc.Audio)
 					  ? VoiceEnvelope.Compute(bundle.VideoPath) : null;
 			var speech = env != null ? AudioPlan.SpeechSegments(env, 50, map) : new List<(double, double)>();
 			var bus = sounds.Open(AudioPlan.Build(doc, map.Duration, bundle.Folder, clip => SoundFiles.PathOf(clip, bundle.Folder), speech));

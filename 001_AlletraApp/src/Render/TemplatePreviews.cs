@@ -397,6 +397,10 @@ internal static class VoiceEnvelope
         return normalized;
     }
 
+    /// <summary>True when an enabled music clip ducks under speech, which needs the envelope.</summary>
+    public static bool Ducks(IEnumerable<AudioClip>? clips) =>
+        clips?.Any(c => c.Kind == AudioKind.Music && c.Duck && c.IsEnabled) == true;
+
     /// <summary>True when the feature applies to this project/style: decides
     /// whether the analysis pass runs at all for a given playback.</summary>
     public static bool Wanted(ProjectBundle bundle, StyleConfig style) =>
