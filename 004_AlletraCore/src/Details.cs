@@ -24,6 +24,7 @@ public static class LayoutKindInfo
         LayoutKind.Hide => "Screen only",
         LayoutKind.Standard => "Overlay",
         LayoutKind.Split => "Split screen",
+        LayoutKind.Custom => "Custom",
         _ => "Cutout",
     };
 
@@ -36,6 +37,7 @@ public static class LayoutKindInfo
         LayoutKind.Hide => "Only show the screen and hide the camera",
         LayoutKind.Standard => "Camera bubble over the screen",
         LayoutKind.Split => "Screen and camera side by side",
+        LayoutKind.Custom => "Camera bubble where you place it",
         _ => "You, without your background, over the screen",
     };
 
@@ -48,6 +50,7 @@ public static class LayoutKindInfo
         LayoutKind.Hide => "video.slash",
         LayoutKind.Standard => "pip",
         LayoutKind.Split => "rectangle.split.2x1",
+        LayoutKind.Custom => "person.crop.circle",
         _ => "person.fill",
     };
 

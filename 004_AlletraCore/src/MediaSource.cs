@@ -56,12 +56,14 @@ public static class MediaPlacementInfo
     {
         MediaPlacement.Fullscreen => "Fullscreen", MediaPlacement.Screen => "In frame",
         MediaPlacement.Pip => "Picture in picture", MediaPlacement.Left => "Left half",
+        MediaPlacement.Margin => "With margin", MediaPlacement.Bleed => "Bleed",
         MediaPlacement.Right => "Right half", _ => "Free",
     };
     public static string Symbol(this MediaPlacement p) => p switch
     {
         MediaPlacement.Fullscreen => "rectangle.fill", MediaPlacement.Screen => "rectangle.inset.filled",
         MediaPlacement.Pip => "pip.fill", MediaPlacement.Left => "rectangle.lefthalf.filled",
+        MediaPlacement.Margin => "aspectratio", MediaPlacement.Bleed => "rectangle.dashed.badge.record",
         MediaPlacement.Right => "rectangle.righthalf.filled", _ => "hand.draw",
     };
 }

@@ -38,4 +38,12 @@ public class EditorTests
         Assert.Null(editor.Document.Masks);
         Assert.Equal(Selection.None, editor.Selection);
     }
+
+    // 16, 18 Camera layouts and placed media: the menus built from each kind name every value once.
+    [Fact]
+    public void LayoutAndPlacementMenusNameEachValueOnce()
+    {
+        Assert.Equal(Enum.GetValues<LayoutKind>().Length, Enum.GetValues<LayoutKind>().Select(k => k.Title()).Distinct().Count());
+        Assert.Equal(Enum.GetValues<MediaPlacement>().Length, Enum.GetValues<MediaPlacement>().Select(p => p.Title()).Distinct().Count());
+    }
 }

@@ -560,7 +560,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
         return Place(clip, placement, CopilotActions.Numbers(a, "box", 4), start, duration);
     }
 
-    // Put a prepared overlay clip in the cut: "fullscreen" zooms the layout under it for its run, "freeze" inserts a hold first and
+    // Put a prepared overlay clip in the cut: "fullscreen" hides the camera under it for its run, "freeze" inserts a hold first and
     // retimes the rest; "over" with a box (centre x, centre y, width, height as fractions) fits the clip there at its own aspect,
     // anything else fills the frame. The clip fades in and out on the top free track.
     GenerateOutcome Place(OverlayClip clip, string placement, double[]? box, double start, double duration)
@@ -574,7 +574,7 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
             // The end is taken a millisecond early so the last instant maps inside the run rather
             // than onto the next slice's start.
             double ss = map.ToSource(start), se = map.ToSource(Math.Min(Duration, start + duration) - 0.001);
-            // Any layout that overlaps the zoomed run is dropped, so only the new zoom governs it.
+            // Any layout that overlaps the run is dropped, so only the new Hide range governs it.
             // A layout that merely touches its edges is kept.
             doc.Layouts = (doc.Layouts ?? [])
                 .Where(l => l.End <= ss || l.Start >= se).Append(new LayoutRange { Start = ss, End = se, Kind = LayoutKind.Hide }).ToList();

@@ -726,7 +726,7 @@ internal sealed class EditorModel : IDisposable
                 NaturalSize = new Size(1920, 1080),
                 SourceDuration = c.Duration,
                 Volume = 0,
-                Placement = MediaPlacement.Custom,
+                Placement = MediaPlacement.Margin,
                 Corner = 0,
                 Shadow = 0,
                 KenBurns = false,
@@ -755,7 +755,7 @@ internal sealed class EditorModel : IDisposable
                 }
                 // A margin-placed clip is resized to the canvas aspect. Other placements keep
                 // their box.
-                var keepsFrame = media != null && media.Placement != MediaPlacement.Custom;
+                var keepsFrame = media != null && media.Placement != MediaPlacement.Margin;
                 Editor.UpdateOverlay(id, clip =>
                 {
                     clip.Content = OverlayContent.Of(source);
@@ -883,7 +883,7 @@ internal sealed class EditorModel : IDisposable
             {
                 // A still gets its own slow motion and an animated entry.
                 var still = media.Copy();
-                still.Placement = MediaPlacement.Custom;
+                still.Placement = MediaPlacement.Margin;
                 still.KenBurns = true;
                 clip.Content = OverlayContent.Of(still);
                 // Fit within 0.9 of the frame's height, keeping the picture's aspect.

@@ -27,7 +27,7 @@ internal sealed partial class OverlayPainter
         var unit = Math.Min(plan.Width, plan.Height);
         var fullscreen = media.Placement == Alletra.Core.MediaPlacement.Fullscreen;
         var radius = fullscreen ? 0
-            : media.Placement == Alletra.Core.MediaPlacement.Screen ? plan.Radius
+            : media.Placement == Alletra.Core.MediaPlacement.Bleed ? plan.Radius
             : media.Corner * unit;
 
         DrawAnimated(ds, box, op.Enter, op.Exit, Alletra.Core.LoopTransform.Identity, d =>
