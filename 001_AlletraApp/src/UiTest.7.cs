@@ -101,7 +101,7 @@ static partial class UiTest
         {
             try
             {
-                var kept = await UI.BrandLooks.KeepAsync(g[0], CancellationToken.None);
+                var kept = await BrandLooks.KeepAsync(g[0], CancellationToken.None);
                 Report($"locked {kept.Key} ({kept.Lock.Brand}): {kept.Folder}");
             }
             catch (Exception e) { Report("lockfrom FAILED: " + e.Message); }

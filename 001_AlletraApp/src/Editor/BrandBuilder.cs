@@ -2,6 +2,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using Alletra.App.Render;
+using Alletra.App.UI.BrandViews;
 using Alletra.Core;
 
 namespace Alletra.App.Editor;

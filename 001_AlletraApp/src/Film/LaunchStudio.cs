@@ -8,6 +8,7 @@ using Alletra.App.Claude;
 using Alletra.App.Editor;
 using Alletra.App.Interop;
 using Alletra.App.Recording;
+using Alletra.App.UI.BrandViews;
 using Alletra.Core;
 using Alletra.Core.Film;
 using Windows.Graphics.Imaging;

@@ -1,6 +1,7 @@
 using Alletra.Core;
 using Alletra.App.Theme;
 using Alletra.App.Recording;
+using Alletra.App.UI.Editor;
 using Alletra.App.UI.Onboarding;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

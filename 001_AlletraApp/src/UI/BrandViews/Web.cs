@@ -1,7 +1,7 @@
 using System.Net.Http;
 using System.Text;
 
-namespace Alletra.App;
+namespace Alletra.App.UI.BrandViews;
 
 /// <summary>A capped download of a public page or file; null for a failure, an error status or too large a body.</summary>
 internal static class Web

@@ -7,7 +7,7 @@ using Alletra.Core.Film;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
-namespace Alletra.App.UI;
+namespace Alletra.App.UI.Editor;
 
 using UI = Alletra.App.Theme.UI;
 
