@@ -189,6 +189,17 @@ public class AccountsTests
         Assert.False(string.IsNullOrEmpty(failed));
     }
 
+    // The start: OnLaunched's TeamProjectsHost.Wire takes a project link; signed out, it asks to sign in.
+    [Fact]
+    public async Task TheStartsWiringHandsAProjectLinkToTheTeamProjectsHost()
+    {
+        Environment.SetEnvironmentVariable("ALLETRA_SECRETS", Scratch("secrets.json"));
+        await Cloud.Shared.StartAsync();
+        TeamProjectsHost.Wire();
+        await DeepLinks.HandleAsync(new Uri($"alletra://project/{Guid.NewGuid()}"));
+        Assert.Equal("Sign in to open this project.", TeamProjectsHost.Error);
+    }
+
     // 39 alletra:// links: a join link hands its code, upper-cased, to whoever takes invitations.
     [Fact]
     public async Task JoinLinkHandsOnTheInviteCode()

@@ -29,6 +29,19 @@ public class EditorTests
         Assert.True(MediaImport.IsMedia("still.PNG"));
     }
 
+    // 4 Bring a video in: the video is copied into a new bundle that opens at its size; a kind not listed is refused.
+    [Fact]
+    public void ABroughtInVideoBecomesABundleThatOpens()
+    {
+        var video = Path.Combine(Scratch(), "Demo.MOV");
+        File.WriteAllBytes(video, [1, 2, 3]);
+        var made = ProjectFactory.FromVideo(video, Scratch(), 1280, 720);
+        var opened = ProjectBundle.Load(made.Folder);
+        Assert.Equal(("Demo", 1280), (opened.Document.Name, opened.Input.AreaWidth));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(opened.VideoPath));
+        Assert.Throws<NotSupportedException>(() => ProjectFactory.FromVideo(Path.ChangeExtension(video, ".webm"), Scratch(), 1, 1));
+    }
+
     // 11 Edit on the timeline: the go-to-time box takes seconds, m:ss, h:mm:ss and relative jumps.
     [Fact]
     public void TimecodeBoxParsesAbsoluteAndRelativeTimes()

@@ -144,6 +144,59 @@ public class CloudTests : IDisposable
         Assert.Equal("admin", CloudJson.Read<Invite>("""{"role":"Admin"}""")!.Role.Raw());
     }
 
+    // App job 30 (AccountPage): a new name is sent for your own row; Sign Out forgets the stored session.
+    [Fact]
+    public async Task Renaming_sends_the_name_and_signing_out_forgets_the_session()
+    {
+        var fake = new Fake((r, _) => r.RequestUri!.AbsolutePath switch
+        {
+            "/auth/v1/token" => Json(SessionJson("tok")),
+            "/rest/v1/profiles" => Json($$"""{"id":"{{Me}}","name":"Ann"}"""),
+            _ => Json("[]"),
+        });
+        var store = new MemorySessionStore();
+        var cloud = new Cloud(Client(fake, store));
+        var signedIn = new TaskCompletionSource();
+        cloud.SignInChanged += now => { if (now) signedIn.TrySetResult(); };
+        await cloud.SignInAsync("a@b.co", "pw");
+        await signedIn.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        await cloud.UpdateProfileAsync("Bea");
+        var rename = Assert.Single(fake.Seen, s => s.Request.Method == HttpMethod.Patch);
+        Assert.Equal($"/rest/v1/profiles?id=eq.{Me}&select=*", rename.Request.RequestUri!.PathAndQuery);
+        Assert.Equal("""{"name":"Bea"}""", rename.Body);
+
+        await cloud.SignOutAsync();
+        Assert.Null(store.Load());
+        Assert.False(cloud.IsSignedIn);
+    }
+
+    // App job 33 (LinksPage, StoragePage): turning a link off and restoring a trashed project send their
+    // asks, and the lists read back the server's rows.
+    [Fact]
+    public async Task Revoking_a_link_and_restoring_a_project_reread_the_lists()
+    {
+        Guid team = Guid.NewGuid(), link = Guid.NewGuid(), project = Guid.NewGuid();
+        var fake = new Fake((r, _) => r.RequestUri!.PathAndQuery switch
+        {
+            var q when q.StartsWith("/rest/v1/share_links") => Json($$"""[{"id":"{{link}}","token":"t1"}]"""),
+            var q when q.Contains("deleted_at=not.is.null") => Json($$"""[{"id":"{{project}}","name":"Intro"}]"""),
+            _ => Json("[]"),
+        });
+        var cloud = new Cloud(Client(fake)) { TeamId = team };
+
+        await cloud.RevokeLinkAsync(new ShareLink { Id = link });
+        await cloud.RestoreProjectAsync(project);
+
+        var revoke = Assert.Single(fake.Seen, s => s.Request.Method == HttpMethod.Patch);
+        Assert.Equal($"/rest/v1/share_links?id=eq.{link}&select=id", revoke.Request.RequestUri!.PathAndQuery);
+        Assert.Contains("\"revoked_at\":", revoke.Body);
+        var restore = Assert.Single(fake.Seen, s => s.Request.RequestUri!.AbsolutePath == "/rest/v1/rpc/restore_project");
+        Assert.Equal($$"""{"project_id":"{{project}}"}""", restore.Body);
+        Assert.Equal(link, Assert.Single(cloud.Links).Id);
+        Assert.Equal("Intro", Assert.Single(cloud.Trash).Name);
+    }
+
     // ───── job 7: sync, share links, link text ─────
 
     [Fact]
