@@ -87,7 +87,7 @@ public static class OnboardingFlow
         /// <summary>Go to the next step.</summary>
         Next,
 
-        /// <summary>Begin on welcome.</summary>
+        /// <summary>Begin on try: finish into the chosen way.</summary>
         Begin,
 
         /// <summary>The step has an unmet requirement and stays where it is.</summary>
@@ -101,7 +101,7 @@ public static class OnboardingFlow
     }
 
     /// <summary>
-    /// What the primary button does on a step: welcome begins, the intent step waits for an intent,
+    /// What the primary button does on a step: try begins, the intent step waits for an intent,
     /// a valid site not yet built starts the build, and the permission step asks for what is
     /// missing.
     /// </summary>
@@ -110,7 +110,7 @@ public static class OnboardingFlow
         string? site, bool permissionsOk) =>
         step switch
         {
-            OnboardingStep.Welcome => Advance.Begin,
+            OnboardingStep.Try => Advance.Begin,
             OnboardingStep.Intent => intent is null ? Advance.Stay : Advance.Next,
             OnboardingStep.Brand => !buildStarted && ValidSite(site)
                 ? Advance.BuildThenNext

@@ -43,6 +43,14 @@ public class AccountsTests
         Assert.Equal(3, permissions.Allowed);
     }
 
+    // 1 first-run onboarding: Welcome's button moves into the steps, and only Try's button begins.
+    [Fact]
+    public void OnboardingWelcomeMovesOnAndTryBegins()
+    {
+        Assert.Equal(OnboardingFlow.Advance.Next, OnboardingFlow.PrimaryAction(OnboardingStep.Welcome, null, false, null, false));
+        Assert.Equal(OnboardingFlow.Advance.Begin, OnboardingFlow.PrimaryAction(OnboardingStep.Try, MakeIntent.Record, false, null, true));
+    }
+
     // 2 library: "play last export" finds the newest export only while the file is still there.
     [Fact]
     public void LastExportIsRememberedUntilItsFileIsGone()
