@@ -204,6 +204,8 @@ public class App : Application, IXamlMetadataProvider {
         } else {
             Shell.ShowLibrary();
         }
+        // Once onboarding is done, the intro that Settings › Play Again asked for plays over the first screen.
+        if (!UI.Onboarding.OnboardingWindow.IsOpen) UI.Onboarding.AlletraIdent.PlayOnce("launch");
 
         // A link the app was launched with is handled once the first screen is up.
         var first = Accounts.DeepLinks.Find(string.Join(' ',

@@ -119,17 +119,19 @@ internal static class Dialogs
         error.Visibility = Visibility.Collapsed;
         Border go = null!;
         Runner act = null!;
+        // A join plays the intro once, the first time and again after Settings › Play Again.
+        async Task Accept(string c) { await cloud.AcceptInviteAsync(c); Onboarding.AlletraIdent.PlayOnce("teams"); }
         go = Primary("Join", () =>
         {
             // The code is passed untrimmed; only Cloud.InviteCodeLooksComplete decides whether it
             // is sent.
             var code = box.Text;
-            if (Cloud.InviteCodeLooksComplete(code)) act.Run(async () => await cloud.AcceptInviteAsync(code));
+            if (Cloud.InviteCodeLooksComplete(code)) act.Run(() => Accept(code));
         });
         act = new Runner(layer, go, error);
-        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) { e.Handled = true; var c = box.Text; if (Cloud.InviteCodeLooksComplete(c)) act.Run(async () => await cloud.AcceptInviteAsync(c)); } };
+        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) { e.Handled = true; var c = box.Text; if (Cloud.InviteCodeLooksComplete(c)) act.Run(() => Accept(c)); } };
         LastBox = box;
-        LastSubmit = () => { var c = box.Text; if (Cloud.InviteCodeLooksComplete(c)) act.Run(async () => await cloud.AcceptInviteAsync(c)); };
+        LastSubmit = () => { var c = box.Text; if (Cloud.InviteCodeLooksComplete(c)) act.Run(() => Accept(c)); };
         layer.Show(VStack(12, Text("Join a workspace", 16, Bold),
             Text("Enter the invite code a teammate sent you.", 12, null, Theme.Tokens.SecondaryText),
             field, error, Buttons(SecondaryButton("Cancel", layer.Close), go)), 380);

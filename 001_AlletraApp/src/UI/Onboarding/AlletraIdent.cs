@@ -55,6 +55,15 @@ internal sealed class AlletraIdent : Grid
         Settings.Set("ident." + key, true);
     }
 
+    /// <summary>Plays the ident once in a window of its own over what is on screen, while ShouldPlay allows it.</summary>
+    public static void PlayOnce(string key)
+    {
+        if (!ShouldPlay(key)) return;
+        var window = Theme.Windowing.Create("Alletra", 760, 580, 760, 580, resizable: false);
+        window.Content = new AlletraIdent(() => { MarkPlayed(key); window.Close(); });
+        Theme.Windowing.BringToFront(window);
+    }
+
     private readonly Action finished;
     private readonly StageView stage;
     private bool done;
