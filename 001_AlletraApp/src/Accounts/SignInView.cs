@@ -59,6 +59,9 @@ internal sealed class SignInView : Grid
 
     public event Action? Finished;
 
+    /// <summary>True on the new-password step, which stays until the password is saved.</summary>
+    public bool SettingPassword => stage == Stage.NewPassword;
+
     public SignInView(Alletra.Core.Cloud cloud, string? reason = null, Start start = Start.SignIn)
     {
         this.cloud = cloud;

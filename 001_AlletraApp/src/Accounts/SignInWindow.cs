@@ -17,12 +17,12 @@ internal static class SignInWindow
     /// <summary>Wired once at start-up: what a link does when no sign-in view is on screen.</summary>
     public static void WireLinks()
     {
-        DeepLinks.SignedInByLink += reset => { if (reset && view is null) Show(null, SignInView.Start.NewPassword); };
+        DeepLinks.SignedInByLink += reset => { if (reset && view is null && !UI.SettingsWindow.SigningIn) Show(null, SignInView.Start.NewPassword); };
         DeepLinks.InviteReceived += code => UI.SettingsWindow.ShowJoin(code);
         // With no sign-in view on screen, a link that failed opens the window with the reason.
-        DeepLinks.LinkFailed += message => { if (view is null) Show(message); };
-        // A reset link signs in first and then asks for the new-password step, which reopens the window.
-        Cloud.Shared.SignInChanged += now => { if (now) Close(); };
+        DeepLinks.LinkFailed += message => { if (view is null && !UI.SettingsWindow.SigningIn) Show(message); };
+        // Signing in closes the window, except on a reset link's new-password step, which Finished closes.
+        Cloud.Shared.SignInChanged += now => { if (now && view is not { SettingPassword: true }) Close(); };
     }
 
     /// <summary>Opens the window, or replaces what it shows, at the given start; reason replaces the

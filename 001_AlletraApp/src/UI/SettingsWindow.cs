@@ -102,6 +102,9 @@ internal sealed class SettingsWindow
     private Action? pendingAfterSignIn;
     private FrameworkElement? switcher;
 
+    /// <summary>True while the sign-in form is up inside Settings, which shows what a link did itself.</summary>
+    public static bool SigningIn => shared is { signingIn: true };
+
     public static void Show(SettingsSection? section = null)
     {
         // Only one Settings window exists. A second Show reuses it, switches section if one is
@@ -189,8 +192,9 @@ internal sealed class SettingsWindow
             // touching dead controls.
             if (closed) return;
             // Finishing sign-in only counts if this window started it. It then lands on People and
-            // runs the queued action once, after the new page is built.
-            if (now && signingIn)
+            // runs the queued action once, after the new page is built. A reset link's new-password
+            // step stays until the password is saved.
+            if (now && signingIn && signInLayer.Children[0] is not Alletra.App.Accounts.SignInView { SettingPassword: true })
             {
                 StopSignIn();
                 section = SettingsSection.People;
@@ -249,6 +253,8 @@ internal sealed class SettingsWindow
         if (cloud.IsSignedIn || signingIn) return;
         signingIn = true;
         var view = new Alletra.App.Accounts.SignInView(cloud);
+        // The saved-password line shows for a moment before the layer goes.
+        view.Finished += () => Onboarding.Kit.After(signInLayer.DispatcherQueue, 1500, StopSignIn);
         var back = SettingsChrome.IconButton("xmark", "Back to Settings", _ => StopSignIn());
         back.HorizontalAlignment = HorizontalAlignment.Right;
         back.VerticalAlignment = VerticalAlignment.Top;
