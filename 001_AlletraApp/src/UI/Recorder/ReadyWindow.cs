@@ -74,7 +74,7 @@ internal sealed class ReadyWindow
             words.Children.Add(UI.Wrap(UI.Text("Your plan's recording time ran out, so the recording stopped there. Upgrade to record longer takes.",
                 11.5, foreground: Tokens.SecondaryText)));
 
-        close = UI.Button(UI.Icon("xmark", 11), Close, Tokens.PrimaryAt(0.08), Tokens.PrimaryAt(0.14), 14, 28,
+        close = UI.Button(UI.Icon("xmark", 11), window.Close, Tokens.PrimaryAt(0.08), Tokens.PrimaryAt(0.14), 14, 28,
             new Thickness(8, 0, 8, 0), tooltip: "Close (the recording is kept)");
         close.Width = 28;
         close.VerticalAlignment = VerticalAlignment.Top;
@@ -103,7 +103,8 @@ internal sealed class ReadyWindow
         root.KeyDown += (_, e) => e.Handled = Key(e.Key);
         window.Content = root;
 
-        window.Hooks().Closed += (_, _) => Release();
+        // A plain close (X, Esc, the caption button) brings the library back; Close hands on without it.
+        window.Hooks().Closed += (_, _) => { if (!closed) Shell.LibraryComesBackIfAlone(); Release(); };
         Windowing.BringToFront(window);
     }
 
@@ -118,7 +119,7 @@ internal sealed class ReadyWindow
         switch (key)
         {
             case VirtualKey.Enter: Edit(); return true;
-            case VirtualKey.Escape: Close(); return true;
+            case VirtualKey.Escape: window.Close(); return true;
             case VirtualKey.Space:
                 if (player.PlaybackSession.PlaybackState == MediaPlaybackState.Playing) player.Pause(); else player.Play();
                 return true;
@@ -149,8 +150,8 @@ internal sealed class ReadyWindow
     void Close()
     {
         if (closed) return;
-        window.Close();
         Release();
+        window.Close();
     }
 
     void Release()
