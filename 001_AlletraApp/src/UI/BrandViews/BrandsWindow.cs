@@ -30,12 +30,12 @@ internal sealed class BrandsWindow
     public static void TestScroll(double y) => TestDetail?.ScrollTo(y);
     public static void TestBuild(string site) { Show(); shared?.Build(site); }
 
-    /// <summary>Opens the window (or brings it forward) on a brand: the one asked for, else the one
-    /// already shown, else the default. With no brand at all it opens on the new-brand sheet.</summary>
+    /// <summary>Opens the window on a brand: the one asked for, else the default. With no brand at all it
+    /// opens on the new-brand sheet. An open window is brought forward, and keeps its view unless a brand is asked for.</summary>
     public static void Show(string? brandId = null)
     {
         if (shared is not { closed: false }) shared = new BrandsWindow();
-        else Windowing.BringToFront(shared.window);
+        else { Windowing.BringToFront(shared.window); if (brandId is null) return; }
         var s = shared;
         s.Select(brandId ?? s.selected ?? Brands.DefaultId ?? Brands.All.FirstOrDefault()?.Id);
     }
