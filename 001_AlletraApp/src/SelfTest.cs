@@ -285,7 +285,7 @@ static class SelfTest
                 bundle.Document.Style.ClickVolume = 1.0;
 
                 var quiet = await RenderClips(ClickSound.None);
-                var played = await RenderClips(ClickSound.Soft);
+                var played = await RenderClips(ClickSound.Snap);
 
                 foreach (double at in new[] { 1.0, 2.0, 3.0 })
                 {

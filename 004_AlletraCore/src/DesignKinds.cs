@@ -41,4 +41,4 @@ public enum LayerKind { Text, Shape, Sticker, Backdrop, Progress, Effect, Video 
 public enum TemplateCategory { Slides, Titles, Intros, LowerThirds, Callouts, Social, Text, Effects, Shapes, Stickers, Extras }
 
 /// <summary>The easing of a motion key (MEaseMath.At); Hold steps at the end of the segment.</summary>
-public enum MEase { Linear, CubicOut, ExpoOut, InOut, BackOut, Spring, Gentle, Hold, In, Out, Smooth, OutBounce }
+public enum MEase { Linear, CubicOut, ExpoOut, InOut, Back, Spring, Gentle, Hold, In, Out, Smooth, OutBounce }

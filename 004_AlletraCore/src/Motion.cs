@@ -11,7 +11,7 @@ public static class MEaseMath
 			MEase.Linear => x, MEase.CubicOut => 1 - Math.Pow(1 - x, 3),
 			MEase.ExpoOut => x < 1 ? 1 - Math.Pow(2, -10 * x) : 1,
 			MEase.InOut => x < .5 ? 4 * x * x * x : 1 - Math.Pow(-2 * x + 2, 3) / 2,
-			MEase.BackOut => 1 + 2.4 * Math.Pow(x - 1, 3) + 1.4 * Math.Pow(x - 1, 2),
+			MEase.Back => 1 + 2.4 * Math.Pow(x - 1, 3) + 1.4 * Math.Pow(x - 1, 2),
 			MEase.Spring => 1 - Math.Exp(-7 * x) * Math.Cos(10.5 * x),
 			MEase.Gentle => 1 - Math.Exp(-8 * x) * (1 + 8 * x),
 			MEase.In => x * x * x, MEase.Out => Math.Sin(x * Math.PI / 2),

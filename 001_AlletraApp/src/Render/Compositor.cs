@@ -564,7 +564,7 @@ internal sealed class Compositor : IDisposable
                     var r = (float)(8.0 * scale / 1080);
                     using var shape = CanvasGeometry.CreateRoundedRectangle(ds, rect, r, r);
                     using (ds.CreateLayer(1, shape)) ds.DrawImage(lifted);
-                    // Blur and opaque masks continue here, so only the remaining kinds reach the
+                    // Blur and highlight masks continue here, so only the remaining kinds reach the
                     // outline.
                     continue;
                 }
@@ -897,7 +897,7 @@ internal sealed class Compositor : IDisposable
         CanvasRenderTarget bitmap;
         if (art is CursorArt.Touch or CursorArt.Pointer)
         {
-            // Click art is 128px and hold art 256px, each a centred circle with a margin for its
+            // Touch art is 128px and pointer art 256px, each a centred circle with a margin for its
             // stroke.
             bitmap = new CanvasRenderTarget(device, art == CursorArt.Touch ? 128 : 256, art == CursorArt.Touch ? 128 : 256, 96);
             using var ds = bitmap.CreateDrawingSession();

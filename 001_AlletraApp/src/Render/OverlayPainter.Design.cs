@@ -191,7 +191,7 @@ internal sealed partial class OverlayPainter
             using var geometry = ShapePath(d, layer.Shape, r, unit, layer.Corner);
             var outlineOnly = layer.Shape is Alletra.Core.ShapeKind.Ring or Alletra.Core.ShapeKind.Box or Alletra.Core.ShapeKind.Line
                 or Alletra.Core.ShapeKind.CurvedArrow or Alletra.Core.ShapeKind.Underline;
-            // Outline-only shapes get no fill, except a Frame that has no stroke and would
+            // Outline-only shapes get no fill, except a Box that has no stroke and would
             // otherwise draw nothing.
             if (brand.Resolve(layer.Fill).HasValue && (!outlineOnly || layer.Shape == Alletra.Core.ShapeKind.Box && layer.Stroke is null))
             {

@@ -317,7 +317,7 @@ sealed class KineticText
         {
             // OutBack overshoots, so the gap briefly goes negative and the brackets push past
             // their rest spot before settling.
-            double t2 = MEaseMath.At(MEase.BackOut, Math.Min(1, Math.Max(0, (t - accentAt) / 0.45)));
+            double t2 = MEaseMath.At(MEase.Back, Math.Min(1, Math.Max(0, (t - accentAt) / 0.45)));
             if (t2 > 0)
             {
                 double gap = (1 - t2) * px * 1.2;

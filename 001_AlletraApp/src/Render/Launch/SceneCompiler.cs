@@ -106,7 +106,7 @@ internal static class SceneCompiler
     static MNode Art(string key, double w, double h, Action<ArtContext, double, double> draw)
         => MNode.Art(key, w, h, (ctx, pw, ph, _) => draw(ctx, pw, ph));
 
-    static void Enter(MNode n, double at, double from = 0.08, MEase ease = MEase.BackOut, double d = 0.7)
+    static void Enter(MNode n, double at, double from = 0.08, MEase ease = MEase.Back, double d = 0.7)
     {
         double y = n.Y.Value(0);
         n.Y = MTrack.Move(y + from, y, at, d, ease);
@@ -501,10 +501,10 @@ internal static class SceneCompiler
             double fanOx = baseY + (i - (list.Count - 1) / 2.0) * 0.075;
             // Each card arrives 0.16 seconds after the previous one.
             double t0 = 0.35 + i * 0.16;
-            card.X = new MTrack([K(0, ox + 0.5), K(t0, ox + 0.5, MEase.Hold), K(t0 + 0.8, ox, MEase.BackOut)]);
-            card.Y = new MTrack([K(0, fanOx + 0.25), K(t0, fanOx + 0.25, MEase.Hold), K(t0 + 0.8, fanOx, MEase.BackOut)]);
+            card.X = new MTrack([K(0, ox + 0.5), K(t0, ox + 0.5, MEase.Hold), K(t0 + 0.8, ox, MEase.Back)]);
+            card.Y = new MTrack([K(0, fanOx + 0.25), K(t0, fanOx + 0.25, MEase.Hold), K(t0 + 0.8, fanOx, MEase.Back)]);
             // Cards tip from a fanned angle to a small tilt that grows with index, e.g. -4, -2, 0.
-            card.RotZ = new MTrack([K(0, ang), K(t0, ang, MEase.Hold), K(t0 + 0.8, -4 + i * 2, MEase.BackOut)]);
+            card.RotZ = new MTrack([K(0, ang), K(t0, ang, MEase.Hold), K(t0 + 0.8, -4 + i * 2, MEase.Back)]);
             card.RotY = new MTrack(c.Portrait ? 0 : -16);
             // Later cards sit slightly nearer in depth so they overlap the earlier ones.
             card.Z = new MTrack(-i * 0.05);
@@ -598,7 +598,7 @@ internal static class SceneCompiler
         var btn = MNode.Live(t => $"btn-{t >= pressAt && t < pressAt + 0.15}-{c.Look}-{title2}",
             0.34, 0.10, (ctx, pw, ph, _, t) => UIArt.Button(ctx, pw, ph, c.P, title2, t >= pressAt && t < pressAt + 0.15 ? 1 : 0));
         btn.At(w / 2 - 0.21, cardH / 2 - 0.05 - 0.05);
-        btn.Scale = new MTrack([K(pressAt, 1), K(pressAt + 0.08, 0.95, MEase.In), K(pressAt + 0.35, 1, MEase.BackOut)]);
+        btn.Scale = new MTrack([K(pressAt, 1), K(pressAt + 0.08, 0.95, MEase.In), K(pressAt + 0.35, 1, MEase.Back)]);
         nodes.Add(btn);
         // Same point as the button's position, so the cursor lands on the button.
         double cty = cardH / 2 - 0.05 - 0.05;
@@ -619,7 +619,7 @@ internal static class SceneCompiler
         // the ring and the live fields can never drift apart.
         var page = MNode.Group(nodes, w + 0.1, cardH + 0.1);
         // The whole form slides up and in as one piece at 0.1 seconds.
-        Enter(page, 0.1, 0.10, MEase.BackOut, 0.7);
+        Enter(page, 0.1, 0.10, MEase.Back, 0.7);
         var camNodes = new List<MNode> { page };
         // Ripples stay outside the page group and are placed in its coordinates; they assume the
         // page rests at the origin after Enter.
@@ -639,7 +639,7 @@ internal static class SceneCompiler
         cursor.Opacity = MTrack.Move(0, 1, 0.45, 0.2, MEase.In);
         // A brief squeeze at every click; keys come from the same times as the ripples so the two
         // stay in step.
-        cursor.Scale = new MTrack(rings.SelectMany(z => new[] { K(z.t - 0.06, 1, MEase.Hold), K(z.t, 0.86, MEase.In), K(z.t + 0.15, 1, MEase.BackOut) }));
+        cursor.Scale = new MTrack(rings.SelectMany(z => new[] { K(z.t - 0.06, 1, MEase.Hold), K(z.t, 0.86, MEase.In), K(z.t + 0.15, 1, MEase.Back) }));
         camNodes.Add(cursor);
         var cam = new MCamera { X = new MTrack(camX), Y = new MTrack(camY), Zoom = new MTrack(camZ) };
         return Graph(c, camNodes, cam);
@@ -722,7 +722,7 @@ internal static class SceneCompiler
             tile.At(x, y);
             // Scale in from the center, staggered by distance.
             double rad = Math.Sqrt(x * x + y * y), t0 = 0.4 + rad * 0.9;
-            tile.Scale = new MTrack([K(0, 0.3), K(t0, 0.3, MEase.Hold), K(t0 + 0.6, 1, MEase.BackOut)]);
+            tile.Scale = new MTrack([K(0, 0.3), K(t0, 0.3, MEase.Hold), K(t0 + 0.6, 1, MEase.Back)]);
             tile.Opacity = new MTrack([K(t0, 0), K(t0 + 0.2, 1, MEase.In)]);
             nodes.Add(tile);
         }
@@ -764,7 +764,7 @@ internal static class SceneCompiler
                 (ctx, pw, ph, _, t) => UIArt.StatCard(ctx, pw, ph, c.P, Shown(t), item.Value, null));
             if (c.Portrait) card.At(0, -0.12 + i * (ch + 0.04));
             else card.At((i - (n - 1) / 2.0) * (cw + 0.05), 0.12);
-            Enter(card, t0, 0.10, MEase.BackOut, 0.7);
+            Enter(card, t0, 0.10, MEase.Back, 0.7);
             cards.Add(card);
         }
         cards.Insert(0, TextNode(Text(c, Headline(c), 0.08), c.W * 0.86).At(0, c.Portrait ? -0.5 : -0.3));
@@ -807,9 +807,9 @@ internal static class SceneCompiler
         // The mark moves left so that it and the name together are centred.
         double groupW = 0.27 + nameW, gx = -groupW / 2 + 0.11;
         mark.X = new MTrack([K(0, 0), K(0.75, 0, MEase.Hold), K(1.25, gx, MEase.Out)]);
-        mark.Scale = new MTrack([K(0, 0.2), K(0.15, 0.2, MEase.Hold), K(0.8, 1, MEase.BackOut)]);
+        mark.Scale = new MTrack([K(0, 0.2), K(0.15, 0.2, MEase.Hold), K(0.8, 1, MEase.Back)]);
         mark.Opacity = MTrack.Move(0, 1, 0.15, 0.2, MEase.In);
-        mark.RotZ = new MTrack([K(0.15, -25), K(0.8, 0, MEase.BackOut)]);
+        mark.RotZ = new MTrack([K(0.15, -25), K(0.8, 0, MEase.Back)]);
         // The name sits just right of the mark, with 0.05 padding on each side.
         var nameNode = TextNode(nameText, nameW + 0.1, lines: 1).At(gx + 0.11 + 0.05 + nameW / 2 + 0.05, 0);
         // Glow pulse behind
@@ -920,7 +920,7 @@ internal static class SceneCompiler
                 // Cards start far out to alternating sides and fly in one after another.
                 card.X = new MTrack([K(0, fx), K(0.3 + delay, fx, MEase.Hold), K(1.2 + delay, layoutX, MEase.Smooth)]);
                 card.Y = new MTrack([K(0, fy), K(0.3 + delay, fy, MEase.Hold), K(1.2 + delay, layoutY, MEase.Smooth)]);
-                card.RotZ = new MTrack([K(0.3 + delay, i % 2 == 0 ? -18 : 14), K(1.3 + delay, 0, MEase.BackOut)]);
+                card.RotZ = new MTrack([K(0.3 + delay, i % 2 == 0 ? -18 : 14), K(1.3 + delay, 0, MEase.Back)]);
                 card.Z = new MTrack([K(0.3 + delay, -0.5), K(1.3 + delay, 0, MEase.Smooth)]);
                 // Cards fade out from 2.3 to 2.6 seconds as the full screen fades in beneath them.
                 card.Opacity = new MTrack([K(0.3 + delay, 0), K(0.55 + delay, 1, MEase.In), K(2.3, 1, MEase.Hold), K(2.6, 0, MEase.In)]);
@@ -1051,7 +1051,7 @@ internal static class SceneCompiler
                 });
             ring.At(layoutX, layoutY);
             ring.Opacity = new MTrack([K(t + 0.5, 0), K(t + 0.7, 1, MEase.In), K(t + typeTotal - 0.1, 1, MEase.Hold), K(t + typeTotal + 0.2, 0, MEase.In)]);
-            ring.Scale = new MTrack([K(t + 0.5, 1.06), K(t + 0.9, 1, MEase.BackOut)]);
+            ring.Scale = new MTrack([K(t + 0.5, 1.06), K(t + 0.9, 1, MEase.Back)]);
             ring.MotionBlur = false;
             nodes.Add(ring);
         }
@@ -1074,7 +1074,7 @@ internal static class SceneCompiler
         cursor.X = new MTrack(cursorX.Select(k => K(k.T, k.V + 0.015, k.Ease)));
         cursor.Y = new MTrack(cursorY.Select(k => K(k.T, k.V + 0.022, k.Ease)));
         cursor.Opacity = new MTrack([K(0.7, 0), K(0.9, 1, MEase.In), K(c.Duration - 0.6, 1, MEase.Hold), K(c.Duration - 0.3, 0)]);
-        cursor.Scale = new MTrack(pings.SelectMany(t => new[] { K(t - 0.06, 1, MEase.Hold), K(t, 0.85, MEase.In), K(t + 0.15, 1, MEase.BackOut) }));
+        cursor.Scale = new MTrack(pings.SelectMany(t => new[] { K(t - 0.06, 1, MEase.Hold), K(t, 0.85, MEase.In), K(t + 0.15, 1, MEase.Back) }));
         nodes.Add(cursor);
 
         if (c.Scene.Lines.Count > 0)
@@ -1098,7 +1098,7 @@ internal static class SceneCompiler
         var btn = Art($"cta-{title}-{c.Look}", cw, 0.11, (ctx, pw, ph) => UIArt.Button(ctx, pw, ph, c.P, title));
         btn.At(0, 0.10);
         // The button stays small and hidden until the headline settles, then pops in.
-        btn.Scale = new MTrack([K(0, 0.6), K(h.Settled, 0.6, MEase.Hold), K(h.Settled + 0.6, 1, MEase.BackOut)]);
+        btn.Scale = new MTrack([K(0, 0.6), K(h.Settled, 0.6, MEase.Hold), K(h.Settled + 0.6, 1, MEase.Back)]);
         btn.Opacity = MTrack.Move(0, 1, h.Settled, 0.2, MEase.In);
         nodes.Add(btn);
         if (c.Scene.Url.Length > 0)

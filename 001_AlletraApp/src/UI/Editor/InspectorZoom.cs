@@ -46,7 +46,7 @@ namespace Alletra.App.UI.Editor
                     (UIElement)UI.OptionCard(b, UI.Icon(ModeIcon(m), 15), ZoomModeInfo.Title(m),
                         () => Editing().Mode == m, () => Edit(z => z.Mode = m))));
 
-            // The focus frame exists only in Manual mode; the factory returns null for the other
+            // The focus frame exists only in Fixed mode; the factory returns null for the other
             // modes.
             var region = InspectorParts.Region(b,
                 () => Editing().Mode == ZoomMode.Fixed,
