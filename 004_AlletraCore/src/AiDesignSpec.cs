@@ -51,7 +51,7 @@ public static class AiComponentKinds
         AiComponentKind.LowerThird => TemplateCategory.LowerThirds,
         AiComponentKind.Callout => TemplateCategory.Callouts,
         AiComponentKind.Cta => TemplateCategory.Social,
-        _ => TemplateCategory.Titles,
+        _ => TemplateCategory.Title,
     };
 
     public static string Guidance(this AiComponentKind k) => k switch

@@ -17,7 +17,7 @@ public enum AiComponentKind
 public enum AiCreateMode
 {
     Design,
-    Image,
+    Images,
     Motion,
 }
 

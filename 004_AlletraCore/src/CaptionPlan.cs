@@ -12,27 +12,27 @@ public static class CaptionStyleInfo
     {
         CaptionStyle.Classic => "Classic",
         CaptionStyle.Karaoke => "Karaoke",
-        CaptionStyle.BoldPop => "Bold Pop",
+        CaptionStyle.BoldOutline => "Bold Pop",
         CaptionStyle.HighlightBox => "Highlight",
         CaptionStyle.Underline => "Underline",
-        CaptionStyle.Minimal => "Minimal",
+        CaptionStyle.Keynote => "Minimal",
         CaptionStyle.Neon => "Neon",
-        CaptionStyle.Typewriter => "Typewriter",
-        CaptionStyle.Subtitle => "Subtitle",
+        CaptionStyle.Retro => "Typewriter",
+        CaptionStyle.Pill => "Subtitle",
         _ => "Glass"
     };
 
     /// <summary>A sensible characters-per-line target, so captions break where they present well.</summary>
     public static int MaxCharacters(this CaptionStyle s) => s switch
     {
-        CaptionStyle.BoldPop => 16,
+        CaptionStyle.BoldOutline => 16,
         CaptionStyle.HighlightBox or CaptionStyle.Neon => 28,
-        CaptionStyle.Subtitle => 64,
+        CaptionStyle.Pill => 64,
         _ => 42
     };
 
     /// <summary>
-    /// Lowercases only the first letter of the enum name, so BoldPop becomes "boldPop" and
+    /// Lowercases only the first letter of the enum name, so BoldOutline becomes "boldOutline" and
     /// HighlightBox becomes "highlightBox". Renaming an enum member changes its stored text.
     /// </summary>
     public static string RawValue(this CaptionStyle s) => $"{char.ToLowerInvariant(s.ToString()[0])}{s.ToString()[1..]}";

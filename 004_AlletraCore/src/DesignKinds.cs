@@ -38,7 +38,7 @@ public enum EffectKind
 public enum LayerKind { Text, Shape, Sticker, Backdrop, Progress, Effect, Video }
 
 /// <summary>Browse categories; TemplateCategoryInfo.IsTemplate relies on the first six being the templates.</summary>
-public enum TemplateCategory { Slides, Titles, Intros, LowerThirds, Callouts, Social, Text, Effects, Shapes, Stickers, Extras }
+public enum TemplateCategory { Slides, Title, Intros, LowerThirds, Callouts, Social, Text, Effects, Shapes, Stickers, Extras }
 
 /// <summary>The easing of a motion key (MEaseMath.At); Hold steps at the end of the segment.</summary>
-public enum MEase { Linear, CubicOut, ExpoOut, InOut, Back, Spring, Gentle, Hold, In, Out, Smooth, OutBounce }
+public enum MEase { Linear, OutCubic, ExpoOut, InOut, Back, Spring, Gentle, Hold, In, Out, Smooth, OutBounce }

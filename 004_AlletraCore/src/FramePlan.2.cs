@@ -275,7 +275,7 @@ public sealed class FramePlanner
             // scale 1.6 it is 30 px wide with its hotspot centred.
             var dot = 30 * k * Style.CursorScale / 1.6;
             return new CursorPlan {
-                Art = Style.CursorType == CursorType.Touch ? CursorArt.Touch : CursorArt.Pointer,
+                Art = Style.CursorType == CursorType.Touch ? CursorArt.Click : CursorArt.Hold,
                 Position = p, Size = new Size(dot, dot), Hotspot = new Point(dot / 2, dot / 2),
                 Squish = squish, Alpha = alpha, Blur = blur, BlurAngle = angle };
         }

@@ -5,7 +5,7 @@ namespace Alletra.Core;
 
 public enum CaptionStyle
 {
-    Classic, Karaoke, BoldPop, HighlightBox, Underline, Minimal, Neon, Typewriter, Subtitle, Glass,
+    Classic, Karaoke, BoldOutline, HighlightBox, Underline, Keynote, Neon, Retro, Pill, Floating,
 }
 
 public enum CaptionPosition { Bottom, Center, Top }

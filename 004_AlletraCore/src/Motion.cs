@@ -8,7 +8,7 @@ public static class MEaseMath
 		x = Math.Min(1, Math.Max(0, x));
 		return ease switch
 		{
-			MEase.Linear => x, MEase.CubicOut => 1 - Math.Pow(1 - x, 3),
+			MEase.Linear => x, MEase.OutCubic => 1 - Math.Pow(1 - x, 3),
 			MEase.ExpoOut => x < 1 ? 1 - Math.Pow(2, -10 * x) : 1,
 			MEase.InOut => x < .5 ? 4 * x * x * x : 1 - Math.Pow(-2 * x + 2, 3) / 2,
 			MEase.Back => 1 + 2.4 * Math.Pow(x - 1, 3) + 1.4 * Math.Pow(x - 1, 2),

@@ -36,6 +36,6 @@ public enum ClickSound { None, Soft, Snap }
 public enum MotionPreset { Smooth }
 
 /// <summary>The artwork a planned cursor is drawn with (CursorPlan.Art).</summary>
-public enum CursorArt { Classic, White, Highlight, Touch, Pointer, Recorded }
+public enum CursorArt { Classic, White, Highlight, Click, Hold, Recorded }
 
 public enum SelectionKind { None, Clip, Zoom, Layout, Mask, Overlay, Audio }

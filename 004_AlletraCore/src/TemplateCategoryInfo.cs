@@ -9,7 +9,7 @@ public static class TemplateCategoryInfo
     public static string Title(this TemplateCategory c) => c switch
     {
         TemplateCategory.Slides => "Slides",
-        TemplateCategory.Titles => "Titles",
+        TemplateCategory.Title => "Titles",
         TemplateCategory.Intros => "Intros & Outros",
         TemplateCategory.LowerThirds => "Lower Thirds",
         TemplateCategory.Callouts => "Callouts",

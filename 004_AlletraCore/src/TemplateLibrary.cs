@@ -806,14 +806,14 @@ public static class TemplateLibrary
     {
         Titles =
         [
-            new OverlayTemplate("title.headline", "Headline", TemplateCategory.Titles,
+            new OverlayTemplate("title.headline", "Headline", TemplateCategory.Title,
                 D("title.headline", "Headline", "textformat.size", new[]
                 {
                     TitleCard(),
                     Txt("Make every frame count", R(0, 0, 1, 0.66), 0.105, "Title", FontWeightChoice.Heavy, color: "text", align: TextAlign.Center, animation: OverlayAnimation.Rise),
                     Txt("A quick tour of what's new", R(0.1, 0.68, 0.8, 0.3), 0.042, "Subtitle", FontWeightChoice.Medium, color: "muted", align: TextAlign.Center, animation: OverlayAnimation.Rise, delay: 0.12),
                 }), 4, size: new Size(1.4, 0.42), enter: OverlayAnimation.Rise, exit: OverlayAnimation.Fade, keywords: "heading big"),
-            new OverlayTemplate("title.kicker", "Kicker", TemplateCategory.Titles,
+            new OverlayTemplate("title.kicker", "Kicker", TemplateCategory.Title,
                 D("title.kicker", "Kicker", "tag", new[]
                 {
                     TitleCard(),
@@ -822,7 +822,7 @@ public static class TemplateLibrary
                     Txt("Auto zoom, rebuilt", R(0, 0.26, 1, 0.5), 0.100, "Title", FontWeightChoice.Heavy, align: TextAlign.Center, animation: OverlayAnimation.Rise, delay: 0.1),
                     Txt("Smoother. Smarter. Yours.", R(0.1, 0.76, 0.8, 0.24), 0.040, "Subtitle", FontWeightChoice.Medium, color: "muted", align: TextAlign.Center, animation: OverlayAnimation.Fade, delay: 0.22),
                 }), 4, size: new Size(1.3, 0.46), enter: OverlayAnimation.Rise, exit: OverlayAnimation.Fade, keywords: "label badge"),
-            new OverlayTemplate("title.editorial", "Editorial", TemplateCategory.Titles,
+            new OverlayTemplate("title.editorial", "Editorial", TemplateCategory.Title,
                 D("title.editorial", "Editorial", "book", new List<DesignLayer?>
                 {
                     TitleCard(),
@@ -830,20 +830,20 @@ public static class TemplateLibrary
                     Shp(ShapeKind.Line, R(0.42, 0.66, 0.16, 0.02), null, null, "accent", 0.004, animation: OverlayAnimation.Wipe, delay: 0.2),
                     Txt("A STORY IN THREE PARTS", R(0.1, 0.74, 0.8, 0.22), 0.028, "Subtitle", FontWeightChoice.Medium, color: "muted", align: TextAlign.Center, tracking: 0.3, animation: OverlayAnimation.Fade, delay: 0.3),
                 }), 4, size: new Size(1.3, 0.44), enter: OverlayAnimation.Fade, exit: OverlayAnimation.Fade, keywords: "serif elegant classy"),
-            new OverlayTemplate("title.gradient", "Gradient", TemplateCategory.Titles,
+            new OverlayTemplate("title.gradient", "Gradient", TemplateCategory.Title,
                 D("title.gradient", "Gradient", "paintbrush", new List<DesignLayer?>
                 {
                     TitleCard(),
                     Mod(Txt("Ship it faster", R(0, 0, 1, 1), 0.14, "Title", FontWeightChoice.Heavy, null, "text", TextAlign.Center, animation: OverlayAnimation.Pop), l => { l.Fill = "accent"; l.Fill2 = "#FF5FA2"; }),
                 }), 4, size: new Size(1.4, 0.36), enter: OverlayAnimation.Pop, exit: OverlayAnimation.Fade, keywords: "colorful"),
-            new OverlayTemplate("title.number", "Big Number", TemplateCategory.Titles,
+            new OverlayTemplate("title.number", "Big Number", TemplateCategory.Title,
                 D("title.number", "Big Number", "number", new[]
                 {
                     TitleCard(),
                     Txt("3×", R(0, 0, 1, 0.72), 0.30, "Number", FontWeightChoice.Heavy, null, "accent", TextAlign.Center, animation: OverlayAnimation.Pop),
                     Txt("faster exports", R(0, 0.72, 1, 0.28), 0.050, "Caption", FontWeightChoice.Semibold, color: "text", align: TextAlign.Center, animation: OverlayAnimation.Rise, delay: 0.15),
                 }), 4, size: new Size(1.1, 0.5), enter: OverlayAnimation.Pop, exit: OverlayAnimation.Fade, keywords: "stat metric"),
-            new OverlayTemplate("title.quote", "Quote", TemplateCategory.Titles,
+            new OverlayTemplate("title.quote", "Quote", TemplateCategory.Title,
                 D("title.quote", "Quote", "quote.opening", new List<DesignLayer?>
                 {
                     TitleCard(),

@@ -256,7 +256,7 @@ public class DocumentTests : IDisposable
         Assert.NotEqual("changed", template.Design.Layers[0].Text);
         Assert.Contains(template, TemplateLibrary.Items(TemplateCategory.LowerThirds));
         Assert.Contains(TemplateLibrary.Search("glass name"), t => t.Id == "lt.glass");
-        Assert.True(TemplateLibrary.Items(TemplateCategory.Titles).Count > 0);
+        Assert.True(TemplateLibrary.Items(TemplateCategory.Title).Count > 0);
         Assert.True(TemplateCategory.Social.IsTemplate());
         Assert.False(TemplateCategory.Text.IsTemplate());
     }
@@ -301,13 +301,13 @@ public class DocumentTests : IDisposable
     public void CaptionPlanMarksTheSpokenWord()
     {
         var doc = new ProjectDocument { Captions = [W("Hello", 1), W("there", 1.4), W("friend.", 1.8)] };
-        doc.Style.CaptionStyle = "boldPop";
+        doc.Style.CaptionStyle = "boldOutline";
         doc.Style.CaptionPosition = "top";
         var planner = new FramePlanner(doc, Input(), new TimeMap(TimeMap.Full(10)), 10);
         var caption = planner.Plan(1.5, 1920, 1080).Caption!;
         // Bold Pop lines hold 16 characters, so "friend." starts the next line.
         Assert.Equal(new[] { "Hello", "there" }, caption.Words);
-        Assert.Equal((1, CaptionStyle.BoldPop, CaptionPosition.Top), (caption.Active, caption.Style, caption.Position));
+        Assert.Equal((1, CaptionStyle.BoldOutline, CaptionPosition.Top), (caption.Active, caption.Style, caption.Position));
         Assert.Null(planner.Plan(5, 1920, 1080).Caption);
         Assert.Equal(CaptionStyle.Classic, CaptionStyleInfo.Parse("sparkly"));
     }

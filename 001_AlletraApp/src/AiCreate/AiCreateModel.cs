@@ -127,10 +127,10 @@ internal sealed class AiCreateModel
     /// all.
     /// </summary>
     public bool HasKey => TestImages is not null
-        || Mode != AiCreateMode.Image
+        || Mode != AiCreateMode.Images
         || Alletra.App.Claude.AiServices.Images.Plan(Alletra.App.Claude.AiServices.Integrations.PreferredImage).Count > 0;
     bool HasKeyOld =>
-        Mode != AiCreateMode.Image || Alletra.App.Claude.AiServices.Images.Plan(Alletra.App.Claude.AiServices.Integrations.PreferredImage).Count > 0;
+        Mode != AiCreateMode.Images || Alletra.App.Claude.AiServices.Images.Plan(Alletra.App.Claude.AiServices.Integrations.PreferredImage).Count > 0;
     /// <summary>
     /// A reference picture alone is enough to generate from, with an empty prompt.
     /// </summary>
@@ -168,7 +168,7 @@ internal sealed class AiCreateModel
 
     public void Generate(Alletra.App.Editor.EditorModel editor)
     {
-        var feature = Mode == AiCreateMode.Image ? Feature.Images : Mode == AiCreateMode.Design ? Feature.DesignLayers : Feature.MotionGraphic;
+        var feature = Mode == AiCreateMode.Images ? Feature.Images : Mode == AiCreateMode.Design ? Feature.DesignLayers : Feature.MotionGraphic;
         // Nothing is cleared or started when billing refuses, so the previous results stay on
         // screen.
         if (!CanGenerate || !Billing.Shared.Allows(feature)) return;
@@ -184,7 +184,7 @@ internal sealed class AiCreateModel
         // Motion and Images both expect two.
         Expected = mode == AiCreateMode.Design ? 3
             : mode == AiCreateMode.Motion ? 2 : 2;
-        SetStatus(mode == AiCreateMode.Design ? "Designing…" : mode == AiCreateMode.Image ? "Generating images…" : "Writing the animation…");
+        SetStatus(mode == AiCreateMode.Design ? "Designing…" : mode == AiCreateMode.Images ? "Generating images…" : "Writing the animation…");
 
         // Each run keeps its own source; a later run replaces the field, so Cancel only reaches
         // the newest one.
@@ -196,9 +196,9 @@ internal sealed class AiCreateModel
             try
             {
                 var token = source.Token;
-                await AiFeature.WithValueAsync<int>(mode == AiCreateMode.Image ? "images" : mode == AiCreateMode.Design ? "design_layers" : "motion_graphic", async () =>
+                await AiFeature.WithValueAsync<int>(mode == AiCreateMode.Images ? "images" : mode == AiCreateMode.Design ? "design_layers" : "motion_graphic", async () =>
                 {
-                    if (mode == AiCreateMode.Image) await MakeImages(prompt, token);
+                    if (mode == AiCreateMode.Images) await MakeImages(prompt, token);
                     else if (mode == AiCreateMode.Design)
                     {
                         var writer = new AiDesigner(Alletra.App.Claude.AiServices.Claude, editor.DesignPreviewer);

@@ -395,7 +395,7 @@ internal sealed class AiCreateWindow
         }
         if (model.Prompt.Length > 0 || model.Reference != null) column.Children.Add(Understood());
 
-        if (model.Mode == AiCreateMode.Image) column.Children.Add(ImageProviderBox());
+        if (model.Mode == AiCreateMode.Images) column.Children.Add(ImageProviderBox());
 
         if (model.Mode == AiCreateMode.Motion && !editing)
         {
@@ -566,7 +566,7 @@ internal sealed class AiCreateWindow
             // The tag only labels these modes for the Free tier. Nothing here blocks picking them.
             var tag = Billing.Current == Plan.Free ? " · Creator" : "";
             menu.Items.Add(Item("Editable: every word yours to change" + tag, () => { model.PickedMode = true; model.Mode = AiCreateMode.Design; }));
-            menu.Items.Add(Item("Picture: a generated image" + tag, () => { model.PickedMode = true; model.Mode = AiCreateMode.Image; }));
+            menu.Items.Add(Item("Picture: a generated image" + tag, () => { model.PickedMode = true; model.Mode = AiCreateMode.Images; }));
         });
         var line = UI.HStack(6, UI.Icon("sparkle", 10, new SolidColorBrush(AiColors.Blue)), what, UI.Text("·", 12, null, Tokens.TertiaryText), how);
         ToolTipService.SetToolTip(line, "What Alletra understood from your words. Click to change either.");

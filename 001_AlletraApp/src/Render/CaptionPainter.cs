@@ -91,7 +91,7 @@ internal sealed class CaptionPainter : IDisposable
         };
         // Frosted glass: the frame behind is blurred and clipped to the plaque's pill shape. It is
         // drawn before the plaque so the translucent fill sits on top of it.
-        if (caption.Style == CaptionStyle.Glass && behind is not null)
+        if (caption.Style == CaptionStyle.Floating && behind is not null)
         {
             var plaque = new Windows.Foundation.Rect(x, y, dest.Width, dest.Height);
             using var shape = CanvasGeometry.CreateRoundedRectangle(ds, plaque, (float)(plaque.Height / 2), (float)(plaque.Height / 2));
@@ -143,19 +143,19 @@ internal sealed class CaptionPainter : IDisposable
         // Karaoke reveals words up to and including the active one.
         var visible = c.Style == CaptionStyle.Karaoke ? c.Words.Take(c.Active + 1).ToList() : c.Words.ToList();
         if (visible.Count == 0) return null;
-        bool upper = c.Style == CaptionStyle.BoldPop;
+        bool upper = c.Style == CaptionStyle.BoldOutline;
         double fontSize = 44 * unit * (c.Style switch
         {
-            CaptionStyle.Minimal => 0.78, CaptionStyle.BoldPop => 1.35, _ => 1,
+            CaptionStyle.Keynote => 0.78, CaptionStyle.BoldOutline => 1.35, _ => 1,
         });
         var highlight = Hex(c.Highlight);
         var family = brandFamily
-                     ?? FontFamilyOf(c.Style == CaptionStyle.BoldPop ? FontChoice.Display : FontChoice.Sans);
+                     ?? FontFamilyOf(c.Style == CaptionStyle.BoldOutline ? FontChoice.Display : FontChoice.Sans);
         var weight = c.Style switch
         {
-            CaptionStyle.Minimal => Microsoft.UI.Text.FontWeights.Medium,
-            CaptionStyle.BoldPop => Microsoft.UI.Text.FontWeights.Black,
-            CaptionStyle.Typewriter => Microsoft.UI.Text.FontWeights.SemiBold,
+            CaptionStyle.Keynote => Microsoft.UI.Text.FontWeights.Medium,
+            CaptionStyle.BoldOutline => Microsoft.UI.Text.FontWeights.Black,
+            CaptionStyle.Retro => Microsoft.UI.Text.FontWeights.SemiBold,
             _ => Microsoft.UI.Text.FontWeights.Bold,
         };
         CanvasTextLayout MakeLayout(string content, double fz)
@@ -176,21 +176,21 @@ internal sealed class CaptionPainter : IDisposable
             var (start, len) = ranges[i];
             Color color = c.Style switch
             {
-                CaptionStyle.Subtitle or CaptionStyle.Glass =>
+                CaptionStyle.Pill or CaptionStyle.Floating =>
                     i == c.Active ? Color.FromArgb(255, 255, 255, 255)
                                  : Color.FromArgb((byte)(255 * (i < c.Active ? 0.78 : 0.45)), 255, 255, 255),
                 CaptionStyle.Classic => i <= c.Active ? highlight : Color.FromArgb(255, 255, 255, 255),
-                CaptionStyle.BoldPop => i == c.Active ? highlight : Color.FromArgb(255, 255, 255, 255),
-                CaptionStyle.Minimal => Color.FromArgb((byte)(255 * (i == c.Active ? 1.0 : 0.75)), 255, 255, 255),
+                CaptionStyle.BoldOutline => i == c.Active ? highlight : Color.FromArgb(255, 255, 255, 255),
+                CaptionStyle.Keynote => Color.FromArgb((byte)(255 * (i == c.Active ? 1.0 : 0.75)), 255, 255, 255),
                 CaptionStyle.Neon => i == c.Active
                     ? Color.FromArgb(255, 255, 255, 255)
                     : Hex(c.Highlight, 0.9),
                 _ => Color.FromArgb(255, 255, 255, 255),
             };
             layout.SetColor(start, len, color);
-            // The BoldPop active word is drawn 12% larger. This happens before the bounds are
+            // The BoldOutline active word is drawn 12% larger. This happens before the bounds are
             // measured, so the plaque accounts for it.
-            if (c.Style == CaptionStyle.BoldPop && i == c.Active)
+            if (c.Style == CaptionStyle.BoldOutline && i == c.Active)
                 layout.SetFontSize(start, len, (float)(fontSize * 1.12));
         }
         double textWidth = layout.LayoutBounds.Width, textHeight = layout.LayoutBounds.Height;
@@ -202,7 +202,7 @@ internal sealed class CaptionPainter : IDisposable
             using var single = MakeLayout(string.Join(' ', c.Words), fontSize);
             wrappedWidth = single.LayoutBounds.Width;
         }
-        double offset = (c.Style == CaptionStyle.Subtitle || c.Style == CaptionStyle.Glass) ? hPad * unit : vPad * unit;
+        double offset = (c.Style == CaptionStyle.Pill || c.Style == CaptionStyle.Floating) ? hPad * unit : vPad * unit;
         // Height never goes below 84 units, so short or small text still gets a full plaque.
         double rtHeight = Math.Max(84 * unit, textHeight + 36 * unit);
         double rtWidth = Math.Max(textWidth, wrappedWidth) + offset * 2;
@@ -214,11 +214,11 @@ internal sealed class CaptionPainter : IDisposable
 
         switch (c.Style)
         {
-            case CaptionStyle.Subtitle:
+            case CaptionStyle.Pill:
                 ds.FillRoundedRectangle(new Windows.Foundation.Rect(0, 0, rtWidth, rtHeight),
                     (float)(22 * unit), (float)(22 * unit), Color.FromArgb(198, 15, 15, 15));
                 break;
-            case CaptionStyle.Glass:
+            case CaptionStyle.Floating:
                 ds.FillRoundedRectangle(new Windows.Foundation.Rect(0, 0, rtWidth, rtHeight),
                     (float)(rtHeight / 2), (float)(rtHeight / 2), Color.FromArgb(40, 255, 255, 255));
                 ds.DrawRoundedRectangle(new Windows.Foundation.Rect(1, 1, rtWidth - 2, rtHeight - 2),
@@ -268,15 +268,15 @@ internal sealed class CaptionPainter : IDisposable
 
         switch (c.Style)
         {
-            case CaptionStyle.BoldPop:
-            case CaptionStyle.Typewriter:
+            case CaptionStyle.BoldOutline:
+            case CaptionStyle.Retro:
             {
                 // Hard outline traced from the glyph geometry.
                 using var geo = CanvasGeometry.CreateText(layout);
                 var previous = ds.Transform;
                 ds.Transform = Matrix3x2.CreateTranslation(origin) * previous;
                 ds.DrawGeometry(geo, Colors.Black,
-                    (float)(fontSize * (c.Style == CaptionStyle.BoldPop ? 0.14 : 0.09)),
+                    (float)(fontSize * (c.Style == CaptionStyle.BoldOutline ? 0.14 : 0.09)),
                     new CanvasStrokeStyle { LineJoin = CanvasLineJoin.Round,
                         StartCap = CanvasCapStyle.Round, EndCap = CanvasCapStyle.Round });
                 ds.Transform = previous;
@@ -288,7 +288,7 @@ internal sealed class CaptionPainter : IDisposable
             case CaptionStyle.Classic:
             case CaptionStyle.Karaoke:
             case CaptionStyle.HighlightBox:
-            case CaptionStyle.Minimal:
+            case CaptionStyle.Keynote:
             case CaptionStyle.Underline:
             {
                 using var sub = new CanvasCommandList(ds);

@@ -158,7 +158,7 @@ internal sealed class Compositor : IDisposable
         // Pinned blur masks, overlays that need the frame behind them, and bubble captions all
         // sample the mask-free frame. Composed is therefore only filled on frames that need it.
         if (plan.Masks.Any(m => m.Pinned && m.Kind == MaskKind.Blur) || OverlayPainter.NeedsFrameBehind(plan)
-            || plan.Caption?.Style == CaptionStyle.Glass)
+            || plan.Caption?.Style == CaptionStyle.Floating)
         {
             // Lower thirds float over the zoomed-away screen, so their pill needs the backdrop.
             composed ??= new CanvasRenderTarget(device, W, H, 96);
@@ -895,14 +895,14 @@ internal sealed class Compositor : IDisposable
     {
         if (arts.TryGetValue(art, out var cached)) return cached;
         CanvasRenderTarget bitmap;
-        if (art is CursorArt.Touch or CursorArt.Pointer)
+        if (art is CursorArt.Click or CursorArt.Hold)
         {
-            // Touch art is 128px and pointer art 256px, each a centred circle with a margin for its
+            // Click art is 128px and hold art 256px, each a centred circle with a margin for its
             // stroke.
-            bitmap = new CanvasRenderTarget(device, art == CursorArt.Touch ? 128 : 256, art == CursorArt.Touch ? 128 : 256, 96);
+            bitmap = new CanvasRenderTarget(device, art == CursorArt.Click ? 128 : 256, art == CursorArt.Click ? 128 : 256, 96);
             using var ds = bitmap.CreateDrawingSession();
             ds.Clear(Colors.Transparent);
-            if (art == CursorArt.Touch)
+            if (art == CursorArt.Click)
             {
                 ds.FillCircle(64, 64, 58, Color.FromArgb(140, 255, 255, 255));
                 ds.DrawCircle(64, 64, 58, Color.FromArgb(64, 0, 0, 0), 4);

@@ -341,7 +341,7 @@ sealed class KineticText
                 double x0 = ax0 - px * .20, baseline = baseY + px * .05;
                 // The reveal runs 30% past the stroke length so the curve is fully shown before
                 // the ease ends; the clip caps it.
-                double reveal = stroke * 1.3 * MEaseMath.At(MEase.CubicOut, t2);
+                double reveal = stroke * 1.3 * MEaseMath.At(MEase.OutCubic, t2);
                 using var line = new CanvasPathBuilder(ds);
                 line.BeginFigure((float)(x0 + px * .10), (float)(baseline + strokeW * .45));
                 line.AddCubicBezier(new Vector2((float)(x0 + stroke * .35), (float)(baseline + strokeW * .85)), new Vector2((float)(x0 + stroke * .70), (float)(baseline + strokeW * .05)),
@@ -416,7 +416,7 @@ sealed class KineticText
         int lastItem = SlotItems.Count - 1;
         // Each item gets 0.34 s; the roll to the next item finishes in the first 45% of that slot,
         // so a reel pauses on each item for about 0.19 s. The final item never rolls on.
-        double roll = current == lastItem ? 1 : MEaseMath.At(MEase.CubicOut, Math.Min(1, (since - current * 0.34) / (0.34 * 0.45)));
+        double roll = current == lastItem ? 1 : MEaseMath.At(MEase.OutCubic, Math.Min(1, (since - current * 0.34) / (0.34 * 0.45)));
         double rowH = px * 1.25;
         var window = new Rect(word.X - px * 0.2, baseline - px * 0.83, word.Width + px * 0.6, rowH);
         double fade = Math.Min(1, Math.Max(0, (t - Start) / 0.2));

@@ -431,7 +431,7 @@ internal sealed class TemplateTile : StackPanel
         // The preview loops over the first 3 s of a template (4 s for titles), or its whole
         // duration if shorter, plus 0.4 s. For example, a 10 s title loops every 4.4 s and a 2 s
         // clip every 2.4 s.
-        var span = Math.Min(template.Duration, template.Category == TemplateCategory.Titles ? 4.0 : 3.0) + 0.4;
+        var span = Math.Min(template.Duration, template.Category == TemplateCategory.Title ? 4.0 : 3.0) + 0.4;
         // Time is measured from hover start, so each new hover restarts the loop at zero.
         var time = (DateTime.UtcNow - hoverStart).TotalSeconds % span;
         try

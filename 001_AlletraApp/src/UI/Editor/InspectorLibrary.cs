@@ -87,10 +87,10 @@ internal static class InspectorLibrary
     {
         // Titles get their own gallery below, so they're left out of the template list.
         var found = TemplateLibrary.Search(query)
-            .Where(t => TemplateCategoryInfo.IsTemplate(t.Category) && t.Category != TemplateCategory.Titles
+            .Where(t => TemplateCategoryInfo.IsTemplate(t.Category) && t.Category != TemplateCategory.Title
                 && (category == null || t.Category == category)).ToList();
         // Title looks show only with no filter or the Title filter chosen.
-        var titles = category is null or TemplateCategory.Titles ? TitleStyle.Search(query) : Array.Empty<TitleStyle>();
+        var titles = category is null or TemplateCategory.Title ? TitleStyle.Search(query) : Array.Empty<TitleStyle>();
         // The scene gallery leads only when nothing is searched or filtered.
         var stack = UI.VStack(14);
         // With an active search or filter the scene gallery is left out entirely, even if it would
@@ -108,7 +108,7 @@ internal static class InspectorLibrary
         {
             // Title has no tile section of its own; its slot in the category order holds the title
             // gallery, so title looks appear at that point in the list.
-            if (c == TemplateCategory.Titles)
+            if (c == TemplateCategory.Title)
             {
                 if (titles.Count > 0) stack.Children.Add(TitleGallery.Build(model, titles));
                 continue;
