@@ -33,7 +33,7 @@ public static class AiUnderstand
     public static AiCreateMode GuessMode(string prompt, AiComponentKind kind)
     {
         var p = prompt.ToLowerInvariant();
-        // Image words beat motion words, so "animated illustration" is Image mode.
+        // Image words beat motion words, so "animated illustration" is Images mode.
         if (Has(p, "photo", "picture", "image of", "illustration", "painting", "realistic")) return AiCreateMode.Images;
         if (Has(p, "stomp", "kinetic", "on the beat", "animat", "moving", "reveal", "morph", "drawing itself", "counter", "chart", "grows", "spins", "logo")
             || kind == AiComponentKind.Graphic) return AiCreateMode.Motion;

@@ -155,7 +155,7 @@ internal sealed class Compositor : IDisposable
         }
         var frame = ds; // where the body lands: the mask-free frame when something needs it behind
         CanvasDrawingSession? composedTarget = null;
-        // Pinned blur masks, overlays that need the frame behind them, and bubble captions all
+        // Pinned blur masks, overlays that need the frame behind them, and floating captions all
         // sample the mask-free frame. Composed is therefore only filled on frames that need it.
         if (plan.Masks.Any(m => m.Pinned && m.Kind == MaskKind.Blur) || OverlayPainter.NeedsFrameBehind(plan)
             || plan.Caption?.Style == CaptionStyle.Floating)

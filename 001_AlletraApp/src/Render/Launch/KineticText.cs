@@ -315,7 +315,7 @@ sealed class KineticText
         // Brackets close in on the accent words.
         if (Brackets)
         {
-            // OutBack overshoots, so the gap briefly goes negative and the brackets push past
+            // Back overshoots, so the gap briefly goes negative and the brackets push past
             // their rest spot before settling.
             double t2 = MEaseMath.At(MEase.Back, Math.Min(1, Math.Max(0, (t - accentAt) / 0.45)));
             if (t2 > 0)

@@ -300,8 +300,8 @@ internal static class InspectorCamera
         for (var p = 0; p < 9; p++)
         {
             var position = (CameraPosition)p;
-            // With includesCenter false the Middle cell gets no tap handler and a clear dot, so it
-            // can't be picked. It is still painted selected if get() already returns Middle.
+            // With includesCenter false the Center cell gets no tap handler and a clear dot, so it
+            // can't be picked. It is still painted selected if get() already returns Center.
             var active = includesCenter || position != CameraPosition.Center;
             var dot = new Border
             {

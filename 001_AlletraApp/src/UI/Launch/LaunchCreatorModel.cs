@@ -471,7 +471,7 @@ internal sealed class LaunchCreatorModel
     /// <summary>On OUR key, usage is bought credits; on their own key, the Launch Film is monthly.</summary>
     public static bool OnOwnKeys
     {
-        // No router or no routes counts as the user's own keys. Only a first route of Quiver
+        // No router or no routes counts as the user's own keys. Only a first route of Alletra
         // counts as ours.
         get { var r = AiServices.Router?.Routes(); return r is not { Count: > 0 } || r[0] != ClaudeRoute.Alletra; }
     }

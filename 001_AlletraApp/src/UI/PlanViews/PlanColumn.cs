@@ -14,7 +14,7 @@ using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 namespace Alletra.App.UI.PlanViews;
 
 /// One plan's card: price, billing line, action and highlights.
-/// Pro and Teams pick their workspace in the card itself.
+/// Pro and Team pick their workspace in the card itself.
 internal sealed class PlanColumn : Grid
 {
     private readonly Plan plan;
@@ -36,11 +36,11 @@ internal sealed class PlanColumn : Grid
         // Only a shared team the user can manage is preselected; a personal team or a role without
         // manage rights leaves this null.
         Guid? managedTeam = cloud.Team is { Personal: false } team && cloud.Roles.TryGetValue(team.Id, out var role) && TeamRoleInfo.CanManage(role) ? team.Id : null;
-        // Teams falls back to the first manageable shared team, or null when there is none, which
-        // means a new workspace. Pro with null means the personal space; Free and Plus never
+        // Team falls back to the first manageable shared team, or null when there is none, which
+        // means a new workspace. Pro with null means the personal space; Free and Creator never
         // target a workspace.
         target = plan switch { Plan.Team => managedTeam ?? Teams.FirstOrDefault()?.Id, Plan.Pro => managedTeam, _ => null };
-        // The seat count never starts below the Teams minimum, even when the target's billing
+        // The seat count never starts below the Team minimum, even when the target's billing
         // reports fewer seats, and starts at that minimum when there is no status.
         seats = Math.Max(PlanInfo.Seats(Plan.Team), TargetStatus?.Seats ?? PlanInfo.Seats(Plan.Team));
         // Pro is the highlighted card: a stronger background, a thicker border
@@ -185,7 +185,7 @@ internal sealed class PlanColumn : Grid
         Grid.SetRow(group, 1);
         layout.Children.Add(group);
 
-        // The workspace picker needs a signed-in account because it lists the user's teams; Plus
+        // The workspace picker needs a signed-in account because it lists the user's teams; Creator
         // never targets a workspace.
         if (plan != Plan.Creator && cloud.IsSignedIn) group.Children.Add(WorkspacePicker());
         if (plan == Plan.Team && target is null && cloud.IsSignedIn)
@@ -195,8 +195,8 @@ internal sealed class PlanColumn : Grid
             group.Children.Add(field);
         }
 
-        // Seats can be set only when buying Teams for a new workspace or for one not already on
-        // Teams. For example, with a minimum of 5 and 8 chosen, the label adds 3 times the
+        // Seats can be set only when buying Team for a new workspace or for one not already on
+        // Team. For example, with a minimum of 5 and 8 chosen, the label adds 3 times the
         // per-seat price.
         if (plan == Plan.Team && (target is null || TargetPlan != Plan.Team))
             group.Children.Add(PlanKit.Stepper(() => seats, v => seats = v, PlanInfo.Seats(plan), 200, n =>
@@ -229,8 +229,8 @@ internal sealed class PlanColumn : Grid
 
     /// <summary>
     /// With a chosen workspace, its status counts only when the loaded workspace billing belongs to
-    /// that same team; otherwise it is null. With no workspace, Pro and Plus fall back to personal
-    /// billing, while Teams gets null because a new workspace has no billing yet.
+    /// that same team; otherwise it is null. With no workspace, Pro and Creator fall back to personal
+    /// billing, while Team gets null because a new workspace has no billing yet.
     /// </summary>
     private BillingStatus? TargetStatus => target is { } team
         ? billing.Workspace is { } status && status.Team == team ? status : null
@@ -294,7 +294,7 @@ internal sealed class PlanColumn : Grid
         // A local copy lets the new team id be used for this checkout even if the field changes
         // later.
         var target = this.target;
-        // Teams without a chosen workspace gets a new one first, then is charged per seat.
+        // Team without a chosen workspace gets a new one first, then is charged per seat.
         if (plan == Plan.Team && target is null)
         {
             var name = newName.Trim();
