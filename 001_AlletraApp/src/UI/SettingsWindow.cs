@@ -193,8 +193,8 @@ internal sealed class SettingsWindow
             // touching dead controls.
             if (closed) return;
             // Finishing sign-in only counts if this window started it. It then lands on People and
-            // runs the queued action once, after the new page is built. A reset link's new-password
-            // step stays until the password is saved.
+            // runs the queued action once, after the new page is built.
+            // A reset link's new-password step stays until the password is saved.
             if (now && signingIn && signInLayer.Children[0] is not Alletra.App.Accounts.SignInView { SettingPassword: true })
             {
                 StopSignIn();

@@ -119,8 +119,8 @@ public static class DeskLoop
             if (pause is not null) return new Result(pause, turns, Stopped: true);
             turns++;
 
-            // The tool-choice object names finish; the turn limit and deadline are checked only
-            // between turns, while cancellation also ends this call.
+            // The tool-choice object names finish; the turn limit, deadline and cancellation are
+            // checked between turns, and cancellation also ends this call.
             var reply = await o.Claude.CallAsync(o.Purpose, o.Model, o.System,
                 Prepared(messages), o.Tools,
                 new { name = "finish" }, o.MaxTokens, cacheSystem: true, timeoutSec: 600, cancel: o.Cancel);
