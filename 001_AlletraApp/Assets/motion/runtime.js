@@ -1082,7 +1082,7 @@
   };
   // With the Stomp switch each hit's intensity follows the music's strength there (M.music.strength, 30 values a second).
   const strength = (t) => {
-    const a = (window.MZ_FX || {}).stomp && M.music.strength;
+    const a = FX.stomp && M.music.strength;
     return a && a.length ? 0.5 + a[clamp(Math.round(t * 30), 0, a.length - 1)] : 1;
   };
   const STOMP = ["slam", "giant", "card", "outline", "pop", "smear", "invert", "stack"];

@@ -87,9 +87,10 @@ internal static class FilmAgent
         {
             result = await DeskLoop.RunAsync(desk, [ClaudeContent.Text(ask)]);
             turns += result.Turns;
-            // THE GATE: a desk that ends itself, with finish or a DONE reply, runs the check and goes back with its problems.
+            // THE GATE: a desk that ends itself, with finish or a DONE reply, runs the check and goes back with its problems;
+            // finish has already passed the same check inside the desk.
             if (result.Stopped && !result.Text.Contains("DONE", StringComparison.Ordinal)) break;
-            var (clean, problems) = await Check(dir, input.Length, looked, cancel);
+            var (clean, problems) = result.Stopped ? await Check(dir, input.Length, looked, cancel) : (true, "");
             if (!clean) ask = "Back at your desk, film.js as you left it. You can't finish yet — the gate isn't met:\n" + problems;
             else if (DirectorFlags.ShowcaseFinishToBar && reviews < 2 && await Review(dir, cancel) is { } notes)
                 ask = $"Back at your desk, film.js as you left it. CREATIVE REVIEW {++reviews} of 2 — the cut doesn't hold up yet. Address these notes, most important first, then check again:\n" + notes;
