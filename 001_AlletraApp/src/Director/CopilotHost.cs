@@ -599,9 +599,9 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
         clip.Enter = OverlayAnimation.Fade; clip.Exit = OverlayAnimation.Fade;
         if (placement == "over" && box is { Length: 4 })
         {
-            // The asked-for frame: width kept between 45% and 90% of the screen, height from the clip's own aspect, and the
-            // centre pulled in so the clip stays 2% clear of the edges.
-            double w = Math.Max(0.45, Math.Min(0.9, box[2])), h = Math.Min(w * canvasAspect / aspect, Math.Max(box[3], w * canvasAspect / aspect));
+            // The asked-for frame: width kept between 45% and 90% of the screen, height from the clip's own aspect but no taller
+            // than asked, and the centre pulled in so the clip stays 2% clear of the edges.
+            double w = Math.Max(0.45, Math.Min(0.9, box[2])), h = Math.Min(w * canvasAspect / aspect, box[3]);
             // These are half the width and half the height as screen fractions. For the 4:3
             // example, hw = 1.333 × 0.8 / 1.778 / 2 = 0.3 and hh = 0.4, so the centre x is held to
             // [0.32, 0.68] and the centre y to [0.42, 0.58].
