@@ -887,7 +887,7 @@ internal sealed class EditorModel : IDisposable
                 still.KenBurns = true;
                 clip.Content = OverlayContent.Of(still);
                 // Fit within 0.9 of the frame's height, keeping the picture's aspect.
-                clip.Size = new Size(0.9, 0.9 * media.NaturalSize.Height / Math.Max(media.NaturalSize.Width, 1));
+                clip.Size = new Size(0.9 * Math.Min(1, media.NaturalSize.Width / Math.Max(media.NaturalSize.Height, 1)), 0.9 * Math.Min(1, media.NaturalSize.Height / Math.Max(media.NaturalSize.Width, 1)));
                 clip.Enter = OverlayAnimation.Zoom;
             }
             InsertOverlay(clip);
