@@ -154,7 +154,9 @@ public static partial class MotionDirector
                 await Polish(run, b, music, folder, energy, stillSet, first, n => code = n, () => code, cancel);
                 if (!kept)
                 {
-                    var again = await FilmChecks.Stills(folder, cancel);
+                    FilmChecks.StillSet? again = null;
+                    try { again = await FilmChecks.Stills(folder, cancel); }
+                    catch (Exception ex) when (ex is InvalidOperationException or TimeoutException) { } // no stills: the second round is skipped
                     if (again?.Frames is { Count: > 0 })
                     {
                         var (second, secondKept) = await DesignCritic(run, folder, again, b, code, 2, cancel);
