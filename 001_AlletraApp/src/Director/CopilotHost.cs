@@ -224,7 +224,11 @@ internal sealed class CopilotHost : ICopilotHost, ICoachHost, IIdeasHost
 
     public async Task ReviseFilmAsync(string request, (double, double) range, double moment, Action<string> progress, CancellationToken cancel)
         => await Film.MotionDirector.Revise(Folder, request, range, moment, screens: null, progress, cancel);
-    public void UndoFilmChange() => Film.MotionDirector.UndoLastChange(Folder);
+    public void UndoFilmChange()
+    {
+        try { Film.MotionDirector.UndoLastChange(Folder); }
+        catch (IOException ex) { CrashLog.Write("undoing a film change", ex, Folder); } // the kept version stays for another try
+    }
     // The video changed on disk: make the editor re-read it.
     public Task ReloadVideoAsync()
     {

@@ -100,6 +100,7 @@ public static partial class MotionDirector
 
     static void Restore(string project, string folder)
     {
+        var failed = false;
         foreach (var relative in VersionedFiles)
         {
             var kept = Path.Combine(folder, Path.GetFileName(relative));
@@ -111,9 +112,10 @@ public static partial class MotionDirector
                 else if (File.Exists(target)) File.Delete(target);
                 CopyAny(kept, target);
             }
-            catch (IOException) { }
+            catch (IOException) { failed = true; }
         }
         try { File.Delete(Path.Combine(project, "thumbnail.jpg")); } catch (IOException) { }
+        if (failed) throw new IOException("Some files of the kept version couldn't be restored; the kept version is still there.");
     }
 
     static string MoviePath(string project)
@@ -378,8 +380,12 @@ public static partial class MotionDirector
         }
         catch
         {
-            Restore(project, kept);
-            try { Directory.Delete(kept, true); } catch (IOException) { }
+            try
+            {
+                Restore(project, kept);
+                Directory.Delete(kept, true);
+            }
+            catch (IOException) { }
             throw;
         }
     }
