@@ -43,9 +43,9 @@ internal static class ScreenImage
                 InterpolationMode = BitmapInterpolationMode.Fant,
             };
             // Straight alpha and no color management return the stored bytes as they are. EXIF
-            // orientation is applied, so the width and height below refer to the unrotated decoder
-            // values.
-            var pixels = await decoder.GetPixelDataAsync(BitmapPixelFormat.Rgba8, BitmapAlphaMode.Straight, transform, ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
+            // orientation is ignored, so the buffer matches the unrotated decoder width and height
+            // below.
+            var pixels = await decoder.GetPixelDataAsync(BitmapPixelFormat.Rgba8, BitmapAlphaMode.Straight, transform, ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.DoNotColorManage);
             // The reported size must match the buffer. It is the scaled size when a transform was
             // applied and the native size otherwise.
             var width = (int)(ratio >= 0.999 ? decoder.PixelWidth : transform.ScaledWidth);
