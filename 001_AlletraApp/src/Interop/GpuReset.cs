@@ -86,7 +86,9 @@ internal static class GpuReset
         {
             // On success the call does not return; on failure the app quits instead, so it never
             // keeps running on a dead device after the user said yes.
-            AppInstance.Restart("");
+            var reason = AppInstance.Restart("");
+            CrashLog.Write("restarting after a graphics reset", new InvalidOperationException(reason.ToString()));
+            Shell.Quit();
         }
         catch (Exception e)
         {
