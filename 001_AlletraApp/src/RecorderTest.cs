@@ -430,8 +430,8 @@ static class RecorderTest
             using var stream = File.Create(file);
             var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream.AsRandomAccessStream());
             // The pixels from RenderTargetBitmap are BGRA8 premultiplied, so the encoder is told
-            // the same layout; the size must match the w and h passed to RenderAsync.
-            encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)w, (uint)h,
+            // the same layout; the size must match the pixel size the render target reports.
+            encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)rtb.PixelWidth, (uint)rtb.PixelHeight,
                 96, 96, pixels.ToArray());
             await encoder.FlushAsync();
             say($"rec {path} {w}x{h} -> {file}");
