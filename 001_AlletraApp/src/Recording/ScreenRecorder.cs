@@ -265,7 +265,7 @@ internal sealed class ScreenRecorder : IAsyncDisposable
 
             gfx.WithContext(ctx =>
             {
-                if (crop is Box b) 
+                if (crop is Box b && b.Right <= cs.Width && b.Bottom <= cs.Height) 
                     ctx.CopySubresourceRegion(texture, 0, 0, 0, 0, src, 0, b);
                 else if (cs.Width >= Width && cs.Height >= Height) 
                     ctx.CopySubresourceRegion(texture, 0, 0, 0, 0, src, 0, new Box(0, 0, 0, Width, Height, 1));
@@ -317,6 +317,7 @@ internal sealed class ScreenRecorder : IAsyncDisposable
                 double want = count / (double)FrameRate, endAt = EndAt;
                 // EndAt is NaN until StopAsync sets it. After that, slots past the stop time are
                 // never written.
+                if (stopping && double.IsNaN(endAt)) Volatile.Write(ref endAtField, endAt = clock.MapClamped(Native.Now()) - t0);
                 if (!double.IsNaN(endAt) && want > endAt) return;
 
                 // Hold each slot until the clock is CaptureLatency past it, so frames that arrive
