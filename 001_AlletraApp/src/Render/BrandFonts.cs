@@ -44,8 +44,9 @@ internal static class BrandFonts
             : Editor.Brands.Store.PathOf(profile, file?.File);
         if (path is null || !File.Exists(path)) return null;
         // A file whose family name can't be read resolves to nothing.
-        if (FamilyOf(path) is null) return null;
-        return new Uri(path).AbsoluteUri + "#" + name;
+        var registered = FamilyOf(path);
+        if (registered is null) return null;
+        return new Uri(path).AbsoluteUri + "#" + registered;
     }
 
     /// The family name a font file registers itself under — what a #fragment must match.
