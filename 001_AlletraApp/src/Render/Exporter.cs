@@ -164,6 +164,7 @@ internal sealed class Exporter
 			// 1920 stereo frames is 40 ms at 48 kHz, or 7680 bytes once converted to PCM.
 			var mixBuffer = new float[1920 * 2];
 			bool ended = false;
+			Exception? frameError = null;
 			TypedEventHandler<MediaStreamSource, MediaStreamSourceSampleRequestedEventArgs> onSample = async (s, e) =>
 			{
 				var request = e.Request;
@@ -251,7 +252,7 @@ internal sealed class Exporter
 				catch (OperationCanceledException) { request.Sample = null; }
 				catch (Exception x)
 				{
-					if (!ended && !cancel.IsCancellationRequested) CrashLog.Write("export frame", x);
+					if (!ended && !cancel.IsCancellationRequested) { CrashLog.Write("export frame", x); frameError ??= x; }
 					try { request.Sample = null; } catch { }
 				}
 				finally { deferral.Complete(); }
@@ -286,6 +287,7 @@ internal sealed class Exporter
 				// Cancellation that lands after the transcode finishes still stops the partial
 				// file from replacing the output.
 				cancel.ThrowIfCancellationRequested();
+				if (frameError != null) throw new InvalidOperationException("Export stopped while producing a frame.", frameError);
 				Commit(part, outputPath);
 			}
 			finally
