@@ -324,6 +324,7 @@ sealed class KineticText
                 double post = Math.Min(1, t2 * 2);
                 var open = LayoutOf(ds, "[", px);
                 var close = LayoutOf(ds, "]", px);
+                open = LayoutOf(ds, "[", px);
                 float obl2 = open.LineMetrics.Length > 0 ? open.LineMetrics[0].Baseline : (float)ascent;
                 double bracketY = baseY - px * .12 - obl2;
                 ds.DrawTextLayout(open, (float)(ax0 - open.LayoutBounds.Width - px * .12 - gap), (float)bracketY, Cx.With(Accent, post));
@@ -372,6 +373,7 @@ sealed class KineticText
             // Untouched lines after the caret is placed are skipped, but the first line is still
             // laid out so the caret has a position before typing starts.
             if (reveal <= 0 && caret is not null) continue;
+            double width = reveal >= line.Length ? Measure(ds, line, px) : Measure(ds, line[..reveal], px);
             var layout = LayoutOf(ds, line, px);
             foreach (var w in lineWords.Where(x => x.Accent))
             {
@@ -382,7 +384,6 @@ sealed class KineticText
             }
             float blA = layout.LineMetrics.Length > 0 ? layout.LineMetrics[0].Baseline : (float)(px * .95);
             double ax = lineWords[0].X, ay = baseline(li) - px * .12 - blA;
-            double width = reveal >= line.Length ? layout.LayoutBoundsIncludingTrailingWhitespace.Width : Measure(ds, line[..reveal], px);
             using (ds.CreateLayer(1, new Rect(ax - px * .15, ay - px * .3, width + px * .15, px * 2.2)))
                 ds.DrawTextLayout(layout, (float)ax, (float)ay, Color);
             // The memoized layout is shared, so the accent colouring is undone after drawing.
