@@ -46,17 +46,32 @@ internal sealed class LaunchEngine : IDisposable
         var scene = Target(ref frame, W, H);
         // The shorter side is the unit length: one scene unit spans s pixels at zoom 1 and z 0.
         int s = Math.Min(W, H);
-        using (var dds = scene.CreateDrawingSession())
+        var dds = scene.CreateDrawingSession();
+        try
         {
             dds.Antialiasing = CanvasAntialiasing.Antialiased;
             graph.Background(dds, W, H, t);
 
             foreach (var node in graph.Nodes)
             {
+                if (node.Glass)
+                {
+                    // The scene is copied for the glass backdrop while its session is closed,
+                    // because a target with an open session cannot be read as a source.
+                    dds.Dispose();
+                    using (var bds = Target(ref glassCopy, W, H).CreateDrawingSession())
+                        bds.DrawImage(scene);
+                    dds = scene.CreateDrawingSession();
+                    dds.Antialiasing = CanvasAntialiasing.Antialiased;
+                }
                 // A failing node is logged and skipped, so the rest of the frame still draws.
                 try { Project(dds, scene, node, t, W, H, s, graph.Camera); }
                 catch (Exception e) when (e is COMException or InvalidOperationException or ArgumentException) { CrashLog.Write("launch node", e); }
             }
+        }
+        finally
+        {
+            dds.Dispose();
         }
 
         ds.DrawImage(scene);
@@ -408,11 +423,9 @@ internal sealed class LaunchEngine : IDisposable
             // node's rounded footprint before the node itself is drawn.
             var glb = new Rect(Math.Min(tl.X, bl.X), Math.Min(tl.Y, tr.Y),
                 Math.Abs(tr.X - tl.X), Math.Abs(bl.Y - tl.Y));
-            // Copies the scene first, because the session is still drawing into it and cannot read
-            // it as a source.
-            var backdrop = Target(ref glassCopy, W, H);
-            using (var bds = backdrop.CreateDrawingSession())
-                bds.DrawImage(scene);
+            // Uses the copy of the scene taken before this node, because the session is still
+            // drawing into the scene and cannot read it as a source.
+            var backdrop = glassCopy!;
             using var refraction = new GaussianBlurEffect { Source = backdrop, BlurAmount = (float)(0.035 * s), BorderMode = EffectBorderMode.Hard };
             using var vivid = new SaturationEffect { Source = refraction, Saturation = 1.3f };
             float r = (float)(0.025 * s * zoom);
