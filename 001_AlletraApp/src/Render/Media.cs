@@ -339,6 +339,8 @@ internal sealed class AudioReader : IAudioSource, IDisposable
     {
         Alletra.App.Render.MediaFoundation.EnsureStarted();
         reader = MediaFactory.MFCreateSourceReaderFromURL(path, null);
+        try
+        {
         reader.SetStreamSelection(SourceReaderIndex.AllStreams, false);
         var audio = new List<int>();
         // Streams are probed by index until one doesn't exist; the cap of 16 bounds the probe for
@@ -372,6 +374,12 @@ internal sealed class AudioReader : IAudioSource, IDisposable
         reader.SetCurrentMediaType(stream, want);
 
         Duration = Alletra.App.Render.MediaFoundation.Duration(reader);
+        }
+        catch
+        {
+            reader.Dispose();
+            throw;
+        }
     }
 
     public void Seek(double seconds)
