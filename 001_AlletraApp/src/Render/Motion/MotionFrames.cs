@@ -74,6 +74,7 @@ internal sealed partial class MotionFrames(CanvasDevice device) : IDisposable
 			var oldest = cache.MinBy(c => c.Value.used);
 			bytes -= oldest.Value.bytes;
 			cache.Remove(oldest.Key);
+			oldest.Value.bitmap.Dispose();
 		}
 	}
 
