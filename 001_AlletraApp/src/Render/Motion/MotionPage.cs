@@ -21,9 +21,9 @@ internal static class MotionPage
     {
         Directory.CreateDirectory(folder);
         string runtime = Path.Combine(folder, "motion");
-        // The runtime is copied only when runtime.js is missing, so an existing motion folder is
-        // not refreshed from the install folder.
-        if (!File.Exists(Path.Combine(runtime, "runtime.js"))) CopyFolder(RuntimeFolder, runtime);
+        // The runtime is copied on every prepare, so an existing motion folder is refreshed from
+        // the install folder along with film.js.
+        CopyFolder(RuntimeFolder, runtime);
 
         string screens = Path.Combine(RuntimeFolder, "screens");
         string kit = File.ReadAllText(Path.Combine(screens, "_kit.js"));
