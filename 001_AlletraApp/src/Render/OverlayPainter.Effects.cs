@@ -255,8 +255,8 @@ internal sealed partial class OverlayPainter
                             var t = local - Rnd(i, 1) * Math.Max(0.3, duration - 1.2);
                             if (t <= 0) continue;
                             var size = (0.04 + Rnd(i, 2) * 0.04) * H;
-                            var py = H + size - t * (0.5 + Rnd(i, 3) * 0.4) * H;
-                            if (py <= -size) continue;
+                            var py = -size + t * (0.5 + Rnd(i, 3) * 0.4) * H;
+                            if (py >= H + size) continue;
                             var px = Rnd(i, 4) * W;
                             using var format = new CanvasTextFormat
                             {
