@@ -51,7 +51,8 @@ internal sealed partial class OverlayPainter
         var W = (int)plan.Width;
         var H = (int)plan.Height;
         var current = Target(ref work, device, W, H);
-        using (var accumulate = current.CreateDrawingSession())
+        var accumulate = current.CreateDrawingSession();
+        try
         {
             // current accumulates the frame plus each overlay in turn. A later transitioning scene
             // therefore blends over everything drawn before it.
@@ -69,15 +70,20 @@ internal sealed partial class OverlayPainter
                     var (kind, raw, outgoing) = active;
                     // The frame without the scene and the frame with it, then the transition between them.
                     var otherTarget = Target(ref before, device, W, H);
-                    // before is a snapshot of current without this scene; after is that snapshot
-                    // with the scene drawn.
-                    using (var s = otherTarget.CreateDrawingSession()) s.DrawImage(current);
                     var oursTarget = Target(ref after, device, W, H);
-                    using (var s = oursTarget.CreateDrawingSession())
+                    // before is a snapshot of current without this scene; after is that snapshot
+                    // with the scene drawn. current's session is closed while it is read.
+                    accumulate.Dispose();
+                    try
                     {
-                        s.DrawImage(current);
-                        DrawOverlay(s, op, brand, plan);
+                        using (var s = otherTarget.CreateDrawingSession()) s.DrawImage(current);
+                        using (var s = oursTarget.CreateDrawingSession())
+                        {
+                            s.DrawImage(current);
+                            DrawOverlay(s, op, brand, plan);
+                        }
                     }
+                    finally { accumulate = current.CreateDrawingSession(); }
                     // The outgoing scene is a; the incoming one is b.
                     if (outgoing) Transition(accumulate, kind, oursTarget, otherTarget, raw, W, H);
                     else Transition(accumulate, kind, otherTarget, oursTarget, raw, W, H);
@@ -85,6 +91,7 @@ internal sealed partial class OverlayPainter
                 catch (Exception error) { CrashLog.Write("overlay", error, op.Clip.Title); }
             }
         }
+        finally { accumulate.Dispose(); }
         // Everything was built off-screen, so the caller's session receives only the finished
         // frame.
         ds.DrawImage(current);
