@@ -109,6 +109,8 @@ internal sealed partial class OverlayPainter : IDisposable
         // existing transform, which is restored at the end.
         if (clip.Rotation != 0)
             ds.Transform = System.Numerics.Matrix3x2.CreateRotation((float)(clip.Rotation * Math.PI / 180), new System.Numerics.Vector2((float)op.Box.MidX, (float)op.Box.MidY)) * saved;
+        try
+        {
         // The layer is skipped at near-full opacity to avoid an off-screen pass. Negative opacity
         // is clamped to zero.
         using var fade = op.Opacity < 0.999 ? ds.CreateLayer((float)Math.Max(0, op.Opacity)) : null;
@@ -144,9 +146,10 @@ internal sealed partial class OverlayPainter : IDisposable
                 DrawDesignLayer(ds, op, design, lp, brand, plan);
             }
         }
-        // The rotation is undone here, after the fade layer is disposed, because the using ends at
-        // method exit.
-        ds.Transform = saved;
+        }
+        // The rotation is undone here, after the fade layer is disposed, because the using ends
+        // with the try block; it is undone even when drawing throws.
+        finally { ds.Transform = saved; }
     }
 
     CanvasBitmap? OverlayImage(string file)
