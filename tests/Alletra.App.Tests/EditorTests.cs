@@ -102,6 +102,15 @@ public class EditorTests
         }
     }
 
+    // 17 Shapes: path data keeps the figures after a lowercase close and reads numbers written with an exponent.
+    [Fact]
+    public void SvgPathKeepsLaterFiguresAndReadsExponents()
+    {
+        var device = Microsoft.Graphics.Canvas.CanvasDevice.GetSharedDevice();
+        Assert.Equal(new Windows.Foundation.Rect(0, 0, 60, 50), SvgPath.Build(device, "M0 0 L10 0 z M50 50 H60").ComputeBounds());
+        Assert.Equal(new Windows.Foundation.Rect(0, 0, 10, 20), SvgPath.Build(device, "M0 0 L1e1 2E1").ComputeBounds());
+    }
+
     // 18 Import media: the project's media library lists its images and videos, newest first, without hidden files or sound.
     [Fact]
     public void MediaLibraryListsVisualMediaNewestFirst()

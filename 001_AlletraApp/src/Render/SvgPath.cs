@@ -97,7 +97,8 @@ internal static class SvgPath
                 default:
                     // Each pass consumes a token, so the loop still advances through the numbers
                     // after an unknown letter.
-                    i++; // skip tokens of an unsupported command
+                    if (i < tokens.Count && !(tokens[i].Length == 1 && char.IsLetter(tokens[i][0])))
+                        i++; // skip tokens of an unsupported command
                     break;
             }
         }
@@ -127,7 +128,7 @@ internal static class SvgPath
 
         foreach (var ch in data)
         {
-            if (char.IsLetter(ch))
+            if (char.IsLetter(ch) && !(ch is 'e' or 'E' && number.Length > 0))
             {
                 Flush();
                 tokens.Add(ch.ToString());
@@ -136,7 +137,7 @@ internal static class SvgPath
             {
                 Flush();
             }
-            else if (ch == '-' && number.Length > 0 && number[^1] != 'e')
+            else if (ch == '-' && number.Length > 0 && number[^1] is not ('e' or 'E'))
             {
                 // A minus sign also separates numbers: "12-3" = 12, -3.
                 Flush();
