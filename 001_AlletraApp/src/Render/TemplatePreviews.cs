@@ -269,14 +269,17 @@ internal sealed class TemplatePreviews : IDisposable
                         s, 1f, Microsoft.Graphics.Canvas.CanvasImageInterpolation.HighQualityCubic);
                 }
             }
-            if (needFrame)
-            {
-                // Designs that need the frame behind them get a copy of what
-                // has been drawn so far.
-                backdrop = new CanvasRenderTarget(device, w, h, 96);
-                using var fs = backdrop.CreateDrawingSession();
-                fs.DrawImage(layer);
-            }
+        }
+        if (needFrame)
+        {
+            // Designs that need the frame behind them get a copy of what
+            // has been drawn so far.
+            backdrop = new CanvasRenderTarget(device, w, h, 96);
+            using var fs = backdrop.CreateDrawingSession();
+            fs.DrawImage(layer);
+        }
+        using (var session = layer.CreateDrawingSession())
+        {
             painter.Draw(session, frame, brand, backdrop);
         }
         // Disposed only after painter.Draw has finished with it.
