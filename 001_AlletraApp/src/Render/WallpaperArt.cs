@@ -322,9 +322,10 @@ internal sealed record WallpaperArt(string Id, string Name, string Category, Wal
         for (int i = 0; i < pixels.Length; i++)
         {
             var v = (byte)rng.Next(256);
-            pixels[i] = Color.FromArgb(9, v, v, v);
+            var p = (byte)Math.Round(v * 9 / 255.0);
+            pixels[i] = Color.FromArgb(9, p, p, p);
         }
-        using var tiny = CanvasBitmap.CreateFromColors(device, pixels, 256, 256, 96, CanvasAlphaMode.Straight);
+        using var tiny = CanvasBitmap.CreateFromColors(device, pixels, 256, 256, 96, CanvasAlphaMode.Premultiplied);
         ds.DrawImage(new TileEffect { Source = tiny, SourceRectangle = new Rect(0, 0, 256, 256) },
             new Rect(0, 0, w, h), new Rect(0, 0, w, h));
     }
