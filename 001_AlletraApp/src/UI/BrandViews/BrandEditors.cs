@@ -179,7 +179,7 @@ internal static class BrandEditors
         hex.FontFamily = Tokens.Mono;
         // The fill and hex are refreshed from get on every binder pass, so edits made elsewhere
         // show here as well as picks from the well.
-        b.Add(() => { fill.Background = new SolidColorBrush(Tokens.Parse(get())); hex.Text = get().ToUpperInvariant(); });
+        b.Add(() => { fill.Background = new SolidColorBrush(Tokens.Parse(get())); hex.Text = get()?.ToUpperInvariant() ?? ""; });
         var panel = VStack(8,
             new Grid { Children = { fill, x } },
             Text(title, 11.5, Semibold),
