@@ -91,11 +91,13 @@ internal static class BrandImport
         };
         foreach (var (name, hex) in pairs)
         {
-            var low = name.ToLowerInvariant();
-            // The first role in table order that is still empty and has a word inside the name
-            // wins. "Secondary text" matches "text" before "muted", and "Primary" on a second
-            // colour goes to Extras because accent is already filled.
-            var hit = map.FirstOrDefault(r => !found.Colors.ContainsKey(r.Role) && r.Words.Any(low.Contains));
+            var low = Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ").ToLowerInvariant();
+            // The first role in table order that is still empty and has one of its words, not
+            // set inside a longer word (a camel-case part or a plural counts), in the name wins.
+            // "Secondary text" matches "text" before "muted", and "Primary" on a second colour
+            // goes to Extras because accent is already filled.
+            var hit = map.FirstOrDefault(r => !found.Colors.ContainsKey(r.Role)
+                && r.Words.Any(w => Regex.IsMatch(low, $"(?<![a-z]){Regex.Escape(w)}s?(?![a-z])")));
             if (hit.Role != null) found.Colors[hit.Role] = hex;
             else if (found.Extras.Count < 6) found.Extras.Add((name.Split('/').Last(), hex));
         }
