@@ -57,7 +57,7 @@ internal sealed class Composer
         box.AcceptsReturn = true;
         box.TextWrapping = TextWrapping.Wrap;
         box.MaxHeight = 150;
-        box.KeyDown += OnKey;
+        box.PreviewKeyDown += OnKey;
         box.TextChanged += (_, _) => { Paint(); ShowSlash(); };
         box.GotFocus += (_, _) => Paint();
         box.LostFocus += (_, _) => Paint();
