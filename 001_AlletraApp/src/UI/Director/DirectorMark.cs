@@ -47,7 +47,16 @@ internal sealed class DirectorMark : Grid, DirectorClock.IMoving
         canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
         canvas.Draw += OnDraw;
         Children.Add(canvas);
-        Loaded += (_, _) => { if (Live && !DirectorClock.Reduced) DirectorClock.Add(this); canvas?.Invalidate(); };
+        Loaded += (_, _) =>
+        {
+            if (canvas == null)
+            {
+                canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
+                canvas.Draw += OnDraw;
+                Children.Add(canvas);
+            }
+            if (Live && !DirectorClock.Reduced) DirectorClock.Add(this); canvas?.Invalidate();
+        };
         Unloaded += (_, _) =>
         {
             DirectorClock.Remove(this);
