@@ -32,7 +32,16 @@ internal sealed class LivingBorder : Grid, DirectorClock.IMoving
         canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
         canvas.Draw += OnDraw;
         Children.Add(canvas);
-        Loaded += (_, _) => { DirectorClock.Add(this); canvas?.Invalidate(); };
+        Loaded += (_, _) =>
+        {
+            if (canvas == null)
+            {
+                canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
+                canvas.Draw += OnDraw;
+                Children.Add(canvas);
+            }
+            DirectorClock.Add(this); canvas.Invalidate();
+        };
         Unloaded += (_, _) =>
         {
             DirectorClock.Remove(this);
