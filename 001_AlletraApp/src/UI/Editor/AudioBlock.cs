@@ -290,6 +290,12 @@ internal sealed class AudioBlock
             e.Handled = true;
             return;
         }
+        if (Locked)
+        {
+            view.Model.SelectAudio(Clip.Id);
+            e.Handled = true;
+            return;
+        }
         var x = p.Position.X;
         // Presses within 10 px of either edge start a trim immediately; elsewhere the drag waits
         // for movement.
