@@ -135,10 +135,9 @@ internal static class CommandPalette
             switch (e.Key)
             {
                 case VirtualKey.Down:
-                    // With no rows this gives Min(-1, 1) = -1, so Highlight colours nothing and
-                    // Enter's check treats the index as out of range until the next Rebuild sets
-                    // it back to 0.
-                    highlighted = Math.Min(rows.Count - 1, highlighted + 1); Highlight(); e.Handled = true; break;
+                    // With no rows the index stays at 0, so Highlight colours nothing and Enter's
+                    // check treats the index as out of range.
+                    highlighted = Math.Max(0, Math.Min(rows.Count - 1, highlighted + 1)); Highlight(); e.Handled = true; break;
                 case VirtualKey.Up:
                     highlighted = Math.Max(0, highlighted - 1); Highlight(); e.Handled = true; break;
                 case VirtualKey.Enter:
