@@ -177,7 +177,7 @@ internal static class InspectorLayer
             // sends all of them back to being the brand's font/heavy together.
             IEnumerable<DesignLayer> AllText() => current()!.Design?.Layers.Where(l => l.IsText) ?? [];
             void Each(System.Action<DesignLayer> change) =>
-                update(o => { foreach (var l in o.Design!.Layers) if (l.IsText && l.Role is not null) change(l); });
+                update(o => { foreach (var l in o.Design!.Layers) if (l.IsText) change(l); });
 
             var useBrand = Theme.UI.Text("Use brand", 11, Theme.UI.Medium, Tokens.AccentText);
             useBrand.Tapped += (_, _) => { Each(l => l.FontFromBrand = true); b.Refresh(); };
