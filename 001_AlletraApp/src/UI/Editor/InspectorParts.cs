@@ -183,6 +183,7 @@ internal sealed class KeyframeLine : Canvas
     private double length = 1, width = 1, height = 1;
     private List<Keyframe>? live;
     private int? dragging;
+    private UIElement? held;
 
     public KeyframeLine(double maxValue, Color color, Func<double, string> label, Action<List<Keyframe>?> commit)
     {
@@ -240,8 +241,10 @@ internal sealed class KeyframeLine : Canvas
         line.Points = collection;
         line.Stroke = new SolidColorBrush(Color.FromArgb(points.Count == 0 ? (byte)115 : (byte)242, 255, 255, 255));
         line.StrokeDashArray = points.Count == 0 ? [2, 2] : [];
-        // Child 0 is the polyline, so it is kept while all dots and the readout are rebuilt.
-        for (var i = Children.Count - 1; i >= 1; i--) Children.RemoveAt(i);
+        // Child 0 is the polyline and the held point keeps pointer capture, so both are kept while
+        // the other dots and the readout are rebuilt; the held point is hidden behind its copy.
+        for (var i = Children.Count - 1; i >= 1; i--) if (Children[i] != held) Children.RemoveAt(i);
+        if (held != null) held.Opacity = 0;
         for (var i = 0; i < points.Count; i++) AddPoint(points, i);
     }
 
@@ -286,6 +289,7 @@ internal sealed class KeyframeLine : Canvas
         {
             if (!e.GetCurrentPoint(hit).Properties.IsLeftButtonPressed) return;
             hit.CapturePointer(e.Pointer);
+            held = hit;
             dragging = index;
             // The drag edits a copy, so keys stays unchanged until commit and can be restored if
             // capture is lost.
@@ -311,11 +315,12 @@ internal sealed class KeyframeLine : Canvas
             var result = live;
             dragging = null;
             live = null;
+            held = null;
             if (result != null) commit(result.OrderBy(p => p.T).ToList());
             e.Handled = true;
         };
         // When capture is lost without a release, the drag is dropped and nothing is committed.
-        hit.PointerCaptureLost += (_, _) => { if (dragging == index) { dragging = null; live = null; Redraw(); } };
+        hit.PointerCaptureLost += (_, _) => { if (dragging == index) { dragging = null; live = null; held = null; Redraw(); } };
         hit.DoubleTapped += (_, e) =>
         {
             e.Handled = true;
