@@ -78,6 +78,7 @@ static class TimelineGeometry
         // earlier glow.
         ElementCompositionPreview.SetElementChildVisual(host, sprite);
         host.SizeChanged += (_, e) => sprite.Size = new System.Numerics.Vector2((float)e.NewSize.Width, (float)e.NewSize.Height);
+        sprite.Size = new System.Numerics.Vector2((float)host.ActualWidth, (float)host.ActualHeight);
     }
 
     /// <summary>"+": a filled circle with the plus glyph (Border + VectorIcon).</summary>
