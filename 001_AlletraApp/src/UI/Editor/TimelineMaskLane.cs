@@ -288,7 +288,7 @@ internal sealed class MaskBlock
                 if (view.Snap([a], targets) is (_, var g1) && g1 < startB - MinLength) { a = g1; line = a; }
                 break;
             case Drag.Trailing:
-                b = Math.Clamp(startB + dt, startA + MinLength, duration);
+                b = Math.Clamp(startB + dt, Math.Min(startA + MinLength, duration), duration);
                 if (view.Snap([b], targets) is (_, var g2) && g2 > startA + MinLength) { b = g2; line = b; }
                 break;
         }
