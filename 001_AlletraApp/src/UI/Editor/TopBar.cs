@@ -281,11 +281,12 @@ sealed class TopBar : Microsoft.UI.Xaml.Controls.Grid
         }
         // The list is copied into a new array so that the next comparison sees exactly what was
         // pushed.
-        lastRects = [.. rects];
+        Windows.Graphics.RectInt32[] pushed = [.. rects];
         try
         {
             InputNonClientPointerSource.GetForWindowId(window.AppWindow.Id)
-                .SetRegionRects(NonClientRegionKind.Passthrough, lastRects);
+                .SetRegionRects(NonClientRegionKind.Passthrough, pushed);
+            lastRects = pushed;
         }
         catch (Exception)
         {
