@@ -54,6 +54,13 @@ public class EditorTests
         Assert.Null(TransportBar.Parse("  ", 4));
     }
 
+    // 11 Edit on the timeline: minutes too many for a whole number leave the playhead where it is.
+    [Fact]
+    public void TimecodeBoxRefusesMinutesPastIntRange()
+    {
+        Assert.Null(TransportBar.Parse("99999999999:00", 0));
+    }
+
     // 13 Click sounds: the synthesized click becomes 16-bit little-endian PCM, clipped at full scale.
     [Fact]
     public void ClickSoundIsSixteenBitPcm()

@@ -431,5 +431,6 @@ internal sealed class TransportBar : Grid
             return sign == 0 ? seconds : current + sign * seconds;
         }
         catch (FormatException) { return null; }
+        catch (OverflowException) { return null; }
     }
 }
