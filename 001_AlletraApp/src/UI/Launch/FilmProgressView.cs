@@ -430,7 +430,7 @@ sealed class FilmProgressView : Grid
             var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
             async System.Threading.Tasks.Task write(System.Threading.CancellationToken token)
             {
-                await stream.WriteAsync(data.AsBuffer());
+                await stream.WriteAsync(data.AsBuffer()).AsTask().ConfigureAwait(false);
             }
             // The write is awaited here and blocks the calling thread, so the stream is filled
             // before its position is reset and it is handed to the image.
