@@ -96,6 +96,7 @@ internal sealed class LaunchCreatorModel
                 Phase = DraftPhase.Filling;
                 Notify();
                 await TypeIn(w, cancel.Token);
+                if (cancel.IsCancellationRequested) return;
                 Phase = DraftPhase.Done;
                 Pending = [];
                 Notify();
@@ -145,6 +146,7 @@ internal sealed class LaunchCreatorModel
                 Phase = DraftPhase.Filling;
                 Notify();
                 await TypeIn(w, cancel.Token);
+                if (cancel.IsCancellationRequested) return;
                 Phase = DraftPhase.Done;
                 Pending = [];
                 Notify();
@@ -602,7 +604,7 @@ internal sealed class LaunchCreatorModel
                     }
                 }
             }
-            catch (OperationCanceledException) { Stop(); }
+            catch (OperationCanceledException) { if (jobCancel == cancel) Stop(); }
             catch (Exception e)
             {
                 // After a cancel, Stop has already settled billing and the tracker, so the late
