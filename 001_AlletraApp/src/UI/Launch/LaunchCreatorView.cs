@@ -136,7 +136,7 @@ internal sealed class LaunchCreatorView : Grid
         // which controls the page holds. Other edits just refresh the bindings, so a text box
         // being typed in is never replaced. This string must match the one built in ShowPage term
         // for term, or the page will rebuild either on every change or never.
-        string key = $"{Step}|{Model.FeatureCount}|{Model.Phase}|{Model.Brief.Screenshots.Count}|{Model.Brief.IsTextOnly}|{Model.Site != null}|{Model.Brief.Website.Trim().Length > 0}|{Model.Brief.Voice != null}{Model.Brief.Voiceover != null}|{showNotes}|{showAdvanced}|{Model.Brief.Tone}|{Model.Brief.BrandId ?? ""}|{LaunchStudio.AiReady}";
+        string key = $"{Step}|{Model.FeatureCount}|{Model.Phase}|{Model.Brief.Screenshots.Count}|{Model.Brief.IsTextOnly}|{Model.Site != null}|{Model.Brief.Website.Trim().Length > 0}|{Model.Brief.Voice != null}{Model.Brief.Voiceover != null}|{showNotes}|{showAdvanced}|{Model.Brief.Tone}|{Model.Brief.BrandId ?? ""}|{LaunchStudio.AiReady}|{Model.Brief.FreshLook}";
         if (key != shownKey) ShowPage(animate: true);
     }
 
@@ -358,7 +358,7 @@ internal sealed class LaunchCreatorView : Grid
         // Recorded before the page is built so OnModelChanged can tell whether the page's
         // structure is out of date. It must stay identical in shape to the key built in
         // OnModelChanged.
-        shownKey = $"{Step}|{Model.FeatureCount}|{Model.Phase}|{Model.Brief.Screenshots.Count}|{Model.Brief.IsTextOnly}|{Model.Site != null}|{Model.Brief.Website.Trim().Length > 0}|{Model.Brief.Voice != null}{Model.Brief.Voiceover != null}|{showNotes}|{showAdvanced}|{Model.Brief.Tone}|{Model.Brief.BrandId ?? ""}|{LaunchStudio.AiReady}";
+        shownKey = $"{Step}|{Model.FeatureCount}|{Model.Phase}|{Model.Brief.Screenshots.Count}|{Model.Brief.IsTextOnly}|{Model.Site != null}|{Model.Brief.Website.Trim().Length > 0}|{Model.Brief.Voice != null}{Model.Brief.Voiceover != null}|{showNotes}|{showAdvanced}|{Model.Brief.Tone}|{Model.Brief.BrandId ?? ""}|{LaunchStudio.AiReady}|{Model.Brief.FreshLook}";
         // Drops the bindings of the page being replaced before the new page registers its own.
         // Header and preview bindings live in fixedB and survive a page change.
         b.Clear();
@@ -1258,12 +1258,19 @@ internal sealed class LaunchCreatorView : Grid
 
     private UIElement VoiceRow(Alletra.Core.Film.NarrationVoice v, bool last)
     {
-        bool on = Model.Brief.Voice == v.Id;
         var strong = Kit.Brush(Model.Accent, 1);
-        VectorIcon check = UI.Icon(on ? "checkmark.circle.fill" : "circle", 15, on ? strong : Tokens.SecondaryText);
+        VectorIcon check = UI.Icon("circle", 15, Tokens.SecondaryText);
+        VectorIcon playIcon = UI.Icon("play.circle.fill", 18, strong);
+        b.Add(() =>
+        {
+            bool on = Model.Brief.Voice == v.Id;
+            check.Symbol = on ? "checkmark.circle.fill" : "circle";
+            check.Foreground = on ? strong : Tokens.SecondaryText;
+            playIcon.Symbol = Model.Sampling == v.Id ? "stop.circle.fill" : "play.circle.fill";
+        });
         // The play icon's handler marks the tap handled so that hearing a sample does not also
         // select that voice.
-        Border play = new() { Background = Tokens.Clear, Padding = new Thickness(2), Child = UI.Icon(Model.Sampling == v.Id ? "stop.circle.fill" : "play.circle.fill", 18, strong) };
+        Border play = new() { Background = Tokens.Clear, Padding = new Thickness(2), Child = playIcon };
         ToolTipService.SetToolTip(play, "Hear " + v.Name);
         play.Tapped += (_, e) => { e.Handled = true; _ = Model.PlaySample(v); };
         Grid row = new() { ColumnSpacing = 10, Padding = new Thickness(12, 9, 12, 9), Background = Tokens.Clear };
