@@ -33,9 +33,9 @@ internal sealed class LivePreview : Grid, IDisposable
         Background = new SolidColorBrush(Colors.Black);
         view.Width = Width; view.Height = Height;
         Children.Add(view);
-        // Cancellation, WebView2 COM errors and closed-view errors after Dispose end the preview
-        // quietly.
-        Loaded += async (_, _) => { try { await Start(canvas); } catch (Exception e) when (e is OperationCanceledException or System.Runtime.InteropServices.COMException or InvalidOperationException) { } };
+        // Cancellation, timeouts, WebView2 COM errors and closed-view errors after Dispose end the
+        // preview quietly.
+        Loaded += async (_, _) => { try { await Start(canvas); } catch (Exception e) when (e is OperationCanceledException or TimeoutException or System.Runtime.InteropServices.COMException or InvalidOperationException) { } };
     }
 
     private static (double width, double height) Canvas(string folder)
@@ -63,6 +63,7 @@ internal sealed class LivePreview : Grid, IDisposable
         if (disposed || cancel.IsCancellationRequested) return;
         // A missing, unparsable or non-positive duration loops every 30 seconds.
         var text = await core.ExecuteScriptAsync("M.duration"); double wall = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && d > 0 ? d : 30;
+        if (disposed || cancel.IsCancellationRequested) return;
         // Music is optional: any failure leaves the page playing silently.
         try { player = new Windows.Media.Playback.MediaPlayer { Source = Windows.Media.Core.MediaSource.CreateFromUri(new Uri(music)), IsLoopingEnabled = true }; player.PlaybackSession.Position = TimeSpan.FromSeconds(offset); player.Play(); } catch (Exception) { player = null; }
         await core.ExecuteScriptAsync("M.play(0); 1");
