@@ -41,7 +41,7 @@ sealed class StoryInput : StackPanel
         stack.PointerExited+=(_,_)=>{hover=false;Paint();};
         // Ignores the change raised by writing the model's own value into the box, so a refresh is
         // not sent back through set.
-        box.TextChanged+=(_,_)=>{if(box.Text==pushed)return;if(box.Text!=get())set(box.Text);};
+        box.TextChanged+=(_,_)=>{if(box.Text==pushed){pushed=null;return;}if(box.Text!=get())set(box.Text);};
         b.Add(()=>
         {
             // Pulls the model value only while the box is unfocused, so a refresh never overwrites
