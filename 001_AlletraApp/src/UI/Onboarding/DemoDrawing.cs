@@ -15,8 +15,9 @@ internal static class DemoDrawing {
 	public static void Screen(CanvasDrawingSession ds, Rect r, double corner = 8) {
 		var w = r.Width;
 		var h = r.Height;
-		// Under 4 pixels the inset rows and cards would get negative sizes, so nothing is drawn.
-		if (w < 4 || h < 4) return;
+		// Under 70 pixels wide the chart's inset area would get a negative width, and under 4 pixels
+		// high the inset rows and cards would get negative sizes, so nothing is drawn.
+		if (w < 70 || h < 4) return;
 		Kit.Round(ds, r, corner, Kit.Gray(0.97));
 		Color[] lights = [Kit.C(1, 0.37, 0.34), Kit.C(1, 0.74, 0.18), Kit.C(0.16, 0.79, 0.25)];
 		// Three dots 11 apart starting 10 in; the 3.5 shifts each to its circle's centre.
