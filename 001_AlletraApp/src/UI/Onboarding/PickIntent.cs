@@ -321,7 +321,7 @@ internal sealed class MakePreview : Grid
                 if (i == 2 && erased) { var gap = (segments[1].Item2 - segments[1].Item1) * eraseP; a -= gap; b -= gap; }
                 // The 2 px trimmed from each width leaves a visible seam between adjacent
                 // segments.
-                Kit.Round(ds, new Rect(w * a, y0, w * (b - a) - 2, th), 3, c);
+                Kit.Round(ds, new Rect(w * a, y0, Math.Max(0, w * (b - a) - 2), th), 3, c);
             }
             // scissors show over the cut, then the playhead sweeps
             if (cycle > 1.2 && cycle < 2.0)
