@@ -146,8 +146,9 @@ internal sealed class ReadyControls : Microsoft.UI.Xaml.Controls.Grid
             // by, so the frame is skipped.
             if (duration <= 0 || this.scrubbing) { return; }
             double position = session.Position.TotalSeconds;
-            // A pulse that moved the position re-anchors the interpolation.
-            if (Math.Abs(position - this.anchorPosition) > 0.001)
+            // A pulse that moved the position, or any frame while not playing, re-anchors the
+            // interpolation.
+            if (!this.Playing || Math.Abs(position - this.anchorPosition) > 0.001)
             {
                 this.anchorPosition = position;
                 this.sinceAnchor.Restart();
