@@ -449,7 +449,7 @@ internal sealed class CommentsPanel : Grid
         if (sync is null || text.Trim().Length == 0 || !sync.CanComment) return;
         // A reply takes its parent's time, even when the parent is unpinned and that is null; only
         // top-level comments use the pin chip, e.g. playhead 42.5 with the chip on gives 42.5.
-        double? time = replyTo?.TimeSec ?? (atPlayhead ? model.Playhead : null);
+        double? time = replyTo is { } target ? target.TimeSec : (atPlayhead ? model.Playhead : null);
         Guid? parent = replyTo?.Id;
         // The composer clears optimistically before the post completes, so the user can keep
         // typing.
