@@ -83,15 +83,27 @@ sealed class SharePanel : Grid, IDisposable
         {
             // Rebuilding under a focused text field here would drop a half-typed
             // slug or password, so wait until focus has left it.
+            // A link that starts rendering replaces the form anyway, so that update is not held back.
             if (!disposed && XamlRoot is not null
+                && model.Sync?.Review is not (ReviewProgress.Rendering or ReviewProgress.Uploading
+                    or ReviewProgress.Done or ReviewProgress.Failed)
                 && FocusManager.GetFocusedElement(XamlRoot) is TextBox f && IsInside(f))
             {
+                f.LostFocus -= FocusLeft;
+                f.LostFocus += FocusLeft;
                 return;
             }
             // Disposal can happen between enqueue and run, so the flag is checked again inside the
             // callback.
             if (!disposed) Rebuild();
         });
+    }
+
+    // Runs the held-back rebuild once the text field loses focus.
+    void FocusLeft(object sender, RoutedEventArgs e)
+    {
+        ((TextBox)sender).LostFocus -= FocusLeft;
+        Changed();
     }
 
     // Whether the element sits inside this panel: walk its visual ancestors.
