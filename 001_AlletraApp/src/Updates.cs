@@ -421,13 +421,13 @@ internal sealed partial class Updates
             DownloadProgress = 1;
             Notify(release.Version);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
             // A cancelled download is not a failure: no problem is shown and the tracker is left
             // as it was.
             try { File.Delete(part); } catch (IOException) { }
         }
-        catch (Exception e) when (e is HttpRequestException or IOException or TimeoutException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception e) when (e is HttpRequestException or IOException or TimeoutException or InvalidDataException or UnauthorizedAccessException or OperationCanceledException)
         {
             try { File.Delete(part); } catch (IOException) { }
             tracker.Failed(release.Version);
