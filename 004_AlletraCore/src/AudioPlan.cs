@@ -15,18 +15,18 @@ public static class AudioPlan
         var regions = new List<(double, double)>();
         const float floor = 0.12f;
         double runStart = -1;
-        for (var i = 0; i < envelope.Length; i++)
+        for (var i = 0; i <= envelope.Length; i++)
         {
             var t = i / rate;
             // A frame exactly at the floor counts as silence and ends a run.
-            if (envelope[i] > floor)
+            if (i < envelope.Length && envelope[i] > floor)
             {
                 if (runStart < 0) runStart = t;
             }
             else if (runStart >= 0)
             {
                 // Runs of 0.15 s or less are dropped as clicks; a run still open at the last frame
-                // is never closed, so trailing speech is not reported.
+                // is closed at the end of the envelope.
                 if (t - runStart > 0.15)
                 {
                     // A run starting under 0.6 s after the previous region ends extends that
