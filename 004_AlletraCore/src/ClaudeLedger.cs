@@ -58,7 +58,7 @@ public sealed class ClaudeLedger
         // still kept as ApiEquivalent.
         bool external = route == "Claude account";
         var call = new Call(Label(purpose), model, N("input_tokens"), fiveMinute, oneHour,
-            N("cache_read_input_tokens"), N("output_tokens"), external ? 0 : cost, uncached, route, cost);
+            N("cache_read_input_tokens"), N("output_tokens"), external ? 0 : cost, external ? 0 : uncached, route, cost);
         lock (gate) calls.Add(call);
         return call;
     }
