@@ -252,17 +252,18 @@ public sealed class Cloud
     {
         // Any failure leaves Profile as it was. RetryProfileAsync can try again later while the
         // session is still held.
+        Profile? previous = Profile;
         try
         {
             Profile = await client.GetOneAsync<Profile>(new Q("profiles").Select().Eq("id", id));
             // The provider's photo is taken before the first Raise, so the first signed-in paint
             // already shows it.
             await AdoptProviderPhotoAsync();
+            await LoadTeamsAsync();
             Raise();
             post(() => SignInChanged?.Invoke(true));
-            await LoadTeamsAsync();
         }
-        catch (Exception) { }
+        catch (Exception) { Profile = previous; Raise(); }
     }
 
     void SignedOut()

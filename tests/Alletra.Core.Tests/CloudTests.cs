@@ -171,6 +171,28 @@ public class CloudTests : IDisposable
         Assert.False(cloud.IsSignedIn);
     }
 
+    // App job 29 (CloudHost.Retry): a team list that fails to load right after sign-in is read again on retry.
+    [Fact]
+    public async Task A_team_list_that_fails_after_sign_in_is_read_again_on_retry()
+    {
+        int teamReads = 0;
+        var fake = new Fake((r, _) => r.RequestUri!.AbsolutePath switch
+        {
+            "/rest/v1/profiles" => Json($$"""{"id":"{{Me}}","name":"Ann"}"""),
+            "/rest/v1/team_members" => Interlocked.Increment(ref teamReads) == 1 ? Json("{}", HttpStatusCode.InternalServerError) : Json("[]"),
+            _ => Json("[]"),
+        });
+        var store = new MemorySessionStore();
+        store.Save(SessionJson("tok"));
+        var cloud = new Cloud(Client(fake, store));
+        await cloud.StartAsync();
+
+        for (var i = 0; i < 100 && Volatile.Read(ref teamReads) < 2; i++) { await cloud.RetryProfileAsync(); await Task.Delay(10); }
+
+        Assert.Equal(2, teamReads);
+        Assert.True(cloud.IsSignedIn);
+    }
+
     // App job 33 (LinksPage, StoragePage): turning a link off and restoring a trashed project send their
     // asks, and the lists read back the server's rows.
     [Fact]
