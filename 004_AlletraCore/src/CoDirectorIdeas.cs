@@ -114,7 +114,7 @@ public sealed partial class CoDirectorIdeas
         // from.
         var words = (d.Captions ?? [])
             .Select(w => map.ToOutput(w.T) is { } s && map.ToOutput(w.T + w.D) is { } e
-                ? new Word(w.Text.Trim(), TrimPunctuation(w.Text.ToLowerInvariant().Trim()), s, e, w.T)
+                ? new Word(w.Text.Trim(), TrimPunctuation(w.Text.ToLowerInvariant().Trim(), keepPercentAndDollar: true), s, e, w.T)
                 : null)
             .Where(w => w != null).Select(w => w!).OrderBy(w => w.Start).ToList();
         // With fewer than five mapped words, all local ideas are cleared and published empty.
@@ -493,9 +493,9 @@ public sealed partial class CoDirectorIdeas
         }
         Flush();
         // At most six names are read per pass. readCandidates remembers a name with its time
-        // across passes, so the same spot is never read twice.
+        // across passes once it has been read, so a spot already read is not read again.
         var asked = candidates.Take(6)
-            .Where(c => readCandidates.Add(c.Text + c.Source.ToString(CultureInfo.InvariantCulture)))
+            .Where(c => { lock (gate) return !readCandidates.Contains(c.Text + c.Source.ToString(CultureInfo.InvariantCulture)); })
             .ToList();
         if (asked.Count == 0) return;
         var cts = new CancellationTokenSource();
@@ -508,7 +508,9 @@ public sealed partial class CoDirectorIdeas
             {
                 cts.Token.ThrowIfCancellationRequested();
                 var target = TrimPunctuation(w.Text).ToLowerInvariant();
-                if ((await host.ReadScreenTextAsync(w.Source, cts.Token))
+                var read = await host.ReadScreenTextAsync(w.Source, cts.Token);
+                lock (gate) readCandidates.Add(w.Text + w.Source.ToString(CultureInfo.InvariantCulture));
+                if (read
                         .Where(b => b.Text.ToLowerInvariant().Contains(target) && b.Text.Length <= target.Length + 24)
                         .Cast<ScreenText?>().FirstOrDefault() is not { } hit) continue;
                 // A negative inset grows the box slightly, so the outline sits outside the text.
