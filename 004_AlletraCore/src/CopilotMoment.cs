@@ -222,7 +222,7 @@ public static class CopilotMoment
 
         // Each "·" piece is "time word". The first token is dropped and the rest is kept as the
         // word.
-        var pieces = line.Split('·')
+        var pieces = line[(line.IndexOf(':') + 1)..].Split('·')
             .Select(p => string.Join(" ", p.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1)))
             .Where(w => w.Length > 0).ToList();
         if (pieces.Count < 3) return null;
