@@ -90,8 +90,8 @@ public static class DeskLoop
         // GetFullPath collapses "..", so "a/../../x" resolves outside and fails the prefix test;
         // an absolute relative replaces dir in Combine and fails the same way.
         var full = Path.GetFullPath(Path.Combine(dir, relative.Replace('/', Path.DirectorySeparatorChar)));
-        // The comparison ignores case, so "/Desk/x" passes for a dir of "/desk".
-        return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) || full + Path.DirectorySeparatorChar == root ? full : null;
+        // The comparison is case-sensitive, so "/Desk/x" does not pass for a dir of "/desk".
+        return full.StartsWith(root, StringComparison.Ordinal) || full + Path.DirectorySeparatorChar == root ? full : null;
     }
 
     /// A Claude text content node (the wire's {type:"text"} shape).
@@ -239,11 +239,16 @@ public static class DeskLoop
                                 // only because the count above was exactly one.
                                 content = current.Replace(oldText, input["new"]?.GetValue<string>() ?? "");
                             }
+                            if (content is null)
+                            {
+                                outputs.Add(Result_(id, [Text("write failed: content is required")]));
+                                break;
+                            }
                             // Every path '..' cleverness failed — one wall, not
                             // many. The relative form for the model's feedback.
                             Directory.CreateDirectory(Path.GetDirectoryName(p)!);
-                            // When write_file has no content, content is null here and the length
-                            // in the reply below dereferences it.
+                            // A write_file without content was answered above, so content is
+                            // never null here.
                             File.WriteAllText(p, content);
                             outputs.Add(Result_(id,
                                 [Text($"ok — {Path.GetRelativePath(o.Dir, p).Replace('\\', '/')} is now {content!.Length} chars")]));
