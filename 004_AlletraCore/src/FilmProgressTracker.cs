@@ -70,7 +70,7 @@ public sealed class FilmProgressTracker
         {
             // The phase being left keeps its active seconds for the history written by Finish.
             if (Phase is { } done) phaseSeconds[done] = ActiveSeconds(phaseStart);
-            phaseStart = now();
+            phaseStart = isPaused ? paused : now();
             Phase = phase;
         }
         // Cleared to null when the new message states no fraction, so Within returns to estimating

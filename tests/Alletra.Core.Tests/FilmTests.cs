@@ -202,6 +202,24 @@ public class FilmTests : IDisposable
     }
 
     [Fact]
+    public void FilmProgress_APhaseReachedWhilePausedCountsFromTheResume()
+    {
+        var clock = new DateTime(2025, 1, 1);
+        var history = new MemoryFilmHistory();
+        var film = new FilmProgressTracker(history, () => clock);
+        film.Begin([]);
+        film.Update("Reading your website…");
+        film.Pause();
+        clock = clock.AddSeconds(30);
+        film.Update("Designing shot 3 of 4");
+        clock = clock.AddSeconds(30);
+        film.Resume();
+        clock = clock.AddSeconds(10);
+        film.Finish(success: true);
+        Assert.Equal(10, history.Read()[((int)FilmPhase.Design).ToString()]);
+    }
+
+    [Fact]
     public void RecordingMoments_PickClicksAndBuildABrief()
     {
         ClickEvent[] clicks = [new(0.1, 0, 0, 0), new(1.0, 10, 20, 0), new(1.4, 0, 0, 0), new(1.8, 30, 40, 0), new(9.9, 0, 0, 0)];
