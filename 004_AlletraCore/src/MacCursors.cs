@@ -56,7 +56,7 @@ public static class MacCursors
         // exactly half the width.
         if (height > width * 1.35 && Math.Abs(hotX - width / 2) <= width * 0.2) return IBeam;           // tall, hotspot centred horizontally
         // Only reached by shapes that are not tall, since those were taken as the I-beam above.
-        if (Math.Abs(hotX - width / 2) <= width * 0.15 && Math.Abs(hotY - height / 2) <= height * 0.15 && Math.Abs(width - height) <= 2) return Arrow; // square, hotspot central
+        if (Math.Abs(hotX - width / 2) <= width * 0.15 && Math.Abs(hotY - height / 2) <= height * 0.15 && Math.Abs(width - height) <= 2) return Cross; // square, hotspot central
         return null;
     }
 }
