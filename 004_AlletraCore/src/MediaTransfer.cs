@@ -43,7 +43,8 @@ public sealed class MediaTransfer
     public int Retries { get; set; } = 4;
 
     /// <summary>How long an answer is waited for before the attempt is written off as a connection that
-    /// has gone quiet. <see cref="SendAsync"/> does the waiting, so nothing later needs to.</summary>
+    /// has gone quiet. <see cref="SendAsync"/> does the waiting, and a streamed download also gives each
+    /// read of its body this long.</summary>
     public TimeSpan RequestTimeout { get; set; } = TimeSpan.FromSeconds(120);
 
     /// <summary>The pause between tries while there is no connection, which is not the same as a
@@ -394,16 +395,29 @@ public sealed class MediaTransfer
                 var buffer = new byte[256 * 1024];
                 long total = received;
                 int read;
-                while ((read = await source.ReadAsync(buffer, cancel)) > 0)
+                // Each read of the body is given RequestTimeout, so a connection that goes quiet
+                // partway counts as a lost connection rather than waiting forever.
+                using var idle = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+                try
                 {
-                    await target.WriteAsync(buffer.AsMemory(0, read), cancel);
-                    total += read;
-
-                    // Progress is relative to the whole file, counting what was already on disk.
-                    if (expectedTotal is > 0)
+                    idle.CancelAfter(RequestTimeout);
+                    while ((read = await source.ReadAsync(buffer, idle.Token)) > 0)
                     {
-                        progress?.Invoke(Math.Min(1, total / (double)expectedTotal.Value));
+                        await target.WriteAsync(buffer.AsMemory(0, read), cancel);
+                        total += read;
+
+                        // Progress is relative to the whole file, counting what was already on disk.
+                        if (expectedTotal is > 0)
+                        {
+                            progress?.Invoke(Math.Min(1, total / (double)expectedTotal.Value));
+                        }
+
+                        idle.CancelAfter(RequestTimeout);
                     }
+                }
+                catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
+                {
+                    throw new TimeoutException("The media server took too long to send the file.");
                 }
 
                 // A clean end before the whole file arrived is a short download, so the length has to be
@@ -455,7 +469,7 @@ public sealed class MediaTransfer
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         // The timer covers only what http.SendAsync waits for. With ResponseContentRead that
         // includes the whole body. With ResponseHeadersRead it covers only the headers, and the
-        // streamed body afterwards is not timed.
+        // streamed body afterwards is timed by the code that reads it.
         limit.CancelAfter(RequestTimeout);
 
         try

@@ -271,6 +271,27 @@ public class CloudTests : IDisposable
         Assert.Equal(12.5, CloudJson.Read<Comment>(Assert.Single(fake.Seen, s => s.Body is not null).Body!)!.TimeSec);
     }
 
+    [Fact]
+    public async Task A_download_that_goes_quiet_partway_resumes_instead_of_waiting_forever()
+    {
+        var fake = new Fake((r, _) =>
+        {
+            if (r.Headers.Range is not null)
+                return new HttpResponseMessage(HttpStatusCode.PartialContent) { Content = new ByteArrayContent("o world"u8.ToArray()) { Headers = { ContentRange = new(4, 10, 11) } } };
+            // Four bytes of eleven arrive, then the connection says nothing more.
+            var quiet = new System.IO.Pipelines.Pipe();
+            quiet.Writer.WriteAsync("hell"u8.ToArray()).AsTask().Wait();
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(quiet.Reader.AsStream()) { Headers = { ContentLength = 11 } } };
+        });
+        var transfer = new MediaTransfer(new HttpClient(fake), () => new Uri("http://media.test/"), _ => Task.FromResult(""), new PreferencePendingUploads(new Prefs()))
+            { RequestTimeout = TimeSpan.FromMilliseconds(300), NetworkPause = TimeSpan.Zero };
+        var file = Path.Combine(dir, "clip.mp4");
+
+        await transfer.DownloadAsync("media", "clip.mp4", file).WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal("hello world", File.ReadAllText(file));
+    }
+
     // ───── job 11: billing and entitlements ─────
 
     static readonly Ed25519PrivateKeyParameters TestKey = new(new SecureRandom());
