@@ -151,9 +151,9 @@ public sealed class ProjectEditor
         var total = Duration;
         UpdateAudio(id, c =>
         {
-            var s = Math.Max(0, start);
-            // The end is at least 0.1 s after the start and never past the video's end. If the
-            // start is beyond the video, the end can come out smaller than the start.
+            var s = Math.Min(Math.Max(0, start), Math.Max(0, total - 0.1));
+            // The start is kept at least 0.1 s before the video's end, and the end is at least
+            // 0.1 s after the start and never past the video's end.
             var e = Math.Min(Math.Max(s + 0.1, end), total);
             if (c.Loop)
                 c.Duration = e - s;                         // ambience repeats, so its content is free

@@ -39,6 +39,18 @@ public class EditorTests
         Assert.Equal(Selection.None, editor.Selection);
     }
 
+    // 20 Audio: dragging a clip's start edge past the end of the video keeps it inside the video
+    // with a positive length.
+    [Fact]
+    public void TrimmingAnAudioStartPastTheVideoKeepsTheClipInside()
+    {
+        var editor = new ProjectEditor(new ProjectDocument(), Input(), 10);
+        var clip = editor.AddAudioFile("pop.wav", "Pop", 5, 2);
+        editor.TrimAudio(clip.Id, 12, clip.End);
+        var trimmed = Assert.Single(editor.Sounds);
+        Assert.True(trimmed.Start < 10 && trimmed.Duration > 0, $"{trimmed.Start} + {trimmed.Duration}");
+    }
+
     // 16, 18 Camera layouts and placed media: the menus built from each kind name every value once.
     [Fact]
     public void LayoutAndPlacementMenusNameEachValueOnce()
