@@ -220,6 +220,7 @@ public sealed class ProjectSync : IDisposable {
             stopped = true;
             if (!started) return;
             started = false;
+            connectedAs = null;
         }
 
         cloud.TeamEvents -= HandleEvent;
@@ -242,6 +243,11 @@ public sealed class ProjectSync : IDisposable {
     /// </summary>
     public async Task FlushAsync() {
         if (!IsShared) return;
+        // A push already in flight is waited out first, so edits it didn't read are sent as well.
+        while (pushing) {
+            await Task.Delay(timing.PushDelay).ConfigureAwait(false);
+        }
+
         // A push still waiting on its debounce is sent right away.
         if (pushDelay is not null || await HasLocalChangesAsync().ConfigureAwait(false)) {
             await PushAsync().ConfigureAwait(false);
@@ -505,11 +511,11 @@ public sealed class ProjectSync : IDisposable {
                 // merge kept from this machine still reads as a local change.
                 var merged = DocMerge.Merge(@base, newest ?? local, remote) ?? local;
 
-                // Recording theirs as the base before applying is what makes the check below
+                // Recording theirs as the base once the merge is applied is what makes the check below
                 // compare the merged document with the remote head. If the merge kept nothing of
                 // ours, the push ends here.
-                Remember(remote, theirVersion);
                 await ApplyAsync(merged).ConfigureAwait(false);
+                Remember(remote, theirVersion);
 
                 // Local entries overwrite remote ones on the same path, so the next commit carries
                 // our file for any path both sides list.
@@ -629,8 +635,8 @@ public sealed class ProjectSync : IDisposable {
                 ? remote
                 : DocMerge.Merge(@base, local, remote) ?? remote;
 
-            Remember(remote, row.Version);
             await ApplyAsync(merged).ConfigureAwait(false);
+            Remember(remote, row.Version);
 
             // If the merge kept local edits on top of theirs, they still have to be pushed. With
             // none left, the state follows the team's current edit rights.
@@ -654,8 +660,9 @@ public sealed class ProjectSync : IDisposable {
         try {
             text = ProjectBundle.EncodeDocument(ProjectBundle.DecodeDocument(json.ToJsonString()));
         } catch (Exception error) when (error is JsonException or InvalidOperationException) {
-            // A document that won't settle into the model is simply not applied.
-            return;
+            // A document that won't settle into the model is not applied, and the caller keeps
+            // its old base.
+            throw;
         }
 
         if (host is not null) {
