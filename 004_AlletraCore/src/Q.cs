@@ -24,7 +24,7 @@ public sealed class Q
     /// <summary>
     /// An empty values list produces "in.()".
     /// </summary>
-    public Q In(string column, IEnumerable<object> values) { parts.Add((column, "in.(" + string.Join(",", values.Select(Format)) + ")")); return this; }
+    public Q In(string column, IEnumerable<object> values) { parts.Add((column, "in.(" + string.Join(",", values.Select(FormatListItem)) + ")")); return this; }
     /// <summary>
     /// Filters are joined verbatim, so each must already be in the col.op.value form.
     /// </summary>
@@ -34,8 +34,13 @@ public sealed class Q
     {
         Guid g => g.ToString(),
         bool b => b ? "true" : "false",
+        DateTime d => d.ToString("O", CultureInfo.InvariantCulture),
+        DateTimeOffset o => o.ToString("O", CultureInfo.InvariantCulture),
         _ => Convert.ToString(v, CultureInfo.InvariantCulture) ?? "",
     };
+
+    static string FormatListItem(object v) =>
+        v is string s && s.IndexOfAny([',', '.', ':', '(', ')', '"']) >= 0 ? "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" : Format(v);
 
     public string ToQueryString() =>
         // The raw glue characters , ( ) * stay literal (PostgREST wants commas inside select/or);
