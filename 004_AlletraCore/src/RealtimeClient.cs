@@ -119,9 +119,8 @@ public sealed partial class RealtimeClient(Func<Uri> baseUrl, Func<string> apiKe
 
 				// This returns on a Close frame or a non-open state, and throws on a broken
 				// socket. Either way the loop reconnects.
-				await ReceiveAsync(ws, cancel);
-
-				beat.Cancel();
+				try { await ReceiveAsync(ws, cancel); }
+				finally { beat.Cancel(); }
 			}
 			catch (OperationCanceledException) when (cancel.IsCancellationRequested) { return; }
 			catch (Exception) { /* reconnect below */ }
@@ -236,7 +235,8 @@ public sealed partial class RealtimeClient(Func<Uri> baseUrl, Func<string> apiKe
 		lock (gate)
 		{
 			// A Leave during the await must not bring the topic back.
-			if (joined.ContainsKey(topic)) joined[topic] = reference;
+			if (!joined.ContainsKey(topic)) return;
+			joined[topic] = reference;
 			presenceKeys.TryGetValue(topic, out presenceKey);
 			tracked.TryGetValue(topic, out mine);
 		}
