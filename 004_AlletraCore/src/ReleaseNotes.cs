@@ -46,7 +46,8 @@ public static class ReleaseNotes
             // The colon is a convention, not a required format, so its absence keeps the
             // whole line as the row text. With the colon, the id is shown apart from it.
             var attrs = Attribute.Matches(match.Groups["attrs"].Value)
-                .ToDictionary(a => a.Groups["name"].Value, a => WebUtility.HtmlDecode(a.Groups["value"].Value));
+                .GroupBy(a => a.Groups["name"].Value)
+                .ToDictionary(g => g.Key, g => WebUtility.HtmlDecode(g.First().Groups["value"].Value));
             var text = WebUtility.HtmlDecode(Regex.Replace(match.Groups["text"].Value, @"<[^>]+>", "")).Trim();
             string? label = null;
             var body = text;

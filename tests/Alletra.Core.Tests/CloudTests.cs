@@ -413,6 +413,15 @@ public class CloudTests : IDisposable
     }
 
     [Fact]
+    public void A_note_with_two_try_tokens_still_reads()
+    {
+        var (html, _) = ReleaseFeed.NotesToHtml("## New\n- Shared library [try: library] [try: teams]", "https://m.test", _ => null);
+
+        var note = Assert.Single(ReleaseNotes.Parse(html));
+        Assert.Equal(("Shared library", "library"), (note.Text, note.Target));
+    }
+
+    [Fact]
     public void The_policy_forces_old_builds_and_a_late_answer_keeps_a_finished_download()
     {
         var policy = UpdatePolicy.Parse("""{"minimumBuild":11,"latestVersion":"1.2"}""")!;
