@@ -11,7 +11,7 @@ public static partial class SiteParse
     /// Longest alternative first, so an eight-digit colour is never cut to its first six or three
     /// digits; the word boundary rejects longer runs of hex digits.
     /// </summary>
-    [GeneratedRegex(@"#([0-9a-fA-F]{8}|[0-9a-fA-F]{6}|[0-9a-fA-F]{4}|[0-9a-fA-F]{3})\b")] private static partial Regex HexColour();
+    [GeneratedRegex(@"(?<!&)#([0-9a-fA-F]{8}|[0-9a-fA-F]{6}|[0-9a-fA-F]{4}|[0-9a-fA-F]{3})\b")] private static partial Regex HexColour();
     /// <summary>
     /// Only the first three channels are captured, so rgba alpha is ignored; channel values above
     /// 255 are clamped later rather than rejected.
