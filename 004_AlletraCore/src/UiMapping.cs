@@ -62,10 +62,10 @@ public static class UiMapping
                     Name = region.TryGetProperty("name", out var name) && name.ValueKind == System.Text.Json.JsonValueKind.String ? name.GetString()! : "",
                     Role = region.TryGetProperty("role", out var role) && role.ValueKind == System.Text.Json.JsonValueKind.String ? role.GetString()! : ""
                 };
-                // Non-numeric line indices are dropped here. Out-of-range ones are left in place
+                // Non-numeric and non-integer line indices are dropped here. Out-of-range ones are left in place
                 // and filtered later in Build.
                 if (region.TryGetProperty("lines", out var ls) && ls.ValueKind == System.Text.Json.JsonValueKind.Array)
-                    entry.Lines = ls.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.Number).Select(x => x.GetInt32()).ToList();
+                    entry.Lines = ls.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.Number && x.TryGetInt32(out _)).Select(x => x.GetInt32()).ToList();
                 // A box is kept only when it holds exactly four numbers. Anything else leaves Box
                 // null, as if it were absent.
                 if (region.TryGetProperty("box", out var b) && b.ValueKind == System.Text.Json.JsonValueKind.Array && b.GetArrayLength() == 4 && b.EnumerateArray().All(x => x.ValueKind == System.Text.Json.JsonValueKind.Number))
