@@ -343,7 +343,7 @@ internal sealed class LayoutBlock
                 }
                 break;
             case Drag.Trailing:
-                b = Math.Clamp(startB + delta, startA + MinLength, duration);
+                b = Math.Clamp(startB + delta, Math.Min(startA + MinLength, duration), duration);
                 // This mirrors the leading-edge rule. The snapped trailing edge must stay more
                 // than MinLength past the original start.
                 if (view.Snap([b], targets) is { } oppo && oppo.Item2 > startA + MinLength)
