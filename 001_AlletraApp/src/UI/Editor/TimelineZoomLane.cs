@@ -369,7 +369,7 @@ internal sealed class ZoomBlock
                 }
                 break;
             case Drag.Trailing:
-                b = Math.Clamp(startB + dt, startA + MinLength, dur);
+                b = Math.Clamp(startB + dt, Math.Min(startA + MinLength, dur), dur);
                 if (view.Snap(new[] { b }, snaps) is (_, var trail) && trail > startA + MinLength)
                 {
                     b = trail;
