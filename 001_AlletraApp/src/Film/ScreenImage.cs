@@ -62,7 +62,7 @@ internal static class ScreenImage
     public static async Task<byte[]> MarkAsync(byte[] rgba, int width, int height, IReadOnlyList<double[]> boxes)
     {
         var device = Graphics.Shared.Canvas;
-        using var bitmap = CanvasBitmap.CreateFromBytes(device, rgba, width, height, Windows.Graphics.DirectX.DirectXPixelFormat.R8G8B8A8UIntNormalized, 96, CanvasAlphaMode.Straight);
+        using var bitmap = CanvasBitmap.CreateFromBytes(device, rgba, width, height, Windows.Graphics.DirectX.DirectXPixelFormat.R8G8B8A8UIntNormalized, 96, CanvasAlphaMode.Premultiplied);
         using var render = new CanvasRenderTarget(device, width, height, 96);
         var ink = Color.FromArgb(255, 255, 46, 107);
         byte[] marked;
