@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml.Media;
 
 namespace Alletra.App;
 
-/// <summary>The script's names for the helpers of UiTest.4 and .5, and the small ones it has of its own.</summary>
+/// <summary>The script's names for the helpers in UiTest.Probes.cs and UiTest.Steps.cs, and the small ones it has of its own.</summary>
 static partial class UiTest
 {
     sealed partial class Script
