@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace Alletra.Core.Film;
 
-/// <summary>The plan (review stage 2a, prompt.js SYSTEM_PLAN). Keys are the model's — hence explicit names.</summary>
+/// <summary>The plan (prompt.js SYSTEM_PLAN). Keys are the model's — hence explicit names.</summary>
 public sealed class DesignStatePlan
 {
     [JsonPropertyName("name")] public string Name { get; set; } = "";
@@ -48,7 +48,7 @@ public sealed class DesignPlan
     [JsonPropertyName("typeOnly")] public List<Dictionary<string, string>>? TypeOnly { get; set; }
 }
 
-/// <summary>One designing board pass — review stage 2b/2c.</summary>
+/// <summary>One designing board pass.</summary>
 public sealed class DesignBoard
 {
     public DesignShot Shot { get; set; } = new();
