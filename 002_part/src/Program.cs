@@ -60,7 +60,7 @@ static int Run(string[] args)
             for (int i = 0; i < Math.Min(tail.Length, cur.Length); i++) { float f = (float)i / tail.Length; cur[i] = tail[i] * (1 - f) + cur[i] * f; }
             // The first 960 samples beyond core become the next chunk's fade-in tail, matching
             // overlap.
-            int n = core - start; tail = cur.Skip(n).Take(480 * 2).ToArray();
+            int n = core - start; tail = cur.Skip(n).Take(overlap).ToArray();
         var aligned = ReadFloats(start, core, src, total);
         const int hop = 480 * 5;
         // Loss is measured per 50 ms block as raw RMS against denoised RMS; a trailing part
