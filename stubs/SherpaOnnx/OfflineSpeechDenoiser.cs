@@ -2,14 +2,14 @@
 // runner no served package replaces. It loads no model and gives back the samples it is given.
 namespace SherpaOnnx;
 
-public class OfflineSpeechDenoiserDpdfnetModelConfig
+public class OfflineSpeechDenoiserDpdfNetModelConfig
 {
     public string Model { get; set; } = "";
 }
 
 public class OfflineSpeechDenoiserModelConfig
 {
-    public OfflineSpeechDenoiserDpdfnetModelConfig Dpdfnet { get; } = new();
+    public OfflineSpeechDenoiserDpdfNetModelConfig Dpdfnet { get; } = new();
     public string Provider { get; set; } = "cpu";
     public int NumThreads { get; set; } = 1;
     public int Debug { get; set; }
