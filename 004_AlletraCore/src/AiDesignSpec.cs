@@ -300,7 +300,7 @@ public sealed class AiDesignSpec
     {
         Name = design.Name,
         FullBleed = design.FullBleed,
-        Center = new[] { (double)clip.Center.X, clip.Center.Y },
+        Center = new[] { clip.Center.X, clip.Center.Y },
         Size = new[] { clip.Size.Width, clip.Size.Height },
         Duration = clip.Duration,
         Enter = Raw(clip.Enter),

@@ -295,7 +295,7 @@ public sealed partial class CoDirectorIdeas
                 Kind = IdeaKind.Keys,
                 Title = "Show your " + (shortcuts.Count == 1 ? "shortcut" : $"{shortcuts.Count} shortcuts") + " on screen",
                 Why = "You use " + string.Join(", ", shortcuts.Select(s => string.Join("+", s.Item2.Label))) + " — viewers can't see keys you press.",
-                Actions = Json(shortcuts.Select(s => (JsonObject)new JsonObject
+                Actions = Json(shortcuts.Select(s => new JsonObject
                 {
                     ["type"] = "screen",
                     ["id"] = "keys",
@@ -620,7 +620,7 @@ public sealed partial class CoDirectorIdeas
                     if (Str(node, "title") is not { } title || Str(node, "request") is not { } request) continue;
                     // A stable numeric id: string.GetHashCode is randomized per process, so the used/skipped ledger
                     // would never match the same reply across sessions.
-                    var stableKey = (int)title.EnumerateRunes().Aggregate(0, (acc, r) => acc * 31 + r.Value & 0xffff);
+                    var stableKey = title.EnumerateRunes().Aggregate(0, (acc, r) => acc * 31 + r.Value & 0xffff);
                     made.Add(new Idea { Id = $"ai-{(int)(at * 10)}-{stableKey}", At = at, End = CopilotActions.Num(node, "end"),
                         Kind = IdeaKind.Ai, Title = title, Why = Str(node, "why") ?? "", Request = request });
                 }

@@ -92,7 +92,7 @@ public sealed class FramePlanner
         p.Brand = doc.Brand ?? new BrandKit();
         p.overlays = (doc.Overlays ?? new List<OverlayClip>()).Where(o => o.IsEnabled && !doc.Track($"layer.{o.Track}").Hidden)
             .OrderBy(o => o.Track).ToArray();
-        return (FramePlanner)p;
+        return p;
     }
 
     private IReadOnlyList<MaskPlan> MasksAt(double t, Rect content)
