@@ -485,8 +485,7 @@ public sealed class MediaTransfer
     private async Task<string> CheckAsync(HttpResponseMessage response, string what, Uri url,
         CancellationToken cancel)
     {
-        var body = Encoding.UTF8.GetString(await CheckBytesAsync(response, what, url, cancel));
-        return body;
+        return Encoding.UTF8.GetString(await CheckBytesAsync(response, what, url, cancel));
     }
 
     private async Task<byte[]> CheckBytesAsync(HttpResponseMessage response, string what, Uri url,
