@@ -12,7 +12,7 @@ public sealed partial class Copilot
             text = CopilotNote.Encode( notes );
         try
         {
-            ProjectBundle.WriteAtomic( File_, text );
+            ProjectBundle.WriteAtomic( FilePath, text );
         }
         catch ( Exception e ) when ( e is IOException or UnauthorizedAccessException )
         {

@@ -952,11 +952,11 @@ public sealed partial class Copilot
     };
     public static string Clock( double t ) => CopilotMoment.Clock( t );
 
-    string File_ => Path.Combine( host.Folder, "copilot.json" );
+    string FilePath => Path.Combine( host.Folder, "copilot.json" );
 
     void Load()
     {
-        var file = File_;
+        var file = FilePath;
         if ( !File.Exists( file ) )
             return;
         string text;
