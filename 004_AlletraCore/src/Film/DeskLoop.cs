@@ -164,7 +164,7 @@ public static class DeskLoop
                 var custom = o.Custom is not null ? await o.Custom(name, input) : null;
                 if (custom is not null)
                 {
-                    outputs.Add(Result_(id, custom));
+                    outputs.Add(ToolResult(id, custom));
                     continue;
                 }
                 switch (name)
@@ -176,7 +176,7 @@ public static class DeskLoop
                         // The summary carries a turn count, e.g. "done (7/100)" on turn 7 with the
                         // default limit.
                         summary = $"{(input["summary"]?.GetValue<string>() ?? "").Trim()} ({turns}/{o.MaxTurns})";
-                        outputs.Add(Result_(id, [Text("ok — finished")]));
+                        outputs.Add(ToolResult(id, [Text("ok — finished")]));
                         break;
                     case "list_inputs":
                         // The tool never reports success on an empty desk: the
@@ -188,7 +188,7 @@ public static class DeskLoop
                                 .OrderBy(f => f)
                                 .ToArray()
                             : [];
-                        outputs.Add(Result_(id, [Text(inv.Length > 0
+                        outputs.Add(ToolResult(id, [Text(inv.Length > 0
                             ? string.Join("\n", inv)
                             : "(no files on this desk — the project has no screenshots/script: use what your render tools produce; do NOT invent files)")]));
                         break;
@@ -196,20 +196,20 @@ public static class DeskLoop
                         {
                             var p = Inside(o.Dir, input["path"]?.GetValue<string>() ?? "");
                             outputs.Add(p is null
-                                ? Result_(id, [Text("DENIED: path leaves the desk")])
+                                ? ToolResult(id, [Text("DENIED: path leaves the desk")])
                                 : File.Exists(p)
-                                    ? Result_(id, [o.Image!(p)])
-                                    : Result_(id, [Text("(missing) " + input["path"]?.GetValue<string>())]));
+                                    ? ToolResult(id, [o.Image!(p)])
+                                    : ToolResult(id, [Text("(missing) " + input["path"]?.GetValue<string>())]));
                             break;
                         }
                     case "read_file":
                         {
                             var p = Inside(o.Dir, input["path"]?.GetValue<string>() ?? "");
                             outputs.Add(p is null
-                                ? Result_(id, [Text("DENIED: path leaves the desk")])
+                                ? ToolResult(id, [Text("DENIED: path leaves the desk")])
                                 : File.Exists(p)
-                                    ? Result_(id, [Text(File.ReadAllText(p))])
-                                    : Result_(id, [Text("(missing) " + input["path"]?.GetValue<string>())]));
+                                    ? ToolResult(id, [Text(File.ReadAllText(p))])
+                                    : ToolResult(id, [Text("(missing) " + input["path"]?.GetValue<string>())]));
                             break;
                         }
                     case "write_file":
@@ -218,7 +218,7 @@ public static class DeskLoop
                             var p = Inside(o.Dir, input["path"]?.GetValue<string>() ?? "");
                             if (p is null)
                             {
-                                outputs.Add(Result_(id, [Text("DENIED: path leaves the desk")]));
+                                outputs.Add(ToolResult(id, [Text("DENIED: path leaves the desk")]));
                                 break;
                             }
                             var content = input["content"]?.GetValue<string>();
@@ -232,7 +232,7 @@ public static class DeskLoop
                                 // repeated or empty is refused without touching the file.
                                 if (CountOf(current, oldText) != 1)
                                 {
-                                    outputs.Add(Result_(id, [Text("edit failed: the snippet must appear exactly once")]));
+                                    outputs.Add(ToolResult(id, [Text("edit failed: the snippet must appear exactly once")]));
                                     break;
                                 }
                                 // Replace rewrites every occurrence, which equals one replacement
@@ -241,7 +241,7 @@ public static class DeskLoop
                             }
                             if (content is null)
                             {
-                                outputs.Add(Result_(id, [Text("write failed: content is required")]));
+                                outputs.Add(ToolResult(id, [Text("write failed: content is required")]));
                                 break;
                             }
                             // Every path '..' cleverness failed — one wall, not
@@ -250,12 +250,12 @@ public static class DeskLoop
                             // A write_file without content was answered above, so content is
                             // never null here.
                             File.WriteAllText(p, content);
-                            outputs.Add(Result_(id,
+                            outputs.Add(ToolResult(id,
                                 [Text($"ok — {Path.GetRelativePath(o.Dir, p).Replace('\\', '/')} is now {content!.Length} chars")]));
                             break;
                         }
                     default:
-                        outputs.Add(Result_(id, [Text("unknown tool")]));
+                        outputs.Add(ToolResult(id, [Text("unknown tool")]));
                         break;
                 }
             }
@@ -268,7 +268,7 @@ public static class DeskLoop
     }
 
     /// <summary>The tool_result envelope every answer rides in.</summary>
-    private static JsonObject Result_(string id, List<JsonObject> content) => new()
+    private static JsonObject ToolResult(string id, List<JsonObject> content) => new()
     {
         ["type"] = "tool_result",
         ["tool_use_id"] = id,
