@@ -162,30 +162,30 @@ public static class LaunchStoryboard
     /// waiting to be answered.</summary>
     public static string Phrase(string[] words, int max)
     {
-        var words2 = words.Take(max).ToList();
+        var kept = words.Take(max).ToList();
         if (words.Length > max)
         {
             // When the phrase was cut short, it is cut back further to the last comma, but only if
             // at least three words stay before it.
-            int lastClause = words2.FindLastIndex(x => x.EndsWith(','));
-            if (lastClause >= 2) words2 = words2.Take(lastClause + 1).ToList();
+            int lastClause = kept.FindLastIndex(x => x.EndsWith(','));
+            if (lastClause >= 2) kept = kept.Take(lastClause + 1).ToList();
         }
-        while (words2.Count > 0)
+        while (kept.Count > 0)
         {
-            var sig = words2[^1].Trim(',', '.', '!', '?', ':', ';', '"', '\'', '(', ')').ToLowerInvariant();
+            var sig = kept[^1].Trim(',', '.', '!', '?', ':', ';', '"', '\'', '(', ')').ToLowerInvariant();
             // The loop drops trailing words from the Dangling list, such as "and" or "your". A
             // trailing comma only ends the loop when the phrase was truncated: the comma is
             // removed and the word is kept.
-            if (Dangling.Contains(sig) || (words2.Count > 1 && words2[^1].EndsWith(',') && words.Length > max))
+            if (Dangling.Contains(sig) || (kept.Count > 1 && kept[^1].EndsWith(',') && words.Length > max))
             {
-                if (words2[^1].EndsWith(',')) { words2[^1] = words2[^1][..^1]; break; }
-                else words2.RemoveAt(words2.Count - 1);
+                if (kept[^1].EndsWith(',')) { kept[^1] = kept[^1][..^1]; break; }
+                else kept.RemoveAt(kept.Count - 1);
             }
             else break;
         }
         // A phrase made only of dangling words comes back empty, and callers then fall back to
         // other text.
-        return string.Join(' ', words2).Trim(',', ' ');
+        return string.Join(' ', kept).Trim(',', ' ');
     }
 
     /// <summary>The system prompt: every template with its guide, and the ones never to use.</summary>
