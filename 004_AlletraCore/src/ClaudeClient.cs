@@ -173,11 +173,11 @@ public sealed class ClaudeClient
                 string key = credentials.PersonalApiKey;
                 // Status 401 lets callers handle a missing key like a rejected one.
                 if (string.IsNullOrEmpty(key)) throw new ClaudeFailure("Add a Claude API key in Settings → Integrations.", ClaudeErrorKind.Auth, 401);
-                var message2 = new HttpRequestMessage(HttpMethod.Post, ClaudeEndpoints.Messages);
-                message2.Headers.TryAddWithoutValidation("x-api-key", key);
-                message2.Headers.TryAddWithoutValidation("anthropic-version", "2023-06-01");
-                message2.Content = new StringContent(body, Encoding.UTF8, "application/json");
-                return message2;
+                var keyMessage = new HttpRequestMessage(HttpMethod.Post, ClaudeEndpoints.Messages);
+                keyMessage.Headers.TryAddWithoutValidation("x-api-key", key);
+                keyMessage.Headers.TryAddWithoutValidation("anthropic-version", "2023-06-01");
+                keyMessage.Content = new StringContent(body, Encoding.UTF8, "application/json");
+                return keyMessage;
         }
     }
 
