@@ -894,7 +894,7 @@ public static class BrandLock
         var nsp = n.FirstOrDefault(s => s.Showpiece.Length > 0);
         var asp = a.FirstOrDefault(s => s.Showpiece.Length > 0);
         double nEnd = n[^1].Start + n[^1].Duration, aEnd = a[^1].Start + a[^1].Duration;
-        BeatScene AproportionalTo(double t)
+        BeatScene ApprovedSceneAt(double t)
         {
             // Maps a new-film time onto the approved film by its share of the length, then takes
             // the longest approved scene whose midpoint lies within 15% of the approved length of
@@ -902,7 +902,7 @@ public static class BrandLock
             var x = t / Math.Max(1, nEnd) * aEnd;
             return a.Where(s => Math.Abs(s.Start + s.Duration / 2 - x) < aEnd * 0.15).OrderByDescending(s => s.Duration).FirstOrDefault() ?? a[a.Count / 2];
         }
-        if (nsp != null) pairs.Add(("showpiece", At(nsp, 0.62), asp != null ? At(asp, 0.62) : At(AproportionalTo(nsp.Start + nsp.Duration / 2), 0.6)));
+        if (nsp != null) pairs.Add(("showpiece", At(nsp, 0.62), asp != null ? At(asp, 0.62) : At(ApprovedSceneAt(nsp.Start + nsp.Duration / 2), 0.6)));
         var nf = n.Where(s => s.Board && s.Id != nsp?.Id).ToList();
         var af = a.Where(s => s.Board && s.Id != asp?.Id).ToList();
         // Without approved boards, feature candidates are its scenes of at least 2 s, other than
@@ -916,9 +916,9 @@ public static class BrandLock
             var feature = af[Math.Min(af.Count - 1, (int)(k * (double)af.Count / Math.Max(1, Math.Min(3, nf.Count))))];
             pairs.Add(($"feature {k + 1}", At(nf[k], 0.7), At(feature, 0.7)));
         }
-        var nEnd2 = n[^1]; var aEnd2 = a[^1];
+        var nLast = n[^1]; var aLast = a[^1];
         // A close is only added when the new film has more than one kept scene.
-        if (nEnd2.Id != n[0].Id) pairs.Add(("close", At(nEnd2, 0.55), At(aEnd2, 0.55)));
+        if (nLast.Id != n[0].Id) pairs.Add(("close", At(nLast, 0.55), At(aLast, 0.55)));
         return pairs;
     }
 
