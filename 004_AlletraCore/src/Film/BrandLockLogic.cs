@@ -484,7 +484,7 @@ public static class BrandLock
             // Frames are read as 4 bytes per pixel with RGB first. Frames too small or with too
             // short a buffer are skipped and don't count in N.
             if (w < 2 || h < 2 || rgb.Length < w * h * 4) continue;
-            var acc = new double[3]; var stn = 0.0; var local = new Dictionary<string, double>();
+            var acc = new double[3]; var stageSamples = 0.0; var local = new Dictionary<string, double>();
             for (var yy = 0; yy < bh; yy++) for (var xx = 0; xx < bw; xx++)
             {
                 // Samples the centre of each grid cell. Example: a width of 1920 puts column 0 at
@@ -495,9 +495,9 @@ public static class BrandLock
                 if (Family(r, g, b) is { } fam) local[fam] = local.GetValueOrDefault(fam) + 1;
                 // The stage is sampled from a border band of the grid: 6 columns on each side and
                 // 4 rows at top and bottom.
-                if (xx < 6 || xx >= 90 || yy < 4 || yy >= 50) { acc[0] += r; acc[1] += g; acc[2] += b; stn++; }
+                if (xx < 6 || xx >= 90 || yy < 4 || yy >= 50) { acc[0] += r; acc[1] += g; acc[2] += b; stageSamples++; }
             }
-            if (stn > 0) stages.Add(acc.Select(v => v / stn).ToArray());
+            if (stageSamples > 0) stages.Add(acc.Select(v => v / stageSamples).ToArray());
             // Each family's share is the fraction of the 96×54 = 5184 samples in one frame. Across
             // frames the largest share is kept, so a colour counts when any single frame shows
             // enough of it.

@@ -349,7 +349,7 @@ public sealed class LockCoverage
             var used = pictures.Where(x =>
                 { var tw = Words(x.Title, drop); return tw.Count > 0 && tw.IsSubsetOf(fw) || fw.Intersect(Words($"{x.Title} {x.Claim}", drop)).Count() >= 2; })
                 .Select(x => x.Id).ToList();
-            var feSes = cov.Screens.Where(s =>
+            var featureScreens = cov.Screens.Where(s =>
             {
                 var tw = Words(s.Id.Replace('-', ' '), drop);
                 return tw.Count > 0 && tw.IsSubsetOf(fw) || fw.Intersect(Words(s.Label, drop)).Count() >= 2;
@@ -362,10 +362,10 @@ public sealed class LockCoverage
             else if (used.Count > 0)
             {
                 f.Status = "changed";
-                f.Screens = feSes.Where(s => s.Status == "changed").Select(s => s.File).ToList();
+                f.Screens = featureScreens.Where(s => s.Status == "changed").Select(s => s.File).ToList();
                 f.Why = string.Join(", ", used) + " outdated";
             }
-            else if (feSes.FirstOrDefault(s => s.Status == "approved" && s.Components.Count > 0 &&
+            else if (featureScreens.FirstOrDefault(s => s.Status == "approved" && s.Components.Count > 0 &&
                 fw.Intersect(Words(BrandLock.AssetId(s.Match).Replace('-', ' '), drop)).Any()) is { } live)
             {
                 f.Status = "live";
@@ -375,7 +375,7 @@ public sealed class LockCoverage
             else
             {
                 f.Status = "new";
-                f.Screens = feSes.Select(s => s.File).ToList();
+                f.Screens = featureScreens.Select(s => s.File).ToList();
                 f.Why = "no approved board or live component shows it";
             }
             cov.Features.Add(f);
