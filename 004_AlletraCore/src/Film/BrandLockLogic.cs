@@ -501,7 +501,7 @@ public static class BrandLock
             // Each family's share is the fraction of the 96×54 = 5184 samples in one frame. Across
             // frames the largest share is kept, so a colour counts when any single frame shows
             // enough of it.
-            foreach (var (fam, n) in local) families[fam] = Math.Max(families.GetValueOrDefault(fam), n / (96.0 * 54.0));
+            foreach (var (fam, n) in local) families[fam] = Math.Max(families.GetValueOrDefault(fam), n / (bw * bh));
             p.N++;
         }
         // The 0.004 floor is about 21 of the 5184 samples in one frame. A few stray pixels don't
