@@ -599,7 +599,7 @@ public static class CopilotActions
             // When the moment lies past every slice, the hold is appended, freezing a frame one
             // thirtieth of a second before the last slice's end (or the source end), never below
             // zero.
-            source.Add(Slice.Hold(Math.Max(0, (source.Count > 0 ? source[^1].End : sourceDuration) - 1.0 / 30), seconds));
+            source.Add(Slice.Hold(Math.Max(0, (source.Count > 0 ? source[^1].End : sourceDuration) - Slice.FrameLength), seconds));
             doc.Slices = source; return;
         }
         var head = source[index].Copy(); var tail = source[index].Copy(); head.End = src; tail.Id = Guid.NewGuid(); tail.Start = src;

@@ -724,7 +724,7 @@ public sealed class ProjectEditor
             foreach (var o in d.Overlays!)
                 if (o.Id != id && o.Start >= end - 0.01) o.Start += delta;
             if (EditableSlices(d).FirstOrDefault(s => s.Id == hold) is { } slice)
-                slice.Speed = 1.0 / 30 / len;
+                slice.Speed = Slice.FrameLength / len;
         });
     }
 
@@ -766,11 +766,11 @@ public sealed class ProjectEditor
         var index = Map.Segments.Select((s, i) => (s, i)).Where(x => x.s.OutStart >= at - 0.01)
                        .Select(x => (int?)x.i).FirstOrDefault() ?? slices.Count;
         // The hold stands on the last frame before the insertion point.
-        var source = index > 0 ? Math.Max(0, slices[index - 1].End - 1.0 / 30)
+        var source = index > 0 ? Math.Max(0, slices[index - 1].End - Slice.FrameLength)
                    : slices.Count > 0 ? slices[0].Start : 0;
         var hold = Slice.Hold(source, length);
         // Lengths below 0.05 s are floored, to avoid dividing by zero.
-        hold.Speed = 1.0 / 30 / Math.Max(length, 0.05);
+        hold.Speed = Slice.FrameLength / Math.Max(length, 0.05);
         hold.Blank = true;
 
         Edit(d =>
