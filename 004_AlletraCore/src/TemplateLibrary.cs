@@ -169,7 +169,7 @@ public static class TemplateLibrary
     /// Uses the default duration of 5 s. The logo shape and its letter share one rect, so the
     /// letter is drawn on top of the tile.
     /// </summary>
-    private static OverlayTemplate S0() => Slide("slide.title", "Title", "rectangle.inset.topleft.filled",
+    private static OverlayTemplate TitleSlide() => Slide("slide.title", "Title", "rectangle.inset.topleft.filled",
         "cover opening presentation", new[]
         {
             SlideBackdrop(),
@@ -184,7 +184,7 @@ public static class TemplateLibrary
             Txt("Alex Morgan · October 2026", R(0.07, 0.82, 0.60, 0.06), 0.028, "Presenter", FontWeightChoice.Semibold, color: "muted", animation: OverlayAnimation.Fade, delay: 0.45),
         });
 
-    private static OverlayTemplate S1() => Slide("slide.webinar", "Webinar", "video.badge.waveform",
+    private static OverlayTemplate WebinarSlide() => Slide("slide.webinar", "Webinar", "video.badge.waveform",
         "live event stream", new[]
         {
             SlideBackdrop(),
@@ -201,7 +201,7 @@ public static class TemplateLibrary
     /// <summary>
     /// Duration is 6 s. Each of the three dots' delays goes up by 0.15 s.
     /// </summary>
-    private static OverlayTemplate S2() => Slide("slide.soon", "Starting Soon", "hourglass", 6, "waiting countdown pre-roll", new[]
+    private static OverlayTemplate SoonSlide() => Slide("slide.soon", "Starting Soon", "hourglass", 6, "waiting countdown pre-roll", new[]
         {
             SlideBackdrop(),
             Shp(ShapeKind.Circle, R(0.30, 0.05, 0.40, 0.90), "accent", animation: OverlayAnimation.Zoom, loop: LoopMotion.Pulse),
@@ -211,7 +211,7 @@ public static class TemplateLibrary
             Dot(0.46, 0.30), Dot(0.495, 0.45), Dot(0.53, 0.60),
         });
 
-    private static OverlayTemplate S3() => Slide("slide.agenda", "Agenda", "list.number", 6, "outline contents overview",
+    private static OverlayTemplate AgendaSlide() => Slide("slide.agenda", "Agenda", "list.number", 6, "outline contents overview",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -224,7 +224,7 @@ public static class TemplateLibrary
     /// Uses the five-argument overload, so the default duration is 5 s. The "02" is drawn as an
     /// accent outline with its fill cleared.
     /// </summary>
-    private static OverlayTemplate S4() => Slide("slide.section", "Section", "number.square", "divider chapter part", new[]
+    private static OverlayTemplate SectionSlide() => Slide("slide.section", "Section", "number.square", "divider chapter part", new[]
         {
             SlideBackdrop(),
             Mod(Txt("02", R(0.05, 0.08, 0.50, 0.60), 0.50, "Number", FontWeightChoice.Heavy, animation: OverlayAnimation.Zoom), l => { l.Fill = null; l.Stroke = "accent"; l.StrokeWidth = 0.004; }),
@@ -232,7 +232,7 @@ public static class TemplateLibrary
             Txt("Customer results", R(0.07, 0.69, 0.80, 0.14), 0.09, "Title", FontWeightChoice.Heavy, animation: OverlayAnimation.SlideLeft, delay: 0.25),
         });
 
-    private static OverlayTemplate S5() => Slide("slide.problem", "Problem", "exclamationmark.bubble", 6, "pain challenge",
+    private static OverlayTemplate ProblemSlide() => Slide("slide.problem", "Problem", "exclamationmark.bubble", 6, "pain challenge",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -245,7 +245,7 @@ public static class TemplateLibrary
             ("xmark.circle.fill", "Agents burn out on copy-paste"),
         }, "#FF6B6B", 0.07, 0.56, 0.25)).ToList());
 
-    private static OverlayTemplate S6() => Slide("slide.solution", "Solution", "checkmark.seal", 6, "answer benefit meet",
+    private static OverlayTemplate SolutionSlide() => Slide("slide.solution", "Solution", "checkmark.seal", 6, "answer benefit meet",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -265,7 +265,7 @@ public static class TemplateLibrary
     /// The highlighter is drawn before the word "effortless.", so the word is layered on top of the
     /// accent swipe.
     /// </summary>
-    private static OverlayTemplate S7() => Slide("slide.statement", "Big Statement", "text.quote", "mission vision headline", new[]
+    private static OverlayTemplate StatementSlide() => Slide("slide.statement", "Big Statement", "text.quote", "mission vision headline", new[]
         {
             SlideBackdrop(),
             Txt("We believe great support should feel", R(0.08, 0.30, 0.84, 0.14), 0.085, "Line 1", FontWeightChoice.Heavy, align: TextAlign.Center, animation: OverlayAnimation.Rise),
@@ -273,7 +273,7 @@ public static class TemplateLibrary
             Txt("effortless.", R(0.08, 0.44, 0.84, 0.16), 0.10, "Highlight", FontWeightChoice.Heavy, null, "onAccent", TextAlign.Center, animation: OverlayAnimation.Pop, delay: 0.45),
         });
 
-    private static OverlayTemplate S8() => Slide("slide.features", "Three Features", "square.grid.3x1.below.line.grid.1x2", 6, "benefits cards grid",
+    private static OverlayTemplate FeaturesSlide() => Slide("slide.features", "Three Features", "square.grid.3x1.below.line.grid.1x2", 6, "benefits cards grid",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -284,7 +284,7 @@ public static class TemplateLibrary
          .Concat(FeatureCard("puzzlepiece.extension.fill", "Connected", "Works with your stack.", 0.68, 0.44))
          .ToList());
 
-    private static OverlayTemplate S9() => Slide("slide.feature", "Feature Spotlight", "sparkles.rectangle.stack", 6, "product screenshot highlight", new[]
+    private static OverlayTemplate FeatureSlide() => Slide("slide.feature", "Feature Spotlight", "sparkles.rectangle.stack", 6, "product screenshot highlight", new[]
         {
             SlideBackdrop(),
             Shp(ShapeKind.RoundedRect, R(0.50, 0.14, 0.44, 0.72), "#FFFFFF0D", null, "#FFFFFF1F", 0.0015, 0.03, 0.5, false, OverlayAnimation.SlideLeft),
@@ -296,7 +296,7 @@ public static class TemplateLibrary
             Txt("Learn more →", R(0.07, 0.70, 0.30, 0.07), 0.032, "Link", FontWeightChoice.Bold, null, "accent", animation: OverlayAnimation.Fade, delay: 0.35),
         });
 
-    private static OverlayTemplate S10()
+    private static OverlayTemplate StepsSlide()
     {
         // These are null-tolerant layers so they match the element type Slide accepts. Steps and
         // arrows alternate left to right, and each arrow's delay falls between the two steps it
@@ -315,7 +315,7 @@ public static class TemplateLibrary
         return Slide("slide.steps", "How It Works", "arrow.right.circle", 6, "process steps flow 1 2 3", layers);
     }
 
-    private static OverlayTemplate S11() => Slide("slide.integrations", "Integrations", "point.3.connected.trianglepath.dotted", 6, "apps connect ecosystem",
+    private static OverlayTemplate IntegrationsSlide() => Slide("slide.integrations", "Integrations", "point.3.connected.trianglepath.dotted", 6, "apps connect ecosystem",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -328,11 +328,11 @@ public static class TemplateLibrary
     /// <summary>
     /// The three stats are at x 0.07, 0.375 and 0.68, with delays 0.12 s apart.
     /// </summary>
-    private static OverlayTemplate S12() => Slide("slide.stats", "Stats", "chart.line.uptrend.xyaxis", 6, "numbers metrics kpi results",
+    private static OverlayTemplate StatsSlide() => Slide("slide.stats", "Stats", "chart.line.uptrend.xyaxis", 6, "numbers metrics kpi results",
         new List<DesignLayer?> { SlideBackdrop(), Kicker("BY THE NUMBERS", R(0.07, 0.14, 0.50, 0.06)),
             Txt("Results that compound", R(0.07, 0.20, 0.86, 0.14), 0.080, "Title", FontWeightChoice.Heavy, animation: OverlayAnimation.Rise, delay: 0.05) }.Concat(Stat("62%", "tickets resolved automatically", 0.07, 0.20)).Concat(Stat("4.8×", "faster first response", 0.375, 0.32)).Concat(Stat("$1.2M", "saved per year", 0.68, 0.44)).ToList());
 
-    private static OverlayTemplate S13() => Slide("slide.chart", "Bar Chart", "chart.bar.xaxis", 6, "growth revenue graph data",
+    private static OverlayTemplate ChartSlide() => Slide("slide.chart", "Bar Chart", "chart.bar.xaxis", 6, "growth revenue graph data",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -345,7 +345,7 @@ public static class TemplateLibrary
     /// Both IconLists use a 0.34 width and a text colour that matches their icon, muted on the left
     /// and onAccent on the right.
     /// </summary>
-    private static OverlayTemplate S14() => Slide("slide.compare", "Before & After", "rectangle.split.2x1", 6, "comparison vs versus old new",
+    private static OverlayTemplate CompareSlide() => Slide("slide.compare", "Before & After", "rectangle.split.2x1", 6, "comparison vs versus old new",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -356,7 +356,7 @@ public static class TemplateLibrary
         }.Concat(IconList(new[] { ("xmark", "Hours to reply"), ("xmark", "Copy-paste answers"), ("xmark", "Tickets pile up") }, "muted", 0.10, 0.36, 0.30, 0.34, "muted"))
          .Concat(IconList(new[] { ("checkmark", "Seconds to reply"), ("checkmark", "On-brand drafts"), ("checkmark", "Inbox zero, daily") }, "onAccent", 0.56, 0.36, 0.40, 0.34, "onAccent")).ToList());
 
-    private static OverlayTemplate S15() => Slide("slide.testimonial", "Testimonial", "quote.bubble", 6, "review quote customer social proof",
+    private static OverlayTemplate TestimonialSlide() => Slide("slide.testimonial", "Testimonial", "quote.bubble", 6, "review quote customer social proof",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -368,14 +368,14 @@ public static class TemplateLibrary
             Txt("VP Customer Experience, Northwind", R(0.16, 0.745, 0.50, 0.06), 0.026, "Role", FontWeightChoice.Medium, color: "muted", animation: OverlayAnimation.Fade, delay: 0.45),
         }.Concat(Stars(0.07, 0.86, 0.5)).ToList());
 
-    private static OverlayTemplate S16() => Slide("slide.logos", "Trusted By", "building.2", 5, "customers logos clients brands",
+    private static OverlayTemplate LogosSlide() => Slide("slide.logos", "Trusted By", "building.2", 5, "customers logos clients brands",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
             Txt("Trusted by 2,000+ teams", R(0.10, 0.16, 0.80, 0.14), 0.075, "Title", FontWeightChoice.Heavy, align: TextAlign.Center, animation: OverlayAnimation.Rise),
         }.Concat(LogoWall(new[] { "Northwind", "Globex", "Initech", "Umbrella", "Hooli", "Stark", "Wayne", "Acme" })).ToList());
 
-    private static OverlayTemplate S17() => Slide("slide.case", "Case Study", "doc.text.magnifyingglass", 6, "customer story result",
+    private static OverlayTemplate CaseSlide() => Slide("slide.case", "Case Study", "doc.text.magnifyingglass", 6, "customer story result",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -390,14 +390,14 @@ public static class TemplateLibrary
     /// <summary>
     /// Runs for 7 s. The middle plan is the featured one.
     /// </summary>
-    private static OverlayTemplate S18() => Slide("slide.pricing", "Pricing", "creditcard", 7, "plans tiers cost",
+    private static OverlayTemplate PricingSlide() => Slide("slide.pricing", "Pricing", "creditcard", 7, "plans tiers cost",
         new List<DesignLayer?> { SlideBackdrop(), Txt("Simple, transparent pricing", R(0.10, 0.06, 0.80, 0.12), 0.070, "Title", FontWeightChoice.Heavy, align: TextAlign.Center, animation: OverlayAnimation.Rise) }
             .Concat(PriceCard("Starter", "$29", "For small teams", 0.08, false, 0.15))
             .Concat(PriceCard("Growth", "$99", "Most popular", 0.365, true, 0.25))
             .Concat(PriceCard("Enterprise", "Custom", "SSO, SLA & more", 0.65, false, 0.35))
             .ToList());
 
-    private static OverlayTemplate S19() => Slide("slide.team", "Team", "person.3", 6, "people speakers founders about us",
+    private static OverlayTemplate TeamSlide() => Slide("slide.team", "Team", "person.3", 6, "people speakers founders about us",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -409,7 +409,7 @@ public static class TemplateLibrary
     /// The milestone dots sit on the line at y 0.60. Each dot is placed at y 0.583 and is 0.039
     /// tall, which centres it on that line.
     /// </summary>
-    private static OverlayTemplate S20() => Slide("slide.roadmap", "Roadmap", "point.topleft.down.to.point.bottomright.curvepath", 7, "timeline milestones future plan",
+    private static OverlayTemplate RoadmapSlide() => Slide("slide.roadmap", "Roadmap", "point.topleft.down.to.point.bottomright.curvepath", 7, "timeline milestones future plan",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -425,7 +425,7 @@ public static class TemplateLibrary
     /// <summary>
     /// The version pill uses a delay of 0, so it appears with the slide.
     /// </summary>
-    private static OverlayTemplate S21() => Slide("slide.changelog", "What's New", "sparkles", 6, "release notes updates changelog version",
+    private static OverlayTemplate ChangelogSlide() => Slide("slide.changelog", "What's New", "sparkles", 6, "release notes updates changelog version",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -436,7 +436,7 @@ public static class TemplateLibrary
          .Concat(ChangeRow("IMPROVED", "#38BDF8", "Search is 3× faster", 0.53, 0.30))
          .Concat(ChangeRow("FIXED", "#FBBF24", "Attachments in Safari", 0.64, 0.40)).ToList());
 
-    private static OverlayTemplate S22() => Slide("slide.takeaways", "Key Takeaways", "checklist", 6, "summary recap conclusion",
+    private static OverlayTemplate TakeawaysSlide() => Slide("slide.takeaways", "Key Takeaways", "checklist", 6, "summary recap conclusion",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -447,7 +447,7 @@ public static class TemplateLibrary
     /// <summary>
     /// This is a short 3 s transition slide.
     /// </summary>
-    private static OverlayTemplate S23() => Slide("slide.demo", "Demo Time", "play.rectangle", 3.0,
+    private static OverlayTemplate DemoSlide() => Slide("slide.demo", "Demo Time", "play.rectangle", 3.0,
         "transition let's see live product", new[]
         {
             SlideBackdrop(),
@@ -459,7 +459,7 @@ public static class TemplateLibrary
     /// <summary>
     /// A 4 s slide. The "?" sits inside the bubble shape.
     /// </summary>
-    private static OverlayTemplate S24() => Slide("slide.qa", "Q&A", "questionmark.bubble", 4.0, "questions ask", new[]
+    private static OverlayTemplate QaSlide() => Slide("slide.qa", "Q&A", "questionmark.bubble", 4.0, "questions ask", new[]
         {
             SlideBackdrop(),
             Shp(ShapeKind.Bubble, R(0.40, 0.16, 0.20, 0.30), "accent", null, null, 0, 0, 0.5, false, OverlayAnimation.Bounce, 0, LoopMotion.Float),
@@ -468,7 +468,7 @@ public static class TemplateLibrary
             Txt("Drop them in the chat", R(0.10, 0.66, 0.80, 0.08), 0.036, "Subtitle", FontWeightChoice.Medium, color: "muted", align: TextAlign.Center, animation: OverlayAnimation.Fade, delay: 0.30),
         });
 
-    private static OverlayTemplate S25() => Slide("slide.cta", "Book a Demo", "calendar.badge.plus", 6, "contact sales call to action signup", new[]
+    private static OverlayTemplate CtaSlide() => Slide("slide.cta", "Book a Demo", "calendar.badge.plus", 6, "contact sales call to action signup", new[]
         {
             SlideBackdrop(),
             Shp(ShapeKind.Circle, R(-0.15, 0.50, 0.50, 0.89), "accent", animation: OverlayAnimation.Zoom, loop: LoopMotion.Float),
@@ -479,7 +479,7 @@ public static class TemplateLibrary
             Txt("acme.com/demo  ·  sales@acme.com", R(0.10, 0.70, 0.80, 0.07), 0.030, "Contact", FontWeightChoice.Semibold, color: "muted", align: TextAlign.Center, animation: OverlayAnimation.Fade, delay: 0.35),
         });
 
-    private static OverlayTemplate S26() => Slide("slide.thanks", "Thank You", "heart", 5.0, "outro end closing goodbye",
+    private static OverlayTemplate ThanksSlide() => Slide("slide.thanks", "Thank You", "heart", 5.0, "outro end closing goodbye",
         new List<DesignLayer?>
         {
             SlideBackdrop(),
@@ -1181,8 +1181,10 @@ public static class TemplateLibrary
 
         Slides =
         [
-            S0(), S1(), S2(), S3(), S4(), S5(), S6(), S7(), S8(), S9(), S10(), S11(), S12(), S13(), S14(),
-            S15(), S16(), S17(), S18(), S19(), S20(), S21(), S22(), S23(), S24(), S25(), S26(),
+            TitleSlide(), WebinarSlide(), SoonSlide(), AgendaSlide(), SectionSlide(), ProblemSlide(), SolutionSlide(),
+            StatementSlide(), FeaturesSlide(), FeatureSlide(), StepsSlide(), IntegrationsSlide(), StatsSlide(), ChartSlide(),
+            CompareSlide(), TestimonialSlide(), LogosSlide(), CaseSlide(), PricingSlide(), TeamSlide(), RoadmapSlide(),
+            ChangelogSlide(), TakeawaysSlide(), DemoSlide(), QaSlide(), CtaSlide(), ThanksSlide(),
         ];
 
         // The order of the AddRange calls fixes the order of All, so it is the order Search and
