@@ -194,17 +194,17 @@ internal sealed class BrandingArt
             // Rays are staggered by index. At converge 1 the last ray gets 1.35 - 0.35 = 1, so
             // every ray reaches the dot. At converge 0.5 the first ray sits at 0.675 and the last
             // near 0.325.
-            double dlay = FreeBranding.Clamp(converge * 1.35 - (double)idx / n * 0.35, 0, 1);
-            if (dlay <= 0) continue;
-            // Quartic ease-out of the ray's progress; seed 1 puts the tip exactly on the corner
+            double progress = FreeBranding.Clamp(converge * 1.35 - (double)idx / n * 0.35, 0, 1);
+            if (progress <= 0) continue;
+            // Quartic ease-out of the ray's progress; eased 1 puts the tip exactly on the corner
             // dot.
-            float seed = (float)(1 - Math.Pow(1 - dlay, 4));
+            float eased = (float)(1 - Math.Pow(1 - progress, 4));
             // Slice edges are offset by a quarter slice. The ray spans from idx/n to (idx+1)/n of
             // the perimeter, shifted by spin.
             var p0 = atPoint((double)idx / n + 0.25 / n + spin);
             var p1 = atPoint((idx + 1) / (double)n + 0.25 / n + spin);
             var cn = (p0 + p1) / 2;
-            polys.Add(CanvasGeometry.CreatePolygon(ds, [cn + ((corner - cn) * seed), p0, p1]));
+            polys.Add(CanvasGeometry.CreatePolygon(ds, [cn + ((corner - cn) * eased), p0, p1]));
         }
         using CanvasGeometry ground = CanvasGeometry.CreateRoundedRectangle(ds,
             F(x), F(y), F(side), F(side), F(side * 0.24), F(side * 0.24));
@@ -226,12 +226,12 @@ internal sealed class BrandingArt
             ds.FillRectangle(F(x - side), F(y - side), F(3 * side), F(3 * side), ramp);
         }
         foreach (var poly in polys) poly.Dispose();
-        if (paper is { } papr)
+        if (paper is { } dotColor)
         {
             // Small marks (side under 40) get a relatively larger dot, 0.26 instead of 0.17 of the
             // side, so it stays visible.
             double size = side * (side >= 40 ? 0.17 : 0.26) * dot;
-            ds.FillEllipse(corner, F(size / 2), F(size / 2), papr);
+            ds.FillEllipse(corner, F(size / 2), F(size / 2), dotColor);
         }
     }
 
@@ -358,20 +358,20 @@ internal sealed class BrandingArt
         double Hb = m.H;
         // Badge width from the measured text widths. The Badge record's Full uses estimated widths
         // instead.
-        double basew = m.Inset + m.Ms + (Hb * 0.24) + badgeW1 + (Hb * 0.15) + badgeW2 + (Hb * 0.36);
+        double fullW = m.Inset + m.Ms + (Hb * 0.24) + badgeW1 + (Hb * 0.15) + badgeW2 + (Hb * 0.36);
         // OutBack overshoots past 1 before settling, so the capsule pops slightly larger than its
         // final size.
         double s = FreeBranding.OutBack(FreeBranding.Seg(u, 0, 0.45), 1.8);
         // Expands from a circle (width Hb) to the full capsule after the pop, then collapses again
         // over the first 0.3 s after outroStart - 0.3.
         double exp = FreeBranding.IoC(FreeBranding.Seg(u, 0.32, 0.92)) * (1 - FreeBranding.IoC(FreeBranding.Seg(e, 0, 0.3)));
-        double bw = FreeBranding.Lerp(Hb, basew, exp);
-        double mgn = m.M;
+        double bw = FreeBranding.Lerp(Hb, fullW, exp);
+        double margin = m.M;
         // Anchored to the bottom-right margin, so expansion grows the capsule to the left.
-        double bx = W - mgn - bw, by = H - mgn - Hb, cy = by + (Hb / 2);
+        double bx = W - margin - bw, by = H - margin - Hb, cy = by + (Hb / 2);
         var pill = new CanvasRect(bx, by, bw, Hb);
         var save = ds.Transform;
-        var origin = P(W - mgn - (Hb / 2), cy);
+        var origin = P(W - margin - (Hb / 2), cy);
         using var lay = ds.CreateLayer((float)vis);
         // The pop scales about the centre of the circle at the right end of the capsule.
         ds.Transform = Around(origin, (float)s, (float)s) * save;
@@ -415,30 +415,30 @@ internal sealed class BrandingArt
             // the mark turns a step every 7s
             var since = Math.Max(0, t - (branding.BadgeIn + 1.4));
             var cycles = Math.Floor(since / 7);
-            var ly = since % 7;
+            var cycleT = since % 7;
             Mark(ds, bx + m.Inset, by + m.Inset, m.Ms, 1,
-                (cycles + FreeBranding.IoBack(FreeBranding.Seg(ly, 0, 0.7), 1.6)) / 14 + (t * 0.0025), 14, 1,
+                (cycles + FreeBranding.IoBack(FreeBranding.Seg(cycleT, 0, 0.7), 1.6)) / 14 + (t * 0.0025), 14, 1,
                 Rgba(12, 18, 34));   // dark dot
             double texts = vis * FreeBranding.Seg(exp, 0.25, 1.0);
             if (texts > 0)
             using (ds.CreateLayer((float)texts))
             {
-                double textx = bx + m.Inset + m.Ms + (Hb * 0.24);
-                DrawText(ds, madeLayout!, textx, cy + (m.MadeSize * 0.35) + (Hb * 0.015),
+                double textX = bx + m.Inset + m.Ms + (Hb * 0.24);
+                DrawText(ds, madeLayout!, textX, cy + (m.MadeSize * 0.35) + (Hb * 0.015),
                     Rgba(255, 255, 255, 0.74));
-                DrawText(ds, wordLayout!, textx + badgeW1 + (Hb * 0.15),
+                DrawText(ds, wordLayout!, textX + badgeW1 + (Hb * 0.15),
                     cy + (m.WordSize * 0.25) + (Hb * 0.02), Rgba(255, 255, 255));
             }
             // The glint crosses during the first 1.1 s of each cycle, sweeping from left of the
             // capsule to past its right end.
-            if (since > 0 && ly < 1.1)   // the glint rides on top
+            if (since > 0 && cycleT < 1.1)   // the glint rides on top
             {
-                var glx = FreeBranding.Lerp(bx - (Hb * 1.5), W - mgn + (Hb * 0.5), FreeBranding.IoC(ly / 1.1));
+                var glintX = FreeBranding.Lerp(bx - (Hb * 1.5), W - margin + (Hb * 0.5), FreeBranding.IoC(cycleT / 1.1));
                 using CanvasLinearGradientBrush s2 = new(ds, Stops(
                     (0.0, Rgba(255, 255, 255, 0)), (0.5, Rgba(220, 240, 255, 0.28)),
                     (1.0, Rgba(255, 255, 255, 0))), CanvasEdgeBehavior.Clamp, CanvasAlphaMode.Straight)
                 {
-                    StartPoint = P(glx, by), EndPoint = P(glx + (Hb * 1.2), by + Hb),
+                    StartPoint = P(glintX, by), EndPoint = P(glintX + (Hb * 1.2), by + Hb),
                 };
                 ds.FillRectangle(pill, s2);
             }
@@ -575,10 +575,10 @@ internal sealed class BrandingArt
         double sizeMk = FreeBranding.Lerp(tile, lockupSide, tSlab);
         double xm = FreeBranding.Lerp((W - tile) / 2, lockupMx, tSlab);
         double ym = FreeBranding.Lerp((H - tile) / 2, lockupMy, tSlab);
-        var ccm = P(xm + (0.62 * sizeMk), ym + (0.6 * sizeMk));
+        var dot = P(xm + (0.62 * sizeMk), ym + (0.6 * sizeMk));
         double r = sizeMk * 0.17;
-        double cnx = 0;
-        double cny = 0;
+        double shakeX = 0;
+        double shakeY = 0;
         // Only the first five letter landings shake the scene. Each shake starts 0.14 s after its
         // letter begins, decays with exp(-13 t) and stops after 0.4 s.
         for (int i = 0; i < 5; i++)   // letter impacts shake the scene
@@ -586,29 +586,29 @@ internal sealed class BrandingArt
             double at = u - (LetterAt(i) + 0.14);
             if (at <= 0 || at >= 0.4) continue;
             double amp = S * 0.0045 * Math.Exp(-at * 13);
-            cny += amp * Math.Sin(at * 75);
-            cnx += amp * 0.4 * Math.Sin(at * 61 + i);
+            shakeY += amp * Math.Sin(at * 75);
+            shakeX += amp * 0.4 * Math.Sin(at * 61 + i);
         }
         var save = ds.Transform;
         // The shake applies to everything drawn after this line, and the letter transforms below
         // reapply it.
-        ds.Transform = Matrix3x2.CreateTranslation((float)cnx, (float)cny) * save;
-        double cmay = FreeBranding.OutC(FreeBranding.Seg(u, 0.85, 1.55));
-        if (cmay > 0)
-            Mark(ds, xm, ym, sizeMk, cmay, FreeBranding.IoBack(FreeBranding.Seg(u, 3.05, 3.7), 1.6) / 30, 30);
+        ds.Transform = Matrix3x2.CreateTranslation((float)shakeX, (float)shakeY) * save;
+        double markIn = FreeBranding.OutC(FreeBranding.Seg(u, 0.85, 1.55));
+        if (markIn > 0)
+            Mark(ds, xm, ym, sizeMk, markIn, FreeBranding.IoBack(FreeBranding.Seg(u, 3.05, 3.7), 1.6) / 30, 30);
         double bfold = FreeBranding.IoQ(FreeBranding.Seg(u, 0.8, 1.6));
         // The video first shrinks to 58% of the frame as out_ runs, then folds down to the dot's
         // size r as bfold runs.
-        double xslab = FreeBranding.Lerp(W * FreeBranding.Lerp(1, 0.58, out_), r, bfold);
-        double yslab = FreeBranding.Lerp(H * FreeBranding.Lerp(1, 0.58, out_), r, bfold);
-        var pillY = FreeBranding.Lerp(W / 2f, ccm.X, bfold);
-        double pill = FreeBranding.Lerp(H / 2f - (0.015 * S * out_), ccm.Y, bfold);
-        var slab = new CanvasRect(pillY - (xslab / 2), pill - (yslab / 2), Math.Max(0.5, xslab),
-            Math.Max(0.5, yslab));
+        double slabW = FreeBranding.Lerp(W * FreeBranding.Lerp(1, 0.58, out_), r, bfold);
+        double slabH = FreeBranding.Lerp(H * FreeBranding.Lerp(1, 0.58, out_), r, bfold);
+        var slabX = FreeBranding.Lerp(W / 2f, dot.X, bfold);
+        double slabY = FreeBranding.Lerp(H / 2f - (0.015 * S * out_), dot.Y, bfold);
+        var slab = new CanvasRect(slabX - (slabW / 2), slabY - (slabH / 2), Math.Max(0.5, slabW),
+            Math.Max(0.5, slabH));
         // Corner radius is kept at or below half the shorter side so the rounded rectangle stays
         // valid as the slab gets small.
         double rSlab = Math.Min(FreeBranding.Lerp(0.035 * S * out_, r / 2, bfold),
-            Math.Min(xslab, yslab) / 2);
+            Math.Min(slabW, slabH) / 2);
         // the video folds into a rounded slab that lands on the mark's dot
         // and fades to black there
         using (CanvasGeometry shape = CanvasGeometry.CreateRoundedRectangle(ds, slab, F(Math.Max(0, rSlab)), F(Math.Max(0, rSlab))))
@@ -638,10 +638,10 @@ internal sealed class BrandingArt
         if (tRing is > 0 and < 1)
         {
             double ring = r / 2 + (S * 0.2 * FreeBranding.OutC(tRing));
-            ds.DrawEllipse(ccm, F(ring), F(ring), Rgba(92, 199, 255, 0.7 * (1 - tRing)),
+            ds.DrawEllipse(dot, F(ring), F(ring), Rgba(92, 199, 255, 0.7 * (1 - tRing)),
                 F((S * 0.004 * (1 - tRing)) + 1));
         }
-        var onDone = new List<int>();
+        var landed = new List<int>();
         for (int i = 0; i < letters!.Length; i++)
         {
             var (layout, ox, width, _) = letters[i];
@@ -651,35 +651,35 @@ internal sealed class BrandingArt
             double z = FreeBranding.OutExpo(tLet);
             // Each letter starts 2.35x large and eases down to 1x, with OutExpo.
             double sLet = 1 + (1.35 * (1 - z));
-            double flashIdx = FreeBranding.Seg(u, at, at + 0.06);
+            double flash = FreeBranding.Seg(u, at, at + 0.06);
             // One half-sine squash after impact: wider and shorter by up to 7% and 9%.
-            double sway = Math.Sin(FreeBranding.Seg(u, at + 0.12, at + 0.3) * Math.PI);
-            double sx = sLet * (1 + (0.07 * sway)), sy = sLet * (1 - (0.09 * sway));
+            double squash = Math.Sin(FreeBranding.Seg(u, at + 0.12, at + 0.3) * Math.PI);
+            double sx = sLet * (1 + (0.07 * squash)), sy = sLet * (1 - (0.09 * squash));
             // scale about each letter's center
             var unit = Matrix3x2.CreateScale((float)sx, (float)sy)
                        * Matrix3x2.CreateTranslation((float)(ox + width / 2), (float)lockupBase);
-            ds.Transform = unit * Matrix3x2.CreateTranslation((float)cnx, (float)cny) * save;
-            using (ds.CreateLayer((float)flashIdx))
+            ds.Transform = unit * Matrix3x2.CreateTranslation((float)shakeX, (float)shakeY) * save;
+            using (ds.CreateLayer((float)flash))
                 DrawText(ds, layout, -width / 2, 0, Colors.White);
             if (tLet < 1)   // shockwave: the glyph expands out and fades
             {
                 // Echo drawn 1.3x larger at 16% opacity, fading out as the letter settles.
                 ds.Transform = Matrix3x2.CreateScale(1.3f) * unit
-                               * Matrix3x2.CreateTranslation((float)cnx, (float)cny) * save;
-                using (ds.CreateLayer((float)(flashIdx * 0.16 * (1 - tLet))))
+                               * Matrix3x2.CreateTranslation((float)shakeX, (float)shakeY) * save;
+                using (ds.CreateLayer((float)(flash * 0.16 * (1 - tLet))))
                     DrawText(ds, layout, -width / 2, 0, Colors.White);
             }
-            ds.Transform = Matrix3x2.CreateTranslation((float)cnx, (float)cny) * save;
+            ds.Transform = Matrix3x2.CreateTranslation((float)shakeX, (float)shakeY) * save;
             if (tLet >= 1)
-                onDone.Add(i);
+                landed.Add(i);
         }
         // light sweep across the landed letters
         double tReveal = FreeBranding.Seg(u, 3.05, 3.85);
-        if (tReveal is > 0 and < 1 && onDone.Count > 0)
+        if (tReveal is > 0 and < 1 && landed.Count > 0)
         {
             // Only letters that have fully landed join the sweep clip. Geometries are moved from
             // layout space to baseline placement in the lockup.
-            var parts = onDone.Select(i => letters[i])
+            var parts = landed.Select(i => letters[i])
                 .Select(l => l.Geom.Transform(Matrix3x2.CreateTranslation((float)l.Ox, (float)(lockupBase - Baseline(l.Layout)))))
                 .ToArray();
             using (var clip = CanvasGeometry.CreateGroup(ds, parts, CanvasFilledRegionDetermination.Winding))
@@ -708,16 +708,16 @@ internal sealed class BrandingArt
         if (tAbove > 0)
         {
             double offAbove = (1 - FreeBranding.OutC(tAbove)) * lockupFs * 0.14;
-            double smallsize = lockupFs * 0.16;
-            using var madeMany = Text(ds, "MADE WITH", smallsize, Microsoft.UI.Text.FontWeights.SemiBold,
-                kern: smallsize * 0.34);
+            double madeSize = lockupFs * 0.16;
+            using var madeWith = Text(ds, "MADE WITH", madeSize, Microsoft.UI.Text.FontWeights.SemiBold,
+                kern: madeSize * 0.34);
             // Character spacing is also added after the last letter, so it is removed to centre
             // the visible text.
-            double gw = Width(madeMany) - (smallsize * 0.34);   // visible width: no trailing spacing
-            double sliderY = lockupTop + offAbove + (smallsize * 0.35);
+            double gw = Width(madeWith) - (madeSize * 0.34);   // visible width: no trailing spacing
+            double madeY = lockupTop + offAbove + (madeSize * 0.35);
             using (ds.CreateLayer((float)tAbove))
             {
-                DrawText(ds, madeMany, (W / 2f) - (gw / 2), sliderY,
+                DrawText(ds, madeWith, (W / 2f) - (gw / 2), madeY,
                     Rgba(255, 255, 255, 0.55));
                 double sub = lockupFs * 0.2;
                 using var subLine = new CanvasTextLayout(ds, "Your AI motion designer   ·   alletra.example",
