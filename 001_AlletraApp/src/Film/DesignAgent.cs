@@ -142,8 +142,8 @@ internal static class DesignAgent
         var golds = DesignBoards.GoldBoards(input.Folder);
         foreach (var (_, gp) in golds)
         {
-            var gto = Path.Combine(dir, "inputs", "gold", Path.GetFileName(gp));
-            if (!File.Exists(gto)) try { File.Copy(gp, gto); } catch (IOException) { }
+            var goldCopy = Path.Combine(dir, "inputs", "gold", Path.GetFileName(gp));
+            if (!File.Exists(goldCopy)) try { File.Copy(gp, goldCopy); } catch (IOException) { }
         }
 
         var siteDir = Path.Combine(dir, "inputs", "site");
@@ -401,7 +401,7 @@ internal static class DesignAgent
             stills[shot.Id] = shown;
             // When the critic is off, a board gets empty scores, a mean of 0 and a passing
             // verdict, so Gate then depends only on the automatic issues.
-            var rv0 = (new Dictionary<string, int>(), 0.0, true, "");
+            var review = (new Dictionary<string, int>(), 0.0, true, "");
             if (runCritic)
             {
                 var changed = shots.Where(s => (shot.Screens ?? new List<string>()).Contains(Path.GetFileName(s))).ToList();
@@ -409,7 +409,7 @@ internal static class DesignAgent
                 // screenshots as a reference.
                 var rv = await BoardCritic.RunAsync(shot, r.Images, changed.Count == 0 ? shots.Take(2).ToList() : changed, golds, r.Issues,
                     cancel);
-                rv0 = (rv.Item1, rv.Item2, rv.Item3, rv.Item5);
+                review = (rv.Item1, rv.Item2, rv.Item3, rv.Item5);
             }
             // Rounds counts the distinct board contents that were rendered. Re-rendering unchanged
             // files doesn't add one.
@@ -417,10 +417,10 @@ internal static class DesignAgent
             boards.Add(new DesignBoard
             {
                 Shot = shot, Js = Read(dir, $"shot-{shot.Id}.js"), Css = Read(dir, $"shot-{shot.Id}.css"),
-                Captures = r.Captures, Scores = rv0.Item1, Mean = rv0.Item2,
-                Gate = rv0.Item3 && r.Issues.Count == 0, Rounds = rounds,
+                Captures = r.Captures, Scores = review.Item1, Mean = review.Item2,
+                Gate = review.Item3 && r.Issues.Count == 0, Rounds = rounds,
                 Issues = r.Issues.Concat(r.Error.Length > 0 ? new[] { "runtime error: " + (r.Error.Length > 200 ? r.Error[..200] : r.Error) } : Array.Empty<string>()).ToList(),
-                Verdict = rv0.Item4, Key = ""
+                Verdict = review.Item4, Key = ""
             });
         }
         if (input.RecordStyle) StyleHistoryStore.Record(brief.Product, directionJson, plan0);

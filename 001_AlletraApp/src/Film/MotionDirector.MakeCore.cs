@@ -278,10 +278,10 @@ public static partial class MotionDirector
                 throw new InvalidOperationException("The AI voice isn't available on this PC yet. Pick a recording to use as the voiceover, or turn the voice off.");
             }
             if (resume.Valid("voiceover") is { } keptVo
-                && keptVo.TryGetValue("file", out var kepVoFile) && keptVo.TryGetValue("lines", out var kepVoLines)
-                && JsonSerializer.Deserialize<List<VoiceLine>>(kepVoLines, JsonOptions) is { } keptVoList)
+                && keptVo.TryGetValue("file", out var keptVoFile) && keptVo.TryGetValue("lines", out var keptVoLines)
+                && JsonSerializer.Deserialize<List<VoiceLine>>(keptVoLines, JsonOptions) is { } keptVoList)
             {
-                voiceover = Path.Combine(folder, kepVoFile!);
+                voiceover = Path.Combine(folder, keptVoFile!);
                 voLines = keptVoList;
                 runLog.Note("voiceover: resumed");
             }

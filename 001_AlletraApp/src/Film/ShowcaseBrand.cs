@@ -274,11 +274,11 @@ internal static class ShowcaseBrand
             ? " (the real font files)" : "";
         // Only the first 8 voice words appear in the summary line.
         string voice = string.Join(", ", (brand["voice"] as JsonArray ?? new JsonArray()).Take(8).Select(v => $"“{v}”"));
-        return $"{brand["mode"]} UI · fonts: display {dmh(font, "display")}, text {dmh(font, "text")}, " +
-            $"mono {dmh(font, "mono")}{faces} · primary {dmh(color, "primary")}, bg {dmh(color, "bg")}, " +
-            $"surface {dmh(color, "surface")}, text {dmh(color, "text")} · radius {dmh(radius, "sm")}/" +
-            $"{dmh(radius, "md")}/{dmh(radius, "lg")}px · spacing {brand["spacing"]}px · {brand["density"]} · " +
-            $"icons {dmh(icon, "set")} {dmh(icon, "stroke")}" + (voice.Length == 0 ? "" : $" · voice: {voice}");
+        return $"{brand["mode"]} UI · fonts: display {Get(font, "display")}, text {Get(font, "text")}, " +
+            $"mono {Get(font, "mono")}{faces} · primary {Get(color, "primary")}, bg {Get(color, "bg")}, " +
+            $"surface {Get(color, "surface")}, text {Get(color, "text")} · radius {Get(radius, "sm")}/" +
+            $"{Get(radius, "md")}/{Get(radius, "lg")}px · spacing {brand["spacing"]}px · {brand["density"]} · " +
+            $"icons {Get(icon, "set")} {Get(icon, "stroke")}" + (voice.Length == 0 ? "" : $" · voice: {voice}");
     }
 
     /// <summary>The kit an existing folder was built with, for a scene improvised outside the render.</summary>
@@ -310,5 +310,5 @@ internal static class ShowcaseBrand
     }
 
     // A key's text, or "-" when it is missing.
-    internal static string dmh(JsonNode o, string k) => (o as JsonObject)?[k]?.ToString() ?? "-";
+    internal static string Get(JsonNode o, string k) => (o as JsonObject)?[k]?.ToString() ?? "-";
 }

@@ -13,7 +13,7 @@ namespace Alletra.App.Film.Testing;
 /// "bespoke-*" and "design-*" (passed on to the bespoke and design fakes).</summary>
 internal sealed class FilmFakeClaude : IClaude
 {
-    private string dmk;
+    private string scenario;
     private readonly FilmFakeBespoke bespoke;
     private readonly FilmFakeDesigner designer;
     private int agentTurn;      // the agent path's script, one tool per turn
@@ -24,11 +24,11 @@ internal sealed class FilmFakeClaude : IClaude
 
     public FilmFakeClaude(string scenario = "ok")
     {
-        dmk = scenario;
+        this.scenario = scenario;
         Calls = new();
         // The per-scene path's fakes, chosen by this fake's scenario (bespoke-*, design-*).
-        bespoke = new FilmFakeBespoke(dmk.StartsWith("bespoke-", StringComparison.Ordinal) ? dmk[8..] : "ok");
-        designer = new FilmFakeDesigner(dmk.StartsWith("design-", StringComparison.Ordinal) ? dmk[7..] : "ok");
+        bespoke = new FilmFakeBespoke(scenario.StartsWith("bespoke-", StringComparison.Ordinal) ? scenario[8..] : "ok");
+        designer = new FilmFakeDesigner(scenario.StartsWith("design-", StringComparison.Ordinal) ? scenario[7..] : "ok");
         agentLength = -1;
         scenes = new();
     }
@@ -45,13 +45,13 @@ internal sealed class FilmFakeClaude : IClaude
         // "credits" is not a script, it is a state the user is in: a Studio on zero credits sends no prompt
         // that should ever be served, so every writing attempt comes back denied, and what the screen must
         // do with that is what the balance tests watch.
-        if (dmk == "credits"
+        if (scenario == "credits"
             && request.Purpose is "writeFilm" or "filmAgent")
             throw new ClaudeFailure("You're out of Alletra credits.", ClaudeErrorKind.CreditExhausted,
                 402);
         // The 30-second delay honours the token, so a cancelled slow call ends with a cancellation
         // instead of a reply.
-        if (dmk == "slow") return SlowAsync(request, cancel);
+        if (scenario == "slow") return SlowAsync(request, cancel);
         return Task.FromResult(Answer(request));
     }
 
@@ -103,7 +103,7 @@ internal sealed class FilmFakeClaude : IClaude
             {
                 // This check has no dash, so any scenario starting with "bespoke" adds the DESIGN
                 // row to the storyboard.
-                var design = dmk.StartsWith("bespoke", StringComparison.Ordinal)
+                var design = scenario.StartsWith("bespoke", StringComparison.Ordinal)
                     ? "DESIGN: cad-viewport — Change one dimension and the whole part rebuilds — product — none\n"
                     : "";
                 return Text("Style sheet\n- look: dark premium\n\n"
@@ -121,7 +121,7 @@ internal sealed class FilmFakeClaude : IClaude
             {
                 // Three scripts: a good one, one that runs long (vo-long), and a reply that is no
                 // script at all (vo-junk).
-                if (dmk == "vo-junk")
+                if (scenario == "vo-junk")
                     return Text("I would love to narrate but here is a poem instead.");
                 // A prompt carrying "FIX:" is treated as the retry, so vo-long returns a
                 // normal-length script on its second pass.
@@ -139,7 +139,7 @@ internal sealed class FilmFakeClaude : IClaude
                 };
                 // vo-long triples the seven lines on the first pass: the reply runs long, which drives
                 // the length rule's retry exactly like any other overrun.
-                if (dmk == "vo-long" && !retry) lines = lines.Concat(lines).Concat(lines).ToArray();
+                if (scenario == "vo-long" && !retry) lines = lines.Concat(lines).Concat(lines).ToArray();
                 var board = new JsonObject
                 {
                     ["lines"] = new JsonArray(lines.Select(l => (JsonNode)new JsonObject
@@ -169,7 +169,7 @@ internal sealed class FilmFakeClaude : IClaude
                 // a good film whatever the scenario.
                 brokenOnce = true;
                 // "badjson" answers the first fix with prose instead of code: the loop must report it and carry on.
-                if (dmk == "badjson" && !fixedBad) { fixedBad = true; return Text("I fixed it, trust me."); }
+                if (scenario == "badjson" && !fixedBad) { fixedBad = true; return Text("I fixed it, trust me."); }
                 var code = CodeIn(all);
                 // The fix keeps the length written in the film's own header rather than what the
                 // prompt asks for.
@@ -325,7 +325,7 @@ internal sealed class FilmFakeClaude : IClaude
     private static string Broken(string all) => Film(Length(all), "Alletra", "x") + "\nthisFunctionDoesNotExist();";
 
     private bool fixedBad;
-    private string First(string all) => dmk switch
+    private string First(string all) => scenario switch
     {
         "throws" or "badjson" => Broken(all),             // first attempt fails its check
         "hang" => "/* length " + Length(all).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
@@ -339,7 +339,7 @@ internal sealed class FilmFakeClaude : IClaude
     private ClaudeReply ReviseReply(ClaudeRequest request, string all)
     {
         var current = CodeIn(all);
-        if (dmk == "revise-incomplete")
+        if (scenario == "revise-incomplete")
             return Text("```js\nM.scene({id:'a'});\n```");
         // "…Refine this film. The maker wants: "announce it"." — make a concrete edit.
         var quoted = Regex.Match(all, @"(?:“|\u201C)(.+?)(?:”|\u201D)");
@@ -375,7 +375,7 @@ internal sealed class FilmFakeClaude : IClaude
         {
             case 0: return Tool("write_file", new JsonObject { ["path"] = "shots.md", ["content"] = "| t | text |\n|---|---|\n| 0 | hook |\n" });
             case 1: return Tool("write_file", new JsonObject { ["path"] = "film.js",
-                ["content"] = dmk == "boards" ? BoardFilm(length, "Alletra", "Alletra for Windows") : Film(length, "Alletra", "Alletra for Windows") });
+                ["content"] = scenario == "boards" ? BoardFilm(length, "Alletra", "Alletra for Windows") : Film(length, "Alletra", "Alletra for Windows") });
             case 2: return Tool("check", new JsonObject());
         }
 
@@ -392,7 +392,7 @@ internal sealed class FilmFakeClaude : IClaude
             agentLength = n;
             wroteAgain = true;
             return Tool("write_file", new JsonObject { ["path"] = "film.js",
-                ["content"] = dmk == "boards" ? BoardFilm(n, "Alletra", "Alletra for Windows") : Film(n, "Alletra", "Alletra for Windows") });
+                ["content"] = scenario == "boards" ? BoardFilm(n, "Alletra", "Alletra for Windows") : Film(n, "Alletra", "Alletra for Windows") });
         }
         if (wroteAgain)
         {
