@@ -263,10 +263,10 @@ static class PerfTest
     {
         // "folder|a,b" splits into the folder and the list of parts; without a '|' the whole
         // argument is the folder.
-        var young = arg.Contains('|') ? arg.Split('|')[1] : null;
-        if (young is not null) arg = arg.Split('|')[0];
+        var parts = arg.Contains('|') ? arg.Split('|')[1] : null;
+        if (parts is not null) arg = arg.Split('|')[0];
         var refs = new List<(string Part, WeakReference Weak, WeakReference Model)>();
-        foreach (var part in young is not null ? young.Split(',') : new[] { "CanvasCard+Release" })
+        foreach (var part in parts is not null ? parts.Split(',') : new[] { "CanvasCard+Release" })
         {
             var (weak, weakModel) = await PartOnly(arg, part);
             refs.Add((part, weak, weakModel));

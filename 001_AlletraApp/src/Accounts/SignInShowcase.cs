@@ -105,7 +105,7 @@ internal static class SignInShowcase
                 // reaches 1; Min keeps the overshoot from rotating past rest.
                 ds.Transform = Matrix3x2.CreateRotation((float)((1 - Math.Min(1, u)) * -2.09), mid) * rsave;
                 // Opacity ramps in over the first third of draw and reaches 0 when fly hits 0.55.
-                using (var rot = ds.CreateLayer((float)(Math.Min(1, draw * 3) * (1 - fly / 0.55))))
+                using (var fade = ds.CreateLayer((float)(Math.Min(1, draw * 3) * (1 - fly / 0.55))))
                 {
                     var ls = new Rect(mid.X - appear / 2, mid.Y - appear / 2, appear, appear);
                     if (light)

@@ -150,9 +150,9 @@ sealed class KineticText
         double ascent = asc0.LineMetrics.Length > 0 ? asc0.LineMetrics[0].Baseline : px * .95;
         // Baseline for a line: the line box is centred around the font size and the ascent of "Hg"
         // is added.
-        double Moz(int line) => top + line * lineH + (lineH - px) / 2 + ascent;
+        double Baseline(int line) => top + line * lineH + (lineH - px) / 2 + ascent;
 
-        if (Motion == TextMotion.Typewriter) { Typewriter(ds, t, words, px, Moz); return; }
+        if (Motion == TextMotion.Typewriter) { Typewriter(ds, t, words, px, Baseline); return; }
 
         foreach (var word in words)
         {
@@ -215,7 +215,7 @@ sealed class KineticText
             // which holds because it is the final word of the final line.
             if (Motion == TextMotion.Slot && word.Line == Lines.Count - 1 && word.Index == words.Count - 1)
             {
-                Slot(ds, word, t, px, Moz(word.Line));
+                Slot(ds, word, t, px, Baseline(word.Line));
                 continue;
             }
             // The check is repeated after the exit fade, since that can lower alpha further.
@@ -237,7 +237,7 @@ sealed class KineticText
             float wordBaseline = layout.LineMetrics.Length > 0 ? layout.LineMetrics[0].Baseline : (float)ascent;
             // Words are drawn with their own layout's baseline subtracted so mixed glyph sets
             // still sit on a shared baseline.
-            double wx = word.X, wy = Moz(word.Line) - px * .12 - wordBaseline;
+            double wx = word.X, wy = Baseline(word.Line) - px * .12 - wordBaseline;
             Rect bounds = layout.LayoutBounds;
             void Fill(CanvasDrawingSession target, Color tint, Color? gradient)
             {
@@ -310,7 +310,7 @@ sealed class KineticText
         var first = accented[0]; var last = accented[^1];
         double accentAt = Start + last.Index * Stagger + Duration;
         double ax0 = first.X, ax1 = last.X + last.Width;
-        double baseY = Moz(first.Line);
+        double baseY = Baseline(first.Line);
 
         // Brackets close in on the accent words.
         if (Brackets)

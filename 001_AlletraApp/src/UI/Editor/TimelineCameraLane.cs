@@ -346,9 +346,9 @@ internal sealed class LayoutBlock
                 b = Math.Clamp(startB + delta, Math.Min(startA + MinLength, duration), duration);
                 // This mirrors the leading-edge rule. The snapped trailing edge must stay more
                 // than MinLength past the original start.
-                if (view.Snap([b], targets) is { } oppo && oppo.Item2 > startA + MinLength)
+                if (view.Snap([b], targets) is { } snapB && snapB.Item2 > startA + MinLength)
                 {
-                    b = oppo.Item2;
+                    b = snapB.Item2;
                     indicator = b;
                 }
                 break;
