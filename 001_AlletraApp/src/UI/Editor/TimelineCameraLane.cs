@@ -18,7 +18,7 @@ namespace Alletra.App.UI.Editor;
 
 internal sealed class TimelineCameraLane : Canvas
 {
-    const double Height30 = 32;
+    const double LaneHeight = 32;
 
     readonly TimelineView view;
     readonly Border background;
@@ -31,9 +31,9 @@ internal sealed class TimelineCameraLane : Canvas
     public TimelineCameraLane(TimelineView view)
     {
         this.view = view;
-        Height = Height30;
+        Height = LaneHeight;
 
-        background = new Border { CornerRadius = new CornerRadius(7), Height = Height30 };
+        background = new Border { CornerRadius = new CornerRadius(7), Height = LaneHeight };
         hint = Theme.UI.Text("Click to add a camera layout", 10, color: Tokens.QuaternaryText);
         hint.IsHitTestVisible = false;
 
@@ -194,7 +194,7 @@ internal sealed class LayoutBlock
 
         Chrome = new TimelineChrome(fill, amber.Item2, Radius) { Enabled = layout.IsEnabled };
         Root = Chrome.Root;
-        Root.Height = 32;
+        Root.Height = TimelineView.LaneHeight;
         Root.Background = Tokens.Clear;
         Root.Opacity = layout.IsEnabled ? 1 : 0.55;
 
@@ -277,7 +277,7 @@ internal sealed class LayoutBlock
     {
         view.Interacting = true;
         view.HideSkimmer();
-        ghost = TimelineGeometry.Ghost(TimelineTones.Layout.Item2, Root.Width, 32, Radius);
+        ghost = TimelineGeometry.Ghost(TimelineTones.Layout.Item2, Root.Width, TimelineView.LaneHeight, Radius);
         Canvas.SetLeft(ghost, view.X(startA));
         // Index 1 puts the ghost just above the background, which Rebuild always adds first. The
         // ghost then draws under the hint, the blocks and the plus bubble.

@@ -18,7 +18,7 @@ internal sealed class TimelineMaskLane : Canvas
     /// <summary>
     /// The lane, its background strip and each mask block are all 32 tall.
     /// </summary>
-    private const double Height30 = 32;
+    private const double LaneHeight = 32;
     private readonly TimelineView view;
     private readonly Border background;
     private readonly TextBlock hint;
@@ -30,8 +30,8 @@ internal sealed class TimelineMaskLane : Canvas
     public TimelineMaskLane(TimelineView view)
     {
         this.view = view;
-        Height = Height30;
-        background = new Border { CornerRadius = new(7), Height = Height30 };
+        Height = LaneHeight;
+        background = new Border { CornerRadius = new(7), Height = LaneHeight };
         hint = Text("Click to add a mask", 10, color: Tokens.QuaternaryText);
         hint.IsHitTestVisible = false;
         plus = TimelineGeometry.PlusBubble(20, Tokens.AccentAt(0.75), Tokens.WhiteAt(0.85));
@@ -170,7 +170,7 @@ internal sealed class MaskBlock
         labelRow.Children.Add(label);
         Chrome = new(face, tone.Item2, Radius) { Enabled = mask.IsEnabled };
         Root = Chrome.Root;
-        Root.Height = 32;
+        Root.Height = TimelineView.LaneHeight;
         Root.Background = Tokens.Clear;
         Root.Opacity = mask.IsEnabled ? 1 : 0.55;
         leadingCapsule = Capsule();
@@ -242,7 +242,7 @@ internal sealed class MaskBlock
     {
         view.Interacting = true;
         view.HideSkimmer();
-        ghost = TimelineGeometry.Ghost(Alletra.App.Theme.TimelineTones.Mask.Item2, Root.Width, 32, 8);
+        ghost = TimelineGeometry.Ghost(Alletra.App.Theme.TimelineTones.Mask.Item2, Root.Width, TimelineView.LaneHeight, Radius);
         Canvas.SetLeft(ghost, view.X(startA));
         // Index 1 is just above the background strip (index 0), so the ghost sits under every
         // block.

@@ -21,7 +21,7 @@ using ZoomMode = Alletra.Core.ZoomMode;
 /// <summary>Zoom-range lane.</summary>
 internal sealed class TimelineZoomLane : Canvas
 {
-    const double Height30 = 32;
+    const double LaneHeight = 32;
     readonly TimelineView view;
     readonly Border background;
     readonly TextBlock hint;
@@ -36,8 +36,8 @@ internal sealed class TimelineZoomLane : Canvas
     public TimelineZoomLane(TimelineView view)
     {
         this.view = view;
-        Height = Height30;
-        background = new() { CornerRadius = new(7), Height = Height30 };
+        Height = LaneHeight;
+        background = new() { CornerRadius = new(7), Height = LaneHeight };
         hint = UI.Text("Click to add a zoom", 10.5, null, Tokens.TertiaryText, false);
         plus = TimelineGeometry.PlusBubble(20, Tokens.AccentAt(0.75), Tokens.WhiteAt(0.85));
         hint.IsHitTestVisible = false;
@@ -200,7 +200,7 @@ internal sealed class ZoomBlock
 
         Chrome = new(content, tt, Radius) { Enabled = zoom.IsEnabled };
         Root = Chrome.Root;
-        Root.Height = 32;
+        Root.Height = TimelineView.LaneHeight;
         Root.Background = Tokens.Clear;
         Root.Opacity = zoom.IsEnabled ? 1 : 0.55;
         leadingCapsule = Capsule();
@@ -316,7 +316,7 @@ internal sealed class ZoomBlock
     {
         view.Interacting = true;
         view.HideSkimmer();
-        ghost = TimelineGeometry.Ghost(TimelineTones.Zoom.Item2, Root.Width, 32, Radius);
+        ghost = TimelineGeometry.Ghost(TimelineTones.Zoom.Item2, Root.Width, TimelineView.LaneHeight, Radius);
         Canvas.SetLeft(ghost, view.X(startA));
         lane.Children.Insert(1, ghost);
         Canvas.SetZIndex(Root, 10);
