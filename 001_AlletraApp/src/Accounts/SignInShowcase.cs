@@ -37,7 +37,7 @@ internal static class SignInShowcase
         bool light = !Theme.Tokens.IsDark;
 
         var card = new Rect(12, 12, 430, Math.Max(10, height - 24));
-        const double A = 0.10, B = 0.66, C = 1.22, D = 1.86, E = OpenB; // 2.80
+        const double A = SparkleA, B = FlattenA, C = GlideA, D = OpenA, E = OpenB; // 2.80
 
         double open = Kit.InOut(Kit.Seg(t, D, E));
         // prime runs 1.47 to 1.86, so the flat line widens to full card width before open starts
