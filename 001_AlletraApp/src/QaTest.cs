@@ -151,7 +151,7 @@ static class QaTest
     static double ChainOpacity(DependencyObject f)
     {
         double chain = 1;
-        for (var d = (DependencyObject)f; d is not null; d = VisualTreeHelper.GetParent(d))
+        for (var d = f; d is not null; d = VisualTreeHelper.GetParent(d))
             if (d is UIElement el) chain *= el.Opacity;
         return chain;
     }

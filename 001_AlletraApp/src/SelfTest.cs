@@ -56,7 +56,7 @@ static class SelfTest
             foreach (var m in Alletra.App.Recording.AudioDevices.Microphones())
                 Line("Microphone: " + m.Name + (m.IsDefault ? " (default)" : ""));
             using var loop = new WasapiLoopbackCapture();
-            var fmt = ((NAudio.CoreAudioApi.WasapiCapture)loop).WaveFormat;
+            var fmt = loop.WaveFormat;
             Line($"System audio format: {fmt.SampleRate} Hz · {fmt.Channels} ch · {fmt.BitsPerSample}-bit {fmt.Encoding}");
             using var ear = new NAudio.CoreAudioApi.MMDeviceEnumerator();
             var dev = ear.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia);

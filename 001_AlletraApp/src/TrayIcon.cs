@@ -262,7 +262,7 @@ static class TrayIcon
         ui?.TryEnqueue(() =>
         {
             var r = RecorderController.Shared;
-            switch ((int)chosen)
+            switch (chosen)
             {
                 case CmdUpdate:
                     Updates.Shared.Install();
@@ -295,7 +295,7 @@ static class TrayIcon
                     // Recent items use ids from CmdRecent upward, so 102 opens the third project;
                     // the bound check keeps an id past the list from indexing out of range.
                     if (chosen >= CmdRecent && chosen - CmdRecent < state.Recent.Count)
-                        Shell.OpenProject(state.Recent[(int)(chosen - CmdRecent)].Path);
+                        Shell.OpenProject(state.Recent[chosen - CmdRecent].Path);
                     break;
             }
         });

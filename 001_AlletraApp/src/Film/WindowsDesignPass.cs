@@ -90,7 +90,7 @@ internal static class StyleHistoryStore
             Directory.CreateDirectory(Path.GetDirectoryName(File_)!);
             // Each entry is cloned because a JsonNode can belong to only one parent, and the
             // loaded entries may still have one.
-            File.WriteAllText(File_, new JsonArray(history.Select(entry => (JsonNode)entry.DeepClone()).ToArray())
+            File.WriteAllText(File_, new JsonArray(history.Select(entry => entry.DeepClone()).ToArray())
                 .ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (IOException) { }

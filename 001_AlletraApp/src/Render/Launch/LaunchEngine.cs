@@ -379,7 +379,7 @@ internal sealed class LaunchEngine : IDisposable
         }
         // The effects are chained, and each one is disposed in the finally block below, even if
         // drawing throws.
-        owned.Add((IDisposable)image);
+        owned.Add(image);
 
         double blur = node.Blur.Value(t) * s / 1080d;
         if (cam.Dof > 0) // depth of field: distance from the focal plane
@@ -401,7 +401,7 @@ internal sealed class LaunchEngine : IDisposable
                     Angle = (float)Math.Atan2(now.Y - prev.Y, now.X - prev.X),
                     BorderMode = EffectBorderMode.Soft, Optimization = EffectOptimization.Speed
                 };
-                owned.Add((IDisposable)dir);
+                owned.Add(dir);
                 image = dir;
             }
         }
@@ -413,7 +413,7 @@ internal sealed class LaunchEngine : IDisposable
                 Source = image, BlurAmount = (float)blur, BorderMode = EffectBorderMode.Soft,
                 Optimization = EffectOptimization.Speed
             };
-            owned.Add((IDisposable)g);
+            owned.Add(g);
             image = g;
         }
 

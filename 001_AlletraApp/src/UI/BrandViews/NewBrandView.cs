@@ -136,7 +136,7 @@ internal sealed class NewBrandView : Grid
         // The starter group and the address field keep their own alignment; every other child of
         // the body is centred.
         foreach (var child in body.Children.OfType<FrameworkElement>().Where(c =>
-            c != (FrameworkElement)starterGroup && c != (FrameworkElement)field))
+            c != starterGroup && c != field))
             child.HorizontalAlignment = HorizontalAlignment.Center;
         body.Padding = new(40, 56, 40, 48);
 

@@ -55,8 +55,8 @@ internal sealed class DirectorSays : Grid
             Padding = new Thickness(12, 10, 12, 10),
             CornerRadius = new CornerRadius(14, 14, 14, 4),
             Child = col,
-            Background = (Brush)new SolidColorBrush(Tokens.IsDark ? Windows.UI.Color.FromArgb(240, 22, 24, 32) : Windows.UI.Color.FromArgb(250, 255, 255, 255)),
-            BorderBrush = (Brush)new SolidColorBrush(Windows.UI.Color.FromArgb(90, 41, 133, 255)),
+            Background = new SolidColorBrush(Tokens.IsDark ? Windows.UI.Color.FromArgb(240, 22, 24, 32) : Windows.UI.Color.FromArgb(250, 255, 255, 255)),
+            BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(90, 41, 133, 255)),
             BorderThickness = new Thickness(1),
             Shadow = new ThemeShadow(),                   // lift the bubble off the picture
             Translation = new Vector3(0, 0, 18),          // raised so the shadow shows

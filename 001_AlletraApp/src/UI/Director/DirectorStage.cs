@@ -44,7 +44,7 @@ internal sealed class DirectorStage : Grid
             Padding = new Thickness(14, 6, 14, 6), CornerRadius = new CornerRadius(18),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 16, 0, 0),
-            Background = (Brush)new SolidColorBrush(Windows.UI.Color.FromArgb(214, 14, 16, 24)),
+            Background = new SolidColorBrush(Windows.UI.Color.FromArgb(214, 14, 16, 24)),
             BorderThickness = new Thickness(1), BorderBrush = DirectorLook.BlueBrush,
             Child = stamp, Opacity = 0, Visibility = Visibility.Collapsed,
         };

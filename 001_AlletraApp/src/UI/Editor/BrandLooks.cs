@@ -52,7 +52,7 @@ internal static class BrandLooks
         {
             Border forget = null!;
             forget = UI.SecondaryButton("Forget", () => { BrandLock.Clear(r); forget.IsHitTestVisible = false; forget.Opacity = 0.4; });
-            return (UIElement)SettingsChrome.Row(r.Lock.Brand.Length > 0 ? r.Lock.Brand : r.Key, forget,
+            return SettingsChrome.Row(r.Lock.Brand.Length > 0 ? r.Lock.Brand : r.Key, forget,
                 r.Lock.LockedAt.Length > 0 ? "Kept " + r.Lock.LockedAt : null, "lock", false);
         }).ToArray();
         return SettingsChrome.Card("Brand looks",

@@ -167,7 +167,7 @@ internal sealed class EditorWindow
             ZoomFromCard();
             window.window.Activate();
             Step("activated");
-            ((FrameworkElement)window.focusRoot).Loaded += (_, _) => Step("content loaded");
+            window.focusRoot.Loaded += (_, _) => Step("content loaded");
         }
     }
 
@@ -501,18 +501,18 @@ internal sealed class EditorWindow
         // Height changes only, so a width change leaves the timeline alone.
         mainColumn.SizeChanged += (_, e) => { if (Math.Abs(e.NewSize.Height - e.PreviousSize.Height) > 0.5) SizeTimeline(); };
         model.PlayStateChanged += OnPlayState;
-        ((UIElement)focusRoot).PreviewKeyDown += OnKey;
-        ((UIElement)focusRoot).AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, e) =>
+        focusRoot.PreviewKeyDown += OnKey;
+        focusRoot.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, e) =>
         { if (!sidebar.IsInRail(e.OriginalSource as DependencyObject)) model.RailFocused = false; }), true);
-        ((UIElement)root).AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, e) =>
+        root.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, e) =>
         {
             // A press returns focus to the editor unless a text field is involved, so typing isn't
             // interrupted.
             if (e.OriginalSource is not TextBox && FocusManager.GetFocusedElement(root.XamlRoot) is not TextBox)
-                ((UIElement)focusRoot).Focus(FocusState.Programmatic);
+                focusRoot.Focus(FocusState.Programmatic);
         }), true);
-        ((UIElement)root).AddHandler(UIElement.PointerWheelChangedEvent, new PointerEventHandler(OnWheel), true);
-        ((FrameworkElement)focusRoot).Loaded += (_, _) => ((UIElement)focusRoot).Focus(FocusState.Programmatic);
+        root.AddHandler(UIElement.PointerWheelChangedEvent, new PointerEventHandler(OnWheel), true);
+        focusRoot.Loaded += (_, _) => focusRoot.Focus(FocusState.Programmatic);
 
         if (UiTest.Active) PerfTest.Track(this, window, model, model.Preview, top, sidebar, canvas, transport, timeline, overlays, comments, sheets, toast, root);
         window.Hooks().Closing += OnClosing;

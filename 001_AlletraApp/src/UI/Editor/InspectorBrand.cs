@@ -139,7 +139,7 @@ static class InspectorBrand
         if (Brands.All.Count > 0)
         {
             root.Children.Add(FieldLabel("Your brands"));
-            var mine = Brands.All.Select(x => (FrameworkElement)Tile(
+            var mine = Brands.All.Select(x => Tile(
                 x.Name, model.Brand.BrandId == x.Id,
                 new BrandCover(x, BrandCover.Look.Thumb), () => Apply(model, x))).ToList();
             // Once any brand exists, the New tile sits after your brands; before that it goes
@@ -155,7 +155,7 @@ static class InspectorBrand
             // one; applying a starter goes through BrandStarting.Own rather than applying the
             // starter's profile directly.
             var taught = Brands.All.FirstOrDefault(x => x.Starter == s.Id);
-            return (FrameworkElement)Tile(s.Name, taught is not null && model.Brand.BrandId == taught.Id,
+            return Tile(s.Name, taught is not null && model.Brand.BrandId == taught.Id,
                 new BrandCover(s.Profile, BrandCover.Look.Card, specimen: true), () => Apply(model, BrandStarting.Own(s)), s.Blurb);
         }).ToList();
         if (Brands.All.Count == 0) looks.Add(NewTile());

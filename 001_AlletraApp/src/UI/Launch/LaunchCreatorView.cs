@@ -628,14 +628,14 @@ internal sealed class LaunchCreatorView : Grid
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.Children.Add(mark);
-            ((FrameworkElement)copy).VerticalAlignment = VerticalAlignment.Center;
+            copy.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(copy, 1);
             row.Children.Add(copy);
             StackPanel view = UI.HStack(6, viewLabel, UI.Icon("arrow.right", 11, Kit.Brush(Model.Accent, 1)));
             view.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(view, 2);
             row.Children.Add(view);
-            ((FrameworkElement)mark).VerticalAlignment = VerticalAlignment.Center;
+            mark.VerticalAlignment = VerticalAlignment.Center;
             panel.Children.Add(Kit.Tappable(Kit.Outline(row, Model.Accent, 12, 0.08, 0.25, new Thickness(16, 0, 16, 0)), () => Go(CreatorStep.Story)));
             return panel;
         }
@@ -1035,7 +1035,7 @@ internal sealed class LaunchCreatorView : Grid
         row.Children.Add(UI.Icon("lock.fill", 14, Kit.Brush(Model.Accent, 1)));
         Grid.SetColumn(copy, 1);
         row.Children.Add(copy);
-        ((FrameworkElement)action).VerticalAlignment = VerticalAlignment.Center;
+        action.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(action, 2);
         row.Children.Add(action);
         return Kit.Outline(row, Model.Accent, 12, 0.07, 0.22, new Thickness(14, 12, 14, 12));
@@ -1172,7 +1172,7 @@ internal sealed class LaunchCreatorView : Grid
         name.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         name.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         name.Children.Add(copy);
-        ((FrameworkElement)check).VerticalAlignment = VerticalAlignment.Center;
+        check.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(check, 1);
         name.Children.Add(check);
         Kit.Tappable(name, () => { Model.Brief.Music = t.Id; Model.Touch(); });
@@ -1444,7 +1444,7 @@ internal sealed class LaunchCreatorView : Grid
             rows[4].Text = br.Voiceover != null ? "Your recording" : Alletra.Core.Film.Voiceover.Find(br.Voice ?? "")?.Name ?? "Off";
             rows[5].Text = Model.MusicTracks.FirstOrDefault(t => t.Id == br.Music)?.Name ?? "—";
             rows[6].Text = br.Screenshots.Count == 0 ? "None yet" : $"{br.Screenshots.Count} added";
-            ((Microsoft.UI.Xaml.UIElement)summary.Children[12]).Visibility = br.IsTextOnly ? Visibility.Collapsed : Visibility.Visible;
+            summary.Children[12].Visibility = br.IsTextOnly ? Visibility.Collapsed : Visibility.Visible;
             // Shows which writer Create would use: Claude when AI is ready, otherwise the user's
             // own text.
             rows[7].Text = LaunchStudio.AiReady ? "Claude" : "Your words";

@@ -80,7 +80,7 @@ internal sealed class IntentCard : HandBorder
         Tapped += (_, e) => { e.Handled = true; Pop(); pick(); };
         // Scale springs pivot on CenterPoint, so keeping it at the card's middle makes hover and
         // press grow and shrink in place rather than from the top-left corner.
-        SizeChanged += (_, e) => ((UIElement)this).CenterPoint = new Vector3((float)e.NewSize.Width / 2, (float)e.NewSize.Height / 2, 0);
+        SizeChanged += (_, e) => CenterPoint = new Vector3((float)e.NewSize.Width / 2, (float)e.NewSize.Height / 2, 0);
         Paint(false);
     }
 
