@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using MediaColor = Windows.UI.Color;
+using Color = Windows.UI.Color;
 using Alletra.App.Theme;
 using Alletra.App.Editor;
 using Alletra.Core;
@@ -25,8 +25,8 @@ internal sealed class DirectorReview : StackPanel
         Spacing = 10;
         Padding = new Thickness(12);
         CornerRadius = new CornerRadius(12);
-        Background = new SolidColorBrush(MediaColor.FromArgb(18, 41, 133, 255));
-        BorderBrush = new SolidColorBrush(MediaColor.FromArgb(64, 41, 133, 255));
+        Background = new SolidColorBrush(Color.FromArgb(18, 41, 133, 255));
+        BorderBrush = new SolidColorBrush(Color.FromArgb(64, 41, 133, 255));
         BorderThickness = new Thickness(1);
         Build();
     }

@@ -13,7 +13,7 @@ using Windows.UI.Text;
 using Alletra.App.Editor;
 using Alletra.App.Theme;
 using Alletra.Core;
-using W = Windows.System.VirtualKeyModifiers;
+using VirtualKeyModifiers = Windows.System.VirtualKeyModifiers;
 
 internal sealed class LayerBlock
 {
@@ -174,11 +174,11 @@ internal sealed class LayerBlock
         var point = e.GetCurrentPoint(Root);
         if (!point.Properties.IsLeftButtonPressed) return;
         // Ctrl-click only toggles selection and starts no drag.
-        if (e.KeyModifiers.HasFlag(W.Control)) { view.Model.ToggleInSelection(Clip.Id); e.Handled = true; return; }
+        if (e.KeyModifiers.HasFlag(VirtualKeyModifiers.Control)) { view.Model.ToggleInSelection(Clip.Id); e.Handled = true; return; }
         // A locked block can be selected but never dragged or trimmed.
         if (Locked) { view.Model.SelectOverlay(Clip.Id); e.Handled = true; return; }
         // A keyframe added or grabbed; else the handles; else whole-block.
-        if (e.KeyModifiers.HasFlag(W.Menu) && opacityLine.TryAdd(e.GetCurrentPoint(opacityLine).Position)) { e.Handled = true; return; }
+        if (e.KeyModifiers.HasFlag(VirtualKeyModifiers.Menu) && opacityLine.TryAdd(e.GetCurrentPoint(opacityLine).Position)) { e.Handled = true; return; }
         double x = point.Position.X;
         // The 10 px edge zones match HandleZone's width. A press there starts a trim at once, with
         // no Pending step.

@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Vector2 = System.Numerics.Vector2;
 using Vector3 = System.Numerics.Vector3;
-using AlletraColor = Windows.UI.Color;
+using Color = Windows.UI.Color;
 using Microsoft.UI.Composition;
 using Alletra.App.Theme;
 
@@ -163,7 +163,7 @@ internal static class MakeCard
     }
 
     /// <summary>A top-left to bottom-right gradient between two colours.</summary>
-    static LinearGradientBrush Diagonal(AlletraColor a, AlletraColor b) => new()
+    static LinearGradientBrush Diagonal(Color a, Color b) => new()
     {
         StartPoint = new Windows.Foundation.Point(0, 0),
         EndPoint = new Windows.Foundation.Point(1, 1),

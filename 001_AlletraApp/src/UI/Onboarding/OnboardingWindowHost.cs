@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using WinRT.Interop;
 
-using WindowsColors = Windows.UI.Color;
 
 namespace Alletra.App.UI.Onboarding;
 
