@@ -292,7 +292,7 @@ internal sealed class AiCreateWindow
                 // Focus and caret are read before the composer is replaced, because the old
                 // TextBox is thrown away. The caret is clamped below because the new text may be
                 // shorter than the old one.
-                var focused = promptBox?.FocusState is FocusState fs and not FocusState.Unfocused;
+                var focused = promptBox?.FocusState is FocusState and not FocusState.Unfocused;
                 var caret = promptBox?.SelectionStart ?? 0;
                 composerHost.Child = Composer();
                 if (focused && promptBox != null)

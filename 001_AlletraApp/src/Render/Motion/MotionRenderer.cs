@@ -41,8 +41,7 @@ internal sealed class MotionRenderer : IDisposable
             // These flags keep the browser painting and animating while the window sits off
             // screen, and let media start without a click.
             var options = new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = "--disable-features=CalculateNativeWinOcclusion --disable-backgrounding-occluded-windows --disable-renderer-backgrounding --autoplay-policy=no-user-gesture-required" };
-            var createdEnvironment = await CoreWebView2Environment.CreateWithOptionsAsync(null, userData, options);
-            return createdEnvironment;
+            return await CoreWebView2Environment.CreateWithOptionsAsync(null, userData, options);
         }
     }
 
