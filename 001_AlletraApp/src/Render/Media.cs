@@ -465,7 +465,7 @@ internal sealed class RawFloatSource : IAudioSource, IDisposable
     /// <summary>
     /// One mono float is one frame, 4 bytes, so 2 s seeks to byte 384,000.
     /// </summary>
-    public void Seek(double seconds) => File.Seek(Math.Max(0L, (long)Math.Round(seconds * 48000)) * 4, SeekOrigin.Begin);
+    public void Seek(double seconds) => File.Seek(Math.Max(0L, (long)Math.Round(seconds * NoiseRemoval.Rate)) * 4, SeekOrigin.Begin);
 
     public int Read(Span<float> dest)
     {
