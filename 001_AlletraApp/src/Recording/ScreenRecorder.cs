@@ -59,7 +59,7 @@ internal sealed class ScreenRecorder : IAsyncDisposable
 
     private readonly bool scaled;
     private readonly Rect sourceRect;
-    private SizeInt32 sender_LastSize;
+    private SizeInt32 lastSize;
 
     private const double CaptureLatency = 0.04; //40 ms
 
@@ -208,7 +208,7 @@ internal sealed class ScreenRecorder : IAsyncDisposable
 
         writer!.BeginWriting();
 
-        sender_LastSize = item.Size; //Used for resizeing
+        lastSize = item.Size; //Used for resizeing
         // Two buffers in the pool. Free-threaded, so FrameArrived runs off the UI thread.
         framePool = Direct3D11CaptureFramePool.CreateFreeThreaded(gfx.WinRTDevice, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, item.Size);
         framePool.FrameArrived += OnFrameArrived;
@@ -292,9 +292,9 @@ internal sealed class ScreenRecorder : IAsyncDisposable
         if (target.Kind == SourceKind.Window)
         {
             var newSize = frame.ContentSize;
-            if (newSize.Width != sender_LastSize.Width || newSize.Height != sender_LastSize.Height)
+            if (newSize.Width != lastSize.Width || newSize.Height != lastSize.Height)
             {
-                sender_LastSize = newSize;
+                lastSize = newSize;
                 sender.Recreate(gfx.WinRTDevice, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, newSize);
             }
         }
