@@ -54,12 +54,12 @@ public sealed record FreeBranding(bool Opening = true)
 
     public static double Lerp(double a, double b, double k) => a + (b - a) * k;
 
-    public static double OutC(double x) => 1 - Math.Pow(1 - x, 3);
+    public static double OutCubic(double x) => 1 - Math.Pow(1 - x, 3);
 
-    public static double IoC(double x) =>
+    public static double InOutCubic(double x) =>
         x < 0.5 ? 4 * x * x * x : 1 - Math.Pow(-2 * x + 2, 3) / 2;
 
-    public static double IoQ(double x) =>
+    public static double InOutQuart(double x) =>
         x < 0.5 ? 8 * Math.Pow(x, 4) : 1 - Math.Pow(-2 * x + 2, 4) / 2;
 
     public static double OutExpo(double x) => x >= 1 ? 1 : 1 - Math.Pow(2, -10 * x);

@@ -242,11 +242,11 @@ internal sealed class BrandingArt
         double size = 0.3 * S;
         double x0 = (W - size) / 2, y0 = (H - size) / 2;
         var ccTile = P(x0 + (0.62 * size), y0 + (0.6 * size));
-        double fFold = FreeBranding.IoQ(FreeBranding.Seg(t, 1.1, 2.05));
+        double fFold = FreeBranding.InOutQuart(FreeBranding.Seg(t, 1.1, 2.05));
         // Geometric zoom from 1 to 70 (exp of fFold * ln 70), so each step of the fold multiplies
         // the scale by the same factor rather than adding to it.
         double scale = Math.Exp(fFold * Math.Log(70));
-        double tScale = FreeBranding.OutC(FreeBranding.Seg(t, 0, 1.05));
+        double tScale = FreeBranding.OutCubic(FreeBranding.Seg(t, 0, 1.05));
         double rotScale = 1.16 - (0.16 * tScale);
         double rot = (1 - tScale) * -0.2;
         var cc = P(FreeBranding.Lerp(ccTile.X, W / 2f, fFold),
@@ -273,7 +273,7 @@ internal sealed class BrandingArt
             ds.Transform = Matrix3x2.CreateTranslation(-ccTile) * Matrix3x2.CreateScale((float)(rotScale * scale))
                            * Matrix3x2.CreateRotation((float)(rot * (1 - fFold)))
                            * Matrix3x2.CreateTranslation(cc) * save;
-            Mark(ds, x0, y0, size, FreeBranding.OutC(FreeBranding.Seg(t, 0.06, 0.95)), 0, 30);
+            Mark(ds, x0, y0, size, FreeBranding.OutCubic(FreeBranding.Seg(t, 0.06, 0.95)), 0, 30);
             ds.Transform = save;
         }
         double pop = FreeBranding.OutBack(FreeBranding.Seg(t, 0.86, 1.08), 2.4);
@@ -287,7 +287,7 @@ internal sealed class BrandingArt
             double deep = Math.Sqrt(Math.Pow(Math.Max(cc.X, W - cc.X), 2) + Math.Pow(Math.Max(cc.Y, H - cc.Y), 2));
             // The video starts 1.24x enlarged inside the disc and eases back to 1x, so it appears
             // to push out of the dot.
-            double over = 1.24 - (0.24 * FreeBranding.IoC(FreeBranding.Seg(t, 1, 2.45)));
+            double over = 1.24 - (0.24 * FreeBranding.InOutCubic(FreeBranding.Seg(t, 1, 2.45)));
             // Capped just past the farthest corner, because the zoom reaches 70x and would
             // otherwise build a far larger ellipse than needed.
             double r = Math.Min(discR, deep + 2);
@@ -311,7 +311,7 @@ internal sealed class BrandingArt
         double pulseT = FreeBranding.Seg(t, 0.9, 1.55);
         if (pulseT is > 0 and < 1)
         {
-            double rPulse = size * 0.17 / 2 * rotScale * scale + (S * 0.32 * FreeBranding.OutC(pulseT));
+            double rPulse = size * 0.17 / 2 * rotScale * scale + (S * 0.32 * FreeBranding.OutCubic(pulseT));
             ds.DrawEllipse(cc, F(rPulse), F(rPulse),
                 Rgba(92, 199, 255, 0.6 * (1 - pulseT)), F((S * 0.004 * (1 - pulseT)) + 1));
         }
@@ -364,7 +364,7 @@ internal sealed class BrandingArt
         double s = FreeBranding.OutBack(FreeBranding.Seg(u, 0, 0.45), 1.8);
         // Expands from a circle (width Hb) to the full capsule after the pop, then collapses again
         // over the first 0.3 s after outroStart - 0.3.
-        double exp = FreeBranding.IoC(FreeBranding.Seg(u, 0.32, 0.92)) * (1 - FreeBranding.IoC(FreeBranding.Seg(e, 0, 0.3)));
+        double exp = FreeBranding.InOutCubic(FreeBranding.Seg(u, 0.32, 0.92)) * (1 - FreeBranding.InOutCubic(FreeBranding.Seg(e, 0, 0.3)));
         double bw = FreeBranding.Lerp(Hb, fullW, exp);
         double margin = m.M;
         // Anchored to the bottom-right margin, so expansion grows the capsule to the left.
@@ -433,7 +433,7 @@ internal sealed class BrandingArt
             // capsule to past its right end.
             if (since > 0 && cycleT < 1.1)   // the glint rides on top
             {
-                var glintX = FreeBranding.Lerp(bx - (Hb * 1.5), W - margin + (Hb * 0.5), FreeBranding.IoC(cycleT / 1.1));
+                var glintX = FreeBranding.Lerp(bx - (Hb * 1.5), W - margin + (Hb * 0.5), FreeBranding.InOutCubic(cycleT / 1.1));
                 using CanvasLinearGradientBrush s2 = new(ds, Stops(
                     (0.0, Rgba(255, 255, 255, 0)), (0.5, Rgba(220, 240, 255, 0.28)),
                     (1.0, Rgba(255, 255, 255, 0))), CanvasEdgeBehavior.Clamp, CanvasAlphaMode.Straight)
@@ -558,7 +558,7 @@ internal sealed class BrandingArt
     private void DrawOutro(CanvasDrawingSession ds, double u, CanvasBitmap frame)
     {
         MeasureLockup(ds);
-        double out_ = FreeBranding.IoC(FreeBranding.Seg(u, 0, 0.95));
+        double out_ = FreeBranding.InOutCubic(FreeBranding.Seg(u, 0, 0.95));
         // deep-sky ambience
         if (out_ > 0)
         {
@@ -570,7 +570,7 @@ internal sealed class BrandingArt
                 (0, Rgba(92, 199, 255, 0.08 * out_)), (1, Rgba(0, 0, 0, 0)));
         }
         // the mark moves from the intro's tile to its place in the lockup
-        double tSlab = FreeBranding.IoC(FreeBranding.Seg(u, 1.75, 2.4));
+        double tSlab = FreeBranding.InOutCubic(FreeBranding.Seg(u, 1.75, 2.4));
         double tile = 0.3 * S;
         double sizeMk = FreeBranding.Lerp(tile, lockupSide, tSlab);
         double xm = FreeBranding.Lerp((W - tile) / 2, lockupMx, tSlab);
@@ -593,10 +593,10 @@ internal sealed class BrandingArt
         // The shake applies to everything drawn after this line, and the letter transforms below
         // reapply it.
         ds.Transform = Matrix3x2.CreateTranslation((float)shakeX, (float)shakeY) * save;
-        double markIn = FreeBranding.OutC(FreeBranding.Seg(u, 0.85, 1.55));
+        double markIn = FreeBranding.OutCubic(FreeBranding.Seg(u, 0.85, 1.55));
         if (markIn > 0)
             Mark(ds, xm, ym, sizeMk, markIn, FreeBranding.IoBack(FreeBranding.Seg(u, 3.05, 3.7), 1.6) / 30, 30);
-        double bfold = FreeBranding.IoQ(FreeBranding.Seg(u, 0.8, 1.6));
+        double bfold = FreeBranding.InOutQuart(FreeBranding.Seg(u, 0.8, 1.6));
         // The video first shrinks to 58% of the frame as out_ runs, then folds down to the dot's
         // size r as bfold runs.
         double slabW = FreeBranding.Lerp(W * FreeBranding.Lerp(1, 0.58, out_), r, bfold);
@@ -637,7 +637,7 @@ internal sealed class BrandingArt
         double tRing = FreeBranding.Seg(u, 1.58, 2.25);
         if (tRing is > 0 and < 1)
         {
-            double ring = r / 2 + (S * 0.2 * FreeBranding.OutC(tRing));
+            double ring = r / 2 + (S * 0.2 * FreeBranding.OutCubic(tRing));
             ds.DrawEllipse(dot, F(ring), F(ring), Rgba(92, 199, 255, 0.7 * (1 - tRing)),
                 F((S * 0.004 * (1 - tRing)) + 1));
         }
@@ -688,7 +688,7 @@ internal sealed class BrandingArt
                 double group = ox0 + letters[^1].W - lockupTx;
                 // The band travels from 1.5 font sizes left of the wordmark to half a font size
                 // past its end.
-                double band = FreeBranding.Lerp(lockupTx - (lockupFs * 1.5), lockupTx + group + (lockupFs * 0.5), FreeBranding.IoC(tReveal));
+                double band = FreeBranding.Lerp(lockupTx - (lockupFs * 1.5), lockupTx + group + (lockupFs * 0.5), FreeBranding.InOutCubic(tReveal));
                 using (ds.CreateLayer(1f, clip))
                 using (CanvasLinearGradientBrush sweep = new(ds, Stops(
                     (0.0, Rgba(92, 199, 255, 0)), (0.5, Rgba(92, 199, 255, 0.95)),
@@ -707,7 +707,7 @@ internal sealed class BrandingArt
         double tAbove = FreeBranding.Seg(u, 2.45, 2.9);
         if (tAbove > 0)
         {
-            double offAbove = (1 - FreeBranding.OutC(tAbove)) * lockupFs * 0.14;
+            double offAbove = (1 - FreeBranding.OutCubic(tAbove)) * lockupFs * 0.14;
             double madeSize = lockupFs * 0.16;
             using var madeWith = Text(ds, "MADE WITH", madeSize, Microsoft.UI.Text.FontWeights.SemiBold,
                 kern: madeSize * 0.34);
