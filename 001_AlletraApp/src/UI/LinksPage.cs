@@ -42,10 +42,9 @@ internal static class LinksPage
             }));
             foreach (var kind in Enum.GetValues<LinkKind>())
             {
-                var kind1 = kind;
-                chips.Children.Add(WorkspaceKit.Chip(LinkKindInfo.Title(kind1), LinkKindInfo.Symbol(kind1), WorkspaceKit.Tint(kind1), filter == kind1, () =>
+                chips.Children.Add(WorkspaceKit.Chip(LinkKindInfo.Title(kind), LinkKindInfo.Symbol(kind), WorkspaceKit.Tint(kind), filter == kind, () =>
                 {
-                    filter = kind1;
+                    filter = kind;
                     Chips();
                     Rows();
                 }));

@@ -658,7 +658,7 @@ internal static class PlanUsagePage
         // starts at 1 so an all-zero list doesn't divide by zero.
         var by = a.ByFeature.OrderByDescending(p => p.Value).ToList();
         long max = 1;
-        { var c = by[0].Value; max = Math.Max(max, c); }
+        max = Math.Max(max, by[0].Value);
 
         var stack = G.VStack(10);
         foreach (var (name, mc) in by)

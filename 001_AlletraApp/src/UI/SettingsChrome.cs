@@ -304,7 +304,7 @@ internal static class SettingsChrome
         label.HorizontalAlignment = HorizontalAlignment.Center;
         label.VerticalAlignment = VerticalAlignment.Center;
 
-        var badge = new Border
+        return new Border
         {
             Width = size,
             Height = size,
@@ -321,7 +321,6 @@ internal static class SettingsChrome
                 },
             },
         };
-        return badge;
     }
 
     private static Windows.UI.Color Lighten(Windows.UI.Color c, double by) =>

@@ -86,7 +86,7 @@ static class InspectorBrand
             Background = Tokens.AccentAt(0.14),
             Child = UI.Icon("paintpalette", 18, Tokens.AccentBrush),
         };
-        var text = new global::Microsoft.UI.Xaml.Controls.Border
+        return new global::Microsoft.UI.Xaml.Controls.Border
         {
             Padding = new Thickness(14),
             CornerRadius = new CornerRadius(12),
@@ -97,7 +97,6 @@ static class InspectorBrand
                     UI.Wrap(UI.Text("Pick one below, or teach Alletra yours from your website.", 11.5, null, Tokens.SecondaryText)))),
                 UI.AccentButton("Add your brand", () => BrandsWindow.Show(), 31, "sparkles")),
         };
-        return text;
     }
 
     /// <summary>An icon with the text it leads, in two columns — the icon at its own

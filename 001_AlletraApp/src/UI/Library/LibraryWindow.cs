@@ -1009,8 +1009,7 @@ internal sealed class LibraryWindow
 
 		if (ok != ContentDialogResult.Primary) return;
 
-		var folder2 = folders;
-		var moved = await Task.Run(() => LibraryStore.MoveToRecycleBin(folder2));
+		var moved = await Task.Run(() => LibraryStore.MoveToRecycleBin(folders));
 
 		if (!moved)
 		{
