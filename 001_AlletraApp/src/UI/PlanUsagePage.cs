@@ -663,19 +663,19 @@ internal static class PlanUsagePage
         var stack = G.VStack(10);
         foreach (var (name, mc) in by)
         {
-            var carries = new Grid { ColumnSpacing = 10 };
-            carries.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
-            carries.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            carries.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(64) });
+            var row = new Grid { ColumnSpacing = 10 };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(64) });
 
-            var label = G.Text(CreditActivity.Label(name), 12); carries.Children.Add(label);
+            var label = G.Text(CreditActivity.Label(name), 12); row.Children.Add(label);
             var bar = Bar(8, (mc / (double)max, Tokens.AccentBrush));
             bar.VerticalAlignment = VerticalAlignment.Center;
-            Grid.SetColumn(bar, 1); carries.Children.Add(bar);
+            Grid.SetColumn(bar, 1); row.Children.Add(bar);
             var n = G.Text(CreditActivity.Credits(mc), 11.5, null, Tokens.SecondaryText, export: true);
             n.TextAlignment = TextAlignment.Right;
-            Grid.SetColumn(n, 2); carries.Children.Add(n);
-            stack.Children.Add(carries);
+            Grid.SetColumn(n, 2); row.Children.Add(n);
+            stack.Children.Add(row);
         }
         // The per-person list only shows with more than one person; with one it would repeat the
         // total.
