@@ -92,10 +92,10 @@ sealed class PolishDemo : Demo
             // Pill width sums 10 px left padding, label width, an 8 px gap, the 38 px track and 4
             // px trailing padding; the label is drawn at X+10 and the track at Right-4-38 from the
             // same numbers.
-            double labByte = 10 + innerW + 8 + 38 + 4; // pill: padding + label + gap + track + trailing pad
+            double pillW = 10 + innerW + 8 + 38 + 4; // pill: padding + label + gap + track + trailing pad
             // switchRect is rebuilt on every paint, so Tap and Move hit-test against the last
             // painted layout; before the first paint it is an empty rect and no tap toggles.
-            switchRect = new Rect(w - 14 - labByte, 14, labByte, 30);
+            switchRect = new Rect(w - 14 - pillW, 14, pillW, 30);
             Kit.Round(ds, switchRect, 15, Kit.Gray(0, 0.55));
             ds.DrawTextLayout(lab, (float)(switchRect.X + 10), (float)(switchRect.Y + (30 - lab.LayoutBounds.Height) / 2 - 1), Microsoft.UI.Colors.White);
 
