@@ -638,7 +638,7 @@ internal sealed partial class Updates
             {
                 // Packages for the running build or older are already installed; names that don't
                 // parse as a build are left alone.
-                if (Appcast_BuildOf(zip) is { } built && built <= Build) File.Delete(zip);
+                if (BuildOf(zip) is { } built && built <= Build) File.Delete(zip);
             }
 
             // With nothing ready in this run, ready.json is stale and is removed.
@@ -649,7 +649,7 @@ internal sealed partial class Updates
     }
 
     /// <summary>The build number written into a package's name, when it is ours.</summary>
-    private static int? Appcast_BuildOf(string zip) =>
+    private static int? BuildOf(string zip) =>
         int.TryParse(Path.GetFileNameWithoutExtension(zip).Replace("Alletra-", ""), out var b) ? b : null;
 
     /// <summary>Opens the release notes on the website.</summary>
