@@ -1375,10 +1375,10 @@ static partial class UiTest
                     case "togglefill":
                     {
                         // Same command the palette runs: a version flips its own fill.
-                        var ofModel = EditorWindow.Last.Model;
-                        var version = ofModel.ActiveVersion;
+                        var model = EditorWindow.Last.Model;
+                        var version = model.ActiveVersion;
                         if (version != null)
-                            ofModel.UpdateFormat(version.Aspect, v => v.Fill = !v.Fill);
+                            model.UpdateFormat(version.Aspect, v => v.Fill = !v.Fill);
                         delay = 1500;
                         break;
                     }
@@ -1490,10 +1490,10 @@ static partial class UiTest
                         {
                             case "state":
                             {
-                                var plans = Cloud.Shared;
+                                var cloud = Cloud.Shared;
                                 var meta = new[] { "brandteam: ", detail != null ? $"control=[{detail.TeamState}]" : "no brand open",
                                     " · library: ", string.Join(", ", Editor.Brands.All.Select(b => b.Name)),
-                                    " · packs: ", plans.BrandPacks.Count.ToString(),
+                                    " · packs: ", cloud.BrandPacks.Count.ToString(),
                                     " · available=" + Accounts.BrandTeamHost.Available };
                                 Report(string.Concat(meta));
                                 break;
