@@ -148,11 +148,11 @@ sealed class ReasonView : StackPanel
         // Left, because the detail is a paragraph and a full block of it was set centred, which is
         // the one thing reading is least able to forgive. The pitch sits with the name it explains
         // rather than halfway down the body, so the heading and its explanation read as one unit.
-        var st = Theme.UI.Text(Headline, 23, Theme.UI.Bold);
-        st.TextAlignment = TextAlignment.Left;
-        st.TextWrapping = TextWrapping.Wrap;
-        st.HorizontalAlignment = HorizontalAlignment.Center;
-        Children.Add(Theme.UI.VStack(8, st, PlanKit.Centered(Detail, 13, null, 400)));
+        var heading = Theme.UI.Text(Headline, 23, Theme.UI.Bold);
+        heading.TextAlignment = TextAlignment.Left;
+        heading.TextWrapping = TextWrapping.Wrap;
+        heading.HorizontalAlignment = HorizontalAlignment.Center;
+        Children.Add(Theme.UI.VStack(8, heading, PlanKit.Centered(Detail, 13, null, 400)));
         Children.Add(Action());
         // For somebody about to sign up, the comparison is the thing most likely to take them somewhere
         // else instead, which is the whole foot of the plans sheet.
