@@ -114,10 +114,8 @@ internal sealed class RecorderToolbar
                 label.HorizontalAlignment = HorizontalAlignment.Center;
                 var content = UI.VStack(6, icon, label);
                 content.VerticalAlignment = VerticalAlignment.Center;
-                // Each button's closures hold their own copy of the kind.
-                var kindLocal = kind;
-                var button = HudChrome.Button(content, () => controller.Choose(kindLocal), 60, 52, detail,
-                    selected: () => controller.PickingMode == kindLocal);
+                var button = HudChrome.Button(content, () => controller.Choose(kind), 60, 52, detail,
+                    selected: () => controller.PickingMode == kind);
                 button.VerticalAlignment = VerticalAlignment.Center;
                 sources.Add((kind, button));
                 bar.Children.Add(button);
