@@ -545,12 +545,9 @@ internal sealed class CanvasCard : Grid
                 foreach (var transition in Enum.GetValues<SceneTransition>())
                 {
                     var item = new MenuFlyoutItem { Text = SceneTransitionInfo.Title(transition) };
-                    // The enum value is copied per item so every click handler applies its own
-                    // transition.
-                    var chosen = transition;
                     item.Click += (_, _) =>
                     {
-                        model.Editor.UpdateOverlay(clip.Id, o => o.TransitionIn = chosen);
+                        model.Editor.UpdateOverlay(clip.Id, o => o.TransitionIn = transition);
                         model.PreviewOverlay(clip.Id);
                     };
                     flyout.Items.Add(item);
@@ -561,10 +558,9 @@ internal sealed class CanvasCard : Grid
                 foreach (var animation in Enum.GetValues<OverlayAnimation>())
                 {
                     var item = new MenuFlyoutItem { Text = OverlayAnimationInfo.Title(animation) };
-                    var chosen = animation;
                     item.Click += (_, _) =>
                     {
-                        model.Editor.UpdateOverlay(clip.Id, o => o.Enter = chosen);
+                        model.Editor.UpdateOverlay(clip.Id, o => o.Enter = animation);
                         model.PreviewOverlay(clip.Id);
                     };
                     flyout.Items.Add(item);

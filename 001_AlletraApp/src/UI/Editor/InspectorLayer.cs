@@ -261,14 +261,12 @@ internal static class InspectorLayer
                 {
                     var chip = new TextBlock { Text = emoji, FontSize = 18, FontFamily = new FontFamily("Segoe UI Emoji") };
                     var cell = new Border { Padding = new Thickness(3), CornerRadius = new CornerRadius(6), Child = chip };
-                    // Copied per iteration so each handler keeps its own emoji.
-                    var chosen = emoji;
                     cell.Tapped += (_, _) =>
                     {
-                        update(o => { var l = o.Design!.Layers.FirstOrDefault(l => l.Id == effectId); if (l is not null) l.Symbol = chosen; });
+                        update(o => { var l = o.Design!.Layers.FirstOrDefault(l => l.Id == effectId); if (l is not null) l.Symbol = emoji; });
                         b.Refresh();
                     };
-                    b.Add(() => cell.Background = Effect().Symbol == chosen ? Tokens.AccentAt(0.30) : Tokens.Clear);
+                    b.Add(() => cell.Background = Effect().Symbol == emoji ? Tokens.AccentAt(0.30) : Tokens.Clear);
                     picker.Children.Add(cell);
                 }
                 body.Children.Add(Theme.UI.PropertyRow("Emoji", picker, 70));
@@ -347,8 +345,7 @@ internal static class InspectorLayer
             {
                 var dot = Dot(role, 26);
                 var button = new Border { Child = dot, Background = Tokens.Clear };
-                var chosen = role;
-                button.Tapped += (_, _) => { Apply(chosen); flyout.Hide(); };
+                button.Tapped += (_, _) => { Apply(role); flyout.Hide(); };
                 column.Children.Add(button);
             }
 

@@ -70,11 +70,8 @@ internal static class InspectorLibrary
         filters.Children.Add(LibraryParts.CategoryChip("All", () => category == null, () => category = null, b));
         foreach (var c in TemplateCategories)
         {
-            // Each chip captures its own copy of the loop value, so its selected-test and
-            // select-action keep referring to that one category.
-            var chosen = c;
             filters.Children.Add(LibraryParts.CategoryChip(TemplateCategoryInfo.Title(c),
-                () => category == chosen, () => category = chosen, b));
+                () => category == c, () => category = c, b));
         }
         stack.Children.Add(filters);
         stack.Children.Add(results);

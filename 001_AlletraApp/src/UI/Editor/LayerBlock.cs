@@ -452,8 +452,7 @@ internal sealed class LayerBlock
             foreach (var t in Enum.GetValues<SceneTransition>())
             {
                 var item = new ToggleMenuFlyoutItem { Text = SceneTransitionInfo.Title(t), IsChecked = current == t };
-                var chosen = t;
-                item.Click += (_, _) => set(chosen);
+                item.Click += (_, _) => set(t);
                 sub.Items.Add(item);
             }
             menu.Items.Add(sub);

@@ -94,9 +94,7 @@ internal sealed class MaskFrame : Grid
                 HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Left,
                 VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Top,
             };
-            // A copy of the pair is kept for the handler this dot wires up.
-            var handle = h;
-            Wire(dot, handle);
+            Wire(dot, h);
             handles.Add(dot);
             Children.Add(dot);
         }

@@ -276,10 +276,8 @@ static class SceneGallery
             var menu = new MenuFlyout();
             foreach (var item in Enum.GetValues<LaunchLook>())
             {
-                // Copying into a local gives each menu item its own captured look value.
-                var chosen = item;
                 var option = new MenuFlyoutItem { Text = LaunchLookInfo.Title(item) };
-                option.Click += (_, _) => { Look = chosen; b.Refresh(); };
+                option.Click += (_, _) => { Look = item; b.Refresh(); };
                 menu.Items.Add(option);
             }
             menu.ShowAt(button);

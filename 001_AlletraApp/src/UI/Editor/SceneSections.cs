@@ -216,12 +216,9 @@ internal static class SceneSections
             var flyout = new MenuFlyout();
             foreach (var t in Enum.GetValues<LaunchTemplate>())
             {
-                // Copied per item so each menu entry picks its own template rather than the last
-                // one in the loop.
-                var chosen = t;
                 var item = new MenuFlyoutItem { Text = LaunchTemplateInfo.Title(t) };
                 // The refresh rebuilds the page, so the sections match the new template.
-                item.Click += (_, _) => { pick(chosen); b.Refresh(); };
+                item.Click += (_, _) => { pick(t); b.Refresh(); };
                 flyout.Items.Add(item);
             }
             flyout.ShowAt(button);

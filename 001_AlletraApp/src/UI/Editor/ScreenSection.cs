@@ -480,9 +480,8 @@ internal sealed class ScreenSection
             // library.
             foreach (string option in Options(key))
             {
-                string o = option;
-                var item = new MenuFlyoutItem { Text = OptionName(key, o) };
-                item.Click += (_, _) => Choose(key, o);
+                var item = new MenuFlyoutItem { Text = OptionName(key, option) };
+                item.Click += (_, _) => Choose(key, option);
                 flyout.Items.Add(item);
             }
             flyout.ShowAt(button);

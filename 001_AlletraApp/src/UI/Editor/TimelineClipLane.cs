@@ -102,23 +102,21 @@ internal sealed class TimelineClipLane : Canvas {
             e.Handled = true;
             MenuFlyout flyout = new();
             foreach (var item in Enum.GetValues<CutTransition>()) {
-                var chosen = item;
                 ToggleMenuFlyoutItem toggle = new() { Text = CutTransitionInfo.Title(item), IsChecked = kind == item };
                 // Passing a null length on a kind change leaves the length for the editor to
                 // choose.
-                toggle.Click += (_, _) => model.Editor.SetTransition(slice.Id, chosen, null);
+                toggle.Click += (_, _) => model.Editor.SetTransition(slice.Id, item, null);
                 flyout.Items.Add(toggle);
             }
             if (on) {
                 flyout.Items.Add(new MenuFlyoutSeparator());
                 MenuFlyoutSubItem lengths = new() { Text = "Length" };
                 foreach (var option in CutTransitionInfo.Lengths) {
-                    var chosen = option;
                     // Lengths within 0.01 s of the current one count as selected, so a stored
                     // value with rounding error still shows its check.
                     ToggleMenuFlyoutItem lengthItem = new() { Text = $"{option:0.0}s", IsChecked = System.Math.Abs(option - length) < 0.01 };
                     // A length change resends the current kind, so only the duration differs.
-                    lengthItem.Click += (_, _) => model.Editor.SetTransition(slice.Id, kind, chosen);
+                    lengthItem.Click += (_, _) => model.Editor.SetTransition(slice.Id, kind, option);
                     lengths.Items.Add(lengthItem);
                 }
                 flyout.Items.Add(lengths);

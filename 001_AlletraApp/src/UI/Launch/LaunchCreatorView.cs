@@ -228,8 +228,7 @@ internal sealed class LaunchCreatorView : Grid
             TextBlock word = UI.Text(CreatorSteps.Title(s), 12, current ? UI.Semibold : UI.Medium, current ? Tokens.Primary : Tokens.SecondaryText);
             Border pill = new() { Height = 30, CornerRadius = new CornerRadius(15), Padding = new Thickness(8, 0, 10, 0), Background = current ? Kit.Brush(Model.Accent, 0.10) : Tokens.Clear, Child = UI.HStack(6, circle, word) };
             ((StackPanel)pill.Child).VerticalAlignment = VerticalAlignment.Center;
-            CreatorStep target = s;
-            Kit.Tappable(pill, () => Go(target));
+            Kit.Tappable(pill, () => Go(s));
             ToolTipService.SetToolTip(pill, CreatorSteps.Title(s));
             bar.Children.Add(pill);
         }
@@ -533,9 +532,8 @@ internal sealed class LaunchCreatorView : Grid
                 Child = chip,
             };
             chip.VerticalAlignment = VerticalAlignment.Center;
-            BrandProfile bound = brand;
             // Tapping the selected brand again clears it; any other tap switches to that brand.
-            Kit.Tappable(card, () => Model.UseBrand(selected ? null : bound));
+            Kit.Tappable(card, () => Model.UseBrand(selected ? null : brand));
             strip.Children.Add(card);
         }
         return UI.VStack(8,

@@ -190,10 +190,8 @@ internal sealed class FilmPacks : StackPanel
     {
         tiles.Children.Clear();
         var column = 0;
-        foreach (var units in new[] { 1, 3 })
+        foreach (var n in new[] { 1, 3 })
         {
-            // Copied per pass so each tile's click handler sets its own pack size.
-            var n = units;
             var tile = PlanKit.Tile(n == 1 ? "1 Launch Film" : $"{n} Launch Films",
                 $"${n * Price}", n == 1 ? "Never expires" : "For the next few launches", count == n,
                 () => { count = n; Build(); });
