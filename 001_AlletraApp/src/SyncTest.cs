@@ -60,7 +60,6 @@ internal static class SyncTest
         var window = EditorWindow.Last
             ?? throw new InvalidOperationException("no editor is open");
         var model = window.Model;
-        var Text = tail;
         // Invariant parsing keeps "1.5" meaning one and a half whatever the machine's culture is.
         var Dbl = (string s) => double.Parse(s, inv);
         var sync = model.Sync;
@@ -75,7 +74,7 @@ internal static class SyncTest
             {
                 // parts[0] waits for: synced | failed | local | viewonly |
                 // shared | review; parts[1] is an optional limit in milliseconds.
-                var parts = Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var parts = tail.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 // The limit defaults to 15 seconds; a non-numeric limit throws before any waiting
                 // starts.
                 var limit = parts.Length > 1 ? int.Parse(parts[1]) : 15_000;
@@ -107,7 +106,7 @@ internal static class SyncTest
             {
                 // Share with the named team (or the first non-personal one),
                 // run on the dispatcher and awaited off it.
-                var team = cloud.Teams.FirstOrDefault(t => Text.Length == 0 ? !t.Personal : t.Name == Text)
+                var team = cloud.Teams.FirstOrDefault(t => tail.Length == 0 ? !t.Personal : t.Name == tail)
                     ?? cloud.Teams.First();
                 return Task.Run(async () =>
                 {
@@ -134,7 +133,7 @@ internal static class SyncTest
             }
 
             case "name":
-                model.Edit(d => d.Name = Text);
+                model.Edit(d => d.Name = tail);
                 return Task.CompletedTask;
 
             case "zoom":
@@ -153,7 +152,7 @@ internal static class SyncTest
             case "pull":
                 // A project event for this project at the given version.
                 sync?.HandleEvent(new TeamEvent.Project(
-                    sync.ProjectId ?? Guid.Empty, int.Parse(Text), null, false));
+                    sync.ProjectId ?? Guid.Empty, int.Parse(tail), null, false));
                 return Task.CompletedTask;
 
             case "present":
@@ -164,9 +163,9 @@ internal static class SyncTest
                 // The channel id uses the lowercase form of the project id, for example
                 // "project:3f2a…".
                 var sid = "project:" + pid.ToString().ToLowerInvariant();
-                var p = Text.Split('|');
+                var p = tail.Split('|');
                 var connections = new System.Text.Json.Nodes.JsonObject();
-                if (Text != "none")
+                if (tail != "none")
                 {
                     var meta = new System.Text.Json.Nodes.JsonObject
                     {
@@ -208,7 +207,7 @@ internal static class SyncTest
             case "comment":
             {
                 // text or text|time
-                var p = Text.Split('|');
+                var p = tail.Split('|');
                 // This returns before splitting the work off when no sync exists, so no reply is
                 // said.
                 if (sync is not { } s) return Task.CompletedTask;
@@ -236,7 +235,7 @@ internal static class SyncTest
                     {
                         try
                         {
-                            await rs.RestoreAsync(int.Parse(Text));
+                            await rs.RestoreAsync(int.Parse(tail));
                             say("sync restore: ok");
                         }
                         catch (Exception e)
