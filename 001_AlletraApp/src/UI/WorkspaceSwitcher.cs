@@ -124,16 +124,16 @@ internal static class WorkspaceSwitcher
         foreach (var team in cloud.Teams)
         {
             var current = team.Id == cloud.TeamId;
-            var markup = UI.VStack(0, UI.Text(team.DisplayName, 12.5, UI.Medium));
+            var labels = UI.VStack(0, UI.Text(team.DisplayName, 12.5, UI.Medium));
 
             // The role line is only shown when a role is recorded for that team and it is not
             // personal, so rows can be one or two lines tall within the fixed 36 height.
             if (cloud.Roles.TryGetValue(team.Id, out var role) && !team.Personal)
             {
-                markup.Children.Add(UI.Text(TeamRoleInfo.Title(role), 10.5, null, Tokens.SecondaryText));
+                labels.Children.Add(UI.Text(TeamRoleInfo.Title(role), 10.5, null, Tokens.SecondaryText));
             }
 
-            markup.VerticalAlignment = VerticalAlignment.Center;
+            labels.VerticalAlignment = VerticalAlignment.Center;
 
             var row = new Grid
             {
@@ -148,8 +148,8 @@ internal static class WorkspaceSwitcher
             mark.VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(mark);
 
-            Grid.SetColumn(markup, 1);
-            row.Children.Add(markup);
+            Grid.SetColumn(labels, 1);
+            row.Children.Add(labels);
 
             if (current)
             {
