@@ -305,7 +305,7 @@ static class InspectorAudio
 		// Reads the clip fresh from the editor on every call so bindings see edits made elsewhere;
 		// if the clip is gone (deleted or split away), it falls back to the snapshot taken when
 		// the page was built, so bound getters never see null.
-		Alletra.Core.AudioClip F() => model.Editor.Sounds.FirstOrDefault(a => a.Id == id) ?? selected;
+		Alletra.Core.AudioClip current() => model.Editor.Sounds.FirstOrDefault(a => a.Id == id) ?? selected;
 		// All edits go through the editor by id rather than mutating the snapshot, so the timeline
 		// and every other view observe the same change.
 		void Patch(Action<Alletra.Core.AudioClip> change) => model.Editor.UpdateAudio(id, change);
@@ -320,17 +320,17 @@ static class InspectorAudio
 		// Rebuilt on each bind pass because the Type chips can change the kind after the page was
 		// built; the icon's tint and symbol follow the current kind, not the one captured at
 		// construction.
-		b.Add(() => { var a = F(); icon.Background = Tokens.Fixed(AudioBlock.Tone(a.Kind).Item2, 0.16); ((VectorIcon)icon.Child).Symbol = AudioKindInfo.Symbol(a.Kind); ((VectorIcon)icon.Child).Foreground = new SolidColorBrush(AudioBlock.Tone(a.Kind).Item2); });
+		b.Add(() => { var a = current(); icon.Background = Tokens.Fixed(AudioBlock.Tone(a.Kind).Item2, 0.16); ((VectorIcon)icon.Child).Symbol = AudioKindInfo.Symbol(a.Kind); ((VectorIcon)icon.Child).Foreground = new SolidColorBrush(AudioBlock.Tone(a.Kind).Item2); });
 
 		var name = LibraryParts.PlainTextBox("Name", 13);
 		name.FontWeight = Semibold;
 		name.Text = selected.Name;
 		// Skips the patch when the text already matches the stored name, so setting the initial
 		// text or a refresh that writes the same value does not issue a redundant update.
-		name.TextChanged += (_, _) => { if (name.Text != F().Name) Patch(a => a.Name = name.Text); };
+		name.TextChanged += (_, _) => { if (name.Text != current().Name) Patch(a => a.Name = name.Text); };
 
 		var time = Theme.UI.Text("", 11, null, Tokens.SecondaryText, tabular: true);
-		b.Add(() => time.Text = $"{Theme.UI.Time(F().Start, fraction: true)} – {Theme.UI.Time(F().End, fraction: true)}");
+		b.Add(() => time.Text = $"{Theme.UI.Time(current().Start, fraction: true)} – {Theme.UI.Time(current().End, fraction: true)}");
 
 		var delete = new Border
 		{
@@ -360,25 +360,25 @@ static class InspectorAudio
 		var sound = Theme.UI.Section("Sound", VStack(12,
 			Theme.UI.PropertyRow("Type", ChipPicker(b, System.Enum.GetValues<AudioKind>(),
 				k => AudioKindInfo.Short(k),
-				() => F().Kind,
+				() => current().Kind,
 				k => Patch(a => a.Kind = k)), 70),
-			Theme.UI.SliderRow(b, "Volume", () => F().Volume, v => Patch(a => a.Volume = v), 0, 2, selected.Kind == AudioKind.Music ? 0.45 : 1),
-			Theme.UI.SliderRow(b, "Fade in", () => F().FadeIn, v => Patch(a => a.FadeIn = v), 0, 5, format: v => $"{v:0.0}s"),
-			Theme.UI.SliderRow(b, "Fade out", () => F().FadeOut, v => Patch(a => a.FadeOut = v), 0, 5, format: v => $"{v:0.0}s")));
+			Theme.UI.SliderRow(b, "Volume", () => current().Volume, v => Patch(a => a.Volume = v), 0, 2, selected.Kind == AudioKind.Music ? 0.45 : 1),
+			Theme.UI.SliderRow(b, "Fade in", () => current().FadeIn, v => Patch(a => a.FadeIn = v), 0, 5, format: v => $"{v:0.0}s"),
+			Theme.UI.SliderRow(b, "Fade out", () => current().FadeOut, v => Patch(a => a.FadeOut = v), 0, 5, format: v => $"{v:0.0}s")));
 
 		var behaviorCards = VStack(12);
-		behaviorCards.Children.Add(ToggleRow(b, "Loop", () => F().Loop, v => Patch(a => a.Loop = v), "Repeat to fill the clip's length."));
+		behaviorCards.Children.Add(ToggleRow(b, "Loop", () => current().Loop, v => Patch(a => a.Loop = v), "Repeat to fill the clip's length."));
 		// The duck toggle exists only while the clip is music; the region rebuilds when the kind
 		// flips, so switching the type away hides the toggle without clearing the stored Duck
 		// value.
-		behaviorCards.Children.Add(InspectorParts.Region(b, () => F().Kind == AudioKind.Music, _ => F().Kind == AudioKind.Music
-			? ToggleRow(b, "Duck under voice", () => F().Duck, v => Patch(a => a.Duck = v), "Dips the music whenever you speak, then brings it back.")
+		behaviorCards.Children.Add(InspectorParts.Region(b, () => current().Kind == AudioKind.Music, _ => current().Kind == AudioKind.Music
+			? ToggleRow(b, "Duck under voice", () => current().Duck, v => Patch(a => a.Duck = v), "Dips the music whenever you speak, then brings it back.")
 			: null));
 		var behaviorActions = new Grid { ColumnSpacing = 6 };
 		behaviorActions.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
 		behaviorActions.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
 		behaviorActions.Children.Add(WideButton("Until end",
-			() => model.Editor.TrimAudio(id, F().Start, model.Duration),
+			() => model.Editor.TrimAudio(id, current().Start, model.Duration),
 			"arrow.forward.to.line"));
 		var splitButton = WideButton("Split here",
 			() => model.Editor.SplitAudio(id, model.Playhead),
