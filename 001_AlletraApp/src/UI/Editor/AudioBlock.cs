@@ -78,7 +78,7 @@ internal sealed class AudioBlock
 
         Chrome = new TimelineChrome(content, tone.Deep, Radius) { Enabled = clip.IsEnabled };
         Root = Chrome.Root;
-        Root.Height = 32;
+        Root.Height = TimelineAudioLanes.LaneHeight;
         Root.Background = Theme.Tokens.Clear;
         // Disabled clips are dimmed regardless of solo; inactive enabled clips are dimmed to half.
         Root.Opacity = clip.IsEnabled ? (active ? 1 : .5) : .55;
@@ -193,7 +193,7 @@ internal sealed class AudioBlock
         // The volume line stays hidden while dragging and on clips 60 px wide or narrower.
         var show = selected && drag is (Drag.None or Drag.Pending) && Width > 60;
         volumeLine.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-        if (show) volumeLine.Show(Clip.VolumeKeys, Clip.Duration, Width, 32);
+        if (show) volumeLine.Show(Clip.VolumeKeys, Clip.Duration, Width, TimelineAudioLanes.LaneHeight);
     }
 
     /// <summary>
@@ -221,8 +221,8 @@ internal sealed class AudioBlock
         var fo = liveFadeOut * view.Pps;
         var geo = new GeometryGroup();
         // Fades shorter than 1 px are not drawn.
-        if (fi > 1) geo.Children.Add(Triangle(0, 0, fi, 0, 0, 32));
-        if (fo > 1) geo.Children.Add(Triangle(width, 0, width - fo, 0, width, 32));
+        if (fi > 1) geo.Children.Add(Triangle(0, 0, fi, 0, 0, TimelineAudioLanes.LaneHeight));
+        if (fo > 1) geo.Children.Add(Triangle(width, 0, width - fo, 0, width, TimelineAudioLanes.LaneHeight));
         fades.Data = geo;
         // Knob centres (radius 4.5) sit 4 px inside the fade edge; the trailing knob is clamped so
         // it never goes past the left side.
@@ -315,7 +315,7 @@ internal sealed class AudioBlock
         if (!model.Multi.Contains(Clip.Id)) model.SelectAudio(Clip.Id);
         targets = view.SnapTargets(Clip.Id);
         // The ghost marks the committed position and length for the whole drag.
-        ghost = TimelineGeometry.Ghost(tone.Deep, Math.Max(MinWidth, Clip.Duration * view.Pps), 32, Radius);
+        ghost = TimelineGeometry.Ghost(tone.Deep, Math.Max(MinWidth, Clip.Duration * view.Pps), TimelineAudioLanes.LaneHeight, Radius);
         Canvas.SetLeft(ghost, view.X(Clip.Start));
         Canvas.SetTop(ghost, baseY);
         // Index 1 keeps the ghost above the lane's first child and below the clips added after it.
@@ -346,7 +346,7 @@ internal sealed class AudioBlock
         pressX = pressY = 0;
         if (drag != Drag.Pending) Begin();
         // Rows become pixels with the same 38 px spacing that OnReleased divides by.
-        Move(seconds * view.Pps, rows * 38);
+        Move(seconds * view.Pps, rows * TimelineAudioLanes.Step);
         OnReleased();
     }
 
@@ -440,7 +440,7 @@ internal sealed class AudioBlock
         {
             // Rows are 38 px apart, so a vertical offset of 57 px rounds to two rows down; the
             // track never goes below 0.
-            var track = Math.Max(0, Clip.Track + (int)Math.Round(dy / 38));
+            var track = Math.Max(0, Clip.Track + (int)Math.Round(dy / TimelineAudioLanes.Step));
             var delta = start - Clip.Start;
             // The edit is skipped when neither time (within 1e-6 s) nor track changed, so a drag
             // back to the start records nothing.

@@ -60,7 +60,7 @@ internal sealed class LayerBlock
         labelRow.Children.Add(label);
         body.Children.Add(labelRow); Chrome = new TimelineChrome(body, tone.Top, Radius) { Enabled = clip.IsEnabled };
         // A hidden track dims the block most. A disabled clip on a visible track is dimmed less.
-        Root = Chrome.Root; Root.Height = 32; Root.Background = Tokens.Clear; Root.Opacity = track.Hidden ? .32 : clip.IsEnabled ? 1 : .55;
+        Root = Chrome.Root; Root.Height = TimelineLayerLanes.LaneHeight; Root.Background = Tokens.Clear; Root.Opacity = track.Hidden ? .32 : clip.IsEnabled ? 1 : .55;
 
         Root.Children.Add(TransitionMark(clip.TransitionIn, leading: true));
         Root.Children.Add(TransitionMark(clip.TransitionOut, leading: false));
@@ -153,7 +153,7 @@ internal sealed class LayerBlock
         bool show = selection.Kind == SelectionKind.Overlay && selection.Id == Clip.Id && (drag is Drag.None or Drag.Pending)
             && Root.Width > 60 && !(Clip.InMain ?? false);
         opacityLine.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-        if (show) opacityLine.Show(Clip.OpacityKeys, Clip.Duration, Root.Width, 32);
+        if (show) opacityLine.Show(Clip.OpacityKeys, Clip.Duration, Root.Width, TimelineLayerLanes.LaneHeight);
     }
 
     void Place(double a, double b, double dy)
@@ -199,7 +199,7 @@ internal sealed class LayerBlock
         targets = view.SnapTargets(Clip.Id);
         // The ends of main-track segments are also snap targets.
         targets.AddRange(model.Map.Segments.Select(s => s.OutEnd));
-        ghost = TimelineGeometry.Ghost(tone.Top, Math.Max(MinWidth, Clip.Duration * view.Pps), 32, Radius);
+        ghost = TimelineGeometry.Ghost(tone.Top, Math.Max(MinWidth, Clip.Duration * view.Pps), TimelineLayerLanes.LaneHeight, Radius);
         Canvas.SetLeft(ghost, view.X(Clip.Start)); Canvas.SetTop(ghost, baseY);
         // Index 1 puts the ghost behind the blocks added later, yet above the lane's first child.
         lane.Children.Insert(1, ghost);
@@ -222,7 +222,7 @@ internal sealed class LayerBlock
         pressX = pressY = 0;
         if (drag != Drag.Pending) Begin();
         // Rows are 38 px, the same row height Move and OnReleased divide by.
-        Move(seconds * view.Pps, rows * 38);
+        Move(seconds * view.Pps, rows * TimelineLayerLanes.Step);
         OnReleased();
     }
 
@@ -244,7 +244,7 @@ internal sealed class LayerBlock
                 {
                     double length = Clip.Duration;
                     double rawStart = Clip.Start + dx / view.Pps;
-                    double lift = dy / 38;         // a row is 38 high
+                    double lift = dy / TimelineLayerLanes.Step;         // a row is 38 high
                     // Dragging down far enough from a layer offers an insert into the main track.
                     // With lift in rows, track 1 needs lift > 1.55, which is dy > 58.9 px.
                     bool drop = !(Clip.InMain ?? false) && Clip.Track - lift < -.55;
@@ -362,7 +362,7 @@ internal sealed class LayerBlock
             else
             {
                 // The row offset is rounded to whole 38 px rows. The track never goes below 0.
-                int track = Math.Max(0, Clip.Track - (int)Math.Round(dy / 38));
+                int track = Math.Max(0, Clip.Track - (int)Math.Round(dy / TimelineLayerLanes.Step));
                 double delta = start - Clip.Start;
                 // MoveOverlay runs only if the start or the track really changed.
                 if (Math.Abs(delta) > 1e-6 || track != Clip.Track) model.Editor.MoveOverlay(Clip.Id, start, track);

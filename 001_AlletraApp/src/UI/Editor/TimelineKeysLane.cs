@@ -18,13 +18,13 @@ internal sealed class TimelineKeysLane : Canvas
     private readonly Border background = new()
     {
         CornerRadius = new CornerRadius(7),
-        Height = 32
+        Height = TimelineView.LaneHeight
     };
 
     public TimelineKeysLane(TimelineView view)
     {
         this.view = view;
-        Height = 32;
+        Height = TimelineView.LaneHeight;
         this.background.Background = Tokens.PrimaryAt(0.025);
     }
 
