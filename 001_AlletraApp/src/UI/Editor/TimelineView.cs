@@ -265,7 +265,7 @@ internal sealed class TimelineView : Grid
     {
         var stack = headerStack;
         stack.Padding = new(0, LayersTop, 0, 0);
-        stack.Spacing = 6;
+        stack.Spacing = LaneGap;
         var zoom = Header("plus.magnifyingglass", "Zoom", LaneHeight, () =>
         {
             Model.AddZoomAtPlayhead();
