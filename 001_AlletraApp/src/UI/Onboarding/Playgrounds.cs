@@ -38,7 +38,7 @@ internal sealed class PlaygroundPage : Grid
 
     readonly Border stageHost = new()
     {
-        Width = 640, Height = 320,
+        Width = Demo.W, Height = Demo.H,
         HorizontalAlignment = HorizontalAlignment.Center,
     };
     readonly StackPanel tabs = new() { Orientation = Orientation.Vertical, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
