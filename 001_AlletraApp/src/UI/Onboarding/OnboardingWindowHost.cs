@@ -29,7 +29,7 @@ internal static class OnboardingWindow
         // A window that is already open is captured here and closed only after the new one is
         // shown, so the switch never leaves the app without a window.
         var previous = closed ? null : window;
-        var w = window = Alletra.App.Theme.Windowing.Create("Welcome to Alletra", 760, 580, 760, 580, resizable: false);
+        var w = window = Alletra.App.Theme.Windowing.Create("Welcome to Alletra", OnboardingView.Width0, OnboardingView.Height0, OnboardingView.Width0, OnboardingView.Height0, resizable: false);
         closed = false;
         if (window.AppWindow.Presenter is Microsoft.UI.Windowing.OverlappedPresenter presenter)
             presenter.IsResizable = presenter.IsMaximizable = presenter.IsMinimizable = true;
@@ -103,7 +103,7 @@ internal static class OnboardingWindow
     private static void Size(Window w)
     {
         double k = Windowing.Scale(w);
-        var target = new Windows.Graphics.SizeInt32((int)Math.Round(760 * k), (int)Math.Round(580 * k));
+        var target = new Windows.Graphics.SizeInt32((int)Math.Round(OnboardingView.Width0 * k), (int)Math.Round(OnboardingView.Height0 * k));
         w.AppWindow.ResizeClient(target);
         // The outer size must account for whatever non-client extents the
         // shell actually adds; correct once from the realised difference.
