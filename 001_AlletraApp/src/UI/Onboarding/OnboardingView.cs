@@ -347,10 +347,9 @@ internal sealed class OnboardingView : Grid
             Motion.Enter(page, new Vector3(dir, 0, 0), 0.50, 0.86);
             Motion.Fade(previous, 0, 0.06);
         }
-        var leaving = previous;
         // Removal waits 90 ms whichever branch ran. With reduced motion this is shorter than the
         // 0.20 s fade on the old page.
-        Kit.After(DispatcherQueue, 90, () => pageHost.Children.Remove(leaving));
+        Kit.After(DispatcherQueue, 90, () => pageHost.Children.Remove(previous));
     }
 
     // The door's steering: wherever Back is showing, Left and Escape do
