@@ -100,10 +100,10 @@ internal sealed class BrandPage : Grid {
 
         var label = Kit.T("No website yet? Start from a look", 11.5, UI.Medium, Mono.Secondary);
         label.HorizontalAlignment = HorizontalAlignment.Center;
-        var faced = UI.Columns(4, 10, System.Linq.Enumerable.Select(BrandStarters.All, s =>
+        var starters = UI.Columns(4, 10, System.Linq.Enumerable.Select(BrandStarters.All, s =>
                 (UIElement)StarterCard(s)));
-        faced.Width = 560;
-        var more = UI.VStack(10, label, faced);
+        starters.Width = 560;
+        var more = UI.VStack(10, label, starters);
         more.Margin = new Thickness(0, 26, 0, 0);
         more.HorizontalAlignment = HorizontalAlignment.Center;
 
