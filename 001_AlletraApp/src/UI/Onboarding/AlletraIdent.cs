@@ -151,8 +151,8 @@ internal sealed class AlletraIdent : Grid
         float push = (float)(1 + 0.06 * open);
         // The incoming transform is kept and restored at the end so the caller's transform is
         // unchanged.
-        var caret = ds.Transform;
-        ds.Transform = Matrix3x2.CreateScale(push, push, new Vector2(width / 2, height / 2)) * caret;
+        var incoming = ds.Transform;
+        ds.Transform = Matrix3x2.CreateScale(push, push, new Vector2(width / 2, height / 2)) * incoming;
         using (ds.CreateLayer(letters))
         {
             // Pulse rises over 0.06 s after Click and falls to zero by 0.18 s; e.g. at Click+0.03
@@ -207,6 +207,6 @@ internal sealed class AlletraIdent : Grid
             }
         }
 
-        ds.Transform = caret;
+        ds.Transform = incoming;
     }
 }
