@@ -147,9 +147,8 @@ internal sealed class MakePreview : Grid
         stage.Tick = dt =>
         {
             // A frame gap is capped at 0.1 s, so after a stall of, say, 2 s the film advances only
-            // 0.1 s instead of jumping. While lively, time runs at LaunchHero (1.6) times normal
-            // speed.
-            clock += Math.Min(0.1, dt) * (Lively ? LaunchHero : 1);
+            // 0.1 s instead of jumping. While lively, time runs at 1.6 times normal speed.
+            clock += Math.Min(0.1, dt) * (Lively ? 1.6 : 1);
         };
         // With Reduce Motion, the stage neither ticks nor advances the clock. Only the Loaded
         // redraw paints it.
@@ -325,7 +324,7 @@ internal sealed class MakePreview : Grid
             }
             // scissors show over the cut, then the playhead sweeps
             if (cycle > 1.2 && cycle < 2.0)
-                Glyphs.Scissors(ds, new Vector2(w * 0.35f, (float)y0 - 9), (float)(h * 0.10), Kit.A(Microsoft.UI.Colors.White, 1 - Kit.Ease((cycle - LaunchHero) / 0.4)));
+                Glyphs.Scissors(ds, new Vector2(w * 0.35f, (float)y0 - 9), (float)(h * 0.10), Kit.A(Microsoft.UI.Colors.White, 1 - Kit.Ease((cycle - 1.6) / 0.4)));
             // The playhead moves linearly from 0.06 to 0.92 of the width over each cycle, then
             // jumps back to the start.
             double head = w * (0.06 + 0.86 * (cycle / 4.4));
