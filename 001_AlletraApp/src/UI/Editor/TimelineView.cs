@@ -1712,10 +1712,10 @@ internal sealed class TimelineView : Grid
         Canvas.SetLeft(host, x - 1.5);
         Canvas.SetTop(host, ClipTop);
         var ring = new Shapes.Ellipse { Width = 56, Height = 56, Stroke = Tokens.Fixed(blade), StrokeThickness = 2 };
-        // The 56 px ring is centered on the cut: the 28 px offset happens to equal RulerHeight. It
-        // starts at 1/7 scale, 8 px across, and grows to full size.
-        Canvas.SetLeft(ring, x - RulerHeight);
-        Canvas.SetTop(ring, ClipTop + ClipHeight / 2 - RulerHeight);
+        // The 56 px ring is centered on the cut by a 28 px offset. It starts at 1/7 scale, 8 px
+        // across, and grows to full size.
+        Canvas.SetLeft(ring, x - 28);
+        Canvas.SetTop(ring, ClipTop + ClipHeight / 2 - 28);
         ring.CenterPoint = new(28, 28, 0);
         ring.Scale = new(1 / 7f, 1 / 7f, 1);
         overlay.Children.Add(host);
