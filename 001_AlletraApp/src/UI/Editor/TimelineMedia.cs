@@ -204,7 +204,7 @@ sealed class TimelineMedia : IDisposable
                 {
                     // The claim is released so a later Request can retry this key.
                     lock (gate) inFlight.Remove(key);
-                    Thread.Sleep(EnvelopeRate);
+                    Thread.Sleep(50);
                 }
             }
         }
