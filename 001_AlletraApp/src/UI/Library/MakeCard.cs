@@ -144,7 +144,7 @@ internal static class MakeCard
     {
         // The still frame is the painting 1.6 s into the loop. The same value is used at startup
         // and when the pointer leaves, so the resting picture is always identical.
-        var clock = 1.6;
+        var clock = MakePreview.LaunchHero;
         var playing = false;
         var stage = new StageView((ds, w, h, _) => MakePreview.PaintLaunch(ds, w, h, clock), 30) { Paused = true, IsHitTestVisible = false };
         // Time advances only while hovered. Pausing the stage alone would not stop the clock from
@@ -158,7 +158,7 @@ internal static class MakeCard
         root.PointerEntered += (_, _) => { playing = true; stage.Paused = false; };
         // The clock is reset before redrawing so the paused stage shows the resting frame again
         // rather than wherever the loop stopped.
-        root.PointerExited += (_, _) => { playing = false; stage.Paused = true; clock = 1.6; stage.Redraw(); };
+        root.PointerExited += (_, _) => { playing = false; stage.Paused = true; clock = MakePreview.LaunchHero; stage.Redraw(); };
         return root;
     }
 
