@@ -159,15 +159,15 @@ internal static class IntegrationsPage
             Wrapped("On " + PlanInfo.Title(billing.Plan) + ", Alletra's AI answers with your credits and Launch Films. With Pro or Team, use your connected Claude plan or your own API keys: unlimited Launch Films and AI on them, no credits used.", 11.5, Tokens.SecondaryText));
         lockedText.VerticalAlignment = VerticalAlignment.Center;
         var upgrade = UI.AccentButton("Upgrade", () => billing.Upgrade = new UpgradeReason.ForFeature(Feature.OwnKeys), 30);
-        var locked2 = new Grid { ColumnSpacing = 12 };
-        locked2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        locked2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        locked2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        locked2.Children.Add(locked);
+        var row = new Grid { ColumnSpacing = 12 };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.Children.Add(locked);
         Grid.SetColumn(lockedText, 1);
-        locked2.Children.Add(lockedText);
+        row.Children.Add(lockedText);
         Grid.SetColumn(upgrade, 2);
-        locked2.Children.Add(upgrade);
+        row.Children.Add(upgrade);
         return new Border
         {
             Padding = new Thickness(14),
@@ -175,7 +175,7 @@ internal static class IntegrationsPage
             Background = Tokens.AccentAt(0.08),
             BorderBrush = Tokens.AccentAt(0.3),
             BorderThickness = new Thickness(1),
-            Child = locked2,
+            Child = row,
         };
     }
 
