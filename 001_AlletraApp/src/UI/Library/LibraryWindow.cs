@@ -874,10 +874,10 @@ internal sealed class LibraryWindow
 			{
 				var play = new MenuFlyoutItem { Text = "Play Exported Video" };
 				play.Click += (_, _) => Process.Start(new ProcessStartInfo(video) { UseShellExecute = true });
-				var reveal2 = new MenuFlyoutItem { Text = "Show Exported Video in Explorer" };
-				reveal2.Click += (_, _) => Process.Start("explorer.exe", "/select,\"" + video + "\"");
+				var revealVideo = new MenuFlyoutItem { Text = "Show Exported Video in Explorer" };
+				revealVideo.Click += (_, _) => Process.Start("explorer.exe", "/select,\"" + video + "\"");
 				menu.Items.Add(play);
-				menu.Items.Add(reveal2);
+				menu.Items.Add(revealVideo);
 			}
 		}
 		menu.Items.Add(export);
