@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using WinRT.Interop;
-using W = Windows.Foundation;
 using static Theme.UI;
 using static Theme.Tokens;
 
