@@ -3,7 +3,7 @@ using Alletra.App.Render;
 using Alletra.App.Film;
 using Alletra.App.Claude;
 using Graphics = Alletra.App.Interop.Graphics;
-using Video = Alletra.App.Render.VideoReader;
+using VideoReader = Alletra.App.Render.VideoReader;
 using Alletra.Core;
 
 namespace Alletra.App.UI.Recorder
@@ -27,7 +27,7 @@ namespace Alletra.App.UI.Recorder
             return Task.Run(() =>
             {
                 Directory.CreateDirectory(folder);
-                using var reader = new Video(bundle.VideoPath);
+                using var reader = new VideoReader(bundle.VideoPath);
                 var device = Graphics.Shared.Canvas;
                 double duration = reader.Duration;
                 var clicks = bundle.Input.Clicks;
@@ -89,7 +89,7 @@ namespace Alletra.App.UI.Recorder
         /// Returns null when the frame cannot be reached. Writes the full-size PNG as a side effect
         /// and returns a 48×27 greyscale copy for diffing.
         /// </summary>
-        static float[]? Grab(Video reader, Microsoft.Graphics.Canvas.CanvasDevice device, double t, int w, int h, string path)
+        static float[]? Grab(VideoReader reader, Microsoft.Graphics.Canvas.CanvasDevice device, double t, int w, int h, string path)
         {
             if (!reader.Seek(t)) return null;
             using var src = Graphics.WrapBitmap(device, Graphics.SurfaceFrom(reader.Frame));
