@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Alletra.App.Theme;
-using Shp = Microsoft.UI.Xaml.Shapes;
+using Shapes = Microsoft.UI.Xaml.Shapes;
 
 namespace Alletra.App.UI.Editor;
 
@@ -19,8 +19,8 @@ internal sealed class ColorWell : Grid
 {
     private readonly Func<string> get;
     private readonly Action<string> set;
-    private readonly Shp.Ellipse swatch;
-    private readonly Shp.Ellipse ring;
+    private readonly Shapes.Ellipse swatch;
+    private readonly Shapes.Ellipse ring;
     private bool open;
     private bool hover;
 
@@ -29,8 +29,8 @@ internal sealed class ColorWell : Grid
         this.get = get;
         this.set = set;
 
-        swatch = new Shp.Ellipse { Width = 22, Height = 22, StrokeThickness = 1 };
-        ring = new Shp.Ellipse { Width = 30, Height = 30, StrokeThickness = 1.5, Stroke = Tokens.Clear };
+        swatch = new Shapes.Ellipse { Width = 22, Height = 22, StrokeThickness = 1 };
+        ring = new Shapes.Ellipse { Width = 30, Height = 30, StrokeThickness = 1.5, Stroke = Tokens.Clear };
 
         Width = 30;
         Height = 30;
@@ -88,21 +88,21 @@ internal sealed class ColorWell : Grid
         // presets fill 2 rows.
         for (var c = 0; c < 8; c++) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(22) });
 
-        var dots = new List<(string Hex, Shp.Ellipse Ring)>();
+        var dots = new List<(string Hex, Shapes.Ellipse Ring)>();
         for (var i = 0; i < Palette.Length; i++)
         {
             var hex = Palette[i];
             if (i % 8 == 0) grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(22) });
 
             var cell = new Grid { Width = 22, Height = 22, Background = Tokens.Clear };
-            cell.Children.Add(new Shp.Ellipse
+            cell.Children.Add(new Shapes.Ellipse
             {
                 Fill = new SolidColorBrush(Tokens.Parse(hex)),
                 Stroke = Tokens.PrimaryAt(0.15), StrokeThickness = 1,
             });
             // The 28px ring sits in a 22px cell, so a margin of -3 on each side centres it around
             // the dot ((28 − 22) / 2 = 3).
-            var ringDot = new Shp.Ellipse { Width = 28, Height = 28, StrokeThickness = 2, Stroke = Tokens.Clear, Margin = new Microsoft.UI.Xaml.Thickness(-3) };
+            var ringDot = new Shapes.Ellipse { Width = 28, Height = 28, StrokeThickness = 2, Stroke = Tokens.Clear, Margin = new Microsoft.UI.Xaml.Thickness(-3) };
             cell.Children.Add(ringDot);
             dots.Add((hex, ringDot));
 
