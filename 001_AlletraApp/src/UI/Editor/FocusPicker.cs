@@ -16,7 +16,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using static Alletra.App.Interop.Graphics;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
-using ImageBrush = Microsoft.UI.Xaml.Media.ImageBrush;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Alletra.App.UI.Editor;

@@ -11,7 +11,6 @@ using System.Numerics;
 using Windows.UI.Text;
 using Microsoft.UI.Input;
 using System.Text.Json;
-using Window = Microsoft.UI.Xaml.Window;
 using Alletra.App.UI.Director;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

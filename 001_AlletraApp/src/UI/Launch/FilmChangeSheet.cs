@@ -17,7 +17,6 @@ using Colors = Microsoft.UI.Colors;
 using Color = Windows.UI.Color;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
-using Thickness = Microsoft.UI.Xaml.Thickness;
 
 namespace Alletra.App.UI.Launch;
 

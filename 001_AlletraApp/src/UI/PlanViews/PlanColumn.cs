@@ -7,9 +7,6 @@ using Alletra.App.Theme;
 using Alletra.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Button = Microsoft.UI.Xaml.Controls.Button;
-using CheckBox = Microsoft.UI.Xaml.Controls.CheckBox;
-using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
 namespace Alletra.App.UI.PlanViews;
 
