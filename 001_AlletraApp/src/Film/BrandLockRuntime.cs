@@ -332,10 +332,9 @@ internal static class BrandLockRuntime
     {
         var p = new Alletra.Core.Film.BrandLock.Profile();
         var film = File.Exists(Path.Combine(dir, "film.js")) ? File.ReadAllText(Path.Combine(dir, "film.js")) : "";
-        var filmJs = film;
         var own = Alletra.Core.Film.BrandLock.OwnBoardsJs(dir);
 
-        var code = Alletra.Core.Film.BrandLock.ReadCode(filmJs);
+        var code = Alletra.Core.Film.BrandLock.ReadCode(film);
         p.Stomps = code.Fx.GetValueOrDefault("stomp");
         p.Logo = code.Logo;
 
@@ -349,7 +348,7 @@ internal static class BrandLockRuntime
             }
             var px = Alletra.Core.Film.BrandLock.Pixels(frames);
             p.Families = new HashSet<string>(px.Families.Where(x => x.Value >= 0.004).Select(x => x.Key));
-            foreach (var hex in Alletra.Core.Film.BrandLock.Hexes(filmJs).Concat(Alletra.Core.Film.BrandLock.Hexes(own)))
+            foreach (var hex in Alletra.Core.Film.BrandLock.Hexes(film).Concat(Alletra.Core.Film.BrandLock.Hexes(own)))
                 if (Alletra.Core.Film.BrandLock.Family(hex) is { } f) p.Families.Add(f);
             p.Stage = px.Stage;
             p.StageLuma = px.StageLuma;
