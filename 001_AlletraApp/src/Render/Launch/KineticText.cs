@@ -146,8 +146,8 @@ sealed class KineticText
         double lineH = px * LineSpacing;
         double blockH = lineH * Lines.Count;
         double top = (h - blockH) / 2;
-        using var asc0 = ArtContext.Layout(ds, "Hg", px, WeightOf(Weight), Family, false);
-        double ascent = asc0.LineMetrics.Length > 0 ? asc0.LineMetrics[0].Baseline : px * .95;
+        using var ascentLayout = ArtContext.Layout(ds, "Hg", px, WeightOf(Weight), Family, false);
+        double ascent = ascentLayout.LineMetrics.Length > 0 ? ascentLayout.LineMetrics[0].Baseline : px * .95;
         // Baseline for a line: the line box is centred around the font size and the ascent of "Hg"
         // is added.
         double Baseline(int line) => top + line * lineH + (lineH - px) / 2 + ascent;
@@ -325,8 +325,8 @@ sealed class KineticText
                 var open = LayoutOf(ds, "[", px);
                 var close = LayoutOf(ds, "]", px);
                 open = LayoutOf(ds, "[", px);
-                float obl2 = open.LineMetrics.Length > 0 ? open.LineMetrics[0].Baseline : (float)ascent;
-                double bracketY = baseY - px * .12 - obl2;
+                float openBaseline = open.LineMetrics.Length > 0 ? open.LineMetrics[0].Baseline : (float)ascent;
+                double bracketY = baseY - px * .12 - openBaseline;
                 ds.DrawTextLayout(open, (float)(ax0 - open.LayoutBounds.Width - px * .12 - gap), (float)bracketY, Cx.With(Accent, post));
                 ds.DrawTextLayout(close, (float)(ax1 + px * .12 + gap), (float)bracketY, Cx.With(Accent, post));
             }
@@ -382,8 +382,8 @@ sealed class KineticText
                 // word colours only its first occurrence.
                 if (at >= 0) layout.SetColor(at, w.Text.Length, Accent);
             }
-            float blA = layout.LineMetrics.Length > 0 ? layout.LineMetrics[0].Baseline : (float)(px * .95);
-            double ax = lineWords[0].X, ay = baseline(li) - px * .12 - blA;
+            float lineBaseline = layout.LineMetrics.Length > 0 ? layout.LineMetrics[0].Baseline : (float)(px * .95);
+            double ax = lineWords[0].X, ay = baseline(li) - px * .12 - lineBaseline;
             using (ds.CreateLayer(1, new Rect(ax - px * .15, ay - px * .3, width + px * .15, px * 2.2)))
                 ds.DrawTextLayout(layout, (float)ax, (float)ay, Color);
             // The memoized layout is shared, so the accent colouring is undone after drawing.
