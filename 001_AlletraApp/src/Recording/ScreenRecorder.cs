@@ -88,7 +88,7 @@ internal sealed class ScreenRecorder : IAsyncDisposable
         };
 
         var size = item.Size;
-        int w2, h2;
+        int areaWidth, areaHeight;
 
         if (target.Kind == SourceKind.Area && target.Area is Native.RECT br)
         {
@@ -96,29 +96,29 @@ internal sealed class ScreenRecorder : IAsyncDisposable
             // and height down to even numbers. The crop box is given in source texture pixels.
             int x = Math.Clamp(br.Left, 0, size.Width - 2);
             int y = Math.Clamp(br.Top, 0, size.Height - 2);
-            w2 = Math.Clamp(br.Width, 2, size.Width - x) & ~1;
-            h2 = Math.Clamp(br.Height, 2, size.Height - y) & ~1;
-            crop = new Box(x, y, 0, x + w2, y + h2, 1);
+            areaWidth = Math.Clamp(br.Width, 2, size.Width - x) & ~1;
+            areaHeight = Math.Clamp(br.Height, 2, size.Height - y) & ~1;
+            crop = new Box(x, y, 0, x + areaWidth, y + areaHeight, 1);
         }
         else
         {
-            w2 = size.Width & ~1; h2 = size.Height & ~1;
+            areaWidth = size.Width & ~1; areaHeight = size.Height & ~1;
             // An odd-sized capture loses its last column or row through a crop, so the copy size
             // stays even.
-            crop = w2 != size.Width || h2 != size.Height ? new Box(0, 0, 0, w2, h2, 1) : null;
+            crop = areaWidth != size.Width || areaHeight != size.Height ? new Box(0, 0, 0, areaWidth, areaHeight, 1) : null;
         }
 
-        AreaPixelWidth = w2;
-        AreaPixelHeight = h2;
+        AreaPixelWidth = areaWidth;
+        AreaPixelHeight = areaHeight;
         const int MaxDim = 4096, MaxPixels = 9_437_184;
         // Shrink to fit both limits, keeping the aspect ratio. Example: a 7680x2160 area gives
         // min(4096/7680, sqrt(9437184/16588800)) = min(0.533, 0.754) = 0.533, which yields
         // 4096x1152.
-        double shrink = Math.Min(1.0, Math.Min(MaxDim / (double)Math.Max(w2, h2), Math.Sqrt(MaxPixels / ((double)w2 * h2))));
+        double shrink = Math.Min(1.0, Math.Min(MaxDim / (double)Math.Max(areaWidth, areaHeight), Math.Sqrt(MaxPixels / ((double)areaWidth * areaHeight))));
         // Encoder sizes must be even, so the scaled width and height are rounded down with & ~1.
-        Width = shrink < 1 ? (int)(w2 * shrink) & ~1 : w2;
-        Height = shrink < 1 ? (int)(h2 * shrink) & ~1 : h2;
-        sourceRect = new Rect(crop?.Left ?? 0, crop?.Top ?? 0, w2, h2);
+        Width = shrink < 1 ? (int)(areaWidth * shrink) & ~1 : areaWidth;
+        Height = shrink < 1 ? (int)(areaHeight * shrink) & ~1 : areaHeight;
+        sourceRect = new Rect(crop?.Left ?? 0, crop?.Top ?? 0, areaWidth, areaHeight);
         scaled = shrink < 1;
     }
 
