@@ -498,11 +498,11 @@ internal static class SceneCompiler
             double ox = step + (i - (list.Count - 1) / 2.0) * 0.060;
             double ang = 14 - i * 4;
             // Vertical spread is 0.075 per card around baseY.
-            double fanOx = baseY + (i - (list.Count - 1) / 2.0) * 0.075;
+            double oy = baseY + (i - (list.Count - 1) / 2.0) * 0.075;
             // Each card arrives 0.16 seconds after the previous one.
             double t0 = 0.35 + i * 0.16;
             card.X = new MTrack([K(0, ox + 0.5), K(t0, ox + 0.5, MEase.Hold), K(t0 + 0.8, ox, MEase.Back)]);
-            card.Y = new MTrack([K(0, fanOx + 0.25), K(t0, fanOx + 0.25, MEase.Hold), K(t0 + 0.8, fanOx, MEase.Back)]);
+            card.Y = new MTrack([K(0, oy + 0.25), K(t0, oy + 0.25, MEase.Hold), K(t0 + 0.8, oy, MEase.Back)]);
             // Cards tip from a fanned angle to a small tilt that grows with index, e.g. -4, -2, 0.
             card.RotZ = new MTrack([K(0, ang), K(t0, ang, MEase.Hold), K(t0 + 0.8, -4 + i * 2, MEase.Back)]);
             card.RotY = new MTrack(c.Portrait ? 0 : -16);
@@ -592,11 +592,11 @@ internal static class SceneCompiler
         }
         // Press
         double pressAt = c.Duration - 0.85;
-        string title2 = c.Scene.Cta.Length == 0 ? "Save" : c.Scene.Cta;
+        string buttonText = c.Scene.Cta.Length == 0 ? "Save" : c.Scene.Cta;
         // The key includes whether the button is pressed, so the art is redrawn only when the
         // pressed state flips.
-        var btn = MNode.Live(t => $"btn-{t >= pressAt && t < pressAt + 0.15}-{c.Look}-{title2}",
-            0.34, 0.10, (ctx, pw, ph, _, t) => UIArt.Button(ctx, pw, ph, c.P, title2, t >= pressAt && t < pressAt + 0.15 ? 1 : 0));
+        var btn = MNode.Live(t => $"btn-{t >= pressAt && t < pressAt + 0.15}-{c.Look}-{buttonText}",
+            0.34, 0.10, (ctx, pw, ph, _, t) => UIArt.Button(ctx, pw, ph, c.P, buttonText, t >= pressAt && t < pressAt + 0.15 ? 1 : 0));
         btn.At(w / 2 - 0.21, cardH / 2 - 0.05 - 0.05);
         btn.Scale = new MTrack([K(pressAt, 1), K(pressAt + 0.08, 0.95, MEase.In), K(pressAt + 0.35, 1, MEase.Back)]);
         nodes.Add(btn);
