@@ -352,11 +352,11 @@ internal sealed class LaunchEngine : IDisposable
         {
             // source rectangle maps onto the projected quad: the top edge (width) and its
             // rotation fix the similarity transform.
-            double sxx = Vector2.Distance(tr, tl) / Math.Max(1, iw);
+            double screenScale = Vector2.Distance(tr, tl) / Math.Max(1, iw);
             double angle = Math.Atan2(tr.Y - tl.Y, tr.X - tl.X);
             var center = (tl + br) / 2;
             var mat = Matrix3x2.CreateTranslation((float)(-iw / 2), (float)(-ih / 2)) *
-                      Matrix3x2.CreateScale((float)sxx) *
+                      Matrix3x2.CreateScale((float)screenScale) *
                       Matrix3x2.CreateRotation((float)angle) *
                       Matrix3x2.CreateTranslation(center);
             image = new Transform2DEffect
@@ -421,7 +421,7 @@ internal sealed class LaunchEngine : IDisposable
         {
             // Glass: the scene composited so far, blurred and saturated, shows through the
             // node's rounded footprint before the node itself is drawn.
-            var glb = new Rect(Math.Min(tl.X, bl.X), Math.Min(tl.Y, tr.Y),
+            var glassBounds = new Rect(Math.Min(tl.X, bl.X), Math.Min(tl.Y, tr.Y),
                 Math.Abs(tr.X - tl.X), Math.Abs(bl.Y - tl.Y));
             // Uses the copy of the scene taken before this node, because the session is still
             // drawing into the scene and cannot read it as a source.
@@ -429,7 +429,7 @@ internal sealed class LaunchEngine : IDisposable
             using var refraction = new GaussianBlurEffect { Source = backdrop, BlurAmount = (float)(0.035 * s), BorderMode = EffectBorderMode.Hard };
             using var vivid = new SaturationEffect { Source = refraction, Saturation = 1.3f };
             float r = (float)(0.025 * s * zoom);
-            using var pill = CanvasGeometry.CreateRoundedRectangle(ds, glb, r, r);
+            using var pill = CanvasGeometry.CreateRoundedRectangle(ds, glassBounds, r, r);
             using (ds.CreateLayer(1, pill))
                 ds.DrawImage(vivid);
         }
@@ -471,11 +471,10 @@ internal sealed class LaunchEngine : IDisposable
         double au = a / w, bu = b / h, cu = c;
         double du = d / w, eu = e / h, fu = f;
         double gu = g / w, hu = hh / h, iu = 1;
-        Matrix4x4 m = new((float)au, (float)du, 0, (float)gu,
+        return new Matrix4x4((float)au, (float)du, 0, (float)gu,
             (float)bu, (float)eu, 0, (float)hu,
             0, 0, 1, 0,
             (float)cu, (float)fu, 0, (float)iu);
-        return m;
     }
     
 }
