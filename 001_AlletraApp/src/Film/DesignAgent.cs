@@ -373,20 +373,20 @@ internal static class DesignAgent
         // A locked direction is restored on a cache hit too, so the desk's direction files are the
         // approved ones before they are read below.
         if (locked != null) BrandLock.RestoreDirection(locked, dir);
-        if (DesignPassRules.ParsePlan(Read(dir, "plan.json")) is not { Shots.Count: > 0 } plan0)
+        if (DesignPassRules.ParsePlan(Read(dir, "plan.json")) is not { Shots.Count: > 0 } shotPlan)
             throw new InvalidOperationException("The designer didn't produce a shot plan.");
         // N is renumbered 1..count in plan order, overriding whatever the plan held.
-        for (int i = 0; i < plan0.Shots.Count; i++) plan0.Shots[i].N = i + 1;
+        for (int i = 0; i < shotPlan.Shots.Count; i++) shotPlan.Shots[i].N = i + 1;
         string understanding = Read(dir, "understanding.md"), direction = Read(dir, "direction.md"), directionJson = Read(dir, "direction.json");
         // The final renders of every board; the board critic scores them only when ALLETRA_BOARD_CRITIC is set.
         progress("Reviewing the boards…");
         bool runCritic = Environment.GetEnvironmentVariable("ALLETRA_BOARD_CRITIC") == "1";
-        var finalLog2 = DesignGate.ParseLog(Read(dir, Path.Combine("renders", "log.jsonl")));
+        var renderLog = DesignGate.ParseLog(Read(dir, Path.Combine("renders", "log.jsonl")));
         var boards = new List<DesignBoard>();
         var stills = new Dictionary<string, List<(string name, string path)>>();
         // Planned shots without a board are left out of the outcome. A render that yields no
         // images drops that shot from boards and stills as well.
-        foreach (var shot in plan0.Shots.Where(s => File.Exists(Path.Combine(dir, $"shot-{s.Id}.js"))))
+        foreach (var shot in shotPlan.Shots.Where(s => File.Exists(Path.Combine(dir, $"shot-{s.Id}.js"))))
         {
             cancel.ThrowIfCancellationRequested();
             var r = await DesignBoards.RenderAsync(shot, input.Folder, cancel);
@@ -394,9 +394,9 @@ internal static class DesignAgent
             var shown = new List<(string, string)>();
             for (int ci = 0; ci < r.Images.Count && ci < r.Captures.Count; ci++)
             {
-                var spath = Path.Combine(dir, "renders", $"final-{shot.Id}-{r.Captures[ci].Name}.png");
-                File.WriteAllBytes(spath, r.Images[ci]);
-                shown.Add((r.Captures[ci].Name, spath));
+                var stillPath = Path.Combine(dir, "renders", $"final-{shot.Id}-{r.Captures[ci].Name}.png");
+                File.WriteAllBytes(stillPath, r.Images[ci]);
+                shown.Add((r.Captures[ci].Name, stillPath));
             }
             stills[shot.Id] = shown;
             // When the critic is off, a board gets empty scores, a mean of 0 and a passing
@@ -413,7 +413,7 @@ internal static class DesignAgent
             }
             // Rounds counts the distinct board contents that were rendered. Re-rendering unchanged
             // files doesn't add one.
-            int rounds = finalLog2.Where(e => e.Id == shot.Id).Select(e => e.Hash).Distinct().Count();
+            int rounds = renderLog.Where(e => e.Id == shot.Id).Select(e => e.Hash).Distinct().Count();
             boards.Add(new DesignBoard
             {
                 Shot = shot, Js = Read(dir, $"shot-{shot.Id}.js"), Css = Read(dir, $"shot-{shot.Id}.css"),
@@ -423,7 +423,7 @@ internal static class DesignAgent
                 Verdict = review.Item4, Key = ""
             });
         }
-        if (input.RecordStyle) StyleHistoryStore.Record(brief.Product, directionJson, plan0);
+        if (input.RecordStyle) StyleHistoryStore.Record(brief.Product, directionJson, shotPlan);
         if (stats is { } st)
         {
             var line = $"design agent: {st.Item1} tool calls, {st.Item2} follow-ups, {st.Item3:0}s · looked-at versions per board: {st.Item4}\n";
@@ -431,7 +431,7 @@ internal static class DesignAgent
         }
         return new DesignOutcome
         {
-            Understanding = understanding, Plan = plan0, Direction = direction, DirectionJson = directionJson,
+            Understanding = understanding, Plan = shotPlan, Direction = direction, DirectionJson = directionJson,
             SystemCss = Read(dir, "system.css"), SystemJs = Read(dir, "system.js"), SystemNotes = Read(dir, "notes.md"),
             Boards = boards, Stills = stills, Seconds = (DateTime.UtcNow - start).TotalSeconds
         };
