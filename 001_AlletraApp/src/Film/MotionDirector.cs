@@ -235,9 +235,9 @@ public static partial class MotionDirector
                     }
                     var dest = Path.Combine(assetsDir, file);
                     File.Copy(update.File, dest, true);
-                    var id2 = Path.GetFileNameWithoutExtension(file).ToLowerInvariant().Replace(' ', '-');
+                    var assetId = Path.GetFileNameWithoutExtension(file).ToLowerInvariant().Replace(' ', '-');
                     var filmRegions = await FilmServices.Studio.MapRegions(dest);
-                    var (iw, ih2) = FilmImages.SizeOf(dest);
+                    var (iw, ih) = FilmImages.SizeOf(dest);
                     var regionsJson = new JsonObject();
                     foreach (var r in filmRegions)
                     {
@@ -247,19 +247,19 @@ public static partial class MotionDirector
                         if (r.Text != null) region["text"] = new JsonArray(r.Text.Select(v => (JsonNode)JsonValue.Create(v)).ToArray());
                         regionsJson[r.Id] = region;
                     }
-                    var block = $"  \"{id2}\": {{ src: \"assets/{file}\", width: {Math.Min(1500, iw)}, pixelWidth: {iw}, pixelHeight: {ih2}, regions: {regionsJson.ToJsonString()} }},";
-                    var assetLines = assetsJs.Split('\n').Where(l => !l.StartsWith("  \"" + id2 + "\":", StringComparison.Ordinal)).ToList();
+                    var block = $"  \"{assetId}\": {{ src: \"assets/{file}\", width: {Math.Min(1500, iw)}, pixelWidth: {iw}, pixelHeight: {ih}, regions: {regionsJson.ToJsonString()} }},";
+                    var assetLines = assetsJs.Split('\n').Where(l => !l.StartsWith("  \"" + assetId + "\":", StringComparison.Ordinal)).ToList();
                     var closeAt = assetLines.FindLastIndex(l => l.StartsWith("};", StringComparison.Ordinal));
                     if (closeAt >= 0) assetLines.Insert(closeAt, block); else assetLines.Add(block);
                     assetsJs = string.Join("\n", assetLines);
                     var mapped = string.Join("; ", filmRegions.Select(r => $"{r.Id} ({r.Role} “{r.Name}”, {(int)r.Box[2]}×{(int)r.Box[3]}px)"));
                     screenNotes.Add(update.Id.Length > 0
-                        ? $"UPDATED SCREEN M.asset '{id2}' ({iw}×{ih2}px) — a newer version of the product UI under the same id. Its parts may have moved or been renamed, so every scene that uses it must be re-aimed at these regions (anywhere in the film): {(mapped.Length == 0 ? "(none mapped)" : mapped)}"
-                        : $"NEW SCREEN M.asset '{id2}' ({iw}×{ih2}px), added at the client's request. Regions: {(mapped.Length == 0 ? "(none mapped)" : mapped)}");
+                        ? $"UPDATED SCREEN M.asset '{assetId}' ({iw}×{ih}px) — a newer version of the product UI under the same id. Its parts may have moved or been renamed, so every scene that uses it must be re-aimed at these regions (anywhere in the film): {(mapped.Length == 0 ? "(none mapped)" : mapped)}"
+                        : $"NEW SCREEN M.asset '{assetId}' ({iw}×{ih}px), added at the client's request. Regions: {(mapped.Length == 0 ? "(none mapped)" : mapped)}");
                     var image = await FilmImages.BlockAsync(dest, 1100);
                     if (image != null)
                     {
-                        screenImages.Add(ClaudeContent.Text((update.Id.Length == 0 ? "New" : "Updated") + " screen '" + id2 + "':"));
+                        screenImages.Add(ClaudeContent.Text((update.Id.Length == 0 ? "New" : "Updated") + " screen '" + assetId + "':"));
                         screenImages.Add(image);
                     }
                 }
@@ -304,14 +304,14 @@ public static partial class MotionDirector
             var designs = run.Mode.Designer && ShowcaseDesignerCore.Load(folder) is { Count: > 0 } saved
                 ? "\n" + FilmPrompts.ShowcaseDesigns(ShowcaseDesignerCore.ListText(saved))
                 : "";
-            var designs2 = designs + (run.Mode.DesignPass && run.BoardList.Length > 0 ? "\n" + FilmPrompts.DesignBoards(run.BoardList) : "");
+            var designsAndBoards = designs + (run.Mode.DesignPass && run.BoardList.Length > 0 ? "\n" + FilmPrompts.DesignBoards(run.BoardList) : "");
             var fixedLength = duration > 0 ? duration.ToString("0.00", CultureInfo.InvariantCulture) : "the film's current length";
             var system = run.System(folder);
             progress("Making your change…");
             Func<bool, List<JsonObject>> withAsk = hasSmall =>
             {
                 var list = new List<JsonObject>(content);
-                list.Add(ClaudeContent.Text($"YOUR CURRENT FILM — “plays for {fixedLength}”, prepared by the people who made it:\r\n```js\r\n{original}\r\n```\r\n\r\nCLIENT'S REQUEST: “{request}”\r\n{scope}{looking}{screenText}{designs2}\r\n\r\nMake the request. Nothing else changes: every other scene, its text, and the film's running length plus the soundtrack (fixed for this film). Replacing what filled the time with new work is not a change to the length.\r\nWhat applies at that time is what counts when it's ambiguous.\r\n\r\nHARDEST RULE — the design is never damaged. The client sent their design ready for this effect, and what isn't visibly touched becomes unreadable (it drags down through text). A change that lands with flat grey text, a card raised where nothing calls for depth, a small card on a large page, or a page the viewer has to work to follow is a failed pass — reach for the type-post whole-design effect instead."));
+                list.Add(ClaudeContent.Text($"YOUR CURRENT FILM — “plays for {fixedLength}”, prepared by the people who made it:\r\n```js\r\n{original}\r\n```\r\n\r\nCLIENT'S REQUEST: “{request}”\r\n{scope}{looking}{screenText}{designsAndBoards}\r\n\r\nMake the request. Nothing else changes: every other scene, its text, and the film's running length plus the soundtrack (fixed for this film). Replacing what filled the time with new work is not a change to the length.\r\nWhat applies at that time is what counts when it's ambiguous.\r\n\r\nHARDEST RULE — the design is never damaged. The client sent their design ready for this effect, and what isn't visibly touched becomes unreadable (it drags down through text). A change that lands with flat grey text, a card raised where nothing calls for depth, a small card on a large page, or a page the viewer has to work to follow is a failed pass — reach for the type-post whole-design effect instead."));
                 list.Add(ClaudeContent.Text(hasSmall
                     ? $"HOW TO RESPOND:\r\n- If the change is SMALL ({FilmPatch.MaxEightieths}% of the file or less, in the affected part), return a PATCH instead of the whole file. The file is listed above as numbered lines. Each step names one calls block by its `case N:` number and gives its FIRST and LAST lines, EXACTLY as they are listed above, with its new complete text between them. No `<<<`, no `>>>`, no line numbers — those marks come first and last. Test each named call against the frame you were shown where it is visible; a call that performs nothing has been refused.\r\n- If the change restructures the script or is genuinely large, return the COMPLETE updated file in one ```js block, exactly as before.\r\nEither way: keep the film's HTML structure, its existing assets, and the call manners in the reference. Plain ```js only, on its own line.\r\n\r\n"
                       + "```call\n<<<\ncall N:  ← exactly as listed\n<the complete new text of the call(s) in that case>\n>>>\n```\r\n\r\n"
