@@ -388,10 +388,10 @@ public static partial class MotionDirector
         double? posterT = null;
         if (DirectorFlags.PosterAndCaption)
         {
-            if (resume.Valid("poster") is { } kept2)
+            if (resume.Valid("poster") is { } keptPoster)
             {
-                if (kept2.TryGetValue("t", out var kept2T)
-                    && double.TryParse(kept2T, NumberStyles.Float, CultureInfo.InvariantCulture, out var keptT))
+                if (keptPoster.TryGetValue("t", out var keptPosterT)
+                    && double.TryParse(keptPosterT, NumberStyles.Float, CultureInfo.InvariantCulture, out var keptT))
                 {
                     posterT = keptT;
                 }
