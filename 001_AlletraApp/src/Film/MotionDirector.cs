@@ -286,11 +286,11 @@ public static partial class MotionDirector
                 catch (Exception ex) when (ex is InvalidOperationException or TimeoutException) { }
             try
             {
-                foreach (var (at, p8, w, h8) in (await FilmChecks.Stills(folder, cancel)).Frames.Where(t => t.Item1 >= (range?.Start ?? 0) && t.Item1 <= (range?.End ?? double.MaxValue)).Take(8))
+                foreach (var (at, px, w, h) in (await FilmChecks.Stills(folder, cancel)).Frames.Where(t => t.Item1 >= (range?.Start ?? 0) && t.Item1 <= (range?.End ?? double.MaxValue)).Take(8))
                 {
                     content.Add(ClaudeContent.Text($"Frame at {at.ToString("0.00", CultureInfo.InvariantCulture)}s:"));
-                    var b0 = await FilmImages.BlockAsync(p8, w, h8, 900);
-                    if (b0 != null) content.Add(b0);
+                    var still = await FilmImages.BlockAsync(px, w, h, 900);
+                    if (still != null) content.Add(still);
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException or TimeoutException) { }
