@@ -329,7 +329,7 @@ internal sealed class MotionRenderer : IDisposable
         }
         receiver.DevToolsProtocolEventReceived += OnFrame;
         await Protocol("Page.startScreencast", new { format = "jpeg", quality = 95, maxWidth = OutWidth, maxHeight = OutHeight, everyNthFrame = 1 }, cancel);
-        var clock2 = Stopwatch.StartNew();
+        var screencastClock = Stopwatch.StartNew();
         var got = 0;
         long kb = 0;
         for (var i = 0; i < n; i++)
@@ -345,7 +345,7 @@ internal sealed class MotionRenderer : IDisposable
             if (arrived) got++;
             kb += lastBytes / 1024;
         }
-        report.Append($"screencast-jpeg95: {clock2.Elapsed.TotalMilliseconds / n:0} ms, {kb / n} KB, got {got}/{n}; ");
+        report.Append($"screencast-jpeg95: {screencastClock.Elapsed.TotalMilliseconds / n:0} ms, {kb / n} KB, got {got}/{n}; ");
         await Protocol("Page.stopScreencast", new { }, cancel);
         receiver.DevToolsProtocolEventReceived -= OnFrame;
         // the floor: seeking and painting alone, capture aside
@@ -574,9 +574,9 @@ internal sealed class MotionRenderer : IDisposable
     public async Task<byte[]> FramePixelsAsync(double t, CancellationToken cancel = default, bool jpeg = false)
     {
         var encoded = await FrameImageAsync(t, jpeg, cancel);
-        var clock2 = Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         var px = await DecodeAsync(encoded, OutWidth, OutHeight);
-        DecodeMs += clock2.Elapsed.TotalMilliseconds;
+        DecodeMs += clock.Elapsed.TotalMilliseconds;
         return px;
     }
 
