@@ -367,7 +367,7 @@ static class DesignBoards
             if (File.Exists(Path.Combine(folder, "motion", "fonts", file + ".woff2")))
                 fonts.Append($"@font-face{{font-family:\"{family}\";src:url(\"../motion/fonts/{file}.woff2\") format(\"woff2\");font-weight:{weight}}}\n");
         // The brand's own faces: each declared family resolves to its file instead of a fallback.
-        if (brand["font"] is JsonObject { } fonts2 && fonts2["faces"] is JsonArray { } faces)
+        if (brand["font"] is JsonObject { } brandFont && brandFont["faces"] is JsonArray { } faces)
             foreach (var face in faces.OfType<JsonObject>())
             {
                 string family = face["family"]?.ToString(), src = face["src"]?.ToString();

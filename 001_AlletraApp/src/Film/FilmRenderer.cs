@@ -258,11 +258,11 @@ internal static class FilmRenderer
                 // The buffer holds 3840 floats, so a block is at most 1920 stereo frames, which is
                 // 40 ms at 48 kHz. The last block shrinks to whatever remains of audioTotal.
                 var n = (int)Math.Min(mixBuffer.Length / 2, audioTotal - audioFrame);
-                var sample2 = MediaStreamSample.CreateFromBuffer(MixBlock(mix, audioFrame, mixBuffer, n).AsBuffer(),
+                var audioSample = MediaStreamSample.CreateFromBuffer(MixBlock(mix, audioFrame, mixBuffer, n).AsBuffer(),
                     TimeSpan.FromSeconds(audioFrame / 48000.0));
-                sample2.Duration = TimeSpan.FromSeconds(n / 48000.0);
+                audioSample.Duration = TimeSpan.FromSeconds(n / 48000.0);
                 audioFrame += n;
-                request.Sample = sample2;
+                request.Sample = audioSample;
             }
             catch (OperationCanceledException) { request.Sample = null; }
             catch (Exception ex) when (ex is not OperationCanceledException)

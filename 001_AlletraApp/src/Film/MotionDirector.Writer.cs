@@ -382,12 +382,12 @@ public static partial class MotionDirector
     /// with a firm reminder to keep it, and the original code stays when the retry drops one too.</summary>
     static async Task<string> Fix(Run run, string code, string error, FilmBrief brief, string context, string shotList, CancellationToken cancel)
     {
-        var code2 = await FixOnce(run, code, error, brief, context, shotList, cancel);
-        if (!DirectorFlags.KeepVisuals) return code2;
+        var fixedCode = await FixOnce(run, code, error, brief, context, shotList, cancel);
+        if (!DirectorFlags.KeepVisuals) return fixedCode;
         // The names are sorted ordinally so the reminder text is the same for the same set of
         // removed visuals.
-        var removed = Showpieces(code).Except(Showpieces(code2)).OrderBy(x => x, StringComparer.Ordinal).ToList();
-        if (removed.Count == 0) return code2;
+        var removed = Showpieces(code).Except(Showpieces(fixedCode)).OrderBy(x => x, StringComparer.Ordinal).ToList();
+        if (removed.Count == 0) return fixedCode;
         var again = await FixOnce(run, code, error + "\n\nIMPORTANT: your last fix removed these visuals: " + string.Join(", ", removed) +
             ". Fix the problem WITHOUT removing or simplifying any visual, device or feature demo — keep every one of them (move, resize or retime them instead).", brief, context, shotList, cancel);
         // The retry is accepted only if it keeps every showpiece the input code had. Otherwise the
