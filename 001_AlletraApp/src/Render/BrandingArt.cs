@@ -744,8 +744,8 @@ internal sealed class BrandingArt
         public readonly double M;
         public readonly double Ms;
         public readonly double Inset;
-        public readonly double W1;
-        public readonly double W2;
+        public readonly double MadeWidth;
+        public readonly double WordWidth;
         public readonly double Full;
         public readonly double MadeSize;
         public readonly double WordSize;
@@ -762,9 +762,9 @@ internal sealed class BrandingArt
             WordSize = H * 0.39;
             Ms = H * 0.56;
             Inset = (H - Ms) / 2;
-            W1 = MadeSize * 4.9;
-            W2 = WordSize * 2.55;
-            Full = Inset + Ms + (H * 0.24) + W1 + (H * 0.15) + W2 + (H * 0.36);
+            MadeWidth = MadeSize * 4.9;
+            WordWidth = WordSize * 2.55;
+            Full = Inset + Ms + (H * 0.24) + MadeWidth + (H * 0.15) + WordWidth + (H * 0.36);
         }
     }
 
