@@ -136,9 +136,9 @@ internal sealed class CameraRecorder : IDisposable
         var fsz = cur.GetUInt64(MediaTypeAttributeKeys.FrameSize);
         Width = (int)(fsz >> 32);
         Height = (int)(fsz & 0xFFFFFFFF);
-        var fr2 = cur.GetUInt64(MediaTypeAttributeKeys.FrameRate);
+        var rate = cur.GetUInt64(MediaTypeAttributeKeys.FrameRate);
         // A missing rate falls back to 30; otherwise it is rounded, so 29.97 becomes 30.
-        FrameRate = (fr2 & 0xFFFFFFFF) == 0 ? 30 : (int)Math.Round((double)(fr2 >> 32) / (uint)(fr2 & 0xFFFFFFFF));
+        FrameRate = (rate & 0xFFFFFFFF) == 0 ? 30 : (int)Math.Round((double)(rate >> 32) / (uint)(rate & 0xFFFFFFFF));
 
         // Row stride, so the preview reads the BGRA rows correctly.
         try { stride = (int)cur.GetUInt32(MediaTypeAttributeKeys.DefaultStride); }
