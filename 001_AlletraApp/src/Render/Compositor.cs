@@ -575,9 +575,9 @@ internal sealed class Compositor : IDisposable
                     var r = (float)(10.0 * scale / 1080);
                     using var room = CanvasGeometry.CreateRectangle(ds, area);
                     using var hole = CanvasGeometry.CreateRoundedRectangle(ds, rect, r, r);
-                    using var keep_out = room.CombineWith(hole, Matrix3x2.Identity, CanvasGeometryCombine.Exclude);
+                    using var outside = room.CombineWith(hole, Matrix3x2.Identity, CanvasGeometryCombine.Exclude);
                     // Mask opacity is clamped to 0..1 before it becomes the dim alpha.
-                    ds.FillGeometry(keep_out, Color.FromArgb((byte)Math.Round(255 * Math.Clamp(m.Opacity, 0, 1)), 0, 0, 0));
+                    ds.FillGeometry(outside, Color.FromArgb((byte)Math.Round(255 * Math.Clamp(m.Opacity, 0, 1)), 0, 0, 0));
                     continue;
                 }
             }
