@@ -331,7 +331,7 @@ internal sealed class BrandingArt
 
     // Badge text layouts, measured once.
     private CanvasTextLayout? madeLayout, wordLayout;
-    private double badgeW1 = -1, badgeW2 = -1;
+    private double madeWidth = -1, wordWidth = -1;
 
     /// <summary>
     /// Built lazily on the first badge draw, since a drawing session is needed as resource creator.
@@ -343,8 +343,8 @@ internal sealed class BrandingArt
         madeLayout = Text(creator, badge.Made, badge.MadeSize, Microsoft.UI.Text.FontWeights.Medium);
         wordLayout = Text(creator, badge.Wordmark, badge.WordSize, Microsoft.UI.Text.FontWeights.SemiBold,
             kern: -badge.H * 0.39 * 0.03);
-        badgeW1 = Width(madeLayout);
-        badgeW2 = Width(wordLayout);
+        madeWidth = Width(madeLayout);
+        wordWidth = Width(wordLayout);
     }
 
     private void DrawBadge(CanvasDrawingSession ds, double t, CanvasBitmap backdrop)
@@ -358,7 +358,7 @@ internal sealed class BrandingArt
         double Hb = m.H;
         // Badge width from the measured text widths. The Badge record's Full uses estimated widths
         // instead.
-        double fullW = m.Inset + m.Ms + (Hb * 0.24) + badgeW1 + (Hb * 0.15) + badgeW2 + (Hb * 0.36);
+        double fullW = m.Inset + m.Ms + (Hb * 0.24) + madeWidth + (Hb * 0.15) + wordWidth + (Hb * 0.36);
         // OutBack overshoots past 1 before settling, so the capsule pops slightly larger than its
         // final size.
         double s = FreeBranding.OutBack(FreeBranding.Seg(u, 0, 0.45), 1.8);
@@ -426,7 +426,7 @@ internal sealed class BrandingArt
                 double textX = bx + m.Inset + m.Ms + (Hb * 0.24);
                 DrawText(ds, madeLayout!, textX, cy + (m.MadeSize * 0.35) + (Hb * 0.015),
                     Rgba(255, 255, 255, 0.74));
-                DrawText(ds, wordLayout!, textX + badgeW1 + (Hb * 0.15),
+                DrawText(ds, wordLayout!, textX + madeWidth + (Hb * 0.15),
                     cy + (m.WordSize * 0.25) + (Hb * 0.02), Rgba(255, 255, 255));
             }
             // The glint crosses during the first 1.1 s of each cycle, sweeping from left of the
