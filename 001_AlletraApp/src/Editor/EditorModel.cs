@@ -1941,17 +1941,17 @@ internal sealed class EditorModel : IDisposable
                 // Captured before the update, which points the clip at the new folder.
                 var oldFolder = clip.Media!.AiFolder;
                 var backdrop = data["ground"]?.GetValue<string>();
-                var tb = id == "titles" && backdrop is not null && TitleStyle.GroundActsOnVideo(backdrop) ? backdrop : null;
+                var titleBackdrop = id == "titles" && backdrop is not null && TitleStyle.GroundActsOnVideo(backdrop) ? backdrop : null;
                 var accent = data["accent"]?.GetValue<string>();
-                var ba = accent is not null && accent.StartsWith('#') ? accent : null;
+                var backdropAccent = accent is not null && accent.StartsWith('#') ? accent : null;
                 Editor.UpdateOverlay(clipId, o =>
                 {
                     var content = o.Media!.Copy();
                     content.AiFolder = RelativeFolder(made.Folder);
                     content.File = content.AiFolder + "/component.mov";
-                    content.Backdrop = tb;
+                    content.Backdrop = titleBackdrop;
                     content.BackdropRect = made.TitleRect;
-                    content.BackdropAccent = ba;
+                    content.BackdropAccent = backdropAccent;
                     o.Content = OverlayContent.Of(content);
                 });
                 PruneScreenFolder(oldFolder);
