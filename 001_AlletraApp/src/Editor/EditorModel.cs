@@ -1940,8 +1940,8 @@ internal sealed class EditorModel : IDisposable
                     p => { job.Progress = p; ScreenJobsChanged?.Invoke(); });
                 // Captured before the update, which points the clip at the new folder.
                 var oldFolder = clip.Media!.AiFolder;
-                var backdrop = data["ground"]?.GetValue<string>();
-                var titleBackdrop = id == "titles" && backdrop is not null && TitleStyle.GroundActsOnVideo(backdrop) ? backdrop : null;
+                var ground = data["ground"]?.GetValue<string>();
+                var backdrop = id == "titles" && ground is not null && TitleStyle.GroundActsOnVideo(ground) ? ground : null;
                 var accent = data["accent"]?.GetValue<string>();
                 var backdropAccent = accent is not null && accent.StartsWith('#') ? accent : null;
                 Editor.UpdateOverlay(clipId, o =>
@@ -1949,7 +1949,7 @@ internal sealed class EditorModel : IDisposable
                     var content = o.Media!.Copy();
                     content.AiFolder = RelativeFolder(made.Folder);
                     content.File = content.AiFolder + "/component.mov";
-                    content.Backdrop = titleBackdrop;
+                    content.Backdrop = backdrop;
                     content.BackdropRect = made.TitleRect;
                     content.BackdropAccent = backdropAccent;
                     o.Content = OverlayContent.Of(content);
