@@ -74,7 +74,7 @@ sealed class FakeAi : IClaude
                  && asked.Contains("art director at a top motion studio")) text = "PASS"; // wright: PASS probe
         else if (request.System.Contains("world-class motion designer"))
             text = $"```js\n{MotionCode ?? "// name: Fake\nM.scene({ id: 'c', duration: 3 }, () => {});"}\n```"; // motion generation
-        else if (asked.Contains("exacting art director")) text = Reply(Last(asked), 0);
+        else if (asked.Contains("exacting art director")) text = Reply(RevisionKey(asked), 0);
         else text = Reply(asked, Interlocked.Increment(ref designs));
         return new ClaudeReply
         {
@@ -84,7 +84,7 @@ sealed class FakeAi : IClaude
     }
 
     /// The text a revision reply is keyed on: the whole request as asked.
-    static string Last(string asked) => asked;
+    static string RevisionKey(string asked) => asked;
 
     static string Reply(string asked, int n)
     {
