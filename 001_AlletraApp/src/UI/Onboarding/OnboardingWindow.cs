@@ -1,275 +1,286 @@
-using System;
-using System.Linq;
-using Alletra.App.Editor;
+using Alletra.App.Interop;
+using Alletra.App.Theme;
+using Alletra.App.UI.Library;
 using Alletra.Core;
-using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using WinRT.Interop;
+
 
 namespace Alletra.App.UI.Onboarding;
 
-/// <summary>
-///  The permissions onboarding shows, re-read on a timer so the pages follow changes made elsewhere.
-/// </summary>
-internal sealed class Permissions {
-    /// <summary>
-    /// Screen is always reported as allowed, so RequiredOk is always true and never holds up the
-    /// flow.
-    /// </summary>
-    public PermissionState Screen => PermissionState.Granted;
-    public PermissionState Microphone => PermissionProbe.Read(PermissionProbe.Kind.Microphone);
-    public PermissionState Camera => PermissionProbe.Read(PermissionProbe.Kind.Camera);
-    /// <summary>
-    /// Keys follows the app's own setting and not a system grant, so it can only change through the
-    /// app.
-    /// </summary>
-    public PermissionState Keys => Settings.CaptureKeys ? PermissionState.Granted : PermissionState.NotDetermined;
+internal static class OnboardingWindow
+{
+    static Window? window;
+    static OnboardingView? view;
+    private static AlletraIdent? ident;
+    static Window? keepAlive;
+    static bool closed = true;
 
-    public bool RequiredOk => Screen == PermissionState.Granted;
-    /// <summary>
-    /// Allowed counts over four entries, which is why the state report prints it out of 4.
-    /// </summary>
-    public int Allowed => new[] { Screen, Microphone, Camera, Keys }.Count(s => s == PermissionState.Granted);
+    public static bool IsOpen => !closed;
 
-    public event Action? Changed;
-    private UiTimer? timer;
-    private (PermissionState, PermissionState, PermissionState, PermissionState) last;
+    /// The live first-launch card, if one is open.
+    public static OnboardingView? View => closed ? null : view;
 
-    public void Start(DispatcherQueue queue, Action changed) {
-        Changed += changed;
-        // Taking the first snapshot before the timer starts means the first tick only fires
-        // Changed if something differs from what the pages were built with.
-        last = Snapshot();
-        // Grants can change outside the app, so they are polled once a second.
-        timer = UiTimers.CreateWeakTimer(queue);
-        timer.Interval = TimeSpan.FromSeconds(1);
-        timer.IsRepeating = true;
-        // Each Start adds a handler to Changed and Stop never removes it, so Start should run once
-        // per instance.
-        timer.Tick += (_, _) => Poll();
-        timer.Start();
-    }
+    public static IntPtr Handle => window is not null && !closed ? Alletra.App.Theme.Windowing.Handle(window) : IntPtr.Zero;
 
-    public void Stop() { timer?.Stop(); timer = null; }
+    public static void Show(OnboardingStep step = OnboardingStep.Welcome, bool withIdent = true)
+    {
+        // A window that is already open is captured here and closed only after the new one is
+        // shown, so the switch never leaves the app without a window.
+        var previous = closed ? null : window;
+        var w = window = Alletra.App.Theme.Windowing.Create("Welcome to Alletra", OnboardingView.Width0, OnboardingView.Height0, OnboardingView.Width0, OnboardingView.Height0, resizable: false);
+        closed = false;
+        if (window.AppWindow.Presenter is Microsoft.UI.Windowing.OverlappedPresenter presenter)
+            presenter.IsResizable = presenter.IsMaximizable = presenter.IsMinimizable = true;
+        window.SystemBackdrop = null;
 
-    private (PermissionState, PermissionState, PermissionState, PermissionState) Snapshot()
-        => (Screen, Microphone, Camera, Keys);
-
-    public void Poll() {
-        var now = Snapshot();
-        // The four states are compared as one tuple, so Changed fires once per tick however many
-        // of them moved, and not at all when none did.
-        if (now == last) return;
-        last = now;
-        Changed?.Invoke();
-    }
-
-    /// <summary>
-    /// Asking for the required permission only re-reads the state; since Screen is always allowed
-    /// there is nothing to request.
-    /// </summary>
-    public void RequestRequired() => Poll();
-    /// <summary>
-    /// Keys is granted by writing the setting, then polled at once so pages update without waiting
-    /// for the next tick.
-    /// </summary>
-    public void AllowKeys() { Settings.CaptureKeys = true; Poll(); }
-}
-
-/// <summary>
-///  Commands the test server uses to drive the onboarding window, so every control can also be
-///  reached without pointer input.
-/// </summary>
-internal static class OnboardingTest {
-    /// <summary>
-    /// Ordinal prefix matching means every command beginning with "onboarding" or "play" is claimed
-    /// here, and unknown ones fall to the default case with a message.
-    /// </summary>
-    public static bool Handles(string command) => command.StartsWith("onboarding", StringComparison.Ordinal) || command.StartsWith("play", StringComparison.Ordinal);
-
-    public static void Run(string command, string arg, Action<string> say,
-                           Func<nint, string, string> capture, ref int delay) {
-        var inv = System.Globalization.CultureInfo.InvariantCulture;
-        // Empty entries are removed, so extra spaces between arguments do not shift parts;
-        // commands that read parts[0] or parts[1] expect those arguments to be present.
-        var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var view = OnboardingWindow.View;
-        switch (command) {
-        case "onboarding":
-            // An unrecognised or absent step name opens the intent step; "ident" anywhere among
-            // the arguments turns on the identity path.
-            OnboardingWindow.Show(parts.Length > 0 && Enum.TryParse<OnboardingStep>(parts[0], true, out var opened)
-                                      ? opened : OnboardingStep.Intent,
-                                  withIdent: parts.Contains("ident"));
-            // delay tells the caller how long to wait before the next command, long enough here
-            // for the window to open and animate.
-            delay = 1600;
-            break;
-        case "onboardingshot":
-            say(capture(OnboardingWindow.TestHandle, arg));
-            break;
-        case "onboardingclose":
-            OnboardingWindow.Close();
-            break;
-        case "onboardingkey": {
-            if (view is null) { say("no onboarding window"); break; }
-            say($"key {parts[0]} used: {view.TestKey(Enum.Parse<Windows.System.VirtualKey>(parts[0], true))}");
-            delay = 700;
-            break;
-        }
-        case "onboardingtime":
-            // "off" returns the animations to real time; any other text must parse as a number in
-            // the invariant culture, so "1.5" reads the same on every locale.
-            Kit.TestClock = arg == "off" ? null : double.Parse(arg, inv);
-            delay = 400;
-            break;
-        case "onboardingperm": {
-            var kind = Enum.Parse<PermissionProbe.Kind>(parts[0], true);
-            // Any word other than "allow" or "deny" passes null, which clears the override for
-            // that device.
-            PermissionProbe.Override(kind, parts[1] switch { "allow" => PermissionState.Granted,
-                                                             "deny" => PermissionState.Denied,
-                                                             _ => null });
-            // Poll runs at once so the change shows without waiting up to a second for the timer.
-            view?.Permissions.Poll();
-            delay = 600;
-            break;
-        }
-        case "onboardingkeys":
-            Settings.CaptureKeys = arg == "on";
-            view?.Permissions.Poll();
-            delay = 600;
-            break;
-        case "onboardingtree": {
-            if (view?.CurrentPage is null) break;
-            // With no filter given, only elements whose type name contains "BrandCover" are
-            // listed, along with the starting page itself.
-            Tree(view.CurrentPage, 0, arg.Length > 0 ? arg : "BrandCover", say);
-            break;
-        }
-        case "onboardingstate":
-            say(State(view));
-            say(OnboardingWindow.Geometry);
-            // A full collection first, so the numbers are of what is still held.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            GC.Collect();
-            // Sizes are divided by 1 << 20, so they are whole mebibytes rounded down.
-            say($"memory (after a full collection) working set {Environment.WorkingSet / (1 << 20)} MB, managed {GC.GetTotalMemory(false) / (1 << 20)} MB, handles {System.Diagnostics.Process.GetCurrentProcess().HandleCount}, cpu {System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime.TotalSeconds:0.00} s");
-            break;
-        case "onboardingdo": {
-            if (view is null) { say("no onboarding window"); break; }
-            Do(view, parts, say);
-            delay = 800;
-            break;
-        }
-        case "play": {
-            if (view?.CurrentPage is not PlaygroundPage page) { say("not on the tour"); break; }
-            page.Show(Enum.Parse<Play>(parts[0], true), animated: true);
-            delay = 500;
-            break;
-        }
-        case "playmove":
-            Demo(view)?.Move(new(float.Parse(parts[0], inv), float.Parse(parts[1], inv)));
-            delay = 100;
-            break;
-        case "playleave":
-            Demo(view)?.Leave();
-            break;
-        case "playtap":
-            Demo(view)?.Tap(new(float.Parse(parts[0], inv), float.Parse(parts[1], inv)));
-            delay = 100;
-            break;
-        // Moves the demo's own clock.
-        case "playadvance":
-            Demo(view)?.Advance(double.Parse(parts[0], inv));
-            delay = 400;
-            break;
-        case "playdo": {
-            var demo = Demo(view);
-            switch (parts[0]) {
-            case "toggle" when demo is PolishDemo p: p.Toggle(); break;
-            case "ask" when demo is DirectorDemo dr: dr.Ask(int.Parse(parts[1])); break;
-            case "start" when demo is FilmDemo f: f.Start(); break;
-            default: say("nothing to do: " + parts[0]); break;
-            }
-            delay = 200;
-            break;
-        }
-        case "playstate":
-            say(DemoState(view));
-            break;
-        default:
-            say("unknown onboarding command: " + command);
-            break;
-        }
-    }
-
-    /// <summary>
-    ///  Every element under the node whose type name matches, with its position and size, for
-    ///  finding where a control actually landed. Depth is shown because the same control appears
-    ///  more than once.
-    /// </summary>
-    private static void Tree(DependencyObject node, int depth, string filter, Action<string> say) {
-        // The root is always printed, even when its name does not match, so the output has a
-        // reference point.
-        if (node is FrameworkElement fe && (node.GetType().Name.Contains(filter) || depth == 0)) {
-            // Positions are taken relative to the onboarding view, so they match what the
-            // screenshot shows.
-            var at = fe.TransformToVisual(OnboardingWindow.View).TransformPoint(new Windows.Foundation.Point(0, 0));
-            say($"{new string(' ', depth)}{node.GetType().Name} at ({at.X:0.#},{at.Y:0.#}) size {fe.ActualWidth:0.#}x{fe.ActualHeight:0.#}");
-        }
-        for (var i = 0; i < Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(node); i++)
-            Tree(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(node, i), depth + 1, filter, say);
-    }
-
-    private static Demo? Demo(OnboardingView? view) => (view?.CurrentPage as PlaygroundPage)?.Demo;
-
-    /// <summary>The same handlers the controls wire to, so a synthesised press is a real one.</summary>
-    private static void Do(OnboardingView view, string[] parts, Action<string> say) {
-        switch (parts[0]) {
-        case "primary": view.TestAdvance(); break;
-        case "back": view.TestBack(); break;
-        case "skip": view.TestSkip(); break;
-        case "dot": view.TestDot(int.Parse(parts[1])); break;
-        case "goto": view.GoTo(Enum.Parse<OnboardingStep>(parts[1], true)); break;
-        // The index is into the enum's declared order, not the on-screen order of the start page.
-        case "card": (view.CurrentPage as IntentPage)?.Choose(Enum.GetValues<MakeIntent>()[int.Parse(parts[1])]); break;
-        case "startcard":
-            // The start page lists cards in StartOrder, so its index is resolved through that same
-            // order; with no intent chosen, the enum default is used as the suggestion.
-            view.Begin(MakeIntents.StartOrder(view.Intent.GetValueOrDefault())[int.Parse(parts[1])]);
-            break;
-        case "site": view.Site = string.Join(' ', parts.Skip(1)); break;
-        case "build": view.StartBuild(); break;
-        case "starter": say("starter " + parts[1] + ": " + BrandStarters.All[int.Parse(parts[1])].Name);
-                        view.TestStarter(int.Parse(parts[1])); break;
-        default: say("unknown onboardingdo: " + parts[0]); break;
-        }
-    }
-
-    private static string State(OnboardingView? v) {
-        if (v is null) return "no onboarding window (last choice: " + (OnboardingWindow.LastChoice?.ToString() ?? "none") + ")";
-        var b = v.Builder;
-        return $"step {v.Step} · intent {v.Intent?.ToString() ?? "none"} · "
-             + $"primary \"{v.PrimaryText}\" enabled {v.PrimaryEnabled} · skip {v.SkipVisible} back {v.BackVisible} · pill {v.PillVisible} · "
-             + $"builder {(b is null ? "none" : $"{b.Brand.Name} finished {b.Finished} steps [{string.Join(", ", b.Steps.Select(s => $"{s.Id}:{s.State}"))}]")} · "
-             + $"permissions allowed {v.Permissions.Allowed}/4 (mic {v.Permissions.Microphone}, camera {v.Permissions.Camera}, keys {v.Permissions.Keys}) · "
-             + $"saved intent {MakeIntentStore.Saved?.ToString() ?? "none"} · onboarded {OnboardingState.Done} · site \"{v.Site}\" · default brand {Brands.DefaultId ?? "none"}";
-    }
-
-    /// <summary>What every demonstration settles on, because these are what the user sees work.</summary>
-    private static string DemoState(OnboardingView? v) {
-        var page = v?.CurrentPage as PlaygroundPage;
-        if (page is null) return "not on the tour";
-        var d = page.Demo;
-        var extra = d switch {
-            ZoomDemo z => $"zoomed {z.Zoomed} zoom {z.ZoomValue:0.00} cursor ({z.Smoothed.X:0},{z.Smoothed.Y:0}) cursorHidden {CursorHider.Hidden}",
-            PolishDemo p => $"on {p.On} amount {p.Amount:0.00} switch {p.SwitchRect.X:0},{p.SwitchRect.Y:0},{p.SwitchRect.Width:0},{p.SwitchRect.Height:0}",
-            DirectorDemo dr => $"asked {dr.Asked} typed {dr.Typed} working {dr.Working} landed {dr.Landed} count {dr.Count} chips {string.Join(" ", dr.Chips.Select(c => $"{c.X:0},{c.Y:0},{c.Width:0},{c.Height:0}"))}",
-            FilmDemo f => $"started {f.Started} played {f.Played} t {f.Time:0.00}",
-            _ => "",
+        var root = new Grid { Background = Mono.Canvas, RequestedTheme = ElementTheme.Dark };
+        (view = new OnboardingView(step, chosen => Chose(chosen))
+        {
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+        }).Reveal = Reveal;
+        root.Children.Add(view);
+        var dragBar = new Border { Height = 36, Background = Tokens.Clear, VerticalAlignment = VerticalAlignment.Top };
+        root.Children.Add(dragBar);
+        window.SetTitleBar(dragBar);
+        ident = null;
+        if (step == OnboardingStep.Welcome && withIdent && AlletraIdent.ShouldPlay("launch"))
+            root.Children.Add(ident = new AlletraIdent(() => EndIdent(root)));
+        window.Content = root;
+        ApplyDark(window);
+        // The title bar colours are reapplied on every activation so the window stays dark
+        // whatever the system theme does meanwhile.
+        window.Hooks().Activated += (_, _) => { if (!closed) ApplyDark(w); };
+        // This is unsubscribed only in the Closed handler of the current window, so each Show must
+        // be paired with exactly one close.
+        Tokens.Changed += Reapply;
+        window.Hooks().Closed += (_, _) =>
+        {
+            CursorHider.Show();
+            // A replaced window closes after the new one is assigned; this guard keeps its Closed
+            // handler from clearing the state that now belongs to the new window.
+            if (!ReferenceEquals(window, w)) return;
+            closed = true;
+            Tokens.Changed -= Reapply;
+            window = null;
+            view = null;
+            ident = null;
         };
-        // Tried lists every demonstration already visited on the tour.
-        return $"demo {page.Current} · tried [{string.Join(", ", page.Tried)}] · {extra}";
+        Size(window);
+        if (UiTest.Active)
+        {
+            // Never foreground from test automation: park off-screen and
+            // show without activating.
+            window.AppWindow.MoveAndResize(new(-4000, 40, window.AppWindow.Size.Width, window.AppWindow.Size.Height));
+            window.AppWindow.Show(activateWindow: false);
+        }
+        else window.Activate();
+
+        if (previous is not null) { try { previous.Close(); } catch (Exception) { } }
     }
+
+    private static void Reapply()
+    {
+        var w = window;
+        if (w is not null && !closed) ApplyDark(w);
+    }
+
+    private static void ApplyDark(Window w)
+    {
+        // First-launch onboarding is dark, always, regardless of the theme.
+        try
+        {
+            if (w.Content is FrameworkElement root) root.RequestedTheme = ElementTheme.Dark;
+            Native.SetDarkTitleBar(Windowing.Handle(w), true);
+            w.AppWindow.TitleBar.ButtonForegroundColor = Microsoft.UI.Colors.White;
+            w.AppWindow.TitleBar.ButtonHoverForegroundColor = Microsoft.UI.Colors.White;
+            w.AppWindow.TitleBar.ButtonBackgroundColor = Microsoft.UI.Colors.Transparent;
+        }
+        catch (Exception) { }
+    }
+
+    private static void Size(Window w)
+    {
+        double k = Windowing.Scale(w);
+        var target = new Windows.Graphics.SizeInt32((int)Math.Round(OnboardingView.Width0 * k), (int)Math.Round(OnboardingView.Height0 * k));
+        w.AppWindow.ResizeClient(target);
+        // The outer size must account for whatever non-client extents the
+        // shell actually adds; correct once from the realised difference.
+        var clientAfter = w.AppWindow.ClientSize;
+        // The first resize sets the client size, but the shell may realise a different one; the
+        // shortfall is added once. For example, a target width of 760 that comes out as 744 is
+        // asked for again as 776.
+        if (clientAfter.Width != target.Width || clientAfter.Height != target.Height)
+            w.AppWindow.ResizeClient(new(target.Width + (target.Width - clientAfter.Width), target.Height + (target.Height - clientAfter.Height)));
+        var area = Microsoft.UI.Windowing.DisplayArea.GetFromWindowId(w.AppWindow.Id, Microsoft.UI.Windowing.DisplayAreaFallback.Primary);
+        var size = w.AppWindow.Size;
+        // The window is centred in the work area, so the taskbar is excluded, and the primary
+        // display is used when the window has no display.
+        w.AppWindow.Move(new(area.WorkArea.X + (area.WorkArea.Width - size.Width) / 2,
+                             area.WorkArea.Y + (area.WorkArea.Height - size.Height) / 2));
+    }
+
+    // The ident fades out rather than cutting, so the handoff never reads
+    // as a jump.
+    private static void EndIdent(Grid root)
+    {
+        AlletraIdent.MarkPlayed("launch");
+        // The played mark is recorded before this check, so the intro counts as played even when
+        // it was already removed.
+        if (ident is not { } intro) return;
+        ident = null;
+        Theme.Motion.Fade(intro, 0, 0.30);
+        // The wait of 330 ms is slightly longer than the 0.30 s fade, so the element is removed
+        // only once it is fully transparent.
+        Kit.After(root.DispatcherQueue, 330, () =>
+        {
+            root.Children.Remove(intro);
+            view?.Focus(FocusState.Programmatic);
+        });
+    }
+
+    public static void Bring()
+    {
+        if (window is not null && !closed)
+        {
+            window.AppWindow.Show();
+            window.Activate();
+            Native.SetForegroundWindow(Windowing.Handle(window));
+        }
+    }
+
+    public static void Close()
+    {
+        if (window is not null && !closed)
+        {
+            closed = true;
+            try { window.Close(); } catch (Exception) { }
+        }
+        // The fields are cleared even when the window was already closed, so a stale view is never
+        // exposed.
+        window = null;
+        view = null;
+    }
+
+    /// The success beat: when recording is chosen, this window folds toward
+    /// the bottom of the work area while it fades; otherwise it only fades.
+    /// Then the flow proceeds.
+    static void Reveal(MakeIntent chosen)
+    {
+        // When the window or view has already gone, the choice is acted on at once, without the
+        // animation.
+        if (window is not { } w || view is not { } v) { Chose(chosen); return; }
+        v.FadeOut();
+        IntPtr hwnd = Windowing.Handle(w);
+        bool reduce = Kit.ReduceMotion;
+        var queue = w.DispatcherQueue;
+        var from = new Windows.Graphics.RectInt32(w.AppWindow.Position.X, w.AppWindow.Position.Y,
+                                                  w.AppWindow.Size.Width, w.AppWindow.Size.Height);
+        var area = Microsoft.UI.Windowing.DisplayArea.GetFromWindowId(w.AppWindow.Id,
+            Microsoft.UI.Windowing.DisplayAreaFallback.Primary).WorkArea;
+        double k = Windowing.Scale(w);
+        // The fold ends as a bar 420 by 56 DIP, centred horizontally and 96 DIP above the bottom
+        // of the work area, scaled to pixels.
+        var target = new Windows.Graphics.RectInt32(area.X + area.Width / 2 - (int)(210 * k),
+                                                    area.Y + area.Height - (int)(96 * k),
+                                                    (int)(420 * k), (int)(56 * k));
+        bool folds = chosen == MakeIntent.Record && !reduce;
+        // Folding waits 160 ms and runs for 500 ms. A plain fade runs for 350 ms, or 200 ms when
+        // motion is reduced.
+        int start = folds ? 160 : 0, duration = folds ? 500 : reduce ? 200 : 350;
+        Kit.After(queue, start + 1, () =>
+        {
+            var began = DateTime.UtcNow;
+            Kit.Every(queue, 16, () =>
+            {
+                // The ticker stops quietly if this window has been replaced or closed, and the
+                // choice is then never acted on.
+                if (!ReferenceEquals(window, w)) return false;
+                double t = Math.Min(1, (DateTime.UtcNow - began).TotalMilliseconds / duration);
+                double e = Bezier(t);
+                try
+                {
+                    if (folds) w.AppWindow.MoveAndResize(new(Lerp(from.X, target.X, e), Lerp(from.Y, target.Y, e),
+                                                             Lerp(from.Width, target.Width, e), Lerp(from.Height, target.Height, e)));
+                    // The alpha falls from 255 to 0 along the same eased value; at e = 0.5 it is
+                    // 128.
+                    Native.SetWindowAlpha(hwnd, (byte)Math.Round(255 * (1 - e)));
+                }
+                catch (Exception) { }
+                if (t < 1) return true;
+                Chose(chosen);
+                return false;
+            });
+        });
+    }
+
+    static int Lerp(int a, int b, double t) => (int)Math.Round(a + (b - a) * t);
+
+    /// The fold curve: a cubic Bézier whose x control points are 0.55 and
+    /// 0.2 and whose y control points are 0 and 1; x is inverted by bisection.
+    static double Bezier(double x)
+    {
+        static double Sample(double p1, double p2, double t)
+            => 3 * p1 * (1 - t) * (1 - t) * t + 3 * p2 * (1 - t) * t * t + t * t * t;
+        double lo = 0, hi = 1, t = x;
+        // 24 halvings narrow t to within 2^-24 of the root, which is far finer than one pixel or
+        // one alpha step.
+        for (int i = 0; i < 24; i++) { t = (lo + hi) / 2; if (Sample(0.55, 0.2, t) < x) lo = t; else hi = t; }
+        // With y control points of 0 and 1, the output is the eased progress, running from 0 to 1.
+        return Sample(0, 1, t);
+    }
+
+    private static void Chose(MakeIntent chosen)
+    {
+        OnboardingState.Done = true;
+        LastChoice = chosen;
+        if (UiTest.Active)
+        {
+            // Under test, an off-screen, inactive window stays open so the app keeps running after
+            // this window closes.
+            keepAlive ??= new() { Title = "Alletra test" };
+            keepAlive.AppWindow.MoveAndResize(new(-4000, 40, 200, 200));
+            keepAlive.AppWindow.Show(activateWindow: false);
+            Close();
+            return;
+        }
+        switch (chosen)
+        {
+            case MakeIntent.Record:
+                // The recorder starts here, so the Library steps aside.
+                Shell.LibrarySteppedAside = true;
+                Shell.StartRecorder();
+                break;
+            case MakeIntent.Launch:
+                LibraryWindow.NoteLaunchFilm();
+                break;
+            default:
+                LibraryWindow.BeginEdit();
+                break;
+        }
+        Close();
+    }
+
+    // Test harness only.
+    public static IntPtr TestHandle => Handle;
+
+    /// Window geometry for test runs: the window, client, scale, root and
+    /// view sizes.
+    public static string Geometry
+    {
+        get
+        {
+            var w = window;
+            if (w is null || closed) return "no window";
+            return $"window {w.AppWindow.Size.Width}x{w.AppWindow.Size.Height}px client " +
+                   $"{w.AppWindow.ClientSize.Width}x{w.AppWindow.ClientSize.Height}px scale " +
+                   $"{Windowing.Scale(w):0.00} root {((FrameworkElement)w.Content).ActualWidth:0.#}x" +
+                   $"{((FrameworkElement)w.Content).ActualHeight:0.#}dip view {view?.ActualWidth:0.#}x{view?.ActualHeight:0.#}dip";
+        }
+    }
+
+    /// Where the last ceremony ended, so the test can replay exactly that
+    /// destination without repeating the choice.
+    public static MakeIntent? LastChoice { get; private set; }
 }
