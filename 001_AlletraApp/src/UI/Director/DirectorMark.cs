@@ -26,7 +26,7 @@ internal sealed class DirectorMark : Grid, DirectorClock.IMoving
         Windows.UI.Color.FromArgb(255, 102, 115, 143),   // coolSlate
     ];
 
-    private CanvasControl canvas;   // null once unloaded
+    private CanvasControl? canvas;   // null once unloaded
     private CoachMood mood;
     private bool talking;
     private const double Period = 7;  // seconds between idle twinkles
@@ -44,17 +44,11 @@ internal sealed class DirectorMark : Grid, DirectorClock.IMoving
     {
         this.mood = mood;
         Live = live; Width = size; Height = size;
-        canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
-        canvas.Draw += OnDraw;
-        Children.Add(canvas);
+        AddCanvas();
         Loaded += (_, _) =>
         {
-            if (canvas == null)
-            {
-                canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
-                canvas.Draw += OnDraw;
-                Children.Add(canvas);
-            }
+            // Unloaded takes the canvas off the tree, so a reload brings a new one.
+            if (canvas == null) AddCanvas();
             if (Live && !DirectorClock.Reduced) DirectorClock.Add(this); canvas?.Invalidate();
         };
         Unloaded += (_, _) =>
@@ -62,6 +56,13 @@ internal sealed class DirectorMark : Grid, DirectorClock.IMoving
             DirectorClock.Remove(this);
             if (canvas != null) { canvas.Draw -= OnDraw; canvas.RemoveFromVisualTree(); canvas = null; }
         };
+    }
+
+    private void AddCanvas()
+    {
+        canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
+        canvas.Draw += OnDraw;
+        Children.Add(canvas);
     }
 
     public bool WantsFrame(double t)

@@ -17,7 +17,7 @@ namespace Alletra.App.UI.Director;
 /// turns around its centre, with a soft glow underneath.</summary>
 internal sealed class LivingBorder : Grid, DirectorClock.IMoving
 {
-    private CanvasControl canvas;   // null once unloaded
+    private CanvasControl? canvas;   // null once unloaded
     private readonly double radius, line, glow, period;
     /// <summary>
     /// Seconds on the shared clock at the last draw; it is set in OnDraw, so the limit counts from
@@ -29,24 +29,25 @@ internal sealed class LivingBorder : Grid, DirectorClock.IMoving
     {
         radius = cornerRadius; line = lineWidth; this.glow = glow; this.period = period;
         IsHitTestVisible = false;
-        canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
-        canvas.Draw += OnDraw;
-        Children.Add(canvas);
+        AddCanvas();
         Loaded += (_, _) =>
         {
-            if (canvas == null)
-            {
-                canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
-                canvas.Draw += OnDraw;
-                Children.Add(canvas);
-            }
-            DirectorClock.Add(this); canvas.Invalidate();
+            // Unloaded takes the canvas off the tree, so a reload brings a new one.
+            if (canvas == null) AddCanvas();
+            DirectorClock.Add(this); canvas?.Invalidate();
         };
         Unloaded += (_, _) =>
         {
             DirectorClock.Remove(this);
             if (canvas != null) { canvas.Draw -= OnDraw; canvas.RemoveFromVisualTree(); canvas = null; }
         };
+    }
+
+    private void AddCanvas()
+    {
+        canvas = new CanvasControl { ClearColor = Microsoft.UI.Colors.Transparent, UseSharedDevice = true, IsHitTestVisible = false };
+        canvas.Draw += OnDraw;
+        Children.Add(canvas);
     }
 
     /// <summary>
