@@ -179,7 +179,7 @@ internal sealed class AiCreateModel
 
         Error = null;
         Steps.Clear();
-        Options.Clear();
+        lock (Options) Options.Clear();
         Selected = null;
         // Motion and Images both expect two.
         Expected = mode == AiCreateMode.Design ? 3

@@ -857,8 +857,8 @@ internal sealed class AiCreateWindow
             buttons.Children.Add(UI.SecondaryButton(saved ? "Saved" : "Save to My templates",
                 () => { if (!saved) model.Save(chosen, editor); }, saved ? "checkmark" : "plus"));
         }
-        // Options is cleared here without the lock used elsewhere, before a new run starts.
-        buttons.Children.Add(UI.SecondaryButton("Make more", () => { model.Options.Clear(); model.Selected = null; model.Generate(editor); }));
+        // Options is cleared under the lock the model uses, since a worker may still be adding to it.
+        buttons.Children.Add(UI.SecondaryButton("Make more", () => { lock (model.Options) model.Options.Clear(); model.Selected = null; model.Generate(editor); }));
         var add = UI.AccentButton(model.Editing == null ? "Add to video" : "Use this version", () => { model.Use(chosen, editor); window.Close(); }, 32, "plus");
         buttons.Children.Add(add);
         panel.Children.Add(buttons);
