@@ -77,13 +77,13 @@ internal static class ParityTest
                 return Task.CompletedTask;
             case "showcase":
                 // Toggle a showcase part from code, and say what is now switched on.
-                // "showcase part change" edits what the NEXT edit adds ("change" is a PART);
-                // "showcase change" edits the film NOW, in the open project.
+                // "showcase part kit" flips a part, which applies to the next launch video;
+                // "showcase master" or "showcase advanced" works the card's own switches.
                 var (what, name) = rest.Split(' ', 2, StringSplitOptions.TrimEntries) is var s
                     ? (s[0], s.Length > 1 ? s[1] : "") : ("", "");
-                // "part X" looks up X itself, while any other first word is the hook name; an
-                // unknown name is reported but the flags line still follows.
-                if (ShowcaseSettings.TestHooks.TryGetValue(what == "part" ? name : what, out var toggle)) toggle();
+                // "part X" looks up the part's hook, "showcase.X", while any other first word is the
+                // hook name; an unknown name is reported but the flags line still follows.
+                if (ShowcaseSettings.TestHooks.TryGetValue(what == "part" ? "showcase." + name : what, out var toggle)) toggle();
                 else say("showcase: no such control " + rest);
                 // The 300 ms pause gives the toggle time to land before the flags are read back.
                 return Task.Delay(300).ContinueWith(_ => say($"showcase {rest} → {Flags()}"));
