@@ -35,6 +35,7 @@ internal sealed class LaunchCreatorView : Grid
     private readonly Grid formGrid = new();
     private FrameworkElement? progressView;
     private string shownKey = "";
+    private Microsoft.UI.Xaml.Controls.TextBox? siteBox;
 
     private const string ShotPrefix = "alletra-shot:";
 
@@ -134,7 +135,8 @@ internal sealed class LaunchCreatorView : Grid
         fixedB.Refresh();
         // Rebuilds the page only when something in this key changes, because those values decide
         // which controls the page holds. Other edits just refresh the bindings, so a text box
-        // being typed in is never replaced. This string must match the one built in ShowPage term
+        // being typed in is never replaced; the website box, whose emptiness is in the key, hands
+        // its caret on to the new one (see BrandPage). This string must match the one built in ShowPage term
         // for term, or the page will rebuild either on every change or never.
         string key = $"{Step}|{Model.FeatureCount}|{Model.Phase}|{Model.Brief.Screenshots.Count}|{Model.Brief.IsTextOnly}|{Model.Site != null}|{Model.Brief.Website.Trim().Length > 0}|{Model.Brief.Voice != null}{Model.Brief.Voiceover != null}|{showNotes}|{showAdvanced}|{Model.Brief.Tone}|{Model.Brief.BrandId ?? ""}|{LaunchStudio.AiReady}|{Model.Brief.FreshLook}";
         if (key != shownKey) ShowPage(animate: true);
@@ -441,6 +443,11 @@ internal sealed class LaunchCreatorView : Grid
         if (saved != null) stack.Children.Add(saved);
         Microsoft.UI.Xaml.Controls.TextBox box = Alletra.App.UI.Editor.LibraryParts.PlainTextBox("yourcompany.com", 14);
         box.Text = Model.Brief.Website;
+        // The first character typed, or the box cleared, rebuilds the page while the old box has
+        // focus; the new box takes the focus and the caret at the end, so typing carries on.
+        if (siteBox != null && siteBox.FocusState != FocusState.Unfocused)
+            box.Loaded += (_, _) => { box.Focus(FocusState.Programmatic); box.SelectionStart = box.Text.Length; };
+        siteBox = box;
         // Same guard as in PlainInput: code writes to the box must not feed back into Touch.
         string pushed = box.Text;
         box.TextChanged += (_, _) =>
