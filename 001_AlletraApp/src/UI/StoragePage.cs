@@ -17,7 +17,7 @@ internal static class StoragePage
     /// order; a field shown here but left out of the key would not trigger a rebuild when only it
     /// changes.
     /// </summary>
-    public static string Key(Cloud cloud) => $"{cloud.Team?.Id}|{cloud.Team?.Name}|{cloud.Role}|{cloud.Usage?.MediaBytes}|{cloud.Usage?.LinkBytes}|{cloud.Usage?.Projects}|{cloud.Usage?.Library}|{cloud.Usage?.Links}|{string.Join(",", cloud.Trash.Select(t => t.Id))}";
+    public static string Key(Cloud cloud) => $"{cloud.Team?.Id}|{cloud.Team?.Name}|{cloud.Role}|{cloud.Usage?.MediaBytes}|{cloud.Usage?.LinkBytes}|{cloud.Usage?.Projects}|{cloud.Usage?.Library}|{cloud.Usage?.Links}|{string.Join(",", cloud.Trash.Select(t => t.Id))}|{string.Join(",", cloud.Trash.Select(t => cloud.NameOf(t.DeletedBy)))}";
 
     public static UIElement Build(SettingsContext ctx)
     {
@@ -185,10 +185,10 @@ internal static class StoragePage
         restore = UI.SecondaryButton("Restore", () => Perform(() => cloud.RestoreProjectAsync(project.Id)));
         actions.Children.Add(restore);
         // Only roles that can manage the team get the permanent-delete button; restore is offered
-        // to everyone.
+        // to everyone. The purge runs in the confirm sheet, which stays open with the error if it fails.
         if (cloud.Role is { } role && TeamRoleInfo.CanManage(role))
         {
-            purge = UI.SecondaryButton("Delete Forever", () => Dialogs.Confirm(ctx.Sheets, $"Delete “{project.Name}” for good?", "Its history, comments and links are deleted for everyone. Copies on people's PCs stay.", "Delete Forever", () => Run(() => cloud.PurgeProjectAsync(project.Id)), true));
+            purge = UI.SecondaryButton("Delete Forever", () => Dialogs.Confirm(ctx.Sheets, $"Delete “{project.Name}” for good?", "Its history, comments and links are deleted for everyone. Copies on people's PCs stay.", "Delete Forever", async () => { await cloud.PurgeProjectAsync(project.Id); await cloud.LoadUsageAsync(); }, true));
             ((TextBlock)purge.Child).Foreground = new SolidColorBrush(Tokens.Hex(0xFF453A));
             actions.Children.Add(purge);
         }
