@@ -105,8 +105,9 @@ internal static class ParityTest
                 // gets the exception instead of a "wskey" line.
                 var provider = Enum.Parse<IntegrationProvider>(f[1], ignoreCase: true);
                 var cloud = Cloud.Shared;
-                // The cloud calls run on the thread pool; say is therefore called off the UI
-                // thread, and any failure is reported through CloudMessages.Describe instead of
+                var ui = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
+                // The cloud calls run on the thread pool (the drawer opens back on the UI thread); say is
+                // therefore called off the UI thread, and any failure is reported through CloudMessages.Describe instead of
                 // faulting the returned task.
                 return Task.Run(async () =>
                 {
@@ -118,7 +119,7 @@ internal static class ParityTest
                             // and that is reported through the catch below.
                             case "add": await cloud.SetWorkspaceKeyAsync(f[2], IntegrationProviders.Id(provider)); break;
                             case "remove": await cloud.RemoveWorkspaceKeyAsync(IntegrationProviders.Id(provider)); break;
-                            case "edit": UI.Integrations.WorkspaceKeys.TestHooks[provider](); break;
+                            case "edit": ui.TryEnqueue(UI.Integrations.WorkspaceKeys.TestHooks[provider].Invoke); break;
                         }
                         say($"wskey {rest.Split(' ')[0]} {provider}: keys=[{string.Join(", ", cloud.WorkspaceKeys.Select(k => k.Provider + " ••••" + k.Last4))}]");
                     }
@@ -142,10 +143,10 @@ internal static class ParityTest
                 // falls through to here.
                 var lib = Cloud.Shared.Library.FirstOrDefault();
                 if (lib == null) { say("wsmedia: library is empty"); return Task.CompletedTask; }
-                // Only a faulted task reports its base exception message; a cancelled one still
-                // reports "done".
+                // A faulted task reports its base exception message, and a failure the section shows
+                // its error line; otherwise, cancelled included, it reports "done".
                 return media.TestUse(lib).ContinueWith(t =>
-                    say("wsmedia use: " + (t.IsFaulted ? t.Exception!.GetBaseException().Message : "done")));
+                    say("wsmedia use: " + (t.IsFaulted ? t.Exception!.GetBaseException().Message : media.TestError ?? "done")));
             default:
                 // Reports only the first word, so a long argument does not flood the output.
                 say("parity: unknown command " + arg.Split(' ')[0]);

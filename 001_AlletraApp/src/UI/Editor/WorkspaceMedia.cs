@@ -81,6 +81,9 @@ internal sealed class WorkspaceMedia : Grid
     /// <summary>Test hook: pull a library item down and import it, as using its tile would.</summary>
     public Task TestUse(LibraryItem item) => Use(item);
 
+    /// <summary>Test hook: the error line the section shows, if any.</summary>
+    public string? TestError => error;
+
     /// <summary>
     /// Cloud.Changed may fire off the UI thread, so the rebuild is queued onto this element's
     /// dispatcher. It is skipped once the element has no dispatcher.
