@@ -415,11 +415,12 @@ internal sealed class LaunchCreatorView : Grid
         box.TextWrapping = lines > 1 ? TextWrapping.Wrap : TextWrapping.NoWrap;
         box.Text = get();
         // Holds the text last written by code. A TextChanged caused by that write is ignored, so
-        // it is never echoed back to the model.
+        // it is never echoed back to the model; code writes only while the box is unfocused, so
+        // typing that brings the same text back still counts.
         string pushed = box.Text;
         box.TextChanged += (_, _) =>
         {
-            if (box.Text == pushed) return;
+            if (box.Text == pushed && box.FocusState == FocusState.Unfocused) return;
             // set runs only when the text really differs from the model, which avoids change
             // notifications that would trigger another refresh.
             if (box.Text != get()) set(box.Text);
@@ -452,7 +453,7 @@ internal sealed class LaunchCreatorView : Grid
         string pushed = box.Text;
         box.TextChanged += (_, _) =>
         {
-            if (box.Text == pushed) return;
+            if (box.Text == pushed && box.FocusState == FocusState.Unfocused) return;
             if (Model.Brief.Website != box.Text)
             {
                 Model.Brief.Website = box.Text;
@@ -978,6 +979,8 @@ internal sealed class LaunchCreatorView : Grid
             // For [A,B,C], dropping A on C gives target 2; after the removal the list is [B,C],
             // and inserting at 2 gives [B,C,A]. Dropping C on A gives [C,A,B].
             shots.Insert(Math.Min(shots.Count, target), moved);
+            // The page key holds only the count, so the grid is rebuilt here to show the new order.
+            ShowPage(animate: false);
             Model.Touch();
         };
         return tile;
@@ -1446,7 +1449,7 @@ internal sealed class LaunchCreatorView : Grid
             rows[1].Text = LaunchLookInfo.Title(br.Look);
             rows[2].Text = LaunchCreatorModel.FormatTitle(br.Format ?? "wide");
             rows[3].Text = $"{(int)br.Length} seconds";
-            rows[4].Text = br.Voiceover != null ? "Your recording" : Alletra.Core.Film.Voiceover.Find(br.Voice ?? "")?.Name ?? "Off";
+            rows[4].Text = br.Voiceover != null ? "Your recording" : Alletra.Core.Film.Voiceover.Find(br.Voice ?? "")?.Name ?? (br.Voice != null ? "AI voice" : "Off");
             rows[5].Text = Model.MusicTracks.FirstOrDefault(t => t.Id == br.Music)?.Name ?? "—";
             rows[6].Text = br.Screenshots.Count == 0 ? "None yet" : $"{br.Screenshots.Count} added";
             summary.Children[12].Visibility = br.IsTextOnly ? Visibility.Collapsed : Visibility.Visible;
