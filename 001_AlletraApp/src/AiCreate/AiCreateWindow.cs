@@ -36,6 +36,7 @@ internal sealed class AiCreateWindow
 {
     private static AiCreateWindow shared;
     private static AiCreateModel background;
+    private static Alletra.App.Editor.EditorModel backgroundEditor;
     private bool keepWorking;
 
     public static void Show(Alletra.App.Editor.EditorModel editor, AiCreateRequest request = null)
@@ -43,14 +44,15 @@ internal sealed class AiCreateWindow
         request ??= new AiCreateRequest();
         var open = shared;
         // Only one window at a time. Asking again for the same target (the same layer, or null for
-        // a new design) just brings the open window forward, while a different target closes it
-        // first.
-        if (open != null && !open.closed && open.model.Editing == request.Editing) { open.window.Activate(); return; }
+        // a new design, in the same project) just brings the open window forward, while a different
+        // target closes it first.
+        if (open != null && !open.closed && open.model.Editing == request.Editing && open.editor == editor) { open.window.Activate(); return; }
         shared?.window.Close();
         AiCreateModel resumed = null;
-        // Picks up background work for the same target, so closing with Keep Editing and opening
-        // again shows the same model. The slot is cleared so that work is resumed only once.
-        if (background != null && background.Editing == request.Editing) { resumed = background; background = null; }
+        // Picks up background work for the same target in the same project, so closing with Keep
+        // Editing and opening again shows the same model. The slot is cleared so that work is
+        // resumed only once.
+        if (background != null && background.Editing == request.Editing && backgroundEditor == editor) { resumed = background; background = null; }
         shared = new AiCreateWindow(editor, request, resumed);
     }
 
@@ -147,7 +149,7 @@ internal sealed class AiCreateWindow
     {
         // Only one job can be in the background, so a newer one replaces the older one here. The
         // toast check below then silences the older job.
-        background = working;
+        background = working; backgroundEditor = editor;
         var ui = DispatcherQueue.GetForCurrentThread();
         working.Changed += Finished;
 
