@@ -106,9 +106,9 @@ internal static class ParityTest
                 var provider = Enum.Parse<IntegrationProvider>(f[1], ignoreCase: true);
                 var cloud = Cloud.Shared;
                 var ui = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
-                // The cloud calls run on the thread pool (the drawer opens back on the UI thread); say is
-                // therefore called off the UI thread, and any failure is reported through CloudMessages.Describe instead of
-                // faulting the returned task.
+                // The cloud calls run on the thread pool (the drawer opens back on the UI thread);
+                // say is therefore called off the UI thread, and any failure is reported through
+                // CloudMessages.Describe instead of faulting the returned task.
                 return Task.Run(async () =>
                 {
                     try
