@@ -14,10 +14,10 @@ internal static class StoragePage
 {
     /// <summary>
     /// Change-detection key covering every field this page renders, including the trash ids in
-    /// order; a field shown here but left out of the key would not trigger a rebuild when only it
+    /// order with who removed each; a field shown here but left out of the key would not trigger a rebuild when only it
     /// changes.
     /// </summary>
-    public static string Key(Cloud cloud) => $"{cloud.Team?.Id}|{cloud.Team?.Name}|{cloud.Role}|{cloud.Usage?.MediaBytes}|{cloud.Usage?.LinkBytes}|{cloud.Usage?.Projects}|{cloud.Usage?.Library}|{cloud.Usage?.Links}|{string.Join(",", cloud.Trash.Select(t => t.Id))}|{string.Join(",", cloud.Trash.Select(t => cloud.NameOf(t.DeletedBy)))}";
+    public static string Key(Cloud cloud) => $"{cloud.Team?.Id}|{cloud.Team?.Name}|{cloud.Role}|{cloud.Usage?.MediaBytes}|{cloud.Usage?.LinkBytes}|{cloud.Usage?.Projects}|{cloud.Usage?.Library}|{cloud.Usage?.Links}|{string.Join(",", cloud.Trash.Select(t => t.Id + ":" + cloud.NameOf(t.DeletedBy)))}";
 
     public static UIElement Build(SettingsContext ctx)
     {

@@ -136,8 +136,8 @@ internal sealed class LaunchCreatorView : Grid
         // Rebuilds the page only when something in this key changes, because those values decide
         // which controls the page holds. Other edits just refresh the bindings, so a text box
         // being typed in is never replaced; the website box, whose emptiness is in the key, hands
-        // its caret on to the new one (see BrandPage). This string must match the one built in ShowPage term
-        // for term, or the page will rebuild either on every change or never.
+        // its caret on to the new one (see BrandPage). This string must match the one built in
+        // ShowPage term for term, or the page will rebuild either on every change or never.
         string key = $"{Step}|{Model.FeatureCount}|{Model.Phase}|{Model.Brief.Screenshots.Count}|{Model.Brief.IsTextOnly}|{Model.Site != null}|{Model.Brief.Website.Trim().Length > 0}|{Model.Brief.Voice != null}{Model.Brief.Voiceover != null}|{showNotes}|{showAdvanced}|{Model.Brief.Tone}|{Model.Brief.BrandId ?? ""}|{LaunchStudio.AiReady}|{Model.Brief.FreshLook}";
         if (key != shownKey) ShowPage(animate: true);
     }
